@@ -1,0 +1,9 @@
+using Game.Blocks;
+using UnityEngine;
+
+public class VideoSettings : MonoBehaviour
+{
+	void Start ()
+	{
+	}
+}

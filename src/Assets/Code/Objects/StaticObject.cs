@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Assets.Code.Objects
+{
+    class StaticObject
+    {
+        public string uniqueID;
+        public Vector3 Position;
+        public int Rotation;
+    }
+}

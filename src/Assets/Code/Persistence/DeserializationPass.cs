@@ -1,0 +1,8 @@
+namespace Assets.Code.Persistence
+{
+	public enum DeserializationPass
+	{
+		GameObject,
+		Data
+	}
+}

@@ -1,0 +1,11 @@
+namespace Assets.Code.Plants
+{
+	public enum PlantType
+	{
+		Flower,
+		Tree,
+		FruitTree,
+		Vegetable,
+		Shrub,
+	}
+}

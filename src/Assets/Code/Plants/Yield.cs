@@ -1,0 +1,11 @@
+using System;
+
+namespace Assets.Code.Plants
+{
+    [Serializable]
+    public class Yield
+    {
+        public string blockName;
+        public int qty;
+    }
+}

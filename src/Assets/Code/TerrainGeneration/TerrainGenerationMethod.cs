@@ -1,0 +1,8 @@
+namespace Assets.Code.TerrainGeneration
+{
+	public enum TerrainGenerationMethod
+	{
+		Terrain,
+		PrefabEditor
+	}
+}

@@ -1,0 +1,9 @@
+namespace Assets.Code.Threading
+{
+	public enum WorkPriority
+	{
+		Low,
+		Normal,
+		High
+	}
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Assets.Code.UI
+{
+	public enum CameraViewMode
+	{
+		RTS,
+		FPS,
+		Isometric,
+	}
+} 

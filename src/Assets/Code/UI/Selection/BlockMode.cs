@@ -1,0 +1,8 @@
+namespace Assets.Code.UI.Selection
+{
+	public enum BlockMode
+	{
+		UnderCursor,
+		AtCursor
+	}
+}

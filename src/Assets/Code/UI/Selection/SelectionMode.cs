@@ -1,0 +1,9 @@
+namespace Assets.Code.UI.Selection
+{
+	public enum SelectionMode
+	{
+		Place,
+		Scale,
+		Complete,
+	}
+}

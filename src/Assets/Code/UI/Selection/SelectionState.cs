@@ -1,0 +1,9 @@
+namespace Assets.Code.UI.Selection
+{
+	enum SelectionState
+	{
+		Normal,
+		Selecting,
+		Selected,
+	}
+}

@@ -1,0 +1,9 @@
+namespace Assets.Code.UI.Taskbar
+{
+	enum PanelType
+	{
+		Category,
+		Inventory,
+		Item,
+	}
+};

@@ -1,0 +1,7 @@
+namespace Assets.Code.Utility
+{
+	public interface ITrackable
+	{
+		Block this[Coordinate pos] { get; set; }
+	}
+}

@@ -1,0 +1,11 @@
+namespace Assets.Code.Utility
+{
+	public enum InputMode
+	{
+		Normal,
+		Add,
+		Scale,
+		Erase,
+		Destroy
+	}
+}

@@ -1,0 +1,29 @@
+using System;
+using Assets.Code.Persistence;
+using Assets.Code.Plants;
+using Assets.Code.UI.Tooltip;
+using Assets.Code.World;
+using BuildPlus;
+using RTS.UI.InfoPanels;
+using UnityEngine;
+using Random = UnityEngine.Random;
+
+namespace Assets.Code.Zones
+{
+	public enum FarmBlockState
+	{
+		Init,
+		Invalid,
+		Dirt,
+		Tilling,
+		Tilled,
+		Planted,
+		ReadyToHarvest,
+		ReadyToChop,
+		DestroyChop,
+		DestroyHarvest,
+		DestroyUnTill,
+		DestroyFinal,
+		Destroyed,
+	}
+}

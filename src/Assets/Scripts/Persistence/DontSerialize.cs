@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Assets.Code.Persistence
+{
+    public class DontSerialize : MonoBehaviour
+    {
+    }
+}

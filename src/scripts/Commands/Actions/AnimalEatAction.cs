@@ -1,0 +1,62 @@
+namespace Assets.Code.Commands.Actions
+{
+    using Assets.Code.BlockData;
+    using Assets.Code.Entities;
+    using Assets.Code.Plants;
+    using Assets.Code.Utility;
+    using Assets.Code.Utility.Engine;
+    using UnityEngine;
+
+    public class AnimalEatAction : BaseAction
+    {
+        public Coordinate GrassBlockCoordinate;
+        public bool GrassToDirt;
+
+        #region Public
+
+        public override void Init()
+        {
+            actionPriority = ActionPriority.Normal;
+            actionType = ActionType.AnimalEat;
+            moveToTarget = false;
+            faceTarget = false;
+            base.Init();
+        }
+
+        public override bool Perform(Command commandComponent)
+        {
+            if (!Started)
+            {
+                Started = true;
+            }
+            else
+            {
+                ChunkState state;
+
+                if (GrassToDirt && HelperMethods.Random.NextDouble() < 0.1 && GameManager.TerrainEntity.CheckStatus(GrassBlockCoordinate, out state) && state == ChunkState.HasTerrain)
+                {
+                    Block currentBlock = GameManager.TerrainEntity[GrassBlockCoordinate];
+                    BlockDefinition currentBlockDef = GameManager.BlockManager[currentBlock.ID];
+                    GameManager.TerrainEntity[GrassBlockCoordinate] = this.ComputeGrass(GrassBlockCoordinate.X, GrassBlockCoordinate.Z);
+                    GameManager.TerrainEntity.FinishedModifying(GrassBlockCoordinate, GrassBlockCoordinate, UpdateInfo.Delta);
+                }
+
+                Finished = true;
+            }
+
+            return false;
+        }
+
+        private Block ComputeGrass(int x, int z)
+        {
+            return GameManager.BiomeManager.GetBlockGradientDefinition("Grass").ComputeBlock(GameManager.BiomeManager.ComputeClimate(x,z));
+        }
+
+        public override void UpdatePerformDelay(GameObject perfomer)
+        {
+            performDelay = 300f;
+        }
+
+        #endregion
+    }
+}
