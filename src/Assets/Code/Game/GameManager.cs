@@ -182,6 +182,8 @@ namespace Assets.Code.Game
         /// </summary>
         public static GameMode GameMode;
 
+        public static Assets.Code.Attributes.Burden GlobalInventory => Engine.GlobalInventory;
+
         /// <summary>
         /// Game Difficulty Setting
         /// </summary>

@@ -11,6 +11,7 @@ namespace Assets.Code.Plants
 		Gourmet,
 		Potent,
 		Ingredient,
+		Unknown,
 	}
 
 }

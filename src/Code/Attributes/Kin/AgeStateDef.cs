@@ -9,6 +9,7 @@ namespace Code.Attributes.Kin
 	{
 		Child,
 		Adult,
-		Elderly
+		Elderly,
+		Elder = Elderly
 	};
 }

@@ -3,6 +3,7 @@ namespace Assets.Code.UI.Selection
 	public enum BlockMode
 	{
 		UnderCursor,
-		AtCursor
+		AtCursor,
+		AtBlock = UnderCursor
 	}
 }

@@ -5,5 +5,6 @@ namespace Assets.Code.UI.Selection
 		Place,
 		Scale,
 		Complete,
+		Confirm,
 	}
 }

@@ -4,6 +4,7 @@ namespace Assets.Code.UI.Selection
 	{
 		Block,
 		Wall,
-		Slab
+		Slab,
+		Freeform
 	}
 }

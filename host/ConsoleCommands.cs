@@ -1,0 +1,73 @@
+using System;
+using UnityEngine;
+using System.Linq;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>
+    /// Keyboard and mouse of the console player: each line is one command, then one frame runs.
+    /// click NAME | key KEYCODE | text NAME TEXT | frames N | quit
+    /// </summary>
+    public class ConsoleCommands
+    {
+        public bool Run(string line)
+        {
+            var parts = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0)
+                return true;
+            switch (parts[0])
+            {
+                case "quit":
+                    return false;
+                case "frames":
+                    UnityPlayer.Frames(int.Parse(parts[1]));
+                    return true;
+                case "key":
+                    UnityPlayer.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true));
+                    break;
+                case "click":
+                    Click(line.Trim().Substring(6));
+                    break;
+                case "text":
+                    var field = Find<InputField>(parts[1]);
+                    if (field != null) field.text = parts.Length > 2 ? parts[2] : "";
+                    if (field != null && field.GetComponentInChildren<Text>() != null) field.transform.Find("Text").GetComponent<Text>().text = field.text;
+                    break;
+                default:
+                    Console.WriteLine("unknown command: " + parts[0]);
+                    return true;
+            }
+            UnityPlayer.Frame();
+            return true;
+        }
+
+        /// <summary>Clicks the Button of that name, else the clickable entry (EventTrigger) named so or showing that text.</summary>
+        private static void Click(string name)
+        {
+            foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
+                if (button.gameObject.name == name && button.gameObject.activeInHierarchy)
+                {
+                    button.onClick.Invoke();
+                    return;
+                }
+            foreach (var trigger in UnityEngine.Object.FindObjectsOfType<EventTrigger>())
+                if (trigger.gameObject.name == name || trigger.GetComponentsInChildren<Text>().Any(t => t.text == name))
+                {
+                    trigger.OnPointerClick(new PointerEventData(EventSystem.current));
+                    return;
+                }
+            Console.WriteLine("nothing to click named " + name);
+        }
+
+        private static T Find<T>(string name) where T : Component
+        {
+            foreach (var candidate in UnityEngine.Object.FindObjectsOfType<T>())
+                if (candidate.gameObject.name == name)
+                    return candidate;
+            Console.WriteLine("no " + typeof(T).Name + " named " + name);
+            return null;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>
+    /// "MainMenuScene": the menu (MainMenuManager with its change log), the buttons of LoadGameController
+    /// (New, Load, PrefabEditor, Multiplayer, Options, Quit), the load dialog, the Steam lobby browser and welcome, the options.
+    /// </summary>
+    public static class MainMenu
+    {
+        public static void Build()
+        {
+            var scene = new Make();
+            var canvas = scene.Root("Canvas");
+            canvas.AddComponent<RectTransform>();
+            canvas.AddComponent<Canvas>();
+
+            var menu = Make.Child(canvas, "MainMenu");
+            var changeLog = Make.Child(menu, "ChangeLog");
+            Make.Text(changeLog, "ChangeLogText");
+            Make.Child(changeLog, "Scrollbar").AddComponent<Scrollbar>();
+            var devBuild = Make.Text(menu, "DevBuildText");
+            var loading = Make.Hidden(canvas, "SceneLoadingImage");
+            var progress = Make.Slider(loading, "Progress");
+            var manager = menu.AddComponent(Make.T("MainMenuManager"));
+            Wiring.Set(manager, "sceneLoadingImage", loading);
+            Wiring.Set(manager, "progress", progress);
+            Wiring.Set(manager, "devBuildText", devBuild);
+
+            var controllerGo = scene.Root("LoadGameController", "LoadGameController");
+            var controller = Make.Get(controllerGo, "LoadGameController");
+            Wiring.Set(controller, "progressBar", progress);
+            Wiring.Set(controller, "loadingSplash", loading);
+
+            var load = Scenes.SaveDialog(canvas, "LoadDialog", true, controller, menu);
+
+            var lobby = Make.Hidden(canvas, "LobbyDialog");
+            Make.Text(lobby, "DialogHeading");
+            var lobbyController = lobby.AddComponent(Make.T("SteamLobbyController"));
+            Wiring.Set(lobbyController, "lobbyTextPrefab", Prefabs.Row);
+            Wiring.Set(lobbyController, "lobbyContentParent", Make.Child(lobby, "Lobbies").transform);
+            Wiring.Set(lobbyController, "playerContentParent", Make.Child(lobby, "Players").transform);
+            Wiring.Set(lobbyController, "chatInputField", Make.Input(lobby, "ChatInput"));
+            foreach (var button in new[] { "joinLobbyButton", "refreshLobbiesButton", "backButton", "inviteButton" })
+                Wiring.Set(lobbyController, button, Make.Button(lobby, char.ToUpper(button[0]) + button.Substring(1)));
+
+            var options = Scenes.Options(canvas, null);
+            options.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => options.SetActive(false));
+
+            var buttons = Make.Child(menu, "Buttons");
+            Make.Button(buttons, "New", () => Make.Call(controller, "StartNew"));
+            Make.Button(buttons, "Load", () => load.SetActive(true));
+            Make.Button(buttons, "PrefabEditor", () => Make.Call(controller, "StartPrefabEditor"));
+            Make.Button(buttons, "Multiplayer", () => lobby.SetActive(true));
+            Make.Button(buttons, "Options", () => options.SetActive(true));
+            Make.Button(buttons, "Quit", () => Make.Call(manager, "Quit"));
+
+            var steam = scene.Root("SteamMainMenu");
+            var welcome = Make.Text(steam, "WelcomeText");
+            Wiring.Set(steam.AddComponent(Make.T("SteamMainMenu")), "steamPersonaNameText", welcome);
+
+            scene.Activate();
+        }
+    }
+}

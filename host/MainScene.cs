@@ -1,0 +1,222 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>
+    /// "MainScene": Engine, GameManager and the game's managers (terrain and chunks, workers, work allocation, objects,
+    /// pathfinding, biomes and planting, Kin spawning, animals, weather, wind, time of day, network, save), the cameras
+    /// with Controls, and the Canvas (seed and loading panels, taskbars, dialogs, messages, options, save dialog).
+    /// </summary>
+    public static class MainScene
+    {
+        static readonly string[] TaskIcons = { "New", "Load", "Save", "Designs", "Idle", "Cancel", "WorkAllocation", "Inventory", "Mine", "QuarryZone", "FarmingZone", "AnimalZone", "Seed", "Options" };
+
+        public static void Build()
+        {
+            var scene = new Make();
+
+            // Managers.
+            var engine = scene.Root("Engine", "Engine", "GameProperties", "ToolRegister", "FoodRegister", "SpeechDatabase", "ActionSoundRegister",
+                "ParticleRegister", "DebugWindow", "LoadGame", "SaveGame", "MeshPool", "UnityThreadManager", "PlantMasterController", "BlockReserve",
+                "RendererManager", "EventManager", "ResearchTree", "ElectricFenceManager", "ConnectedBlocksProcessor", "HighlightManager");
+            engine.AddComponent<AudioSource>();
+            var terrain = scene.Root("Infinite Terrain", "TerrainEntity", "ChunkManager", "BiomeTerrainGenerator", "TerrainOnDemandVoxelMeshExtractor",
+                "Identifier", "PersistenceItems");
+            var biomes = scene.Root("BiomeManager", "BiomeManager");
+            scene.Root("WorkFactory", "WorkFactory");
+            scene.Root("PathFloodFillManager", "PathFloodFillManager", "PathValidator");
+            var tracker = scene.Root("ObjectTracker", "ObjectTracker", "Identifier", "PersistenceItems");
+            var inventory = scene.Root("GlobalInventory", "Burden", "Identifier", "PersistenceItems");
+            var selections = scene.Root("Selections", "Identifier", "PersistenceItems");
+            var zones = scene.Root("Zones", "Identifier", "PersistenceItems");
+            scene.Root("StandardObjects");
+            var processors = scene.Root("Processors");
+            Make.Child(processors, "WorkAllocator", "WorkAllocator");
+            Make.Child(processors, "BiomePlanter", "BiomePlanter");
+            Make.Child(processors, "AnimalManager", "AnimalManager", "AnimalBreedingController");
+            Make.Child(processors, "KinSpawnManager", "KinSpawnManager", "PathValidator");
+            Make.Child(processors, "PredatorSpawner", "PredatorSpawner");
+            Make.Child(processors, "StorkManager", "StorkManager");
+            Make.Child(processors, "GrassGrowController", "GrassGrowController");
+            Make.Child(processors, "DecorationRemover", "DecorationRemover");
+            var decorations = Make.Child(processors, "Decorations");
+            Make.Child(processors, "GrassPlotter", "GrassPlotter");
+            Make.Child(processors, "WispEmitter", "WispEmitter");
+            Make.Child(processors, "OwlEmitter", "OwlEmitter");
+            var network = scene.Root("Forge Server", "ForgeServer", "NetworkedGameInfo", "NetworkedInstanceHelper", "NetworkingManager");
+            var sky = scene.Root("Sky Dome", "TOD_Sky", "TOD_Time", "TOD_WeatherManager");
+            Make.Child(sky, "Light").AddComponent<Light>();
+            var rain = scene.Root("RainCubeSystem");
+            rain.AddComponent<ParticleSystem>();
+            var snow = scene.Root("SnowCubeSystem");
+            snow.AddComponent<ParticleSystem>();
+            scene.Root("Weather", "Weather");
+            scene.Root("Wind", "Wind");
+            scene.Root("RuntimeBatching", "RuntimeMeshBatcherController");
+
+            // Cameras.
+            var cameraTarget = scene.Root("CameraTarget");
+            var main = scene.Root("Main Camera", "RtsVoxelCamera", "RtsVoxelCameraKeys", "RtsVoxelCameraMouse", "DepthOfFieldController");
+            var mainCamera = main.AddComponent<Camera>();
+            var iso = scene.Root("Iso Camera", "RtsVoxelCamera");
+            iso.AddComponent<Camera>();
+            scene.Inactive.Add(iso);
+            var fps = scene.Root("FPSPlayer");
+            var fpsCamera = Make.Child(fps, "FPS Camera", "GhostFreeRoamVoxelCamera").AddComponent<Camera>();
+            scene.Inactive.Add(fps);
+            var screenshot = scene.Root("Screenshot Camera").AddComponent<Camera>();
+            scene.Inactive.Add(screenshot.gameObject);
+            foreach (var cam in new[] { main, iso }) Wiring.Set(Make.Get(cam, "RtsVoxelCamera"), "CameraTarget", cameraTarget.transform);
+
+            // The Canvas: seed and loading panels, the game's UI, dialogs.
+            var canvas = scene.Root("Canvas");
+            canvas.AddComponent<RectTransform>();
+            canvas.AddComponent<Canvas>();
+            var seedPanel = Make.Hidden(canvas, "SeedPanel", "OptionSettingsManager");
+            var seedInput = Make.Input(seedPanel, "SeedInput");
+            var seedText = seedInput.transform.Find("Text").GetComponent<Text>();
+            var options = Make.Get(seedPanel, "OptionSettingsManager");
+            Wiring.Set(options, "sizeToggles", new[] { "Small", "Medium", "Large", "ExtraLarge", "Huge" }.Select((n, i) => Make.Toggle(seedPanel, n, i == 0)).ToArray());
+            Wiring.Set(options, "difficultyToggles", new[] { "Easy", "Normal", "Hard" }.Select((n, i) => Make.Toggle(seedPanel, n, i == 1)).ToArray());
+            var loadingPanel = Make.Hidden(canvas, "LoadingPanel");
+            var loadingText = Make.Text(loadingPanel, "LoadingText");
+            var loadingSlider = Make.Slider(loadingPanel, "LoadingSlider");
+            var debugText = Make.Text(loadingPanel, "DebugText");
+
+            var ui = Make.Child(canvas, "UserInterface");
+            var taskBar = Make.Child(ui, "TaskBar", "TaskbarManager");
+            var icons = Make.Child(taskBar, "MasterIconPanel");
+            var mainIcons = TaskIcons.Select(n => Make.Button(icons, n).gameObject).ToArray();
+            foreach (var icon in mainIcons.Where(i => new[] { "Mine", "Cancel", "QuarryZone", "FarmingZone", "AnimalZone" }.Contains(i.name)))
+                Make.Add(icon, "IconBehaviour");
+            foreach (var icon in new[] { "New", "Load", "Save" }) icons.transform.Find(icon).gameObject.SetActive(false);
+            var taskbar = Make.Get(taskBar, "TaskbarManager");
+            Wiring.Set(taskbar, "mainIconPanel", icons);
+            Wiring.Set(taskbar, "mainTaskIcons", mainIcons);
+            var newDesign = Make.Hidden(ui, "NewDesignConfirmDialog");
+            Make.Button(newDesign, "YesButton");
+            Wiring.Set(taskbar, "newDesignConfirmDialog", newDesign);
+            Make.Child(ui, "QuantityPanel", "QuantityPanel");
+            Make.Child(ui, "StatusMessages", "StatusMessageManager");
+            Make.Child(ui, "Minimap");
+            Make.Child(ui, "NofiticationPanel", "NotificationManager");
+            Make.Child(ui, "Alerts", "AlertManager");
+            Make.Text(ui, "TimeOfDayText");
+            var chatPanel = Make.Hidden(ui, "ChatPanel");
+            var chat = Make.Child(ui, "Chat", "ChatController");
+            Wiring.Set(Make.Get(chat, "ChatController"), "chatInput", Make.Input(chatPanel, "ChatInput"));
+            Wiring.Set(Make.Get(chat, "ChatController"), "chatPanel", chatPanel);
+            Make.Hidden(ui, "BuildingTaskbar", "BuildingTaskbar");
+            Make.Hidden(ui, "DesignTaskbar", "DesignTaskbar");
+            Make.Hidden(ui, "WorkAllocationMatrix", "WorkAllocationMatrix");
+            Make.Hidden(ui, "WorkManager", "WorkManager");
+            Make.Hidden(ui, "GlobalInventoryDialog", "GlobalInventoryDialogController");
+            Make.Child(ui, "Selection2D", "Selection2D", "ContextMenuBuilder", "CurrentObjectDisplay");
+            Make.Child(ui, "VisualizeWork", "VisualizeWork");
+            var welcome = Make.Hidden(ui, "WelcomeDialog");
+            Make.Button(welcome, "WelcomeOK", () => welcome.SetActive(false));
+
+            // In-game menu: options, save, back to the main menu, quit.
+            var menuGo = scene.Root("LoadGameController", "LoadGameController");
+            var loadGameController = Make.Get(menuGo, "LoadGameController");
+            Wiring.Set(loadGameController, "engine", engine);
+            Wiring.Set(loadGameController, "forgeServer", network);
+            Wiring.Set(loadGameController, "objectTracker", tracker);
+            Wiring.Set(loadGameController, "loadingSplash", loadingPanel);
+            Wiring.Set(loadGameController, "progressBar", loadingSlider);
+            Make.Button(seedPanel, "Translocate", () =>
+            {
+                Make.Call(options, "SetUserChoices");
+                Make.Call(loadGameController, "GenerateDestination", seedText);
+            });
+            var menu = Make.Hidden(canvas, "GameMenu");
+            var optionsPanel = Scenes.Options(canvas, () => menu.SetActive(true));
+            optionsPanel.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => optionsPanel.SetActive(false));
+            var saveDialog = Scenes.SaveDialog(canvas, "SaveDialog", false, loadGameController, menu);
+            Make.Button(menu, "OptionsButton", () => optionsPanel.SetActive(true));
+            Make.Button(menu, "SaveButton", () => { menu.SetActive(false); saveDialog.SetActive(true); });
+            Make.Button(menu, "MainMenuButton", () => Make.Call(loadGameController, "LoadMainMenu"));
+            Make.Button(menu, "QuitButton", () => Make.Call(Make.Get(scene.Roots.First(r => r.name == "GameManager"), "GameManager"), "QuitGame"));
+            Make.Button(menu, "CloseMenu", () => menu.SetActive(false));
+            Make.Button(ui, "Menu", () => menu.SetActive(true));
+            icons.transform.Find("Options").GetComponent<Button>().onClick.AddListener(() => menu.SetActive(true));
+            icons.transform.Find("Save").GetComponent<Button>().onClick.AddListener(() => saveDialog.SetActive(true));
+
+            var controls = scene.Root("Controls", "Controls");
+            var control = Make.Get(controls, "Controls");
+            Wiring.Set(control, "MainCamera", mainCamera);
+            Wiring.Set(control, "FPSPlayerCam", fps);
+            Wiring.Set(control, "IsometricCam", Make.Get(iso, "RtsVoxelCamera"));
+            Wiring.Set(control, "rtsVoxelCamera", Make.Get(main, "RtsVoxelCamera"));
+            Wiring.Set(control, "CameraTarget", cameraTarget);
+            Wiring.Set(control, "chatPanel", chatPanel);
+            Wiring.Set(control, "optionsPanel", optionsPanel);
+            Wiring.Set(control, "saveDialog", saveDialog);
+            Wiring.Set(control, "welcomeDialog", welcome);
+            Wiring.Set(control, "userInterface", ui);
+            Wiring.Set(control, "selectionPrefab", Prefabs.Selection);
+
+            // The wiring the generic pass cannot guess: which object of a common type each field means.
+            var e = Make.Get(engine, "Engine");
+            Wiring.Set(e, "terrainEntity", Make.Get(terrain, "TerrainEntity"));
+            Wiring.Set(e, "canvas", canvas);
+            Wiring.Set(e, "mainCamera", mainCamera);
+            Wiring.Set(e, "fpsCamera", fpsCamera);
+            Wiring.Set(e, "uiAudioSource", engine.GetComponent<AudioSource>());
+            Wiring.Set(e, "genericIdentifiedGameObjectPrefab", Prefabs.IdentifiedObject);
+            Wiring.Set(e, "genericCommandTargetPrefab", Prefabs.CommandTarget);
+            Wiring.Set(e, "globalInventory", Make.Get(inventory, "Burden"));
+            Wiring.Set(Make.Get(engine, "ToolRegister"), "Tools", Prefabs.Tools);
+            Wiring.Set(Make.Get(engine, "SaveGame"), "screenshotCamera", screenshot);
+            var saveItem = Make.T("SaveItem");
+            var items = System.Array.CreateInstance(saveItem, 5);
+            var roots = new[] { inventory, terrain, tracker, selections, zones };
+            for (int i = 0; i < roots.Length; i++) items.SetValue(System.Activator.CreateInstance(saveItem, roots[i], i), i);
+            Wiring.Set(Make.Get(engine, "SaveGame"), "saveItems", items);
+            foreach (var root in roots) Wiring.Set(Make.Get(root, "Identifier"), "ID", root.name);
+            Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity") });
+            Wiring.Set(Make.Get(inventory, "PersistenceItems"), "Components", new[] { Make.Get(inventory, "Burden") });
+            foreach (var root in new[] { tracker, selections, zones }) Wiring.Set(Make.Get(root, "PersistenceItems"), "Components", new Component[0]);
+            Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).ToList());
+            Wiring.Set(Make.Get(processors.transform.Find("KinSpawnManager").gameObject, "KinSpawnManager"), "teleporterPrefab", Prefabs.Teleporter);
+            Wiring.Set(Make.Get(processors.transform.Find("DecorationRemover").gameObject, "DecorationRemover"), "decorations", decorations.transform);
+            Wiring.Set(Make.Get(processors.transform.Find("GrassPlotter").gameObject, "GrassPlotter"), "parent", decorations.transform);
+
+            // Terrain data, set before TerrainEntity / BiomeManager wake (routing notes of the terrain classes).
+            var entity = Make.Get(terrain, "TerrainEntity");
+            Wiring.Set(entity, "data", System.Activator.CreateInstance(Make.T("TerrainBlockData")));
+            Wiring.Set(entity, "_biomeTerrainGenerator", Make.Get(terrain, "BiomeTerrainGenerator"));
+            Wiring.Set(entity, "terrainTypes", Make.CallStatic("TerrainPresets", "TerrainTypes"));
+            var biomeManager = Make.Get(biomes, "BiomeManager");
+            Wiring.Set(biomeManager, "_blockGradientDefinitions", Make.CallStatic("TerrainPresets", "BlockGradientDefinitions"));
+            Wiring.Set(biomeManager, "_distributionCurve", Make.CallStatic("TerrainPresets", "DistributionCurve"));
+            Make.CallStatic("TerrainPresets", "AddBiomes", biomes.transform);
+
+            var game = scene.Root("GameManager", "GameManager");
+            var gm = Make.Get(game, "GameManager");
+            Wiring.Set(gm, "objectTracker", tracker);
+            Wiring.Set(gm, "processors", processors);
+            Wiring.Set(gm, "skyDome", sky);
+            Wiring.Set(gm, "rainSystem", rain);
+            Wiring.Set(gm, "snowSystem", snow);
+            Wiring.Set(gm, "MainCanvas", canvas);
+            Wiring.Set(gm, "seedPanel", seedPanel);
+            Wiring.Set(gm, "seedTextComponent", seedText);
+            Wiring.Set(gm, "loadingPanel", loadingPanel);
+            Wiring.Set(gm, "loadingText", loadingText);
+            Wiring.Set(gm, "loadingSlider", loadingSlider);
+            Wiring.Set(gm, "debugTextOutput", debugText);
+            Wiring.Set(gm, "userInterface", ui);
+            Wiring.Set(gm, "mainRtsCam", Make.Get(main, "RtsVoxelCamera"));
+            Wiring.Set(gm, "isoRtsCam", Make.Get(iso, "RtsVoxelCamera"));
+            Wiring.Set(gm, "saveGameDialog", Make.Get(saveDialog, "SaveGameDialog"));
+            Wiring.Set(gm, "minimap", ui.transform.Find("Minimap").gameObject);
+            Wiring.Set(gm, "BabyPrefabs", new GameObject[0]);
+
+            // Every Awake runs once the whole scene exists; GameManager last, as it may start the game in its Awake.
+            scene.Activate(game);
+        }
+    }
+}

@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>
+    /// The game's assets the running jobs load: prefabs (Resources paths and the prefab fields of the scenes'
+    /// components) with the components their users look up, and the ScriptableObject assets. Art is blank.
+    /// </summary>
+    public static class Prefabs
+    {
+        static readonly Dictionary<Type, UnityEngine.Object> shared = new Dictionary<Type, UnityEngine.Object>();
+        static bool done;
+
+        public static List<GameObject> Zones = new List<GameObject>();
+        public static GameObject Selection, Kin, CommandTarget, Teleporter, SaveEntry, OkCancelDialog, Row, IdentifiedObject;
+        public static List<GameObject> Objects = new List<GameObject>();
+        public static List<GameObject> Tools = new List<GameObject>();
+        public static List<GameObject> BodyParts = new List<GameObject>();
+
+        /// <summary>Makes the assets once, and offers them to the scene being built as the objects of their types.</summary>
+        public static void Register()
+        {
+            if (!done)
+            {
+                done = true;
+                MakeAll();
+            }
+            foreach (var pair in shared) Wiring.Shared[pair.Key] = pair.Value;
+        }
+
+        static readonly Dictionary<GameObject, string> made = new Dictionary<GameObject, string>();
+
+        /// <summary>
+        /// A prefab: a GameObject with the named components, made inactive so that nothing wakes on it; at the end of
+        /// MakeAll it becomes an asset under its Resources path (then active: instances wake, the asset does not).
+        /// </summary>
+        public static GameObject Prefab(string path, params string[] components)
+        {
+            var go = new GameObject(path);
+            go.SetActive(false);
+            Make.Add(go, components);
+            made[go] = path;
+            return go;
+        }
+
+        static void Asset(UnityEngine.Object asset)
+        {
+            shared[asset.GetType()] = asset;
+        }
+
+        static void MakeAll()
+        {
+            var placeholders = new GameObject("PrefabPlaceholders");
+            placeholders.SetActive(false);
+            // The block definitions: one asset, shared by the scenes and the object database.
+            var blockManager = Prefab("BlockManager", "BlockManager");
+            var blocks = Make.Get(blockManager, "BlockManager");
+            Asset(blocks);
+
+            // The Kin: every component its users look up on a Kin, and the body parts KinMaker builds it from.
+            foreach (var gender in new[] { "Male", "Female" })
+                foreach (var age in new[] { "Child", "Adult", "Elderly" })
+                    foreach (var part in new[] { "Torso", "Head", "Arm", "Leg" })
+                    {
+                        var go = Prefab("BodyPart " + gender + age + part, "BodyPartDefinition");
+                        var def = Make.Get(go, "BodyPartDefinition");
+                        Wiring.Set(def, "modelSetName", gender + age);
+                        Wiring.Set(def, "partID", gender + age + part);
+                        Wiring.Set(def, "gender", Enum(def, "gender", gender));
+                        Wiring.Set(def, "ageID", Enum(def, "ageID", age));
+                        Wiring.Set(def, "bodyPart", Enum(def, "bodyPart", part));
+                        Wiring.Set(def, "ethnicity", Enum(def, "ethnicity", "None"));
+                        BodyParts.Add(go);
+                    }
+            Kin = Prefab("Kin", "Identifier", "PersistenceItems", "KinInfo", "AssignedSkills", "Health", "CommandQueue", "CharacterSteering",
+                "WaypointManager", "Pathfinder", "PathValidator", "ActionsTaken", "SpeechManager", "ContextActions", "DiseaseController",
+                "SignalMove", "RandomMovement", "KinMaker", "Burden", "LookAtController");
+            Kin.tag = "Kin";
+            Kin.AddComponent<Animator>();
+            Kin.AddComponent<BoxCollider>();
+            Identify(Kin, "Kin");
+            Wiring.Set(Make.Get(Kin, "KinMaker"), "bodyPartPrefabs", BodyParts.ToArray());
+            var persist = Make.Get(Kin, "PersistenceItems");
+            Wiring.Set(persist, "IncludeActions", true);
+            Wiring.Set(persist, "Components", new[] { "KinInfo", "AssignedSkills", "Health", "KinMaker", "Burden", "CommandQueue" }
+                .Select(c => Make.Get(Kin, c)).Where(c => c != null).ToArray());
+
+            // Command targets (work on a block), the generic identified object, UI rows and dialogs.
+            CommandTarget = Prefab("Command Target", "Identifier", "PersistenceItems", "ContextActions");
+            CommandTarget.AddComponent<BoxCollider>();
+            Identify(CommandTarget, "Command Target");
+            Wiring.Set(Make.Get(CommandTarget, "PersistenceItems"), "IncludeActions", true);
+            IdentifiedObject = Prefab("Identified Object", "Identifier", "PersistenceItems");
+            Identify(IdentifiedObject, "Identified Object");
+            foreach (var child in new[] { "TillChildPrefab", "MiningChildPrefab", "BlockChildPrefab" })
+                Prefab(child).AddComponent<MeshRenderer>();
+            foreach (var zone in new[] { "AnimalZone", "FarmZone", "QuarryZone" })
+            {
+                var go = Prefab(zone, "Identifier", "PersistenceItems", zone + "Manager");
+                Identify(go, zone);
+                Zones.Add(go);
+            }
+            Selection = Prefab("Selection", "Identifier", "PersistenceItems", "SelectionManager");
+            Identify(Selection, "Selection");
+            Prefab("AnimalZoneManagerUI", "AnimalZoneManagerUI");
+            Prefab("FarmingManagerUI", "FarmingManager");
+            Prefab("QuarryManagerUI", "QuarryManager");
+            foreach (var wisp in new[] { "WispPurple", "WispGreen" })
+                Prefab(wisp, "WispSteering");
+            Row = Prefab("Label");
+            Make.Text(Row, "Text");
+            Prefab("SectionPanel");
+            Prefab("KinDetailDialog");
+
+            SaveEntry = Prefab("SaveEntry");
+            Make.Text(SaveEntry, "SaveNameFile");
+            Make.Button(SaveEntry, "DeleteButton");
+            OkCancelDialog = Prefab("OkCancelDialog");
+            Make.Text(OkCancelDialog, "Text");
+            Make.Button(OkCancelDialog, "OkButton");
+            Make.Button(OkCancelDialog, "CancelButton");
+
+            // The objects the object database lists: one prefab for each placeable block, with its details and recipe.
+            Teleporter = ObjectPrefab("Teleporter", "Teleporter", "Teleporter", null);
+            Objects.Remove(Teleporter);
+            foreach (var def in ((IEnumerable<object>)blocks).ToList())
+            {
+                var itemType = Prop(def, "ItemType").ToString();
+                if (itemType != "Placeable" && itemType != "Constructable") continue;
+                ObjectPrefab((string)Prop(def, "Name"), (string)Prop(def, "Category"), (string)Prop(def, "Category"), "Wood");
+            }
+            foreach (var tool in new[] { "Axe", "Hammer", "Hoe", "Shears", "Bucket", "Pick" })
+            {
+                var go = Prefab("Tools/" + tool, "Tool");
+                go.name = tool;
+                Tools.Add(go);
+            }
+
+            var objectManager = (UnityEngine.Object)typeof(ScriptableObject).GetMethod("CreateInstance", Type.EmptyTypes).MakeGenericMethod(Make.T("ObjectManager")).Invoke(null, null);
+            Wiring.Set(objectManager, "blockManager", blocks);
+            Wiring.Set(objectManager, "objects", Objects);
+            Asset(objectManager);
+
+            Wiring.FillPrefabs(made.Keys, placeholders, shared);
+            foreach (var pair in made) UnityPlayer.RegisterResource(pair.Value, pair.Key);
+            UnityPlayer.RegisterResource("host/PrefabPlaceholders", placeholders);
+            foreach (var go in made.Keys) go.SetActive(true);
+            Make.Call(objectManager, "OnEnable");
+        }
+
+        static GameObject ObjectPrefab(string name, string type, string group, string material)
+        {
+            var go = Prefab(name, "Identifier", "PersistenceItems", "ObjectDetails", "EntityVolume");
+            go.AddComponent<BoxCollider>();
+            var rotation = new GameObject("RotationPoint");
+            rotation.transform.SetParent(go.transform, false);
+            rotation.AddComponent<MeshFilter>();
+            rotation.AddComponent<MeshRenderer>();
+            Identify(go, name);
+            var details = Make.Get(go, "ObjectDetails");
+            Wiring.Set(details, "objectName", name);
+            Wiring.Set(details, "friendlyName", name);
+            Wiring.Set(details, "description", name);
+            Wiring.Set(details, "objectType", type);
+            Wiring.Set(details, "ObjectGroup", group);
+            var requirement = Make.T("ResourceRequirement");
+            var recipe = Array.CreateInstance(requirement, material == null ? 0 : 1);
+            if (material != null) recipe.SetValue(Activator.CreateInstance(requirement, material, false, 2), 0);
+            Wiring.Set(details, "recipe", recipe);
+            Wiring.Set(Make.Get(go, "PersistenceItems"), "Components", new[] { details });
+            Objects.Add(go);
+            return go;
+        }
+
+        /// <summary>A prefab's Identifier: its instances get a new ID when they wake (Identifier.Awake).</summary>
+        static void Identify(GameObject prefab, string prefabID)
+        {
+            var identifier = Make.Get(prefab, "Identifier");
+            Wiring.Set(identifier, "IsPrefab", true);
+            Wiring.Set(identifier, "PrefabID", prefabID);
+            var persist = Make.Get(prefab, "PersistenceItems");
+            if (persist != null) Wiring.Set(persist, "Components", new Component[0]);
+        }
+
+        static object Enum(Component c, string field, string value)
+        {
+            var f = c.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+            return System.Enum.Parse(f.FieldType, value);
+        }
+
+        static object Prop(object o, string name)
+        {
+            return o.GetType().GetProperty(name).GetValue(o);
+        }
+    }
+}

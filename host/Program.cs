@@ -1,0 +1,23 @@
+using System;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>The start: does the Unity player's part for the game, then reads play commands from standard input.</summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            Boot.Start();
+            UnityPlayer.Frames(2);
+            var commands = new ConsoleCommands();
+            string line;
+            while (!UnityPlayer.QuitRequested && (line = Console.ReadLine()) != null)
+            {
+                if (!commands.Run(line))
+                    break;
+            }
+            return 0;
+        }
+    }
+}

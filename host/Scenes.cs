@@ -1,0 +1,117 @@
+using System;
+using System.Collections;
+using Assets.Code.Game;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>Builds the scenes the game loads by name, from the game's own classes.</summary>
+    public static class Scenes
+    {
+        public static string LastBuilt;
+
+        public static void Build(string name)
+        {
+            LastBuilt = name;
+            try
+            {
+                Wiring.Shared.Clear();
+                Prefabs.Register();
+                if (name == "MainMenuScene") MainMenu.Build();
+                else if (name == "MainScene") MainScene.Build();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+            Debug.Log("Scene loaded: " + name);
+        }
+
+        /// <summary>The splash scene: GameInit and SplashController; the splash ends after its animation.</summary>
+        public static void BuildSplash()
+        {
+            LastBuilt = "Splash";
+            var splash = new GameObject("Splash");
+            var controller = splash.AddComponent<SplashController>();
+            var init = splash.AddComponent<GameInit>();
+            Wiring.Set(init, "splashController", controller);
+            splash.AddComponent<SplashAnimation>().controller = controller;
+        }
+
+        /// <summary>
+        /// The save/load dialog of both scenes (SaveGameDialog): a name field, the list of saves (one entry a save, click
+        /// its name to pick it), the save/load button, and the overwrite, delete and version dialogs it opens.
+        /// </summary>
+        public static GameObject SaveDialog(GameObject parent, string name, bool load, Component loadGameController, GameObject parentDialog)
+        {
+            var dialog = Make.Hidden(parent, name);
+            var input = Make.Input(dialog, "SaveNameInput");
+            var saves = Make.Child(dialog, "ExistingSaves");
+            var info = Make.Text(dialog, "SaveInfoText");
+            Make.Child(dialog, "Thumbnail").AddComponent<RawImage>();
+            var button = Make.Button(dialog, load ? "LoadGameButton" : "SaveGameButton");
+            Make.Button(dialog, "CloseButton", () => dialog.SetActive(false));
+            var overwrite = Make.Hidden(dialog, "OverwriteDialog");
+            Make.Button(overwrite, "YesButton");
+            Make.Button(overwrite, "NoButton", () => overwrite.SetActive(false));
+            var delete = Make.Hidden(dialog, "DeleteConfirmDialog");
+            Make.Button(delete, "OKButton");
+            Make.Button(delete, "CancelButton");
+            var progress = Make.Slider(dialog, "ProgressBar");
+            progress.gameObject.SetActive(false);
+
+            var component = Make.T("SaveGameDialog");
+            var sgd = dialog.AddComponent(component);
+            Wiring.Set(sgd, "DialogMode", Enum.Parse(component.GetNestedType("SaveDialogMode"), load ? "Load" : "Save"));
+            Wiring.Set(sgd, "saveEntryPrefab", Prefabs.SaveEntry);
+            Wiring.Set(sgd, "deleteConfirmDialog", delete);
+            Wiring.Set(sgd, "existingSavesParent", saves.transform);
+            Wiring.Set(sgd, "placeholderText", input.transform.Find("Placeholder").GetComponent<Text>());
+            Wiring.Set(sgd, "inputText", input.transform.Find("Text").GetComponent<Text>());
+            Wiring.Set(sgd, "saveInfoText", info);
+            Wiring.Set(sgd, "saveGameButton", button);
+            Wiring.Set(sgd, "overwriteDialog", overwrite);
+            Wiring.Set(sgd, "parentDialog", parentDialog);
+            Wiring.Set(sgd, "versionMismatchDialogPrefab", Prefabs.OkCancelDialog);
+            Wiring.Set(sgd, "loadGame", loadGameController);
+            Wiring.Set(sgd, "progressBar", progress);
+            return dialog;
+        }
+
+        /// <summary>The options panel of both scenes: the tab controllers for video, audio, display and game settings.</summary>
+        public static GameObject Options(GameObject parent, Action back)
+        {
+            var options = Make.Hidden(parent, "OptionsPanel", "InGameOptionsController");
+            var tabs = new[] { "Video", "Audio", "Display", "Settings" };
+            var launcher = Make.Child(options, "Tabs", "OptionsController");
+            foreach (var tab in tabs)
+            {
+                var panel = Make.Hidden(options, tab + "Panel", tab + "Controller");
+                Make.Button(options, tab, () => Make.Call(Get(launcher, "OptionsController"), "Launch", panel));
+            }
+            var settings = options.transform.Find("SettingsPanel").gameObject;
+            var sc = Get(settings, "SettingsController");
+            foreach (var slider in new[] { "autoSaveSlider", "mouseSensitivity" }) Wiring.Set(sc, slider, Make.Slider(settings, slider));
+            Make.Button(options, "Back", back);
+            return options;
+        }
+
+        static Component Get(GameObject go, string type)
+        {
+            return Make.Get(go, type);
+        }
+    }
+
+    /// <summary>The splash scene's animation: when it ends it calls SplashFinished, as the scene does in the editor.</summary>
+    public class SplashAnimation : MonoBehaviour
+    {
+        public SplashController controller;
+
+        private IEnumerator Start()
+        {
+            yield return new WaitForSeconds(Boot.SplashSeconds);
+            controller.SplashFinished();
+        }
+    }
+}

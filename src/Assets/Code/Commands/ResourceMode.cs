@@ -1,0 +1,11 @@
+namespace Assets.Code.Commands
+{
+    /// <summary>
+    /// How a resource requirement is matched.
+    /// </summary>
+    public enum ResourceMode
+    {
+        Name,
+        Category
+    }
+}

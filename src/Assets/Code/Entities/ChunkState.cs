@@ -1,0 +1,9 @@
+namespace Assets.Code.Entities
+{
+    public enum ChunkState
+    {
+        Invalid,
+        Created,
+        HasTerrain
+    }
+}

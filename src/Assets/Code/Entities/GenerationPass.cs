@@ -1,0 +1,8 @@
+namespace Assets.Code.Entities
+{
+    public enum GenerationPass
+    {
+        TerrainOnly,
+        Meshes
+    }
+}

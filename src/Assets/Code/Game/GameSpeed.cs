@@ -1,0 +1,12 @@
+namespace Assets.Code.Game
+{
+    /// <summary>
+    /// Speed of the game clock.
+    /// </summary>
+    public enum GameSpeed
+    {
+        Paused,
+        Normal,
+        Fast
+    }
+}

@@ -1,0 +1,7 @@
+namespace Assets.Code.Noise
+{
+    public enum NoiseFunction
+    {
+        PerlinSimplex
+    }
+}

@@ -1,0 +1,72 @@
+using Assets.Code.Entities;
+using Assets.Code.Game;
+using Assets.Code.TerrainGeneration;
+using Assets.Code.Utility;
+using UnityEngine;
+
+namespace Assets.Code.Terrain
+{
+    /// <summary>
+    /// Fills columns of the terrain: the ground height comes from octaves of simplex noise around the entity's
+    /// GenerateHeight, the top block is the climate's surface (BiomeManager.ComputeSurface) in the shade of its
+    /// gradient, the blocks below it are the subsurface gradient and everything above is air.
+    /// </summary>
+    public class BiomeTerrainGenerator : MonoBehaviour
+    {
+        [SerializeField]
+        private TerrainEntity terrainEntity;
+
+        [SerializeField]
+        private BiomeManager biomeManager;
+
+        [SerializeField]
+        private string subsurfaceGradient = "Dirt";
+
+        [SerializeField]
+        private float heightGranularity = 0.01f;
+
+        [SerializeField]
+        private int heightVariation = 12;
+
+        public void Generate(CoordinateRange range)
+        {
+            var entity = terrainEntity != null ? terrainEntity : Engine.TerrainEntity;
+            var biomes = biomeManager != null ? biomeManager : Engine.BiomeManager;
+            var subsurface = biomes.GetBlockGradientDefinition(subsurfaceGradient);
+            int seed = GameManager.Instance.Seed;
+
+            for (int x = range.Start.X; x <= range.End.X; x++)
+            {
+                for (int z = range.Start.Z; z <= range.End.Z; z++)
+                {
+                    int height = ComputeHeight(entity.GenerateHeight, x + seed, z);
+                    var climate = biomes.ComputeClimate(x, z);
+                    var surface = biomes.GetBlockGradientDefinition(biomes.ComputeSurface(x, z).Name).ComputeBlock(climate);
+                    var below = subsurface.ComputeBlock(climate);
+
+                    for (int y = range.Start.Y; y <= range.End.Y; y++)
+                    {
+                        var pos = new Coordinate(x, y, z);
+                        if (y < height)
+                            entity[pos] = below;
+                        else if (y == height)
+                            entity[pos] = surface;
+                        else if (!entity[pos].Empty)
+                            entity[pos] = default(Block);
+                    }
+                }
+            }
+        }
+
+        private int ComputeHeight(int baseHeight, float x, float z)
+        {
+            float g = heightGranularity;
+            float n = PerlinSimplexNoise.Noise(x * g, z * g) * 0.6f
+                    + PerlinSimplexNoise.Noise((x + 512) * g * 3f, (z - 512) * g * 3f) * 0.3f
+                    + PerlinSimplexNoise.Noise((x - 1024) * g * 9f, (z + 1024) * g * 9f) * 0.1f;
+
+            int height = baseHeight + (int)((n - 0.5f) * 2f * heightVariation);
+            return height < 1 ? 1 : height;
+        }
+    }
+}

@@ -1,0 +1,43 @@
+// Stand-in for BeardedManStudios.Network.NetWorker (Forge Networking; not available here).
+// No socket is ever opened: a server socket has only this machine as its player, a client socket never gets an answer.
+using System;
+
+namespace BeardedManStudios.Network
+{
+    public class NetWorker
+    {
+        public static float BandwidthIn { get { return 0f; } }
+        public static float BandwidthOut { get { return 0f; } }
+
+        public bool IsServer { get; private set; }
+        public bool Connected { get; internal set; }
+        public string Host { get; private set; }
+        public ushort Port { get; private set; }
+        public NetworkingPlayer Me { get; private set; }
+
+        /// <summary>Raised when a client socket gets no answer from the host in time.</summary>
+        public event Action connectTimeout;
+
+        public NetWorker(bool isServer, string host, ushort port)
+        {
+            IsServer = isServer;
+            Host = host;
+            Port = port;
+            Me = new NetworkingPlayer(0, isServer ? "Server" : "Client");
+        }
+
+        public void Disconnect()
+        {
+            Connected = false;
+        }
+
+        internal void TimedOut()
+        {
+            Disconnect();
+            if (connectTimeout != null)
+            {
+                connectTimeout();
+            }
+        }
+    }
+}

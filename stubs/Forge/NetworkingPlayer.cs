@@ -1,0 +1,15 @@
+// Stand-in for BeardedManStudios.Network.NetworkingPlayer (Forge Networking; not available here).
+namespace BeardedManStudios.Network
+{
+    public class NetworkingPlayer
+    {
+        public ulong NetworkId { get; private set; }
+        public string Name { get; private set; }
+
+        public NetworkingPlayer(ulong networkId, string name)
+        {
+            NetworkId = networkId;
+            Name = name;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for UnityEngine.Canvas, CanvasGroup and CanvasRenderer (Unity engine; not available here). They keep their values; nothing is drawn.
+namespace UnityEngine
+{
+    public class Canvas : Behaviour
+    {
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+    }
+
+    public class CanvasRenderer : Component
+    {
+        private float m_Alpha = 1f;
+
+        public void SetAlpha(float alpha)
+        {
+            m_Alpha = alpha;
+        }
+
+        public float GetAlpha()
+        {
+            return m_Alpha;
+        }
+    }
+}

@@ -1,0 +1,33 @@
+// Stand-in for UnityEngine.MonoBehaviour (Unity engine; not available here).
+using System.Collections;
+
+namespace UnityEngine
+{
+    public class MonoBehaviour : Behaviour
+    {
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            return UnityPlayer.StartCoroutine(this, routine);
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null) routine.finished = true;
+        }
+
+        public void StopCoroutine(IEnumerator routine)
+        {
+            UnityPlayer.StopCoroutines(this, routine);
+        }
+
+        public void StopAllCoroutines()
+        {
+            UnityPlayer.StopCoroutines(this, null);
+        }
+
+        public static void print(object message)
+        {
+            Debug.Log(message);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.Rendering.ShadowCastingMode (Unity engine; not available here).
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3
+    }
+}

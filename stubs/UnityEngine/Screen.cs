@@ -1,0 +1,41 @@
+// Stand-in for UnityEngine.Screen and Resolution (Unity engine; not available here): a 1920x1080 screen at 60 Hz that keeps the resolution set.
+namespace UnityEngine
+{
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int refreshRate { get; set; }
+
+        public override string ToString() { return width + " x " + height + " @ " + refreshRate + "Hz"; }
+    }
+
+    public static class Screen
+    {
+        static readonly Resolution[] all =
+        {
+            new Resolution { width = 1280, height = 720, refreshRate = 60 },
+            new Resolution { width = 1920, height = 1080, refreshRate = 60 }
+        };
+
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static bool fullScreen { get; set; } = true;
+
+        public static Resolution[] resolutions { get { return (Resolution[])all.Clone(); } }
+
+        public static Resolution currentResolution { get { return all[all.Length - 1]; } }
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            SetResolution(width, height, fullscreen, 0);
+        }
+
+        public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreen = fullscreen;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for UnityStandardAssets.Water.PlanarReflection (Unity Standard Assets; not available here). Draws nothing.
+using UnityEngine;
+
+namespace UnityStandardAssets.Water
+{
+    public class PlanarReflection : MonoBehaviour
+    {
+    }
+}
