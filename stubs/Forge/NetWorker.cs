@@ -11,18 +11,14 @@ namespace BeardedManStudios.Network
 
         public bool IsServer { get; private set; }
         public bool Connected { get; internal set; }
-        public string Host { get; private set; }
-        public ushort Port { get; private set; }
         public NetworkingPlayer Me { get; private set; }
 
         /// <summary>Raised when a client socket gets no answer from the host in time.</summary>
         public event Action connectTimeout;
 
-        public NetWorker(bool isServer, string host, ushort port)
+        public NetWorker(bool isServer)
         {
             IsServer = isServer;
-            Host = host;
-            Port = port;
             Me = new NetworkingPlayer(0, isServer ? "Server" : "Client");
         }
 

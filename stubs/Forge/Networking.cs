@@ -18,7 +18,7 @@ namespace BeardedManStudios.Network
 
         public static NetWorker Host(ushort port)
         {
-            var socket = new NetWorker(true, "127.0.0.1", port);
+            var socket = new NetWorker(true);
             socket.Connected = true;
             PrimarySocket = socket;
             NetworkingManager.Instance.StartCoroutine(SetupSceneObjects(socket));
@@ -32,7 +32,7 @@ namespace BeardedManStudios.Network
 
         public static NetWorker Connect(string host, ushort port)
         {
-            var socket = new NetWorker(false, host, port);
+            var socket = new NetWorker(false);
             PrimarySocket = socket;
             NetworkingManager.Instance.StartCoroutine(WaitForAnswer(socket));
             return socket;

@@ -88,7 +88,8 @@ namespace UnityEngine
                 {
                     any = true;
                     Vector3 p = ray.GetPoint(d);
-                    hitInfo = new RaycastHit { collider = c, distance = d, point = p, normal = FaceNormal(b, p) };
+                    Vector3 n = FaceNormal(b, p);
+                    hitInfo = new RaycastHit { collider = c, distance = d, point = p - n * radius, normal = n };
                 }
             }
             return any;

@@ -10,10 +10,13 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object
         {
             Object asset;
-            if (!UnityPlayer.RegisteredResources.TryGetValue(path, out asset) || !(asset is T))
+            if (UnityPlayer.RegisteredResources.TryGetValue(path, out asset) && asset is T)
+                return (T)asset;
+            var key = typeof(T).Name + ":" + path;
+            if (!UnityPlayer.RegisteredResources.TryGetValue(key, out asset))
             {
                 asset = Placeholder(typeof(T), path);
-                UnityPlayer.RegisterResource(path, asset);
+                UnityPlayer.RegisterResource(key, asset);
             }
             return (T)asset;
         }

@@ -16,7 +16,7 @@ namespace Assets.Code.Utility
     using Assets.Code.TerrainGeneration;
     using Assets.Code.Threading;
     using Assets.Code.Persistence;
-    using Code.Entities;
+    using global::Code.Entities;
     using System;
     using System.Collections;
     using System.Collections.Generic;

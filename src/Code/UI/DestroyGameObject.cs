@@ -11,7 +11,7 @@ namespace Assets.Code.UI
 
         private void Update()
         {
-            if (over && Controls.Instance.InputMode == InputMode.UI && Input.GetMouseButtonDown(1))
+            if (over && Controls.Instance.InputMode == Utility.InputMode.Normal && Input.GetMouseButtonDown(1))
             {
                 UIAudioSource.PlayOneShot(playOnDestroy);
                 Destroy(gameObject);

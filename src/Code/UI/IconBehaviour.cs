@@ -45,7 +45,7 @@ namespace Assets.Code.UI
         {
             if (!string.IsNullOrEmpty(blockName))
             {
-                block = BlockManager.CreateBlock(blockName);
+                block = Engine.BlockManager.CreateBlock(blockName);
             }
 
             if (CreateOnStart)
@@ -75,7 +75,7 @@ namespace Assets.Code.UI
             var button = icon.GetComponent<Button>();
             if (button)
             {
-                var bd = BlockManager[block.ID];
+                var bd = Engine.BlockManager[block.ID];
 
                 button.onClick.AddListener(() =>
                                 {
@@ -137,7 +137,7 @@ namespace Assets.Code.UI
         private static int GetSimpleCraftableQty(Block b)
         {
             GameObject obj;
-            if(ObjectManager.ObjectDatabase.TryGetValue(b, out obj))
+            if(Engine.ObjectManager.ObjectDatabase.TryGetValue(b, out obj))
             {
                 var od = obj.GetComponent<Objects.ObjectDetails>();
                 if (string.IsNullOrEmpty(od.craftingMethod))
@@ -162,7 +162,7 @@ namespace Assets.Code.UI
         /// <param name="b"></param>
         private void CreateFromBlock(Block b)
         {
-            CreateFromBlockDefinition(BlockManager[b.ID]);
+            CreateFromBlockDefinition(Engine.BlockManager[b.ID]);
         }
 
         /// <summary>

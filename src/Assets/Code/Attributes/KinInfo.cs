@@ -144,7 +144,7 @@ namespace Assets.Code.Attributes
 
         public AgeType AgeType
         {
-            get { return age <= 2 ? AgeType.Baby : age <= 18 ? AgeType.Child : age <= 60 ? AgeType.Old : AgeType.Middle; }
+            get { return age <= 2 ? AgeType.Baby : age <= 18 ? AgeType.Child : age <= 60 ? AgeType.Adult : AgeType.Elderly; }
         }
 
         public bool IsWorkable(WorkType workType)

@@ -4,7 +4,6 @@ using Assets.Code.Commands.Skills;
 using Assets.Code.Energy;
 using Assets.Code.Library;
 using Assets.Code.Pathfinding;
-using Assets.Code.Tweening;
 using Assets.Code.Utility;
 using Assets.Code.World;
 using Assets.Code.Zones;

@@ -438,6 +438,7 @@ namespace Assets.Code.Game
             SceneReady = false;
 
             instance = this;
+            Application.logMessageReceived += Application_logMessageReceived;
 
             if (controls != null)
             {
@@ -549,7 +550,7 @@ namespace Assets.Code.Game
                 if (file.Extension.EndsWith("meta"))
                     continue;
 
-                file.CopyTo(Path.Combine(target.FullName, file.Name), true);
+                file.CopyTo(System.IO.Path.Combine(target.FullName, file.Name), true);
             }
         }
 
@@ -614,6 +615,11 @@ namespace Assets.Code.Game
         [SerializeField]
         private GameObject crashDialog;
 #pragma warning restore 414, 169
+
+        private void OnDestroy()
+        {
+            Application.logMessageReceived -= Application_logMessageReceived;
+        }
 
         /// <summary>
         /// Handles reporting when the game crashes

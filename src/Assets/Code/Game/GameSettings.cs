@@ -1,7 +1,6 @@
 using Assets.Code.Forge;
 using UnityEngine;
 using Assets.Code.Entities;
-using Assets.Code.Inventory;
 
 public static class GameSettings
 {

@@ -1,4 +1,3 @@
-using Game.Blocks;
 using UnityEngine;
 
 public class VideoSettings : MonoBehaviour

@@ -4,7 +4,8 @@ using Assets.Code.Forge;
 using Assets.Code.Library;
 using Assets.Code.Persistence;
 using Assets.Code.Plants;
-using Assets.Code.Utility.Engine;
+using Assets.Code.Utility;
+using static Assets.Code.Utility.Engine;
 using BeardedManStudios.Network;
 using System;
 using System.Linq;
@@ -173,7 +174,7 @@ namespace Assets.Code.Objects
             {
                 if (this.OnActionsQueued != null)
                 {
-                    this.OnActionsQueued(WorkAllocator.Commands.Where(c => this.actions.Contains(c.Action)).Select(c => c.Action.ActionType).Distinct().ToArray());
+                    this.OnActionsQueued(Engine.WorkAllocator.Commands.Where(c => this.actions.Contains(c.Action)).Select(c => c.Action.ActionType).Distinct().ToArray());
                 }
             }
             else
@@ -185,7 +186,7 @@ namespace Assets.Code.Objects
         [BRPC]
         private void SendQueued()
         {
-            var data = WorkAllocator.Commands.Where(c => this.actions.Contains(c.Action)).Select(c => c.Action.ActionType).Distinct().ToArray();
+            var data = Engine.WorkAllocator.Commands.Where(c => this.actions.Contains(c.Action)).Select(c => c.Action.ActionType).Distinct().ToArray();
             this.AuthoritativeRPC("RecieveQueued", OwningNetWorker, CurrentRPCSender, false, data.ConvertToByteArray());
         }
 
@@ -226,11 +227,11 @@ namespace Assets.Code.Objects
                     // remove object requires special sauce
                     RemoveObjectAction.DoRemove(this.gameObject);
                 }
-                else if (action.ActionType == actionType && WorkAllocator.Commands.All(c => c.Action != action))
+                else if (action.ActionType == actionType && Engine.WorkAllocator.Commands.All(c => c.Action != action))
                 {
                     var command = new Command(action, this.gameObject);
 
-                    WorkAllocator.AddCommand(command);
+                    Engine.WorkAllocator.AddCommand(command);
                     action.ActionFinishedEvent += this.OnActionFinished;
                 }
             }
@@ -261,11 +262,11 @@ namespace Assets.Code.Objects
             {
                 if (action.ActionType == actionType)
                 {
-                    var command = WorkAllocator.Commands.FirstOrDefault(c => c.Action == action);
+                    var command = Engine.WorkAllocator.Commands.FirstOrDefault(c => c.Action == action);
 
                     if (command != null)
                     {
-                        WorkAllocator.RemoveCommand(command, command.Action.ActionType == ActionType.Herd || command.Action.ActionType == ActionType.KillAnimal, true);
+                        Engine.WorkAllocator.RemoveCommand(command, command.Action.ActionType == ActionType.Herd || command.Action.ActionType == ActionType.KillAnimal, true);
                     }
                 }
             }

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Assets.Code.Forge;
-using Assets.Code.Objects.BlockTypes;
 using Assets.Code.Persistence;
-using Assets.Code.Utility.Engine;
+using Assets.Code.Utility;
+using static Assets.Code.Utility.Engine;
 using UnityEngine;
 
 namespace Assets.Code.Objects
@@ -61,7 +61,7 @@ namespace Assets.Code.Objects
 
         private void Start()
         {
-            _objectDetailsCache = new HashSet<ObjectDetails>(ObjectManager.ObjectDatabase.Values.Select(o => o.GetComponent<ObjectDetails>()));
+            _objectDetailsCache = new HashSet<ObjectDetails>(Engine.ObjectManager.ObjectDatabase.Values.Select(o => o.GetComponent<ObjectDetails>()));
         }
 
         internal bool IsResearchComplete()
@@ -220,7 +220,7 @@ namespace Assets.Code.Objects
         public bool IsResearched(string objectName)
         {
             return _unlockedResearch.Contains(objectName) ||
-                   ObjectManager.ObjectDatabase[BlockManager.CreateBlock(objectName)].GetComponent<ObjectDetails>().ResearchCategory == ResearchCategory.None;
+                   Engine.ObjectManager.ObjectDatabase[Engine.BlockManager.CreateBlock(objectName)].GetComponent<ObjectDetails>().ResearchCategory == ResearchCategory.None;
         }
 
         public bool IsAllResearchComplete()

@@ -1,5 +1,4 @@
 using Assets.Code.Commands.Actions;
-using Assets.Code.Guests;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

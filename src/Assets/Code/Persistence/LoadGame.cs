@@ -9,7 +9,7 @@ namespace Assets.Code.Persistence
     using System.Runtime.Serialization;
     using BeardedManStudios.Network;
     using UnityEngine;
-    using Assets.Code.Utility.Engine;
+    using static Assets.Code.Utility.Engine;
     using Assets.Code.Game;
     using Assets.Code.UI;
     using Newtonsoft.Json;
@@ -294,7 +294,7 @@ namespace Assets.Code.Persistence
         /// <returns></returns>
         private IEnumerator ChunkLoader()
         {
-            var loader = chunkManager.ProcessChunks(initialLoadInProgress: true);
+            var loader = chunkManager.ProcessChunks(exitWhenReady: true);
 
             do
             {
@@ -554,7 +554,7 @@ namespace Assets.Code.Persistence
             // prefer prefab
             if (createFromPrefabIfRequired && !string.IsNullOrEmpty(prefabID))
             {
-                var prefab = ObjectTracker.GetPrefabFromIdentifier(prefabID);
+                var prefab = Assets.Code.Utility.Engine.ObjectTracker.GetPrefabFromIdentifier(prefabID);
 
                 if (prefab == null) {
                     Debug.Log($"Could not find prefab for identifier -> ID: { prefabID}");

@@ -2,8 +2,10 @@ using Assets.Code.Commands.Actions;
 using Assets.Code.Game;
 using Assets.Code.Library;
 using Assets.Code.Objects;
-using Assets.Code.UI.Controls;
-using Assets.Code.Utility.Engine;
+using Assets.Code.UI;
+using Assets.Code.Utility;
+using static Assets.Code.Utility.Engine;
+using GameManager = Assets.Code.Game.GameManager;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -303,7 +305,7 @@ namespace Assets.Code.Persistence
                     else if (identifier != null)
                     {
                         //Don't save models that are part of the prefab
-                        GameObject actualPrefab = ObjectTracker.GetPrefabFromIdentifier(identifier.PrefabID);
+                        GameObject actualPrefab = Engine.ObjectTracker.GetPrefabFromIdentifier(identifier.PrefabID);
 
                         if (actualPrefab != null && go.name != "RotationPoint" && go.name != "Meshes")
                         {

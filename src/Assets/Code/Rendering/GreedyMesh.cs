@@ -1,5 +1,4 @@
 using Assets.Code.BlockData;
-using Assets.Code.Defines;
 using Assets.Code.Entities;
 using Assets.Code.Library;
 using Assets.Code.Utility;

@@ -6,8 +6,6 @@ using System.Linq;
 using Assets.Code.Entities;
 using System;
 using Assets.Code.Threading;
-using Assets.Code.Extensions;
-using Assets.Code.Interfaces;
 
 namespace Assets.Code.Rendering
 {

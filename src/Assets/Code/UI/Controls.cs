@@ -18,10 +18,9 @@ using Assets.Code.Attributes;
 using Assets.Code.Forge;
 using Assets.Code.Game;
 using Assets.Code.Pathfinding;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using Assets.Code.Tutorial;
 using Code.World;
-using UnityEngine.Serialization;
 using UnityEngine.EventSystems;
 
 namespace Assets.Code.UI
@@ -515,7 +514,7 @@ namespace Assets.Code.UI
         {
             var globalInventory = Engine.GlobalInventory;
 
-            switch (GameManager.GameDifficulty)
+            switch (Assets.Code.Game.GameManager.GameDifficulty)
             {
                 case GameDifficulty.Easy:
                     globalInventory.InitialInventoryBlockNames = new List<ItemFill>()

@@ -1,5 +1,4 @@
 using Assets.Code.UI.Crafting;
-using Assets.Code.Units;
 using Assets.Code.Utility;
 
 using UnityEngine;
@@ -8,7 +7,6 @@ namespace Assets.Code.UI
 {
 	using Assets.Code.Library;
 	using Assets.Code.UI.Crafting;
-	using Assets.Code.Units;
 	using Assets.Code.Utility;
 
 	using UnityEngine;

@@ -222,7 +222,7 @@ namespace Code.World
 			{
 				for (int j = -1; j <= 1; j++)
 				{
-					if (pos.X + i == 0 && pos.Z + j == 0)
+					if (i == 0 && j == 0)
 					{
 						continue;
 					}

@@ -1,10 +1,8 @@
 using System;
 using Assets.Code.Persistence;
 using Assets.Code.Plants;
-using Assets.Code.UI.Tooltip;
 using Assets.Code.World;
 using BuildPlus;
-using RTS.UI.InfoPanels;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

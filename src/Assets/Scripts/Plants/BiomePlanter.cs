@@ -191,7 +191,7 @@ namespace Assets.Code.Plants
                     var range = processQueue.Dequeue();
                     switch (GameManager.Instance.TerrainMethod)
                     {
-                        case TerrainMethod.Default:
+                        case TerrainGenerationMethod.Terrain:
                             Engine.WorkFactory.EnqueueWork(WorkPriority.High, () => PopulateAreaUsingNoise(range), "Planting");
                             break;
                     }

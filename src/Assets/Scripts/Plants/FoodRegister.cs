@@ -1,7 +1,5 @@
 using Assets.Code.BlockData;
 using Assets.Code.Game;
-using Assets.Code.Networking;
-using Assets.Code.Player;
 using Assets.Code.Utility;
 using System;
 using UnityEngine;

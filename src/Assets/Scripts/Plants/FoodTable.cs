@@ -2,7 +2,6 @@ using System;
 using Assets.Code.BlockData;
 using UnityEngine;
 using Assets.Code.Game;
-using Assets.Code.Networking;
 using Assets.Code.Utility;
 using UnityEngine.Events;
 using Assets.Code.Library;

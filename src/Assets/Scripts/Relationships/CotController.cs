@@ -9,7 +9,7 @@ using Assets.Code.Library;
 using Assets.Code.Objects;
 using Assets.Code.Persistence;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using BeardedManStudios.Network;
 using Code.Attributes.Kin;
 using UnityEngine;
@@ -65,7 +65,7 @@ namespace Code.Relationships
             {
                 if (!string.IsNullOrEmpty(babyID))
                 {
-                    var prefab = ObjectTracker.GetPrefabFromIdentifier(babyID);
+                    var prefab = Engine.ObjectTracker.GetPrefabFromIdentifier(babyID);
                     baby = Instantiate(prefab);
                     baby.transform.SetParent(this.transform.FindChildRecursive("BabbyHolder", true), false);
                     var removeAction = this.GetComponent<ContextActions>();
@@ -158,7 +158,7 @@ namespace Code.Relationships
         [BRPC]
         void SpawnBabbyRpc(string kinID, string firstName, string lastName)
         {
-            var prefab = ObjectTracker.GetPrefabFromIdentifier(kinID);
+            var prefab = Engine.ObjectTracker.GetPrefabFromIdentifier(kinID);
             this.baby = Instantiate(prefab);
             this.baby.transform.SetParent(this.transform.FindChildRecursive("BabbyHolder", true), false);
             var removeAction = this.GetComponent<ContextActions>();
@@ -172,7 +172,7 @@ namespace Code.Relationships
             var gender = (Gender)(HelperMethods.Random.NextDouble() < 0.5 ? 1 : 0);
             var ethnicity = (Ethnicity)(HelperMethods.Random.NextDouble() < 0.5 ? 1 : 0);
             GameObject result = null;
-            foreach (var m in GameManager.Instance.BabyPrefabs)
+            foreach (var m in Assets.Code.Game.GameManager.Instance.BabyPrefabs)
             {
                 var def = m.GetComponent<BabyDefinition>();
                 if (def.Gender == gender && def.Ethnicity == ethnicity)
@@ -188,13 +188,13 @@ namespace Code.Relationships
         private void SpawnChild()
         {
             var kin = Resources.Load<GameObject>("Kin");
-            var babyDef = ObjectTracker.GetPrefabFromIdentifier(this.babyID).GetComponent<BabyDefinition>();
+            var babyDef = Engine.ObjectTracker.GetPrefabFromIdentifier(this.babyID).GetComponent<BabyDefinition>();
             Networking.Instantiate(kin, NetworkReceivers.AllBuffered, (BeardedManStudios.Network.SimpleNetworkedMonoBehavior s) =>
             {
                 var gameObj = s.gameObject;
                 var maker = gameObj.GetComponent<KinMaker>();
                 maker.GenerateRandomKin(AgeID.Child, babyDef.Gender, babyDef.Ethnicity);
-                ObjectTracker.TrackObject(gameObj);
+                Engine.ObjectTracker.TrackObject(gameObj);
                 gameObj.transform.position = transform.position;
                 gameObj.GetComponent<Assets.Code.Behaviour.SignalMove>().Signal(5);
                 var info = gameObj.GetComponent<KinInfo>();

@@ -374,7 +374,7 @@ namespace Assets.Code.Zones
                             {
                                 if (tillCommand.Finished && bd.Name == "Tilled Dirt")
                                 {
-                                    Engine.WorkAllocator.RemoveCommand(tillCommand);
+                                    Engine.WorkAllocator.RemoveCommand(tillCommand, true, true);
                                     tillCommand = null;
                                     state = FarmBlockState.DestroyUnTill;
                                 }
@@ -582,7 +582,7 @@ namespace Assets.Code.Zones
                 else
                 {
                     farmer.GetComponent<CommandQueue>().RemoveWork(plantCommand);
-                    Engine.WorkAllocator.RemoveCommand(plantCommand);
+                    Engine.WorkAllocator.RemoveCommand(plantCommand, true, true);
                 }
 
             }
@@ -613,17 +613,17 @@ namespace Assets.Code.Zones
         {            
             if (harvestCommand != null)
             {                
-                Engine.WorkAllocator.RemoveCommand(harvestCommand);                
+                Engine.WorkAllocator.RemoveCommand(harvestCommand, true, true);                
             }
             harvestCommand = null;
             if (plantCommand != null)
             {
-                Engine.WorkAllocator.RemoveCommand(plantCommand);
+                Engine.WorkAllocator.RemoveCommand(plantCommand, true, true);
             }
             plantCommand = null;
             if (tillCommand != null)
             {
-                Engine.WorkAllocator.RemoveCommand(tillCommand);
+                Engine.WorkAllocator.RemoveCommand(tillCommand, true, true);
             }
             tillCommand = null;
             farmer = null;
@@ -633,7 +633,7 @@ namespace Assets.Code.Zones
         {
             if (chopCommand != null)
             {
-                Engine.WorkAllocator.RemoveCommand(chopCommand);
+                Engine.WorkAllocator.RemoveCommand(chopCommand, true, true);
             }
             chopCommand = null;
             logger = null;

@@ -11,7 +11,7 @@ using Assets.Code.Game;
 using Assets.Code.Library;
 using Assets.Code.Persistence;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using Assets.Code.Utility.PriorityQueue;
 using BeardedManStudios.Network;
 using Newtonsoft.Json;
@@ -214,7 +214,7 @@ namespace Assets.Code.Commands
 			while (true)
 			{
 				/* Don't just do work until everything is loaded :) */
-				if (GameManager.SceneReady)
+				if (Assets.Code.Game.GameManager.SceneReady)
 				{
 					if (currentCommandSet != null)
 					{
@@ -479,7 +479,7 @@ namespace Assets.Code.Commands
 			{
 				foreach (ResourceRequirement resource in currentCommandSet.MainCommand.Action.ToolRequirements)
 				{
-					var toolId = BlockManager.GetDefinition(resource.Name).BlockID;
+					var toolId = Engine.BlockManager.GetDefinition(resource.Name).BlockID;
 					if (toolId == item.Key.ID)
 					{
 						bid = toolId;

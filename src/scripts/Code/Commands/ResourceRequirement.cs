@@ -1,5 +1,5 @@
 using System;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using Assets.Code.BlockData;
 using UnityEngine;
 
@@ -30,7 +30,7 @@ namespace Assets.Code.Commands
         }
 
         public ResourceRequirement(ushort id, int qty)
-             : this(BlockManager.GetDefinition(id).Name, false, qty)
+             : this(Utility.Engine.BlockManager.GetDefinition(id).Name, false, qty)
         {
         }
 
@@ -40,7 +40,7 @@ namespace Assets.Code.Commands
 
         public ushort ID
         {
-            get { return BlockManager.GetDefinition(Name).BlockID; }
+            get { return Utility.Engine.BlockManager.GetDefinition(Name).BlockID; }
         }
 
         public ResourceMode Mode

@@ -1,5 +1,5 @@
 using Assets.Code.Forge;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using UnityEngine;
 
 namespace Assets.Code.Commands.Actions

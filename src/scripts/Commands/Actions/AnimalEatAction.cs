@@ -4,7 +4,7 @@ namespace Assets.Code.Commands.Actions
     using Assets.Code.Entities;
     using Assets.Code.Plants;
     using Assets.Code.Utility;
-    using Assets.Code.Utility.Engine;
+    using static Assets.Code.Utility.Engine;
     using UnityEngine;
 
     public class AnimalEatAction : BaseAction
@@ -33,12 +33,12 @@ namespace Assets.Code.Commands.Actions
             {
                 ChunkState state;
 
-                if (GrassToDirt && HelperMethods.Random.NextDouble() < 0.1 && GameManager.TerrainEntity.CheckStatus(GrassBlockCoordinate, out state) && state == ChunkState.HasTerrain)
+                if (GrassToDirt && HelperMethods.Random.NextDouble() < 0.1 && Engine.TerrainEntity.CheckStatus(GrassBlockCoordinate, out state) && state == ChunkState.HasTerrain)
                 {
-                    Block currentBlock = GameManager.TerrainEntity[GrassBlockCoordinate];
-                    BlockDefinition currentBlockDef = GameManager.BlockManager[currentBlock.ID];
-                    GameManager.TerrainEntity[GrassBlockCoordinate] = this.ComputeGrass(GrassBlockCoordinate.X, GrassBlockCoordinate.Z);
-                    GameManager.TerrainEntity.FinishedModifying(GrassBlockCoordinate, GrassBlockCoordinate, UpdateInfo.Delta);
+                    Block currentBlock = Engine.TerrainEntity[GrassBlockCoordinate];
+                    BlockDefinition currentBlockDef = Engine.BlockManager[currentBlock.ID];
+                    Engine.TerrainEntity[GrassBlockCoordinate] = this.ComputeGrass(GrassBlockCoordinate.X, GrassBlockCoordinate.Z);
+                    Engine.TerrainEntity.FinishedModifying(GrassBlockCoordinate, GrassBlockCoordinate, UpdateInfo.Delta);
                 }
 
                 Finished = true;
@@ -49,7 +49,7 @@ namespace Assets.Code.Commands.Actions
 
         private Block ComputeGrass(int x, int z)
         {
-            return GameManager.BiomeManager.GetBlockGradientDefinition("Grass").ComputeBlock(GameManager.BiomeManager.ComputeClimate(x,z));
+            return Engine.BiomeManager.GetBlockGradientDefinition("Grass").ComputeBlock(Engine.BiomeManager.ComputeClimate(x,z));
         }
 
         public override void UpdatePerformDelay(GameObject perfomer)

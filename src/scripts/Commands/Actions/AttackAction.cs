@@ -7,8 +7,7 @@ namespace Assets.Code.Commands.Actions
     using Assets.Code.Attributes;
     using Assets.Code.Library;
     using Assets.Code.Utility;
-    using Assets.Code.Utility.Engine;
-    using Assets.Shared.Scripts.UI;
+    using static Assets.Code.Utility.Engine;
 
     internal class AttackAction : BaseAction
     {

@@ -8,7 +8,7 @@ namespace Assets.Code.Commands.Actions
     
     using BlockData;
     using Utility;
-    using Utility.Engine;
+    using static Utility.Engine;
 
     public abstract class BaseAction : MonoBehaviour
     {
@@ -101,7 +101,7 @@ namespace Assets.Code.Commands.Actions
                 List<ResourceRequirement> toolNames = new List<ResourceRequirement>();
                 foreach (Block block in this.toolRequirements)
                 {
-                    toolNames.Add(new ResourceRequirement(GameManager.BlockManager[block.ID].Name, false, 1));
+                    toolNames.Add(new ResourceRequirement(Engine.BlockManager[block.ID].Name, false, 1));
                 }
 
                 return toolNames.ToArray();
@@ -238,7 +238,7 @@ namespace Assets.Code.Commands.Actions
 
                 foreach (string requiredToolName in this.RequiredToolNames)
                 {
-                    BlockDefinition definition = GameManager.BlockManager.GetDefinition(requiredToolName, false);
+                    BlockDefinition definition = Engine.BlockManager.GetDefinition(requiredToolName, false);
                     toolRequirements.Add(new Block(definition.BlockID));
                 }
 

@@ -9,9 +9,9 @@ namespace Assets.Code.Commands.Actions
     using Assets.Code.Plants;
     using Assets.Code.Rendering.Trees;
     using Assets.Code.SteamIntegration;
-    using Assets.Code.SteamIntegration.SteamStatsAndAchievements;
+    using static Assets.Code.SteamIntegration.SteamStatsAndAchievements;
     using Assets.Code.Utility;
-    using Assets.Code.Utility.Engine;
+    using static Assets.Code.Utility.Engine;
     using Library;
     using Objects;
     using Skills;
@@ -48,7 +48,7 @@ namespace Assets.Code.Commands.Actions
         {
             this.actionPriority = ActionPriority.Normal;
             this.actionType = ActionType.Chop;
-            this.toolRequirements = new Block[1] { GameManager.BlockManager.CreateBlock("Axe") };
+            this.toolRequirements = new Block[1] { Engine.BlockManager.CreateBlock("Axe") };
             this.AddSkillRequirement(new Skill(SkillName.Logging, 1));
             this.maxAssignableWorkers = 4;
             this.moveToTarget = true;
@@ -178,7 +178,7 @@ namespace Assets.Code.Commands.Actions
         {
             this.treeTrunkWood.Remove(woodLocation);
 
-            GameManager.GlobalInventory.AddToInventory(GameManager.BlockManager.CreateBlock(woodName), 1);
+            Engine.GlobalInventory.AddToInventory(Engine.BlockManager.CreateBlock(woodName), 1);
             PlantMasterController.Instance.ChopTree(treeLocation, woodLocation);
         }
 

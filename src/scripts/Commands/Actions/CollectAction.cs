@@ -8,8 +8,7 @@ namespace Assets.Code.Commands.Actions
     using Assets.Code.UI.Notifications;
     using Assets.Code.UI.Speech;
     using Assets.Code.Utility;
-    using Assets.Code.Utility.Engine;
-    using Assets.Shared.Scripts.UI;
+    using static Assets.Code.Utility.Engine;
 
     internal class CollectAction : BaseAction
     {
@@ -51,7 +50,7 @@ namespace Assets.Code.Commands.Actions
                     bool retrieved = item.Quantity > 0;
                     if (retrieved)
                     {
-                        GameManager.GlobalInventory.AddToInventory(item.Block, item.Quantity);
+                        Engine.GlobalInventory.AddToInventory(item.Block, item.Quantity);
                         success = true;
                     }
                     else
@@ -68,7 +67,7 @@ namespace Assets.Code.Commands.Actions
 
         public override void UpdatePerformDelay(GameObject perfomer)
         {
-            this.performDelay = GameManager.StandardPerformDelay / 4;
+            this.performDelay = Engine.GameManager.StandardPerformDelay / 4;
         }
 
         #endregion

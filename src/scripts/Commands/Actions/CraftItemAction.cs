@@ -6,13 +6,12 @@ namespace Assets.Code.Commands.Actions
     using Assets.Code.Commands.Skills;
     using Assets.Code.UI.Speech;
     using Assets.Code.Utility;
-    using Assets.Shared.Scripts.UI;
 
     using UnityEngine;
 
     using Library;
     using Objects;
-    using Utility.Engine;
+    using static Utility.Engine;
 
     using HelperMethods = Utility.HelperMethods;
 
@@ -30,7 +29,7 @@ namespace Assets.Code.Commands.Actions
         {
             this.actionPriority = ActionPriority.Normal;
             this.actionType = ActionType.CraftItem;
-            this.toolRequirements = new Block[1] { GameManager.BlockManager.CreateBlock("Hammer") };
+            this.toolRequirements = new Block[1] { Engine.BlockManager.CreateBlock("Hammer") };
             this.AddSkillRequirement(new Skill(SkillName.Crafting, 1));
             this.moveToTarget = true;
             this.faceTarget = true;
@@ -79,7 +78,7 @@ namespace Assets.Code.Commands.Actions
                     {
                         mgr.Say(
                             "Crafting",
-                            new SpeechTag("ifn", GameManager.ObjectManager.GetFriendlyName(this.objectName)));
+                            new SpeechTag("ifn", Engine.ObjectManager.GetFriendlyName(this.objectName)));
                     }
                 }
 

@@ -150,7 +150,7 @@ namespace Assets.Code.UI.ZoneManagement {
         }
 
         private void PopulateSeeds() {
-            var seeds = BlockManager.GetBlocksOfCategory("Seed");
+            var seeds = Engine.BlockManager.GetBlocksOfCategory("Seed");
             foreach (var seed in seeds) {
                 CreateOrUpdateIcon(seed);
             }
@@ -176,16 +176,16 @@ namespace Assets.Code.UI.ZoneManagement {
         }
 
         private void PopulateSeedInfo(ushort id) {
-            var seedBlock = BlockManager[id];
+            var seedBlock = Engine.BlockManager[id];
             var plant = GetPlant(seedBlock.Name);
             cropNameText.text = plant.PlantName;
             CreateModel(plant);
             yieldText.text = plant.FoodYield.qty.ToString();
             var nv = 0f;
-            if (BlockManager.IsBlockDefinition(plant.PlantName)) {
+            if (Engine.BlockManager.IsBlockDefinition(plant.PlantName)) {
                 FoodDefinition food;
-                var block = BlockManager.CreateBlock(plant.PlantName);
-                if (FoodRegister.FoodDatabase.TryGetValue(block, out food)) {
+                var block = Engine.BlockManager.CreateBlock(plant.PlantName);
+                if (Engine.FoodRegister.FoodDatabase.TryGetValue(block, out food)) {
                     nv = food.nV;
                 }
             }
@@ -196,14 +196,14 @@ namespace Assets.Code.UI.ZoneManagement {
         }
 
         private void ToggleWorkerControls(ushort id) {
-            var seedBlock = BlockManager[id];
+            var seedBlock = Engine.BlockManager[id];
             var plant = GetPlant(seedBlock.Name);
             loggerPanel.SetActive(plant.PlantType == PlantType.Tree ||
                 plant.PlantType == PlantType.FruitTree);
         }
 
         private Plant GetPlant(string seedName) {
-            foreach (var prefab in BiomeManager.Biomes.SelectMany(b => b.Plants)) {
+            foreach (var prefab in Engine.BiomeManager.Biomes.SelectMany(b => b.Plants)) {
                 var plant = prefab.GetComponent<Plant>();
                 if (plant.SeedYield.blockName == seedName) {
                     return plant;
@@ -240,9 +240,9 @@ namespace Assets.Code.UI.ZoneManagement {
             if (plant.FoodYield == null || string.IsNullOrEmpty(plant.FoodYield.blockName)) {
                 return;
             }
-            var food = BlockManager.GetDefinition(plant.FoodYield.blockName);
+            var food = Engine.BlockManager.GetDefinition(plant.FoodYield.blockName);
             var odsDisplayed = 0;
-            foreach (var objProto in ObjectManager.ObjectDatabase) {
+            foreach (var objProto in Engine.ObjectManager.ObjectDatabase) {
                 var od = objProto.Value.GetComponent<ObjectDetails>();
                 foreach (var req in od.recipe) {
                     if (req.IsMatch(food)) {

@@ -2,7 +2,6 @@ using Assets.Code.Game;
 using Assets.Code.UI;
 using System.Collections.Generic;
 using System.Linq;
-using Assets.Code.UI.GameControls;
 using UnityEngine;
 
 namespace Assets.Code.Objects

@@ -1,4 +1,3 @@
-using Assets.Code.TerrainGeneration.Structures;
 using Assets.Code.UI.Taskbar;
 using Assets.Code.Utility;
 using Assets.Code.World;

@@ -125,7 +125,7 @@ namespace Assets.Code.UI.BuildingTaskbar {
                     if (shapeController.State == ControllerState.Completed) {
                         if (buildShape.In(BuildShape.ObjectSingle, BuildShape.ObjectSingleInset)) {
                             builderState = blockID == 0 ? BuilderState.Init : BuilderState.Finished;
-                        } else if (blockID == 0 || Engine.GlobalInventory.HasResources(new ResourceRequirement(blockID, 1))) {
+                        } else if (blockID == 0 || Engine.GlobalInventory.HasResources(new[] { new ResourceRequirement(blockID, 1) })) {
                             builderState = BuilderState.Init;
                         } else {
                             builderState = BuilderState.Finished;

@@ -1,7 +1,5 @@
 using System;
-using Assets.Code.Shared;
 using Assets.Code.UI.InfoDialog;
-using Code.UI.MenuBars.BottomMenu.Building.BuildingBar;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,7 +1,6 @@
 using Assets.Code.UI.Taskbar;
 using Assets.Code.Utility;
 using Assets.Code.World;
-using Code.Utility;
 using UnityEngine;
 
 namespace Assets.Code.UI.BuildingTaskbar

@@ -5,8 +5,6 @@ using Assets.Code.Utility;
 using Assets.Code.Entities;
 using Assets.Code.Library;
 using Assets.Code.Commands;
-using Assets.Code.Multiplayer;
-using Assets.Code.Multiplayer.ClientPackets;
 
 namespace Assets.Code.UI.BuildingTaskbar
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Code.Commands;
 using Assets.Code.Commands.Actions;
-using Assets.Code.Network;
 using Assets.Code.Objects;
 using Assets.Code.UI.Crafting;
 using Assets.Code.Utility;

@@ -114,8 +114,8 @@ namespace Assets.Code.UI.Crafting2
 
             foreach (Transform tform in this.iconsParent)
             {
-                var definition = BlockManager.CreateBlock(tform.gameObject.name);
-                var objectDetails = ObjectManager.GetPrefab(definition).GetComponent<ObjectDetails>();
+                var definition = Engine.BlockManager.CreateBlock(tform.gameObject.name);
+                var objectDetails = Engine.ObjectManager.GetPrefab(definition).GetComponent<ObjectDetails>();
 
                 var match = objectDetails.FriendlyName.ToLower().Contains(query);
 
@@ -211,7 +211,7 @@ namespace Assets.Code.UI.Crafting2
                 });
 
                 iconGO.transform.SetParent(this.queueParent, false);
-                iconGO.AddComponent<SmartTooltip>().ToolTipText = BlockManager.GetDefinition(itemName).FriendlyName;
+                iconGO.AddComponent<SmartTooltip>().ToolTipText = Engine.BlockManager.GetDefinition(itemName).FriendlyName;
                 ++count;
 
                 if (count >= QUEUE_ICON_LIMIT)
@@ -246,7 +246,7 @@ namespace Assets.Code.UI.Crafting2
                 return;
             }
 
-            var block = BlockManager.GetDefinition(details.ObjectName);
+            var block = Engine.BlockManager.GetDefinition(details.ObjectName);
 
             this.itemNameText.text = details.FriendlyName;
 
@@ -287,7 +287,7 @@ namespace Assets.Code.UI.Crafting2
 
             objectHolder.gameObject.DestroyChildren();
 
-            var block = BlockManager.GetDefinition(this.currentItem.ObjectName);
+            var block = Engine.BlockManager.GetDefinition(this.currentItem.ObjectName);
 
             if (block.ItemType == ItemType.Block)
             {
@@ -401,7 +401,7 @@ namespace Assets.Code.UI.Crafting2
 
         private GameObject GetPrefab(ObjectDetails od)
         {
-            return Engine.ObjectManager.GetPrefab(BlockManager.CreateBlock(od.ObjectName));
+            return Engine.ObjectManager.GetPrefab(Engine.BlockManager.CreateBlock(od.ObjectName));
         }
 
         private void ToggleCraftButtons()
@@ -480,7 +480,7 @@ namespace Assets.Code.UI.Crafting2
 
             foreach (Transform tform in this.iconsParent)
             {
-                var c = RecipeHelper.GetQtyCraftable(ObjectManager.GetDetails(tform.gameObject.name).recipe) > 0;
+                var c = RecipeHelper.GetQtyCraftable(Engine.ObjectManager.GetDetails(tform.gameObject.name).recipe) > 0;
                 tform.gameObject.FindChild("Image").GetComponent<Image>().color = c ? Color.white : Color.white * 0.5f;
             }
         }
@@ -511,7 +511,7 @@ namespace Assets.Code.UI.Crafting2
         private void GetCraftables()
         {
             this.craftables = new Dictionary<string, List<ObjectDetails>>();
-            var details = ObjectManager.ObjectDatabase.Values.Select(o => o.GetComponent<ObjectDetails>()).ToArray();
+            var details = Engine.ObjectManager.ObjectDatabase.Values.Select(o => o.GetComponent<ObjectDetails>()).ToArray();
             foreach (var od in details)
             {
                 if (od.craftingMethod == this.machineDetails.ObjectName || (!string.IsNullOrEmpty(this.machineDetails.ObjectGroup) && od.craftingMethod == this.machineDetails.ObjectGroup))

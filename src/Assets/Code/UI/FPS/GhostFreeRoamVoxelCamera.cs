@@ -1,5 +1,6 @@
 using Assets.Code.Entities;
 using Assets.Code.Library;
+using Assets.Code.Utility;
 using UnityEngine;
 using static Assets.Code.Utility.Engine;
 
@@ -59,7 +60,7 @@ namespace Assets.Code.UI.FPS
 
         void Start()
         {
-            int rad = GameSettings.WorldSizeToBlockRadius(ChunkManager.WorldSize);
+            int rad = GameSettings.WorldSizeToBlockRadius(Engine.ChunkManager.WorldSize);
             minBounds = new Coordinate(-rad, 0, -rad);
             maxBounds = new Coordinate(rad, GameManager.TerrainHeight, rad);
         }
@@ -114,8 +115,8 @@ namespace Assets.Code.UI.FPS
 
             pos = (transform.position + dir * 10.0f).VectorMidPointRound().ToCoordinate();
 
-            Block b = TerrainEntity[pos];
-            Block b2 = TerrainEntity[pos + Coordinate.Up];
+            Block b = Engine.TerrainEntity[pos];
+            Block b2 = Engine.TerrainEntity[pos + Coordinate.Up];
             if (BlockMoveable(b, pos) && BlockMoveable(b2, pos + Coordinate.Up))
             {
                 transform.Translate(dir);
@@ -132,7 +133,7 @@ namespace Assets.Code.UI.FPS
 
         bool BlockMoveable(Coordinate pos)
         {
-            return BlockMoveable(TerrainEntity[pos], pos);
+            return BlockMoveable(Engine.TerrainEntity[pos], pos);
         }
 
         private void Update()
@@ -267,7 +268,7 @@ namespace Assets.Code.UI.FPS
                 movement = Vector3.up * 0.001f;
 
             Coordinate pos = (transform.position.VectorMidPointRound() - movement).ToCoordinate();
-            if (TerrainEntity[pos].Empty && BlockReserve.Instance.IsPathable(pos))
+            if (Engine.TerrainEntity[pos].Empty && BlockReserve.Instance.IsPathable(pos))
             {
                 transform.Translate(-movement);
                 falling = true;

@@ -4,7 +4,8 @@ using Assets.Code.Attributes;
 using Assets.Code.Forge;
 using Assets.Code.Library;
 using Assets.Code.Objects;
-using Assets.Code.Utility.Engine;
+using Assets.Code.Utility;
+using static Assets.Code.Utility.Engine;
 using Assets.Code.World;
 using Assets.Code.Zones;
 using UnityEngine;
@@ -124,11 +125,11 @@ namespace Assets.Code.UI.InfoDialog
             if (!string.IsNullOrEmpty(animalInfo.MeatYield.blockName))
             {
                 CreateValueAttribute("Yield", string.Format("{0} (x{1})",
-                        BlockManager.GetDefinition(animalInfo.MeatYield.blockName).FriendlyName,
+                        Engine.BlockManager.GetDefinition(animalInfo.MeatYield.blockName).FriendlyName,
                         animalInfo.MeatYield.qty),
                     panel.transform);
                 CreateValueAttribute("Nutritional Value",
-                    string.Format("{0:0} nV", FoodRegister.GetNV(new Block(BlockManager.GetDefinition(animalInfo.MeatYield.blockName).BlockID))),
+                    string.Format("{0:0} nV", FoodRegister.GetNV(new Block(Engine.BlockManager.GetDefinition(animalInfo.MeatYield.blockName).BlockID))),
                     panel.transform);
             }
 

@@ -2,7 +2,7 @@ using System.Linq;
 using Assets.Code.Attributes;
 using Assets.Code.Library;
 using Assets.Code.Objects;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -1,3 +1,4 @@
+using Assets.Code.Attributes;
 using Assets.Code.Library;
 using Assets.Code.Objects;
 using Code.Relationships;

@@ -1,5 +1,4 @@
 using System;
-using Assets.Code.UI.Terrain;
 using Newtonsoft.Json;
 using UnityEngine;
 

@@ -1,8 +1,6 @@
-using Assets.Code.Kin;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Assets.Code.UI.Maps;
 
 namespace Assets.Code.UI.Speech
 {

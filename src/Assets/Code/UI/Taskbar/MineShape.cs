@@ -6,7 +6,6 @@ using Assets.Code.Pathfinding;
 using Assets.Code.Persistence;
 using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.Utility;
-using Assets.Code.WorldComponents.TerrainHeightData;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -81,7 +80,7 @@ namespace Assets.Code.UI.Taskbar.Shapes
                         }
                         else
                         {
-                            ValidateColour(shapeInstance);
+                            ValidateColour(shapeInstance, false);
                         }
                     }
 

@@ -582,8 +582,8 @@ namespace Assets.Code.UI.Taskbar
 
         private void EnableComponents(GameObject go)
         {
-            Behaviour[] components = go.GetComponentsInChildren<Behaviour>(true);
-            foreach (Behaviour component in components)
+            UnityEngine.Behaviour[] components = go.GetComponentsInChildren<UnityEngine.Behaviour>(true);
+            foreach (UnityEngine.Behaviour component in components)
             {
                 component.enabled = true;
             }

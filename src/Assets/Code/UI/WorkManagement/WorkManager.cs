@@ -1,5 +1,6 @@
 using Assets.Code.Commands;
-using Assets.Code.Utility.Engine;
+using Assets.Code.Utility;
+using static Assets.Code.Utility.Engine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,12 +20,12 @@ namespace Assets.Code.UI.WorkManagement
 
 		private void Start()
 		{
-			WorkAllocator.Commands.CollectionChanged += WorkChangedHandler;
+			Engine.WorkAllocator.Commands.CollectionChanged += WorkChangedHandler;
 		}
 
 		private void OnDestroy()
 		{
-			WorkAllocator.Commands.CollectionChanged -= WorkChangedHandler;
+			Engine.WorkAllocator.Commands.CollectionChanged -= WorkChangedHandler;
 		}
 
 		private void WorkChangedHandler()
@@ -36,7 +37,7 @@ namespace Assets.Code.UI.WorkManagement
 
 		private void CreateNewCommands()
 		{
-			foreach (Command command in WorkAllocator.Commands)
+			foreach (Command command in Engine.WorkAllocator.Commands)
 			{
 				if (!instances.ContainsKey(command))
 				{
@@ -60,7 +61,7 @@ namespace Assets.Code.UI.WorkManagement
 		private void RemoveFinishedCommands()
 		{
 			List<Command> removeList = new List<Command>();
-			HashSet<Command> commands = new HashSet<Command>(WorkAllocator.Commands);
+			HashSet<Command> commands = new HashSet<Command>(Engine.WorkAllocator.Commands);
 			foreach (Command command in instances.Keys)
 			{
 				//bin dead commands, or compare

@@ -6,7 +6,7 @@ using Assets.Code.Commands;
 using Assets.Code.Forge;
 using Assets.Code.Plants;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using Assets.Code.Library;
 using Newtonsoft.Json;
 using UnityEngine;

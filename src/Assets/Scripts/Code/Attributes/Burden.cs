@@ -4,7 +4,7 @@ using Assets.Code.BlockData;
 using Assets.Code.Commands;
 using Assets.Code.SteamIntegration;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using Assets.Code.Library;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -180,7 +180,7 @@ namespace Assets.Code.Attributes
                     string itemName;
                     if (!string.IsNullOrEmpty(item.category))
                     {
-                        var blocks = BlockManager.GetBlocksOfCategory(item.category);
+                        var blocks = Engine.BlockManager.GetBlocksOfCategory(item.category);
                         if (blocks.Length == 0)
                         {
                             Debug.Log("No blocks matching category: " + item.category);
@@ -192,9 +192,9 @@ namespace Assets.Code.Attributes
                     {
                         itemName = item.blockName;
                     }
-                    if (BlockManager.IsBlockDefinition(itemName))
+                    if (Engine.BlockManager.IsBlockDefinition(itemName))
                     {
-                        AddToInventory(BlockManager.CreateBlock(itemName), item.qty);
+                        AddToInventory(Engine.BlockManager.CreateBlock(itemName), item.qty);
                         added = true;
                     }
                     yield return null;
@@ -263,7 +263,7 @@ namespace Assets.Code.Attributes
         /// </summary>
         /// <param name="block"></param>
         /// <param name="amount"></param>
-        public void AddToInventory(Block block, int amount)
+        public void AddToInventory(Block block, int amount = 1)
         {
             lock (locker)
             {
@@ -369,7 +369,7 @@ namespace Assets.Code.Attributes
         public Item PeekItem(string itemName)
         {
             int amt = 0;
-            var block = BlockManager.CreateBlock(itemName);
+            var block = Engine.BlockManager.CreateBlock(itemName);
             inventory.TryGetValue(block, out amt);
 
             return new Item(block, amt);
@@ -404,7 +404,7 @@ namespace Assets.Code.Attributes
         /// <param name="qty"></param>
         public void TakeItem(string blockName, int qty)
         {
-            var id = BlockManager.CreateBlock(blockName).ID;
+            var id = Engine.BlockManager.CreateBlock(blockName).ID;
             TakeItem(id, qty);
         }
 
@@ -451,13 +451,13 @@ namespace Assets.Code.Attributes
         public int ItemCount(string itenName)
         {
             int qty = 0;
-            inventory.TryGetValue(BlockManager.CreateBlock(itenName), out qty);
+            inventory.TryGetValue(Engine.BlockManager.CreateBlock(itenName), out qty);
             return qty;
         }
 
         public void AddToInventory(string blockName, int qty)
         {
-            var id = BlockManager.CreateBlock(blockName).ID;
+            var id = Engine.BlockManager.CreateBlock(blockName).ID;
             AddToInventory(id, qty);
         }
     }

@@ -4,7 +4,6 @@ using Assets.Code.Pathfinding;
 using Assets.Code.Utility;
 using System;
 using UnityEngine;
-using UnityEngine.AI;
 
 
 namespace Assets.Code.Behaviour

@@ -1,4 +1,3 @@
-using Assets.Code.Extensions;
 using UnityEngine;
 
 namespace Assets.Code.Commands.Actions

@@ -8,7 +8,7 @@ using Assets.Code.Objects;
 using Assets.Code.Persistence;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using BeardedManStudios.Network;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -122,7 +122,7 @@ namespace Assets.Code.UI.BuildingTaskbar
             if (!Engine.TerrainEntity[pos].Empty)
             {
                 var playerBlock = Engine.TerrainEntity.BlockTracker.GetPlayerChangedType(pos);
-                if (playerBlock == PlayerChangedType.PlayerChanged) return false;
+                if ((playerBlock & PlayerChangedType.PlayerChanged) != 0) return false;
             }
             var gos = BlockReserve.Instance.GetReservers(pos);
             foreach (var go in gos)

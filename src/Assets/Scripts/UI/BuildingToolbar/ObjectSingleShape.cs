@@ -8,7 +8,7 @@ using Assets.Code.Objects;
 using Assets.Code.Persistence;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using BeardedManStudios.Network;
 using System;
 using System.Collections;
@@ -107,7 +107,7 @@ namespace Assets.Code.UI.BuildingTaskbar
                 case ControllerState.Finalizing:
                     if (editMode)
                     {
-                        if (GameManager.GameMode == GameMode.PrefabEditor)
+                        if (Game.GameManager.GameMode == GameMode.PrefabEditor)
                         {
                             editedGO.transform.position = position.ToVector3();
                             HelperMethods.Rotate(editedGO, rotation);
@@ -172,7 +172,7 @@ namespace Assets.Code.UI.BuildingTaskbar
         protected virtual void CreateObject(Coordinate pos)
         {
             NetworkedInstanceHelper.Instance.RequestCreateObject(blockID, pos, rotation);
-            if (GameManager.GameMode != GameMode.PrefabEditor)
+            if (Game.GameManager.GameMode != GameMode.PrefabEditor)
             {
 
                 Engine.GlobalInventory.TakeItem(BlockID, 1);

@@ -9,7 +9,7 @@ using Assets.Code.Objects;
 using Assets.Code.Persistence;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -70,7 +70,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 
         protected bool HaveResources(Coordinate start, Coordinate end)
         {
-            if(GameManager.GameMode != GameMode.PrefabEditor)
+            if(Game.GameManager.GameMode != GameMode.PrefabEditor)
             {
                 int num = CoordinateRange.Volume(start, end);
                 var check = Engine.GlobalInventory.HasResources(new ResourceRequirement[] { new ResourceRequirement(BlockID, num) });

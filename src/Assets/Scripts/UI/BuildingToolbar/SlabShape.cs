@@ -6,7 +6,7 @@ using Assets.Code.Library;
 using Assets.Code.Persistence;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -2,7 +2,7 @@ using Assets.Code.BlockData;
 using Assets.Code.Game;
 using Assets.Code.Library;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

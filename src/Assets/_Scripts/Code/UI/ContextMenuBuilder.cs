@@ -100,7 +100,7 @@ namespace Assets.Code.UI.ContextMenu
 								.ToArray ();
 									                
 							InactiveButton button = new InactiveButton (
-								                        message: disabled.First (d => d.ActionType == actionType),
+								                        ia: disabled.First (d => d.ActionType == actionType),
 								                        buttonPrefab: buttonPrefab,
 								                        parent: transform);
 							inactiveButtons.Add (button);

@@ -5,7 +5,6 @@ using Assets.Code.Utility;
 using BeardedManStudios.Network;
 using Newtonsoft.Json;
 using UnityEngine;
-using UnityEngine.Profiling;
 
 namespace Assets.Code.Energy
 {

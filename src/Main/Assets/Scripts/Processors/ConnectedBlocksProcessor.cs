@@ -5,7 +5,7 @@ using Assets.Code.Objects;
 using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.UI.Selection;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using UnityEngine;
 
 namespace Assets.Code.Processors
@@ -161,7 +161,7 @@ namespace Assets.Code.Processors
             this.connectableNames.Add(this.ObjectGroup);
 
             // Subscribe to the ObjectManager so we can re-compute these locations if there's an instance change
-            ObjectManager.OnInstancesModified += (go, added) =>
+            Engine.ObjectManager.OnInstancesModified += (go, added) =>
             {
                 if (go.CompareTag("Untagged"))
                 {
@@ -261,7 +261,7 @@ namespace Assets.Code.Processors
                         var pos = active.transform.position;
                         var rot = active.transform.rotation;
                         var scale = active.transform.localScale;
-                        ObjectTracker.UntrackObject(active);
+                        Engine.ObjectTracker.UntrackObject(active);
 
                         var det = active.GetComponent<ObjectDetails>();
                         if (det != null)
@@ -272,7 +272,7 @@ namespace Assets.Code.Processors
                         Destroy(active);
                         var replace = Instantiate(replacement);
 
-                        ObjectTracker.TrackObject(replace);
+                        Engine.ObjectTracker.TrackObject(replace);
                         replace.transform.position = pos;
                         replace.transform.rotation = rot;
                         replace.transform.localScale = scale;
@@ -325,7 +325,7 @@ namespace Assets.Code.Processors
         GameObject[] GetObjectsByGroupAt(Coordinate pos, string objectGroup)
         {
             var result = new System.Collections.Generic.List<GameObject>();
-            foreach (var instanceSet in ObjectManager.ObjectInstances.Values)
+            foreach (var instanceSet in Engine.ObjectManager.ObjectInstances.Values)
             {
                 result.AddRange(instanceSet.Where(o => o != null && o.activeSelf && !o.CompareTag("Untagged") && o.GetComponent<ObjectDetails>().ObjectGroup == objectGroup).Where(g => g.transform.position.VectorMidPointRound().ToCoordinate() == pos));
             }
@@ -360,7 +360,7 @@ namespace Assets.Code.Processors
 
         bool AnyObjectOfNameAt(Coordinate pos, string objectName)
         {
-            var instances = ObjectManager.GetInstancesByName(objectName);
+            var instances = Engine.ObjectManager.GetInstancesByName(objectName);
             if (instances.Any(i => i != null && !i.CompareTag("Untagged") && i.activeSelf && i.transform.position.ToCoordinate() == pos))
             {
                 return true;

@@ -3,11 +3,8 @@ using Assets.Code.Library;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Assets.Code.Data;
 using System;
 using System.Collections.Generic;
-using Assets.Code.Gameplay;
-using Assets.Code.Spawn;
 using Newtonsoft.Json;
 using Assets.Code.UI;
 

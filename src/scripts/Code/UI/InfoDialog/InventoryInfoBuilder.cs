@@ -1,6 +1,4 @@
 using Assets.Code.Attributes;
-using Assets.Code.Data;
-using Assets.Code.Gameplay;
 using Assets.Code.Library;
 using Assets.Code.Objects;
 using System.Linq;

@@ -1,8 +1,6 @@
-using Assets.Code.Entities.IO;
 using Assets.Code.Game;
 using Assets.Code.Library;
 using Assets.Code.Utility;
-using Assets.Code.World.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

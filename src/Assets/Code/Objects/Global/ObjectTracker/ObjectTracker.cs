@@ -1,4 +1,3 @@
-using Assets.Code.Cameras;
 using Assets.Code.Commands;
 using Assets.Code.Forge;
 using Assets.Code.Game;
@@ -10,7 +9,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Assets.Code.UI.GameControls;
 
 namespace Assets.Code.Objects
 {

@@ -5,7 +5,7 @@ namespace Assets.Code.UI.ZoneManagement
     using Assets.Code.UI.Selection;
     using Assets.Code.UI.Taskbar;
     using Assets.Code.Utility;
-    using Assets.Code.Utility.Engine;
+    using static Assets.Code.Utility.Engine;
     using Assets.Code.World;
     using Assets.Code.Zones;
 

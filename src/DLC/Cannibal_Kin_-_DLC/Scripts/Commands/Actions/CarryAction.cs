@@ -2,7 +2,7 @@ using Assets.Code.Animals;
 using Assets.Code.Commands.Skills;
 using Assets.Code.Library;
 using Assets.Code.Plants;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using UnityEngine;
 
 namespace Assets.Code.Commands.Actions
@@ -64,7 +64,7 @@ namespace Assets.Code.Commands.Actions
             this.moveToTarget = true;
             this.Finished = true;
 
-            this.hiveGO.transform.SetParent(GameManager.ObjectTracker.transform);
+            this.hiveGO.transform.SetParent(ObjectTracker.transform);
             this.HiveGO.transform.position = pos;
             this.HiveGO.transform.rotation = Quaternion.identity;
             this.HiveGO.transform.localScale = Vector3.one;

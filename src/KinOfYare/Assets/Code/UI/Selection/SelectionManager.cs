@@ -310,7 +310,7 @@ namespace Assets.Code.UI.Selection
                     toDelete.Add(child.gameObject);
                 }
             }
-            toDelete.ForEach(Destroy);
+            toDelete.ForEach(d => Destroy(d));
             var od = childPrefab.GetComponent<ObjectDetails>();
             ObjectName = od != null ? od.ObjectName : Engine.BlockManager[iconBehaviour.block.ID].Name;
             if (IsServerOwner)

@@ -9,7 +9,7 @@ using Assets.Code.Library;
 using Assets.Code.Objects;
 using Assets.Code.UI.Selection;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using Code.Forge;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -446,7 +446,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 						SetShape(BuildShape.Slab);
 						break;
 					case BuildMode.Object:
-						var prefab = ObjectManager.GetPrefab(new Block(activeBuilder.BlockID));
+						var prefab = Engine.ObjectManager.GetPrefab(new Block(activeBuilder.BlockID));
 						if (prefab != null)
 						{
 							var details = prefab.GetComponent<ObjectDetails>();
@@ -529,7 +529,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 				{
 					return true;
 				}
-				var blockDef = BlockManager[i.Block.ID];
+				var blockDef = Engine.BlockManager[i.Block.ID];
 				var blockName = blockDef.Name;
 				if (allFilter.Contains(blockName))
 				{
@@ -602,7 +602,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 				go.FindChild("Image", true).GetComponent<Image>().sprite = Resources.Load<Sprite>(spriteName);
 				var quantity = go.FindChild("Quantity", true);
 
-				if (GameManager.GameMode == GameMode.PrefabEditor)
+				if (Game.GameManager.GameMode == GameMode.PrefabEditor)
 				{
 					quantity.gameObject.SetActive(false);
 				}
@@ -638,7 +638,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 				}
 				else
 				{
-					kvp.Value.SetActive(BlockManager[kvp.Key].FriendlyName.ToLower().Contains(search.text.ToLower()));
+					kvp.Value.SetActive(Engine.BlockManager[kvp.Key].FriendlyName.ToLower().Contains(search.text.ToLower()));
 				}
 			}
 		}
@@ -763,7 +763,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 			SetOpacity(go, true);
 
 			SpawnObjectEditor();
-			var blockID = BlockManager.GetDefinition(go.GetComponentInChildren<ObjectDetails>().ObjectName, false).BlockID;
+			var blockID = Engine.BlockManager.GetDefinition(go.GetComponentInChildren<ObjectDetails>().ObjectName, false).BlockID;
 			activeBuilder.EditObject(go, blockID, _buildShape);
 
 			ToggleShapeButtons();

@@ -1,4 +1,3 @@
-using Assets.Code.Behaviors;
 using Assets.Code.Pathfinding;
 using Assets.Code.Utility;
 using Assets.Code.Utility.Mover;

@@ -2,7 +2,7 @@ using Assets.Code.Library;
 using Assets.Code.Objects;
 using Assets.Code.Persistence;
 using Assets.Code.Utility;
-using Assets.Code.Utility.Engine;
+using static Assets.Code.Utility.Engine;
 using Code.Rendering;
 using Newtonsoft.Json;
 using Steamworks;
@@ -134,7 +134,7 @@ namespace Assets.Code.Rendering.Trees
 
 		private void CreateMesh(string meshName, Mesh mesh, Transform parent, Material mat)
 		{
-			var go = MeshPool.Instantiate(meshName);
+			var go = Engine.MeshPool.Instantiate(meshName);
 			var filter = go.GetComponent<MeshFilter>();
 			filter.sharedMesh = mesh;
 			var renderer = go.GetComponent<MeshRenderer>();

@@ -5,7 +5,6 @@ using Assets.Code.Game;
 using Assets.Code.Entities;
 using Assets.Code.UI;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

@@ -8,7 +8,6 @@ using Assets.Code.Entities;
 using Assets.Code.Objects;
 using Assets.Code.UI;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Assets.Code.Forge;

@@ -4,7 +4,6 @@ using Assets.Code.Utility;
 using Assets.Code.Game;
 using Assets.Code.Entities;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

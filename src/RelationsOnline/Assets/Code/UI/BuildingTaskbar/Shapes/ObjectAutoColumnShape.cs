@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Assets.Code.Environment;
 using Assets.Code.Entities;
 using Assets.Code.Library;
 using Assets.Code.Objects;
-using Assets.Code.UI.UIControllers;
 using Assets.Code.Utility;
 using Assets.Code.Game;
 using Assets.Code.Forge;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;

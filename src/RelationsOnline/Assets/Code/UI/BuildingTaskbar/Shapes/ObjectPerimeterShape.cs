@@ -2,16 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Code.Commands;
-using Assets.Code.Environment;
 using Assets.Code.Entities;
 using Assets.Code.Library;
 using Assets.Code.Objects;
-using Assets.Code.UI.UIControllers;
 using Assets.Code.Utility;
 using Assets.Code.Game;
 using Assets.Code.Forge;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
@@ -91,7 +88,7 @@ public class ObjectPerimeterShape : ObjectSingleShape, IReplaceable
 	private bool HaveResources()
 	{
 		int count = new CoordinateRange(position, end).GetPerimeter().Count();
-		return Engine.GlobalInventory.HasResources(new ResourceRequirement(BlockID, count));
+		return Engine.GlobalInventory.HasResources(new[] { new ResourceRequirement(BlockID, count) });
 	}
 
 	private bool PerimeterEmpty()
