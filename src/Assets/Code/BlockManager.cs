@@ -20,7 +20,7 @@ namespace Assets
             new KeyValuePair<string, int>("DirtyGrass", 32),
             new KeyValuePair<string, int>("Dirt", 32),
             new KeyValuePair<string, int>("Default", 32),
-            new KeyValuePair<string, int>("Sand", 32),
+            new KeyValuePair<string, int>("Default Sand", 32),
             new KeyValuePair<string, int>("Stone", 32),
             new KeyValuePair<string, int>("Snow", 32),
             new KeyValuePair<string, int>("Brick", 4),
