@@ -22,7 +22,7 @@ namespace Host
                 case "quit":
                     return false;
                 case "frames":
-                    UnityPlayer.Frames(int.Parse(parts[1]));
+                    Boot.Frames(int.Parse(parts[1]));
                     return true;
                 case "key":
                     UnityPlayer.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true));
@@ -34,31 +34,34 @@ namespace Host
                     var field = Find<InputField>(parts[1]);
                     if (field != null) field.text = parts.Length > 2 ? parts[2] : "";
                     if (field != null && field.GetComponentInChildren<Text>() != null) field.transform.Find("Text").GetComponent<Text>().text = field.text;
+                    // The line is typed and ended with Enter.
+                    if (field != null) field.onEndEdit.Invoke(field.text);
                     break;
                 default:
                     Console.WriteLine("unknown command: " + parts[0]);
                     return true;
             }
-            UnityPlayer.Frame();
+            Boot.Frame();
             return true;
         }
 
         /// <summary>Clicks the Button of that name, else the clickable entry (EventTrigger) named so or showing that text.</summary>
-        private static void Click(string name)
+        public static bool Click(string name)
         {
             foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
                 if (button.gameObject.name == name && button.gameObject.activeInHierarchy)
                 {
                     button.onClick.Invoke();
-                    return;
+                    return true;
                 }
             foreach (var trigger in UnityEngine.Object.FindObjectsOfType<EventTrigger>())
                 if (trigger.gameObject.name == name || trigger.GetComponentsInChildren<Text>().Any(t => t.text == name))
                 {
                     trigger.OnPointerClick(new PointerEventData(EventSystem.current));
-                    return;
+                    return true;
                 }
             Console.WriteLine("nothing to click named " + name);
+            return false;
         }
 
         private static T Find<T>(string name) where T : Component

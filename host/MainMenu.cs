@@ -36,8 +36,9 @@ namespace Host
             var load = Scenes.SaveDialog(canvas, "LoadDialog", true, controller, menu);
 
             var lobby = Make.Hidden(canvas, "LobbyDialog");
-            Make.Text(lobby, "DialogHeading");
+            var heading = Make.Text(lobby, "DialogHeading");
             var lobbyController = lobby.AddComponent(Make.T("SteamLobbyController"));
+            Wiring.Set(lobbyController, "dialogHeadingText", heading);
             Wiring.Set(lobbyController, "lobbyTextPrefab", Prefabs.Row);
             Wiring.Set(lobbyController, "lobbyContentParent", Make.Child(lobby, "Lobbies").transform);
             Wiring.Set(lobbyController, "playerContentParent", Make.Child(lobby, "Players").transform);
@@ -46,6 +47,7 @@ namespace Host
                 Wiring.Set(lobbyController, button, Make.Button(lobby, char.ToUpper(button[0]) + button.Substring(1)));
 
             var options = Scenes.Options(canvas, null);
+            Wiring.Set(Make.Get(options.transform.Find("VideoPanel").gameObject, "VideoController"), "inGame", false);
             options.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => options.SetActive(false));
 
             var buttons = Make.Child(menu, "Buttons");

@@ -32,10 +32,14 @@ namespace Host
             var selections = scene.Root("Selections", "Identifier", "PersistenceItems");
             var zones = scene.Root("Zones", "Identifier", "PersistenceItems");
             scene.Root("StandardObjects");
+            // The sky before the processors: the night emitters find it when they wake.
+            var sky = scene.Root("Sky Dome", "TOD_Sky", "TOD_Time", "TOD_WeatherManager");
+            Make.Child(sky, "Light").AddComponent<Light>();
             var processors = scene.Root("Processors");
             Make.Child(processors, "WorkAllocator", "WorkAllocator");
-            Make.Child(processors, "BiomePlanter", "BiomePlanter");
-            Make.Child(processors, "AnimalManager", "AnimalManager", "AnimalBreedingController");
+            // Not under Processors: a loaded or joined game switches them off after switching Processors off (GameManager.StartGame).
+            scene.Root("BiomePlanter", "BiomePlanter");
+            scene.Root("AnimalManager", "AnimalManager");
             Make.Child(processors, "KinSpawnManager", "KinSpawnManager", "PathValidator");
             Make.Child(processors, "PredatorSpawner", "PredatorSpawner");
             Make.Child(processors, "StorkManager", "StorkManager");
@@ -44,10 +48,8 @@ namespace Host
             var decorations = Make.Child(processors, "Decorations");
             Make.Child(processors, "GrassPlotter", "GrassPlotter");
             Make.Child(processors, "WispEmitter", "WispEmitter");
-            Make.Child(processors, "OwlEmitter", "OwlEmitter");
+            Make.Child(Make.Child(processors, "OwlEmitter", "OwlEmitter"), "SittingPoint");
             var network = scene.Root("Forge Server", "ForgeServer", "NetworkedGameInfo", "NetworkedInstanceHelper", "NetworkingManager");
-            var sky = scene.Root("Sky Dome", "TOD_Sky", "TOD_Time", "TOD_WeatherManager");
-            Make.Child(sky, "Light").AddComponent<Light>();
             var rain = scene.Root("RainCubeSystem");
             rain.AddComponent<ParticleSystem>();
             var snow = scene.Root("SnowCubeSystem");
@@ -58,16 +60,18 @@ namespace Host
 
             // Cameras.
             var cameraTarget = scene.Root("CameraTarget");
-            var main = scene.Root("Main Camera", "RtsVoxelCamera", "RtsVoxelCameraKeys", "RtsVoxelCameraMouse", "DepthOfFieldController");
+            var main = scene.Root("Main Camera", "RtsVoxelCamera", "RtsVoxelCameraKeys", "RtsVoxelCameraMouse", "DepthOfField", "DepthOfFieldController");
             var mainCamera = main.AddComponent<Camera>();
+            main.tag = "MainCamera";
             var iso = scene.Root("Iso Camera", "RtsVoxelCamera");
             iso.AddComponent<Camera>();
             scene.Inactive.Add(iso);
-            var fps = scene.Root("FPSPlayer");
-            var fpsCamera = Make.Child(fps, "FPS Camera", "GhostFreeRoamVoxelCamera").AddComponent<Camera>();
+            var fps = scene.Root("FPSPlayer", "GhostFreeRoamVoxelCamera");
+            var fpsCamera = Make.Child(fps, "FPS Camera").AddComponent<Camera>();
             scene.Inactive.Add(fps);
             var screenshot = scene.Root("Screenshot Camera").AddComponent<Camera>();
             scene.Inactive.Add(screenshot.gameObject);
+            screenshot.targetTexture = new RenderTexture(256, 144, 24, RenderTextureFormat.ARGB32);
             foreach (var cam in new[] { main, iso }) Wiring.Set(Make.Get(cam, "RtsVoxelCamera"), "CameraTarget", cameraTarget.transform);
 
             // The Canvas: seed and loading panels, the game's UI, dialogs.
@@ -91,6 +95,13 @@ namespace Host
             var mainIcons = TaskIcons.Select(n => Make.Button(icons, n).gameObject).ToArray();
             foreach (var icon in mainIcons.Where(i => new[] { "Mine", "Cancel", "QuarryZone", "FarmingZone", "AnimalZone" }.Contains(i.name)))
                 Make.Add(icon, "IconBehaviour");
+            // The designation each icon starts, and the marker placed on its blocks.
+            foreach (var pair in new[] { "Mine Mine MiningChildPrefab", "FarmingZone Till TillChildPrefab", "AnimalZone Zone BlockChildPrefab", "QuarryZone Quarry MiningChildPrefab", "Cancel Erase BlockChildPrefab" }.Select(p => p.Split(' ')))
+            {
+                var ib = Make.Get(icons.transform.Find(pair[0]).gameObject, "IconBehaviour");
+                Wiring.Set(ib, "actionType", System.Enum.Parse(typeof(Assets.Code.Commands.Actions.ActionType), pair[1]));
+                Wiring.Set(ib, "childPrefab", Resources.Load<GameObject>(pair[2]));
+            }
             foreach (var icon in new[] { "New", "Load", "Save" }) icons.transform.Find(icon).gameObject.SetActive(false);
             var taskbar = Make.Get(taskBar, "TaskbarManager");
             Wiring.Set(taskbar, "mainIconPanel", icons);
@@ -113,7 +124,15 @@ namespace Host
             Make.Hidden(ui, "WorkAllocationMatrix", "WorkAllocationMatrix");
             Make.Hidden(ui, "WorkManager", "WorkManager");
             Make.Hidden(ui, "GlobalInventoryDialog", "GlobalInventoryDialogController");
-            Make.Child(ui, "Selection2D", "Selection2D", "ContextMenuBuilder", "CurrentObjectDisplay");
+            var selectionPanel = Make.Child(ui, "SelectionPanel");
+            selectionPanel.AddComponent<Image>();
+            Make.Child(selectionPanel, "Border");
+            Wiring.Set(Make.Get(Make.Child(ui, "Selection2D", "Selection2D", "ContextMenuBuilder"), "Selection2D"), "Panel", selectionPanel);
+            var hover = Make.Child(ui, "CurrentObjectDisplay", "CurrentObjectDisplay");
+            hover.AddComponent<Image>();
+            Make.Text(hover, "HoverText");
+            var crashDialog = Make.Hidden(canvas, "CrashDialog");
+            Make.Text(crashDialog, "BugID");
             Make.Child(ui, "VisualizeWork", "VisualizeWork");
             var welcome = Make.Hidden(ui, "WelcomeDialog");
             Make.Button(welcome, "WelcomeOK", () => welcome.SetActive(false));
@@ -126,6 +145,8 @@ namespace Host
             Wiring.Set(loadGameController, "objectTracker", tracker);
             Wiring.Set(loadGameController, "loadingSplash", loadingPanel);
             Wiring.Set(loadGameController, "progressBar", loadingSlider);
+            // The in-game controller outlives the scene it unloads, to load the next (as its flag is for).
+            Wiring.Set(loadGameController, "persistUntilLoaded", true);
             Make.Button(seedPanel, "Translocate", () =>
             {
                 Make.Call(options, "SetUserChoices");
@@ -134,6 +155,7 @@ namespace Host
             var menu = Make.Hidden(canvas, "GameMenu");
             var optionsPanel = Scenes.Options(canvas, () => menu.SetActive(true));
             optionsPanel.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => optionsPanel.SetActive(false));
+            Wiring.Set(Make.Get(optionsPanel.transform.Find("SettingsPanel").gameObject, "SettingsController"), "minimap", ui.transform.Find("Minimap").gameObject);
             var saveDialog = Scenes.SaveDialog(canvas, "SaveDialog", false, loadGameController, menu);
             Make.Button(menu, "OptionsButton", () => optionsPanel.SetActive(true));
             Make.Button(menu, "SaveButton", () => { menu.SetActive(false); saveDialog.SetActive(true); });
@@ -169,6 +191,7 @@ namespace Host
             Wiring.Set(e, "genericCommandTargetPrefab", Prefabs.CommandTarget);
             Wiring.Set(e, "globalInventory", Make.Get(inventory, "Burden"));
             Wiring.Set(Make.Get(engine, "ToolRegister"), "Tools", Prefabs.Tools);
+            Prefabs.FillFoods(engine.GetComponent<Assets.Code.Plants.FoodRegister>().FoodDatabase);
             Wiring.Set(Make.Get(engine, "SaveGame"), "screenshotCamera", screenshot);
             var saveItem = Make.T("SaveItem");
             var items = System.Array.CreateInstance(saveItem, 5);
@@ -179,16 +202,19 @@ namespace Host
             Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity") });
             Wiring.Set(Make.Get(inventory, "PersistenceItems"), "Components", new[] { Make.Get(inventory, "Burden") });
             foreach (var root in new[] { tracker, selections, zones }) Wiring.Set(Make.Get(root, "PersistenceItems"), "Components", new Component[0]);
-            Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).ToList());
+            Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).Concat(KinAssets.Babies).ToList());
             Wiring.Set(Make.Get(processors.transform.Find("KinSpawnManager").gameObject, "KinSpawnManager"), "teleporterPrefab", Prefabs.Teleporter);
             Wiring.Set(Make.Get(processors.transform.Find("DecorationRemover").gameObject, "DecorationRemover"), "decorations", decorations.transform);
             Wiring.Set(Make.Get(processors.transform.Find("GrassPlotter").gameObject, "GrassPlotter"), "parent", decorations.transform);
+            Wiring.Set(Make.Get(processors.transform.Find("GrassPlotter").gameObject, "GrassPlotter"), "grassPrefab", Prefabs.Grass);
 
             // Terrain data, set before TerrainEntity / BiomeManager wake (routing notes of the terrain classes).
             var entity = Make.Get(terrain, "TerrainEntity");
             Wiring.Set(entity, "data", System.Activator.CreateInstance(Make.T("TerrainBlockData")));
             Wiring.Set(entity, "_biomeTerrainGenerator", Make.Get(terrain, "BiomeTerrainGenerator"));
             Wiring.Set(entity, "terrainTypes", Make.CallStatic("TerrainPresets", "TerrainTypes"));
+            // The block kinds a player builds with (the /items cheat gives these).
+            Wiring.Set(entity, "includedCategories", new[] { "Grass", "Dirt", "Stone", "Brick", "RoofTile", "ConcreteTile", "Timber", "WoodPlank" });
             var biomeManager = Make.Get(biomes, "BiomeManager");
             Wiring.Set(biomeManager, "_blockGradientDefinitions", Make.CallStatic("TerrainPresets", "BlockGradientDefinitions"));
             Wiring.Set(biomeManager, "_distributionCurve", Make.CallStatic("TerrainPresets", "DistributionCurve"));
@@ -213,10 +239,16 @@ namespace Host
             Wiring.Set(gm, "isoRtsCam", Make.Get(iso, "RtsVoxelCamera"));
             Wiring.Set(gm, "saveGameDialog", Make.Get(saveDialog, "SaveGameDialog"));
             Wiring.Set(gm, "minimap", ui.transform.Find("Minimap").gameObject);
-            Wiring.Set(gm, "BabyPrefabs", new GameObject[0]);
+            KinAssets.Wire(engine, gm);
+            Wiring.Set(gm, "crashDialog", crashDialog);
+            Wiring.Set(gm, "connectionErrorPanel", Make.Hidden(canvas, "ConnectionErrorPanel"));
+            Wiring.Set(gm, "autoSaveDialog", Make.Hidden(canvas, "AutoSaveDialog"));
 
             // Every Awake runs once the whole scene exists; GameManager last, as it may start the game in its Awake.
+            UiPrefabs.Wire(canvas, ui, engine);
+            BuildAssets.Wire(ui, taskBar, chatPanel);
             scene.Activate(game);
+            Wiring.Set(control, "activeSelection", null); // state shown in the inspector, empty in the scene
         }
     }
 }

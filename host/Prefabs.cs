@@ -16,12 +16,17 @@ namespace Host
         static bool done;
 
         public static List<GameObject> Zones = new List<GameObject>();
-        public static GameObject Selection, Kin, CommandTarget, Teleporter, SaveEntry, OkCancelDialog, Row, IdentifiedObject;
+        public static GameObject Selection, Kin, CommandTarget, Teleporter, SaveEntry, OkCancelDialog, Row, IdentifiedObject, Grass;
         public static List<GameObject> Objects = new List<GameObject>();
         public static List<GameObject> Tools = new List<GameObject>();
         public static List<GameObject> BodyParts = new List<GameObject>();
+        public static Assets.BlockManager Blocks;
 
-        /// <summary>Makes the assets once, and offers them to the scene being built as the objects of their types.</summary>
+        /// <summary>
+        /// Makes the assets once a process, as a player's assets live as long as it does (the game's statics keep
+        /// them), registers them for Resources.Load (again after UnityPlayer.Reset), and offers them to the scene
+        /// being built as the objects of their types.
+        /// </summary>
         public static void Register()
         {
             if (!done)
@@ -29,8 +34,11 @@ namespace Host
                 done = true;
                 MakeAll();
             }
+            foreach (var pair in resources) UnityPlayer.RegisterResource(pair.Key, pair.Value);
             foreach (var pair in shared) Wiring.Shared[pair.Key] = pair.Value;
         }
+
+        static readonly Dictionary<string, UnityEngine.Object> resources = new Dictionary<string, UnityEngine.Object>();
 
         static readonly Dictionary<GameObject, string> made = new Dictionary<GameObject, string>();
 
@@ -54,11 +62,15 @@ namespace Host
 
         static void MakeAll()
         {
+            // The name lists KinInfo picks names from.
+            resources.Add("names_male", new TextAsset("Aldric\nBram\nCedric\nDunstan\nEdwin\nGareth\nOswin\nWulfric"));
+            resources.Add("names_female", new TextAsset("Aelfwyn\nBeatrix\nCwen\nEdith\nGodiva\nHilda\nMildred\nWynn"));
+            resources.Add("names_surname", new TextAsset("Ashdown\nBrook\nCarter\nFletcher\nHale\nMiller\nThatcher\nWright"));
             var placeholders = new GameObject("PrefabPlaceholders");
             placeholders.SetActive(false);
             // The block definitions: one asset, shared by the scenes and the object database.
             var blockManager = Prefab("BlockManager", "BlockManager");
-            var blocks = Make.Get(blockManager, "BlockManager");
+            var blocks = Blocks = blockManager.GetComponent<Assets.BlockManager>();
             Asset(blocks);
 
             // The Kin: every component its users look up on a Kin, and the body parts KinMaker builds it from.
@@ -68,21 +80,30 @@ namespace Host
                     {
                         var go = Prefab("BodyPart " + gender + age + part, "BodyPartDefinition");
                         var def = Make.Get(go, "BodyPartDefinition");
-                        Wiring.Set(def, "modelSetName", gender + age);
+                        Wiring.Set(def, "modelSetName", gender);
                         Wiring.Set(def, "partID", gender + age + part);
                         Wiring.Set(def, "gender", Enum(def, "gender", gender));
                         Wiring.Set(def, "ageID", Enum(def, "ageID", age));
                         Wiring.Set(def, "bodyPart", Enum(def, "bodyPart", part));
                         Wiring.Set(def, "ethnicity", Enum(def, "ethnicity", "None"));
+                        // The attach points KinMaker hangs the limbs on, and the feet it stands the Kin on.
+                        if (part == "Torso")
+                            foreach (var point in new[] { "Head", "LeftArm", "RightArm", "LeftLeg", "RightLeg" })
+                                Make.Child(Make.Child(go, point + "RotationPoint"), "AttachPoint");
+                        if (part == "Leg") go.AddComponent<BoxCollider>();
+                        if (part == "Arm") Make.Child(go, "ToolSlot"); // where CommandQueue hangs the tool in use
                         BodyParts.Add(go);
                     }
             Kin = Prefab("Kin", "Identifier", "PersistenceItems", "KinInfo", "AssignedSkills", "Health", "CommandQueue", "CharacterSteering",
                 "WaypointManager", "Pathfinder", "PathValidator", "ActionsTaken", "SpeechManager", "ContextActions", "DiseaseController",
-                "SignalMove", "RandomMovement", "KinMaker", "Burden", "LookAtController");
+                "SignalMove", "RandomMovement", "KinMaker", "Burden", "LookAtController", "NotifyIcon");
             Kin.tag = "Kin";
             Kin.AddComponent<Animator>();
             Kin.AddComponent<BoxCollider>();
+            Make.Child(Kin, "RotationPoint");
+            Wiring.Set(Make.Get(Kin, "KinInfo"), "_toolBurden", Make.Get(Make.Child(Kin, "Tool", "Burden"), "Burden")); // the tool belt
             Identify(Kin, "Kin");
+            KinAssets.MakeAll(Kin);
             Wiring.Set(Make.Get(Kin, "KinMaker"), "bodyPartPrefabs", BodyParts.ToArray());
             var persist = Make.Get(Kin, "PersistenceItems");
             Wiring.Set(persist, "IncludeActions", true);
@@ -109,8 +130,10 @@ namespace Host
             Prefab("AnimalZoneManagerUI", "AnimalZoneManagerUI");
             Prefab("FarmingManagerUI", "FarmingManager");
             Prefab("QuarryManagerUI", "QuarryManager");
+            // The night creatures: a wisp pulses its light, an owl flies between its emitter's sitting points.
             foreach (var wisp in new[] { "WispPurple", "WispGreen" })
-                Prefab(wisp, "WispSteering");
+                Prefab(wisp, "WispSteering").AddComponent<Light>();
+            Prefab("SnowyOwl", "OwlSteering", "ActionsTaken");
             Row = Prefab("Label");
             Make.Text(Row, "Text");
             Prefab("SectionPanel");
@@ -127,6 +150,7 @@ namespace Host
             // The objects the object database lists: one prefab for each placeable block, with its details and recipe.
             Teleporter = ObjectPrefab("Teleporter", "Teleporter", "Teleporter", null);
             Objects.Remove(Teleporter);
+            Wiring.Set(Make.Get(Teleporter, "EntityVolume"), "impathable", false); // the new Kin stand in it: it must not wall them in
             foreach (var def in ((IEnumerable<object>)blocks).ToList())
             {
                 var itemType = Prop(def, "ItemType").ToString();
@@ -137,6 +161,8 @@ namespace Host
             {
                 var go = Prefab("Tools/" + tool, "Tool");
                 go.name = tool;
+                Wiring.Set(Make.Get(go, "Tool"), "toolName", tool);
+                Wiring.Set(Make.Get(go, "Tool"), "itemID", Blocks.CreateBlock(tool)); // CommandQueue finds the model in use by it
                 Tools.Add(go);
             }
 
@@ -145,21 +171,59 @@ namespace Host
             Wiring.Set(objectManager, "objects", Objects);
             Asset(objectManager);
 
+            // GrassPlotter's tuft: a "Grass" model under its root.
+            Grass = Prefab("Decorations/Grass");
+            Make.Child(Grass, "Grass");
+
+            UiPrefabs.MakeAll();
+            BuildAssets.MakeAll();
+            Wiring.Set(Make.Get(Kin, "NotifyIcon"), "_imagePrefab", UiPrefabs.Marker);
             Wiring.FillPrefabs(made.Keys, placeholders, shared);
-            foreach (var pair in made) UnityPlayer.RegisterResource(pair.Value, pair.Key);
-            UnityPlayer.RegisterResource("host/PrefabPlaceholders", placeholders);
+            KinAssets.Unfill(Kin);
+            foreach (var pair in made) resources[pair.Value] = pair.Key;
+            resources["host/PrefabPlaceholders"] = placeholders;
+            foreach (var pair in resources) UnityPlayer.RegisterResource(pair.Key, pair.Value);
             foreach (var go in made.Keys) go.SetActive(true);
             Make.Call(objectManager, "OnEnable");
+        }
+
+        /// <summary>The nutrition table of the FoodRegister: every block of category Food, its meal type and value.</summary>
+        public static void FillFoods(Assets.Code.Utility.FoodDatabase foods)
+        {
+            var meals = new Dictionary<string, Assets.Code.Plants.MealType>
+            {
+                { "Milk", Assets.Code.Plants.MealType.Ingredient }, { "Chicken Egg", Assets.Code.Plants.MealType.Ingredient },
+                { "Corn", Assets.Code.Plants.MealType.Ingredient }, { "Sugarcane", Assets.Code.Plants.MealType.Ingredient },
+                { "Chicken Meat", Assets.Code.Plants.MealType.Ingredient }, { "Sheep Meat", Assets.Code.Plants.MealType.Ingredient },
+                { "Cow Meat", Assets.Code.Plants.MealType.Ingredient }, { "Roast Chicken", Assets.Code.Plants.MealType.Basic },
+                { "Pancake", Assets.Code.Plants.MealType.Basic }, { "ChickenPotPie", Assets.Code.Plants.MealType.Gourmet },
+                { "ShepherdsPie", Assets.Code.Plants.MealType.Gourmet },
+            };
+            var values = new Dictionary<Assets.Code.Plants.MealType, float>
+            {
+                { Assets.Code.Plants.MealType.Raw, 25f }, { Assets.Code.Plants.MealType.Ingredient, 10f },
+                { Assets.Code.Plants.MealType.Basic, 60f }, { Assets.Code.Plants.MealType.Gourmet, 100f },
+            };
+            foods.Clear();
+            foreach (var def in Blocks.GetBlocksOfCategory("Food"))
+            {
+                Assets.Code.Plants.MealType meal;
+                if (!meals.TryGetValue(def.Name, out meal)) meal = Assets.Code.Plants.MealType.Raw;
+                var block = new Block(def.BlockID);
+                foods[block] = new Assets.Code.Plants.FoodDefinition { block = block, nV = values[meal], mealType = meal };
+            }
         }
 
         static GameObject ObjectPrefab(string name, string type, string group, string material)
         {
             var go = Prefab(name, "Identifier", "PersistenceItems", "ObjectDetails", "EntityVolume");
-            go.AddComponent<BoxCollider>();
+            // An object stands on its block (its position is the block's corner), on the layer the game picks objects on.
+            go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
+            go.layer = LayerMask.NameToLayer("Object");
             var rotation = new GameObject("RotationPoint");
             rotation.transform.SetParent(go.transform, false);
             rotation.AddComponent<MeshFilter>();
-            rotation.AddComponent<MeshRenderer>();
+            rotation.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             Identify(go, name);
             var details = Make.Get(go, "ObjectDetails");
             Wiring.Set(details, "objectName", name);

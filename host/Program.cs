@@ -9,7 +9,7 @@ namespace Host
         public static int Main(string[] args)
         {
             Boot.Start();
-            UnityPlayer.Frames(2);
+            Boot.Frames(2);
             var commands = new ConsoleCommands();
             string line;
             while (!UnityPlayer.QuitRequested && (line = Console.ReadLine()) != null)
@@ -17,6 +17,9 @@ namespace Host
                 if (!commands.Run(line))
                     break;
             }
+            PlayerPrefs.Save();
+            // The player's end: the game's background threads end with the process.
+            Environment.Exit(0);
             return 0;
         }
     }

@@ -93,8 +93,28 @@ namespace Host
             var settings = options.transform.Find("SettingsPanel").gameObject;
             var sc = Get(settings, "SettingsController");
             foreach (var slider in new[] { "autoSaveSlider", "mouseSensitivity" }) Wiring.Set(sc, slider, Make.Slider(settings, slider));
+            Wiring.Set(sc, "minimapDropdown", Dropdown(settings, "Minimap", "Off", "Small", "Medium", "Large"));
+            // The video tab's lists, as the scene's dropdowns hold them.
+            var video = options.transform.Find("VideoPanel").gameObject;
+            var vc = Get(video, "VideoController");
+            Wiring.Set(vc, "shadows", Dropdown(video, "Shadows", "Off", "Low", "Medium", "High"));
+            Wiring.Set(vc, "antiAliasing", Dropdown(video, "AntiAliasing", "Off", "FXAA", "SMAA"));
+            Wiring.Set(vc, "ssao", Dropdown(video, "SSAO", "Off", "Very Low", "Low", "Medium", "High", "Ultra"));
+            Wiring.Set(vc, "quality", Dropdown(video, "Quality", QualitySettings.names));
+            Wiring.Set(vc, "particles", Dropdown(video, "Particles", "Off", "Reduced", "Full"));
+            var resolution = Dropdown(video, "Resolution");
+            Make.Text(resolution.gameObject, "Label");
+            Wiring.Set(vc, "resolution", resolution);
+            Wiring.Set(vc, "populateDropdownWithResolutions", resolution.gameObject.AddComponent(Make.T("PopulateDropdownWithResolutions")));
             Make.Button(options, "Back", back);
             return options;
+        }
+
+        static Dropdown Dropdown(GameObject parent, string name, params string[] options)
+        {
+            var dropdown = Make.Child(parent, name).AddComponent<Dropdown>();
+            foreach (var option in options) dropdown.options.Add(new Dropdown.OptionData(option));
+            return dropdown;
         }
 
         static Component Get(GameObject go, string type)

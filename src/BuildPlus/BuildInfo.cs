@@ -12,6 +12,11 @@ namespace BuildPlus
 		public int minor;
 		public int build;
 		public string dateString;
+
+		public override string ToString()
+		{
+			return major + "." + minor + "." + build;
+		}
 	}
 
 	/// <summary>

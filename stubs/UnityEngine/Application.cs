@@ -28,6 +28,8 @@ namespace UnityEngine
             return path;
         }
 
+        internal static void ClearLogHandlers() { logMessageReceived = null; }
+
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             var handler = logMessageReceived;

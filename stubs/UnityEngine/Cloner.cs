@@ -99,6 +99,8 @@ namespace UnityEngine
             foreach (var f in Fields(source.GetType()))
             {
                 object value = f.GetValue(source);
+                if (value is Events.UnityEventBase && f.GetValue(target) == null)
+                    f.SetValue(target, Activator.CreateInstance(value.GetType(), true)); // a serialized event is never null
                 if (value == null || IsFresh(value.GetType())) continue;
                 f.SetValue(target, CopyValue(value, map));
             }

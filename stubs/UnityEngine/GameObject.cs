@@ -75,6 +75,7 @@ namespace UnityEngine
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
+            InitSerialized(c, 0);
             if (type == typeof(RectTransform) && transformComponent != null && !(transformComponent is RectTransform))
             {
                 ReplaceTransform((RectTransform)c);
@@ -83,6 +84,28 @@ namespace UnityEngine
             AttachComponent(c);
             UnityPlayer.ComponentAdded(c);
             return c;
+        }
+
+        // Unity's serializer gives a new component's serialized fields that are still null an empty value
+        // (strings, arrays, lists and [Serializable] classes; references to Unity objects stay null).
+        static void InitSerialized(object o, int depth)
+        {
+            for (var t = o.GetType(); t != null && t != typeof(object) && t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly || f.GetValue(o) != null || (f.IsPublic ? f.IsNotSerialized : !f.IsDefined(typeof(SerializeField), true))) continue;
+                    var ft = f.FieldType;
+                    if (ft == typeof(string)) f.SetValue(o, "");
+                    else if (ft.IsArray && ft.GetArrayRank() == 1) f.SetValue(o, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(ft));
+                    else if (depth < 3 && ft.IsClass && !ft.IsAbstract && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && ft.Assembly != typeof(object).Assembly
+                        && ft.IsDefined(typeof(SerializableAttribute), false) && ft.GetConstructor(Type.EmptyTypes) != null)
+                    {
+                        var v = Activator.CreateInstance(ft);
+                        InitSerialized(v, depth + 1);
+                        f.SetValue(o, v);
+                    }
+                }
         }
 
         internal void AttachComponent(Component c)
@@ -152,15 +175,16 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var result = new List<T>();
-            Collect(this, includeInactive, result);
+            Collect(this, true, includeInactive, result);
             return result.ToArray();
         }
 
-        static void Collect<T>(GameObject go, bool includeInactive, List<T> result)
+        // The object asked is always searched; its children only when active, unless inactive ones are asked for.
+        static void Collect<T>(GameObject go, bool asked, bool includeInactive, List<T> result)
         {
-            if (!includeInactive && !go.activeInHierarchy) return;
+            if (!asked && !includeInactive && !go.activeInHierarchy) return;
             result.AddRange(go.components.OfType<T>());
-            foreach (var child in go.transform.children.ToArray()) Collect(child.gameObject, includeInactive, result);
+            foreach (var child in go.transform.children.ToArray()) Collect(child.gameObject, false, includeInactive, result);
         }
 
         public T GetComponentInParent<T>()

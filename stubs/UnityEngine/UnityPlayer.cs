@@ -53,12 +53,14 @@ namespace UnityEngine
 
         public static void Reset()
         {
+            // As when the player stops: OnDisable/OnDestroy run (the game's worker threads end there).
+            foreach (var go in SceneObjects.ToArray())
+                if (!go.destroyed && go.transform.parentTransform == null) DestroyNow(go);
             foreach (var go in SceneObjects.ToArray())
             {
                 go.destroyed = true;
                 foreach (var c in go.components) c.destroyed = true;
             }
-            foreach (var r in RegisteredResources.Values) r.destroyed = true;
             SceneObjects.Clear();
             RegisteredResources.Clear();
             behaviours.Clear();
@@ -68,6 +70,7 @@ namespace UnityEngine
             Time.Reset();
             Input.Reset();
             PlayerPrefs.Clear();
+            Application.ClearLogHandlers();
             QuitRequested = false;
         }
 
@@ -89,6 +92,12 @@ namespace UnityEngine
         public static void PressKey(KeyCode key)
         {
             Input.Press(key);
+        }
+
+        /// <summary>Holds a key or mouse button down from the next frame on until released (a drag).</summary>
+        public static void HoldKey(KeyCode key, bool hold)
+        {
+            Input.Hold(key, hold);
         }
 
         // ---- lifecycle ----

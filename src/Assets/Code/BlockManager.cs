@@ -26,6 +26,8 @@ namespace Assets
             new KeyValuePair<string, int>("Brick", 4),
             new KeyValuePair<string, int>("RoofTile", 4),
             new KeyValuePair<string, int>("ConcreteTile", 4),
+            new KeyValuePair<string, int>("Timber", 4),
+            new KeyValuePair<string, int>("WoodPlank", 4),
         };
 
         // name, category, item type
@@ -40,6 +42,8 @@ namespace Assets
             { "Bucket", "Tool", "Item" },
             { "Pick", "Tool", "Item" },
             { "Wood", "Material", "Item" },
+            { "OakWood", "Wood", "Block" },
+            { "PineWood", "Wood", "Block" },
             { "Stone", "Material", "Item" },
             { "Clay", "Material", "Item" },
             { "Limestone", "Material", "Item" },
@@ -60,13 +64,13 @@ namespace Assets
             { "Corn", "Food", "Food" },
             { "Sugarcane", "Food", "Food" },
             { "Apple", "Food", "Food" },
-            { "Chicken Meat", "Meat", "Food" },
-            { "Sheep Meat", "Meat", "Food" },
-            { "Cow Meat", "Meat", "Food" },
-            { "Roast Chicken", "Meal", "Food" },
-            { "Pancake", "Meal", "Food" },
-            { "ChickenPotPie", "Meal", "Food" },
-            { "ShepherdsPie", "Meal", "Food" },
+            { "Chicken Meat", "Food", "Food" },
+            { "Sheep Meat", "Food", "Food" },
+            { "Cow Meat", "Food", "Food" },
+            { "Roast Chicken", "Food", "Food" },
+            { "Pancake", "Food", "Food" },
+            { "ChickenPotPie", "Food", "Food" },
+            { "ShepherdsPie", "Food", "Food" },
             { "Carrot Seed", "Seed", "Seed" },
             { "Potato Seed", "Seed", "Seed" },
             { "Lettuce Seed", "Seed", "Seed" },
@@ -82,6 +86,7 @@ namespace Assets
             { "GateLeft", "Fence", "Placeable" },
             { "GateRight", "Fence", "Placeable" },
             { "PoultryCoop2", "Animal", "Placeable" },
+            { "Bed", "Bed", "Placeable" },
         };
 
         private readonly List<BlockDefinition> definitions = new List<BlockDefinition>();
@@ -106,13 +111,15 @@ namespace Assets
                 for (int i = 1; i <= terrain.Value; i++)
                 {
                     var shade = (float)(i - 1) / terrain.Value;
-                    DefineNewBlock(terrain.Key + i, terrain.Key, ItemType.Block, Color.Lerp(Color.white, Color.gray, shade)).FriendlyName = terrain.Key;
+                    var definition = DefineNewBlock(terrain.Key + i, terrain.Key, ItemType.Block, Color.Lerp(Color.white, Color.gray, shade));
+                    definition.FriendlyName = terrain.Key;
+                    definition.Material = Resources.Load<Material>("DefaultColouredTerrainMaterial");
                 }
             }
             for (int i = 0; i < Items.GetLength(0); i++)
             {
                 var type = (ItemType)Enum.Parse(typeof(ItemType), Items[i, 2]);
-                DefineNewBlock(Items[i, 0], Items[i, 1], type, (Material)null);
+                DefineNewBlock(Items[i, 0], Items[i, 1], type, type == ItemType.Block ? Resources.Load<Material>("DefaultColouredTerrainMaterial") : null);
             }
             GetDefinition("Water").Transparent = true;
             CacheValidIDs();

@@ -12,6 +12,8 @@ namespace Assets.Code.Entities
         [SerializeField]
         private bool impathable = true;
 
+        private Vector3 reservedAt;
+
         private void OnEnable()
         {
             EntityVolumeManager.Instance.Register(this);
@@ -23,6 +25,13 @@ namespace Assets.Code.Entities
             EntityVolumeManager.Instance.DeRegister(this);
             if (BlockReserve.Instance != null)
                 BlockReserve.Instance.ReleaseAll(gameObject, impathable);
+        }
+
+        // An object placed or moved after it woke reserves the blocks it covers there.
+        private void LateUpdate()
+        {
+            if (transform.position != reservedAt)
+                RefreshReserved();
         }
 
         public IEnumerable<Coordinate> ComputeColliderCoords()
@@ -48,6 +57,7 @@ namespace Assets.Code.Entities
             if (!enabled || BlockReserve.Instance == null)
                 return;
 
+            reservedAt = transform.position;
             BlockReserve.Instance.ReleaseAll(gameObject, impathable);
             foreach (var c in ComputeColliderCoords())
                 BlockReserve.Instance.ReserveAt(c, gameObject, impathable);

@@ -825,6 +825,7 @@ namespace Assets.Code.Game
             if (PlayerPrefs.HasKey("particles"))
             {
                 var val = PlayerPrefs.GetInt("particles");
+                ParticleQuality = (ParticleQuality)(val == 0 ? 0 : val == 1 ? 1 : 2);
                 VideoController.ConfigureParticles(val);
             }
 

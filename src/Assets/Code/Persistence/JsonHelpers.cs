@@ -15,7 +15,8 @@ namespace Assets.Code.Persistence
                 new BlockDefinitionConverter(),
                 new BlockTrackerConverter(),
                 new InventoryConverter(),
-                new Vector3Converter()
+                new Vector3Converter(),
+                new UnityObjectConverter()
             }
         };
 

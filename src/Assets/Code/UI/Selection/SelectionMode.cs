@@ -5,6 +5,6 @@ namespace Assets.Code.UI.Selection
 		Place,
 		Scale,
 		Complete,
-		Confirm,
+		Confirm = Scale, // the drag after the first click of a slab selection
 	}
 }

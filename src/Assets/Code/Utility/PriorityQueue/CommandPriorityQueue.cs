@@ -55,9 +55,10 @@ namespace Assets.Code.Utility.PriorityQueue
             return items.Select(i => i.Value).ToArray();
         }
 
+        // A snapshot: CommandQueue removes sets while it walks the queue (RemoveAllWork, RemoveWork by type).
         public IEnumerator<CommandSet> GetEnumerator()
         {
-            return items.Select(i => i.Value).GetEnumerator();
+            return items.Select(i => i.Value).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -1,0 +1,95 @@
+using System.Linq;
+using Assets.Code.Commands.Actions;
+using Assets.Code.Entities;
+using Assets.Code.Game;
+using Assets.Code.UI;
+using Assets.Code.UI.Taskbar;
+using Assets.Code.Utility;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Building
+{
+    [Collection("Player")]
+    public class TaskbarTests
+    {
+        static Button Icon(string name)
+        {
+            return GameObject.Find("MasterIconPanel").transform.Find(name).GetComponent<Button>();
+        }
+
+        [Fact]
+        public void F1_TaskbarIconsStartAndStopTheirDesignation()
+        {
+            Play.Editor();
+            var controls = Assets.Code.UI.Controls.Instance;
+            Icon("Mine").onClick.Invoke();
+            UnityPlayer.Frame();
+            Assert.Equal(ActionType.Mine, controls.ActiveSelection.IconBehaviour.actionType);
+            Assert.Equal(InputMode.Add, controls.InputMode);
+
+            Icon("Cancel").onClick.Invoke();
+            UnityPlayer.Frame();
+            Assert.Equal(ActionType.Erase, controls.ActiveSelection.IconBehaviour.actionType);
+            Icon("FarmingZone").onClick.Invoke();
+            UnityPlayer.Frame();
+            Assert.Equal(ActionType.Till, controls.ActiveSelection.IconBehaviour.actionType);
+
+            Icon("FarmingZone").onClick.Invoke();
+            UnityPlayer.Frame();
+            Assert.Equal(InputMode.Normal, controls.InputMode);
+            Assert.Null(controls.ActiveSelection);
+            Assert.True(TaskbarManager.Instance.AtHome);
+        }
+
+        [Fact]
+        public void F2_MineDesignationOnAGroundBlockCreatesWorkThere()
+        {
+            Play.Editor();
+            var controls = Assets.Code.UI.Controls.Instance;
+            var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
+            var a = Play.Above(2, 2) + Coordinate.Down;
+            rts.LookAt = a.ToVector3();
+            rts.Tilt = 89;
+            rts.Distance = 10;
+            UnityPlayer.Frames(3);
+            var before = Engine.WorkAllocator.Commands.Count;
+            Icon("Mine").onClick.Invoke();
+            UnityPlayer.Frame();
+
+            // One click: the stand-in's mouse cannot be dragged (GetMouseButtonDown holds while pressed).
+            Input.mousePosition = controls.CurrentCamera.WorldToScreenPoint(a.ToVector3() + new Vector3(0.5f, 0.95f, 0.5f));
+            UnityPlayer.PressKey(KeyCode.Mouse0);
+            UnityPlayer.Frames(5);
+
+            Assert.Equal(before + 1, Engine.WorkAllocator.Commands.Count);
+            var target = Engine.WorkAllocator.Commands.Last().TargetObject;
+            Assert.Equal(a, target.transform.position.ToCoordinate());
+            Assert.Equal(ActionType.Mine, controls.ActiveSelection.IconBehaviour.actionType);
+            Assert.Empty(Play.Errors);
+        }
+
+        [Fact]
+        public void F8_PrefabEditorIsASmallSunlitWorldWithDesignButtons()
+        {
+            Play.Editor();
+            Assert.Equal(GameMode.PrefabEditor, GameManager.GameMode);
+            Assert.Equal(WorldSize.PrefabEditor, Engine.ChunkManager.WorldSize);
+            Assert.Equal(4, Engine.ChunkManager.Chunks.Length);
+            var icons = GameObject.Find("MasterIconPanel").transform;
+            Assert.True(new[] { "New", "Load", "Save" }.All(n => icons.Find(n).gameObject.activeSelf));
+            Assert.True(new[] { "Designs", "Idle", "Mine", "Inventory" }.All(n => !icons.Find(n).gameObject.activeSelf));
+            Assert.Equal(12, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour, 1);
+            UnityPlayer.Frames(100);
+            Assert.Equal(12, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour, 1);
+
+            var confirm = Play.Get<GameObject>(TaskbarManager.Instance, "newDesignConfirmDialog");
+            TaskbarManager.Instance.NewDesign();
+            Assert.True(confirm.activeSelf);
+            confirm.transform.Find("YesButton").GetComponent<Button>().onClick.Invoke();
+            Assert.False(confirm.activeSelf);
+            Assert.Empty(Play.Errors);
+        }
+    }
+}

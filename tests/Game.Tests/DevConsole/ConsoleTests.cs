@@ -1,0 +1,177 @@
+using System.Linq;
+using Assets.Code.Commands;
+using Assets.Code.Commands.Actions;
+using Assets.Code.Forge;
+using Assets.Code.Game;
+using Assets.Code.Utility;
+using Assets.Code.World;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.DevConsole
+{
+    [Collection("Player")]
+    public class ConsoleTests
+    {
+        /// <summary>Tab opens the chat, the line is typed and entered.</summary>
+        static void Command(string line)
+        {
+            UnityPlayer.PressKey(KeyCode.Tab);
+            UnityPlayer.Frame();
+            Assert.True(Ui.Go("Canvas", "ChatPanel").activeSelf);
+            Ui.Enter(Ui.Go("Canvas", "ChatPanel").GetComponentInChildren<InputField>(), line);
+        }
+
+        static string LastLine()
+        {
+            return Ui.Texts(Ui.Go("Canvas", "ChatEntries").transform).LastOrDefault();
+        }
+
+        [Fact]
+        public void S1_CheatsOnlyAfterIdkfaThenGiveAndTake()
+        {
+            Ui.PrefabEditor();
+            var dirt = Engine.GlobalInventory.ItemCount("Dirt1");
+            Command("/give 5 Dirt1");
+            Assert.Equal(dirt, Engine.GlobalInventory.ItemCount("Dirt1"));
+            Assert.False(Ui.Go("Canvas", "ChatPanel").activeSelf);
+
+            Command("/idkfa");
+            Assert.Equal("Cheats Enabled", LastLine());
+            Assert.True(ChatController.Instance.CheatsActive);
+            Command("/give 5 Dirt1");
+            Assert.Equal(dirt + 5, Engine.GlobalInventory.ItemCount("Dirt1"));
+            Assert.StartsWith("Gave 5 ", LastLine());
+            Command("/take 3 Dirt1");
+            Assert.Equal(dirt + 2, Engine.GlobalInventory.ItemCount("Dirt1"));
+            Assert.True(StatusMessageManager().activeSelf);
+        }
+
+        static GameObject StatusMessageManager()
+        {
+            return Code.Forge.StatusMessageManager.Instance.gameObject;
+        }
+
+        [Fact]
+        public void S1_TimeWeatherFreezeAndBadArguments()
+        {
+            Ui.PrefabEditor();
+            Command("/idkfa");
+            Command("/settime 7");
+            Assert.Equal(7f, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour);
+            Command("/settime seven");
+            Assert.Equal(7f, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour);
+
+            Command("/weather Foggy");
+            Assert.Equal(WeatherType.Foggy, Object.FindObjectOfType<Weather>().WeatherType);
+            Assert.Equal("Weather changed to Foggy", LastLine());
+            Command("/weather Hail");
+            Assert.StartsWith("Invalid weather arguments", LastLine());
+            Assert.Equal(WeatherType.Foggy, Object.FindObjectOfType<Weather>().WeatherType);
+
+            Command("/freezekin");
+            Assert.True(ChatController.Instance.FrozenKin);
+            Command("/freezekin");
+            Assert.False(ChatController.Instance.FrozenKin);
+            Command("/jump");
+            Assert.Equal("/jump", LastLine());
+        }
+
+        [Fact]
+        public void S2_DebugWindowLogsTheSaveResult()
+        {
+            var save = "S2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.PrefabEditor();
+                Ui.SaveAs(save);
+                Assert.EndsWith(" -> Saved succesfully", Ui.Texts(Ui.Go("Canvas", "DebugWindow").transform).Last());
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
+        }
+
+        [Fact]
+        public void S3_F6ShowsAnIconForEachCommand()
+        {
+            Ui.PrefabEditor();
+            var target = new GameObject("Tree");
+            var command = new Command(target.AddComponent<ChopAction>(), target);
+            Engine.WorkAllocator.AddCommand(command);
+            UnityPlayer.Frame();
+            var icons = Ui.Go("Canvas", "DebugItems").transform;
+            Assert.Equal(1, icons.childCount);
+            Assert.False(icons.GetChild(0).gameObject.activeSelf);
+
+            UnityPlayer.PressKey(KeyCode.F6);
+            UnityPlayer.Frame();
+            Assert.True(icons.GetChild(0).gameObject.activeSelf);
+
+            Engine.WorkAllocator.RemoveCommand(command, true, true);
+            UnityPlayer.Frame();
+            Assert.Equal(0, icons.childCount);
+        }
+
+        [Fact]
+        public void S4_PathDebuggerColoursEachPathRegion()
+        {
+            var save = "S4 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                S4(save);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
+        }
+
+        static void S4(string save)
+        {
+            Ui.LoadedGame(save);
+            var marker = Host.Prefabs.Prefab("PathMarker");
+            Host.Make.Child(marker, "Cube").AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            UnityPlayer.RegisterResource("test/PathMarker", marker);
+            marker.SetActive(true);
+            var go = new GameObject("PathfindingDebugger");
+            go.SetActive(false);
+            go.AddComponent<Assets.Code.Pathfinding.PathfindingDebugger>().debugPrefab = marker;
+            go.SetActive(true);
+            UnityPlayer.Frame();
+
+            var range = new CoordinateRange(new Coordinate(0, 0, 0), new Coordinate(3, 15, 3));
+            NetworkedInstanceHelper.Instance.RequestFinished(range, Assets.Code.Entities.UpdateInfo.Floor);
+            World.Until(() => go.transform.childCount > 0, "the path markers");
+            UnityPlayer.Frame();
+            Assert.Empty(Ui.Logged);
+            var markers = go.transform.Cast<Transform>().ToArray();
+            Assert.All(markers, m => Assert.NotEqual(0, Engine.TerrainEntity[m.position.ToCoordinate()].PathID));
+            var colours = markers.GroupBy(m => Engine.TerrainEntity[m.position.ToCoordinate()].PathID)
+                .Select(g => g.Select(m => m.GetChild(0).GetComponent<MeshRenderer>().material.color).Distinct().Single()).ToArray();
+            Assert.Equal(colours.Length, colours.Distinct().Count());
+        }
+
+        [Fact]
+        public void S5_LoadingStagesShownInTheDebugText()
+        {
+            World.Menu();
+            World.Click("New");
+            World.Until(() => GameManager.Instance != null && GameManager.GameMode == GameMode.New, "the new game's scene");
+            World.Frames(2);
+            World.Click("Translocate");
+            var debug = Ui.Field<Text>(GameManager.Instance, "debugTextOutput");
+            var stages = new System.Collections.Generic.List<string>();
+            World.Until(() =>
+            {
+                if (stages.LastOrDefault() != debug.text) stages.Add(debug.text);
+                return GameManager.SceneReady;
+            }, "the scene to be ready");
+            Assert.Contains("Chunk Generation", stages);
+            Assert.True(stages.IndexOf("Chunk Generation") < stages.IndexOf("Chunk Generation 2"));
+            Assert.Equal("Scene Ready", stages.Last());
+        }
+    }
+}

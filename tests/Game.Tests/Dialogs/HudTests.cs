@@ -1,0 +1,64 @@
+using System.Linq;
+using Assets.Code.UI;
+using Assets.Code.UI.Notifications;
+using Assets.Code.Utility;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Dialogs
+{
+    [Collection("Player")]
+    public class HudTests
+    {
+        [Fact]
+        public void P5_TimedTipShowsOnceWhenItsTimeComes()
+        {
+            var save = "P5 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save);
+                var tips = Object.FindObjectOfType<NotificationManager>();
+                var now = Ui.Field<float>(tips, "totalElapsedTime");
+                var soon = new NotificationManager.TimedNotification(now + 2f, "Right-click a Kin to give orders", "Orders");
+                var later = new NotificationManager.TimedNotification(now + 60f, "Build beds before night", "Beds");
+                var again = new NotificationManager.TimedNotification(now + 4f, "Right-click a Kin to give orders", "Orders again");
+                Host.Wiring.Set(tips, "timedNotifications", new[] { soon, later, again });
+
+                UnityPlayer.Frames(260); // two checks, 5 s apart
+                Assert.True(soon.Triggered && again.Triggered);
+                Assert.False(later.Triggered);
+                Assert.Equal(new[] { "Orders", "Right-click a Kin to give orders" }, Ui.Texts(tips.transform).OrderBy(t => t.Length));
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
+        }
+
+        [Fact]
+        public void P6_HudCountsKinEnergyAndMealsFromInventory()
+        {
+            var save = "P6 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save);
+                var panel = Object.FindObjectOfType<QuantityPanel>().transform;
+                Engine.GlobalInventory.AddToInventory("Carrot", 8);
+                Engine.GlobalInventory.AddToInventory("Roast Chicken", 3);
+                Engine.GlobalInventory.AddToInventory("Chicken Meat", 5);
+                UnityPlayer.Frames(55);
+                var texts = Ui.Texts(panel);
+                Assert.Contains("2 Raw Meals", texts);
+                Assert.Contains("3 Basic Meals", texts);
+                Assert.Contains("0 Gourmet Meals", texts);
+                Assert.Contains("0 pU/0 pU", texts);
+                UnityPlayer.Frames(950); // the Kin count shows when it changes, else every 20 s
+                Assert.Contains("0 Kin", Ui.Texts(panel));
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
+        }
+    }
+}

@@ -1,0 +1,240 @@
+using System;
+using System.Linq;
+using Assets.Code.Game;
+using Assets.Code.Rendering;
+using Assets.Code.UI;
+using Assets.Code.World;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityStandardAssets.ImageEffects;
+using Xunit;
+
+namespace Game.Tests.Effects
+{
+    [Collection("Player")]
+    public class EffectsTests
+    {
+        /// <summary>The prefab editor's scene, started with these saved settings (the options' PlayerPrefs).</summary>
+        static GameManager StartWith(Action prefs)
+        {
+            Ui.Menu();
+            PlayerPrefs.SetInt("SettingsVersion", 4);
+            prefs();
+            Ui.Click("PrefabEditor");
+            Ui.Until(() => GameObject.Find("GameManager") != null, 20);
+            return GameObject.Find("GameManager").GetComponent<GameManager>();
+        }
+
+        [Fact]
+        public void T1_SavedSettingsSwitchPostEffects()
+        {
+            var game = StartWith(() =>
+            {
+                PlayerPrefs.SetString("AA", "SMAA");
+                PlayerPrefs.SetString("SSAO", "Very Low");
+                PlayerPrefs.SetInt("vignette", 1);
+                PlayerPrefs.SetInt("chromatic", 0);
+                PlayerPrefs.SetFloat("drawdistance", 0.5f);
+            });
+            Assert.False(Ui.Field<Antialiasing>(game, "fxaa").enabled);
+            Assert.True(Ui.Field<Smaa.SMAA>(game, "smaa").enabled);
+            var ssao = Ui.Field<SSAOPro>(game, "ssaoPro");
+            Assert.True(ssao.enabled);
+            Assert.Equal(SSAOPro.SampleCount.VeryLow, ssao.Samples);
+            var vignette = Ui.Field<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration");
+            Assert.True(vignette.enabled);
+            Assert.Equal(0.117f, vignette.intensity);
+            Assert.Equal(0f, vignette.chromaticAberration);
+            Assert.Equal(584f, Camera.main.farClipPlane);
+        }
+
+        [Fact]
+        public void T1_OldSettingsAreWipedAndOffTurnsEffectsOff()
+        {
+            StartWith(() =>
+            {
+                PlayerPrefs.SetInt("SettingsVersion", 3);
+                PlayerPrefs.SetString("AA", "SMAA");
+            });
+            Assert.False(PlayerPrefs.HasKey("AA"));
+            Assert.Equal(4, PlayerPrefs.GetInt("SettingsVersion"));
+
+            var game = StartWith(() =>
+            {
+                PlayerPrefs.SetString("AA", "None");
+                PlayerPrefs.SetString("SSAO", "Off");
+                PlayerPrefs.SetInt("vignette", 0);
+                PlayerPrefs.SetInt("chromatic", 0);
+            });
+            Assert.False(Ui.Field<Antialiasing>(game, "fxaa").enabled);
+            Assert.False(Ui.Field<Smaa.SMAA>(game, "smaa").enabled);
+            Assert.False(Ui.Field<SSAOPro>(game, "ssaoPro").enabled);
+            Assert.False(Ui.Field<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration").enabled);
+        }
+
+        [Fact]
+        public void T2_EdgeHighlightersRenderOutlineFromDepth()
+        {
+            Ui.Empty();
+            foreach (var name in new[] { "EdgeHighlighter", "EdgeHighlighter2", "EdgeHighlighter3", "EdgeHighlighterSimple" })
+            {
+                var type = Host.Make.T(name);
+                var go = new GameObject("Main Camera");
+                go.SetActive(false);
+                var camera = go.AddComponent<Camera>();
+                var depth = new GameObject("Depth Camera").AddComponent<Camera>();
+                var effect = go.AddComponent(type);
+                Host.Wiring.Set(effect, "edgeHighlightShader", Shader.Find("Hidden/EdgeHighlight"));
+                if (type.GetField("DepthCamera", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) != null)
+                    Host.Wiring.Set(effect, "DepthCamera", depth);
+                go.SetActive(true);
+                UnityPlayer.Frame();
+                Assert.Empty(Ui.Logged);
+                // the depth comes from a depth camera rendering into a screen-sized texture, or from the camera's own depth texture
+                Assert.True(depth.targetTexture != null ? depth.targetTexture.width == Screen.width : camera.depthTextureMode.HasFlag(DepthTextureMode.Depth), name);
+
+                Ui.Call(effect, "OnRenderImage", new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32), new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32));
+                var material = Ui.Field<Material>(effect, "edgeHighlightMaterial");
+                Assert.True(material != null, name);
+                Assert.True(material.HasProperty("_SampleDistance") && material.HasProperty("_BgColor"), name);
+                if (depth.targetTexture != null)
+                    Assert.Same(depth.targetTexture, material.GetTexture("_CameraDepthTexture"));
+            }
+        }
+
+        [Fact]
+        public void T3_RenderPathForwardOnlyOnLowQuality()
+        {
+            Ui.Empty();
+            foreach (var level in new[] { "Low", "High" })
+            {
+                QualitySettings.SetQualityLevel(Array.IndexOf(QualitySettings.names, level));
+                var go = new GameObject("Camera");
+                go.SetActive(false);
+                var camera = go.AddComponent<Camera>();
+                go.AddComponent<ApplyRenderPath>();
+                go.SetActive(true);
+                Assert.Equal(level == "Low" ? RenderingPath.Forward : RenderingPath.DeferredShading, camera.renderingPath);
+            }
+            QualitySettings.SetQualityLevel(2);
+        }
+
+        [Fact]
+        public void T4_WaterGetsTheSunDirection()
+        {
+            Ui.Empty();
+            var sun = new GameObject("Light").AddComponent<Light>();
+            sun.transform.rotation = Quaternion.Euler(50f, 30f, 0f);
+            var water = new Material(Shader.Find("Water"));
+            var go = new GameObject("Water");
+            go.SetActive(false);
+            var controller = go.AddComponent<WaterSpecularController>();
+            Host.Wiring.Set(controller, "waterMaterial", water);
+            Host.Wiring.Set(controller, "castingLight", sun);
+            go.SetActive(true);
+            UnityPlayer.Frames(2);
+            Assert.Equal((Vector4)sun.transform.forward, water.GetVector("_WorldLightDir"));
+        }
+
+        [Fact]
+        public void T5_ParticleQualityOffReducedFull()
+        {
+            StartWith(() => PlayerPrefs.SetInt("particles", 0));
+            var go = new GameObject("Campfire");
+            go.SetActive(false);
+            var ps = new GameObject("Particles").AddComponent<ParticleSystem>();
+            ps.transform.SetParent(go.transform, false);
+            var main = ps.main;
+            main.maxParticles = 100;
+            go.AddComponent<ParticleQualityManager>();
+            go.SetActive(true);
+            Assert.Equal(0, ps.main.maxParticles); // placed after the game started with particles off
+
+            Host.Make.CallStatic("VideoController", "SetParticleQuality", ParticleQuality.Reduced, go);
+            Assert.Equal(25, ps.main.maxParticles);
+            Host.Make.CallStatic("VideoController", "SetParticleQuality", ParticleQuality.Full, go);
+            Assert.Equal(100, ps.main.maxParticles);
+            GameManager.ParticleQuality = ParticleQuality.Full;
+        }
+
+        [Fact]
+        public void T6_ShadowsFollowTheShadowSetting()
+        {
+            var game = StartWith(() => PlayerPrefs.SetInt("shadows", 1));
+            Assert.Equal(LightShadows.Soft, Ui.Field<Light>(game, "sunLight").shadows);
+
+            var go = new GameObject("Farm");
+            var carrot = new GameObject("Carrot") { tag = "Vegetable" }.AddComponent<MeshRenderer>();
+            var fence = new GameObject("Fence").AddComponent<MeshRenderer>();
+            carrot.transform.SetParent(go.transform);
+            fence.transform.SetParent(go.transform);
+            game.ConfigureShadows(go);
+            Assert.Equal(ShadowCastingMode.Off, carrot.shadowCastingMode);
+            Assert.Equal(ShadowCastingMode.On, fence.shadowCastingMode);
+
+            var lamp = new GameObject("Lamp") { tag = "Light" };
+            var point = new GameObject("Bulb").AddComponent<Light>();
+            point.type = LightType.Point;
+            point.shadows = LightShadows.Hard;
+            point.transform.SetParent(lamp.transform);
+            game.ConfigureShadows(lamp);
+            Assert.Equal(LightShadows.None, point.shadows);
+
+            game = StartWith(() => PlayerPrefs.SetInt("shadows", 0));
+            Assert.Equal(LightShadows.None, Ui.Field<Light>(game, "sunLight").shadows);
+        }
+
+        [Fact]
+        public void T7_FocusFollowsCameraDistance()
+        {
+            Ui.PrefabEditor();
+            var main = Camera.main.gameObject;
+            var rts = main.GetComponent<RtsVoxelCamera>();
+            var dof = main.GetComponent<DepthOfField>();
+            var controller = main.GetComponents<MonoBehaviour>().First(c => c.GetType().Name == "DepthOfFieldController");
+            Host.Wiring.Set(controller, "FocusSpeed", 50f); // Lerp(…, deltaTime * 50) = 1: the focus reaches its target in one frame
+            var far = Ui.Field<float>(controller, "defaultFocusDistance");
+
+            rts.Distance = 1f;
+            UnityPlayer.Frame();
+            Assert.Equal(2.5f, dof.focalLength);
+
+            rts.Distance = rts.MaxDistance / 6;
+            UnityPlayer.Frame();
+            Assert.Equal(far / 2, dof.focalLength, 3);
+
+            rts.Distance = rts.MaxDistance;
+            UnityPlayer.Frame();
+            Assert.Equal(far, dof.focalLength, 3);
+        }
+    
+        [Fact]
+        public void T8_PlacedObjectsAreBatchedPerChunk()
+        {
+            var save = "T8 " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save);
+                var prefab = Host.Prefabs.Objects.First();
+                var id = Assets.Code.Utility.Engine.BlockManager.GetDefinition(prefab.name).BlockID;
+                Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, new Coordinate(4, 12, 4), 0);
+                var placed = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
+                placed.layer = RuntimeMeshBatcherController.instance.rmbLayer; // as an object made to be batched (the host's prefabs are not)
+                var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+                placed.GetComponentInChildren<MeshFilter>().sharedMesh = mesh;
+                placed.GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+
+                UnityPlayer.Frames(260); // the batcher looks for changed chunks every 5 s
+                var batches = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "Combined Meshes").ToArray();
+                Assert.Single(batches);
+                Assert.Equal("Default", batches[0].tag);
+                var combined = batches[0].GetComponentsInChildren<MeshFilter>().SelectMany(f => f.sharedMesh.vertices).ToArray();
+                Assert.Contains(placed.GetComponentInChildren<MeshFilter>().transform.localToWorldMatrix.MultiplyPoint3x4(Vector3.up), combined);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using Assets.Code.Library;
+using Game.Tests.Start;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Menu
+{
+    [Collection("Player")]
+    public class MainMenuTests
+    {
+        static string Text(string name)
+        {
+            return Run.Go("Canvas", name).GetComponent<Text>().text;
+        }
+
+        [Fact]
+        public void B1_MenuShowsReleaseNotesAndBuildDate()
+        {
+            UnityPlayer.Reset();
+            Time.timeScale = 0;
+            Run.Menu();
+            var build = ScriptableObject.CreateInstance<BuildPlusSO>().build;
+            Assert.Equal(1f, Time.timeScale);
+            Assert.Equal(build.releaseNotes, Text("ChangeLogText"));
+            Assert.Equal("Build " + build.CurrentVersion.dateString, Text("DevBuildText"));
+            Assert.Equal(1f, Run.Go("Canvas", "Scrollbar").GetComponent<Scrollbar>().value);
+        }
+
+        [Fact]
+        public void B2_WelcomeIsBlankWithoutSteamAndItsHelperOutlivesTheMenu()
+        {
+            Run.Menu();
+            Assert.Equal("", Run.Go("SteamMainMenu", "WelcomeText").GetComponent<Text>().text);
+            var steam = GameObject.Find("SteamManager");
+            Assert.NotNull(steam);
+            Run.Click("New");
+            Assert.Same(steam, GameObject.Find("SteamManager"));
+        }
+    }
+}

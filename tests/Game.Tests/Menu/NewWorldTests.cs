@@ -1,0 +1,70 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Assets.Code.Entities;
+using Assets.Code.Game;
+using Assets.Code.TerrainGeneration;
+using Assets.Code.Utility;
+using Game.Tests.Start;
+using Host;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Menu
+{
+    [Collection("Player")]
+    public class NewWorldTests
+    {
+        static void Pick(string on, params string[] off)
+        {
+            foreach (var name in off) Run.Go("Canvas", name).GetComponent<Toggle>().isOn = false;
+            if (on != null) Run.Go("Canvas", on).GetComponent<Toggle>().isOn = true;
+        }
+
+        static void SetUserChoices()
+        {
+            Make.Call(Object.FindObjectOfType(Make.T("OptionSettingsManager")), "SetUserChoices");
+        }
+
+        [Fact]
+        public void B3_SeedPanelTogglesChooseSizeAndDifficulty()
+        {
+            var gm = Run.NewGameScene();
+            Pick("Large", "Small");
+            Pick("Hard", "Normal");
+            SetUserChoices();
+            Assert.Equal(WorldSize.Large, GameManager.WorldSize);
+            Assert.Equal(WorldSize.Large, Engine.ChunkManager.WorldSize);
+            Assert.Equal(GameDifficulty.Hard, GameManager.GameDifficulty);
+            Assert.Equal(TerrainGenerationMethod.Terrain, gm.TerrainMethod);
+
+            // Nothing ticked: a small world of normal difficulty.
+            Pick(null, "Large", "Hard");
+            SetUserChoices();
+            Assert.Equal(WorldSize.Small, GameManager.WorldSize);
+            Assert.Equal(GameDifficulty.Normal, GameManager.GameDifficulty);
+        }
+
+        [Fact]
+        public void B4_SeedTextHashesToTheSameSeedInRange()
+        {
+            var gm = Run.NewGameScene();
+            Assert.Matches(new Regex("^[0-9A-F]{6,12}$"), Run.Go("Canvas", "SeedInput").GetComponent<InputField>().text);
+
+            gm.GenerateSeed("Kin");
+            var seed = gm.Seed;
+            Assert.Equal("Seed [Kin]", Run.Field<Text>(gm, "seedTextComponent").text);
+            Assert.Equal(seed, Run.Field<int>(gm.NetworkedGameInfo, "seed"));
+            gm.GenerateSeed("Kim");
+            Assert.NotEqual(seed, gm.Seed);
+            gm.GenerateSeed("Kin");
+            Assert.Equal(seed, gm.Seed);
+
+            gm.GenerateSeed(new string('z', 100000));
+            Assert.InRange(gm.Seed, -2000000, 2000000);
+            gm.GenerateSeed("");
+            Assert.InRange(gm.Seed, -2000000, 2000000);
+            Assert.Equal("Seed []", Run.Field<Text>(gm, "seedTextComponent").text);
+        }
+    }
+}

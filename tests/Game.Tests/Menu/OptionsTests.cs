@@ -1,0 +1,175 @@
+using Assets.Code.Game;
+using Assets.Code.UI;
+using Assets.Code.Utility;
+using Colorful;
+using Game.Tests.Start;
+using Host;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.UI;
+using UnityStandardAssets.ImageEffects;
+using Xunit;
+
+namespace Game.Tests.Menu
+{
+    [Collection("Player")]
+    public class OptionsTests
+    {
+        /// <summary>Opens the in-game options (menu button, then Options) on the given tab; returns the tab's controller.</summary>
+        static Component Open(string tab)
+        {
+            Run.Click("Menu");
+            Run.Click("OptionsButton");
+            Run.Click(tab);
+            return Make.Get(Run.Go("Canvas", tab + "Panel"), tab + "Controller");
+        }
+
+        static T Control<T>(Component controller, string field) where T : Component
+        {
+            return Run.Field<T>(controller, field);
+        }
+
+        [Fact]
+        public void B5_OptionsPanelHoldsControlsAndSwitchesTabs()
+        {
+            Run.PrefabEditor();
+            Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
+            var shell = Make.Get(Run.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
+            Open("Video");
+            Assert.False(Assets.Code.UI.Controls.Instance.ControlsEnabled);
+            Assert.False(Run.Field<GameObject>(shell, "saveButton").activeSelf);
+            Assert.False(Run.Field<GameObject>(shell, "seedText").activeSelf);
+            Assert.True(Run.Go("Canvas", "VideoPanel").activeSelf);
+            Run.Click("Audio");
+            Assert.False(Run.Go("Canvas", "VideoPanel").activeSelf);
+            Assert.True(Run.Go("Canvas", "AudioPanel").activeSelf);
+            Run.Click("Back");
+            Assert.False(Run.Go("Canvas", "OptionsPanel").activeSelf);
+            Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
+
+            // A colony game offers saving; multiplayer needs Steam.
+            Run.NewGameScene();
+            shell = Make.Get(Run.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
+            Run.Go("Canvas", "OptionsPanel").SetActive(true);
+            Assert.True(Run.Field<GameObject>(shell, "saveButton").activeSelf);
+            Assert.True(Run.Field<GameObject>(shell, "seedText").activeSelf);
+            Assert.False(Run.Field<GameObject>(shell, "multiplayerButton").activeSelf);
+        }
+
+        [Fact]
+        public void B6_VideoChoicesApplyAndPersist()
+        {
+            var gm = Run.PrefabEditor();
+            var video = Open("Video");
+            Control<Dropdown>(video, "antiAliasing").value = 1;
+            Assert.True(Run.Field<Antialiasing>(gm, "fxaa").enabled);
+            Assert.False(Run.Field<Smaa.SMAA>(gm, "smaa").enabled);
+            Control<Dropdown>(video, "ssao").value = 3;
+            Assert.True(Run.Field<SSAOPro>(gm, "ssaoPro").enabled);
+            Assert.Equal(SSAOPro.SampleCount.Medium, Run.Field<SSAOPro>(gm, "ssaoPro").Samples);
+            Control<Dropdown>(video, "ssao").value = 0;
+            Assert.False(Run.Field<SSAOPro>(gm, "ssaoPro").enabled);
+            Control<Dropdown>(video, "shadows").value = 0;
+            Assert.Equal(LightShadows.None, Run.Field<Light>(gm, "sunLight").shadows);
+            Assert.Equal(0, GameManager.shadowMode);
+            Control<Toggle>(video, "vignette").isOn = !Control<Toggle>(video, "vignette").isOn;
+            var vignette = Run.Field<VignetteAndChromaticAberration>(gm, "vignetteAndChromaticAberration");
+            Assert.Equal(Control<Toggle>(video, "vignette").isOn ? 0.117f : 0f, vignette.intensity);
+            Control<Slider>(video, "drawDistance").value = 1f;
+            Assert.Equal(1024f, Engine.MainCamera.farClipPlane);
+            Control<Dropdown>(video, "particles").value = 0;
+            Assert.Equal(ParticleQuality.Off, GameManager.ParticleQuality);
+
+            Control<Dropdown>(video, "resolution").value = 0;
+
+            Make.Call(video, "SaveSettings");
+            Assert.Equal("FXAA", PlayerPrefs.GetString("AA"));
+            Assert.Equal("Off", PlayerPrefs.GetString("SSAO"));
+            Assert.Equal(0, PlayerPrefs.GetInt("shadows"));
+            Assert.Equal(1f, PlayerPrefs.GetFloat("drawdistance"));
+            Assert.Equal(1280, PlayerPrefs.GetInt("res_width"));
+            Assert.Equal(1280, Screen.width);
+
+            // A stored resolution the screen does not offer falls back to the desktop's.
+            PlayerPrefs.SetInt("res_width", 999);
+            GameManager.ApplyVideoSettings();
+            Assert.Equal(1920, Screen.width);
+            Assert.True(Engine.MainCamera.enabled);
+        }
+
+        [Fact]
+        public void B7_AudioSlidersSetMixerAndSave()
+        {
+            Run.PrefabEditor();
+            var audio = Open("Audio");
+            Control<Slider>(audio, "musicVolume").value = -30f;
+            Control<Slider>(audio, "uiVolume").value = -5f;
+            Assert.Equal(-30f, Run.Field<AudioMixerGroup>(audio, "musicMixer").audioMixer.GetFloat("musicVolume"));
+            Make.Call(audio, "SaveSettings");
+            Assert.Equal(-30f, PlayerPrefs.GetFloat("musicVolume"));
+            Assert.Equal(-5f, PlayerPrefs.GetFloat("uiVolume"));
+
+            // Reopened, the sliders show what the mixer holds.
+            Run.Click("Video");
+            Control<Slider>(audio, "musicVolume").value = 0f;
+            Run.Field<AudioMixerGroup>(audio, "musicMixer").audioMixer.SetFloat("musicVolume", -30f);
+            Run.Click("Audio");
+            Assert.Equal(-30f, Control<Slider>(audio, "musicVolume").value);
+        }
+
+        [Fact]
+        public void B8_DisplaySlidersGradeTheCamerasAndReset()
+        {
+            Run.PrefabEditor();
+            var display = Open("Display");
+            var grading = Run.Field<BrightnessContrastGamma>(display, "settings");
+            var iso = Run.Field<BrightnessContrastGamma>(display, "isoSettings");
+            Control<Slider>(display, "brightnessSlider").value = 0.75f;
+            Control<Slider>(display, "contrastSlider").value = 0.25f;
+            Control<Slider>(display, "gammaSlider").value = 0.5f;
+            Assert.Equal(50f, grading.Brightness);
+            Assert.Equal(-50f, grading.Contrast);
+            Assert.Equal(1.1f, grading.Gamma, 4);
+            Assert.Equal(50f, iso.Brightness);
+            Make.Call(display, "SaveSettings");
+            Assert.Equal(50f, PlayerPrefs.GetFloat("brightness"));
+
+            Make.Call(display, "ResetDefeaults");
+            Assert.Equal(0f, grading.Brightness);
+            Assert.Equal(0f, grading.Contrast);
+            Assert.Equal(1f, grading.Gamma);
+            Assert.Equal(0.5f, Control<Slider>(display, "brightnessSlider").value);
+            Assert.Equal(0.45f, Control<Slider>(display, "gammaSlider").value, 4);
+        }
+
+        [Fact]
+        public void B9_GameplaySettingsApplyAndSaveOnClose()
+        {
+            var gm = Run.PrefabEditor();
+            var settings = Open("Settings");
+            var minimap = Run.Go("Canvas", "Minimap");
+            var autoSaveText = Run.Go("Canvas", "autoSaveSlider").transform.Find("Background").Find("Text").GetComponent<Text>();
+            Assert.True(minimap.activeSelf);
+            Assert.Equal(new Vector2(256, 256), minimap.GetComponent<RectTransform>().sizeDelta);
+            Assert.Equal("15 Mins", autoSaveText.text);
+
+            Control<Slider>(settings, "autoSaveSlider").value = 0f;
+            Assert.Equal("Off", autoSaveText.text);
+            Assert.Equal(0, GameManager.AutoSaveMins);
+            Control<Slider>(settings, "mouseSensitivity").value = 1f;
+            Assert.Equal(10f, GameSettings.MOUSE_SENSITIVITY, 4);
+            Control<Dropdown>(settings, "minimapDropdown").value = 0;
+            Assert.False(minimap.activeSelf);
+            Control<Toggle>(settings, "kinSpawnToggle").isOn = false;
+            Assert.False(gm.AllowPortalSpawn);
+            Control<Toggle>(settings, "screenEdgeToggle").isOn = true;
+            Assert.True(Run.Field<RtsVoxelCameraMouse>(settings, "voxelMouse").AllowScreenEdgeMove);
+
+            Run.Click("Video");
+            Assert.Equal(0, PlayerPrefs.GetInt("minimap"));
+            Assert.Equal(0, PlayerPrefs.GetInt("autosave"));
+            Assert.Equal(1, PlayerPrefs.GetInt("screenEdge"));
+            Assert.Equal(10f, PlayerPrefs.GetFloat("mouseSens"), 4);
+        }
+    }
+}

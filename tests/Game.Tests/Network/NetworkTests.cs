@@ -1,0 +1,159 @@
+using System.Linq;
+using Assets.Code;
+using Assets.Code.Forge;
+using Assets.Code.Game;
+using Assets.Code.Objects;
+using Assets.Code.SteamIntegration;
+using Assets.Code.UI;
+using Assets.Code.Utility;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Network
+{
+    [Collection("Player")]
+    public class NetworkTests
+    {
+        [Fact]
+        public void R1_GamesHostTheSessionAndAClientWithoutHostGetsTheErrorPanel()
+        {
+            Ui.PrefabEditor();
+            Assert.True(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
+
+            Ui.Menu();
+            GameManager.HostIP = "203.0.113.5";
+            Object.FindObjectOfType<LoadGameController>().StartNetworked();
+            World.Until(() => GameManager.Instance != null && GameManager.GameMode == GameMode.NetworkClient, "the client's scene");
+            Assert.False(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
+            Assert.True(Ui.Go("Canvas", "LoadingPanel").activeSelf);
+            var error = Ui.Go("Canvas", "ConnectionErrorPanel");
+            UnityPlayer.Frames(490); // 9.8 s
+            Assert.False(error.activeSelf);
+            UnityPlayer.Frames(20);
+            Assert.True(error.activeSelf);
+            Assert.False(GameManager.SceneReady);
+        }
+
+        [Fact]
+        public void R2_EditRequestsChangeBlocksAndPlaceObjectsOnTheServer()
+        {
+            Ui.PrefabEditor();
+            var helper = NetworkedInstanceHelper.Instance;
+            var at = new Coordinate(3, 20, 3);
+            var stone = Engine.BlockManager.CreateBlock("Dirt1");
+            helper.RequestBlockChange(at, stone.ID);
+            Assert.Equal(stone.ID, Engine.TerrainEntity[at].ID);
+
+            var prefab = Host.Prefabs.Objects.First();
+            var id = Engine.BlockManager.GetDefinition(prefab.name).BlockID;
+            var before = Engine.ObjectTracker.TrackedObjects.Count();
+            helper.RequestCreateObject(id, new Coordinate(2, 12, -4), -90);
+            var placed = Engine.ObjectTracker.TrackedObjects.Except(Engine.ObjectTracker.TrackedObjects.Take(before)).Single();
+            Assert.Equal(new Vector3(2, 12, -4), placed.transform.position);
+            Assert.StartsWith(prefab.name, placed.name);
+        }
+
+        [Fact]
+        public void R3_QueueChangesReachEveryPeerThroughTheRpc()
+        {
+            Ui.PrefabEditor();
+            var bench = new GameObject("Workbench");
+            bench.SetActive(false);
+            var crafting = bench.AddComponent(Host.Make.T("CraftingManager")); // internal: driven as the crafting dialog does, by reflection
+            bench.SetActive(true);
+            var type = crafting.GetType();
+            System.Func<string[]> queue = () => ((System.Collections.Generic.IEnumerable<string>)type.GetProperty("Queue").GetValue(crafting)).ToArray();
+            var reported = new System.Collections.Generic.List<string>();
+            type.GetEvent("OnQueueUpdated").AddEventHandler(crafting, new System.Action<string>(reported.Add));
+            var item = Host.Prefabs.Objects.First().name;
+            type.GetMethod("EnqueueItem").Invoke(crafting, new object[] { item });
+            Assert.Equal(new[] { item }, queue());
+            Assert.Single(reported);
+            type.GetMethod("DequeueItem", new[] { typeof(string) }).Invoke(crafting, new object[] { item });
+            Assert.Empty(queue());
+            Assert.Equal(2, reported.Count);
+        }
+
+        [Fact]
+        public void R4_GameBrowserWithoutSteamListsNothingAndJoinsNothing()
+        {
+            Ui.Menu();
+            World.Click("Multiplayer");
+            UnityPlayer.Frame();
+            var lobby = Ui.Go("Canvas", "LobbyDialog");
+            Assert.Equal("Game Browser", lobby.transform.Find("DialogHeading").GetComponent<Text>().text);
+            Assert.True(lobby.transform.Find("JoinLobbyButton").gameObject.activeSelf);
+            Assert.False(lobby.transform.Find("BackButton").gameObject.activeSelf);
+            Assert.Equal(0, lobby.transform.Find("Lobbies").childCount);
+
+            World.Click("RefreshLobbiesButton");
+            World.Click("JoinLobbyButton");
+            Assert.Equal(0, lobby.transform.Find("Lobbies").childCount);
+            Assert.False(lobby.transform.Find("BackButton").gameObject.activeSelf);
+            Assert.Empty(Ui.Logged);
+        }
+
+        [Fact]
+        public void R5_LobbyChatNeedsALobbyCommandsStillRun()
+        {
+            Ui.PrefabEditor();
+            var menu = Ui.Field<Assets.Code.Forge.Basic.MultiplayerInGameMenuForge>(ChatController.Instance, "multiplayerInGameMenuForge");
+            menu.CreateLobby();
+            Assert.Null(menu.SteamLobby);
+            UnityPlayer.PressKey(KeyCode.Tab);
+            UnityPlayer.Frame();
+            var input = Ui.Go("Canvas", "ChatInput").GetComponent<InputField>();
+            Ui.Enter(input, "hello friends");
+            Assert.Equal("", input.text);
+            Assert.Empty(Ui.Texts(Ui.Go("Canvas", "ChatEntries").transform));
+            Ui.Enter(input, "/idkfa");
+            Assert.Equal(new[] { "Cheats Enabled" }, Ui.Texts(Ui.Go("Canvas", "ChatEntries").transform));
+        }
+
+        [Fact]
+        public void R6_ReadingTheGuideToTheEndUnlocksTheTutorialAchievementOnce()
+        {
+            Ui.Empty();
+            var go = new GameObject("Guide");
+            go.SetActive(false);
+            var scrollbar = go.AddComponent<Scrollbar>();
+            scrollbar.value = 1f;
+            Host.Wiring.Set(go.AddComponent<ReadGuide>(), "scrollbar", scrollbar);
+            go.SetActive(true);
+            UnityPlayer.Frames(2);
+            var stats = SteamHelper.Instance.steamStatsAndAchievements;
+            var unlocked = Ui.Field<System.Collections.Generic.HashSet<SteamStatsAndAchievements.Achievement>>(stats, "unlocked");
+            Assert.Empty(unlocked);
+            scrollbar.value = 0f;
+            UnityPlayer.Frames(2);
+            Assert.Equal(new[] { SteamStatsAndAchievements.Achievement.ACH_TUTORIAL_COMPLETED }, unlocked);
+            SteamHelper.Instance.UnlockAchievement(SteamStatsAndAchievements.Achievement.ACH_TUTORIAL_COMPLETED);
+            Assert.Single(unlocked);
+            Assert.Single(Ui.Field<System.Collections.Generic.HashSet<SteamStatsAndAchievements.Achievement>>(stats, "pending")); // kept for when Steam runs
+        }
+
+        [Fact]
+        public void R7_F8TogglesTheBandwidthAverages()
+        {
+            Ui.Empty();
+            var go = new GameObject("NetWorker Authority");
+            go.SetActive(false);
+            var monitor = go.AddComponent<BandwidthMonitor>();
+            go.SetActive(true);
+            UnityPlayer.Frame();
+            Assert.False(Ui.Field<bool>(monitor, "visible"));
+            UnityPlayer.PressKey(KeyCode.F8);
+            UnityPlayer.Frame();
+            Assert.True(Ui.Field<bool>(monitor, "visible"));
+            UnityPlayer.Frames(9 * 50);
+            Assert.False(Ui.Field<bool>(monitor, "enoughSamplesIn"));
+            UnityPlayer.Frames(60);
+            Assert.True(Ui.Field<bool>(monitor, "enoughSamplesIn") && Ui.Field<bool>(monitor, "enoughSamplesOut"));
+            Assert.Equal(0f, Ui.Field<float>(monitor, "_avgIn"));
+            UnityPlayer.PressKey(KeyCode.F8);
+            UnityPlayer.Frame();
+            Assert.False(Ui.Field<bool>(monitor, "visible"));
+        }
+    }
+}

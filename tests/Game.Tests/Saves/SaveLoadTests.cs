@@ -1,0 +1,216 @@
+using System.IO;
+using System.Linq;
+using Assets.Code.Game;
+using Assets.Code.UI;
+using Assets.Code.Utility;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Saves
+{
+    [Collection("Player")]
+    public class SaveLoadTests
+    {
+        static string Folder(string name)
+        {
+            return Ui.SaveFolder(name);
+        }
+
+        static void SaveAs(string name)
+        {
+            Ui.SaveAs(name);
+        }
+
+        static void PickSave(string name)
+        {
+            Ui.PickSave(name);
+        }
+
+        [Fact]
+        public void Q1_SaveWritesHeaderRootsAndThumbnail()
+        {
+            var name = "Q1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.PrefabEditor();
+                var seed = GameManager.Instance.Seed;
+                SaveAs(name);
+
+                var info = JObject.Parse(File.ReadAllText(Folder(name) + "/info.dat"));
+                Assert.Equal(name, (string)info["Name"]);
+                Assert.Equal(8, (int)info["MajorVersion"]);
+                Assert.Equal(seed, (int)info["Seed"]);
+                var items = info["Items"].Select(i => (string)i).ToArray();
+                Assert.Contains("sg_GlobalInventory.dat", items);
+                Assert.Contains("sg_Infinite Terrain.dat", items);
+                Assert.All(items, f => Assert.True(File.Exists(Folder(name) + "/" + f), f));
+                Assert.True(File.Exists(Folder(name) + "/thumbnail.png"));
+                Assert.False(Ui.Go("Canvas", "SaveDialog").activeSelf);
+            }
+            finally
+            {
+                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+            }
+        }
+
+        [Fact]
+        public void Q1_SavingOverAnExistingSaveAsksFirstAndEmptyNameTakesDefault()
+        {
+            var name = "Q1o " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            string fallback = null;
+            try
+            {
+                Ui.PrefabEditor();
+                SaveAs(name);
+                var written = File.GetLastWriteTimeUtc(Folder(name) + "/info.dat");
+                SaveAs(name);
+                Assert.True(Ui.Go("Canvas", "OverwriteDialog").activeSelf);
+                Assert.Equal(written, File.GetLastWriteTimeUtc(Folder(name) + "/info.dat"));
+                Ui.Click("NoButton");
+                Ui.Click("CloseButton");
+
+                SaveAs("");
+                fallback = Ui.Field<Text>(Ui.Go("Canvas", "SaveDialog").GetComponent<SaveGameDialog>(), "placeholderText").text;
+                Assert.StartsWith("SaveGame", fallback);
+                Assert.True(File.Exists(Folder(fallback) + "/info.dat"));
+            }
+            finally
+            {
+                foreach (var n in new[] { name, fallback })
+                    if (n != null && Directory.Exists(Folder(n))) Directory.Delete(Folder(n), true);
+            }
+        }
+
+        [Fact]
+        public void Q2_LoadRestoresInventoryAndStartsLoadedGame()
+        {
+            var name = "Q2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.PrefabEditor();
+                var dirt = Engine.BlockManager.CreateBlock("Dirt1");
+                Engine.GlobalInventory.AddToInventory(dirt, 23);
+                var count = Engine.GlobalInventory.ItemCount("Dirt1");
+                var prefab = Host.Prefabs.Objects.First();
+                Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition(prefab.name).BlockID, new Coordinate(2, 12, -4), 90);
+                var placed = Engine.ObjectTracker.TrackedObjects.Last();
+                var rotation = placed.transform.Find("RotationPoint").localRotation;
+                UnityPlayer.Frame();
+                SaveAs(name);
+
+                Ui.Menu();
+                PickSave(name);
+                Ui.Click("LoadGameButton");
+                Ui.Until(() => GameManager.SceneReady, 3000);
+                Assert.Equal(GameMode.LoadGame, GameManager.GameMode);
+                Assert.Equal(name, GameManager.SaveGameName);
+                Assert.Equal(count, Engine.GlobalInventory.ItemCount("Dirt1"));
+                var restored = Engine.ObjectTracker.transform.Cast<Transform>().Single(o => o.name.StartsWith(prefab.name));
+                Assert.Equal(new Vector3(2, 12, -4), restored.transform.position);
+                Assert.NotEqual(Quaternion.identity, rotation);
+                Assert.Equal(rotation, restored.Find("RotationPoint").localRotation);
+            }
+            finally
+            {
+                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+            }
+        }
+
+        [Fact]
+        public void Q2_OlderSaveVersionAsksBeforeLoading()
+        {
+            var name = "Q2v " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.PrefabEditor();
+                SaveAs(name);
+                var info = JObject.Parse(File.ReadAllText(Folder(name) + "/info.dat"));
+                info["MajorVersion"] = 7;
+                File.WriteAllText(Folder(name) + "/info.dat", info.ToString());
+
+                Ui.Menu();
+                PickSave(name);
+                var load = Ui.Go("Canvas", "LoadGameButton").GetComponent<Button>();
+                Assert.True(load.interactable);
+                Ui.Click("LoadGameButton");
+                Assert.False(load.interactable);
+                Assert.NotEqual(GameMode.LoadGame, GameManager.GameMode);
+                Ui.Click("CancelButton");
+                Assert.True(load.interactable);
+                Assert.DoesNotContain(GameObject.Find("Canvas").GetComponentsInChildren<Button>(), b => b.name == "OkButton");
+
+                Ui.Click("LoadGameButton");
+                Ui.Click("OkButton");
+                Assert.Equal(GameMode.LoadGame, GameManager.GameMode);
+                Assert.Equal(name, GameManager.SaveGameName);
+            }
+            finally
+            {
+                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+            }
+        }
+
+        [Fact]
+        public void Q3_DeleteSaveAsksThenRemovesFolderAndEntry()
+        {
+            var name = "Q3 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.PrefabEditor();
+                SaveAs(name);
+                Ui.Menu();
+                Ui.Click("Load");
+                var entry = Ui.Go("Canvas", "ExistingSaves").GetComponentsInChildren<EventTrigger>().First(t => t.GetComponentInChildren<Text>().text == name);
+                entry.transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
+                Ui.Click("CancelButton");
+                Assert.True(Directory.Exists(Folder(name)));
+
+                entry.transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
+                Assert.True(Ui.Go("Canvas", "DeleteConfirmDialog").activeSelf);
+                Ui.Click("OKButton");
+                Assert.False(Directory.Exists(Folder(name)));
+                Assert.False(Ui.Go("Canvas", "DeleteConfirmDialog").activeSelf);
+                Assert.DoesNotContain(name, Ui.Texts(Ui.Go("Canvas", "ExistingSaves").transform));
+            }
+            finally
+            {
+                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+            }
+        }
+    
+        [Fact]
+        public void Q4_AutosaveEveryIntervalKeepsFiveNewest()
+        {
+            var name = "Q4 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var old = Enumerable.Range(0, 6).Select(i => Folder("autosave_q4_" + i)).ToArray();
+            try
+            {
+                Ui.LoadedGame(name);
+                for (int i = 0; i < old.Length; i++)
+                {
+                    Directory.CreateDirectory(old[i]);
+                    File.WriteAllText(old[i] + "/info.dat", "{\"Name\":\"old\"}");
+                    File.SetLastWriteTime(old[i] + "/info.dat", System.DateTime.Now.AddDays(-10 + i));
+                }
+                var before = Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*");
+                GameManager.AutoSaveMins = 1;
+                UnityPlayer.Frames(2990); // 59.8 s
+                Assert.Equal(before, Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*"));
+                UnityPlayer.Frames(20);
+                var made = Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*").Except(before).ToArray();
+                Assert.Single(made);
+                Assert.True(File.Exists(made[0] + "/sg_GlobalInventory.dat"));
+                Assert.Equal(old.Skip(2), old.Where(Directory.Exists));
+            }
+            finally
+            {
+                GameManager.AutoSaveMins = 15;
+                foreach (var d in old.Concat(new[] { Folder(name) }).Concat(Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*")))
+                    if (Directory.Exists(d)) Directory.Delete(d, true);
+            }
+        }
+    }
+}

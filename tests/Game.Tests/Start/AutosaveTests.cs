@@ -1,0 +1,65 @@
+using System.IO;
+using System.Linq;
+using Assets.Code.Game;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Start
+{
+    [Collection("Player")]
+    public class AutosaveTests
+    {
+        static string[] Autosaves()
+        {
+            return Directory.GetDirectories(GameSettings.SaveGameRoot).Where(d => d.ToLower().Contains("autosave")).ToArray();
+        }
+
+        /// <summary>A loaded colony (autosave runs for new and loaded games): the prefab editor's world saved, then loaded from the menu.</summary>
+        static GameManager LoadedGame()
+        {
+            var editor = Run.PrefabEditor();
+            World.Click("Menu");
+            World.Click("SaveButton");
+            World.Text("SaveNameInput", "colony");
+            World.Click("SaveGameButton");
+            World.Until(() => File.Exists(GameSettings.SaveGameRoot + "/colony/info.dat"), "the save");
+            World.Frames(5);
+            Object.FindObjectOfType<LoadGameController>().Load("colony");
+            World.Until(() => GameManager.Instance != editor && GameManager.Instance != null, "the loaded scene");
+            return World.Ready();
+        }
+
+        [Fact]
+        public void A8_AutosaveWarnsThenSavesAndKeepsFewAutosaves()
+        {
+            Directory.CreateDirectory(GameSettings.SaveGameRoot);
+            foreach (var old in Autosaves()) Directory.Delete(old, true);
+            var gm = LoadedGame();
+            try
+            {
+                // Six older autosaves: copies of the save's description.
+                for (int i = 0; i < 6; i++)
+                {
+                    Directory.CreateDirectory(GameSettings.SaveGameRoot + "/Autosave_old" + i);
+                    File.Copy(GameSettings.SaveGameRoot + "/colony/info.dat", GameSettings.SaveGameRoot + "/Autosave_old" + i + "/info.dat");
+                }
+                GameManager.AutoSaveMins = 1;
+                var dialog = Run.Field<GameObject>(gm, "autoSaveDialog");
+
+                // A minute of frames (0.02 s each): the warning comes a moment before the save.
+                UnityPlayer.Frames(2950);
+                Assert.False(dialog.activeSelf);
+                for (int i = 0; i < 100 && !dialog.activeSelf; i++) UnityPlayer.Frame();
+                Assert.True(dialog.activeSelf);
+                World.Until(() => !dialog.activeSelf, "the autosave");
+                World.Until(() => Autosaves().Any(d => File.Exists(d + "/info.dat") && !d.Contains("_old")), "the autosave's files");
+                Assert.Equal(5, Autosaves().Length);
+            }
+            finally
+            {
+                foreach (var save in Autosaves()) Directory.Delete(save, true);
+                Directory.Delete(GameSettings.SaveGameRoot + "/colony", true);
+            }
+        }
+    }
+}

@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using Assets.Code.Game;
+using Assets.Code.Utility;
+using Host;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Start
+{
+    [Collection("Player")]
+    public class BootTests
+    {
+        static string VersionLabel()
+        {
+            UnityPlayer.Reset();
+            Boot.Start();
+            UnityPlayer.Frames(Mathf.CeilToInt(Boot.SplashSeconds / 0.02f) + 5);
+            Run.Click("New");
+            return Run.Field<Text>(GameManager.Instance, "versionText").text;
+        }
+
+        [Fact]
+        public void A1_LicenceFlagMarksTheVersionLabel()
+        {
+            var flag = Application.dataPath + "/../steam_appid.txt";
+            File.Delete(flag);
+            Assert.Equal("v8.0.0", VersionLabel());
+            try
+            {
+                File.WriteAllText(flag, "1");
+                Assert.Equal("f8.0.0", VersionLabel());
+            }
+            finally
+            {
+                File.Delete(flag);
+            }
+        }
+
+        [Fact]
+        public void A3_MenuButtonsSwitchScenesAndBack()
+        {
+            Run.Menu();
+            Run.Click("New");
+            UnityPlayer.Frame();
+            Assert.Equal(GameMode.New, GameManager.GameMode);
+            Assert.True(SceneManager.GetSceneByName("MainScene").isLoaded);
+            Assert.False(SceneManager.GetSceneByName("MainMenuScene").isLoaded);
+            Assert.True(Run.Go("Canvas", "SeedPanel").activeSelf);
+
+            UnityEngine.Object.FindObjectOfType<LoadGameController>().LoadMainMenu();
+            UnityPlayer.Frames(2);
+            Assert.True(SceneManager.GetSceneByName("MainMenuScene").isLoaded);
+            Assert.False(SceneManager.GetSceneByName("MainScene").isLoaded);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<Engine>());
+            Assert.Equal("Default", GameManager.SaveGameName);
+
+            UnityEngine.Object.FindObjectOfType<LoadGameController>().Load("Colony");
+            UnityPlayer.Frame();
+            Assert.Equal(GameMode.LoadGame, GameManager.GameMode);
+            Assert.Equal("Colony", GameManager.SaveGameName);
+            Assert.True(SceneManager.GetSceneByName("MainScene").isLoaded);
+        }
+
+        [Fact]
+        public void A10_BuiltInDesignsAreCopiedWithoutMetaFiles()
+        {
+            var source = Path.Combine(Application.streamingAssetsPath, "TestDesigns");
+            var target = Path.Combine(GameSettings.PrefabSaveRoot, "TestDesigns");
+            if (Directory.Exists(target)) Directory.Delete(target, true);
+            Directory.CreateDirectory(Path.Combine(source, "Houses"));
+            File.WriteAllText(Path.Combine(source, "Houses", "Cottage.json"), "{}");
+            File.WriteAllText(Path.Combine(source, "Houses", "Cottage.json.meta"), "meta");
+            try
+            {
+                Run.NewGameScene();
+                Assert.Equal("{}", File.ReadAllText(Path.Combine(target, "Houses", "Cottage.json")));
+                Assert.False(File.Exists(Path.Combine(target, "Houses", "Cottage.json.meta")));
+            }
+            finally
+            {
+                Directory.Delete(source, true);
+            }
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Assets.Code.Attributes;
+using Assets.Code.Entities;
+using Assets.Code.Game;
+using Assets.Code.Utility;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Start
+{
+    [Collection("Player")]
+    public class StartTests
+    {
+        [Fact]
+        public void A1_NewGameReachesSceneReadyWithKinAndStartingItems()
+        {
+            World.NewGame();
+
+            Assert.True(GameManager.SceneReady);
+            Assert.NotEmpty(KinInfo.AllKinInfo);
+            Assert.Contains(Engine.GlobalInventory.Inventory, i => i.Key.GetDefinition().Name == "Axe" && i.Value > 0);
+            World.Frames(100);
+            Assert.True(KinInfo.AllKinInfo.All(k => k != null && k.gameObject.activeInHierarchy));
+        }
+
+        [Fact]
+        public void Q1_SaveThenLoadFromTheMenuBringsBackKinAndInventory()
+        {
+            // A player with no saves yet (other tests leave theirs in the run's folder).
+            if (Directory.Exists(GameSettings.SaveGameRoot)) Directory.Delete(GameSettings.SaveGameRoot, true);
+            var save = GameSettings.SaveGameRoot + "/starttest";
+            World.NewGame();
+            World.Frames(20);
+            var kin = KinInfo.AllKinInfo.Select(k => k.FullName).OrderBy(n => n).ToArray();
+            var inventory = Engine.GlobalInventory.Inventory.ToDictionary(i => i.Key.ID, i => i.Value);
+
+            World.Click("Menu");
+            World.Click("SaveButton");
+            World.Text("SaveNameInput", "starttest");
+            World.Click("SaveGameButton");
+            World.Until(() => File.Exists(save + "/info.dat"), "the save");
+            World.Frames(5);
+            World.Click("Menu");
+            World.Click("MainMenuButton");
+            World.Until(() => Scenes.LastBuilt == "MainMenuScene" && World.Find<LoadGameController>() != null, "the main menu");
+            World.Click("Load");
+            World.Click("starttest");
+            World.Click("LoadGameButton");
+            World.Until(() => GameManager.GameMode == GameMode.LoadGame && Scenes.LastBuilt == "MainScene", "the loaded scene");
+            World.Ready();
+
+            Assert.Equal(kin, KinInfo.AllKinInfo.Select(k => k.FullName).OrderBy(n => n).ToArray());
+            Assert.Equal(inventory, Engine.GlobalInventory.Inventory.ToDictionary(i => i.Key.ID, i => i.Value));
+        }
+
+        [Fact]
+        public void A4_PrefabEditorStartsItsSmallWorldAtOnce()
+        {
+            World.PrefabEditor();
+
+            Assert.Equal(GameMode.PrefabEditor, GameManager.GameMode);
+            Assert.Equal(WorldSize.PrefabEditor, GameManager.WorldSize);
+            Assert.Empty(KinInfo.AllKinInfo);
+        }
+
+        [Fact]
+        public void A5_QuitButtonEndsTheProgram()
+        {
+            // Engine.QuitGame kills its own process, so the program runs apart, driven through its standard input.
+            var host = typeof(Boot).Assembly.Location;
+            var start = new ProcessStartInfo("dotnet", "\"" + host + "\" --skipsplash")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Path.GetDirectoryName(host)
+            };
+            using (var process = Process.Start(start))
+            {
+                process.StandardInput.WriteLine("frames 5");
+                process.StandardInput.WriteLine("click Quit");
+                process.StandardInput.WriteLine("frames 100000");
+                process.StandardInput.Flush();
+                Assert.True(process.WaitForExit(60000));
+                Assert.NotEqual(0, process.ExitCode);
+            }
+        }
+    }
+}

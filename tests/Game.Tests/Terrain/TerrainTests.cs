@@ -1,0 +1,189 @@
+using System.Collections.Generic;
+using System.Linq;
+using Assets.Code.Entities;
+using Assets.Code.Rendering;
+using Assets.Code.Utility;
+using Game.Tests.Building;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Terrain
+{
+    [Collection("Player")]
+    public class TerrainTests
+    {
+        static TerrainOnDemandVoxelMeshExtractor Extractor
+        {
+            get { return Object.FindObjectOfType<TerrainOnDemandVoxelMeshExtractor>(); }
+        }
+
+        static IEnumerable<GameObject> TerrainMeshes
+        {
+            get { return Play.Get<GameObject>(Extractor, "meshesGO").GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).Where(g => g.name.StartsWith("Terrain")); }
+        }
+
+        [Fact]
+        public void D1_BlockStoreKeepsBlocksAndReportsRegionUpdates()
+        {
+            Play.Editor();
+            var terrain = Engine.TerrainEntity;
+            var at = Play.Above(3, 3);
+            var updates = new List<string>();
+            terrain.RegionUpdatedEvent += (start, end, entity, info) => updates.Add(start + " " + end + " " + info);
+
+            terrain[at] = new Block(Play.Id("Brick1"));
+            terrain.FinishedModifying(at, at, UpdateInfo.Delta);
+
+            Assert.Equal(Play.Id("Brick1"), terrain[at].ID);
+            Assert.Equal(Play.Id("Brick1"), terrain[at.X, at.Y, at.Z].ID);
+            Assert.Equal(new[] { at + " " + at + " Delta" }, updates);
+            Assert.Equal(ChunkState.HasTerrain, terrain.CheckStatus(at));
+            Assert.Empty(Play.Errors);
+        }
+
+        [Fact]
+        public void D1_ChunksAreFoundByFloorOfNegativeCoordinatesAndUnmadeChunksReadEmpty()
+        {
+            Play.Editor();
+            var terrain = Engine.TerrainEntity;
+            var y = 60;
+            var spots = new[] { new Coordinate(-1, y, -1), new Coordinate(31, y, 31), new Coordinate(-32, y, -32), new Coordinate(0, y, 0), new Coordinate(-33, y, 5) };
+            var ids = new[] { "Brick1", "Brick2", "Brick3", "Brick4", "Stone1" }.Select(Play.Id).ToArray();
+            for (int i = 0; i < spots.Length; i++) terrain[spots[i]] = new Block(ids[i]);
+
+            for (int i = 0; i < spots.Length; i++) Assert.Equal(ids[i], terrain[spots[i]].ID);
+            Assert.Contains(new Coordinate(-64, 32, 0), terrain.UsedChunks());
+
+            var far = new Coordinate(500, 10, 500);
+            Assert.True(terrain[far].Empty);
+            Assert.Equal(ChunkState.Invalid, terrain.CheckStatus(far));
+            terrain.EnsureChunks(far, far);
+            Assert.Equal(ChunkState.Created, terrain.CheckStatus(far));
+            terrain.SetStatus(far, far, ChunkState.HasTerrain);
+            Assert.Equal(ChunkState.HasTerrain, terrain.CheckStatus(far));
+
+            terrain.ResetData();
+            Assert.Empty(terrain.UsedChunks());
+            Assert.True(terrain[spots[0]].Empty);
+        }
+
+        [Fact]
+        public void D2_PlayerWallIsTrackedAndSurvivesRegeneration()
+        {
+            Play.Editor();
+            var terrain = Engine.TerrainEntity;
+            var at = Play.Above(4, 4);
+            Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), at);
+            Assert.Equal(UpdateInfo.Wall, terrain.BlockTracker.GetPlayerChangedType(at));
+            Assert.True(terrain.BlockTracker.IsPlayerChanged(at));
+
+            terrain[at] = new Block(0);
+            terrain.ApplyTrackedBlocks(new CoordinateRange(at - Coordinate.One, at + Coordinate.One));
+
+            Assert.Equal(Play.Id("Brick1"), terrain[at].ID);
+            Assert.Contains(terrain.BlockTracker.GetChanges(), c => c.location == at && c.trackedType == UpdateInfo.Wall);
+        }
+
+        [Fact]
+        public void D2_TrackedKindFollowsRoofWallFloorOrderAndIgnoresSoilAndGeneratedBlocks()
+        {
+            Play.Editor();
+            var terrain = Engine.TerrainEntity;
+            var tracker = terrain.BlockTracker;
+            var brick = Play.Id("Brick1");
+            Coordinate a = Play.Above(1, 1), b = Play.Above(2, 1), c = Play.Above(3, 1), d = Play.Above(4, 1), e = Play.Above(5, 1), f = Play.Above(6, 1);
+
+            Play.Build(UpdateInfo.Wall | UpdateInfo.Roof | UpdateInfo.Floor, brick, a);
+            Play.Build(UpdateInfo.Wall | UpdateInfo.Floor, brick, b);
+            Play.Build(UpdateInfo.Floor, brick, c);
+            Play.Build(UpdateInfo.None, brick, d);
+            Play.Build(UpdateInfo.Floor, Play.Id("Dirt3"), e);
+            terrain[f] = new Block(brick);
+            terrain.FinishedModifying(f, f, UpdateInfo.Source | UpdateInfo.Wall);
+
+            Assert.Equal(UpdateInfo.Roof, tracker.GetPlayerChangedType(a));
+            Assert.Equal(UpdateInfo.Wall, tracker.GetPlayerChangedType(b));
+            Assert.Equal(UpdateInfo.Floor, tracker.GetPlayerChangedType(c));
+            Assert.Equal(UpdateInfo.None, tracker.GetPlayerChangedType(d));
+            Assert.True(tracker.IsPlayerChanged(d));
+            Assert.Equal(UpdateInfo.None, tracker.GetPlayerChangedType(e));
+            Assert.False(tracker.IsPlayerChanged(e));
+            Assert.False(tracker.IsPlayerChanged(f));
+
+            // A later edit of the same block replaces what was tracked.
+            Play.Build(UpdateInfo.Roof, Play.Id("RoofTile1"), c);
+            Assert.Equal(UpdateInfo.Roof, tracker.GetPlayerChangedType(c));
+            terrain[c] = new Block(0);
+            tracker.ApplyChanges(terrain);
+            Assert.Equal(Play.Id("RoofTile1"), terrain[c].ID);
+        }
+
+        [Fact]
+        public void D3_WallEditIsMeshedIntoAWallMeshAndGroundStaysCovered()
+        {
+            Play.Editor();
+            var at = Play.Above(5, 5);
+            Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), at);
+
+            Assert.True(Play.Until(() => Play.HasFace(Extractor.WallMeshes, at, Vector3.up)));
+            Assert.True(Play.HasFace(Extractor.WallMeshes, at, Vector3.down));
+            Assert.False(Play.HasFace(TerrainMeshes, at, Vector3.up));
+            Assert.True(Play.HasFace(TerrainMeshes, at + Coordinate.Down, Vector3.up));
+            Assert.Empty(Play.Errors);
+        }
+
+        [Fact]
+        public void D3_RemovedBlocksLeaveTheirMeshAndUntaggedEditsGoToTheTerrainMesh()
+        {
+            Play.Editor();
+            var wall = Play.Above(6, 6);
+            var plain = Play.Above(9, 6);
+            Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), wall);
+            Play.Build(UpdateInfo.None, Play.Id("Brick1"), plain);
+            Assert.True(Play.Until(() => Play.HasFace(Extractor.WallMeshes, wall, Vector3.up) && Play.HasFace(TerrainMeshes, plain, Vector3.up)));
+            Assert.False(Play.HasFace(Extractor.WallMeshes, plain, Vector3.up));
+
+            Play.Build(UpdateInfo.Wall, 0, wall);
+            Assert.True(Play.Until(() => !Play.HasFace(Extractor.WallMeshes, wall, Vector3.up)));
+            Assert.True(Play.Until(() => Play.HasFace(TerrainMeshes, wall + Coordinate.Down, Vector3.up)));
+        }
+
+        [Fact]
+        public void D4_WallsCanBeHiddenAndShownAgain()
+        {
+            Play.Editor();
+            var at = Play.Above(5, 5);
+            Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), at);
+            Assert.True(Play.Until(() => Play.HasFace(Extractor.WallMeshes, at, Vector3.up)));
+            var walls = Extractor.WallMeshes.Where(m => m != null && m.activeSelf).Select(m => m.GetComponent<MeshRenderer>()).ToList();
+
+            Extractor.ToggleWallsVisiblity();
+            Assert.False(Engine.TerrainEntity.Walls);
+            Assert.All(walls, r => Assert.False(r.enabled));
+            Assert.All(TerrainMeshes.Where(m => m.activeSelf), m => Assert.True(m.GetComponent<MeshRenderer>().enabled));
+
+            Extractor.ToggleWallsVisiblity();
+            Assert.True(Engine.TerrainEntity.Walls);
+            Assert.All(walls, r => Assert.True(r.enabled));
+        }
+
+        [Fact]
+        public void D4_StructuresBuiltWhileHiddenStayHiddenUntilAllMeshesAreShown()
+        {
+            Play.Editor();
+            Extractor.ToggleFloorsVisiblity();
+            Extractor.ToggleRoofsVisiblity();
+            var floor = Play.Above(3, 8);
+            var roof = Play.Above(6, 8) + Coordinate.Up * 3;
+            Play.Build(UpdateInfo.Floor, Play.Id("Brick1"), floor);
+            Play.Build(UpdateInfo.Roof, Play.Id("RoofTile1"), roof);
+            Assert.True(Play.Until(() => Play.HasFace(Extractor.FloorMeshes, floor, Vector3.up) && Play.HasFace(Extractor.RoofMeshes, roof, Vector3.up)));
+            var hidden = Extractor.FloorMeshes.Concat(Extractor.RoofMeshes).Where(m => m != null && m.activeSelf).Select(m => m.GetComponent<MeshRenderer>()).ToList();
+            Assert.All(hidden, r => Assert.False(r.enabled));
+
+            Extractor.EnableAllMeshes();
+            Assert.True(Engine.TerrainEntity.Floors && Engine.TerrainEntity.Roofs && Engine.TerrainEntity.Walls);
+            Assert.All(hidden, r => Assert.True(r.enabled));
+        }
+    }
+}
