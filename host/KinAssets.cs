@@ -14,7 +14,7 @@ namespace Host
         public static ScriptableObject Diseases;
 
         static readonly string[] Categories = { "GrowUp", "Harvesting", "KillAnimal", "StarvationInvalidWork", "StarvationOver", "StarvationSoon",
-            "VeryOld", "FatigueLow", "FatigueLowNoBed", "SleepingInBed", "WakeupInBed", "WakeupNoBed" };
+            "VeryOld", "FatigueLow", "FatigueLowNoBed", "SleepingInBed", "WakeupInBed", "WakeupNoBed", "Planting", "Tilling" };
 
         /// <summary>Made in Prefabs.MakeAll once the Kin prefab exists, before the prefabs are wired.</summary>
         public static void MakeAll(GameObject kin)

@@ -105,7 +105,7 @@ namespace Host
             foreach (var icon in new[] { "New", "Load", "Save" }) icons.transform.Find(icon).gameObject.SetActive(false);
             var taskbar = Make.Get(taskBar, "TaskbarManager");
             Wiring.Set(taskbar, "mainIconPanel", icons);
-            Wiring.Set(taskbar, "mainTaskIcons", mainIcons);
+            Wiring.Set(taskbar, "mainTaskIcons", mainIcons.Where(i => !new[] { "New", "Load", "Save" }.Contains(i.name)).ToArray()); // the editor's own (DesignDialog)
             var newDesign = Make.Hidden(ui, "NewDesignConfirmDialog");
             Make.Button(newDesign, "YesButton");
             Wiring.Set(taskbar, "newDesignConfirmDialog", newDesign);
@@ -121,13 +121,35 @@ namespace Host
             Wiring.Set(Make.Get(chat, "ChatController"), "chatPanel", chatPanel);
             Make.Hidden(ui, "BuildingTaskbar", "BuildingTaskbar");
             Make.Hidden(ui, "DesignTaskbar", "DesignTaskbar");
-            Make.Hidden(ui, "WorkAllocationMatrix", "WorkAllocationMatrix");
+            // The work-allocation dialog: the free tools, a row for each Kin in a scroll view, OK, and the two nag dialogs.
+            var matrix = Make.Hidden(ui, "WorkAllocationMatrix", "WorkAllocationMatrix");
+            var allocation = Make.Get(matrix, "WorkAllocationMatrix");
+            Make.Text(Make.Child(matrix, "Description"), "Text");
+            var rows = Make.Child(matrix, "Rows");
+            rows.AddComponent<ScrollRect>();
+            Make.Child(rows, "Scrollbar").AddComponent<Scrollbar>();
+            Wiring.Set(allocation, "kinParent", Make.Child(rows, "Content").transform);
+            Wiring.Set(allocation, "availableToolsParent", Make.Child(matrix, "AvailableTools").transform);
+            Wiring.Set(allocation, "okButton", Make.Button(matrix, "OK").gameObject);
+            foreach (var nag in new[] { "kinHasNoWorkMessage", "workTypeNotAssignedMessage" })
+            {
+                var dialog = Make.Hidden(matrix, nag);
+                Make.Text(dialog, "Message");
+                Make.Button(dialog, "OKButton");
+                Make.Button(dialog, "CancelButton");
+                Wiring.Set(allocation, nag, dialog);
+            }
+            Wiring.Set(allocation, "toolIconPrefab", Prefabs.ToolIcon);
+            Wiring.Set(allocation, "kinAllocationPrefab", Prefabs.KinAllocation);
             Make.Hidden(ui, "WorkManager", "WorkManager");
             Make.Hidden(ui, "GlobalInventoryDialog", "GlobalInventoryDialogController");
             var selectionPanel = Make.Child(ui, "SelectionPanel");
             selectionPanel.AddComponent<Image>();
             Make.Child(selectionPanel, "Border");
-            Wiring.Set(Make.Get(Make.Child(ui, "Selection2D", "Selection2D", "ContextMenuBuilder"), "Selection2D"), "Panel", selectionPanel);
+            Wiring.Set(Make.Get(Make.Child(ui, "Selection2D", "Selection2D"), "Selection2D"), "Panel", selectionPanel);
+            var contextMenu = Make.Child(ui, "ContextMenu", "ContextMenuBuilder"); // its own panel: Controls hides it on a left click
+            Wiring.Set(Make.Get(contextMenu, "ContextMenuBuilder"), "buttonPrefab", Prefabs.ContextMenuButton);
+            contextMenu.AddComponent<ContentSizeFitter>();
             var hover = Make.Child(ui, "CurrentObjectDisplay", "CurrentObjectDisplay");
             hover.AddComponent<Image>();
             Make.Text(hover, "HoverText");
@@ -164,7 +186,6 @@ namespace Host
             Make.Button(menu, "CloseMenu", () => menu.SetActive(false));
             Make.Button(ui, "Menu", () => menu.SetActive(true));
             icons.transform.Find("Options").GetComponent<Button>().onClick.AddListener(() => menu.SetActive(true));
-            icons.transform.Find("Save").GetComponent<Button>().onClick.AddListener(() => saveDialog.SetActive(true));
 
             var controls = scene.Root("Controls", "Controls");
             var control = Make.Get(controls, "Controls");
@@ -202,7 +223,7 @@ namespace Host
             Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity") });
             Wiring.Set(Make.Get(inventory, "PersistenceItems"), "Components", new[] { Make.Get(inventory, "Burden") });
             foreach (var root in new[] { tracker, selections, zones }) Wiring.Set(Make.Get(root, "PersistenceItems"), "Components", new Component[0]);
-            Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).Concat(KinAssets.Babies).ToList());
+            Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).Concat(KinAssets.Babies).Concat(NatureAssets.Plants).Concat(NatureAssets.Animals).Concat(new[] { NatureAssets.Predator }).ToList());
             Wiring.Set(Make.Get(processors.transform.Find("KinSpawnManager").gameObject, "KinSpawnManager"), "teleporterPrefab", Prefabs.Teleporter);
             Wiring.Set(Make.Get(processors.transform.Find("DecorationRemover").gameObject, "DecorationRemover"), "decorations", decorations.transform);
             Wiring.Set(Make.Get(processors.transform.Find("GrassPlotter").gameObject, "GrassPlotter"), "parent", decorations.transform);
@@ -219,6 +240,7 @@ namespace Host
             Wiring.Set(biomeManager, "_blockGradientDefinitions", Make.CallStatic("TerrainPresets", "BlockGradientDefinitions"));
             Wiring.Set(biomeManager, "_distributionCurve", Make.CallStatic("TerrainPresets", "DistributionCurve"));
             Make.CallStatic("TerrainPresets", "AddBiomes", biomes.transform);
+            NatureAssets.Wire(biomes, scene.Roots.First(r => r.name == "AnimalManager"), processors.transform.Find("PredatorSpawner").gameObject);
 
             var game = scene.Root("GameManager", "GameManager");
             var gm = Make.Get(game, "GameManager");
@@ -247,6 +269,7 @@ namespace Host
             // Every Awake runs once the whole scene exists; GameManager last, as it may start the game in its Awake.
             UiPrefabs.Wire(canvas, ui, engine);
             BuildAssets.Wire(ui, taskBar, chatPanel);
+            DesignDialog.Wire(canvas, icons, taskbar, taskBar);
             scene.Activate(game);
             Wiring.Set(control, "activeSelection", null); // state shown in the inspector, empty in the scene
         }

@@ -17,6 +17,7 @@ namespace Host
 
         public static List<GameObject> Zones = new List<GameObject>();
         public static GameObject Selection, Kin, CommandTarget, Teleporter, SaveEntry, OkCancelDialog, Row, IdentifiedObject, Grass;
+        public static GameObject ContextMenuButton, ToolIcon, KinAllocation;
         public static List<GameObject> Objects = new List<GameObject>();
         public static List<GameObject> Tools = new List<GameObject>();
         public static List<GameObject> BodyParts = new List<GameObject>();
@@ -122,6 +123,10 @@ namespace Host
             foreach (var zone in new[] { "AnimalZone", "FarmZone", "QuarryZone" })
             {
                 var go = Prefab(zone, "Identifier", "PersistenceItems", zone + "Manager");
+                // The zone's outline on the ground (SelectionRect), fading in under the mouse (ImageColourFader).
+                var outline = Make.Child(go, "Outline", "SelectionRect");
+                outline.AddComponent<Image>();
+                Make.Add(outline, "ImageColourFader");
                 Identify(go, zone);
                 Zones.Add(go);
             }
@@ -134,6 +139,26 @@ namespace Host
             foreach (var wisp in new[] { "WispPurple", "WispGreen" })
                 Prefab(wisp, "WispSteering").AddComponent<Light>();
             Prefab("SnowyOwl", "OwlSteering", "ActionsTaken");
+            // The work-allocation dialog's rows: a tool icon, and a Kin's row (name, tool belt, a tick box for each work type).
+            ToolIcon = Prefab("ToolIcon");
+            Make.Child(ToolIcon, "Image").AddComponent<Image>();
+            Make.Text(ToolIcon, "Quantity");
+            KinAllocation = Prefab("KinAllocation");
+            Make.Text(KinAllocation, "KinName");
+            Make.Child(KinAllocation, "Toolbelt");
+            foreach (var work in new[] { "Crops", "Hunting", "Shearing", "Milking", "Mining", "Crafting", "Logging", "Cooking", "Shepherding", "Collecting", "Research" })
+            {
+                var box = Make.Child(KinAllocation, "Tickbox" + work);
+                box.AddComponent<Image>();
+                Make.Text(box, "SkillRating");
+                Make.Toggle(box, "Toggle");
+            }
+            // A button of the object context menu (ContextButton, InactiveButton): its tooltip, label and accent.
+            ContextMenuButton = Prefab("ContextMenuButton", "TooltipTrigger");
+            ContextMenuButton.AddComponent<Image>();
+            ContextMenuButton.AddComponent<Button>();
+            Make.Text(ContextMenuButton, "Text");
+            Make.Child(ContextMenuButton, "Accent");
             Row = Prefab("Label");
             Make.Text(Row, "Text");
             Prefab("SectionPanel");
@@ -177,6 +202,8 @@ namespace Host
 
             UiPrefabs.MakeAll();
             BuildAssets.MakeAll();
+            NatureAssets.MakeAll();
+            Asset(NatureAssets.Voxels);
             Wiring.Set(Make.Get(Kin, "NotifyIcon"), "_imagePrefab", UiPrefabs.Marker);
             Wiring.FillPrefabs(made.Keys, placeholders, shared);
             KinAssets.Unfill(Kin);

@@ -97,6 +97,7 @@ namespace Host
         static object Default(Type type, string name, List<Component> scene)
         {
             if (type == typeof(string)) return "";
+            if (typeof(Assets.Code.Commands.Actions.BaseAction).IsAssignableFrom(type)) return null; // an action under way: none until the game starts one
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))

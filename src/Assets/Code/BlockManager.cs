@@ -87,6 +87,7 @@ namespace Assets
             { "GateRight", "Fence", "Placeable" },
             { "PoultryCoop2", "Animal", "Placeable" },
             { "Bed", "Bed", "Placeable" },
+            { "Ocean", "Water", "Block" },
         };
 
         private readonly List<BlockDefinition> definitions = new List<BlockDefinition>();
@@ -122,6 +123,7 @@ namespace Assets
                 DefineNewBlock(Items[i, 0], Items[i, 1], type, type == ItemType.Block ? Resources.Load<Material>("DefaultColouredTerrainMaterial") : null);
             }
             GetDefinition("Water").Transparent = true;
+            GetDefinition("Ocean").Transparent = true;
             CacheValidIDs();
         }
 

@@ -72,7 +72,7 @@ namespace Assets.Code.Energy {
 			var bottom = coordinate;
 			bottom.Y++; //look above this structure
 
-			ci.Reset(top, bottom);
+			ci.Reset(bottom, top);
 
 			foreach (var c in ci) {
 				if (!Engine.TerrainEntity[c].Empty || BlockReserve.Instance.IsReserved(c)) {

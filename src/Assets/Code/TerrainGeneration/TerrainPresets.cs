@@ -54,7 +54,7 @@ namespace Assets.Code.TerrainGeneration
         {
             AddBiome(biomeManager, Biome.Meadow, new FloatRange(0.3f, 0.75f), new FloatRange(0.2f, 0.5f), "Grass");
             AddBiome(biomeManager, Biome.Forest, new FloatRange(0.2f, 0.8f), new FloatRange(0.5f, 1f), "Grass");
-            AddBiome(biomeManager, Biome.Desert, new FloatRange(0.75f, 1f), new FloatRange(0f, 0.3f), "Default Sand");
+            AddBiome(biomeManager, Biome.Desert, new FloatRange(0.75f, 1f), new FloatRange(0f, 0.3f), "Default Sand", "Grass");
             AddBiome(biomeManager, Biome.Tundra, new FloatRange(0f, 0.25f), new FloatRange(0f, 1f), "Snow", "Grass");
         }
 

@@ -61,8 +61,8 @@ namespace Assets.Code.Pathfinding
 
         public void QueueRegion(Coordinate start, Coordinate end)
         {
-            var alignedStart = Coordinate.AlignToStart(start, entity.ChunkSize);
-            var alignedEnd = Coordinate.AlignToEnd(end, entity.ChunkSize);
+            var alignedStart = Coordinate.AlignToStart(start - Coordinate.One, entity.ChunkSize);
+            var alignedEnd = Coordinate.AlignToEnd(end + Coordinate.One, entity.ChunkSize);
 
             for (int x = alignedStart.X; x <= alignedEnd.X; x += entity.ChunkSize)
             {

@@ -1,0 +1,231 @@
+using System.Linq;
+using Assets.Code.Animals;
+using Assets.Code.Attributes;
+using Assets.Code.Behaviour;
+using Assets.Code.Commands;
+using Assets.Code.Commands.Actions;
+using Assets.Code.Entities;
+using Assets.Code.Game;
+using Assets.Code.Objects;
+using Assets.Code.Utility;
+using Game.Tests.Work;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Animals
+{
+    [Collection("Player")]
+    public class AnimalTests
+    {
+        [Fact]
+        public void K1_FarmAnimalsAreRegisteredUntilTheyAreGone()
+        {
+            Colony.Start();
+            var cow = Herd.Spawn(Herd.Prefab("Cow"), Colony.Ground(2, 2));
+            var deer = Herd.Spawn(Herd.Prefab("Deer"), Colony.Ground(4, 2));
+            Assert.Contains(AnimalInfo.AllAnimals, a => a.Key == "Cow" && a.Value.gameObject == cow);
+            Assert.DoesNotContain(AnimalInfo.AllAnimals, a => a.Value.gameObject == deer);
+            Assert.NotNull(cow.GetComponent<WorkPlace>());
+            cow.GetComponent<AnimalInfo>().AssignZone("Paddock");
+            Assert.Equal("Paddock", cow.GetComponent<AnimalInfo>().AssignedZone);
+
+            Object.Destroy(cow);
+            UnityPlayer.Frame();
+            Assert.DoesNotContain(AnimalInfo.AllAnimals, a => a.Key == "Cow");
+        }
+
+        [Fact]
+        public void K1_YoungAnimalGrowsIntoTheAdultOfItsGender()
+        {
+            Colony.Start();
+            var adult = Herd.Prefab("Sheep", true, Gender.Male);
+            var lambPrefab = Herd.Prefab("Lamb", false, Gender.None);
+            var lambInfo = lambPrefab.GetComponent<AnimalInfo>();
+            Host.Wiring.Set(lambInfo, "animalType", "Sheep");
+            Host.Wiring.Set(lambInfo, "maleAdultPrefab", adult);
+            Host.Wiring.Set(lambInfo, "femaleAdultPrefab", adult);
+            Host.Wiring.Set(lambInfo, "animalMaturityTime", 10f);
+            var lamb = Herd.Spawn(lambPrefab, Colony.Ground(2, 2));
+            Assert.NotEqual(Gender.None, lamb.GetComponent<AnimalInfo>().Gender);
+            Assert.False(lamb.GetComponent<AnimalInfo>().Adult);
+            lamb.GetComponent<RandomMovement>().enabled = false;
+            var at = lamb.transform.position;
+
+            UnityPlayer.Frames(510);
+            Assert.True(lamb == null);
+            var grown = AnimalInfo.AllAnimals.Single(a => a.Key == "Sheep").Value;
+            Assert.True(grown.Adult);
+            Assert.True((grown.transform.position - at).magnitude < 1f);
+        }
+
+        [Fact]
+        public void K2_IdleAnimalWandersAndGrazesTheGrass()
+        {
+            Colony.Start();
+            var start = Colony.Ground(-10, 0);
+            var sheep = Herd.Spawn("Sheep", start);
+            Time.timeScale = 4f;
+            var moved = Colony.Until(() => (sheep.transform.position - start.ToVector3()).sqrMagnitude > 1f, 1000);
+            Assert.True(moved);
+            var grazed = false;
+            for (int i = 0; i < 2000 && !grazed; i++)
+            {
+                UnityPlayer.Frame();
+                grazed = sheep.GetComponentInChildren<AnimalEatAction>() != null;
+            }
+            Assert.True(grazed);
+        }
+    
+        [Fact]
+        public void K3_CowFillsWithMilkOffersMilkingAndStartsAgainWhenMilked()
+        {
+            Colony.Start();
+            var cow = Herd.Spawn("Cow", Colony.Ground(2, 2));
+            var milk = Make.Get(cow, "Milk");
+            Assert.True(Colony.Prop<bool>(milk, "HasMilk"));
+            Assert.Single(cow.GetComponent<ContextActions>().Actions, a => a.ActionType == ActionType.Milk);
+
+            Make.Call(milk, "HarvestMilk");
+            Wiring.Set(milk, "milkGenerateRate", 50f);
+            Assert.False(Colony.Prop<bool>(milk, "HasMilk"));
+            UnityPlayer.Frames(10);
+            Assert.InRange(Colony.Prop<float>(milk, "MilkPct"), 0.01f, 0.99f);
+            UnityPlayer.Frames(100);
+            Assert.True(Colony.Prop<bool>(milk, "HasMilk"));
+        }
+
+        [Fact]
+        public void K3_ShornSheepRegrowsItsWool()
+        {
+            Colony.Start();
+            var sheep = Make.Get(Herd.Spawn("Sheep", Colony.Ground(2, 2)), "Wool");
+            Wiring.Set(sheep, "timeToGrowWool", 2f);
+            var meshes = sheep.transform.Find("Sheep Torso").Find("Meshes");
+            Assert.Single(sheep.GetComponent<ContextActions>().Actions, a => a.ActionType == ActionType.Shear);
+
+            Make.Call(sheep, "HarvestWool");
+            UnityPlayer.Frame();
+            Assert.False(Colony.Prop<bool>(sheep, "HasWool"));
+            Assert.Equal(Wiring.Get<GameObject>(sheep, "shavedTorsoPrefab").name + "(Clone)", meshes.GetChild(0).name);
+            UnityPlayer.Frames(110);
+            Assert.True(Colony.Prop<bool>(sheep, "HasWool"));
+            Assert.Equal(Wiring.Get<GameObject>(sheep, "woolTorsoPrefab").name + "(Clone)", meshes.GetChild(meshes.childCount - 1).name);
+        }
+    
+        [Fact]
+        public void K6_PredatorFromTheMapEdgeHuntsNearbyPrey()
+        {
+            Colony.Start();
+            var spawner = Object.FindObjectOfType<PredatorSpawner>();
+            spawner.DebugSpawn();
+            var wolf = Engine.ObjectTracker.transform.Cast<Transform>().Single(t => t.name.StartsWith("Wolf")).gameObject;
+            Assert.NotEqual(Vector3.zero, wolf.transform.position);
+
+            var chicken = Herd.Spawn("Chicken", wolf.transform.position.ToCoordinate() + new Coordinate(3, 0, 0));
+            chicken.GetComponent<RandomMovement>().enabled = false;
+            Time.timeScale = 5f;
+            Assert.True(Colony.Until(() => chicken == null, 3000));
+            Assert.DoesNotContain(AnimalInfo.AllAnimals, a => a.Key == "Chicken");
+        }
+
+        [Fact]
+        public void K7_WispsAndOwlsComeOutAtNightAndGoAtDawn()
+        {
+            Colony.Start();
+            var sky = Object.FindObjectOfType<TOD_Sky>();
+            sky.Cycle.Hour = 22f;
+            Time.timeScale = 20f;
+            UnityPlayer.Frames(320);
+            var wisps = Object.FindObjectsOfType<WispSteering>().Length;
+            var owls = Object.FindObjectsOfType(Make.T("OwlSteering")).Length;
+            Assert.InRange(wisps, 1, 10);
+            Assert.InRange(owls, 1, 10);
+
+            sky.Cycle.Hour = 6f;
+            UnityPlayer.Frames(2);
+            Assert.Empty(Object.FindObjectsOfType<WispSteering>());
+            Assert.Empty(Object.FindObjectsOfType(Make.T("OwlSteering")));
+        }
+
+        [Fact]
+        public void K8_AnimalCapGrowsWithTheWorldAndStopsBreeding()
+        {
+            Colony.Start();
+            var caps = new[] { WorldSize.Small, WorldSize.Medium, WorldSize.Large, WorldSize.ExtraLarge, WorldSize.Huge }.Select(w =>
+            {
+                GameManager.WorldSize = w;
+                return Engine.GameManager.GetAnimalCap();
+            }).ToArray();
+            Assert.Equal(new[] { 64, 128, 256, 512, 1024 }, caps);
+
+            GameManager.WorldSize = WorldSize.Small;
+            var calf = Herd.Prefab("Cow", false, Gender.None);
+            var cowPrefab = Herd.Prefab("Cow", true, Gender.Female, typeof(AnimalBreedingController));
+            var breeding = cowPrefab.GetComponent<AnimalBreedingController>();
+            Wiring.Set(breeding, "youngPrefab", calf);
+            Wiring.Set(breeding, "breedingSeconds", 20f);
+            var bull = Herd.Spawn(Herd.Prefab("Cow", true, Gender.Male), Colony.Ground(3, 2));
+            var cow = Herd.Spawn(cowPrefab, Colony.Ground(2, 2));
+            Time.timeScale = 5f;
+            UnityPlayer.Frames(320);
+            Assert.Single(AnimalInfo.AllAnimals, a => a.Key == "Cow" && !a.Value.Adult);
+            Assert.Equal("Recently gave birth", cow.GetComponent<AnimalBreedingController>().Status);
+
+            var room = Engine.GameManager.GetAnimalCap() - AnimalInfo.AllAnimals.Count;
+            var chicken = Herd.Prefab("Chicken");
+            for (int i = 0; i < room; i++) Object.Instantiate(chicken).transform.position = Colony.Ground(i % 8, -i / 8).ToVector3();
+            UnityPlayer.Frame();
+            Wiring.Set(breeding, "restSeconds", 0f);
+            var second = Herd.Spawn(cowPrefab, Colony.Ground(4, 2));
+            var full = AnimalInfo.AllAnimals.Count;
+            UnityPlayer.Frames(400);
+            Assert.Equal("Too many animals in the world", second.GetComponent<AnimalBreedingController>().Status);
+            Assert.Equal(full, AnimalInfo.AllAnimals.Count);
+        }
+    
+        static int Count(string item)
+        {
+            return Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == item).Sum(i => i.Value);
+        }
+
+        [Fact]
+        public void K4_HuntedAnimalDiesAndLeavesItsMeat()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.FarmingHunting, "Axe");
+            var chicken = Herd.Spawn("Chicken", kin.transform.position.ToCoordinate() + new Coordinate(3, 0, 0));
+            var actions = chicken.GetComponent<ContextActions>();
+            var meat = Count("Chicken Meat");
+
+            actions.AddWork(ActionType.KillAnimal);
+            actions.AddWork(ActionType.KillAnimal);
+            Assert.Single(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken);
+            Time.timeScale = 5f;
+            Assert.True(Colony.Until(() => chicken == null, 1500));
+            Assert.Equal(meat + 2, Count("Chicken Meat"));
+        }
+
+        [Fact]
+        public void K5_ShepherdBringsTheZonesAnimalsHome()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            kin.SetWorkable(KinInfo.WorkType.FarmingShepherding, true);
+            var home = kin.transform.position.ToCoordinate();
+            HelperMethods.FindTopTerrainBlock(home.X + 1, home.Z + 1, out Coordinate corner);
+            var range = new CoordinateRange(corner, corner + new Coordinate(2, 0, 2));
+            var zone = Object.Instantiate(Resources.Load<GameObject>("AnimalZone")).GetComponent<Assets.Code.Zones.AnimalZoneManager>();
+            zone.ZoneName = "Paddock";
+            zone.SetZoneRange(range);
+            zone.AssignKin(kin.gameObject);
+            zone.ToggleShepherding(true);
+            var cow = Herd.Spawn("Cow", Colony.Ground(home.X - 6, home.Z - 4));
+            cow.GetComponent<AnimalInfo>().AssignZone("Paddock");
+            Time.timeScale = 5f;
+
+            Assert.True(Colony.Until(() => Coordinate.Within(range.Start + Coordinate.Up, range.End + Coordinate.Up, cow.transform.position.ToCoordinate()), 3000));
+        }
+    }
+}

@@ -1,0 +1,127 @@
+using System.IO;
+using System.Linq;
+using Assets.Code.BuildingEditor;
+using Assets.Code.Entities;
+using Assets.Code.Objects;
+using Assets.Code.Persistence;
+using Assets.Code.UI;
+using Assets.Code.UI.DesignsTaskbar;
+using Assets.Code.Utility;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Building
+{
+    /// <summary>The designs taskbar placing a saved design (two bricks wide, two high, a ladder in front) in the editor world.</summary>
+    [Collection("Player")]
+    public class DesignTests : System.IDisposable
+    {
+        const int Floor = 32;
+        const string Name = "Test Wall";
+
+        static Coordinate C(int x, int y, int z)
+        {
+            return new Coordinate(x, y, z);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(GameSettings.PrefabSaveRoot + "/" + Name)) Directory.Delete(GameSettings.PrefabSaveRoot + "/" + Name, true);
+        }
+
+        /// <summary>Saves the design as the prefab editor does: its blocks and objects from the editor's flat ground (y 0) up.</summary>
+        static void Save()
+        {
+            var folder = GameSettings.PrefabSaveRoot + "/" + Name;
+            Directory.CreateDirectory(folder);
+            var blocks = new[] { C(0, 1, 0), C(1, 1, 0), C(0, 2, 0), C(1, 2, 0) }
+                .Select(c => new BlockChange { location = c, id = Play.Id("Brick1"), trackedType = UpdateInfo.Wall });
+            var objects = new[] { new PrefabObject { ID = Play.Id("Ladder"), Position = C(0, 1, 1), Rotation = 0 } };
+            var design = new JObject
+            {
+                ["Name"] = Name,
+                ["Blocks"] = JArray.FromObject(blocks, JsonHelpers.jsonSerializer),
+                ["Objects"] = JArray.FromObject(objects, JsonHelpers.jsonSerializer)
+            };
+            File.WriteAllText(folder + "/design.dat", design.ToString());
+            File.WriteAllBytes(folder + "/thumbnail.png", new Texture2D(2, 2).EncodeToPNG());
+        }
+
+        /// <summary>The editor world with the design saved, the designs taskbar opened and the design's icon clicked.</summary>
+        static DesignTaskbar Open(int bricks = 100)
+        {
+            Tool.Editor();
+            Engine.GlobalInventory.TakeItem("Brick1", 100 - bricks);
+            Save();
+            GameObject.Find("Blueprints").GetComponent<Button>().onClick.Invoke();
+            UnityPlayer.Frames(2);
+            var bar = Object.FindObjectOfType<DesignTaskbar>();
+            var icon = Play.Get<Transform>(bar, "inventoryParent").Cast<Transform>().Single(t => t.GetComponent<SmartTooltip>().ToolTipText == Name);
+            icon.GetComponent<Button>().onClick.Invoke();
+            UnityPlayer.Frame();
+            return bar;
+        }
+
+        static GameObject[] Ladders()
+        {
+            return Engine.ObjectTracker.TrackedObjects.Where(g => g != null && g.GetComponent<ObjectDetails>() != null).ToArray();
+        }
+
+        [Fact]
+        public void F7_DesignIsListedShowsWhatItNeedsAndIsPlacedWhereClicked()
+        {
+            var bar = Open();
+            Assert.Equal(Name, Play.Get<Text>(bar, "_detailHeadingText").text);
+            Assert.Equal("Ready to Place", Play.Get<Text>(bar, "_detailInfoText").text);
+            var needs = Play.Get<Transform>(bar, "_recipeIconParent");
+            Assert.StartsWith("100/4", needs.Find("Brick1").Find("Quantity").GetComponent<Text>().text);
+            Assert.StartsWith("100/1", needs.Find("Ladder").Find("Quantity").GetComponent<Text>().text);
+
+            Tool.AimTop(C(3, Floor - 1, 4));
+            Tool.Click();
+            var placed = new[] { C(3, Floor, 4), C(4, Floor, 4), C(3, Floor + 1, 4), C(4, Floor + 1, 4) };
+            Assert.All(placed, c => Assert.Equal(Play.Id("Brick1"), Tool.At(c)));
+            Assert.All(placed, c => Assert.Equal(UpdateInfo.Wall, Engine.TerrainEntity.BlockTracker.GetPlayerChangedType(c)));
+            Assert.Equal(C(3, Floor, 5), Ladders().Single().transform.position.ToCoordinate());
+            Assert.Equal(96, Tool.Count("Brick1"));
+            Assert.Equal(99, Tool.Count("Ladder"));
+            Assert.Empty(Play.Errors);
+        }
+
+        [Fact]
+        public void F7_WithoutTheResourcesTheDesignCannotBePlacedUntilTheyCome()
+        {
+            var bar = Open(3);
+            Assert.Contains("Need Resources", Play.Get<Text>(bar, "_detailInfoText").text);
+            Assert.StartsWith("<color=red>3</color>/4", Play.Get<Transform>(bar, "_recipeIconParent").Find("Brick1").Find("Quantity").GetComponent<Text>().text);
+            Tool.AimTop(C(3, Floor - 1, 4));
+            Tool.Click();
+            Assert.True(Engine.TerrainEntity[C(3, Floor, 4)].Empty);
+
+            Engine.GlobalInventory.AddToInventory("Brick1", 1);
+            UnityPlayer.Frames(2);
+            Assert.Equal("Ready to Place", Play.Get<Text>(bar, "_detailInfoText").text);
+        }
+
+        [Fact]
+        public void F7_DesignIsRefusedWhereItMeetsABlockAndTurnsWithE()
+        {
+            var bar = Open();
+            Play.Build(UpdateInfo.Wall, Play.Id("Brick2"), C(4, Floor + 1, 4));
+            Tool.AimTop(C(3, Floor - 1, 4));
+            Tool.Click();
+            Assert.True(Engine.TerrainEntity[C(3, Floor, 4)].Empty);
+            Assert.Empty(Ladders());
+
+            Tool.Press(KeyCode.E, 10);
+            Tool.Click();
+            var placed = new[] { C(3, Floor, 4), C(3, Floor, 3), C(3, Floor + 1, 4), C(3, Floor + 1, 3) };
+            Assert.All(placed, c => Assert.Equal(Play.Id("Brick1"), Tool.At(c)));
+            var ladder = Ladders().Single();
+            Assert.Equal(C(4, Floor, 4), ladder.transform.position.ToCoordinate());
+            Assert.Equal(90f, ladder.FindRotationPoint().rotation.eulerAngles.y, 1);
+        }
+    }
+}

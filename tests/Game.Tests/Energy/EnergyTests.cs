@@ -1,0 +1,250 @@
+using System.Collections.Generic;
+using System.Linq;
+using Assets.Code.Energy;
+using Assets.Code.Utility;
+using Assets.Code.World;
+using Game.Tests.Kin;
+using Host;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandardAssets.Utility;
+using Xunit;
+
+namespace Game.Tests.Energy
+{
+    [Collection("Player")]
+    public class EnergyTests
+    {
+        /// <summary>A generator as its prefab is made: a sending producer store and the producer, with what else it carries.</summary>
+        static EnergyProducer Generator(Vector3 at, float eps, params System.Type[] more)
+        {
+            return Generator(at, eps, null, more);
+        }
+
+        static EnergyProducer Generator(Vector3 at, float eps, System.Action<GameObject> setup, params System.Type[] more)
+        {
+            var go = Folk.Thing("Generator", at, setup, new[] { typeof(EnergyStorage), typeof(EnergyProducer) }.Concat(more).ToArray());
+            var storage = go.GetComponent<EnergyStorage>();
+            Folk.Set(storage, "flow", FlowMethod.Send);
+            Folk.Set(storage, "energyMachineType", EnergyMachineType.Producer);
+            Folk.Set(storage, "totalStorageEnergy", 100f);
+            var producer = go.GetComponent<EnergyProducer>();
+            Folk.Set(producer, "generateEPS", eps);
+            producer.GenerationRate = 1;
+            return producer;
+        }
+
+        static EnergyConsumer Machine(Vector3 at, float eps)
+        {
+            var consumer = Folk.Thing("Machine", at, typeof(EnergyConsumer)).GetComponent<EnergyConsumer>();
+            Folk.Set(consumer, "energyMachineType", EnergyMachineType.Consumer);
+            Folk.Set(consumer, "inputEPS", eps);
+            return consumer;
+        }
+
+        static EnergyStorage Battery(Vector3 at)
+        {
+            var battery = Folk.Thing("Battery", at, typeof(EnergyStorage)).GetComponent<EnergyStorage>();
+            Folk.Set(battery, "flow", FlowMethod.Both);
+            Folk.Set(battery, "energyMachineType", EnergyMachineType.Storage);
+            Folk.Set(battery, "totalStorageEnergy", 1000f);
+            Folk.Set(battery, "inputEPS", 20f);
+            return battery;
+        }
+
+        [Fact]
+        public void N1_MachinesInRangeOfAGeneratorArePowered()
+        {
+            Folk.Editor();
+            var generator = Generator(Vector3.zero, 10);
+            var near = Machine(new Vector3(20, 0, 0), 5);
+            var far = Machine(new Vector3(40, 0, 0), 5);
+            Folk.Seconds(3);
+
+            Assert.True(near.IsPowered);
+            Assert.False(far.IsPowered);
+            Assert.InRange(generator.GetComponent<EnergyStorage>().EnergySentLastSecond, 4.9f, 5.1f);
+            Assert.InRange(near.EnergyReceivedLastSecond, 4.9f, 5.1f);
+
+            // A machine moved out of range loses its power.
+            near.transform.position = new Vector3(60, 0, 0);
+            Folk.Seconds(3);
+            Assert.False(near.IsPowered);
+        }
+
+        [Fact]
+        public void N1_BatteriesChargeFromGeneratorsOnlyAndPowerMachines()
+        {
+            Folk.Editor();
+            var battery = Battery(Vector3.zero);
+            var other = Battery(new Vector3(2, 0, 0));
+            Folk.Set(other, "currentStorageEnergy", 500f);
+            Folk.Seconds(3);
+            Assert.Equal(0f, battery.StoredEnergy);
+
+            var generator = Generator(new Vector3(-20, 0, 0), 10);
+            Folk.Seconds(3);
+            Assert.InRange(battery.StoredEnergy, 10f, 30f);
+
+            // Without the generator, a machine draws on the batteries.
+            Object.Destroy(generator.gameObject);
+            var machine = Machine(new Vector3(20, 0, 0), 5);
+            Folk.Seconds(3);
+            Assert.True(machine.IsPowered);
+            Assert.True(battery.EnergySentLastSecond + other.EnergySentLastSecond > 0);
+        }
+
+        [Fact]
+        public void N1_AGeneratorBurnsFuelAndStopsWithoutIt()
+        {
+            Folk.Editor();
+            var generator = Generator(Vector3.zero, 10);
+            Folk.Set(generator, "fuel", new Assets.Code.Commands.ResourceRequirement("Coal", false, 1));
+            var machine = Machine(new Vector3(5, 0, 0), 5);
+            Engine.GlobalInventory.TakeItem("Coal", 97);
+            Folk.Seconds(3.5f);
+            Assert.True(machine.IsPowered);
+            Assert.Equal(0, Engine.GlobalInventory.ItemCount("Coal"));
+
+            Folk.Seconds(4);
+            Assert.Equal(0f, generator.GenerationRate);
+            Assert.False(machine.IsPowered);
+        }
+
+        [Fact]
+        public void N2_AWindTurbineTurnsWithTheWind()
+        {
+            Folk.Editor();
+            var rotor = new GameObject("Rotor").AddComponent<AutoMoveAndRotate>();
+            var turbine = Generator(Vector3.zero, 10, go => rotor.transform.SetParent(go.transform, false), typeof(WindTurbine));
+            Folk.Seconds(6);
+
+            var wind = Object.FindObjectOfType<Wind>();
+            Assert.InRange(wind.WindSpeed, 0.05f, 1f);
+            Assert.Equal(wind.WindSpeed, turbine.GenerationRate);
+            Assert.Equal(150 * wind.WindSpeed, rotor.rotateDegreesPerSecond.value.z, 3);
+        }
+
+        [Fact]
+        public void N2_SolarPanelsNeedDaylightAClearSkyAndNoRoof()
+        {
+            Folk.Editor();
+            var at = Folk.Ground(0, 0);
+            var panel = Generator(at.ToVector3(), 10, typeof(SolarPanel));
+            var weather = Object.FindObjectOfType<Weather>();
+            var sky = Object.FindObjectOfType<TOD_Sky>();
+            Folk.Seconds(2.1f);
+            Assert.Equal(1f, panel.GenerationRate);
+
+            weather.DebugSetWeather(WeatherType.Overcast);
+            Folk.Seconds(2.1f);
+            Assert.Equal(0.5f, panel.GenerationRate);
+
+            weather.DebugSetWeather(WeatherType.Sunny);
+            sky.Cycle.Hour = 21;
+            Folk.Seconds(2.1f);
+            Assert.Equal(0f, panel.GenerationRate);
+
+            sky.Cycle.Hour = 12;
+            Engine.TerrainEntity[at + Coordinate.Up + Coordinate.Up + Coordinate.Up] = Engine.BlockManager.CreateBlock("Stone1");
+            Folk.Seconds(2.1f);
+            Assert.Equal(0f, panel.GenerationRate);
+        }
+
+        [Fact]
+        public void N2_AHydroPlantRunsOnlyBesideTheOcean()
+        {
+            Folk.Editor();
+            var at = Folk.Ground(0, 0);
+            var warning = new GameObject("WaterWarning");
+            var plant = Generator(at.ToVector3(), 10, go => Folk.Set(go.GetComponent(Make.T("HydroPowerPlant")), "waterWarning", warning), Make.T("HydroPowerPlant"));
+            Folk.Seconds(10.1f);
+            Assert.Equal(0f, plant.GenerationRate);
+            Assert.True(warning.activeSelf);
+
+            Engine.TerrainEntity[at + Coordinate.Right] = Engine.BlockManager.CreateBlock("Ocean");
+            Folk.Seconds(10.1f);
+            Assert.Equal(1f, plant.GenerationRate);
+            Assert.False(warning.activeSelf);
+        }
+
+        [Fact]
+        public void N2_ANuclearPlantMakesKinSickAndCoalSmokes()
+        {
+            Folk.Editor();
+            var kin = Folk.Spawn(1)[0];
+            var smoke = new GameObject("Smoke").AddComponent<ParticleSystem>();
+            var emission = smoke.emission;
+            emission.rateOverTime = new ParticleSystem.MinMaxCurve(40);
+            Generator(new Vector3(30, 0, 0), 10, go => Folk.Set(go.GetComponent<CoalPowerPlant>(), "_smokeParticleSystems", new[] { smoke }), typeof(CoalPowerPlant));
+            Assert.Equal(0f, smoke.emission.rateOverTime.constantMax);
+            Folk.Seconds(5.1f);
+            Assert.Equal(40f, smoke.emission.rateOverTime.constantMax);
+
+            Generator(new Vector3(-30, 0, 0), 10, typeof(NuclearPowerPlant));
+            Folk.Seconds(1);
+            Assert.True(kin.Disease.IsSick);
+            Assert.Equal(0.5f, kin.Disease.ComputeHungerModifier(), 3);
+        }
+
+        [Fact]
+        public void N3_ThePowerCountersShowStoredAndProducedEnergy()
+        {
+            Folk.Editor();
+            var off = new Material(Shader.Find("Off"));
+            var on = new Material(Shader.Find("On"));
+            var projector = new GameObject("RangeProjector").AddComponent<Projector>();
+            // The range shown around a transmitting generator.
+            Generator(Vector3.zero, 10, go =>
+            {
+                var range = go.AddComponent<Assets.Code.UI.InfoDialog.EnergyProjectorController>();
+                Folk.Set(range, "energyStorage", go.GetComponent<EnergyStorage>());
+                Folk.Set(range, "projectorTransmittingOff", off);
+                Folk.Set(range, "projectorTransmittingOn", on);
+                Folk.Set(range, "projector", projector);
+                Folk.Set(go.GetComponent<EnergyStorage>(), "energyRangeProjector", projector.gameObject);
+            });
+            Folk.Seconds(1.1f);
+            Assert.Same(on, projector.material);
+            EnergyStorage.ToggleDisplayEnergyRange(false);
+            Assert.False(projector.gameObject.activeSelf);
+            Machine(new Vector3(5, 0, 0), 4);
+            Folk.Seconds(2.1f);
+            // The counters the prefab editor hides, as a new game shows them.
+            var panel = Engine.Canvas.transform.Find("UserInterface").Find("QuantityPanel");
+            panel.gameObject.SetActive(true);
+            Folk.Seconds(1.1f);
+            var texts = panel.GetComponentsInChildren<Text>().Select(t => t.text).ToList();
+            Assert.Contains("10 pU/4 pU", texts);
+            Assert.Contains(texts, t => t.EndsWith(" pU/100 pU"));
+        }
+
+        [Fact]
+        public void N4_AnElectricFenceGlowsOnlyWhilePowered()
+        {
+            Folk.Editor();
+            var fenceManager = Object.FindObjectOfType(Make.T("ElectricFenceManager"));
+            Folk.Set(fenceManager, "_yellowEmissionStart", Color.black);
+            Folk.Set(fenceManager, "_yellowEmissionEnd", Color.yellow);
+            var wire = new GameObject("Wire").AddComponent<MeshRenderer>();
+            wire.material = new Material(Shader.Find("Standard"));
+            var consumer = Folk.Thing("Fence", new Vector3(5, 0, 0), go =>
+            {
+                Folk.Set(go.GetComponent<EnergyConsumer>(), "inputEPS", 2f);
+                Folk.Set(go.GetComponent<EnergyConsumer>(), "energyMachineType", EnergyMachineType.Consumer);
+                Folk.Set(go.GetComponent(Make.T("ElectricFence")), "_energyConsumer", go.GetComponent<EnergyConsumer>());
+                Folk.Set(go.GetComponent(Make.T("ElectricFence")), "_yelowMeshRenderer", wire);
+            }, typeof(EnergyConsumer), Make.T("ElectricFence")).GetComponent<EnergyConsumer>();
+            Folk.Seconds(2);
+            Assert.Equal(Color.black, wire.material.GetColor("_EmissionColor"));
+
+            Generator(Vector3.zero, 10);
+            Folk.Seconds(2.5f);
+            Assert.True(consumer.IsPowered);
+            Assert.Equal(MaterialGlobalIlluminationFlags.RealtimeEmissive, wire.material.globalIlluminationFlags);
+            var glow = wire.material.GetColor("_EmissionColor");
+            Folk.Seconds(0.1f);
+            Assert.NotEqual(glow, wire.material.GetColor("_EmissionColor"));
+        }
+    }
+}

@@ -1,0 +1,191 @@
+using System.Linq;
+using Assets.Code.Attributes;
+using Assets.Code.Commands;
+using Assets.Code.Commands.Actions;
+using Assets.Code.Objects;
+using Assets.Code.UI;
+using Assets.Code.Utility;
+using Assets.Code.World;
+using Code.World;
+using Game.Tests.Kin;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Environment
+{
+    [Collection("Player")]
+    public class EnvironmentTests
+    {
+        [Fact]
+        public void O1_TheWeatherCommandSetsSkyAndRain()
+        {
+            Folk.Editor();
+            var weather = Object.FindObjectOfType<Weather>();
+            var sky = Object.FindObjectOfType<TOD_WeatherManager>();
+            var sound = Folk.Get<AudioSource>(weather, "rainingSound");
+            Folk.Chat("/idkfa");
+
+            Folk.Chat("/weather HeavyRain");
+            Assert.Equal(WeatherType.HeavyRain, weather.WeatherType);
+            Assert.Equal(TOD_WeatherManager.RainType.Heavy, sky.Rain);
+            Assert.Equal(TOD_WeatherManager.CloudType.Overcast, sky.Clouds);
+            Assert.True(sound.isPlaying);
+            Assert.True(Folk.Said("Weather changed to HeavyRain"));
+
+            Folk.Chat("/weather Snowing");
+            Assert.Equal(TOD_WeatherManager.RainType.Heavy, sky.Snow);
+            Assert.Equal(TOD_WeatherManager.RainType.None, sky.Rain);
+            Assert.Equal(TOD_WeatherManager.AtmosphereType.Storm, sky.Atmosphere);
+            Assert.False(sound.isPlaying);
+
+            Folk.Chat("/weather Hail");
+            Assert.Equal(WeatherType.Snowing, weather.WeatherType);
+            Assert.True(Folk.Said("Invalid weather arguments"));
+        }
+
+        [Fact]
+        public void O1_TheWeatherChangesAfterItsTimeMostlyToSun()
+        {
+            Folk.Editor();
+            var weather = Object.FindObjectOfType<Weather>();
+            var sky = Object.FindObjectOfType<TOD_WeatherManager>();
+            weather.enabled = true; // as in a new game (the prefab editor holds the sun)
+            weather.DebugSetWeather(WeatherType.Foggy);
+            Folk.Seconds(1);
+            Assert.Equal(WeatherType.Foggy, weather.WeatherType);
+
+            // 480 s plus up to 240 s later, the weather changes with a fade.
+            int sunny = 0, changes = 200;
+            for (int i = 0; i < changes; i++)
+            {
+                weather.DebugSetWeather(WeatherType.Foggy);
+                Folk.Set(weather, "elapsed", 720f);
+                UnityPlayer.Frame();
+                if (weather.WeatherType == WeatherType.Sunny) sunny++;
+                else Assert.Equal(TOD_WeatherManager.CloudType.Overcast, sky.Clouds);
+            }
+            Assert.Equal(10f, sky.FadeTime);
+            Assert.InRange(sunny, 140, 185);
+        }
+
+        [Fact]
+        public void O2_TheWindEasesToANewSpeedAtItsTime()
+        {
+            Folk.Editor();
+            var wind = Object.FindObjectOfType<Wind>();
+            Folk.Seconds(6);
+            var before = wind.WindSpeed;
+            Assert.InRange(before, 0.05f, 1f);
+            Assert.Equal(1f, Mathf.Abs(wind.WindDirection.x));
+            Assert.Equal(1f, Mathf.Abs(wind.WindDirection.z));
+
+            Folk.Set(wind, "elapsed", (float)Folk.Get<int>(wind, "secondsTillNextUpdate"));
+            UnityPlayer.Frame();
+            var target = Folk.Get<float>(wind, "target");
+            Assert.InRange(target, 0.05f, 1f);
+            Folk.Seconds(2.5f);
+            Assert.InRange(wind.WindSpeed, Mathf.Min(before, target) - 0.001f, Mathf.Max(before, target) + 0.001f);
+            Folk.Seconds(3);
+            Assert.Equal(target, wind.WindSpeed, 4);
+        }
+
+        [Fact]
+        public void O3_ThePrefabEditorHoldsNoonAndADayRunsItsLength()
+        {
+            Folk.Editor();
+            var sky = Object.FindObjectOfType<TOD_Sky>();
+            Folk.Seconds(5);
+            Assert.Equal(12, Engine.TimeOfDay.Hour);
+
+            // An hour is a twenty-fourth of the day's length.
+            Object.FindObjectOfType<TOD.TOD_Time>().ProgressTime = true;
+            Time.timeScale = 10;
+            Folk.Seconds(Engine.LengthOfDaySeconds / 24 + 1);
+            Time.timeScale = 1;
+            Assert.InRange(sky.Cycle.Hour, 13f, 13.1f);
+            Assert.Equal(13, Engine.TimeOfDay.Hour);
+        }
+
+        [Fact]
+        public void O4_APortalBringsKinAndItsAlertFocusesTheCamera()
+        {
+            Folk.Editor();
+            var spawner = Object.FindObjectOfType<KinSpawnManager>();
+            Folk.Set(spawner, "randomElapsed", Folk.Get<float>(spawner, "targetTime"));
+            UnityPlayer.Frame();
+            Assert.Single(KinInfo.AllKin);
+            Assert.Single(Object.FindObjectsOfType<Transform>(), t => t.name == "Teleporter(Clone)");
+
+            Assert.True(Folk.Until(() => Engine.Canvas.transform.Find("Alert(Clone)") != null, 10));
+            var alert = Engine.Canvas.transform.Find("Alert(Clone)");
+            Assert.StartsWith("Portal Activation!", alert.GetComponent<Text>().text);
+            var portal = GameObject.Find("Teleporter(Clone)").transform.position;
+            foreach (var handler in alert.GetComponents<MouseHandler>())
+                handler.OnPointerDown(new PointerEventData(EventSystem.current) { button = handler.Button });
+            var camera = Controls.Instance.CurrentCamera.GetComponent<RtsVoxelCamera>();
+            Assert.Equal((Vector3)Folk.Call(camera, "ClampToExtents", portal), camera.LookAt); // within the camera's bounds
+        }
+
+        [Fact]
+        public void O4_PortalsWaitWhenClosedOrFullAndOpenForSpareFood()
+        {
+            Folk.Editor();
+            var spawner = Object.FindObjectOfType<KinSpawnManager>();
+            Engine.GameManager.AllowPortalSpawn = false;
+            Folk.Set(spawner, "randomElapsed", 1000f);
+            Folk.Set(spawner, "foodElapsed", 1000f);
+            Engine.GlobalInventory.AddToInventory("ChickenPotPie", 10);
+            UnityPlayer.Frame();
+            Assert.Empty(KinInfo.AllKin);
+
+            // Food for more than two more Kin (nutrition / 100): the five-minute food check brings one.
+            Engine.GameManager.AllowPortalSpawn = true;
+            Folk.Set(spawner, "randomPopulationLimit", 0f);
+            UnityPlayer.Frame();
+            Assert.Single(KinInfo.AllKin);
+            UnityPlayer.Frame();
+            Assert.Single(KinInfo.AllKin);
+        }
+
+        [Fact]
+        public void O5_TooFewMealsCancelFieldWorkUntilFoodComes()
+        {
+            Folk.Editor();
+            var kin = Folk.Spawn(2);
+            Engine.GlobalInventory.AddToInventory("Roast Chicken", 2);
+            Folk.Seconds(1.1f);
+            Assert.False(EventManager.Instance.IsEventActive<StarvationImminentEvent>());
+
+            var tree = new GameObject("Tree");
+            var chop = new Command(tree.AddComponent<ChopAction>(), tree);
+            kin[0].CommandQueue.AddWork(chop);
+            Engine.GlobalInventory.TakeItem("Roast Chicken", 1);
+            Folk.Seconds(1.1f);
+            Assert.True(EventManager.Instance.IsEventActive<StarvationImminentEvent>());
+            Assert.True(Folk.Said("Food storage very low! Get some food soon!"));
+            Assert.False(kin[0].CommandQueue.HasActionType(ActionType.Chop));
+
+            Engine.GlobalInventory.AddToInventory("Carrot", 4);
+            Folk.Seconds(1.1f);
+            Assert.False(EventManager.Instance.IsEventActive<StarvationImminentEvent>());
+            Assert.True(Folk.Said("Food storage is now at minimum sustainable level"));
+        }
+
+        [Fact]
+        public void O5_DuringStarvationOnlyCookingMachinesAreWorked()
+        {
+            Folk.Editor();
+            var pot = new GameObject("Pot").AddComponent<ObjectDetails>();
+            Folk.Set(pot, "objectType", "Cooking");
+            var bench = new GameObject("Bench").AddComponent<ObjectDetails>();
+            Folk.Set(bench, "objectType", "Workplace");
+
+            Assert.True(StarvationImminentEvent.ValidDuringStarvation(new Command(pot.gameObject.AddComponent<OperateAction>(), pot.gameObject)));
+            Assert.False(StarvationImminentEvent.ValidDuringStarvation(new Command(bench.gameObject.AddComponent<OperateAction>(), bench.gameObject)));
+            Assert.False(StarvationImminentEvent.ValidDuringStarvation(new Command(bench.gameObject.AddComponent<ChopAction>(), bench.gameObject)));
+            Assert.True(StarvationImminentEvent.ValidDuringStarvation(new Command(bench.gameObject.AddComponent<SleepAction>(), bench.gameObject)));
+        }
+    }
+}

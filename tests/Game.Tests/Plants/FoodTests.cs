@@ -1,0 +1,83 @@
+using System.Linq;
+using Assets.Code.Attributes;
+using Assets.Code.Commands.Actions;
+using Assets.Code.Objects;
+using Assets.Code.Plants;
+using Assets.Code.UI;
+using Assets.Code.Utility;
+using Game.Tests.Work;
+using Host;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Plants
+{
+    [Collection("Player")]
+    public class FoodTests
+    {
+        static int Count(string food)
+        {
+            var block = Engine.BlockManager.CreateBlock(food);
+            return Engine.GlobalInventory.Inventory.Where(i => i.Key.ID == block.ID).Sum(i => i.Value);
+        }
+
+        /// <summary>A placed table with one chair beside it, as the game's table object has them.</summary>
+        static Table Table(Coordinate at)
+        {
+            var go = new GameObject("Table");
+            go.SetActive(false);
+            go.AddComponent<ContextActions>();
+            var chair = new GameObject("Chair") { tag = "Table" };
+            chair.transform.SetParent(go.transform, false);
+            var table = go.AddComponent<Table>();
+            Wiring.Set(table, "chairs", new[] { chair });
+            go.transform.position = at.ToVector3();
+            go.SetActive(true);
+            go.GetComponent<ContextActions>().AddAction(ActionAdder.AddAction(go, ActionType.RemoveObject));
+            return table;
+        }
+
+        [Fact]
+        public void J2_StoredFoodAddsUpToItsNutrition()
+        {
+            Colony.Start();
+            var register = Engine.FoodRegister;
+            var carrot = Engine.BlockManager.CreateBlock("Carrot");
+            var pie = Engine.BlockManager.CreateBlock("ChickenPotPie");
+            Assert.Equal("Raw", register.GetMealType(carrot));
+            Assert.Equal("Gourmet", register.GetMealType(pie));
+            Assert.True(register.GetNV(pie) > register.GetNV(carrot));
+            Assert.Equal(0f, register.GetNV(Engine.BlockManager.CreateBlock("Pick")));
+            Assert.Equal("Undefined", register.GetMealType(Engine.BlockManager.CreateBlock("Pick")));
+
+            var before = QuantityPanel.ComputeTotalNV();
+            Engine.GlobalInventory.AddToInventory("Carrot", 3);
+            Engine.GlobalInventory.AddToInventory("Pick", 5);
+            Assert.Equal(before + 3 * register.GetNV(carrot), QuantityPanel.ComputeTotalNV(), 3);
+        }
+
+        [Fact]
+        public void J3_HungryKinEatsTheBestMealAtAFreeTable()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            var table = Table(kin.transform.position.ToCoordinate() + new Coordinate(2, 0, 0));
+            Engine.GlobalInventory.AddToInventory("Carrot", 4);
+            var pies = Count("ChickenPotPie");
+            var carrots = Count("Carrot");
+            Wiring.Set(kin.Health, "_timeSinceEaten", 86400f);
+            Time.timeScale = 10f;
+
+            Assert.True(Colony.Until(() => kin.GetComponent<EatAction>() != null, 200));
+            Assert.Equal(pies - 1, Count("ChickenPotPie"));
+            Assert.Equal(carrots, Count("Carrot"));
+            Assert.Equal(1f, kin.Health.Hunger);
+            Assert.False(table.ReserveChair(out _));
+            Assert.Contains(table.GetComponent<ContextActions>().DisabledActions, d => d.ActionType == ActionType.RemoveObject);
+
+            Assert.True(Colony.Until(() => kin.GetComponent<EatAction>() == null, 1000));
+            Assert.True(table.ReserveChair(out GameObject chair));
+            Assert.Throws<System.InvalidOperationException>(() => table.ReleaseChair(new GameObject("Stool")));
+        }
+    }
+}

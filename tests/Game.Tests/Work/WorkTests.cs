@@ -1,0 +1,274 @@
+using System.Linq;
+using Assets.Code.Attributes;
+using Assets.Code.Commands;
+using Assets.Code.Commands.Actions;
+using Assets.Code.Commands.Skills;
+using Assets.Code.Objects;
+using Assets.Code.Pathfinding;
+using Assets.Code.Utility;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Work
+{
+    [Collection("Player")]
+    public class WorkTests
+    {
+        [Fact]
+        public void G1G2_IdleKinTakesTheNearestWorkAndMinesTheBlock()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+            var spot = kin.transform.position.ToCoordinate();
+            var near = spot + new Coordinate(2, -1, 0);
+            var far = spot + new Coordinate(-6, -1, 0);
+            HelperMethods.FindTopTerrainBlock(near.X, near.Z, out near);
+            HelperMethods.FindTopTerrainBlock(far.X, far.Z, out far);
+            var farCommand = Colony.Designate(ActionType.Mine, far);
+            var nearCommand = Colony.Designate(ActionType.Mine, near);
+            var block = Engine.TerrainEntity[near].GetDefinition();
+            var yield = Engine.BlockManager.CreateBlock(block.Category == "Grass" ? "Grass92" : block.Name);
+            var before = Engine.GlobalInventory.Inventory.Where(i => i.Key.ID == yield.ID).Sum(i => i.Value);
+            var mining = kin.Skills.Skills.First(s => s.SkillName == SkillName.Mining);
+            var experience = mining.RatingPct;
+
+            Assert.True(Colony.Until(() => kin.CommandQueue.HasWork, 100));
+            Assert.Contains(kin.gameObject, nearCommand.AssignedWorkers);
+            Assert.Empty(farCommand.AssignedWorkers);
+
+            Assert.True(Colony.Until(() => Engine.TerrainEntity[near].Empty, 3000));
+            Assert.True(nearCommand.Finished);
+            Assert.Equal(before + 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.ID == yield.ID).Sum(i => i.Value));
+            Assert.True(mining.RatingPct > experience);
+        }
+
+        [Fact]
+        public void G1_WorkGoesOnlyToAllowedEquippedUnrestrictedKinThatCanReachIt()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            var spot = kin.transform.position.ToCoordinate();
+            HelperMethods.FindTopTerrainBlock(spot.X + 2, spot.Z, out Coordinate block);
+            var command = Colony.Designate(ActionType.Mine, block);
+            var buried = Colony.Designate(ActionType.Mine, block + new Coordinate(0, -6, 0));
+            UnityPlayer.Frames(60);
+            Assert.Empty(command.AssignedWorkers);
+
+            kin.SetWorkable(KinInfo.WorkType.LabouringMining, true);
+            UnityPlayer.Frames(60);
+            Assert.Empty(command.AssignedWorkers);
+
+            kin.ToolBurden.AddToInventory("Pick", 1);
+            command.AddRestrictedWorker(new GameObject("Someone else"));
+            UnityPlayer.Frames(60);
+            Assert.Empty(command.AssignedWorkers);
+            Assert.Empty(buried.AssignedWorkers);
+
+            command.RestrictedWorkers.ToList().ForEach(w => command.RemoveRestrictedWorker(w));
+            Assert.True(Colony.Until(() => command.AssignedWorkers.Contains(kin.gameObject), 60));
+            Assert.Empty(buried.AssignedWorkers);
+        }
+
+        [Fact]
+        public void G2_CommandQueueRunsTheMostUrgentWorkAndDropsWhatItCannotDo()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+            var queue = kin.CommandQueue;
+            var spot = kin.transform.position.ToCoordinate();
+            HelperMethods.FindTopTerrainBlock(spot.X + 2, spot.Z, out Coordinate block);
+            var mine = Colony.Designate(ActionType.Mine, block);
+            Assert.True(Colony.Until(() => queue.HasCommand(mine), 300));
+
+            var later = Colony.Designate(ActionType.Till, block + Coordinate.Left);
+            var target = Object.Instantiate(Resources.Load<GameObject>("Command Target"));
+            target.transform.position = kin.transform.position;
+            queue.AddWork(new Command(later, later.TargetObject));
+            queue.AddWork(new Command(ActionAdder.AddAction(target, ActionType.Attack), target));
+            Assert.Equal(ActionType.Attack, queue.CommandWorkQueue.First().Action.ActionType);
+            Assert.Equal(3, queue.CommandWorkQueue.Count());
+            queue.RemoveWork(ActionType.Attack);
+            Assert.False(queue.HasActionType(ActionType.Attack));
+            Assert.True(queue.HasActionType(ActionType.Mine));
+
+            queue.RemoveAllWork();
+            Assert.False(queue.HasWork);
+            Assert.Empty(mine.AssignedWorkers);
+
+            kin.ToolBurden.RemoveItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1));
+            var unequipped = Colony.Designate(ActionType.Mine, block);
+            queue.AddWork(new Command(unequipped, unequipped.TargetObject));
+            UnityPlayer.Frames(30);
+            Assert.False(queue.HasCommand(unequipped));
+            Assert.True(Engine.TerrainEntity[block].ID != 0);
+        }
+
+        [Fact]
+        public void G3_WorkPlaceHandsOutTheNearestFreeSpotsAndTakesRejectedOnesBack()
+        {
+            Colony.Start();
+            var target = Object.Instantiate(Resources.Load<GameObject>("Command Target"));
+            target.transform.position = Colony.Ground(0, 0).ToVector3();
+            var wp = target.AddComponent<WorkPlace>();
+            GameObject a = new GameObject("A"), b = new GameObject("B");
+
+            Assert.True(wp.Empty);
+            Assert.True(wp.AssignWorker(a, out Coordinate spotA));
+            Assert.Equal(26, wp.AllLocations.Count());
+            Assert.Equal(1, spotA.LengthSquared());
+            Assert.True(wp.AssignWorker(a, out Coordinate again));
+            Assert.Equal(spotA, again);
+            Assert.True(wp.AssignWorker(b, out Coordinate spotB));
+            Assert.NotEqual(spotA, spotB);
+
+            wp.RejectLocation(spotB, b);
+            Assert.False(wp.IsAssigned(b));
+            Assert.True(wp.AssignWorker(b, out Coordinate other));
+            Assert.NotEqual(spotB, other);
+            wp.UnAssignWorker(a);
+            Assert.False(wp.IsAssigned(a));
+
+            foreach (var c in wp.AllLocations.ToArray()) wp.RejectLocation(c);
+            Assert.True(wp.AllRejected);
+            Assert.False(wp.AssignWorker(a, out _));
+            wp.ResetLocations();
+            Assert.True(wp.AllRejected);
+            UnityPlayer.Frames(501);
+            wp.ResetLocations();
+            Assert.True(wp.IsPlaceAvailable);
+            Assert.True(wp.AssignWorker(a, out _));
+        }
+
+        [Fact]
+        public void G4_ActionAdderGivesEachActionTypeItsAction()
+        {
+            Colony.Start();
+            var types = new[] { ActionType.AnimalDie, ActionType.AnimalEat, ActionType.Chop, ActionType.Die, ActionType.Eat, ActionType.Herd,
+                ActionType.KillAnimal, ActionType.Mine, ActionType.Plant, ActionType.Sleep, ActionType.TreeFall, ActionType.Till, ActionType.Harvest,
+                ActionType.CraftItem, ActionType.Collect, ActionType.AssignBed, ActionType.RemoveObject, ActionType.Milk, ActionType.Shear,
+                ActionType.Operate, ActionType.Cook, ActionType.Research, ActionType.Attack };
+            foreach (var type in types)
+            {
+                var target = Object.Instantiate(Resources.Load<GameObject>("Command Target"));
+                if (type == ActionType.KillAnimal) target.AddComponent<AnimalInfo>();
+                var action = ActionAdder.AddAction(target, type);
+                Assert.Equal(type, action.ActionType);
+                Assert.Same(action, target.GetComponent<BaseAction>());
+            }
+            Assert.Throws<UnityException>(() => ActionAdder.AddAction(new GameObject(), ActionType.Carry));
+        }
+
+        [Fact]
+        public void G6_SkillsGrowWithUseAndGateWork()
+        {
+            var skill = new Skill(SkillName.Mining, 9);
+            int raised = 0;
+            skill.SkillRatingChanged += () => raised++;
+            for (int i = 0; i < 999; i++) skill.IncreaseExperience();
+            Assert.Equal(9, skill.Rating);
+            Assert.True(skill.RatingPct > 0.99f);
+            for (int i = 0; i < 2000; i++) skill.IncreaseExperience();
+            Assert.Equal(10, skill.Rating);
+            Assert.Equal(1, raised);
+
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            var skills = kin.Skills;
+            skills.RemoveSkills();
+            skills.AddSkill(SkillName.Mining, 3);
+            skills.AddSkill(SkillName.Mining, 7);
+            Assert.Single(skills.Skills);
+            Assert.True(skills.HasSkill(SkillName.Mining, 3));
+            Assert.False(skills.HasSkill(new Skill(SkillName.Mining, 4)));
+            Assert.False(skills.HasSkill(SkillName.Farming, 1));
+            Assert.True(skills.HasSkill(null));
+            Assert.Equal(0, skills.GetSkillRating(SkillName.Farming));
+            Assert.Throws<System.InvalidOperationException>(() => skills.AddSkill(SkillName.None, 1));
+            skills.AssignRandomSkills();
+            Assert.InRange(skills.Skills.Length, 1, 3);
+            Assert.All(skills.Skills, s => Assert.InRange(s.Rating, 1, 3));
+        }
+
+        [Fact]
+        public void G8_WorkListShowsEachCommandOnce()
+        {
+            Colony.Start();
+            var panel = Object.FindObjectOfType<Assets.Code.UI.Taskbar.TaskbarManager>().transform.parent.Find("WorkManager").gameObject;
+            panel.SetActive(true);
+            UnityPlayer.Frame();
+            var before = panel.transform.childCount;
+            var mine = Colony.Designate(ActionType.Mine, Colony.Ground(1, 1) + Coordinate.Down);
+            Colony.Designate(ActionType.Mine, Colony.Ground(2, 1) + Coordinate.Down);
+            Assert.Equal(before + 2, panel.transform.childCount);
+
+            Engine.WorkAllocator.RemoveCommand(mine, true, true);
+            Colony.Designate(ActionType.Mine, Colony.Ground(3, 1) + Coordinate.Down);
+            Assert.Equal(before + 3, panel.transform.childCount);
+        }
+    
+        [Fact]
+        public void G5_ContextMenuOffersTheObjectsActionsAndItsButtonOrdersThem()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            var chicken = Game.Tests.Animals.Herd.Spawn("Chicken", Colony.Ground(4, 4));
+            var actions = chicken.GetComponent<ContextActions>();
+            var menu = Object.FindObjectOfType<Assets.Code.UI.ContextMenu.ContextMenuBuilder>();
+
+            menu.SetAffectedObjects(new[] { chicken });
+            menu.Build();
+            var buttons = menu.GetComponentsInChildren<UnityEngine.UI.Button>(true);
+            Assert.Equal(new[] { "Hunt", "Shepherd" }, buttons.Select(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text).OrderBy(t => t));
+            Assert.All(buttons, b => Assert.False(b.interactable));
+
+            Colony.Allocate(kin, KinInfo.WorkType.FarmingHunting, "Axe");
+            menu.Build();
+            var hunt = menu.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.interactable);
+            Assert.Equal("Hunt", hunt.GetComponentInChildren<UnityEngine.UI.Text>().text);
+            hunt.onClick.Invoke();
+            Assert.Single(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken && c.Action.ActionType == ActionType.KillAnimal);
+
+            actions.RemoveWork(ActionType.KillAnimal);
+            Assert.DoesNotContain(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken);
+            actions.DisableAction(ActionType.Herd, "Not now");
+            actions.EnableAction(ActionType.Herd);
+            Assert.Contains(actions.Actions, a => a.ActionType == ActionType.Herd);
+            Assert.Empty(actions.DisabledActions);
+        }
+    
+        [Fact]
+        public void G7_TickingWorkInTheMatrixHandsTheKinItsToolAndOkNagsAboutUnassignedWork()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            var matrix = Object.FindObjectOfType<Assets.Code.UI.Taskbar.TaskbarManager>().transform.parent.Find("WorkAllocationMatrix").gameObject;
+            matrix.SetActive(true);
+            UnityPlayer.Frame();
+            var picks = Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Pick").Sum(i => i.Value);
+            var mining = matrix.GetComponentsInChildren<UnityEngine.UI.Toggle>(true).Single(t => t.transform.parent.name == "TickboxMining");
+            Assert.True(mining.interactable);
+
+            mining.isOn = true;
+            Assert.True(kin.IsAllocatedTo(ActionType.Mine));
+            Assert.True(kin.ToolBurden.HasItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1)));
+            Assert.Equal(picks - 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Pick").Sum(i => i.Value));
+
+            matrix.transform.Find("OK").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            var nag = matrix.transform.Find("workTypeNotAssignedMessage").gameObject;
+            Assert.True(nag.activeSelf);
+            Assert.True(matrix.activeSelf);
+            nag.transform.Find("OKButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.False(matrix.activeSelf);
+
+            matrix.SetActive(true);
+            UnityPlayer.Frame();
+            mining = matrix.GetComponentsInChildren<UnityEngine.UI.Toggle>(true).Single(t => t.transform.parent.name == "TickboxMining");
+            Assert.True(mining.isOn);
+            mining.isOn = false;
+            Assert.False(kin.ToolBurden.HasItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1)));
+            Assert.Equal(picks, Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Pick").Sum(i => i.Value));
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using System.Linq;
+using Assets.Code.Attributes;
+using Assets.Code.Commands;
+using Assets.Code.Commands.Actions;
+using Assets.Code.Utility;
+using Assets.Code.Zones;
+using Game.Tests.Work;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Zones
+{
+    [Collection("Player")]
+    public class ZoneTests
+    {
+        /// <summary>A zone as SelectionManager.Create*Zone makes it: its prefab under "Zones", over the selected range.</summary>
+        static GameObject Zone(string prefab, CoordinateRange range)
+        {
+            var zone = Object.Instantiate(Resources.Load<GameObject>(prefab));
+            zone.transform.SetParent(GameObject.Find("Zones").transform, false);
+            Host.Make.Call(zone.GetComponent(Host.Make.T(prefab + "Manager")), "SetZoneRange", range);
+            return zone;
+        }
+
+        /// <summary>The surface blocks of the w×w square whose corner is dx, dz from the Kin.</summary>
+        static CoordinateRange Surface(KinInfo kin, int dx, int dz, int w)
+        {
+            var c = kin.transform.position.ToCoordinate();
+            var tops = Enumerable.Range(0, w * w).Select(i =>
+            {
+                HelperMethods.FindTopTerrainBlock(c.X + dx + i % w, c.Z + dz + i / w, out Coordinate top);
+                return top;
+            }).ToArray();
+            var y = tops.Max(t => t.Y);
+            return new CoordinateRange(new Coordinate(c.X + dx, y, c.Z + dz), new Coordinate(c.X + dx + w - 1, y, c.Z + dz + w - 1));
+        }
+
+        [Fact]
+        public void I3_QuarryKinMineTheZoneDownThenItCloses()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+            var range = Surface(kin, 2, 0, 2);
+            var quarry = Zone("QuarryZone", range).GetComponent<QuarryZoneManager>();
+            quarry.AssignKin(kin.gameObject);
+            quarry.SetMiningDepth(1);
+            UnityPlayer.Frames(2);
+            var work = Engine.WorkAllocator.Commands.Where(quarry.IsManaging).ToArray();
+            Assert.NotEmpty(work);
+            Assert.All(work, c => Assert.Contains(kin.gameObject, c.RestrictedWorkers));
+
+            Time.timeScale = 5f;
+            Assert.True(Colony.Until(() => quarry == null, 3000));
+            Assert.All(new CubicIterator(range), c => Assert.True(Engine.TerrainEntity[c].Empty));
+            Assert.True(Colony.Until(() => !Engine.WorkAllocator.Commands.Any(work.Contains), 200));
+        }
+
+        [Fact]
+        public void I3_QuarryKinLeaveOtherMiningAndDeeperLayersTakeLadders()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+            var spot = kin.transform.position.ToCoordinate();
+            HelperMethods.FindTopTerrainBlock(spot.X - 2, spot.Z, out Coordinate elsewhere);
+            var other = Colony.Designate(ActionType.Mine, elsewhere);
+            var quarry = Zone("QuarryZone", Surface(kin, 3, 3, 1)).GetComponent<QuarryZoneManager>();
+            quarry.AssignKin(kin.gameObject);
+            UnityPlayer.Frames(60);
+            Assert.Empty(other.AssignedWorkers);
+
+            var ladders = Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Ladder").Sum(i => i.Value);
+            quarry.SetMiningDepth(2);
+            Time.timeScale = 5f;
+            Assert.True(Colony.Until(() => quarry.LaddersConsumed == 1, 3000));
+            Assert.Equal(ladders - 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Ladder").Sum(i => i.Value));
+
+            quarry.UnAssignKin(kin.gameObject);
+            Assert.All(Engine.WorkAllocator.Commands.Where(quarry.IsManaging), c => Assert.Empty(c.RestrictedWorkers));
+            quarry.StopZone();
+            Assert.True(Colony.Until(() => quarry == null, 200));
+            Assert.DoesNotContain(Engine.WorkAllocator.Commands, quarry.IsManaging);
+        }
+    
+        static int Count(string item)
+        {
+            return Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == item).Sum(i => i.Value);
+        }
+
+        [Fact]
+        public void I2_KinOfTheAnimalZoneMilksItsCows()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.FarmingMilking, "Bucket");
+            var spot = kin.transform.position.ToCoordinate();
+            var cow = Game.Tests.Animals.Herd.Spawn("Cow", Colony.Ground(spot.X + 3, spot.Z));
+            cow.GetComponent<Assets.Code.Behaviour.RandomMovement>().enabled = false;
+            var floor = cow.transform.position.ToCoordinate() + Coordinate.Down;
+            var range = new CoordinateRange(floor - new Coordinate(1, 0, 1), floor + new Coordinate(1, 0, 1));
+            var milk = Host.Make.Get(cow, "Milk");
+            var zone = Zone("AnimalZone", range).GetComponent<AnimalZoneManager>();
+            zone.AssignKin(kin.gameObject);
+            zone.ToggleMilking(true);
+            var before = Count("Milk");
+            Time.timeScale = 5f;
+
+            Assert.True(Colony.Until(() => Count("Milk") > before, 1500));
+            Assert.False(Colony.Prop<bool>(milk, "HasMilk"));
+            zone.DestroyZone();
+            UnityPlayer.Frame();
+            Assert.DoesNotContain(zone, AnimalZoneManager.ZoneManagers);
+        }
+    
+        [Fact]
+        public void I1_FarmerTillsPlantsAndHarvestsTheFarm()
+        {
+            Colony.Start();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.FarmingCrops, "Hoe");
+            HelperMethods.FindTopTerrainBlock(-10, 0, out Coordinate soil);
+            var farm = Zone("FarmZone", new CoordinateRange(soil, soil)).GetComponent<FarmZoneManager>();
+            Engine.GlobalInventory.AddToInventory("Lettuce Seed", 1);
+            var seeds = Count("Lettuce Seed");
+            var lettuce = Count("Lettuce");
+            farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
+            farm.AssignFarmer(kin.gameObject);
+            Time.timeScale = 20f;
+
+            Assert.True(Colony.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));
+            Assert.True(Colony.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
+            Assert.Equal(seeds - 1, Count("Lettuce Seed"));
+            Assert.True(Colony.Until(() => Count("Lettuce") > lettuce, 3000));
+            Assert.True(Colony.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
+        }
+    }
+}
