@@ -9,7 +9,7 @@ namespace Game.Tests.Start
     public class SplashTests
     {
         [Fact]
-        public void SplashSceneEndsInMainMenuRequest()
+        public void A2_SplashSceneEndsInMainMenuRequest()
         {
             UnityPlayer.Reset();
             Boot.Start();

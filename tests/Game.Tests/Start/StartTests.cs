@@ -67,7 +67,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A5_QuitButtonEndsTheProgram()
+        public void A6_QuitButtonEndsTheProgram()
         {
             // Engine.QuitGame kills its own process, so the program runs apart, driven through its standard input.
             var host = typeof(Boot).Assembly.Location;
