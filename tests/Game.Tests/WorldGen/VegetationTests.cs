@@ -14,22 +14,10 @@ namespace Game.Tests.WorldGen
     [Collection("Player")]
     public class VegetationTests
     {
-        static GameManager ReadyWorld()
-        {
-            var gm = Run.PrefabEditor();
-            Run.Until(() => Engine.ChunkManager.Chunks.All(c => c.Ready));
-            return gm;
-        }
-
-        static int R(float v)
-        {
-            return (int)System.Math.Round(v);
-        }
-
         [Fact]
         public void C3_PlanterFillsTheRangeButNotTheSpawnArea()
         {
-            var gm = ReadyWorld();
+            var gm = WorldGenTests.ReadyWorld();
             var before = Engine.ObjectTracker.transform.childCount;
             gm.TerrainMethod = TerrainGenerationMethod.Terrain;
             Engine.Planter.CreateAtRange(new CoordinateRange(new Coordinate(-32, 0, -32), new Coordinate(31, gm.TerrainHeight - 1, 31)));
@@ -45,8 +33,8 @@ namespace Game.Tests.WorldGen
                 var at = plant.transform.position;
                 Assert.False(Mathf.Abs(at.x) <= 8 && Mathf.Abs(at.z) <= 8, plant.name + " at the spawn " + at);
                 Coordinate top;
-                HelperMethods.FindTopTerrainBlock(R(at.x), R(at.z), out top);
-                Assert.Equal(top.Y + 1, R(at.y));
+                HelperMethods.FindTopTerrainBlock(WorldGenTests.R(at.x), WorldGenTests.R(at.z), out top);
+                Assert.Equal(top.Y + 1, WorldGenTests.R(at.y));
             }
         }
     }

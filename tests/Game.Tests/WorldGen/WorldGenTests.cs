@@ -17,14 +17,14 @@ namespace Game.Tests.WorldGen
     [Collection("Player")]
     public class WorldGenTests
     {
-        static GameManager ReadyWorld()
+        internal static GameManager ReadyWorld()
         {
             var gm = Run.PrefabEditor();
             Run.Until(() => Engine.ChunkManager.Chunks.All(c => c.Ready));
             return gm;
         }
 
-        static int R(float v)
+        internal static int R(float v)
         {
             return (int)System.Math.Round(v);
         }
