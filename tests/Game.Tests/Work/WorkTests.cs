@@ -33,7 +33,8 @@ namespace Game.Tests.Work
             var mining = kin.Skills.Skills.First(s => s.SkillName == SkillName.Mining);
             var experience = mining.RatingPct;
 
-            Assert.True(Colony.Until(() => kin.CommandQueue.HasWork, 100));
+            // the first assignment (a Kin whose new work has not begun yet may be handed more)
+            Assert.True(Colony.Until(() => nearCommand.AssignedWorkers.Count + farCommand.AssignedWorkers.Count > 0, 100));
             Assert.Contains(kin.gameObject, nearCommand.AssignedWorkers);
             Assert.Empty(farCommand.AssignedWorkers);
 
