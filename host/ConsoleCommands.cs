@@ -8,7 +8,7 @@ namespace Host
 {
     /// <summary>
     /// Keyboard and mouse of the console player: each line is one command, then one frame runs.
-    /// click NAME | key KEYCODE | text NAME TEXT | frames N | quit
+    /// click NAME | key KEYCODE | point X Y | text NAME TEXT | frames N | quit
     /// </summary>
     public class ConsoleCommands
     {
@@ -26,6 +26,11 @@ namespace Host
                     return true;
                 case "key":
                     UnityPlayer.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true));
+                    break;
+                case "point":
+                    // the mouse moves to that screen position (pixels from the bottom left)
+                    var xy = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    Input.mousePosition = new Vector3(float.Parse(xy[1]), float.Parse(xy[2]), 0f);
                     break;
                 case "click":
                     Click(line.Trim().Substring(6));
@@ -45,13 +50,20 @@ namespace Host
             return true;
         }
 
-        /// <summary>Clicks the Button of that name, else the clickable entry (EventTrigger) named so or showing that text.</summary>
+        /// <summary>Clicks the Button of that name, else the tick box, else the clickable entry (EventTrigger) named so or showing that text.</summary>
         public static bool Click(string name)
         {
             foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
                 if (button.gameObject.name == name && button.gameObject.activeInHierarchy)
                 {
                     button.onClick.Invoke();
+                    return true;
+                }
+            // a tick box: the Toggle, or the box it sits in, of that name
+            foreach (var toggle in UnityEngine.Object.FindObjectsOfType<Toggle>())
+                if ((toggle.gameObject.name == name || toggle.transform.parent?.name == name) && toggle.gameObject.activeInHierarchy && toggle.interactable)
+                {
+                    toggle.isOn = !toggle.isOn;
                     return true;
                 }
             foreach (var trigger in UnityEngine.Object.FindObjectsOfType<EventTrigger>())

@@ -105,7 +105,8 @@ namespace Host
             foreach (var icon in new[] { "New", "Load", "Save" }) icons.transform.Find(icon).gameObject.SetActive(false);
             var taskbar = Make.Get(taskBar, "TaskbarManager");
             Wiring.Set(taskbar, "mainIconPanel", icons);
-            Wiring.Set(taskbar, "mainTaskIcons", mainIcons.Where(i => !new[] { "New", "Load", "Save" }.Contains(i.name)).ToArray()); // the editor's own (DesignDialog)
+            // New, Load and Save are the editor's own (DesignDialog); Designs, WorkAllocation and Inventory open their dialogs
+            Wiring.Set(taskbar, "mainTaskIcons", mainIcons.Where(i => !new[] { "New", "Load", "Save", "Designs", "WorkAllocation", "Inventory" }.Contains(i.name)).ToArray());
             var newDesign = Make.Hidden(ui, "NewDesignConfirmDialog");
             Make.Button(newDesign, "YesButton");
             Wiring.Set(taskbar, "newDesignConfirmDialog", newDesign);
@@ -139,6 +140,16 @@ namespace Host
                 Make.Button(dialog, "CancelButton");
                 Wiring.Set(allocation, nag, dialog);
             }
+            // The taskbar icon opens it; on the campaign's first close a hint points back at the icon, which pulses.
+            var workIcon = icons.transform.Find("WorkAllocation").gameObject;
+            workIcon.GetComponent<Button>().onClick.AddListener(() => matrix.SetActive(true));
+            var pulser = workIcon.AddComponent<Assets.Code.UI.ButtonColourPulse>();
+            pulser.enabled = false;
+            Wiring.Set(allocation, "menuItemPulser", pulser);
+            var hint = Make.Hidden(ui, "WorkAllocationHint");
+            Make.Button(Make.Child(hint, "Footer"), "Button");
+            Wiring.Set(allocation, "hintDialog", hint);
+            Wiring.Set(allocation, "arrow", Make.Hidden(ui, "WorkAllocationArrow"));
             Wiring.Set(allocation, "toolIconPrefab", Prefabs.ToolIcon);
             Wiring.Set(allocation, "kinAllocationPrefab", Prefabs.KinAllocation);
             Make.Hidden(ui, "WorkManager", "WorkManager");

@@ -119,7 +119,7 @@ namespace Host
             IdentifiedObject = Prefab("Identified Object", "Identifier", "PersistenceItems");
             Identify(IdentifiedObject, "Identified Object");
             foreach (var child in new[] { "TillChildPrefab", "MiningChildPrefab", "BlockChildPrefab" })
-                Prefab(child).AddComponent<MeshRenderer>();
+                Prefab(child).AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             foreach (var zone in new[] { "AnimalZone", "FarmZone", "QuarryZone" })
             {
                 var go = Prefab(zone, "Identifier", "PersistenceItems", zone + "Manager");
@@ -182,12 +182,16 @@ namespace Host
                 if (itemType != "Placeable" && itemType != "Constructable") continue;
                 ObjectPrefab((string)Prop(def, "Name"), (string)Prop(def, "Category"), (string)Prop(def, "Category"), "Wood");
             }
-            foreach (var tool in new[] { "Axe", "Hammer", "Hoe", "Shears", "Bucket", "Pick" })
+            // each tool with the skill it is used for (the work-allocation matrix hands tools out by it)
+            foreach (var pair in new[] { "Axe Logging", "Hammer Crafting", "Hoe Farming", "Shears Farming", "Bucket Farming", "Pick Mining" }.Select(p => p.Split(' ')))
             {
-                var go = Prefab("Tools/" + tool, "Tool");
+                var tool = pair[0];
+                var go = Prefab("Tools/" + tool, "Tool", "ObjectDetails");
                 go.name = tool;
                 Wiring.Set(Make.Get(go, "Tool"), "toolName", tool);
                 Wiring.Set(Make.Get(go, "Tool"), "itemID", Blocks.CreateBlock(tool)); // CommandQueue finds the model in use by it
+                Wiring.Set(Make.Get(go, "Tool"), "skillRequirements", new[] { new Assets.Code.Commands.Skills.Skill((Assets.Code.Commands.Skills.SkillName)System.Enum.Parse(typeof(Assets.Code.Commands.Skills.SkillName), pair[1]), 0) });
+                Wiring.Set(Make.Get(go, "ObjectDetails"), "objectName", tool);
                 Tools.Add(go);
             }
 

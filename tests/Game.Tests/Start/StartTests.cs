@@ -15,7 +15,7 @@ namespace Game.Tests.Start
     public class StartTests
     {
         [Fact]
-        public void A1_NewGameReachesSceneReadyWithKinAndStartingItems()
+        public void A1_NewGameReachesSceneReadyWithKinAndStartingItemsAndKinTakeTheWorkGiven()
         {
             World.NewGame();
 
@@ -24,6 +24,14 @@ namespace Game.Tests.Start
             Assert.Contains(Engine.GlobalInventory.Inventory, i => i.Key.GetDefinition().Name == "Axe" && i.Value > 0);
             World.Frames(100);
             Assert.True(KinInfo.AllKinInfo.All(k => k != null && k.gameObject.activeInHierarchy));
+
+            // the README's play-through: the work matrix hands out the tools, then a block is marked for mining
+            var console = new ConsoleCommands();
+            foreach (var line in new[] { "click WorkAllocation", "frames 100", "click OK", "click OKButton", "click Button", "click Mine", "point 960 540", "key Mouse0", "frames 3" })
+                console.Run(line);
+            var block = Engine.WorkAllocator.Commands.Single().TargetObject.transform.position.ToCoordinate();
+            World.Until(() => Engine.TerrainEntity[block].Empty, "a Kin to mine the block");
+            Assert.Contains(KinInfo.AllKinInfo, k => k.ToolBurden.HasItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1)));
         }
 
         [Fact]
