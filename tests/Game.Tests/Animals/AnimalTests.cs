@@ -21,9 +21,9 @@ namespace Game.Tests.Animals
         [Fact]
         public void K1_FarmAnimalsAreRegisteredUntilTheyAreGone()
         {
-            Colony.Start();
-            var cow = Herd.Spawn(Herd.Prefab("Cow"), Colony.Ground(2, 2));
-            var deer = Herd.Spawn(Herd.Prefab("Deer"), Colony.Ground(4, 2));
+            World.Colony();
+            var cow = Herd.Spawn(Herd.Prefab("Cow"), World.Ground(2, 2));
+            var deer = Herd.Spawn(Herd.Prefab("Deer"), World.Ground(4, 2));
             Assert.Contains(AnimalInfo.AllAnimals, a => a.Key == "Cow" && a.Value.gameObject == cow);
             Assert.DoesNotContain(AnimalInfo.AllAnimals, a => a.Value.gameObject == deer);
             Assert.NotNull(cow.GetComponent<WorkPlace>());
@@ -38,7 +38,7 @@ namespace Game.Tests.Animals
         [Fact]
         public void K1_YoungAnimalGrowsIntoTheAdultOfItsGender()
         {
-            Colony.Start();
+            World.Colony();
             var adult = Herd.Prefab("Sheep", true, Gender.Male);
             var lambPrefab = Herd.Prefab("Lamb", false, Gender.None);
             var lambInfo = lambPrefab.GetComponent<AnimalInfo>();
@@ -46,7 +46,7 @@ namespace Game.Tests.Animals
             Host.Wiring.Set(lambInfo, "maleAdultPrefab", adult);
             Host.Wiring.Set(lambInfo, "femaleAdultPrefab", adult);
             Host.Wiring.Set(lambInfo, "animalMaturityTime", 10f);
-            var lamb = Herd.Spawn(lambPrefab, Colony.Ground(2, 2));
+            var lamb = Herd.Spawn(lambPrefab, World.Ground(2, 2));
             Assert.NotEqual(Gender.None, lamb.GetComponent<AnimalInfo>().Gender);
             Assert.False(lamb.GetComponent<AnimalInfo>().Adult);
             lamb.GetComponent<RandomMovement>().enabled = false;
@@ -62,11 +62,11 @@ namespace Game.Tests.Animals
         [Fact]
         public void K2_IdleAnimalWandersAndGrazesTheGrass()
         {
-            Colony.Start();
-            var start = Colony.Ground(-10, 0);
+            World.Colony();
+            var start = World.Ground(-10, 0);
             var sheep = Herd.Spawn("Sheep", start);
             Time.timeScale = 4f;
-            var moved = Colony.Until(() => (sheep.transform.position - start.ToVector3()).sqrMagnitude > 1f, 1000);
+            var moved = World.Until(() => (sheep.transform.position - start.ToVector3()).sqrMagnitude > 1f, 1000);
             Assert.True(moved);
             var grazed = false;
             for (int i = 0; i < 2000 && !grazed; i++)
@@ -80,8 +80,8 @@ namespace Game.Tests.Animals
         [Fact]
         public void K3_CowFillsWithMilkOffersMilkingAndStartsAgainWhenMilked()
         {
-            Colony.Start();
-            var cow = Herd.Spawn("Cow", Colony.Ground(2, 2));
+            World.Colony();
+            var cow = Herd.Spawn("Cow", World.Ground(2, 2));
             var milk = Make.Get(cow, "Milk");
             Assert.True(Colony.Prop<bool>(milk, "HasMilk"));
             Assert.Single(cow.GetComponent<ContextActions>().Actions, a => a.ActionType == ActionType.Milk);
@@ -98,8 +98,8 @@ namespace Game.Tests.Animals
         [Fact]
         public void K3_ShornSheepRegrowsItsWool()
         {
-            Colony.Start();
-            var sheep = Make.Get(Herd.Spawn("Sheep", Colony.Ground(2, 2)), "Wool");
+            World.Colony();
+            var sheep = Make.Get(Herd.Spawn("Sheep", World.Ground(2, 2)), "Wool");
             Wiring.Set(sheep, "timeToGrowWool", 2f);
             var meshes = sheep.transform.Find("Sheep Torso").Find("Meshes");
             Assert.Single(sheep.GetComponent<ContextActions>().Actions, a => a.ActionType == ActionType.Shear);
@@ -116,7 +116,7 @@ namespace Game.Tests.Animals
         [Fact]
         public void K6_PredatorFromTheMapEdgeHuntsNearbyPrey()
         {
-            Colony.Start();
+            World.Colony();
             var spawner = Object.FindObjectOfType<PredatorSpawner>();
             spawner.DebugSpawn();
             var wolf = Engine.ObjectTracker.transform.Cast<Transform>().Single(t => t.name.StartsWith("Wolf")).gameObject;
@@ -125,14 +125,14 @@ namespace Game.Tests.Animals
             var chicken = Herd.Spawn("Chicken", wolf.transform.position.ToCoordinate() + new Coordinate(3, 0, 0));
             chicken.GetComponent<RandomMovement>().enabled = false;
             Time.timeScale = 5f;
-            Assert.True(Colony.Until(() => chicken == null, 3000));
+            Assert.True(World.Until(() => chicken == null, 3000));
             Assert.DoesNotContain(AnimalInfo.AllAnimals, a => a.Key == "Chicken");
         }
 
         [Fact]
         public void K7_WispsAndOwlsComeOutAtNightAndGoAtDawn()
         {
-            Colony.Start();
+            World.Colony();
             var sky = Object.FindObjectOfType<TOD_Sky>();
             sky.Cycle.Hour = 22f;
             Time.timeScale = 20f;
@@ -151,7 +151,7 @@ namespace Game.Tests.Animals
         [Fact]
         public void K8_AnimalCapGrowsWithTheWorldAndStopsBreeding()
         {
-            Colony.Start();
+            World.Colony();
             var caps = new[] { WorldSize.Small, WorldSize.Medium, WorldSize.Large, WorldSize.ExtraLarge, WorldSize.Huge }.Select(w =>
             {
                 GameManager.WorldSize = w;
@@ -165,8 +165,8 @@ namespace Game.Tests.Animals
             var breeding = cowPrefab.GetComponent<AnimalBreedingController>();
             Wiring.Set(breeding, "youngPrefab", calf);
             Wiring.Set(breeding, "breedingSeconds", 20f);
-            var bull = Herd.Spawn(Herd.Prefab("Cow", true, Gender.Male), Colony.Ground(3, 2));
-            var cow = Herd.Spawn(cowPrefab, Colony.Ground(2, 2));
+            var bull = Herd.Spawn(Herd.Prefab("Cow", true, Gender.Male), World.Ground(3, 2));
+            var cow = Herd.Spawn(cowPrefab, World.Ground(2, 2));
             Time.timeScale = 5f;
             UnityPlayer.Frames(320);
             Assert.Single(AnimalInfo.AllAnimals, a => a.Key == "Cow" && !a.Value.Adult);
@@ -174,10 +174,10 @@ namespace Game.Tests.Animals
 
             var room = Engine.GameManager.GetAnimalCap() - AnimalInfo.AllAnimals.Count;
             var chicken = Herd.Prefab("Chicken");
-            for (int i = 0; i < room; i++) Object.Instantiate(chicken).transform.position = Colony.Ground(i % 8, -i / 8).ToVector3();
+            for (int i = 0; i < room; i++) Object.Instantiate(chicken).transform.position = World.Ground(i % 8, -i / 8).ToVector3();
             UnityPlayer.Frame();
             Wiring.Set(breeding, "restSeconds", 0f);
-            var second = Herd.Spawn(cowPrefab, Colony.Ground(4, 2));
+            var second = Herd.Spawn(cowPrefab, World.Ground(4, 2));
             var full = AnimalInfo.AllAnimals.Count;
             UnityPlayer.Frames(400);
             Assert.Equal("Too many animals in the world", second.GetComponent<AnimalBreedingController>().Status);
@@ -192,7 +192,7 @@ namespace Game.Tests.Animals
         [Fact]
         public void K4_HuntedAnimalDiesAndLeavesItsMeat()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.FarmingHunting, "Axe");
             var chicken = Herd.Spawn("Chicken", kin.transform.position.ToCoordinate() + new Coordinate(3, 0, 0));
@@ -203,14 +203,14 @@ namespace Game.Tests.Animals
             actions.AddWork(ActionType.KillAnimal);
             Assert.Single(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken);
             Time.timeScale = 5f;
-            Assert.True(Colony.Until(() => chicken == null, 1500));
+            Assert.True(World.Until(() => chicken == null, 1500));
             Assert.Equal(meat + 2, Count("Chicken Meat"));
         }
 
         [Fact]
         public void K5_ShepherdBringsTheZonesAnimalsHome()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             kin.SetWorkable(KinInfo.WorkType.FarmingShepherding, true);
             var home = kin.transform.position.ToCoordinate();
@@ -221,11 +221,11 @@ namespace Game.Tests.Animals
             zone.SetZoneRange(range);
             zone.AssignKin(kin.gameObject);
             zone.ToggleShepherding(true);
-            var cow = Herd.Spawn("Cow", Colony.Ground(home.X - 6, home.Z - 4));
+            var cow = Herd.Spawn("Cow", World.Ground(home.X - 6, home.Z - 4));
             cow.GetComponent<AnimalInfo>().AssignZone("Paddock");
             Time.timeScale = 5f;
 
-            Assert.True(Colony.Until(() => Coordinate.Within(range.Start + Coordinate.Up, range.End + Coordinate.Up, cow.transform.position.ToCoordinate()), 3000));
+            Assert.True(World.Until(() => Coordinate.Within(range.Start + Coordinate.Up, range.End + Coordinate.Up, cow.transform.position.ToCoordinate()), 3000));
         }
     }
 }

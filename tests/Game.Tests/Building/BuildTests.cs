@@ -3,6 +3,7 @@ using Assets.Code.Entities;
 using Assets.Code.Game;
 using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -22,7 +23,7 @@ namespace Game.Tests.Building
             Assert.Null(GameObject.Find("TaskBar"));
 
             Tool.Pick(bar, "Brick1", "blockShape");
-            var at = Play.Above(3, 3);
+            var at = World.Ground(3, 3);
             Tool.AimTop(at + Coordinate.Down);
             Tool.Click();
             Assert.Equal(Play.Id("Brick1"), Tool.At(at));
@@ -39,7 +40,7 @@ namespace Game.Tests.Building
             Assert.False(bar.gameObject.activeSelf);
             Assert.True(GameObject.Find("TaskBar").activeSelf);
             Assert.True(GameControls.Instance.enabled);
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
@@ -50,7 +51,7 @@ namespace Game.Tests.Building
             var bar = Tool.OpenBuilding();
             Engine.GlobalInventory.TakeItem("Brick1", Tool.Count("Brick1") - 3);
             UnityPlayer.Frames(2);
-            var icons = Play.Get<Transform>(bar, "inventoryParent");
+            var icons = Wiring.Get<Transform>(bar, "inventoryParent");
             Assert.Equal("3", icons.Find("Brick1").Find("Quantity").GetComponent<Text>().text);
 
             Tool.Tap(bar, "floors");

@@ -7,6 +7,7 @@ using Assets.Code.Persistence;
 using Assets.Code.UI;
 using Assets.Code.UI.DesignsTaskbar;
 using Assets.Code.Utility;
+using Host;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -58,7 +59,7 @@ namespace Game.Tests.Building
             GameObject.Find("Blueprints").GetComponent<Button>().onClick.Invoke();
             UnityPlayer.Frames(2);
             var bar = Object.FindObjectOfType<DesignTaskbar>();
-            var icon = Play.Get<Transform>(bar, "inventoryParent").Cast<Transform>().Single(t => t.GetComponent<SmartTooltip>().ToolTipText == Name);
+            var icon = Wiring.Get<Transform>(bar, "inventoryParent").Cast<Transform>().Single(t => t.GetComponent<SmartTooltip>().ToolTipText == Name);
             icon.GetComponent<Button>().onClick.Invoke();
             UnityPlayer.Frame();
             return bar;
@@ -73,9 +74,9 @@ namespace Game.Tests.Building
         public void F7_DesignIsListedShowsWhatItNeedsAndIsPlacedWhereClicked()
         {
             var bar = Open();
-            Assert.Equal(Name, Play.Get<Text>(bar, "_detailHeadingText").text);
-            Assert.Equal("Ready to Place", Play.Get<Text>(bar, "_detailInfoText").text);
-            var needs = Play.Get<Transform>(bar, "_recipeIconParent");
+            Assert.Equal(Name, Wiring.Get<Text>(bar, "_detailHeadingText").text);
+            Assert.Equal("Ready to Place", Wiring.Get<Text>(bar, "_detailInfoText").text);
+            var needs = Wiring.Get<Transform>(bar, "_recipeIconParent");
             Assert.StartsWith("100/4", needs.Find("Brick1").Find("Quantity").GetComponent<Text>().text);
             Assert.StartsWith("100/1", needs.Find("Ladder").Find("Quantity").GetComponent<Text>().text);
 
@@ -87,22 +88,22 @@ namespace Game.Tests.Building
             Assert.Equal(C(3, Floor, 5), Ladders().Single().transform.position.ToCoordinate());
             Assert.Equal(96, Tool.Count("Brick1"));
             Assert.Equal(99, Tool.Count("Ladder"));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void F7_WithoutTheResourcesTheDesignCannotBePlacedUntilTheyCome()
         {
             var bar = Open(3);
-            Assert.Contains("Need Resources", Play.Get<Text>(bar, "_detailInfoText").text);
-            Assert.StartsWith("<color=red>3</color>/4", Play.Get<Transform>(bar, "_recipeIconParent").Find("Brick1").Find("Quantity").GetComponent<Text>().text);
+            Assert.Contains("Need Resources", Wiring.Get<Text>(bar, "_detailInfoText").text);
+            Assert.StartsWith("<color=red>3</color>/4", Wiring.Get<Transform>(bar, "_recipeIconParent").Find("Brick1").Find("Quantity").GetComponent<Text>().text);
             Tool.AimTop(C(3, Floor - 1, 4));
             Tool.Click();
             Assert.True(Engine.TerrainEntity[C(3, Floor, 4)].Empty);
 
             Engine.GlobalInventory.AddToInventory("Brick1", 1);
             UnityPlayer.Frames(2);
-            Assert.Equal("Ready to Place", Play.Get<Text>(bar, "_detailInfoText").text);
+            Assert.Equal("Ready to Place", Wiring.Get<Text>(bar, "_detailInfoText").text);
         }
 
         [Fact]

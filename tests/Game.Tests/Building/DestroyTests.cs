@@ -47,7 +47,7 @@ namespace Game.Tests.Building
             Assert.Equal(Play.Id("WoodPlank1"), Tool.At(C(5, Floor, 4)));
             Assert.Equal(planks + 4, Tool.Count("WoodPlank1"));
             Assert.Equal(ladders + 1, Tool.Count("Ladder"));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]

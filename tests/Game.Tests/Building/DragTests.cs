@@ -3,6 +3,7 @@ using Assets.Code.Commands.Actions;
 using Assets.Code.Forge;
 using Assets.Code.Game;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -54,7 +55,7 @@ namespace Game.Tests.Building
             var ladders = Ladders(C(2, 32, 3), C(3, 32, 3), C(4, 32, 4), C(6, 32, 6));
             Drag(Screen(new Vector3(2.2f, 32.5f, 3.2f)) - new Vector3(10, 10, 0), Screen(new Vector3(4.8f, 32.5f, 4.8f)) + new Vector3(10, 10, 0));
             Assert.Equal(ladders.Take(3), GameControls.Instance.selectedGameObjects.OrderBy(g => g.transform.position.x));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
@@ -67,7 +68,7 @@ namespace Game.Tests.Building
             var selection = Object.FindObjectsOfType<MonoBehaviour>().First(m => m.GetType().Name == "Selection2D");
             var at = Screen(desk.transform.position + new Vector3(0.5f, 0.5f, 0.5f));
             Drag(at, at);
-            var dialog = Play.Get<GameObject>(selection, "craftDialog");
+            var dialog = Wiring.Get<GameObject>(selection, "craftDialog");
             Assert.NotNull(dialog);
             Assert.NotNull(Engine.Canvas);
             Assert.Same(Engine.Canvas.transform, dialog.transform.parent);
@@ -76,7 +77,7 @@ namespace Game.Tests.Building
             var away = Screen(new Vector3(6.5f, 32f, 6.5f));
             Drag(away, away);
             Assert.True(dialog == null);
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
@@ -92,7 +93,7 @@ namespace Game.Tests.Building
             Assert.All(commands, c => Assert.Equal(ActionType.Mine, c.Action.ActionType));
             Assert.Equal(new CubicIterator(C(2, 31, 3), C(4, 31, 4)).OrderBy(c => c.X).ThenBy(c => c.Z),
                 commands.Select(c => c.TargetObject.transform.position.ToCoordinate()).OrderBy(c => c.X).ThenBy(c => c.Z));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace Game.Tests.Building
             Assert.Equal(C(5, Floor, 5), ladder.transform.position.ToCoordinate());
             Assert.Equal(270f, Turn(ladder), 1);
             Assert.Single(Placed("Ladder"));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         /// <summary>The building taskbar in object mode with a ladder picked, the ladder placed as the given styles allow.</summary>

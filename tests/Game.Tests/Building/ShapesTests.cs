@@ -39,7 +39,7 @@ namespace Game.Tests.Building
             Assert.Equal(9, Count(C(1, Floor, 2), C(5, Floor + 1, 6), "WoodPlank1"));
             Assert.Equal(9, Count(C(2, Floor, 3), C(4, Floor, 5), "WoodPlank1"));
             Assert.Equal(UpdateInfo.Floor, Engine.TerrainEntity.BlockTracker.GetPlayerChangedType(C(4, Floor, 5)));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]

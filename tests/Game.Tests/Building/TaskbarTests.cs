@@ -5,6 +5,7 @@ using Assets.Code.Game;
 using Assets.Code.UI;
 using Assets.Code.UI.Taskbar;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -22,7 +23,7 @@ namespace Game.Tests.Building
         [Fact]
         public void F1_TaskbarIconsStartAndStopTheirDesignation()
         {
-            Play.Editor();
+            World.Editor();
             var controls = Assets.Code.UI.Controls.Instance;
             Icon("Mine").onClick.Invoke();
             UnityPlayer.Frame();
@@ -46,10 +47,10 @@ namespace Game.Tests.Building
         [Fact]
         public void F2_MineDesignationOnAGroundBlockCreatesWorkThere()
         {
-            Play.Editor();
+            World.Editor();
             var controls = Assets.Code.UI.Controls.Instance;
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
-            var a = Play.Above(2, 2) + Coordinate.Down;
+            var a = World.Ground(2, 2) + Coordinate.Down;
             rts.LookAt = a.ToVector3();
             rts.Tilt = 89;
             rts.Distance = 10;
@@ -67,13 +68,13 @@ namespace Game.Tests.Building
             var target = Engine.WorkAllocator.Commands.Last().TargetObject;
             Assert.Equal(a, target.transform.position.ToCoordinate());
             Assert.Equal(ActionType.Mine, controls.ActiveSelection.IconBehaviour.actionType);
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void F8_PrefabEditorIsASmallSunlitWorldWithDesignButtons()
         {
-            Play.Editor();
+            World.Editor();
             Assert.Equal(GameMode.PrefabEditor, GameManager.GameMode);
             Assert.Equal(WorldSize.PrefabEditor, Engine.ChunkManager.WorldSize);
             Assert.Equal(4, Engine.ChunkManager.Chunks.Length);
@@ -84,12 +85,12 @@ namespace Game.Tests.Building
             UnityPlayer.Frames(100);
             Assert.Equal(12, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour, 1);
 
-            var confirm = Play.Get<GameObject>(TaskbarManager.Instance, "newDesignConfirmDialog");
+            var confirm = Wiring.Get<GameObject>(TaskbarManager.Instance, "newDesignConfirmDialog");
             TaskbarManager.Instance.NewDesign();
             Assert.True(confirm.activeSelf);
             confirm.transform.Find("YesButton").GetComponent<Button>().onClick.Invoke();
             Assert.False(confirm.activeSelf);
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Linq;
 using Assets.Code.UI;
 using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -13,9 +14,9 @@ namespace Game.Tests.Building
         /// <summary>The prefab editor's world with the camera looking straight down on it.</summary>
         public static void Editor()
         {
-            Play.Editor();
+            World.Editor();
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
-            rts.LookAt = Play.Above(4, 4).ToVector3();
+            rts.LookAt = World.Ground(4, 4).ToVector3();
             rts.Tilt = 89;
             rts.Distance = 14;
             UnityPlayer.Frames(3);
@@ -67,7 +68,7 @@ namespace Game.Tests.Building
 
         public static void Tap(Component owner, string field)
         {
-            Play.Get<Button>(owner, field).onClick.Invoke();
+            Wiring.Get<Button>(owner, field).onClick.Invoke();
         }
 
         /// <summary>Opens the building taskbar with the scene's Build button.</summary>
@@ -81,7 +82,7 @@ namespace Game.Tests.Building
         /// <summary>Picks an inventory icon of the building taskbar (and a shape button, if given).</summary>
         public static void Pick(BuildingTaskbar bar, string block, string shapeButton = null)
         {
-            var icon = Play.Get<Transform>(bar, "inventoryParent").Cast<Transform>().First(t => t.name == block);
+            var icon = Wiring.Get<Transform>(bar, "inventoryParent").Cast<Transform>().First(t => t.name == block);
             icon.GetComponent<Button>().onClick.Invoke();
             if (shapeButton != null) Tap(bar, shapeButton);
             UnityPlayer.Frames(3);

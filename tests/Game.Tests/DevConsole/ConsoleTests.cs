@@ -5,6 +5,7 @@ using Assets.Code.Forge;
 using Assets.Code.Game;
 using Assets.Code.Utility;
 using Assets.Code.World;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -19,23 +20,23 @@ namespace Game.Tests.DevConsole
         {
             UnityPlayer.PressKey(KeyCode.Tab);
             UnityPlayer.Frame();
-            Assert.True(Ui.Go("Canvas", "ChatPanel").activeSelf);
-            Ui.Enter(Ui.Go("Canvas", "ChatPanel").GetComponentInChildren<InputField>(), line);
+            Assert.True(World.Go("Canvas", "ChatPanel").activeSelf);
+            Ui.Enter(World.Go("Canvas", "ChatPanel").GetComponentInChildren<InputField>(), line);
         }
 
         static string LastLine()
         {
-            return Ui.Texts(Ui.Go("Canvas", "ChatEntries").transform).LastOrDefault();
+            return Ui.Texts(World.Go("Canvas", "ChatEntries").transform).LastOrDefault();
         }
 
         [Fact]
         public void S1_CheatsOnlyAfterIdkfaThenGiveAndTake()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var dirt = Engine.GlobalInventory.ItemCount("Dirt1");
             Command("/give 5 Dirt1");
             Assert.Equal(dirt, Engine.GlobalInventory.ItemCount("Dirt1"));
-            Assert.False(Ui.Go("Canvas", "ChatPanel").activeSelf);
+            Assert.False(World.Go("Canvas", "ChatPanel").activeSelf);
 
             Command("/idkfa");
             Assert.Equal("Cheats Enabled", LastLine());
@@ -56,7 +57,7 @@ namespace Game.Tests.DevConsole
         [Fact]
         public void S1_TimeWeatherFreezeAndBadArguments()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             Command("/idkfa");
             Command("/settime 7");
             Assert.Equal(7f, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour);
@@ -84,9 +85,9 @@ namespace Game.Tests.DevConsole
             var save = "S2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
-                Ui.PrefabEditor();
+                World.PrefabEditor();
                 Ui.SaveAs(save);
-                Assert.EndsWith(" -> Saved succesfully", Ui.Texts(Ui.Go("Canvas", "DebugWindow").transform).Last());
+                Assert.EndsWith(" -> Saved succesfully", Ui.Texts(World.Go("Canvas", "DebugWindow").transform).Last());
             }
             finally
             {
@@ -97,12 +98,12 @@ namespace Game.Tests.DevConsole
         [Fact]
         public void S3_F6ShowsAnIconForEachCommand()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var target = new GameObject("Tree");
             var command = new Command(target.AddComponent<ChopAction>(), target);
             Engine.WorkAllocator.AddCommand(command);
             UnityPlayer.Frame();
-            var icons = Ui.Go("Canvas", "DebugItems").transform;
+            var icons = World.Go("Canvas", "DebugItems").transform;
             Assert.Equal(1, icons.childCount);
             Assert.False(icons.GetChild(0).gameObject.activeSelf);
 
@@ -146,7 +147,7 @@ namespace Game.Tests.DevConsole
             NetworkedInstanceHelper.Instance.RequestFinished(range, Assets.Code.Entities.UpdateInfo.Floor);
             World.Until(() => go.transform.childCount > 0, "the path markers");
             UnityPlayer.Frame();
-            Assert.Empty(Ui.Logged);
+            Assert.Empty(World.Errors);
             var markers = go.transform.Cast<Transform>().ToArray();
             Assert.All(markers, m => Assert.NotEqual(0, Engine.TerrainEntity[m.position.ToCoordinate()].PathID));
             var colours = markers.GroupBy(m => Engine.TerrainEntity[m.position.ToCoordinate()].PathID)
@@ -162,7 +163,7 @@ namespace Game.Tests.DevConsole
             World.Until(() => GameManager.Instance != null && GameManager.GameMode == GameMode.New, "the new game's scene");
             World.Frames(2);
             World.Click("Translocate");
-            var debug = Ui.Field<Text>(GameManager.Instance, "debugTextOutput");
+            var debug = Wiring.Get<Text>(GameManager.Instance, "debugTextOutput");
             var stages = new System.Collections.Generic.List<string>();
             World.Until(() =>
             {

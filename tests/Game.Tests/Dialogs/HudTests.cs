@@ -2,6 +2,7 @@ using System.Linq;
 using Assets.Code.UI;
 using Assets.Code.UI.Notifications;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using Xunit;
 
@@ -18,7 +19,7 @@ namespace Game.Tests.Dialogs
             {
                 Ui.LoadedGame(save);
                 var tips = Object.FindObjectOfType<NotificationManager>();
-                var now = Ui.Field<float>(tips, "totalElapsedTime");
+                var now = Wiring.Get<float>(tips, "totalElapsedTime");
                 var soon = new NotificationManager.TimedNotification(now + 2f, "Right-click a Kin to give orders", "Orders");
                 var later = new NotificationManager.TimedNotification(now + 60f, "Build beds before night", "Beds");
                 var again = new NotificationManager.TimedNotification(now + 4f, "Right-click a Kin to give orders", "Orders again");

@@ -22,7 +22,7 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P1_ObjectProfileBuildsDialogModelAndTabThenCloses()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var thing = Object.Instantiate(Host.Prefabs.Objects.First());
             thing.SetActive(false);
             var builder = thing.AddComponent<ObjectInfoBuilder>();
@@ -39,7 +39,7 @@ namespace Game.Tests.Dialogs
             UnityPlayer.Frame();
             Assert.False(builder.enabled);
 
-            var taskbar = Ui.Go("Canvas", "TaskBar").transform;
+            var taskbar = World.Go("Canvas", "TaskBar").transform;
             var holder = new GameObject("ObjectHolder").transform;
             builder.SetReferences(taskbar, holder);
             builder.Build();

@@ -16,8 +16,8 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P2_StatusToastsFadeAfterFiveSecondsCriticalAfterThirty()
         {
-            Ui.PrefabEditor();
-            Assert.Empty(Ui.Logged);
+            World.PrefabEditor();
+            Assert.Empty(World.Errors);
             var toasts = StatusMessageManager.Instance;
             toasts.gameObject.SetActive(true);
             toasts.DisplayMessage("Fire", MessageImportance.Critical);
@@ -38,12 +38,12 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P3_ChatMessageAddsColouredLineAndToast()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             StatusMessageManager.Instance.gameObject.SetActive(true);
             ChatController.Instance.DisplayMessage(MessageImportance.Warning, "Food storage is getting low");
             ChatController.Instance.DisplayMessage(MessageImportance.Relationship, "Wed");
             UnityPlayer.Frame();
-            var lines = Ui.Texts(Ui.Go("Canvas", "ChatEntries").transform);
+            var lines = Ui.Texts(World.Go("Canvas", "ChatEntries").transform);
             Assert.Equal(new[] { "<color=yellow>Food storage is getting low</color>", "<color=#D91793FF>Wed</color>" }, lines);
             Assert.Equal(lines.Reverse(), Ui.Texts(StatusMessageManager.Instance.transform));
         }
@@ -51,8 +51,8 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P4_AlertsShowOneAtATimeAndLeftClickRunsCallback()
         {
-            Ui.PrefabEditor();
-            Assert.Empty(Ui.Logged);
+            World.PrefabEditor();
+            Assert.Empty(World.Errors);
             var clicked = 0;
             AlertManager.Instance.Enqueue("Kin is hungry", 1f);
             AlertManager.Instance.Enqueue("A Kin has died", 5f, () => clicked++);

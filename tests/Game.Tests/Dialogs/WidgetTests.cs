@@ -4,6 +4,7 @@ using Assets.Code.UI;
 using Assets.Code.UI.Crafting;
 using Assets.Code.UI.Selection;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -34,7 +35,7 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P7_PowerIndicatorShowsWarningMarkerWhileUnpowered()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var lamp = new GameObject("Lamp");
             lamp.transform.position = new Vector3(2, 10, 2);
             var indicator = Widget("PowerIndicator", lamp.transform, go => Host.Wiring.Set(go.AddComponent<PowerIndicator>(), "imagePrefab", Host.UiPrefabs.Marker));
@@ -51,7 +52,7 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P8_TooltipOpensAfterDelayAndClosesOnExit()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             TooltipTrigger tip = null;
             var button = Widget("CraftButton", Canvas, go => { go.AddComponent<Button>(); tip = go.AddComponent<TooltipTrigger>(); tip.ToolTipText = "Craft a bed\\nNeeds wood"; });
             UnityPlayer.Frame();
@@ -78,7 +79,7 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P8_DisabledButtonExplainsItselfOnHover()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var tip = Widget("Tip", Canvas, go => go.AddComponent<TooltipTrigger>().ToolTipText = "Research this first").GetComponent<TooltipTrigger>();
             var button = Widget("ResearchButton", Canvas, go => go.AddComponent<Button>()).GetComponent<Button>();
             var launcher = Widget("Launcher", Canvas, go =>
@@ -101,7 +102,7 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P9_TutorialChecksOffObjectivesThenShowsExit()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             foreach (var name in new[] { "ExitPanel", "ModeText", "SpeedControls" })
                 Widget(name, Canvas, go => { }).SetActive(name != "ExitPanel");
             var check = Host.Prefabs.Prefab("ObjectiveCheck");
@@ -142,19 +143,19 @@ namespace Game.Tests.Dialogs
 
             Widget("KinInfoCard(Clone)", Canvas, go => { });
             UnityPlayer.Frames(30);
-            Assert.True(Ui.Go("Canvas", "ExitPanel").activeSelf);
-            Assert.False(Ui.Go("Canvas", "TaskBar").activeSelf);
+            Assert.True(World.Go("Canvas", "ExitPanel").activeSelf);
+            Assert.False(World.Go("Canvas", "TaskBar").activeSelf);
             Assert.Equal(0f, Time.timeScale);
         }
 
         [Fact]
         public void P10_FirstUseDialogsShowOnlyTheFirstTime()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             foreach (var name in new[] { "BuildingTaskbar", "DesignTaskbar" })
             {
-                var taskbar = Ui.Go("Canvas", name);
-                var dialog = Ui.Field<GameObject>(taskbar.GetComponent(Host.Make.T(name)), "firstUseDialog");
+                var taskbar = World.Go("Canvas", name);
+                var dialog = Wiring.Get<GameObject>(taskbar.GetComponent(Host.Make.T(name)), "firstUseDialog");
                 dialog.SetActive(false);
                 taskbar.SetActive(true);
                 Assert.True(dialog.activeSelf, name);
@@ -165,13 +166,13 @@ namespace Game.Tests.Dialogs
                 Assert.False(dialog.activeSelf, name);
                 taskbar.SetActive(false);
             }
-            Assert.Empty(Ui.Logged);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void P11_TextAndImageGreyOutWhenTheirControlIsDisabled()
         {
-            Ui.Empty();
+            World.Empty();
             Text label = null;
             Image icon = null;
             var button = Widget("Button", null, go =>
@@ -196,7 +197,7 @@ namespace Game.Tests.Dialogs
         [Fact]
         public void P11_ToggleButtonsPulseRectsAndRightClickClose()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var toggle = Widget("Toggle", Canvas, go =>
             {
                 go.AddComponent<Button>();

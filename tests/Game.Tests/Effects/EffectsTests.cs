@@ -4,6 +4,7 @@ using Assets.Code.Game;
 using Assets.Code.Rendering;
 using Assets.Code.UI;
 using Assets.Code.World;
+using Host;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityStandardAssets.ImageEffects;
@@ -17,10 +18,10 @@ namespace Game.Tests.Effects
         /// <summary>The prefab editor's scene, started with these saved settings (the options' PlayerPrefs).</summary>
         static GameManager StartWith(Action prefs)
         {
-            Ui.Menu();
+            World.Menu();
             PlayerPrefs.SetInt("SettingsVersion", 4);
             prefs();
-            Ui.Click("PrefabEditor");
+            World.Click("PrefabEditor");
             Ui.Until(() => GameObject.Find("GameManager") != null, 20);
             return GameObject.Find("GameManager").GetComponent<GameManager>();
         }
@@ -36,12 +37,12 @@ namespace Game.Tests.Effects
                 PlayerPrefs.SetInt("chromatic", 0);
                 PlayerPrefs.SetFloat("drawdistance", 0.5f);
             });
-            Assert.False(Ui.Field<Antialiasing>(game, "fxaa").enabled);
-            Assert.True(Ui.Field<Smaa.SMAA>(game, "smaa").enabled);
-            var ssao = Ui.Field<SSAOPro>(game, "ssaoPro");
+            Assert.False(Wiring.Get<Antialiasing>(game, "fxaa").enabled);
+            Assert.True(Wiring.Get<Smaa.SMAA>(game, "smaa").enabled);
+            var ssao = Wiring.Get<SSAOPro>(game, "ssaoPro");
             Assert.True(ssao.enabled);
             Assert.Equal(SSAOPro.SampleCount.VeryLow, ssao.Samples);
-            var vignette = Ui.Field<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration");
+            var vignette = Wiring.Get<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration");
             Assert.True(vignette.enabled);
             Assert.Equal(0.117f, vignette.intensity);
             Assert.Equal(0f, vignette.chromaticAberration);
@@ -66,16 +67,16 @@ namespace Game.Tests.Effects
                 PlayerPrefs.SetInt("vignette", 0);
                 PlayerPrefs.SetInt("chromatic", 0);
             });
-            Assert.False(Ui.Field<Antialiasing>(game, "fxaa").enabled);
-            Assert.False(Ui.Field<Smaa.SMAA>(game, "smaa").enabled);
-            Assert.False(Ui.Field<SSAOPro>(game, "ssaoPro").enabled);
-            Assert.False(Ui.Field<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration").enabled);
+            Assert.False(Wiring.Get<Antialiasing>(game, "fxaa").enabled);
+            Assert.False(Wiring.Get<Smaa.SMAA>(game, "smaa").enabled);
+            Assert.False(Wiring.Get<SSAOPro>(game, "ssaoPro").enabled);
+            Assert.False(Wiring.Get<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration").enabled);
         }
 
         [Fact]
         public void T2_EdgeHighlightersRenderOutlineFromDepth()
         {
-            Ui.Empty();
+            World.Empty();
             foreach (var name in new[] { "EdgeHighlighter", "EdgeHighlighter2", "EdgeHighlighter3", "EdgeHighlighterSimple" })
             {
                 var type = Host.Make.T(name);
@@ -89,12 +90,12 @@ namespace Game.Tests.Effects
                     Host.Wiring.Set(effect, "DepthCamera", depth);
                 go.SetActive(true);
                 UnityPlayer.Frame();
-                Assert.Empty(Ui.Logged);
+                Assert.Empty(World.Errors);
                 // the depth comes from a depth camera rendering into a screen-sized texture, or from the camera's own depth texture
                 Assert.True(depth.targetTexture != null ? depth.targetTexture.width == Screen.width : camera.depthTextureMode.HasFlag(DepthTextureMode.Depth), name);
 
-                Ui.Call(effect, "OnRenderImage", new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32), new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32));
-                var material = Ui.Field<Material>(effect, "edgeHighlightMaterial");
+                Make.Call(effect, "OnRenderImage", new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32), new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32));
+                var material = Wiring.Get<Material>(effect, "edgeHighlightMaterial");
                 Assert.True(material != null, name);
                 Assert.True(material.HasProperty("_SampleDistance") && material.HasProperty("_BgColor"), name);
                 if (depth.targetTexture != null)
@@ -105,7 +106,7 @@ namespace Game.Tests.Effects
         [Fact]
         public void T3_RenderPathForwardOnlyOnLowQuality()
         {
-            Ui.Empty();
+            World.Empty();
             foreach (var level in new[] { "Low", "High" })
             {
                 QualitySettings.SetQualityLevel(Array.IndexOf(QualitySettings.names, level));
@@ -122,7 +123,7 @@ namespace Game.Tests.Effects
         [Fact]
         public void T4_WaterGetsTheSunDirection()
         {
-            Ui.Empty();
+            World.Empty();
             var sun = new GameObject("Light").AddComponent<Light>();
             sun.transform.rotation = Quaternion.Euler(50f, 30f, 0f);
             var water = new Material(Shader.Find("Water"));
@@ -161,7 +162,7 @@ namespace Game.Tests.Effects
         public void T6_ShadowsFollowTheShadowSetting()
         {
             var game = StartWith(() => PlayerPrefs.SetInt("shadows", 1));
-            Assert.Equal(LightShadows.Soft, Ui.Field<Light>(game, "sunLight").shadows);
+            Assert.Equal(LightShadows.Soft, Wiring.Get<Light>(game, "sunLight").shadows);
 
             var go = new GameObject("Farm");
             var carrot = new GameObject("Carrot") { tag = "Vegetable" }.AddComponent<MeshRenderer>();
@@ -181,19 +182,19 @@ namespace Game.Tests.Effects
             Assert.Equal(LightShadows.None, point.shadows);
 
             game = StartWith(() => PlayerPrefs.SetInt("shadows", 0));
-            Assert.Equal(LightShadows.None, Ui.Field<Light>(game, "sunLight").shadows);
+            Assert.Equal(LightShadows.None, Wiring.Get<Light>(game, "sunLight").shadows);
         }
 
         [Fact]
         public void T7_FocusFollowsCameraDistance()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var main = Camera.main.gameObject;
             var rts = main.GetComponent<RtsVoxelCamera>();
             var dof = main.GetComponent<DepthOfField>();
             var controller = main.GetComponents<MonoBehaviour>().First(c => c.GetType().Name == "DepthOfFieldController");
             Host.Wiring.Set(controller, "FocusSpeed", 50f); // Lerp(…, deltaTime * 50) = 1: the focus reaches its target in one frame
-            var far = Ui.Field<float>(controller, "defaultFocusDistance");
+            var far = Wiring.Get<float>(controller, "defaultFocusDistance");
 
             rts.Distance = 1f;
             UnityPlayer.Frame();

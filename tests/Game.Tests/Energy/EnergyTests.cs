@@ -25,11 +25,11 @@ namespace Game.Tests.Energy
         {
             var go = Folk.Thing("Generator", at, setup, new[] { typeof(EnergyStorage), typeof(EnergyProducer) }.Concat(more).ToArray());
             var storage = go.GetComponent<EnergyStorage>();
-            Folk.Set(storage, "flow", FlowMethod.Send);
-            Folk.Set(storage, "energyMachineType", EnergyMachineType.Producer);
-            Folk.Set(storage, "totalStorageEnergy", 100f);
+            Wiring.Set(storage, "flow", FlowMethod.Send);
+            Wiring.Set(storage, "energyMachineType", EnergyMachineType.Producer);
+            Wiring.Set(storage, "totalStorageEnergy", 100f);
             var producer = go.GetComponent<EnergyProducer>();
-            Folk.Set(producer, "generateEPS", eps);
+            Wiring.Set(producer, "generateEPS", eps);
             producer.GenerationRate = 1;
             return producer;
         }
@@ -37,25 +37,25 @@ namespace Game.Tests.Energy
         static EnergyConsumer Machine(Vector3 at, float eps)
         {
             var consumer = Folk.Thing("Machine", at, typeof(EnergyConsumer)).GetComponent<EnergyConsumer>();
-            Folk.Set(consumer, "energyMachineType", EnergyMachineType.Consumer);
-            Folk.Set(consumer, "inputEPS", eps);
+            Wiring.Set(consumer, "energyMachineType", EnergyMachineType.Consumer);
+            Wiring.Set(consumer, "inputEPS", eps);
             return consumer;
         }
 
         static EnergyStorage Battery(Vector3 at)
         {
             var battery = Folk.Thing("Battery", at, typeof(EnergyStorage)).GetComponent<EnergyStorage>();
-            Folk.Set(battery, "flow", FlowMethod.Both);
-            Folk.Set(battery, "energyMachineType", EnergyMachineType.Storage);
-            Folk.Set(battery, "totalStorageEnergy", 1000f);
-            Folk.Set(battery, "inputEPS", 20f);
+            Wiring.Set(battery, "flow", FlowMethod.Both);
+            Wiring.Set(battery, "energyMachineType", EnergyMachineType.Storage);
+            Wiring.Set(battery, "totalStorageEnergy", 1000f);
+            Wiring.Set(battery, "inputEPS", 20f);
             return battery;
         }
 
         [Fact]
         public void N1_MachinesInRangeOfAGeneratorArePowered()
         {
-            Folk.Editor();
+            World.Colony();
             var generator = Generator(Vector3.zero, 10);
             var near = Machine(new Vector3(20, 0, 0), 5);
             var far = Machine(new Vector3(40, 0, 0), 5);
@@ -75,10 +75,10 @@ namespace Game.Tests.Energy
         [Fact]
         public void N1_BatteriesChargeFromGeneratorsOnlyAndPowerMachines()
         {
-            Folk.Editor();
+            World.Colony();
             var battery = Battery(Vector3.zero);
             var other = Battery(new Vector3(2, 0, 0));
-            Folk.Set(other, "currentStorageEnergy", 500f);
+            Wiring.Set(other, "currentStorageEnergy", 500f);
             Folk.Seconds(3);
             Assert.Equal(0f, battery.StoredEnergy);
 
@@ -97,9 +97,9 @@ namespace Game.Tests.Energy
         [Fact]
         public void N1_AGeneratorBurnsFuelAndStopsWithoutIt()
         {
-            Folk.Editor();
+            World.Colony();
             var generator = Generator(Vector3.zero, 10);
-            Folk.Set(generator, "fuel", new Assets.Code.Commands.ResourceRequirement("Coal", false, 1));
+            Wiring.Set(generator, "fuel", new Assets.Code.Commands.ResourceRequirement("Coal", false, 1));
             var machine = Machine(new Vector3(5, 0, 0), 5);
             Engine.GlobalInventory.TakeItem("Coal", 97);
             Folk.Seconds(3.5f);
@@ -114,7 +114,7 @@ namespace Game.Tests.Energy
         [Fact]
         public void N2_AWindTurbineTurnsWithTheWind()
         {
-            Folk.Editor();
+            World.Colony();
             var rotor = new GameObject("Rotor").AddComponent<AutoMoveAndRotate>();
             var turbine = Generator(Vector3.zero, 10, go => rotor.transform.SetParent(go.transform, false), typeof(WindTurbine));
             Folk.Seconds(6);
@@ -128,8 +128,8 @@ namespace Game.Tests.Energy
         [Fact]
         public void N2_SolarPanelsNeedDaylightAClearSkyAndNoRoof()
         {
-            Folk.Editor();
-            var at = Folk.Ground(0, 0);
+            World.Colony();
+            var at = World.Ground(0, 0);
             var panel = Generator(at.ToVector3(), 10, typeof(SolarPanel));
             var weather = Object.FindObjectOfType<Weather>();
             var sky = Object.FindObjectOfType<TOD_Sky>();
@@ -154,10 +154,10 @@ namespace Game.Tests.Energy
         [Fact]
         public void N2_AHydroPlantRunsOnlyBesideTheOcean()
         {
-            Folk.Editor();
-            var at = Folk.Ground(0, 0);
+            World.Colony();
+            var at = World.Ground(0, 0);
             var warning = new GameObject("WaterWarning");
-            var plant = Generator(at.ToVector3(), 10, go => Folk.Set(go.GetComponent(Make.T("HydroPowerPlant")), "waterWarning", warning), Make.T("HydroPowerPlant"));
+            var plant = Generator(at.ToVector3(), 10, go => Wiring.Set(go.GetComponent(Make.T("HydroPowerPlant")), "waterWarning", warning), Make.T("HydroPowerPlant"));
             Folk.Seconds(10.1f);
             Assert.Equal(0f, plant.GenerationRate);
             Assert.True(warning.activeSelf);
@@ -171,12 +171,12 @@ namespace Game.Tests.Energy
         [Fact]
         public void N2_ANuclearPlantMakesKinSickAndCoalSmokes()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             var smoke = new GameObject("Smoke").AddComponent<ParticleSystem>();
             var emission = smoke.emission;
             emission.rateOverTime = new ParticleSystem.MinMaxCurve(40);
-            Generator(new Vector3(30, 0, 0), 10, go => Folk.Set(go.GetComponent<CoalPowerPlant>(), "_smokeParticleSystems", new[] { smoke }), typeof(CoalPowerPlant));
+            Generator(new Vector3(30, 0, 0), 10, go => Wiring.Set(go.GetComponent<CoalPowerPlant>(), "_smokeParticleSystems", new[] { smoke }), typeof(CoalPowerPlant));
             Assert.Equal(0f, smoke.emission.rateOverTime.constantMax);
             Folk.Seconds(5.1f);
             Assert.Equal(40f, smoke.emission.rateOverTime.constantMax);
@@ -190,7 +190,7 @@ namespace Game.Tests.Energy
         [Fact]
         public void N3_ThePowerCountersShowStoredAndProducedEnergy()
         {
-            Folk.Editor();
+            World.Colony();
             var off = new Material(Shader.Find("Off"));
             var on = new Material(Shader.Find("On"));
             var projector = new GameObject("RangeProjector").AddComponent<Projector>();
@@ -198,11 +198,11 @@ namespace Game.Tests.Energy
             Generator(Vector3.zero, 10, go =>
             {
                 var range = go.AddComponent<Assets.Code.UI.InfoDialog.EnergyProjectorController>();
-                Folk.Set(range, "energyStorage", go.GetComponent<EnergyStorage>());
-                Folk.Set(range, "projectorTransmittingOff", off);
-                Folk.Set(range, "projectorTransmittingOn", on);
-                Folk.Set(range, "projector", projector);
-                Folk.Set(go.GetComponent<EnergyStorage>(), "energyRangeProjector", projector.gameObject);
+                Wiring.Set(range, "energyStorage", go.GetComponent<EnergyStorage>());
+                Wiring.Set(range, "projectorTransmittingOff", off);
+                Wiring.Set(range, "projectorTransmittingOn", on);
+                Wiring.Set(range, "projector", projector);
+                Wiring.Set(go.GetComponent<EnergyStorage>(), "energyRangeProjector", projector.gameObject);
             });
             Folk.Seconds(1.1f);
             Assert.Same(on, projector.material);
@@ -222,18 +222,18 @@ namespace Game.Tests.Energy
         [Fact]
         public void N4_AnElectricFenceGlowsOnlyWhilePowered()
         {
-            Folk.Editor();
+            World.Colony();
             var fenceManager = Object.FindObjectOfType(Make.T("ElectricFenceManager"));
-            Folk.Set(fenceManager, "_yellowEmissionStart", Color.black);
-            Folk.Set(fenceManager, "_yellowEmissionEnd", Color.yellow);
+            Wiring.Set(fenceManager, "_yellowEmissionStart", Color.black);
+            Wiring.Set(fenceManager, "_yellowEmissionEnd", Color.yellow);
             var wire = new GameObject("Wire").AddComponent<MeshRenderer>();
             wire.material = new Material(Shader.Find("Standard"));
             var consumer = Folk.Thing("Fence", new Vector3(5, 0, 0), go =>
             {
-                Folk.Set(go.GetComponent<EnergyConsumer>(), "inputEPS", 2f);
-                Folk.Set(go.GetComponent<EnergyConsumer>(), "energyMachineType", EnergyMachineType.Consumer);
-                Folk.Set(go.GetComponent(Make.T("ElectricFence")), "_energyConsumer", go.GetComponent<EnergyConsumer>());
-                Folk.Set(go.GetComponent(Make.T("ElectricFence")), "_yelowMeshRenderer", wire);
+                Wiring.Set(go.GetComponent<EnergyConsumer>(), "inputEPS", 2f);
+                Wiring.Set(go.GetComponent<EnergyConsumer>(), "energyMachineType", EnergyMachineType.Consumer);
+                Wiring.Set(go.GetComponent(Make.T("ElectricFence")), "_energyConsumer", go.GetComponent<EnergyConsumer>());
+                Wiring.Set(go.GetComponent(Make.T("ElectricFence")), "_yelowMeshRenderer", wire);
             }, typeof(EnergyConsumer), Make.T("ElectricFence")).GetComponent<EnergyConsumer>();
             Folk.Seconds(2);
             Assert.Equal(Color.black, wire.material.GetColor("_EmissionColor"));

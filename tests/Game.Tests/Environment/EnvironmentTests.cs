@@ -8,6 +8,7 @@ using Assets.Code.Utility;
 using Assets.Code.World;
 using Code.World;
 using Game.Tests.Kin;
+using Host;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -21,10 +22,10 @@ namespace Game.Tests.Environment
         [Fact]
         public void O1_TheWeatherCommandSetsSkyAndRain()
         {
-            Folk.Editor();
+            World.Colony();
             var weather = Object.FindObjectOfType<Weather>();
             var sky = Object.FindObjectOfType<TOD_WeatherManager>();
-            var sound = Folk.Get<AudioSource>(weather, "rainingSound");
+            var sound = Wiring.Get<AudioSource>(weather, "rainingSound");
             Folk.Chat("/idkfa");
 
             Folk.Chat("/weather HeavyRain");
@@ -48,7 +49,7 @@ namespace Game.Tests.Environment
         [Fact]
         public void O1_TheWeatherChangesAfterItsTimeMostlyToSun()
         {
-            Folk.Editor();
+            World.Colony();
             var weather = Object.FindObjectOfType<Weather>();
             var sky = Object.FindObjectOfType<TOD_WeatherManager>();
             weather.enabled = true; // as in a new game (the prefab editor holds the sun)
@@ -61,7 +62,7 @@ namespace Game.Tests.Environment
             for (int i = 0; i < changes; i++)
             {
                 weather.DebugSetWeather(WeatherType.Foggy);
-                Folk.Set(weather, "elapsed", 720f);
+                Wiring.Set(weather, "elapsed", 720f);
                 UnityPlayer.Frame();
                 if (weather.WeatherType == WeatherType.Sunny) sunny++;
                 else Assert.Equal(TOD_WeatherManager.CloudType.Overcast, sky.Clouds);
@@ -73,7 +74,7 @@ namespace Game.Tests.Environment
         [Fact]
         public void O2_TheWindEasesToANewSpeedAtItsTime()
         {
-            Folk.Editor();
+            World.Colony();
             var wind = Object.FindObjectOfType<Wind>();
             Folk.Seconds(6);
             var before = wind.WindSpeed;
@@ -81,9 +82,9 @@ namespace Game.Tests.Environment
             Assert.Equal(1f, Mathf.Abs(wind.WindDirection.x));
             Assert.Equal(1f, Mathf.Abs(wind.WindDirection.z));
 
-            Folk.Set(wind, "elapsed", (float)Folk.Get<int>(wind, "secondsTillNextUpdate"));
+            Wiring.Set(wind, "elapsed", (float)Wiring.Get<int>(wind, "secondsTillNextUpdate"));
             UnityPlayer.Frame();
-            var target = Folk.Get<float>(wind, "target");
+            var target = Wiring.Get<float>(wind, "target");
             Assert.InRange(target, 0.05f, 1f);
             Folk.Seconds(2.5f);
             Assert.InRange(wind.WindSpeed, Mathf.Min(before, target) - 0.001f, Mathf.Max(before, target) + 0.001f);
@@ -94,7 +95,7 @@ namespace Game.Tests.Environment
         [Fact]
         public void O3_ThePrefabEditorHoldsNoonAndADayRunsItsLength()
         {
-            Folk.Editor();
+            World.Colony();
             var sky = Object.FindObjectOfType<TOD_Sky>();
             Folk.Seconds(5);
             Assert.Equal(12, Engine.TimeOfDay.Hour);
@@ -111,14 +112,14 @@ namespace Game.Tests.Environment
         [Fact]
         public void O4_APortalBringsKinAndItsAlertFocusesTheCamera()
         {
-            Folk.Editor();
+            World.Colony();
             var spawner = Object.FindObjectOfType<KinSpawnManager>();
-            Folk.Set(spawner, "randomElapsed", Folk.Get<float>(spawner, "targetTime"));
+            Wiring.Set(spawner, "randomElapsed", Wiring.Get<float>(spawner, "targetTime"));
             UnityPlayer.Frame();
             Assert.Single(KinInfo.AllKin);
             Assert.Single(Object.FindObjectsOfType<Transform>(), t => t.name == "Teleporter(Clone)");
 
-            Assert.True(Folk.Until(() => Engine.Canvas.transform.Find("Alert(Clone)") != null, 10));
+            Assert.True(World.FastUntil(() => Engine.Canvas.transform.Find("Alert(Clone)") != null, 10));
             var alert = Engine.Canvas.transform.Find("Alert(Clone)");
             Assert.StartsWith("Portal Activation!", alert.GetComponent<Text>().text);
             var portal = GameObject.Find("Teleporter(Clone)").transform.position;
@@ -131,18 +132,18 @@ namespace Game.Tests.Environment
         [Fact]
         public void O4_PortalsWaitWhenClosedOrFullAndOpenForSpareFood()
         {
-            Folk.Editor();
+            World.Colony();
             var spawner = Object.FindObjectOfType<KinSpawnManager>();
             Engine.GameManager.AllowPortalSpawn = false;
-            Folk.Set(spawner, "randomElapsed", 1000f);
-            Folk.Set(spawner, "foodElapsed", 1000f);
+            Wiring.Set(spawner, "randomElapsed", 1000f);
+            Wiring.Set(spawner, "foodElapsed", 1000f);
             Engine.GlobalInventory.AddToInventory("ChickenPotPie", 10);
             UnityPlayer.Frame();
             Assert.Empty(KinInfo.AllKin);
 
             // Food for more than two more Kin (nutrition / 100): the five-minute food check brings one.
             Engine.GameManager.AllowPortalSpawn = true;
-            Folk.Set(spawner, "randomPopulationLimit", 0f);
+            Wiring.Set(spawner, "randomPopulationLimit", 0f);
             UnityPlayer.Frame();
             Assert.Single(KinInfo.AllKin);
             UnityPlayer.Frame();
@@ -152,7 +153,7 @@ namespace Game.Tests.Environment
         [Fact]
         public void O5_TooFewMealsCancelFieldWorkUntilFoodComes()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(2);
             Engine.GlobalInventory.AddToInventory("Roast Chicken", 2);
             Folk.Seconds(1.1f);
@@ -176,11 +177,11 @@ namespace Game.Tests.Environment
         [Fact]
         public void O5_DuringStarvationOnlyCookingMachinesAreWorked()
         {
-            Folk.Editor();
+            World.Colony();
             var pot = new GameObject("Pot").AddComponent<ObjectDetails>();
-            Folk.Set(pot, "objectType", "Cooking");
+            Wiring.Set(pot, "objectType", "Cooking");
             var bench = new GameObject("Bench").AddComponent<ObjectDetails>();
-            Folk.Set(bench, "objectType", "Workplace");
+            Wiring.Set(bench, "objectType", "Workplace");
 
             Assert.True(StarvationImminentEvent.ValidDuringStarvation(new Command(pot.gameObject.AddComponent<OperateAction>(), pot.gameObject)));
             Assert.False(StarvationImminentEvent.ValidDuringStarvation(new Command(bench.gameObject.AddComponent<OperateAction>(), bench.gameObject)));

@@ -4,7 +4,6 @@ using Assets.Code.UI;
 using Assets.Code.UI.Crafting2;
 using Assets.Code.UI.InventoryInterface;
 using Assets.Code.Utility;
-using Game.Tests.Kin;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
@@ -34,7 +33,7 @@ namespace Game.Tests.Items
         [Fact]
         public void M2_TheInventoryDialogListsItemsByCategoryAndSearch()
         {
-            Folk.Editor();
+            World.Colony();
             var dialog = Make.Hidden(Engine.Canvas, "InventoryDialog");
             var controller = dialog.AddComponent<GlobalInventoryDialogController>();
             var categories = Make.Child(dialog, "Categories").transform;
@@ -45,7 +44,7 @@ namespace Game.Tests.Items
             var food = new BlockGroup { order = 2, itemType = ItemType.Food, friendlyName = "Food", resourceName = "Carrot" };
             var fields = new object[] { "categoryIconPrefab", Icon("Category"), "inventoryIconPrefab", Icon("Item"), "categoryParent", categories,
                 "inventoryParent", items, "headingText", heading, "search", search, "blockGroups", new[] { tools, food } };
-            for (int i = 0; i < fields.Length; i += 2) Folk.Set(controller, (string)fields[i], fields[i + 1]);
+            for (int i = 0; i < fields.Length; i += 2) Wiring.Set(controller, (string)fields[i], fields[i + 1]);
             Engine.GlobalInventory.AddToInventory("Carrot", 3);
             UnityPlayer.Frame();
 
@@ -78,7 +77,7 @@ namespace Game.Tests.Items
         [Fact]
         public void M4_TheCraftingDialogQueuesAndDequeuesItemsOfItsMachine()
         {
-            Folk.Editor();
+            World.Colony();
             var bench = Object.Instantiate(Engine.ObjectManager.GetPrefabFromName("CraftingBench"));
             bench.SetActive(true);
             var manager = bench.AddComponent(Make.T("CraftingManager"));
@@ -105,7 +104,7 @@ namespace Game.Tests.Items
                 "recipeParent", recipe, "recipeIconPrefab", Icon("Ingredient"), "craftSingleButton", craftOne, "craftManyButton", craftMany,
                 "detailsPanel", Make.Child(dialog, "Details"), "resourcesWarningText", Make.Child(dialog, "Warning"), "queueParent", queue,
                 "queueIconPrefab", Icon("Queued", "DequeueButton", "DequeueAllButton"), "okButton", Make.Button(dialog, "OK") };
-            for (int i = 0; i < fields.Length; i += 2) Folk.Set(controller, (string)fields[i], fields[i + 1]);
+            for (int i = 0; i < fields.Length; i += 2) Wiring.Set(controller, (string)fields[i], fields[i + 1]);
             controller.SetMachine(bench);
             dialog.transform.SetParent(Engine.Canvas.transform, false);
             dialog.SetActive(true);
@@ -119,7 +118,7 @@ namespace Game.Tests.Items
             craftOne.onClick.Invoke();
             craftMany.onClick.Invoke();
             UnityPlayer.Frame();
-            Assert.Equal(11, Folk.Get<System.Collections.IList>(manager, "craftingQueue").Count);
+            Assert.Equal(11, Wiring.Get<System.Collections.IList>(manager, "craftingQueue").Count);
             Assert.Equal("11", queue.GetChild(0).Find("Quantity").GetComponent<Text>().text);
             Assert.Equal(78, Engine.GlobalInventory.ItemCount("Wood"));
             UnityPlayer.Frames(15);

@@ -23,7 +23,7 @@ namespace Game.Tests.Items
         [Fact]
         public void M1_TheStockpileAddsTakesAndCountsItems()
         {
-            Folk.Editor();
+            World.Colony();
             // The prefab editor fills the stockpile with a hundred of every material (ChatController.DoCheatItems).
             Assert.Equal(100, Store.ItemCount("Wood"));
             var notified = 0;
@@ -49,7 +49,7 @@ namespace Game.Tests.Items
         [Fact]
         public void M1_CategoryRequirementsCountEveryStackOfTheCategory()
         {
-            Folk.Editor();
+            World.Colony();
             var materials = Store.PeekItems("Material").Sum(i => i.Quantity);
             Assert.True(Has(new[] { new ResourceRequirement("Material", true, materials) }));
             Assert.False(Has(new[] { new ResourceRequirement("Material", true, materials + 1) }));
@@ -76,10 +76,10 @@ namespace Game.Tests.Items
         [Fact]
         public void M6_PlacedObjectsAreListedUntilTheyAreRemoved()
         {
-            Folk.Editor();
+            World.Colony();
             var changes = 0;
             Engine.ObjectManager.OnInstancesModified += (go, added) => changes++;
-            var bench = Place("CraftingBench", Folk.Ground(3, 3));
+            var bench = Place("CraftingBench", World.Ground(3, 3));
 
             Assert.Contains(bench, Engine.ObjectManager.GetInstancesByName("CraftingBench"));
             Assert.Contains(bench, Engine.ObjectManager.GetGroupInstances("Workplace"));
@@ -98,15 +98,15 @@ namespace Game.Tests.Items
         [Fact]
         public void M8_RenderersOfFarObjectsAreSwitchedOff()
         {
-            Folk.Editor();
-            var near = Place("CraftingBench", Folk.Ground(3, 3));
+            World.Colony();
+            var near = Place("CraftingBench", World.Ground(3, 3));
             var far = Place("CookingPot", new Coordinate(Engine.GameManager.ObjectDistance + 100, 40, 0));
             Folk.Seconds(0.5f);
 
             Assert.True(near.GetComponentInChildren<MeshRenderer>(true).gameObject.activeSelf);
             Assert.False(far.GetComponentInChildren<MeshRenderer>(true).gameObject.activeSelf);
 
-            far.transform.position = Folk.Ground(-3, -3).ToVector3();
+            far.transform.position = World.Ground(-3, -3).ToVector3();
             Folk.Seconds(0.5f);
             Assert.True(far.GetComponentInChildren<MeshRenderer>(true).gameObject.activeSelf);
         }
@@ -116,7 +116,7 @@ namespace Game.Tests.Items
         {
             var go = Place(name, at);
             var manager = go.AddComponent(Make.T("CraftingManager"));
-            Folk.Set(manager, "OperationSeconds", 1f);
+            Wiring.Set(manager, "OperationSeconds", 1f);
             return manager;
         }
 
@@ -131,21 +131,21 @@ namespace Game.Tests.Items
 
         static string[] Queue(Component machine)
         {
-            return ((System.Collections.Generic.IEnumerable<string>)Folk.Get<object>(machine, "queuedItems") ?? new string[0]).ToArray();
+            return ((System.Collections.Generic.IEnumerable<string>)Wiring.Get<object>(machine, "queuedItems") ?? new string[0]).ToArray();
         }
 
         [Fact]
         public void M3_AQueuedItemIsMadeFromItsRecipeByAKin()
         {
-            Folk.Editor();
+            World.Colony();
             Crafter();
-            var bench = Machine("CraftingBench", Folk.Ground(3, 3));
+            var bench = Machine("CraftingBench", World.Ground(3, 3));
 
             Folk.Call(bench, "EnqueueItem", "FenceWhiteRight");
             Assert.Equal(98, Store.ItemCount("Wood"));
             Assert.Equal(new[] { "FenceWhiteRight" }, Queue(bench));
 
-            Assert.True(Folk.Walk(() => Store.ItemCount("FenceWhiteRight") == 1, 3000));
+            Assert.True(World.Until(() => Store.ItemCount("FenceWhiteRight") == 1, 3000));
             Folk.Seconds(2);
             Assert.Empty(Queue(bench));
             Assert.True(Folk.Said("CraftingBench work is now completed"));
@@ -154,8 +154,8 @@ namespace Game.Tests.Items
         [Fact]
         public void M3_DequeuedItemsGiveBackTheirResources()
         {
-            Folk.Editor();
-            var bench = Machine("CraftingBench", Folk.Ground(3, 3));
+            World.Colony();
+            var bench = Machine("CraftingBench", World.Ground(3, 3));
             Folk.Call(bench, "EnqueueItem", "FenceWhiteRight");
             Folk.Call(bench, "EnqueueItem", "GateLeft");
             Folk.Call(bench, "EnqueueItem", "GateRight");
@@ -173,13 +173,13 @@ namespace Game.Tests.Items
         [Fact]
         public void M3_AnUnpoweredMachineStopsCrafting()
         {
-            Folk.Editor();
+            World.Colony();
             Crafter();
-            var bench = Machine("CraftingBench", Folk.Ground(3, 3));
+            var bench = Machine("CraftingBench", World.Ground(3, 3));
             var consumer = bench.gameObject.AddComponent<Assets.Code.Energy.EnergyConsumer>();
             consumer.ActiveByEnergyObjects = new System.Collections.Generic.List<GameObject>();
-            Folk.Set(consumer, "inputEPS", 10f);
-            Folk.Set(bench, "energyConsumer", consumer);
+            Wiring.Set(consumer, "inputEPS", 10f);
+            Wiring.Set(bench, "energyConsumer", consumer);
             Folk.Call(bench, "EnqueueItem", "FenceWhiteRight");
 
             Folk.Seconds(20);
@@ -190,7 +190,7 @@ namespace Game.Tests.Items
         [Fact]
         public void M5_ResearchUnlocksTheNextObjectsOfTheActiveCategory()
         {
-            Folk.Editor();
+            World.Colony();
             var tree = ResearchTree.Instance;
             var turbine = Engine.ObjectManager.GetDetails("WindTurbine");
             var coop = Engine.ObjectManager.GetDetails("PoultryCoop2");
@@ -220,17 +220,17 @@ namespace Game.Tests.Items
         [Fact]
         public void M5_AResearchDeskSetsAKinToResearch()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             kin.SetWorkable(KinInfo.WorkType.Research, true);
             var turbine = Engine.ObjectManager.GetDetails("WindTurbine");
             turbine.ResearchCategory = ResearchCategory.Water;
             ResearchTree.Instance.SetActiveCategory("Water");
-            var desk = Folk.Thing("ResearchDesk", Folk.Ground(3, 3).ToVector3(), typeof(ResearchDesk));
-            Folk.Set(desk.GetComponent<ResearchDesk>(), "_sittingPosition", desk.transform);
-            Folk.Set(desk.GetComponent<ResearchDesk>(), "_firstUseDialogPrefab", new GameObject("ResearchFirstUseDialog"));
+            var desk = Folk.Thing("ResearchDesk", World.Ground(3, 3).ToVector3(), typeof(ResearchDesk));
+            Wiring.Set(desk.GetComponent<ResearchDesk>(), "_sittingPosition", desk.transform);
+            Wiring.Set(desk.GetComponent<ResearchDesk>(), "_firstUseDialogPrefab", new GameObject("ResearchFirstUseDialog"));
 
-            Assert.True(Folk.Until(() => desk.GetComponent<Assets.Code.Commands.Actions.ResearchAction>() != null, 1600));
+            Assert.True(World.FastUntil(() => desk.GetComponent<Assets.Code.Commands.Actions.ResearchAction>() != null, 1600));
             Assert.True(kin.CommandQueue.HasActionType(Assets.Code.Commands.Actions.ActionType.Research));
             Assert.Equal(1, PlayerPrefs.GetInt("ResearchFirstTime"));
             turbine.ResearchCategory = ResearchCategory.None;
@@ -239,15 +239,15 @@ namespace Game.Tests.Items
         [Fact]
         public void M7_ADoorOpensForKinAndHoldsThemUntilOpen()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             Folk.Seconds(3);
-            var at = Folk.Ground(8, 8);
+            var at = World.Ground(8, 8);
             var door = Folk.Thing("Door", at.ToVector3());
             var leaf = Folk.Thing("Leaf", at.ToVector3(), typeof(ActionsTaken));
             leaf.transform.SetParent(door.transform, true);
             door.AddComponent(Make.T("Door"));
-            Folk.Set(door.GetComponent(Make.T("Door")), "DoorSecondsToOpen", 1f);
+            Wiring.Set(door.GetComponent(Make.T("Door")), "DoorSecondsToOpen", 1f);
             var actions = leaf.GetComponent<ActionsTaken>();
             Assert.Equal("Close", actions.CurrentAction);
 

@@ -12,6 +12,7 @@ using Assets.Code.Disease;
 using Assets.Code.Library;
 using Code.Attributes.Kin;
 using Code.Relationships;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -29,7 +30,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L1_SpawnedKinAreBuiltFromBodyPartsOfTheirAgeAndGender()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(3);
 
             Assert.Equal(3, kin.Length);
@@ -62,7 +63,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L2_KinAreNamedAgeAndThinkWhatTheyLack()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             var males = Resources.Load<TextAsset>("names_male").text.Split('\n');
             var females = Resources.Load<TextAsset>("names_female").text.Split('\n');
@@ -85,11 +86,11 @@ namespace Game.Tests.Kin
         [Fact]
         public void L2_KinDieOfOldAgeAfterTurning89()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             kin.SetAge(88.995f);
             Time.timeScale = 10;
-            Assert.True(Folk.Until(() => kin.Health.Status == HealthState.Dead, 400));
+            Assert.True(World.FastUntil(() => kin.Health.Status == HealthState.Dead, 400));
             Time.timeScale = 1;
 
             Assert.Equal("Peacefully died of old age", kin.Health.ReasonForDeath);
@@ -102,14 +103,14 @@ namespace Game.Tests.Kin
         [Fact]
         public void L3_TiredKinSleepOnTheGroundAndWakeHalfRested()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             kin.Health.Fatigue = 0;
-            Assert.True(Folk.Walk(() => kin.Health.Sleeping, 600));
+            Assert.True(World.Until(() => kin.Health.Sleeping, 600));
             Assert.NotNull(kin.transform.Find("GroundBed"));
 
             Time.timeScale = 10;
-            Assert.True(Folk.Until(() => !kin.Health.Sleeping, 400));
+            Assert.True(World.FastUntil(() => !kin.Health.Sleeping, 400));
             Time.timeScale = 1;
             Assert.InRange(kin.Health.Fatigue, 0.59f, 0.6f);
             Assert.True(Folk.Said(kin.FullName + " does not have a bed"));
@@ -120,14 +121,14 @@ namespace Game.Tests.Kin
         [Fact]
         public void L3_HungryKinEatTheBestFoodThenStarveAndDie()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             var store = Engine.GlobalInventory;
             store.AddToInventory("Carrot", 1);
             store.AddToInventory("Roast Chicken", 1);
 
             // A day without food makes a Kin hungry; 20 s later it eats the best meal on the ground.
-            Folk.Set(kin.Health, "_timeSinceEaten", 86400f);
+            Wiring.Set(kin.Health, "_timeSinceEaten", 86400f);
             Folk.Seconds(21);
             Assert.Equal(0, store.ItemCount("Roast Chicken"));
             Assert.Equal(1, store.ItemCount("Carrot"));
@@ -136,14 +137,14 @@ namespace Game.Tests.Kin
 
             // With nothing left it starves, and five days without food kill it.
             store.TakeItem("Carrot", 1);
-            Folk.Set(kin.Health, "_timeSinceEaten", 86400f);
+            Wiring.Set(kin.Health, "_timeSinceEaten", 86400f);
             Folk.Seconds(21);
             Assert.Equal(HungerState.Starving, kin.Health.HungerState);
             Assert.True(Folk.Said(kin.FullName + " is Starving!"));
             Assert.Equal("Starving", kin.Health.GetOverallStatus());
-            Folk.Set(kin.Health, "_timeSinceEaten", 5 * 86400f);
+            Wiring.Set(kin.Health, "_timeSinceEaten", 5 * 86400f);
             Time.timeScale = 10;
-            Assert.True(Folk.Until(() => kin.Health.Status == HealthState.Dead, 400));
+            Assert.True(World.FastUntil(() => kin.Health.Status == HealthState.Dead, 400));
             Time.timeScale = 1;
             Assert.Equal("Starvation", kin.Health.ReasonForDeath);
         }
@@ -160,9 +161,9 @@ namespace Game.Tests.Kin
         [Fact]
         public void L4_AssigningABedMovesItToTheNewOwner()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(2);
-            var bed = Bed(Folk.Ground(2, 2));
+            var bed = Bed(World.Ground(2, 2));
             Folk.Seconds(1.1f);
 
             // Allocated to one Kin then another, as the context menu does: the finished action goes, the bed makes a new one.
@@ -171,7 +172,7 @@ namespace Game.Tests.Kin
                 var action = bed.GetComponent<AssignBedAction>();
                 action.ActionFinishedEvent += a => Object.Destroy(a);
                 owner.CommandQueue.AddWork(new Command(action, bed));
-                Assert.True(Folk.Until(() => bed.GetComponent<Bed>().Owner == owner.gameObject, 200));
+                Assert.True(World.FastUntil(() => bed.GetComponent<Bed>().Owner == owner.gameObject, 200));
                 Assert.Same(bed, owner.OwnedBed);
                 Folk.Seconds(1.1f);
                 Assert.NotNull(bed.GetComponent<AssignBedAction>());
@@ -182,20 +183,20 @@ namespace Game.Tests.Kin
         [Fact]
         public void L4_TiredKinTakeAFreeBedAndWakeRested()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(2);
             Folk.Seconds(3);
             var flat = Folk.Flat();
             kin[0].transform.position = flat.ToVector3();
-            var taken = Bed(Folk.Ground(flat.X, flat.Z + 5));
+            var taken = Bed(World.Ground(flat.X, flat.Z + 5));
             kin[1].SetBed(taken);
             var free = Bed(flat + new Coordinate(2, 0, 0));
             Engine.PathFloodFillManager.ForceProcessAll();
             kin[0].Health.Fatigue = 0;
-            Assert.True(Folk.Walk(() => kin[0].Health.Sleeping, 600));
+            Assert.True(World.Until(() => kin[0].Health.Sleeping, 600));
             Assert.Same(free, kin[0].OwnedBed);
             Time.timeScale = 10;
-            Assert.True(Folk.Until(() => !kin[0].Health.Sleeping, 400));
+            Assert.True(World.FastUntil(() => !kin[0].Health.Sleeping, 400));
             Time.timeScale = 1;
             Assert.InRange(kin[0].Health.Fatigue, 0.99f, 1f);
         }
@@ -214,7 +215,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L5_TwoAdultsOfAnAgeFallInLove()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Adults(2);
             // Settled after their arrival (SignalMove), on flat ground a few steps apart.
             Folk.Seconds(3);
@@ -227,14 +228,14 @@ namespace Game.Tests.Kin
 
             Assert.Same(kin[1].gameObject, kin[0].Partner);
             Assert.Same(kin[0].gameObject, kin[1].Partner);
-            Assert.True(Folk.Walk(() => Folk.Said(kin[0].FullName + " is now in a relationship with " + kin[1].FullName), 3000));
+            Assert.True(World.Until(() => Folk.Said(kin[0].FullName + " is now in a relationship with " + kin[1].FullName), 3000));
             Assert.NotNull(GameObject.Find("HeartParticles(Clone)"));
         }
 
         [Fact]
         public void L5_NoPartnerForChildrenFarApartAgesOrSiblings()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Adults(2);
             kin[1].SetAge(17);
             kin[0].DebugFindPartner();
@@ -267,10 +268,10 @@ namespace Game.Tests.Kin
         [Fact]
         public void L6_TheStorkBringsACoupleABabyThatGrowsIntoAChild()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Adults(2);
             kin[0].AssignPartner(kin[1].gameObject);
-            var cot = Cot(Folk.Ground(3, 3));
+            var cot = Cot(World.Ground(3, 3));
             Folk.Chat("/idkfa");
             Folk.Chat("/dostork");
 
@@ -281,7 +282,7 @@ namespace Game.Tests.Kin
             Assert.True(Folk.Said("The stork has brought a baby to "));
 
             // Eight game days (3840 s) later the baby leaves the cot as a child Kin of the couple.
-            Folk.Set(cot, "elapsed", 3839.9f);
+            Wiring.Set(cot, "elapsed", 3839.9f);
             Folk.Seconds(0.1f);
             Assert.False(cot.HasBabby);
             var child = KinInfo.AllKinInfo.Except(kin).Single();
@@ -296,7 +297,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L6_TheStorkNeedsACoupleAndAFreeCot()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Adults(2);
             Folk.Chat("/idkfa");
             Folk.Chat("/dostork");
@@ -306,10 +307,10 @@ namespace Game.Tests.Kin
             Folk.Chat("/dostork");
             Assert.True(Folk.Said("The stork found no free cot"));
 
-            var cot = Cot(Folk.Ground(3, 3));
+            var cot = Cot(World.Ground(3, 3));
             Folk.Chat("/dostork");
             Assert.True(cot.HasBabby);
-            var second = Cot(Folk.Ground(-3, -3));
+            var second = Cot(World.Ground(-3, -3));
             Folk.Chat("/dostork");
             Assert.False(second.HasBabby);
         }
@@ -317,7 +318,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L7_ACommonColdMakesAKinSickThenPasses()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             Folk.Chat("/idkfa");
             Folk.Chat("/inflict");
@@ -343,7 +344,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L7_DiseasesAreCaughtOnceAndDeadlyOnesKill()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             kin.Disease.InflictDisease("Plague");
             Assert.False(kin.Disease.IsSick);
@@ -354,12 +355,12 @@ namespace Game.Tests.Kin
 
             // A deadly kind (the register's radiation made deadly for the test) kills when it has run its course.
             var radiation = Engine.DiseaseRegister["Radiation"];
-            Folk.Set(radiation, "_killIfNotCured", true);
+            Wiring.Set(radiation, "_killIfNotCured", true);
             kin.Disease.InflictDisease("Radiation");
             Time.timeScale = 20;
-            var died = Folk.Until(() => kin.Health.Status == HealthState.Dead, 1000);
+            var died = World.FastUntil(() => kin.Health.Status == HealthState.Dead, 1000);
             Time.timeScale = 1;
-            Folk.Set(radiation, "_killIfNotCured", false);
+            Wiring.Set(radiation, "_killIfNotCured", false);
             Assert.True(died);
             Assert.Equal("Died from Radiation Sickness", kin.Health.ReasonForDeath);
         }
@@ -373,7 +374,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L8_ASpokenLineShowsInABubbleForFiveSeconds()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             var speech = kin.GetComponent<SpeechManager>();
             speech.Say("VeryOld");
@@ -391,10 +392,10 @@ namespace Game.Tests.Kin
         [Fact]
         public void L8_TaggedLinesNeedTheirTagAndTheDeadSayNothing()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             var speech = kin.GetComponent<SpeechManager>();
-            var bank = Folk.Get<System.Collections.Generic.Dictionary<string, string[]>>(Engine.SpeechDatabase, "speechData");
+            var bank = Wiring.Get<System.Collections.Generic.Dictionary<string, string[]>>(Engine.SpeechDatabase, "speechData");
             bank["Harvesting"] = new[] { "Picking <crop>" };
             Assert.Throws<System.InvalidOperationException>(() => speech.Say("Harvesting"));
             speech.Say("Harvesting", new SpeechTag("crop", "carrots"));
@@ -417,7 +418,7 @@ namespace Game.Tests.Kin
         [Fact]
         public void L9_AnActionPlaysItsAnimationOnTheKinAndItsMirror()
         {
-            Folk.Editor();
+            World.Colony();
             var kin = Folk.Spawn(1)[0];
             var actions = kin.GetComponent<ActionsTaken>();
             var mirror = new GameObject("Portrait").AddComponent<Animator>();

@@ -1,5 +1,4 @@
 using Assets.Code.Library;
-using Game.Tests.Start;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -11,7 +10,7 @@ namespace Game.Tests.Menu
     {
         static string Text(string name)
         {
-            return Run.Go("Canvas", name).GetComponent<Text>().text;
+            return World.Go("Canvas", name).GetComponent<Text>().text;
         }
 
         [Fact]
@@ -19,22 +18,22 @@ namespace Game.Tests.Menu
         {
             UnityPlayer.Reset();
             Time.timeScale = 0;
-            Run.Menu();
+            World.Menu();
             var build = ScriptableObject.CreateInstance<BuildPlusSO>().build;
             Assert.Equal(1f, Time.timeScale);
             Assert.Equal(build.releaseNotes, Text("ChangeLogText"));
             Assert.Equal("Build " + build.CurrentVersion.dateString, Text("DevBuildText"));
-            Assert.Equal(1f, Run.Go("Canvas", "Scrollbar").GetComponent<Scrollbar>().value);
+            Assert.Equal(1f, World.Go("Canvas", "Scrollbar").GetComponent<Scrollbar>().value);
         }
 
         [Fact]
         public void B2_WelcomeIsBlankWithoutSteamAndItsHelperOutlivesTheMenu()
         {
-            Run.Menu();
-            Assert.Equal("", Run.Go("SteamMainMenu", "WelcomeText").GetComponent<Text>().text);
+            World.Menu();
+            Assert.Equal("", World.Go("SteamMainMenu", "WelcomeText").GetComponent<Text>().text);
             var steam = GameObject.Find("SteamManager");
             Assert.NotNull(steam);
-            Run.Click("New");
+            World.Click("New");
             Assert.Same(steam, GameObject.Find("SteamManager"));
         }
     }

@@ -4,7 +4,6 @@ using Assets.Code.Entities;
 using Assets.Code.Game;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.Utility;
-using Game.Tests.Start;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
@@ -17,8 +16,8 @@ namespace Game.Tests.Menu
     {
         static void Pick(string on, params string[] off)
         {
-            foreach (var name in off) Run.Go("Canvas", name).GetComponent<Toggle>().isOn = false;
-            if (on != null) Run.Go("Canvas", on).GetComponent<Toggle>().isOn = true;
+            foreach (var name in off) World.Go("Canvas", name).GetComponent<Toggle>().isOn = false;
+            if (on != null) World.Go("Canvas", on).GetComponent<Toggle>().isOn = true;
         }
 
         static void SetUserChoices()
@@ -29,7 +28,7 @@ namespace Game.Tests.Menu
         [Fact]
         public void B3_SeedPanelTogglesChooseSizeAndDifficulty()
         {
-            var gm = Run.NewGameScene();
+            var gm = World.NewGameScene();
             Pick("Large", "Small");
             Pick("Hard", "Normal");
             SetUserChoices();
@@ -48,13 +47,13 @@ namespace Game.Tests.Menu
         [Fact]
         public void B4_SeedTextHashesToTheSameSeedInRange()
         {
-            var gm = Run.NewGameScene();
-            Assert.Matches(new Regex("^[0-9A-F]{6,12}$"), Run.Go("Canvas", "SeedInput").GetComponent<InputField>().text);
+            var gm = World.NewGameScene();
+            Assert.Matches(new Regex("^[0-9A-F]{6,12}$"), World.Go("Canvas", "SeedInput").GetComponent<InputField>().text);
 
             gm.GenerateSeed("Kin");
             var seed = gm.Seed;
-            Assert.Equal("Seed [Kin]", Run.Field<Text>(gm, "seedTextComponent").text);
-            Assert.Equal(seed, Run.Field<int>(gm.NetworkedGameInfo, "seed"));
+            Assert.Equal("Seed [Kin]", Wiring.Get<Text>(gm, "seedTextComponent").text);
+            Assert.Equal(seed, Wiring.Get<int>(gm.NetworkedGameInfo, "seed"));
             gm.GenerateSeed("Kim");
             Assert.NotEqual(seed, gm.Seed);
             gm.GenerateSeed("Kin");
@@ -64,7 +63,7 @@ namespace Game.Tests.Menu
             Assert.InRange(gm.Seed, -2000000, 2000000);
             gm.GenerateSeed("");
             Assert.InRange(gm.Seed, -2000000, 2000000);
-            Assert.Equal("Seed []", Run.Field<Text>(gm, "seedTextComponent").text);
+            Assert.Equal("Seed []", Wiring.Get<Text>(gm, "seedTextComponent").text);
         }
     }
 }

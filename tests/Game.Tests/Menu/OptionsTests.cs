@@ -2,7 +2,6 @@ using Assets.Code.Game;
 using Assets.Code.UI;
 using Assets.Code.Utility;
 using Colorful;
-using Game.Tests.Start;
 using Host;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -18,62 +17,62 @@ namespace Game.Tests.Menu
         /// <summary>Opens the in-game options (menu button, then Options) on the given tab; returns the tab's controller.</summary>
         static Component Open(string tab)
         {
-            Run.Click("Menu");
-            Run.Click("OptionsButton");
-            Run.Click(tab);
-            return Make.Get(Run.Go("Canvas", tab + "Panel"), tab + "Controller");
+            World.Click("Menu");
+            World.Click("OptionsButton");
+            World.Click(tab);
+            return Make.Get(World.Go("Canvas", tab + "Panel"), tab + "Controller");
         }
 
         static T Control<T>(Component controller, string field) where T : Component
         {
-            return Run.Field<T>(controller, field);
+            return Wiring.Get<T>(controller, field);
         }
 
         [Fact]
         public void B5_OptionsPanelHoldsControlsAndSwitchesTabs()
         {
-            Run.PrefabEditor();
+            World.PrefabEditor();
             Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
-            var shell = Make.Get(Run.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
+            var shell = Make.Get(World.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
             Open("Video");
             Assert.False(Assets.Code.UI.Controls.Instance.ControlsEnabled);
-            Assert.False(Run.Field<GameObject>(shell, "saveButton").activeSelf);
-            Assert.False(Run.Field<GameObject>(shell, "seedText").activeSelf);
-            Assert.True(Run.Go("Canvas", "VideoPanel").activeSelf);
-            Run.Click("Audio");
-            Assert.False(Run.Go("Canvas", "VideoPanel").activeSelf);
-            Assert.True(Run.Go("Canvas", "AudioPanel").activeSelf);
-            Run.Click("Back");
-            Assert.False(Run.Go("Canvas", "OptionsPanel").activeSelf);
+            Assert.False(Wiring.Get<GameObject>(shell, "saveButton").activeSelf);
+            Assert.False(Wiring.Get<GameObject>(shell, "seedText").activeSelf);
+            Assert.True(World.Go("Canvas", "VideoPanel").activeSelf);
+            World.Click("Audio");
+            Assert.False(World.Go("Canvas", "VideoPanel").activeSelf);
+            Assert.True(World.Go("Canvas", "AudioPanel").activeSelf);
+            World.Click("Back");
+            Assert.False(World.Go("Canvas", "OptionsPanel").activeSelf);
             Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
 
             // A colony game offers saving; multiplayer needs Steam.
-            Run.NewGameScene();
-            shell = Make.Get(Run.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
-            Run.Go("Canvas", "OptionsPanel").SetActive(true);
-            Assert.True(Run.Field<GameObject>(shell, "saveButton").activeSelf);
-            Assert.True(Run.Field<GameObject>(shell, "seedText").activeSelf);
-            Assert.False(Run.Field<GameObject>(shell, "multiplayerButton").activeSelf);
+            World.NewGameScene();
+            shell = Make.Get(World.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
+            World.Go("Canvas", "OptionsPanel").SetActive(true);
+            Assert.True(Wiring.Get<GameObject>(shell, "saveButton").activeSelf);
+            Assert.True(Wiring.Get<GameObject>(shell, "seedText").activeSelf);
+            Assert.False(Wiring.Get<GameObject>(shell, "multiplayerButton").activeSelf);
         }
 
         [Fact]
         public void B6_VideoChoicesApplyAndPersist()
         {
-            var gm = Run.PrefabEditor();
+            var gm = World.PrefabEditor();
             var video = Open("Video");
             Control<Dropdown>(video, "antiAliasing").value = 1;
-            Assert.True(Run.Field<Antialiasing>(gm, "fxaa").enabled);
-            Assert.False(Run.Field<Smaa.SMAA>(gm, "smaa").enabled);
+            Assert.True(Wiring.Get<Antialiasing>(gm, "fxaa").enabled);
+            Assert.False(Wiring.Get<Smaa.SMAA>(gm, "smaa").enabled);
             Control<Dropdown>(video, "ssao").value = 3;
-            Assert.True(Run.Field<SSAOPro>(gm, "ssaoPro").enabled);
-            Assert.Equal(SSAOPro.SampleCount.Medium, Run.Field<SSAOPro>(gm, "ssaoPro").Samples);
+            Assert.True(Wiring.Get<SSAOPro>(gm, "ssaoPro").enabled);
+            Assert.Equal(SSAOPro.SampleCount.Medium, Wiring.Get<SSAOPro>(gm, "ssaoPro").Samples);
             Control<Dropdown>(video, "ssao").value = 0;
-            Assert.False(Run.Field<SSAOPro>(gm, "ssaoPro").enabled);
+            Assert.False(Wiring.Get<SSAOPro>(gm, "ssaoPro").enabled);
             Control<Dropdown>(video, "shadows").value = 0;
-            Assert.Equal(LightShadows.None, Run.Field<Light>(gm, "sunLight").shadows);
+            Assert.Equal(LightShadows.None, Wiring.Get<Light>(gm, "sunLight").shadows);
             Assert.Equal(0, GameManager.shadowMode);
             Control<Toggle>(video, "vignette").isOn = !Control<Toggle>(video, "vignette").isOn;
-            var vignette = Run.Field<VignetteAndChromaticAberration>(gm, "vignetteAndChromaticAberration");
+            var vignette = Wiring.Get<VignetteAndChromaticAberration>(gm, "vignetteAndChromaticAberration");
             Assert.Equal(Control<Toggle>(video, "vignette").isOn ? 0.117f : 0f, vignette.intensity);
             Control<Slider>(video, "drawDistance").value = 1f;
             Assert.Equal(1024f, Engine.MainCamera.farClipPlane);
@@ -100,30 +99,30 @@ namespace Game.Tests.Menu
         [Fact]
         public void B7_AudioSlidersSetMixerAndSave()
         {
-            Run.PrefabEditor();
+            World.PrefabEditor();
             var audio = Open("Audio");
             Control<Slider>(audio, "musicVolume").value = -30f;
             Control<Slider>(audio, "uiVolume").value = -5f;
-            Assert.Equal(-30f, Run.Field<AudioMixerGroup>(audio, "musicMixer").audioMixer.GetFloat("musicVolume"));
+            Assert.Equal(-30f, Wiring.Get<AudioMixerGroup>(audio, "musicMixer").audioMixer.GetFloat("musicVolume"));
             Make.Call(audio, "SaveSettings");
             Assert.Equal(-30f, PlayerPrefs.GetFloat("musicVolume"));
             Assert.Equal(-5f, PlayerPrefs.GetFloat("uiVolume"));
 
             // Reopened, the sliders show what the mixer holds.
-            Run.Click("Video");
+            World.Click("Video");
             Control<Slider>(audio, "musicVolume").value = 0f;
-            Run.Field<AudioMixerGroup>(audio, "musicMixer").audioMixer.SetFloat("musicVolume", -30f);
-            Run.Click("Audio");
+            Wiring.Get<AudioMixerGroup>(audio, "musicMixer").audioMixer.SetFloat("musicVolume", -30f);
+            World.Click("Audio");
             Assert.Equal(-30f, Control<Slider>(audio, "musicVolume").value);
         }
 
         [Fact]
         public void B8_DisplaySlidersGradeTheCamerasAndReset()
         {
-            Run.PrefabEditor();
+            World.PrefabEditor();
             var display = Open("Display");
-            var grading = Run.Field<BrightnessContrastGamma>(display, "settings");
-            var iso = Run.Field<BrightnessContrastGamma>(display, "isoSettings");
+            var grading = Wiring.Get<BrightnessContrastGamma>(display, "settings");
+            var iso = Wiring.Get<BrightnessContrastGamma>(display, "isoSettings");
             Control<Slider>(display, "brightnessSlider").value = 0.75f;
             Control<Slider>(display, "contrastSlider").value = 0.25f;
             Control<Slider>(display, "gammaSlider").value = 0.5f;
@@ -145,10 +144,10 @@ namespace Game.Tests.Menu
         [Fact]
         public void B9_GameplaySettingsApplyAndSaveOnClose()
         {
-            var gm = Run.PrefabEditor();
+            var gm = World.PrefabEditor();
             var settings = Open("Settings");
-            var minimap = Run.Go("Canvas", "Minimap");
-            var autoSaveText = Run.Go("Canvas", "autoSaveSlider").transform.Find("Background").Find("Text").GetComponent<Text>();
+            var minimap = World.Go("Canvas", "Minimap");
+            var autoSaveText = World.Go("Canvas", "autoSaveSlider").transform.Find("Background").Find("Text").GetComponent<Text>();
             Assert.True(minimap.activeSelf);
             Assert.Equal(new Vector2(256, 256), minimap.GetComponent<RectTransform>().sizeDelta);
             Assert.Equal("15 Mins", autoSaveText.text);
@@ -163,9 +162,9 @@ namespace Game.Tests.Menu
             Control<Toggle>(settings, "kinSpawnToggle").isOn = false;
             Assert.False(gm.AllowPortalSpawn);
             Control<Toggle>(settings, "screenEdgeToggle").isOn = true;
-            Assert.True(Run.Field<RtsVoxelCameraMouse>(settings, "voxelMouse").AllowScreenEdgeMove);
+            Assert.True(Wiring.Get<RtsVoxelCameraMouse>(settings, "voxelMouse").AllowScreenEdgeMove);
 
-            Run.Click("Video");
+            World.Click("Video");
             Assert.Equal(0, PlayerPrefs.GetInt("minimap"));
             Assert.Equal(0, PlayerPrefs.GetInt("autosave"));
             Assert.Equal(1, PlayerPrefs.GetInt("screenEdge"));

@@ -6,6 +6,7 @@ using Assets.Code.Objects;
 using Assets.Code.SteamIntegration;
 using Assets.Code.UI;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -18,16 +19,16 @@ namespace Game.Tests.Network
         [Fact]
         public void R1_GamesHostTheSessionAndAClientWithoutHostGetsTheErrorPanel()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             Assert.True(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
 
-            Ui.Menu();
+            World.Menu();
             GameManager.HostIP = "203.0.113.5";
             Object.FindObjectOfType<LoadGameController>().StartNetworked();
             World.Until(() => GameManager.Instance != null && GameManager.GameMode == GameMode.NetworkClient, "the client's scene");
             Assert.False(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
-            Assert.True(Ui.Go("Canvas", "LoadingPanel").activeSelf);
-            var error = Ui.Go("Canvas", "ConnectionErrorPanel");
+            Assert.True(World.Go("Canvas", "LoadingPanel").activeSelf);
+            var error = World.Go("Canvas", "ConnectionErrorPanel");
             UnityPlayer.Frames(490); // 9.8 s
             Assert.False(error.activeSelf);
             UnityPlayer.Frames(20);
@@ -38,7 +39,7 @@ namespace Game.Tests.Network
         [Fact]
         public void R2_EditRequestsChangeBlocksAndPlaceObjectsOnTheServer()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var helper = NetworkedInstanceHelper.Instance;
             var at = new Coordinate(3, 20, 3);
             var stone = Engine.BlockManager.CreateBlock("Dirt1");
@@ -57,7 +58,7 @@ namespace Game.Tests.Network
         [Fact]
         public void R3_QueueChangesReachEveryPeerThroughTheRpc()
         {
-            Ui.PrefabEditor();
+            World.PrefabEditor();
             var bench = new GameObject("Workbench");
             bench.SetActive(false);
             var crafting = bench.AddComponent(Host.Make.T("CraftingManager")); // internal: driven as the crafting dialog does, by reflection
@@ -78,10 +79,10 @@ namespace Game.Tests.Network
         [Fact]
         public void R4_GameBrowserWithoutSteamListsNothingAndJoinsNothing()
         {
-            Ui.Menu();
+            World.Menu();
             World.Click("Multiplayer");
             UnityPlayer.Frame();
-            var lobby = Ui.Go("Canvas", "LobbyDialog");
+            var lobby = World.Go("Canvas", "LobbyDialog");
             Assert.Equal("Game Browser", lobby.transform.Find("DialogHeading").GetComponent<Text>().text);
             Assert.True(lobby.transform.Find("JoinLobbyButton").gameObject.activeSelf);
             Assert.False(lobby.transform.Find("BackButton").gameObject.activeSelf);
@@ -91,30 +92,30 @@ namespace Game.Tests.Network
             World.Click("JoinLobbyButton");
             Assert.Equal(0, lobby.transform.Find("Lobbies").childCount);
             Assert.False(lobby.transform.Find("BackButton").gameObject.activeSelf);
-            Assert.Empty(Ui.Logged);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void R5_LobbyChatNeedsALobbyCommandsStillRun()
         {
-            Ui.PrefabEditor();
-            var menu = Ui.Field<Assets.Code.Forge.Basic.MultiplayerInGameMenuForge>(ChatController.Instance, "multiplayerInGameMenuForge");
+            World.PrefabEditor();
+            var menu = Wiring.Get<Assets.Code.Forge.Basic.MultiplayerInGameMenuForge>(ChatController.Instance, "multiplayerInGameMenuForge");
             menu.CreateLobby();
             Assert.Null(menu.SteamLobby);
             UnityPlayer.PressKey(KeyCode.Tab);
             UnityPlayer.Frame();
-            var input = Ui.Go("Canvas", "ChatInput").GetComponent<InputField>();
+            var input = World.Go("Canvas", "ChatInput").GetComponent<InputField>();
             Ui.Enter(input, "hello friends");
             Assert.Equal("", input.text);
-            Assert.Empty(Ui.Texts(Ui.Go("Canvas", "ChatEntries").transform));
+            Assert.Empty(Ui.Texts(World.Go("Canvas", "ChatEntries").transform));
             Ui.Enter(input, "/idkfa");
-            Assert.Equal(new[] { "Cheats Enabled" }, Ui.Texts(Ui.Go("Canvas", "ChatEntries").transform));
+            Assert.Equal(new[] { "Cheats Enabled" }, Ui.Texts(World.Go("Canvas", "ChatEntries").transform));
         }
 
         [Fact]
         public void R6_ReadingTheGuideToTheEndUnlocksTheTutorialAchievementOnce()
         {
-            Ui.Empty();
+            World.Empty();
             var go = new GameObject("Guide");
             go.SetActive(false);
             var scrollbar = go.AddComponent<Scrollbar>();
@@ -123,37 +124,37 @@ namespace Game.Tests.Network
             go.SetActive(true);
             UnityPlayer.Frames(2);
             var stats = SteamHelper.Instance.steamStatsAndAchievements;
-            var unlocked = Ui.Field<System.Collections.Generic.HashSet<SteamStatsAndAchievements.Achievement>>(stats, "unlocked");
+            var unlocked = Wiring.Get<System.Collections.Generic.HashSet<SteamStatsAndAchievements.Achievement>>(stats, "unlocked");
             Assert.Empty(unlocked);
             scrollbar.value = 0f;
             UnityPlayer.Frames(2);
             Assert.Equal(new[] { SteamStatsAndAchievements.Achievement.ACH_TUTORIAL_COMPLETED }, unlocked);
             SteamHelper.Instance.UnlockAchievement(SteamStatsAndAchievements.Achievement.ACH_TUTORIAL_COMPLETED);
             Assert.Single(unlocked);
-            Assert.Single(Ui.Field<System.Collections.Generic.HashSet<SteamStatsAndAchievements.Achievement>>(stats, "pending")); // kept for when Steam runs
+            Assert.Single(Wiring.Get<System.Collections.Generic.HashSet<SteamStatsAndAchievements.Achievement>>(stats, "pending")); // kept for when Steam runs
         }
 
         [Fact]
         public void R7_F8TogglesTheBandwidthAverages()
         {
-            Ui.Empty();
+            World.Empty();
             var go = new GameObject("NetWorker Authority");
             go.SetActive(false);
             var monitor = go.AddComponent<BandwidthMonitor>();
             go.SetActive(true);
             UnityPlayer.Frame();
-            Assert.False(Ui.Field<bool>(monitor, "visible"));
+            Assert.False(Wiring.Get<bool>(monitor, "visible"));
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
-            Assert.True(Ui.Field<bool>(monitor, "visible"));
+            Assert.True(Wiring.Get<bool>(monitor, "visible"));
             UnityPlayer.Frames(9 * 50);
-            Assert.False(Ui.Field<bool>(monitor, "enoughSamplesIn"));
+            Assert.False(Wiring.Get<bool>(monitor, "enoughSamplesIn"));
             UnityPlayer.Frames(60);
-            Assert.True(Ui.Field<bool>(monitor, "enoughSamplesIn") && Ui.Field<bool>(monitor, "enoughSamplesOut"));
-            Assert.Equal(0f, Ui.Field<float>(monitor, "_avgIn"));
+            Assert.True(Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"));
+            Assert.Equal(0f, Wiring.Get<float>(monitor, "_avgIn"));
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
-            Assert.False(Ui.Field<bool>(monitor, "visible"));
+            Assert.False(Wiring.Get<bool>(monitor, "visible"));
         }
     }
 }

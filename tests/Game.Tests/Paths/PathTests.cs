@@ -17,7 +17,7 @@ namespace Game.Tests.Paths
         /// <summary>A 4-block pillar on the ground at x, z: its top is a walkable cell nothing can climb to.</summary>
         static Coordinate Pillar(int x, int z)
         {
-            var ground = Colony.Ground(x, z);
+            var ground = World.Ground(x, z);
             for (int i = 0; i < 4; i++)
                 Engine.TerrainEntity[ground + Coordinate.Up * i] = Engine.BlockManager.CreateBlock("Dirt1");
             Engine.TerrainEntity.FinishedModifying(ground, ground + Coordinate.Up * 4, UpdateInfo.Delta);
@@ -42,8 +42,8 @@ namespace Game.Tests.Paths
         [Fact]
         public void H1_FloodFillJoinsWalkableCellsAcrossChunks()
         {
-            Colony.Start();
-            Coordinate west = Colony.Ground(-3, 4), east = Colony.Ground(3, 4);
+            World.Colony();
+            Coordinate west = World.Ground(-3, 4), east = World.Ground(3, 4);
             Assert.NotEqual(0, Engine.TerrainEntity[west].PathID);
             Assert.NotEqual(Engine.TerrainEntity[west].PathID, Engine.TerrainEntity[east].PathID);
             Assert.True(Pathfinder.IsPathable(west, east));
@@ -53,24 +53,24 @@ namespace Game.Tests.Paths
         [Fact]
         public void H1_ChangedTerrainIsFilledAgain()
         {
-            Colony.Start();
-            var above = Colony.Ground(1, -2);
+            World.Colony();
+            var above = World.Ground(1, -2);
             var mined = above + Coordinate.Down;
             Engine.TerrainEntity[mined] = default(Block);
             Engine.TerrainEntity.FinishedModifying(mined, mined, UpdateInfo.Delta);
-            Assert.True(Colony.Until(() => Engine.TerrainEntity[above].PathID == 0, 100));
+            Assert.True(World.Until(() => Engine.TerrainEntity[above].PathID == 0, 100));
 
             var top = Pillar(6, 6);
             Assert.NotEqual(0, Engine.TerrainEntity[top].PathID);
-            Assert.False(Pathfinder.IsPathable(Colony.Ground(8, 6), top));
+            Assert.False(Pathfinder.IsPathable(World.Ground(8, 6), top));
             Assert.Equal(0, Engine.TerrainEntity[top - Coordinate.Up * 4].PathID);
         }
 
         [Fact]
         public void H2_AStarFindsAStepByStepWalkablePath()
         {
-            Colony.Start();
-            Coordinate start = Colony.Ground(-4, -4), goal = Colony.Ground(5, 3);
+            World.Colony();
+            Coordinate start = World.Ground(-4, -4), goal = World.Ground(5, 3);
             var validator = Object.FindObjectOfType<PathValidator>();
             var search = new AStarSearch(validator.WalkableMethod);
             search.Setup(start, goal);
@@ -86,9 +86,9 @@ namespace Game.Tests.Paths
         [Fact]
         public void H2_UnreachableGoalEndsWithoutPath()
         {
-            Colony.Start();
+            World.Colony();
             var top = Pillar(2, -6);
-            var start = Colony.Ground(-2, -6);
+            var start = World.Ground(-2, -6);
             var validator = Object.FindObjectOfType<PathValidator>();
             var search = new AStarSearch(validator.WalkableMethod);
             search.Setup(start, top);
@@ -106,8 +106,8 @@ namespace Game.Tests.Paths
         [Fact]
         public void H2H3_NonKinPathsOverFramesThenWalksThere()
         {
-            Colony.Start();
-            Coordinate start = Colony.Ground(-2, 2), goal = Colony.Ground(4, 2);
+            World.Colony();
+            Coordinate start = World.Ground(-2, 2), goal = World.Ground(4, 2);
             var walker = Walker(start);
             var pathfinder = walker.GetComponent<Pathfinder>();
             var waypoints = walker.GetComponent<WaypointManager>();
@@ -124,18 +124,18 @@ namespace Game.Tests.Paths
         [Fact]
         public void H4_IdleKinInTheWayIsShovedAside()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             var steering = kin.GetComponent<CharacterSteering>();
             UnityPlayer.Frames(100);
-            Assert.True(Colony.Until(() => kin.WaypointManager.Complete && !steering.IsMoving, 600));
+            Assert.True(World.Until(() => kin.WaypointManager.Complete && !steering.IsMoving, 600));
             var cell = kin.transform.position.VectorMidPointRound().ToCoordinate();
             var mask = HelperMethods.KinAndHighlightLayers;
 
             Assert.False(Engine.DetectAndMoveObjectsInTheWay(cell, mask, kin.gameObject));
             Assert.False(Engine.DetectAndMoveObjectsInTheWay(cell + new Coordinate(3, 0, 0), mask));
             Assert.True(Engine.DetectAndMoveObjectsInTheWay(cell, mask));
-            Assert.True(Colony.Until(() => kin.transform.position.VectorMidPointRound().ToCoordinate() != cell, 600));
+            Assert.True(World.Until(() => kin.transform.position.VectorMidPointRound().ToCoordinate() != cell, 600));
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace Game.Tests.Plants
         [Fact]
         public void J2_StoredFoodAddsUpToItsNutrition()
         {
-            Colony.Start();
+            World.Colony();
             var register = Engine.FoodRegister;
             var carrot = Engine.BlockManager.CreateBlock("Carrot");
             var pie = Engine.BlockManager.CreateBlock("ChickenPotPie");
@@ -59,7 +59,7 @@ namespace Game.Tests.Plants
         [Fact]
         public void J3_HungryKinEatsTheBestMealAtAFreeTable()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             var table = Table(kin.transform.position.ToCoordinate() + new Coordinate(2, 0, 0));
             Engine.GlobalInventory.AddToInventory("Carrot", 4);
@@ -68,14 +68,14 @@ namespace Game.Tests.Plants
             Wiring.Set(kin.Health, "_timeSinceEaten", 86400f);
             Time.timeScale = 10f;
 
-            Assert.True(Colony.Until(() => kin.GetComponent<EatAction>() != null, 200));
+            Assert.True(World.Until(() => kin.GetComponent<EatAction>() != null, 200));
             Assert.Equal(pies - 1, Count("ChickenPotPie"));
             Assert.Equal(carrots, Count("Carrot"));
             Assert.Equal(1f, kin.Health.Hunger);
             Assert.False(table.ReserveChair(out _));
             Assert.Contains(table.GetComponent<ContextActions>().DisabledActions, d => d.ActionType == ActionType.RemoveObject);
 
-            Assert.True(Colony.Until(() => kin.GetComponent<EatAction>() == null, 1000));
+            Assert.True(World.Until(() => kin.GetComponent<EatAction>() == null, 1000));
             Assert.True(table.ReserveChair(out GameObject chair));
             Assert.Throws<System.InvalidOperationException>(() => table.ReleaseChair(new GameObject("Stool")));
         }

@@ -2,7 +2,6 @@ using System.Linq;
 using Assets.Code.Commands.Actions;
 using Assets.Code.Plants;
 using Assets.Code.Utility;
-using Game.Tests.Work;
 using UnityEngine;
 using Xunit;
 
@@ -14,8 +13,8 @@ namespace Game.Tests.Plants
         [Fact]
         public void J1_PlantGrowsThroughItsStagesToAHarvestableCrop()
         {
-            Colony.Start();
-            var at = Colony.Ground(3, 3);
+            World.Colony();
+            var at = World.Ground(3, 3);
             var plant = Garden.Sow(Garden.Crop("Carrot"), at);
             Assert.Same(plant, PlantMasterController.Instance.GetPlantAt(at));
             Assert.Equal(0, plant.CurrentStage);
@@ -31,8 +30,8 @@ namespace Game.Tests.Plants
         [Fact]
         public void J1_StagesFollowForcedGrowthDamageAndHaltedGrowth()
         {
-            Colony.Start();
-            var plant = Garden.Sow(Garden.Crop("Carrot"), Colony.Ground(4, 3));
+            World.Colony();
+            var plant = Garden.Sow(Garden.Crop("Carrot"), World.Ground(4, 3));
             plant.ToggleGrow(false);
             Time.timeScale = 50f;
             UnityPlayer.Frames(100);
@@ -62,14 +61,14 @@ namespace Game.Tests.Plants
             plant.ApplyDamage(0.6f);
             UnityPlayer.Frame();
             Assert.True(plant == null);
-            Assert.Null(PlantMasterController.Instance.GetPlantAt(Colony.Ground(4, 3)));
+            Assert.Null(PlantMasterController.Instance.GetPlantAt(World.Ground(4, 3)));
         }
 
         [Fact]
         public void J1_SeedsOfAPlantBecomeABlock()
         {
-            Colony.Start();
-            var plant = Garden.Sow(Garden.Crop("Carrot"), Colony.Ground(4, 3));
+            World.Colony();
+            var plant = Garden.Sow(Garden.Crop("Carrot"), World.Ground(4, 3));
             plant.SeedYield = new Yield { blockName = "Pumpkin Seed", qty = 1 };
             Assert.False(Engine.BlockManager.IsBlockDefinition("Pumpkin Seed"));
             plant.RegisterSeeds();

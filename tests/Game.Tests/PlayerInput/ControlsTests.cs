@@ -7,6 +7,7 @@ using Assets.Code.UI;
 using Assets.Code.UI.FPS;
 using Assets.Code.Utility;
 using Game.Tests.Building;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandardAssets.ImageEffects;
@@ -59,7 +60,7 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E1_ControlsFollowTheInputModeAndCanBeSwitchedOff()
         {
-            Play.Editor();
+            World.Editor();
             var mine = GameObject.Find("MasterIconPanel").transform.Find("Mine").gameObject;
             C.ChangeSelection(mine);
             UnityPlayer.Frames(2);
@@ -81,7 +82,7 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E1_DialogsAreClosedAndMovementCanBeHeld()
         {
-            Play.Editor();
+            World.Editor();
             var dialog = new GameObject("SomeDialog") { tag = "Dialog" };
             var popup = new GameObject("Popup") { tag = "UIDestroyOnClose" };
             Assert.True(C.AnyDialogsToBeClosed());
@@ -102,24 +103,24 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E2_RightClickOnAKinSelectsItAndOpensItsActionMenu()
         {
-            Play.Editor();
+            World.Editor();
             var kin = SpawnKin()[0];
-            kin.transform.position = Play.Above(-4, 3).ToVector3();
+            kin.transform.position = World.Ground(-4, 3).ToVector3();
             UnityPlayer.Frame();
             Aim(kin.GetComponent<Collider>().bounds.center);
             Press(KeyCode.Mouse1);
             Assert.Equal(new[] { kin }, C.selectedGameObjects);
-            var menu = Play.Get<Component>(C, "contextMenuBuilder");
-            Assert.Equal(new[] { kin }, Play.Get<GameObject[]>(menu, "affectedObjects"));
-            Assert.Empty(Play.Errors);
+            var menu = Wiring.Get<Component>(C, "contextMenuBuilder");
+            Assert.Equal(new[] { kin }, Wiring.Get<GameObject[]>(menu, "affectedObjects"));
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void E3_CameraKeyCyclesRtsFpsAndIsometricViews()
         {
-            Play.Editor();
+            World.Editor();
             var quality = QualitySettings.GetQualityLevel();
-            var iso = Play.Get<RtsVoxelCamera>(C, "IsometricCam");
+            var iso = Wiring.Get<RtsVoxelCamera>(C, "IsometricCam");
             Press(KeyCode.F);
             Assert.True(C.FPSPlayerCam.activeSelf);
             Assert.False(C.MainCamera.gameObject.activeSelf);
@@ -134,13 +135,13 @@ namespace Game.Tests.PlayerInput
             Assert.True(C.MainCamera.gameObject.activeSelf);
             Assert.False(iso.gameObject.activeSelf);
             Assert.Equal(quality, QualitySettings.GetQualityLevel());
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void E4_RtsCameraPansWithKeysAndFollowsTheGroundHeight()
         {
-            Play.Editor();
+            World.Editor();
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
             rts.LookAt = new Vector3(0, 60, 0);
             var start = rts.LookAt;
@@ -148,7 +149,7 @@ namespace Game.Tests.PlayerInput
             UnityPlayer.Frames(200);
             var at = rts.LookAt;
             Assert.True((new Vector3(at.x, 0, at.z) - new Vector3(start.x, 0, start.z)).magnitude > 1f);
-            var ground = Play.Ground(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.z));
+            var ground = World.Ground(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.z)).Y - 1;
             Assert.InRange(at.y, ground + 1 + rts.LookAtHeightOffset - 1.5f, ground + 1 + rts.LookAtHeightOffset + 1.5f);
             Assert.Equal(rts.LookAt - Quaternion.Euler(rts.Tilt, rts.Rotation, 0) * Vector3.forward * rts.Distance, rts.transform.position);
         }
@@ -156,7 +157,7 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E4_DepthOfFieldFocusesNearWhenTheCameraIsClose()
         {
-            Play.Editor();
+            World.Editor();
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
             var dof = Engine.MainCamera.GetComponent<DepthOfField>();
             rts.Distance = 2;
@@ -174,7 +175,8 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E5_FpsCameraLandsOnTheGroundWalksAndIsStoppedByWalls()
         {
-            Play.Editor();
+            World.Editor();
+            UnityPlayer.Frames(100); // the RTS camera eases down onto the ground (HeightSmoothing): the FPS camera starts where it is
             Press(KeyCode.F);
             var player = C.FPSPlayerCam.transform;
             var feet = player.position.VectorMidPointRound().ToCoordinate();
@@ -202,7 +204,7 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E6_SelectedKinAreHighlightedUntilDeselected()
         {
-            Play.Editor();
+            World.Editor();
             var kin = SpawnKin().Take(2).ToArray();
             C.HighlightObjects(new[] { kin[0] });
             C.HighlightObjects(new[] { kin[1] }, true);
@@ -218,7 +220,7 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E7_NextKinButtonCyclesThroughAllKinAndCentresTheCamera()
         {
-            Play.Editor();
+            World.Editor();
             var kin = SpawnKin();
             var all = KinInfo.AllKin.ToArray();
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
@@ -235,9 +237,9 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E8_TabTogglesChatAndF3TogglesTheWholeInterface()
         {
-            Play.Editor();
-            var chat = Play.Get<GameObject>(C, "chatPanel");
-            var ui = Play.Get<GameObject>(C, "userInterface");
+            World.Editor();
+            var chat = Wiring.Get<GameObject>(C, "chatPanel");
+            var ui = Wiring.Get<GameObject>(C, "userInterface");
             Press(KeyCode.Tab);
             Assert.True(chat.activeSelf);
             Press(KeyCode.Tab);
@@ -251,15 +253,15 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E9_HoverReadoutNamesTheBlockUnderTheCursor()
         {
-            Play.Editor();
+            World.Editor();
             var display = Object.FindObjectOfType<CurrentObjectDisplay>();
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
-            rts.LookAt = Play.Above(1, 1).ToVector3();
+            rts.LookAt = World.Ground(1, 1).ToVector3();
             rts.Distance = 6;
             rts.Tilt = 89;
             UnityPlayer.Frames(2);
             var text = display.GetComponentInChildren<Text>();
-            var spot = Play.Above(1, 1) + Coordinate.Down;
+            var spot = World.Ground(1, 1) + Coordinate.Down;
             Engine.TerrainEntity[spot] = new Block(Play.Id("Brick2"));
             Aim(spot.ToVector3() + new Vector3(0.5f, 0.9f, 0.5f));
             UnityPlayer.Frames(12);
@@ -275,13 +277,13 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E10_MinimapZoomStepsWithinItsLimits()
         {
-            Play.Editor();
+            World.Editor();
             var minimap = new GameObject("MinimapCamera").AddComponent<Camera>();
             minimap.orthographicSize = 64;
             var zoom = new GameObject("MinimapZoom");
             zoom.SetActive(false);
             var controls = zoom.AddComponent<MinimapZoomControls>();
-            Play.Set(controls, "miniMapCamera", minimap);
+            Wiring.Set(controls, "miniMapCamera", minimap);
             zoom.SetActive(true);
 
             controls.ZoomIn();
@@ -295,12 +297,12 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E11_KeyShortcutClicksItsButtonUnlessChatIsOpen()
         {
-            Play.Editor();
+            World.Editor();
             var go = new GameObject("Shortcut");
             go.SetActive(false);
             var button = go.AddComponent<Button>();
             var shortcut = go.AddComponent<KeyShortcut>();
-            Play.Set(shortcut, "key", KeyCode.PageDown);
+            Wiring.Set(shortcut, "key", KeyCode.PageDown);
             go.transform.SetParent(Engine.Canvas.transform, false);
             go.SetActive(true);
             var clicks = 0;
@@ -312,7 +314,7 @@ namespace Game.Tests.PlayerInput
             Press(KeyCode.Tab);
             Press(KeyCode.PageDown);
             Assert.Equal(1, clicks);
-            Play.Set(shortcut, "alwaysActive", true);
+            Wiring.Set(shortcut, "alwaysActive", true);
             Press(KeyCode.PageDown);
             Assert.Equal(2, clicks);
         }
@@ -320,8 +322,8 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E12_FrozenSelectedAnimalTurnsWithQAndE()
         {
-            Play.Editor();
-            Play.Set(Engine.DevConsole, "frozenAnimals", true); // the /freezeanimals cheat
+            World.Editor();
+            Wiring.Set(Engine.DevConsole, "frozenAnimals", true); // the /freezeanimals cheat
             Assert.True(Engine.DevConsole.FrozenAnimals);
             var animal = new GameObject("Sheep");
             animal.SetActive(false);

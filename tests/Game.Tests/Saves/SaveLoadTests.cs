@@ -3,6 +3,7 @@ using System.Linq;
 using Assets.Code.Game;
 using Assets.Code.UI;
 using Assets.Code.Utility;
+using Host;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -14,45 +15,30 @@ namespace Game.Tests.Saves
     [Collection("Player")]
     public class SaveLoadTests
     {
-        static string Folder(string name)
-        {
-            return Ui.SaveFolder(name);
-        }
-
-        static void SaveAs(string name)
-        {
-            Ui.SaveAs(name);
-        }
-
-        static void PickSave(string name)
-        {
-            Ui.PickSave(name);
-        }
-
         [Fact]
         public void Q1_SaveWritesHeaderRootsAndThumbnail()
         {
             var name = "Q1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
-                Ui.PrefabEditor();
+                World.PrefabEditor();
                 var seed = GameManager.Instance.Seed;
-                SaveAs(name);
+                Ui.SaveAs(name);
 
-                var info = JObject.Parse(File.ReadAllText(Folder(name) + "/info.dat"));
+                var info = JObject.Parse(File.ReadAllText(Ui.SaveFolder(name) + "/info.dat"));
                 Assert.Equal(name, (string)info["Name"]);
                 Assert.Equal(8, (int)info["MajorVersion"]);
                 Assert.Equal(seed, (int)info["Seed"]);
                 var items = info["Items"].Select(i => (string)i).ToArray();
                 Assert.Contains("sg_GlobalInventory.dat", items);
                 Assert.Contains("sg_Infinite Terrain.dat", items);
-                Assert.All(items, f => Assert.True(File.Exists(Folder(name) + "/" + f), f));
-                Assert.True(File.Exists(Folder(name) + "/thumbnail.png"));
-                Assert.False(Ui.Go("Canvas", "SaveDialog").activeSelf);
+                Assert.All(items, f => Assert.True(File.Exists(Ui.SaveFolder(name) + "/" + f), f));
+                Assert.True(File.Exists(Ui.SaveFolder(name) + "/thumbnail.png"));
+                Assert.False(World.Go("Canvas", "SaveDialog").activeSelf);
             }
             finally
             {
-                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+                if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
             }
         }
 
@@ -63,24 +49,24 @@ namespace Game.Tests.Saves
             string fallback = null;
             try
             {
-                Ui.PrefabEditor();
-                SaveAs(name);
-                var written = File.GetLastWriteTimeUtc(Folder(name) + "/info.dat");
-                SaveAs(name);
-                Assert.True(Ui.Go("Canvas", "OverwriteDialog").activeSelf);
-                Assert.Equal(written, File.GetLastWriteTimeUtc(Folder(name) + "/info.dat"));
-                Ui.Click("NoButton");
-                Ui.Click("CloseButton");
+                World.PrefabEditor();
+                Ui.SaveAs(name);
+                var written = File.GetLastWriteTimeUtc(Ui.SaveFolder(name) + "/info.dat");
+                Ui.SaveAs(name);
+                Assert.True(World.Go("Canvas", "OverwriteDialog").activeSelf);
+                Assert.Equal(written, File.GetLastWriteTimeUtc(Ui.SaveFolder(name) + "/info.dat"));
+                World.Click("NoButton");
+                World.Click("CloseButton");
 
-                SaveAs("");
-                fallback = Ui.Field<Text>(Ui.Go("Canvas", "SaveDialog").GetComponent<SaveGameDialog>(), "placeholderText").text;
+                Ui.SaveAs("");
+                fallback = Wiring.Get<Text>(World.Go("Canvas", "SaveDialog").GetComponent<SaveGameDialog>(), "placeholderText").text;
                 Assert.StartsWith("SaveGame", fallback);
-                Assert.True(File.Exists(Folder(fallback) + "/info.dat"));
+                Assert.True(File.Exists(Ui.SaveFolder(fallback) + "/info.dat"));
             }
             finally
             {
                 foreach (var n in new[] { name, fallback })
-                    if (n != null && Directory.Exists(Folder(n))) Directory.Delete(Folder(n), true);
+                    if (n != null && Directory.Exists(Ui.SaveFolder(n))) Directory.Delete(Ui.SaveFolder(n), true);
             }
         }
 
@@ -90,7 +76,7 @@ namespace Game.Tests.Saves
             var name = "Q2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
-                Ui.PrefabEditor();
+                World.PrefabEditor();
                 var dirt = Engine.BlockManager.CreateBlock("Dirt1");
                 Engine.GlobalInventory.AddToInventory(dirt, 23);
                 var count = Engine.GlobalInventory.ItemCount("Dirt1");
@@ -99,11 +85,11 @@ namespace Game.Tests.Saves
                 var placed = Engine.ObjectTracker.TrackedObjects.Last();
                 var rotation = placed.transform.Find("RotationPoint").localRotation;
                 UnityPlayer.Frame();
-                SaveAs(name);
+                Ui.SaveAs(name);
 
-                Ui.Menu();
-                PickSave(name);
-                Ui.Click("LoadGameButton");
+                World.Menu();
+                Ui.PickSave(name);
+                World.Click("LoadGameButton");
                 Ui.Until(() => GameManager.SceneReady, 3000);
                 Assert.Equal(GameMode.LoadGame, GameManager.GameMode);
                 Assert.Equal(name, GameManager.SaveGameName);
@@ -115,7 +101,7 @@ namespace Game.Tests.Saves
             }
             finally
             {
-                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+                if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
             }
         }
 
@@ -125,31 +111,31 @@ namespace Game.Tests.Saves
             var name = "Q2v " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
-                Ui.PrefabEditor();
-                SaveAs(name);
-                var info = JObject.Parse(File.ReadAllText(Folder(name) + "/info.dat"));
+                World.PrefabEditor();
+                Ui.SaveAs(name);
+                var info = JObject.Parse(File.ReadAllText(Ui.SaveFolder(name) + "/info.dat"));
                 info["MajorVersion"] = 7;
-                File.WriteAllText(Folder(name) + "/info.dat", info.ToString());
+                File.WriteAllText(Ui.SaveFolder(name) + "/info.dat", info.ToString());
 
-                Ui.Menu();
-                PickSave(name);
-                var load = Ui.Go("Canvas", "LoadGameButton").GetComponent<Button>();
+                World.Menu();
+                Ui.PickSave(name);
+                var load = World.Go("Canvas", "LoadGameButton").GetComponent<Button>();
                 Assert.True(load.interactable);
-                Ui.Click("LoadGameButton");
+                World.Click("LoadGameButton");
                 Assert.False(load.interactable);
                 Assert.NotEqual(GameMode.LoadGame, GameManager.GameMode);
-                Ui.Click("CancelButton");
+                World.Click("CancelButton");
                 Assert.True(load.interactable);
                 Assert.DoesNotContain(GameObject.Find("Canvas").GetComponentsInChildren<Button>(), b => b.name == "OkButton");
 
-                Ui.Click("LoadGameButton");
-                Ui.Click("OkButton");
+                World.Click("LoadGameButton");
+                World.Click("OkButton");
                 Assert.Equal(GameMode.LoadGame, GameManager.GameMode);
                 Assert.Equal(name, GameManager.SaveGameName);
             }
             finally
             {
-                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+                if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
             }
         }
 
@@ -159,25 +145,25 @@ namespace Game.Tests.Saves
             var name = "Q3 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
-                Ui.PrefabEditor();
-                SaveAs(name);
-                Ui.Menu();
-                Ui.Click("Load");
-                var entry = Ui.Go("Canvas", "ExistingSaves").GetComponentsInChildren<EventTrigger>().First(t => t.GetComponentInChildren<Text>().text == name);
+                World.PrefabEditor();
+                Ui.SaveAs(name);
+                World.Menu();
+                World.Click("Load");
+                var entry = World.Go("Canvas", "ExistingSaves").GetComponentsInChildren<EventTrigger>().First(t => t.GetComponentInChildren<Text>().text == name);
                 entry.transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
-                Ui.Click("CancelButton");
-                Assert.True(Directory.Exists(Folder(name)));
+                World.Click("CancelButton");
+                Assert.True(Directory.Exists(Ui.SaveFolder(name)));
 
                 entry.transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
-                Assert.True(Ui.Go("Canvas", "DeleteConfirmDialog").activeSelf);
-                Ui.Click("OKButton");
-                Assert.False(Directory.Exists(Folder(name)));
-                Assert.False(Ui.Go("Canvas", "DeleteConfirmDialog").activeSelf);
-                Assert.DoesNotContain(name, Ui.Texts(Ui.Go("Canvas", "ExistingSaves").transform));
+                Assert.True(World.Go("Canvas", "DeleteConfirmDialog").activeSelf);
+                World.Click("OKButton");
+                Assert.False(Directory.Exists(Ui.SaveFolder(name)));
+                Assert.False(World.Go("Canvas", "DeleteConfirmDialog").activeSelf);
+                Assert.DoesNotContain(name, Ui.Texts(World.Go("Canvas", "ExistingSaves").transform));
             }
             finally
             {
-                if (Directory.Exists(Folder(name))) Directory.Delete(Folder(name), true);
+                if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
             }
         }
     
@@ -185,7 +171,7 @@ namespace Game.Tests.Saves
         public void Q4_AutosaveEveryIntervalKeepsFiveNewest()
         {
             var name = "Q4 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
-            var old = Enumerable.Range(0, 6).Select(i => Folder("autosave_q4_" + i)).ToArray();
+            var old = Enumerable.Range(0, 6).Select(i => Ui.SaveFolder("autosave_q4_" + i)).ToArray();
             try
             {
                 Ui.LoadedGame(name);
@@ -208,7 +194,7 @@ namespace Game.Tests.Saves
             finally
             {
                 GameManager.AutoSaveMins = 15;
-                foreach (var d in old.Concat(new[] { Folder(name) }).Concat(Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*")))
+                foreach (var d in old.Concat(new[] { Ui.SaveFolder(name) }).Concat(Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*")))
                     if (Directory.Exists(d)) Directory.Delete(d, true);
             }
         }

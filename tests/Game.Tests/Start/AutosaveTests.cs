@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Assets.Code.Game;
+using Host;
 using UnityEngine;
 using Xunit;
 
@@ -17,7 +18,7 @@ namespace Game.Tests.Start
         /// <summary>A loaded colony (autosave runs for new and loaded games): the prefab editor's world saved, then loaded from the menu.</summary>
         static GameManager LoadedGame()
         {
-            var editor = Run.PrefabEditor();
+            var editor = World.PrefabEditor();
             World.Click("Menu");
             World.Click("SaveButton");
             World.Text("SaveNameInput", "colony");
@@ -44,7 +45,7 @@ namespace Game.Tests.Start
                     File.Copy(GameSettings.SaveGameRoot + "/colony/info.dat", GameSettings.SaveGameRoot + "/Autosave_old" + i + "/info.dat");
                 }
                 GameManager.AutoSaveMins = 1;
-                var dialog = Run.Field<GameObject>(gm, "autoSaveDialog");
+                var dialog = Wiring.Get<GameObject>(gm, "autoSaveDialog");
 
                 // A minute of frames (0.02 s each): the warning comes a moment before the save.
                 UnityPlayer.Frames(2950);

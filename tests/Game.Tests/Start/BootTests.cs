@@ -18,8 +18,8 @@ namespace Game.Tests.Start
             UnityPlayer.Reset();
             Boot.Start();
             UnityPlayer.Frames(Mathf.CeilToInt(Boot.SplashSeconds / 0.02f) + 5);
-            Run.Click("New");
-            return Run.Field<Text>(GameManager.Instance, "versionText").text;
+            World.Click("New");
+            return Wiring.Get<Text>(GameManager.Instance, "versionText").text;
         }
 
         [Fact]
@@ -42,13 +42,13 @@ namespace Game.Tests.Start
         [Fact]
         public void A3_MenuButtonsSwitchScenesAndBack()
         {
-            Run.Menu();
-            Run.Click("New");
+            World.Menu();
+            World.Click("New");
             UnityPlayer.Frame();
             Assert.Equal(GameMode.New, GameManager.GameMode);
             Assert.True(SceneManager.GetSceneByName("MainScene").isLoaded);
             Assert.False(SceneManager.GetSceneByName("MainMenuScene").isLoaded);
-            Assert.True(Run.Go("Canvas", "SeedPanel").activeSelf);
+            Assert.True(World.Go("Canvas", "SeedPanel").activeSelf);
 
             UnityEngine.Object.FindObjectOfType<LoadGameController>().LoadMainMenu();
             UnityPlayer.Frames(2);
@@ -75,7 +75,7 @@ namespace Game.Tests.Start
             File.WriteAllText(Path.Combine(source, "Houses", "Cottage.json.meta"), "meta");
             try
             {
-                Run.NewGameScene();
+                World.NewGameScene();
                 Assert.Equal("{}", File.ReadAllText(Path.Combine(target, "Houses", "Cottage.json")));
                 Assert.False(File.Exists(Path.Combine(target, "Houses", "Cottage.json.meta")));
             }

@@ -5,6 +5,7 @@ using Assets.Code.Objects;
 using Assets.Code.Utility;
 using BeardedManStudios.Network;
 using Assets.Code.Entities;
+using Host;
 using TOD;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,17 +19,17 @@ namespace Game.Tests.Start
         [Fact]
         public void A4_PrefabEditorSessionComesUpReady()
         {
-            var gm = Run.PrefabEditor();
+            var gm = World.PrefabEditor();
             Assert.Equal(1f, GameManager.LoadingProgress);
-            Assert.Equal(1f, Run.Field<Slider>(gm, "loadingSlider").value);
-            Assert.False(Run.Go("Canvas", "LoadingPanel").activeSelf);
-            Assert.True(Run.Go("Canvas", "UserInterface").activeSelf);
+            Assert.Equal(1f, Wiring.Get<Slider>(gm, "loadingSlider").value);
+            Assert.False(World.Go("Canvas", "LoadingPanel").activeSelf);
+            Assert.True(World.Go("Canvas", "UserInterface").activeSelf);
             Assert.Equal(WorldSize.PrefabEditor, Engine.ChunkManager.WorldSize);
             Assert.True(Assets.Code.UI.Controls.Instance.enabled);
             // The editor's HUD: New/Load/Save instead of the colony's tools, a sunny frozen noon.
-            Assert.False(Run.Go("Canvas", "QuantityPanel").activeSelf);
-            Assert.True(Run.Go("Canvas", "Save").activeSelf);
-            Assert.False(Run.Go("Canvas", "Mine").activeSelf);
+            Assert.False(World.Go("Canvas", "QuantityPanel").activeSelf);
+            Assert.True(World.Go("Canvas", "Save").activeSelf);
+            Assert.False(World.Go("Canvas", "Mine").activeSelf);
             Assert.Equal(12f, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour);
             Assert.False(Object.FindObjectOfType<TOD_Time>().ProgressTime);
             Assert.Null(GameObject.Find("RainCubeSystem"));
@@ -41,12 +42,12 @@ namespace Game.Tests.Start
             Networking.ConnectTimeoutSeconds = 0.2f;
             try
             {
-                Run.Menu();
+                World.Menu();
                 Object.FindObjectOfType<LoadGameController>().StartNetworked();
                 UnityPlayer.Frames(2);
                 var gm = GameManager.Instance;
-                Assert.True(Run.Go("Canvas", "LoadingPanel").activeSelf);
-                var error = Run.Field<GameObject>(gm, "connectionErrorPanel");
+                Assert.True(World.Go("Canvas", "LoadingPanel").activeSelf);
+                var error = Wiring.Get<GameObject>(gm, "connectionErrorPanel");
                 Assert.False(error.activeSelf);
                 UnityPlayer.Frames(20);
                 Assert.True(error.activeSelf);
@@ -61,7 +62,7 @@ namespace Game.Tests.Start
         [Fact]
         public void A5_EngineBatchesTrackedObjectsOfItsChunk()
         {
-            Run.NewGameScene();
+            World.NewGameScene();
             Assert.True(Engine.Valid);
             var rock = new GameObject("Rock");
             rock.layer = RuntimeMeshBatcherController.instance.rmbLayer;
@@ -87,7 +88,7 @@ namespace Game.Tests.Start
         [Fact]
         public void A7_GameSpeedKeysSetTimeScale()
         {
-            var gm = Run.PrefabEditor();
+            var gm = World.PrefabEditor();
             Press(KeyCode.Alpha2);
             Assert.Equal(1.5f, Time.timeScale);
             Assert.Equal(GameSpeed.Fast, gm.GameSpeed);
@@ -112,7 +113,7 @@ namespace Game.Tests.Start
         [Fact]
         public void A7_DelayedPauseAndOpenOptionsHoldTheSpeed()
         {
-            var gm = Run.PrefabEditor();
+            var gm = World.PrefabEditor();
             gm.SetGameSpeedPaused(0.5f);
             UnityPlayer.Frames(10);
             Assert.Equal(1f, Time.timeScale);
@@ -120,7 +121,7 @@ namespace Game.Tests.Start
             Assert.Equal(0f, Time.timeScale);
             gm.SetGameSpeedNormal();
 
-            Run.Go("Canvas", "OptionsPanel").SetActive(true);
+            World.Go("Canvas", "OptionsPanel").SetActive(true);
             Press(KeyCode.Alpha2);
             Assert.Equal(1f, Time.timeScale);
         }
@@ -128,15 +129,15 @@ namespace Game.Tests.Start
         [Fact]
         public void A11_LoggedErrorShowsCrashDialogAndLocksSpeed()
         {
-            var gm = Run.NewGameScene();
-            var crash = Run.Field<GameObject>(gm, "crashDialog");
+            var gm = World.NewGameScene();
+            var crash = Wiring.Get<GameObject>(gm, "crashDialog");
             Debug.Log("fine");
             Debug.LogWarning("still fine");
             Assert.False(crash.activeSelf);
 
             Debug.LogError("boom");
             Assert.True(crash.activeSelf);
-            Assert.StartsWith("(Ref: ", Run.Go("Canvas", "BugID").GetComponent<Text>().text);
+            Assert.StartsWith("(Ref: ", World.Go("Canvas", "BugID").GetComponent<Text>().text);
             Assert.False(Engine.TerrainEntity.gameObject.activeSelf);
             Assert.False(Engine.ObjectTracker.gameObject.activeSelf);
             gm.SetGameSpeedFast();

@@ -9,6 +9,7 @@ using Assets.Code.Utility;
 using Code.Entities;
 using Code.Rendering;
 using Game.Tests.Building;
+using Host;
 using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
@@ -25,7 +26,7 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D5_DesignEntityIsMeshedWithoutHiddenFaces()
         {
-            Play.Editor();
+            World.Editor();
             var design = new GameObject("Design").AddComponent<Entity>();
             design[new Coordinate(0, 0, 0)] = new Block(Play.Id("Brick1"));
             design[new Coordinate(1, 0, 0)] = new Block(Play.Id("Brick1"));
@@ -41,7 +42,7 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D5_FacesShowAgainstTransparentBlocksAndGreedyMeshMergesOneColourOnly()
         {
-            Play.Editor();
+            World.Editor();
             var design = new GameObject("Design").AddComponent<Entity>();
             design[new Coordinate(0, 0, 0)] = new Block(Play.Id("Brick1"));
             design[new Coordinate(1, 0, 0)] = new Block(Play.Id("Water"));
@@ -88,12 +89,12 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D6_ChoppedWoodIsCutOutOfTheTreeMesh()
         {
-            Play.Editor();
+            World.Editor();
             var model = new Color[1, 4, 1];
             model[0, 0, 0] = model[0, 1, 0] = model[0, 2, 0] = Bark;
             model[0, 3, 0] = Leaf;
-            Play.Set(Engine.VoxelCache, "data", new System.Collections.Generic.List<DataItem> { new DataItem { Name = "TestTree", Data = Qubicle(model) } });
-            Play.Set(Engine.VoxelCache, "dataLookup", null);
+            Wiring.Set(Engine.VoxelCache, "data", new System.Collections.Generic.List<DataItem> { new DataItem { Name = "TestTree", Data = Qubicle(model) } });
+            Wiring.Set(Engine.VoxelCache, "dataLookup", null);
             var tree = new GameObject("Tree");
             var meshes = new GameObject("Meshes");
             meshes.transform.SetParent(tree.transform, false);
@@ -102,13 +103,13 @@ namespace Game.Tests.Terrain
             original.AddComponent<MeshFilter>().sharedMesh = new Mesh();
             original.AddComponent<MeshRenderer>();
             var remesher = tree.AddComponent<Remesher>();
-            Play.Set(remesher, "qubicleAsset", "TestTree");
+            Wiring.Set(remesher, "qubicleAsset", "TestTree");
 
             var wood = remesher.GetBlocks(Bark, 0.1f).ToList();
             Assert.Equal(new[] { new Coordinate(0, 0, 0), new Coordinate(0, 1, 0), new Coordinate(0, 2, 0) }, wood);
             remesher.RemoveBlock(new Coordinate(0, 1, 0));
             remesher.Remesh();
-            Assert.True(Play.Until(() => original == null, 50));
+            Assert.True(World.FastUntil(() => original == null, 50));
 
             var remeshed = meshes.GetComponentsInChildren<MeshFilter>().Select(f => f.gameObject).ToList();
             Assert.Single(remeshed);
@@ -121,10 +122,10 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D7_ReservedBlocksAreOccupiedUntilReleased()
         {
-            Play.Editor();
+            World.Editor();
             var reserve = BlockReserve.Instance;
             var bench = new GameObject("Bench") { tag = "Table" };
-            var at = Play.Above(2, 2);
+            var at = World.Ground(2, 2);
             reserve.ReserveAt(at, bench, true);
 
             Assert.True(reserve.IsReserved(at));
@@ -141,11 +142,11 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D7_ABlockStaysReservedAndImpathableWhileAnyReserverHoldsIt()
         {
-            Play.Editor();
+            World.Editor();
             var reserve = BlockReserve.Instance;
             var wall = new GameObject("Wall") { tag = "Door" };
             var kin = new GameObject("Worker") { tag = "Kin" };
-            var at = Play.Above(2, 3);
+            var at = World.Ground(2, 3);
             reserve.ReserveAt(at, wall, true);
             reserve.ReserveAt(at, kin, false);
             reserve.ReserveAt(at + Coordinate.Up, wall, true);
@@ -167,7 +168,7 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D10_BlockDefinitionsDescribeTheWorldsBlocksAndSaveByName()
         {
-            Play.Editor();
+            World.Editor();
             var blocks = Engine.BlockManager;
             var grass = blocks.GetDefinition("Grass1");
             Assert.Equal("Grass", grass.Category);
@@ -193,7 +194,7 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D11_GreedyTerrainMesherMergesFacesOfOneBlockKind()
         {
-            Play.Editor();
+            World.Editor();
             var terrain = Engine.TerrainEntity;
             var y = 70;
             foreach (var x in new[] { 2, 3, 4 }) terrain[x, y, 2] = new Block(Play.Id("Brick1"));

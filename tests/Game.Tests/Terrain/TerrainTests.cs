@@ -4,6 +4,7 @@ using Assets.Code.Entities;
 using Assets.Code.Rendering;
 using Assets.Code.Utility;
 using Game.Tests.Building;
+using Host;
 using UnityEngine;
 using Xunit;
 
@@ -19,15 +20,15 @@ namespace Game.Tests.Terrain
 
         static IEnumerable<GameObject> TerrainMeshes
         {
-            get { return Play.Get<GameObject>(Extractor, "meshesGO").GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).Where(g => g.name.StartsWith("Terrain")); }
+            get { return Wiring.Get<GameObject>(Extractor, "meshesGO").GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).Where(g => g.name.StartsWith("Terrain")); }
         }
 
         [Fact]
         public void D1_BlockStoreKeepsBlocksAndReportsRegionUpdates()
         {
-            Play.Editor();
+            World.Editor();
             var terrain = Engine.TerrainEntity;
-            var at = Play.Above(3, 3);
+            var at = World.Ground(3, 3);
             var updates = new List<string>();
             terrain.RegionUpdatedEvent += (start, end, entity, info) => updates.Add(start + " " + end + " " + info);
 
@@ -38,13 +39,13 @@ namespace Game.Tests.Terrain
             Assert.Equal(Play.Id("Brick1"), terrain[at.X, at.Y, at.Z].ID);
             Assert.Equal(new[] { at + " " + at + " Delta" }, updates);
             Assert.Equal(ChunkState.HasTerrain, terrain.CheckStatus(at));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void D1_ChunksAreFoundByFloorOfNegativeCoordinatesAndUnmadeChunksReadEmpty()
         {
-            Play.Editor();
+            World.Editor();
             var terrain = Engine.TerrainEntity;
             var y = 60;
             var spots = new[] { new Coordinate(-1, y, -1), new Coordinate(31, y, 31), new Coordinate(-32, y, -32), new Coordinate(0, y, 0), new Coordinate(-33, y, 5) };
@@ -70,9 +71,9 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D2_PlayerWallIsTrackedAndSurvivesRegeneration()
         {
-            Play.Editor();
+            World.Editor();
             var terrain = Engine.TerrainEntity;
-            var at = Play.Above(4, 4);
+            var at = World.Ground(4, 4);
             Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), at);
             Assert.Equal(UpdateInfo.Wall, terrain.BlockTracker.GetPlayerChangedType(at));
             Assert.True(terrain.BlockTracker.IsPlayerChanged(at));
@@ -87,11 +88,11 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D2_TrackedKindFollowsRoofWallFloorOrderAndIgnoresSoilAndGeneratedBlocks()
         {
-            Play.Editor();
+            World.Editor();
             var terrain = Engine.TerrainEntity;
             var tracker = terrain.BlockTracker;
             var brick = Play.Id("Brick1");
-            Coordinate a = Play.Above(1, 1), b = Play.Above(2, 1), c = Play.Above(3, 1), d = Play.Above(4, 1), e = Play.Above(5, 1), f = Play.Above(6, 1);
+            Coordinate a = World.Ground(1, 1), b = World.Ground(2, 1), c = World.Ground(3, 1), d = World.Ground(4, 1), e = World.Ground(5, 1), f = World.Ground(6, 1);
 
             Play.Build(UpdateInfo.Wall | UpdateInfo.Roof | UpdateInfo.Floor, brick, a);
             Play.Build(UpdateInfo.Wall | UpdateInfo.Floor, brick, b);
@@ -121,40 +122,40 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D3_WallEditIsMeshedIntoAWallMeshAndGroundStaysCovered()
         {
-            Play.Editor();
-            var at = Play.Above(5, 5);
+            World.Editor();
+            var at = World.Ground(5, 5);
             Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), at);
 
-            Assert.True(Play.Until(() => Play.HasFace(Extractor.WallMeshes, at, Vector3.up)));
+            Assert.True(World.FastUntil(() => Play.HasFace(Extractor.WallMeshes, at, Vector3.up)));
             Assert.True(Play.HasFace(Extractor.WallMeshes, at, Vector3.down));
             Assert.False(Play.HasFace(TerrainMeshes, at, Vector3.up));
             Assert.True(Play.HasFace(TerrainMeshes, at + Coordinate.Down, Vector3.up));
-            Assert.Empty(Play.Errors);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void D3_RemovedBlocksLeaveTheirMeshAndUntaggedEditsGoToTheTerrainMesh()
         {
-            Play.Editor();
-            var wall = Play.Above(6, 6);
-            var plain = Play.Above(9, 6);
+            World.Editor();
+            var wall = World.Ground(6, 6);
+            var plain = World.Ground(9, 6);
             Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), wall);
             Play.Build(UpdateInfo.None, Play.Id("Brick1"), plain);
-            Assert.True(Play.Until(() => Play.HasFace(Extractor.WallMeshes, wall, Vector3.up) && Play.HasFace(TerrainMeshes, plain, Vector3.up)));
+            Assert.True(World.FastUntil(() => Play.HasFace(Extractor.WallMeshes, wall, Vector3.up) && Play.HasFace(TerrainMeshes, plain, Vector3.up)));
             Assert.False(Play.HasFace(Extractor.WallMeshes, plain, Vector3.up));
 
             Play.Build(UpdateInfo.Wall, 0, wall);
-            Assert.True(Play.Until(() => !Play.HasFace(Extractor.WallMeshes, wall, Vector3.up)));
-            Assert.True(Play.Until(() => Play.HasFace(TerrainMeshes, wall + Coordinate.Down, Vector3.up)));
+            Assert.True(World.FastUntil(() => !Play.HasFace(Extractor.WallMeshes, wall, Vector3.up)));
+            Assert.True(World.FastUntil(() => Play.HasFace(TerrainMeshes, wall + Coordinate.Down, Vector3.up)));
         }
 
         [Fact]
         public void D4_WallsCanBeHiddenAndShownAgain()
         {
-            Play.Editor();
-            var at = Play.Above(5, 5);
+            World.Editor();
+            var at = World.Ground(5, 5);
             Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), at);
-            Assert.True(Play.Until(() => Play.HasFace(Extractor.WallMeshes, at, Vector3.up)));
+            Assert.True(World.FastUntil(() => Play.HasFace(Extractor.WallMeshes, at, Vector3.up)));
             var walls = Extractor.WallMeshes.Where(m => m != null && m.activeSelf).Select(m => m.GetComponent<MeshRenderer>()).ToList();
 
             Extractor.ToggleWallsVisiblity();
@@ -170,14 +171,14 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D4_StructuresBuiltWhileHiddenStayHiddenUntilAllMeshesAreShown()
         {
-            Play.Editor();
+            World.Editor();
             Extractor.ToggleFloorsVisiblity();
             Extractor.ToggleRoofsVisiblity();
-            var floor = Play.Above(3, 8);
-            var roof = Play.Above(6, 8) + Coordinate.Up * 3;
+            var floor = World.Ground(3, 8);
+            var roof = World.Ground(6, 8) + Coordinate.Up * 3;
             Play.Build(UpdateInfo.Floor, Play.Id("Brick1"), floor);
             Play.Build(UpdateInfo.Roof, Play.Id("RoofTile1"), roof);
-            Assert.True(Play.Until(() => Play.HasFace(Extractor.FloorMeshes, floor, Vector3.up) && Play.HasFace(Extractor.RoofMeshes, roof, Vector3.up)));
+            Assert.True(World.FastUntil(() => Play.HasFace(Extractor.FloorMeshes, floor, Vector3.up) && Play.HasFace(Extractor.RoofMeshes, roof, Vector3.up)));
             var hidden = Extractor.FloorMeshes.Concat(Extractor.RoofMeshes).Where(m => m != null && m.activeSelf).Select(m => m.GetComponent<MeshRenderer>()).ToList();
             Assert.All(hidden, r => Assert.False(r.enabled));
 

@@ -41,7 +41,7 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D8_FencesSwapModelsToJoinTheirNeighbours()
         {
-            Play.Editor();
+            World.Editor();
             var line = FencePrefab("FenceLine");
             var lineZ = FencePrefab("FenceLineZ");
             var corner = FencePrefab("FenceCorner");
@@ -58,7 +58,7 @@ namespace Game.Tests.Terrain
                 { new BlockConnections(Direction.Front, Direction.Right), corner },
             };
             holder.SetActive(true);
-            var a = Play.Above(2, 2);
+            var a = World.Ground(2, 2);
             var front = a + new Coordinate(0, 0, 1);
             var right = a + new Coordinate(1, 0, 0);
 
@@ -80,7 +80,7 @@ namespace Game.Tests.Terrain
         [Fact]
         public void D9_ExposedDirtNextToGrassRegrowsGrass()
         {
-            Play.Editor();
+            World.Editor();
             var terrain = Engine.TerrainEntity;
             var grass = Play.Id("Grass7");
             var spots = new List<Coordinate>();
@@ -100,7 +100,7 @@ namespace Game.Tests.Terrain
             var covered = spots[0];
             terrain[covered + Coordinate.Up * 5] = new Block(Play.Id("Brick1"));
 
-            Assert.True(Play.Until(() => spots.Any(s => terrain[s].ID == grass), 20000));
+            Assert.True(World.FastUntil(() => spots.Any(s => terrain[s].ID == grass), 20000));
             Assert.Equal("Dirt", Engine.BlockManager[terrain[covered].ID].Category);
         }
     }

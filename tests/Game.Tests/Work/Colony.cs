@@ -10,25 +10,9 @@ using UnityEngine;
 
 namespace Game.Tests.Work
 {
-    /// <summary>Small worlds for the tests of work, paths, zones, plants and animals.</summary>
+    /// <summary>Helpers of the tests of work, paths, zones, plants and animals (their world is World.Colony).</summary>
     public static class Colony
     {
-        /// <summary>The prefab editor's world (four chunks), with the path flood fill that a new game runs.</summary>
-        public static void Start()
-        {
-            World.PrefabEditor();
-            World.Until(() => Engine.ChunkManager.Chunks.All(c => c.Ready), "the chunks");
-            Engine.PathFloodFillManager.enabled = true;
-            Engine.PathFloodFillManager.ForceProcessAll();
-        }
-
-        /// <summary>The open cell on top of the terrain at x, z.</summary>
-        public static Coordinate Ground(int x, int z)
-        {
-            HelperMethods.FindTopTerrainBlock(x, z, out Coordinate top);
-            return top + Coordinate.Up;
-        }
-
         /// <summary>A designation of one block, made as SelectionManager.CreateWork makes it: a command target with the action and its workplaces.</summary>
         public static Command Designate(ActionType type, Coordinate at)
         {
@@ -54,13 +38,6 @@ namespace Game.Tests.Work
         public static T Prop<T>(object target, string name)
         {
             return (T)target.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(target);
-        }
-
-        /// <summary>Frames at a player's pace (Boot.Frame) until the condition holds, at most max of them.</summary>
-        public static bool Until(System.Func<bool> done, int max)
-        {
-            for (int i = 0; i < max && !done(); i++) Boot.Frame();
-            return done();
         }
 
         /// <summary>What a new game does once its world is made (Controls.NewGameControls): the starting Kin and items.</summary>

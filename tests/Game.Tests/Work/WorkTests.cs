@@ -17,7 +17,7 @@ namespace Game.Tests.Work
         [Fact]
         public void G1G2_IdleKinTakesTheNearestWorkAndMinesTheBlock()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
             var spot = kin.transform.position.ToCoordinate();
@@ -34,11 +34,11 @@ namespace Game.Tests.Work
             var experience = mining.RatingPct;
 
             // the first assignment (a Kin whose new work has not begun yet may be handed more)
-            Assert.True(Colony.Until(() => nearCommand.AssignedWorkers.Count + farCommand.AssignedWorkers.Count > 0, 100));
+            Assert.True(World.Until(() => nearCommand.AssignedWorkers.Count + farCommand.AssignedWorkers.Count > 0, 100));
             Assert.Contains(kin.gameObject, nearCommand.AssignedWorkers);
             Assert.Empty(farCommand.AssignedWorkers);
 
-            Assert.True(Colony.Until(() => Engine.TerrainEntity[near].Empty, 3000));
+            Assert.True(World.Until(() => Engine.TerrainEntity[near].Empty, 3000));
             Assert.True(nearCommand.Finished);
             Assert.Equal(before + 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.ID == yield.ID).Sum(i => i.Value));
             Assert.True(mining.RatingPct > experience);
@@ -47,7 +47,7 @@ namespace Game.Tests.Work
         [Fact]
         public void G1_WorkGoesOnlyToAllowedEquippedUnrestrictedKinThatCanReachIt()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             var spot = kin.transform.position.ToCoordinate();
             HelperMethods.FindTopTerrainBlock(spot.X + 2, spot.Z, out Coordinate block);
@@ -67,21 +67,21 @@ namespace Game.Tests.Work
             Assert.Empty(buried.AssignedWorkers);
 
             command.RestrictedWorkers.ToList().ForEach(w => command.RemoveRestrictedWorker(w));
-            Assert.True(Colony.Until(() => command.AssignedWorkers.Contains(kin.gameObject), 60));
+            Assert.True(World.Until(() => command.AssignedWorkers.Contains(kin.gameObject), 60));
             Assert.Empty(buried.AssignedWorkers);
         }
 
         [Fact]
         public void G2_CommandQueueRunsTheMostUrgentWorkAndDropsWhatItCannotDo()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
             var queue = kin.CommandQueue;
             var spot = kin.transform.position.ToCoordinate();
             HelperMethods.FindTopTerrainBlock(spot.X + 2, spot.Z, out Coordinate block);
             var mine = Colony.Designate(ActionType.Mine, block);
-            Assert.True(Colony.Until(() => queue.HasCommand(mine), 300));
+            Assert.True(World.Until(() => queue.HasCommand(mine), 300));
 
             var later = Colony.Designate(ActionType.Till, block + Coordinate.Left);
             var target = Object.Instantiate(Resources.Load<GameObject>("Command Target"));
@@ -109,9 +109,9 @@ namespace Game.Tests.Work
         [Fact]
         public void G3_WorkPlaceHandsOutTheNearestFreeSpotsAndTakesRejectedOnesBack()
         {
-            Colony.Start();
+            World.Colony();
             var target = Object.Instantiate(Resources.Load<GameObject>("Command Target"));
-            target.transform.position = Colony.Ground(0, 0).ToVector3();
+            target.transform.position = World.Ground(0, 0).ToVector3();
             var wp = target.AddComponent<WorkPlace>();
             GameObject a = new GameObject("A"), b = new GameObject("B");
 
@@ -145,7 +145,7 @@ namespace Game.Tests.Work
         [Fact]
         public void G4_ActionAdderGivesEachActionTypeItsAction()
         {
-            Colony.Start();
+            World.Colony();
             var types = new[] { ActionType.AnimalDie, ActionType.AnimalEat, ActionType.Chop, ActionType.Die, ActionType.Eat, ActionType.Herd,
                 ActionType.KillAnimal, ActionType.Mine, ActionType.Plant, ActionType.Sleep, ActionType.TreeFall, ActionType.Till, ActionType.Harvest,
                 ActionType.CraftItem, ActionType.Collect, ActionType.AssignBed, ActionType.RemoveObject, ActionType.Milk, ActionType.Shear,
@@ -174,7 +174,7 @@ namespace Game.Tests.Work
             Assert.Equal(10, skill.Rating);
             Assert.Equal(1, raised);
 
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             var skills = kin.Skills;
             skills.RemoveSkills();
@@ -195,26 +195,26 @@ namespace Game.Tests.Work
         [Fact]
         public void G8_WorkListShowsEachCommandOnce()
         {
-            Colony.Start();
+            World.Colony();
             var panel = Object.FindObjectOfType<Assets.Code.UI.Taskbar.TaskbarManager>().transform.parent.Find("WorkManager").gameObject;
             panel.SetActive(true);
             UnityPlayer.Frame();
             var before = panel.transform.childCount;
-            var mine = Colony.Designate(ActionType.Mine, Colony.Ground(1, 1) + Coordinate.Down);
-            Colony.Designate(ActionType.Mine, Colony.Ground(2, 1) + Coordinate.Down);
+            var mine = Colony.Designate(ActionType.Mine, World.Ground(1, 1) + Coordinate.Down);
+            Colony.Designate(ActionType.Mine, World.Ground(2, 1) + Coordinate.Down);
             Assert.Equal(before + 2, panel.transform.childCount);
 
             Engine.WorkAllocator.RemoveCommand(mine, true, true);
-            Colony.Designate(ActionType.Mine, Colony.Ground(3, 1) + Coordinate.Down);
+            Colony.Designate(ActionType.Mine, World.Ground(3, 1) + Coordinate.Down);
             Assert.Equal(before + 3, panel.transform.childCount);
         }
     
         [Fact]
         public void G5_ContextMenuOffersTheObjectsActionsAndItsButtonOrdersThem()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
-            var chicken = Game.Tests.Animals.Herd.Spawn("Chicken", Colony.Ground(4, 4));
+            var chicken = Game.Tests.Animals.Herd.Spawn("Chicken", World.Ground(4, 4));
             var actions = chicken.GetComponent<ContextActions>();
             var menu = Object.FindObjectOfType<Assets.Code.UI.ContextMenu.ContextMenuBuilder>();
 
@@ -242,7 +242,7 @@ namespace Game.Tests.Work
         [Fact]
         public void G7_TickingWorkInTheMatrixHandsTheKinItsToolAndOkNagsAboutUnassignedWork()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             var matrix = Object.FindObjectOfType<Assets.Code.UI.Taskbar.TaskbarManager>().transform.parent.Find("WorkAllocationMatrix").gameObject;
             matrix.SetActive(true);

@@ -3,7 +3,6 @@ using Assets.Code.Game;
 using Assets.Code.Plants;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.Utility;
-using Game.Tests.Start;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -17,13 +16,13 @@ namespace Game.Tests.WorldGen
         [Fact]
         public void C3_PlanterFillsTheRangeButNotTheSpawnArea()
         {
-            var gm = WorldGenTests.ReadyWorld();
+            var gm = World.Editor();
             var before = Engine.ObjectTracker.transform.childCount;
             gm.TerrainMethod = TerrainGenerationMethod.Terrain;
             Engine.Planter.CreateAtRange(new CoordinateRange(new Coordinate(-32, 0, -32), new Coordinate(31, gm.TerrainHeight - 1, 31)));
             UnityPlayer.Frame();
             // The planting runs on the game's parallel worker, whose count can read empty while it still runs: wait for its plants too.
-            Run.Until(() => !Engine.Planter.Processing && !Engine.WorkFactory.HasWork && Object.FindObjectsOfType<Plant>().Length > 0);
+            World.Until(() => !Engine.Planter.Processing && !Engine.WorkFactory.HasWork && Object.FindObjectsOfType<Plant>().Length > 0);
             UnityPlayer.Frame();
             var plants = Object.FindObjectsOfType<Plant>();
             Assert.True(plants.Length > 0, "nothing planted");

@@ -4,7 +4,6 @@ using System.Threading;
 using Assets.Code.Noise;
 using Assets.Code.Threading;
 using Assets.Code.Utility;
-using Game.Tests.Start;
 using UnityEngine;
 using Xunit;
 
@@ -16,14 +15,14 @@ namespace Game.Tests.WorldGen
         [Fact]
         public void C6_WorkRunsOnWorkerThreadsAndSurvivesFaults()
         {
-            Run.NewGameScene();
+            World.NewGameScene();
             var factory = Engine.WorkFactory;
             var main = Thread.CurrentThread.ManagedThreadId;
             int ranOn = 0, calledBack = 0, after = 0;
             factory.EnqueueWork(WorkPriority.High, () => ranOn = Thread.CurrentThread.ManagedThreadId, () => calledBack = 1, "test work");
             factory.EnqueueWork(WorkPriority.Low, () => { throw new InvalidOperationException("broken task"); }, "faulty");
             factory.EnqueueWork(WorkPriority.Low, () => after = 1, "after the fault");
-            Run.Until(() => calledBack == 1 && after == 1);
+            World.Until(() => calledBack == 1 && after == 1);
             Assert.NotEqual(0, ranOn);
             Assert.NotEqual(main, ranOn);
             Assert.Contains(factory.workers["Worker Low"].messages, m => m.StartsWith("broken task"));
@@ -36,7 +35,7 @@ namespace Game.Tests.WorldGen
         [Fact]
         public void C7_NoisePreviewCombinesOctavesInOrder()
         {
-            Run.Menu();
+            World.Menu();
             var generator = new GameObject("Noise").AddComponent<NoiseGenerator>();
             generator.NoiseType = NoiseFunction.PerlinSimplex;
             generator.previewSize = 16;

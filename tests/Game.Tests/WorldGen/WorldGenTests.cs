@@ -1,13 +1,10 @@
 using System.Collections.Generic;
-using System.Linq;
 using Assets.Code.Attributes;
 using Assets.Code.Entities;
-using Assets.Code.Game;
 using Assets.Code.Plants;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.UI;
 using Assets.Code.Utility;
-using Game.Tests.Start;
 using UnityEngine;
 using Xunit;
 
@@ -17,13 +14,6 @@ namespace Game.Tests.WorldGen
     [Collection("Player")]
     public class WorldGenTests
     {
-        internal static GameManager ReadyWorld()
-        {
-            var gm = Run.PrefabEditor();
-            Run.Until(() => Engine.ChunkManager.Chunks.All(c => c.Ready));
-            return gm;
-        }
-
         internal static int R(float v)
         {
             return (int)System.Math.Round(v);
@@ -39,7 +29,7 @@ namespace Game.Tests.WorldGen
         [Fact]
         public void C1_ChunkColumnsCoverTheWorldAndGetTerrainThenMeshes()
         {
-            ReadyWorld();
+            World.Editor();
             var chunks = Engine.ChunkManager;
             Assert.Equal(4, chunks.Chunks.Length);
             Assert.Equal(4, chunks.ChunksWithTerrain);
@@ -62,7 +52,7 @@ namespace Game.Tests.WorldGen
         [Fact]
         public void C2_ColumnsAreSubsoilUnderTheClimateSurface()
         {
-            ReadyWorld();
+            World.Editor();
             var terrain = Engine.TerrainEntity;
             var biomes = Engine.BiomeManager;
             var surfaces = new HashSet<string>();
@@ -84,7 +74,7 @@ namespace Game.Tests.WorldGen
         [Fact]
         public void C4_GrassTuftsGrowOnFreshGrassOnly()
         {
-            ReadyWorld();
+            World.Editor();
             var decorations = GameObject.Find("Decorations").transform;
             var terrain = Engine.TerrainEntity;
             var plotted = decorations.childCount;
@@ -109,7 +99,7 @@ namespace Game.Tests.WorldGen
         [Fact]
         public void C5_InitialColonyArrivesWithItsStores()
         {
-            var gm = ReadyWorld();
+            var gm = World.Editor();
             var axes = Engine.GlobalInventory.ItemCount("Axe");
             Assets.Code.UI.Controls.Instance.NewGameControls();
             UnityPlayer.Frames(80);
@@ -117,7 +107,7 @@ namespace Game.Tests.WorldGen
             Assert.Equal(gm.StartingKin, kin.Length);
             Assert.NotNull(GameObject.Find("Teleporter(Clone)"));
             Assert.Equal(axes + 2, Engine.GlobalInventory.ItemCount("Axe"));
-            Assert.True(Run.Go("Canvas", "WelcomeDialog").activeSelf);
+            Assert.True(World.Go("Canvas", "WelcomeDialog").activeSelf);
             var look = Engine.MainCamera.GetComponent<RtsVoxelCamera>().LookAt;
             Assert.Equal(kin[0].transform.position.x, look.x);
             Assert.Equal(kin[0].transform.position.z, look.z);

@@ -38,7 +38,7 @@ namespace Game.Tests.Zones
         [Fact]
         public void I3_QuarryKinMineTheZoneDownThenItCloses()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
             var range = Surface(kin, 2, 0, 2);
@@ -51,15 +51,15 @@ namespace Game.Tests.Zones
             Assert.All(work, c => Assert.Contains(kin.gameObject, c.RestrictedWorkers));
 
             Time.timeScale = 5f;
-            Assert.True(Colony.Until(() => quarry == null, 3000));
+            Assert.True(World.Until(() => quarry == null, 3000));
             Assert.All(new CubicIterator(range), c => Assert.True(Engine.TerrainEntity[c].Empty));
-            Assert.True(Colony.Until(() => !Engine.WorkAllocator.Commands.Any(work.Contains), 200));
+            Assert.True(World.Until(() => !Engine.WorkAllocator.Commands.Any(work.Contains), 200));
         }
 
         [Fact]
         public void I3_QuarryKinLeaveOtherMiningAndDeeperLayersTakeLadders()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
             var spot = kin.transform.position.ToCoordinate();
@@ -73,13 +73,13 @@ namespace Game.Tests.Zones
             var ladders = Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Ladder").Sum(i => i.Value);
             quarry.SetMiningDepth(2);
             Time.timeScale = 5f;
-            Assert.True(Colony.Until(() => quarry.LaddersConsumed == 1, 3000));
+            Assert.True(World.Until(() => quarry.LaddersConsumed == 1, 3000));
             Assert.Equal(ladders - 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Ladder").Sum(i => i.Value));
 
             quarry.UnAssignKin(kin.gameObject);
             Assert.All(Engine.WorkAllocator.Commands.Where(quarry.IsManaging), c => Assert.Empty(c.RestrictedWorkers));
             quarry.StopZone();
-            Assert.True(Colony.Until(() => quarry == null, 200));
+            Assert.True(World.Until(() => quarry == null, 200));
             Assert.DoesNotContain(Engine.WorkAllocator.Commands, quarry.IsManaging);
         }
     
@@ -91,11 +91,11 @@ namespace Game.Tests.Zones
         [Fact]
         public void I2_KinOfTheAnimalZoneMilksItsCows()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.FarmingMilking, "Bucket");
             var spot = kin.transform.position.ToCoordinate();
-            var cow = Game.Tests.Animals.Herd.Spawn("Cow", Colony.Ground(spot.X + 3, spot.Z));
+            var cow = Game.Tests.Animals.Herd.Spawn("Cow", World.Ground(spot.X + 3, spot.Z));
             cow.GetComponent<Assets.Code.Behaviour.RandomMovement>().enabled = false;
             var floor = cow.transform.position.ToCoordinate() + Coordinate.Down;
             var range = new CoordinateRange(floor - new Coordinate(1, 0, 1), floor + new Coordinate(1, 0, 1));
@@ -106,7 +106,7 @@ namespace Game.Tests.Zones
             var before = Count("Milk");
             Time.timeScale = 5f;
 
-            Assert.True(Colony.Until(() => Count("Milk") > before, 1500));
+            Assert.True(World.Until(() => Count("Milk") > before, 1500));
             Assert.False(Colony.Prop<bool>(milk, "HasMilk"));
             zone.DestroyZone();
             UnityPlayer.Frame();
@@ -116,7 +116,7 @@ namespace Game.Tests.Zones
         [Fact]
         public void I1_FarmerTillsPlantsAndHarvestsTheFarm()
         {
-            Colony.Start();
+            World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.FarmingCrops, "Hoe");
             HelperMethods.FindTopTerrainBlock(-10, 0, out Coordinate soil);
@@ -128,11 +128,11 @@ namespace Game.Tests.Zones
             farm.AssignFarmer(kin.gameObject);
             Time.timeScale = 20f;
 
-            Assert.True(Colony.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));
-            Assert.True(Colony.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
+            Assert.True(World.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));
+            Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
             Assert.Equal(seeds - 1, Count("Lettuce Seed"));
-            Assert.True(Colony.Until(() => Count("Lettuce") > lettuce, 3000));
-            Assert.True(Colony.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
+            Assert.True(World.Until(() => Count("Lettuce") > lettuce, 3000));
+            Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
         }
     }
 }
