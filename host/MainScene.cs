@@ -234,7 +234,7 @@ namespace Host
             Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity") });
             Wiring.Set(Make.Get(inventory, "PersistenceItems"), "Components", new[] { Make.Get(inventory, "Burden") });
             foreach (var root in new[] { tracker, selections, zones }) Wiring.Set(Make.Get(root, "PersistenceItems"), "Components", new Component[0]);
-            Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).Concat(KinAssets.Babies).Concat(NatureAssets.Plants).Concat(NatureAssets.Animals).Concat(new[] { NatureAssets.Predator }).ToList());
+            Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).Concat(KinAssets.Babies).Concat(NatureAssets.Plants).Concat(NatureAssets.Stages).Concat(NatureAssets.Animals).Concat(new[] { NatureAssets.Predator }).ToList());
             Wiring.Set(Make.Get(processors.transform.Find("KinSpawnManager").gameObject, "KinSpawnManager"), "teleporterPrefab", Prefabs.Teleporter);
             Wiring.Set(Make.Get(processors.transform.Find("DecorationRemover").gameObject, "DecorationRemover"), "decorations", decorations.transform);
             Wiring.Set(Make.Get(processors.transform.Find("GrassPlotter").gameObject, "GrassPlotter"), "parent", decorations.transform);

@@ -17,14 +17,16 @@ namespace Host
     public static class NatureAssets
     {
         public static readonly List<GameObject> Plants = new List<GameObject>();
+        /// <summary>The plants' growth-stage models: a save writes the model a plant shows, and a load makes it again from its prefab.</summary>
+        public static readonly List<GameObject> Stages = new List<GameObject>();
         public static readonly List<GameObject> Animals = new List<GameObject>();
         public static GameObject Predator;
         public static ScriptableObject Voxels;
 
         static readonly Dictionary<Biome, string[]> biomePlants = new Dictionary<Biome, string[]>
         {
-            { Biome.Meadow, new[] { "Oak Tree", "Carrot", "Potato", "Lettuce", "Tomato", "Corn", "Daisy", "Poppy", "Bush" } },
-            { Biome.Forest, new[] { "Oak Tree", "Pine Tree", "Potato", "Lettuce", "Daisy", "Bush" } },
+            { Biome.Meadow, new[] { "Oak Tree", "Apple Tree", "Carrot", "Potato", "Lettuce", "Tomato", "Corn", "Daisy", "Poppy", "Bush" } },
+            { Biome.Forest, new[] { "Oak Tree", "Apple Tree", "Pine Tree", "Potato", "Lettuce", "Daisy", "Bush" } },
             { Biome.Desert, new[] { "Sugarcane", "Cactus" } },
             { Biome.Tundra, new[] { "Pine Tree", "Bush" } },
         };
@@ -42,6 +44,7 @@ namespace Host
 
             Tree("Oak Tree", "Oak");
             Tree("Pine Tree", "Pine");
+            FruitTree("Apple Tree", "Oak", "Apple");
             foreach (var crop in new[] { "Carrot", "Potato", "Lettuce", "Tomato", "Corn", "Sugarcane" })
                 Crop(crop);
             foreach (var flower in new[] { "Daisy", "Poppy" })
@@ -80,12 +83,25 @@ namespace Host
             Wiring.Set(Make.Get(predatorSpawner, "PredatorSpawner"), "_prefabs", new[] { Predator });
         }
 
-        static void Tree(string name, string wood)
+        static Plant Tree(string name, string wood, PlantType type = PlantType.Tree)
         {
             var stages = Enumerable.Range(0, 3).Select(i => Stage(name, i, "ChopAction", "Remesher")).ToArray();
             foreach (var stage in stages) Wiring.Set(Make.Get(stage, "Remesher"), "qubicleAsset", "Tree");
-            var plant = Plant(name, PlantType.Tree, 600f, null, null, stages);
+            var plant = Plant(name, type, 600f, null, null, stages);
             Wiring.Set(plant, "woodTypePrefix", wood);
+            return plant;
+        }
+
+        /// <summary>A tree whose grown model carries its fruit (a "Fruit" child holding one model a fruit), harvested for food.</summary>
+        static void FruitTree(string name, string wood, string fruit)
+        {
+            var plant = Tree(name, wood, PlantType.FruitTree);
+            var grown = plant.PlantStages.Last();
+            Make.Add(grown, "HarvestAction");
+            Actions(grown);
+            Make.Child(Make.Child(grown, "Fruit"), fruit);
+            plant.fruitName = fruit;
+            plant.FoodYield = new Yield { blockName = fruit, qty = 3 };
         }
 
         static void Crop(string name)
@@ -99,8 +115,10 @@ namespace Host
         /// <summary>A growth stage's model: its "Meshes" first (ChopAction takes wood from child 0), a collider to pick it by.</summary>
         static GameObject Stage(string plant, int stage, params string[] components)
         {
-            var go = Prefabs.Prefab("Plants/" + plant + " Stage " + stage, components);
+            var go = Prefabs.Prefab("Plants/" + plant + " Stage " + stage, new[] { "Identifier", "PersistenceItems" }.Concat(components).ToArray());
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
+            Identify(go, plant + " Stage " + stage);
+            Stages.Add(go);
             Make.Child(go, "Meshes");
             if (components.Length > 0) Actions(go);
             return go;

@@ -69,7 +69,7 @@ namespace Game.Tests.Animals
             var moved = World.Until(() => (sheep.transform.position - start.ToVector3()).sqrMagnitude > 1f, 1000);
             Assert.True(moved);
             var grazed = false;
-            for (int i = 0; i < 2000 && !grazed; i++)
+            for (int i = 0; i < 6000 && !grazed; i++) // a try every 6 to 18 s of game time, one in two eats
             {
                 UnityPlayer.Frame();
                 grazed = sheep.GetComponentInChildren<AnimalEatAction>() != null;

@@ -84,6 +84,10 @@ namespace Game.Tests.Saves
                 Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition(prefab.name).BlockID, new Coordinate(2, 12, -4), 90);
                 var placed = Engine.ObjectTracker.TrackedObjects.Last();
                 var rotation = placed.transform.Find("RotationPoint").localRotation;
+                // a grown fruit tree in fruit: its model (and the fruit on it) comes back with it
+                var apple = Game.Tests.Plants.Garden.Sow(Game.Tests.Plants.Garden.Crop("Apple Tree"), World.Ground(0, 0));
+                apple.ForceGrow();
+                apple.ForceGrow();
                 UnityPlayer.Frame();
                 Ui.SaveAs(name);
 
@@ -98,6 +102,11 @@ namespace Game.Tests.Saves
                 Assert.Equal(new Vector3(2, 12, -4), restored.transform.position);
                 Assert.NotEqual(Quaternion.identity, rotation);
                 Assert.Equal(rotation, restored.Find("RotationPoint").localRotation);
+                UnityPlayer.Frames(2);
+                var tree = Engine.ObjectTracker.transform.Cast<Transform>().Single(o => o.name.StartsWith("Apple Tree"));
+                Assert.NotNull(tree.GetComponentInChildren<Assets.Code.Commands.Actions.ChopAction>());
+                Assert.True(tree.FindChildRecursive("Fruit", true).Find("Apple").gameObject.activeSelf);
+                Assert.Empty(World.Errors);
             }
             finally
             {
