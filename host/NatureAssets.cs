@@ -25,8 +25,8 @@ namespace Host
 
         static readonly Dictionary<Biome, string[]> biomePlants = new Dictionary<Biome, string[]>
         {
-            { Biome.Meadow, new[] { "Oak Tree", "Apple Tree", "Carrot", "Potato", "Lettuce", "Tomato", "Corn", "Daisy", "Poppy", "Bush" } },
-            { Biome.Forest, new[] { "Oak Tree", "Apple Tree", "Pine Tree", "Potato", "Lettuce", "Daisy", "Bush" } },
+            { Biome.Meadow, new[] { "Oak Tree", "Apple Tree", "Pear Tree", "Carrot", "Potato", "Lettuce", "Tomato", "Corn", "Daisy", "Poppy", "Bush" } },
+            { Biome.Forest, new[] { "Oak Tree", "Apple Tree", "Pear Tree", "Pine Tree", "Potato", "Lettuce", "Daisy", "Bush" } },
             { Biome.Desert, new[] { "Sugarcane", "Cactus" } },
             { Biome.Tundra, new[] { "Pine Tree", "Bush" } },
         };
@@ -45,6 +45,7 @@ namespace Host
             Tree("Oak Tree", "Oak");
             Tree("Pine Tree", "Pine");
             FruitTree("Apple Tree", "Oak", "Apple");
+            FruitTree("Pear Tree", "Oak", "Pear");
             foreach (var crop in new[] { "Carrot", "Potato", "Lettuce", "Tomato", "Corn", "Sugarcane" })
                 Crop(crop);
             foreach (var flower in new[] { "Daisy", "Poppy" })
@@ -92,14 +93,18 @@ namespace Host
             return plant;
         }
 
-        /// <summary>A tree whose grown model carries its fruit (a "Fruit" child holding one model a fruit), harvested for food.</summary>
+        /// <summary>
+        /// A tree whose grown model carries its fruit (a "Fruit" child holding a model of each fruit, the tree's shown),
+        /// harvested for food. BiomePlanter picks one of two fruit trees.
+        /// </summary>
         static void FruitTree(string name, string wood, string fruit)
         {
             var plant = Tree(name, wood, PlantType.FruitTree);
             var grown = plant.PlantStages.Last();
             Make.Add(grown, "HarvestAction");
             Actions(grown);
-            Make.Child(Make.Child(grown, "Fruit"), fruit);
+            var fruits = Make.Child(grown, "Fruit");
+            foreach (var model in new[] { "Apple", "Pear" }) Make.Child(fruits, model);
             plant.fruitName = fruit;
             plant.FoodYield = new Yield { blockName = fruit, qty = 3 };
         }

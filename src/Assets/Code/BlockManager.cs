@@ -64,6 +64,7 @@ namespace Assets
             { "Corn", "Food", "Food" },
             { "Sugarcane", "Food", "Food" },
             { "Apple", "Food", "Food" },
+            { "Pear", "Food", "Food" },
             { "Chicken Meat", "Food", "Food" },
             { "Sheep Meat", "Food", "Food" },
             { "Cow Meat", "Food", "Food" },

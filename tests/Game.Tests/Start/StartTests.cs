@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Assets.Code.Attributes;
 using Assets.Code.Entities;
 using Assets.Code.Game;
+using Assets.Code.Threading;
 using Assets.Code.Utility;
 using Host;
 using UnityEngine;
@@ -24,6 +26,8 @@ namespace Game.Tests.Start
             Assert.Contains(Engine.GlobalInventory.Inventory, i => i.Key.GetDefinition().Name == "Axe" && i.Value > 0);
             World.Frames(100);
             Assert.True(KinInfo.AllKinInfo.All(k => k != null && k.gameObject.activeInHierarchy));
+            // nothing the world's making did on the worker threads threw (a worker logs and keeps what did)
+            Assert.Empty(Wiring.Get<Dictionary<WorkPriority, Worker>>(Engine.WorkFactory, "priorityWorkers").Values.SelectMany(w => w.messages));
 
             // the README's play-through: the work matrix hands out the tools, then a block is marked for mining
             var console = new ConsoleCommands();
