@@ -29,8 +29,7 @@ namespace Host
                     break;
                 case "point":
                     // the mouse moves to that screen position (pixels from the bottom left)
-                    var xy = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    Input.mousePosition = new Vector3(float.Parse(xy[1]), float.Parse(xy[2]), 0f);
+                    Input.mousePosition = new Vector3(float.Parse(parts[1]), float.Parse(parts[2]), 0f);
                     break;
                 case "click":
                     Click(line.Trim().Substring(6));

@@ -160,6 +160,12 @@ namespace Game.Tests
             return top + Coordinate.Up;
         }
 
+        /// <summary>How many of that item the colony's global inventory holds.</summary>
+        public static int Stock(string item)
+        {
+            return Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == item).Sum(i => i.Value);
+        }
+
         /// <summary>Frames until the condition holds; fails after Patience of wall-clock time.</summary>
         public static void Until(Func<bool> condition, string what = "the condition")
         {

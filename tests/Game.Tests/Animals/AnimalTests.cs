@@ -184,11 +184,6 @@ namespace Game.Tests.Animals
             Assert.Equal(full, AnimalInfo.AllAnimals.Count);
         }
     
-        static int Count(string item)
-        {
-            return Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == item).Sum(i => i.Value);
-        }
-
         [Fact]
         public void K4_HuntedAnimalDiesAndLeavesItsMeat()
         {
@@ -197,14 +192,14 @@ namespace Game.Tests.Animals
             Colony.Allocate(kin, KinInfo.WorkType.FarmingHunting, "Axe");
             var chicken = Herd.Spawn("Chicken", kin.transform.position.ToCoordinate() + new Coordinate(3, 0, 0));
             var actions = chicken.GetComponent<ContextActions>();
-            var meat = Count("Chicken Meat");
+            var meat = World.Stock("Chicken Meat");
 
             actions.AddWork(ActionType.KillAnimal);
             actions.AddWork(ActionType.KillAnimal);
             Assert.Single(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken);
             Time.timeScale = 5f;
             Assert.True(World.Until(() => chicken == null, 1500));
-            Assert.Equal(meat + 2, Count("Chicken Meat"));
+            Assert.Equal(meat + 2, World.Stock("Chicken Meat"));
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
@@ -19,13 +20,7 @@ namespace Game.Tests.Building
     [Collection("Player")]
     public class DesignTests : System.IDisposable
     {
-        const int Floor = 32;
         const string Name = "Test Wall";
-
-        static Coordinate C(int x, int y, int z)
-        {
-            return new Coordinate(x, y, z);
-        }
 
         public void Dispose()
         {

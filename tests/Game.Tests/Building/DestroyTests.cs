@@ -6,6 +6,7 @@ using Assets.Code.Objects;
 using Assets.Code.Utility;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
@@ -13,13 +14,6 @@ namespace Game.Tests.Building
     [Collection("Player")]
     public class DestroyTests
     {
-        const int Floor = 32;
-
-        static Coordinate C(int x, int y, int z)
-        {
-            return new Coordinate(x, y, z);
-        }
-
         static int Ladders()
         {
             return Engine.ObjectTracker.TrackedObjects.Count(g => g != null && g.GetComponent<ObjectDetails>() != null);

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using GameControls = Assets.Code.UI.Controls;
+using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
@@ -15,11 +16,6 @@ namespace Game.Tests.Building
     [Collection("Player")]
     public class DragTests
     {
-        static Coordinate C(int x, int y, int z)
-        {
-            return new Coordinate(x, y, z);
-        }
-
         /// <summary>Presses the left button where the mouse is, moves it to the end while held, and lets go.</summary>
         static void Drag(Vector3 from, Vector3 to)
         {

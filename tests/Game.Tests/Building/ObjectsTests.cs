@@ -6,6 +6,7 @@ using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.Utility;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
@@ -13,13 +14,6 @@ namespace Game.Tests.Building
     [Collection("Player")]
     public class ObjectsTests
     {
-        const int Floor = 32;
-
-        static Coordinate C(int x, int y, int z)
-        {
-            return new Coordinate(x, y, z);
-        }
-
         static GameObject[] Placed(string name)
         {
             return Engine.ObjectTracker.TrackedObjects.Where(g => g != null && g.GetComponent<ObjectDetails>() != null && g.GetComponent<ObjectDetails>().ObjectName == name).ToArray();

@@ -9,6 +9,14 @@ namespace Game.Tests.Building
     /// <summary>Helpers of the terrain, controls and building tests: blocks by name, edits as a player makes them, and the meshes' faces.</summary>
     public static class Play
     {
+        /// <summary>The first empty layer over the editor world's ground (its top at y 31), where the building tests build.</summary>
+        public const int Floor = 32;
+
+        public static Coordinate C(int x, int y, int z)
+        {
+            return new Coordinate(x, y, z);
+        }
+
         public static ushort Id(string name)
         {
             return Engine.BlockManager.GetDefinition(name).BlockID;

@@ -5,6 +5,7 @@ using Assets.Code.UI.Taskbar;
 using Assets.Code.Utility;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
@@ -12,11 +13,6 @@ namespace Game.Tests.Building
     [Collection("Player")]
     public class SelectorTests
     {
-        static Coordinate C(int x, int y, int z)
-        {
-            return new Coordinate(x, y, z);
-        }
-
         static Selector Launch()
         {
             Tool.Editor();

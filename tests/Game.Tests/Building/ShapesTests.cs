@@ -5,6 +5,7 @@ using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.Utility;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
@@ -12,13 +13,6 @@ namespace Game.Tests.Building
     [Collection("Player")]
     public class ShapesTests
     {
-        const int Floor = 32;
-
-        static Coordinate C(int x, int y, int z)
-        {
-            return new Coordinate(x, y, z);
-        }
-
         static int Count(Coordinate min, Coordinate max, string block)
         {
             return new CubicIterator(min, max).Count(c => Tool.At(c) == Play.Id(block));

@@ -15,12 +15,6 @@ namespace Game.Tests.Plants
     [Collection("Player")]
     public class FoodTests
     {
-        static int Count(string food)
-        {
-            var block = Engine.BlockManager.CreateBlock(food);
-            return Engine.GlobalInventory.Inventory.Where(i => i.Key.ID == block.ID).Sum(i => i.Value);
-        }
-
         /// <summary>A placed table with one chair beside it, as the game's table object has them.</summary>
         static Table Table(Coordinate at)
         {
@@ -63,14 +57,14 @@ namespace Game.Tests.Plants
             var kin = Colony.Settle(1)[0];
             var table = Table(kin.transform.position.ToCoordinate() + new Coordinate(2, 0, 0));
             Engine.GlobalInventory.AddToInventory("Carrot", 4);
-            var pies = Count("ChickenPotPie");
-            var carrots = Count("Carrot");
+            var pies = World.Stock("ChickenPotPie");
+            var carrots = World.Stock("Carrot");
             Wiring.Set(kin.Health, "_timeSinceEaten", 86400f);
             Time.timeScale = 10f;
 
             Assert.True(World.Until(() => kin.GetComponent<EatAction>() != null, 200));
-            Assert.Equal(pies - 1, Count("ChickenPotPie"));
-            Assert.Equal(carrots, Count("Carrot"));
+            Assert.Equal(pies - 1, World.Stock("ChickenPotPie"));
+            Assert.Equal(carrots, World.Stock("Carrot"));
             Assert.Equal(1f, kin.Health.Hunger);
             Assert.False(table.ReserveChair(out _));
             Assert.Contains(table.GetComponent<ContextActions>().DisabledActions, d => d.ActionType == ActionType.RemoveObject);

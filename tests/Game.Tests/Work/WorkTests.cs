@@ -247,14 +247,14 @@ namespace Game.Tests.Work
             var matrix = Object.FindObjectOfType<Assets.Code.UI.Taskbar.TaskbarManager>().transform.parent.Find("WorkAllocationMatrix").gameObject;
             matrix.SetActive(true);
             UnityPlayer.Frame();
-            var picks = Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Pick").Sum(i => i.Value);
+            var picks = World.Stock("Pick");
             var mining = matrix.GetComponentsInChildren<UnityEngine.UI.Toggle>(true).Single(t => t.transform.parent.name == "TickboxMining");
             Assert.True(mining.interactable);
 
             mining.isOn = true;
             Assert.True(kin.IsAllocatedTo(ActionType.Mine));
             Assert.True(kin.ToolBurden.HasItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1)));
-            Assert.Equal(picks - 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Pick").Sum(i => i.Value));
+            Assert.Equal(picks - 1, World.Stock("Pick"));
 
             matrix.transform.Find("OK").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             var nag = matrix.transform.Find("workTypeNotAssignedMessage").gameObject;
@@ -269,7 +269,7 @@ namespace Game.Tests.Work
             Assert.True(mining.isOn);
             mining.isOn = false;
             Assert.False(kin.ToolBurden.HasItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1)));
-            Assert.Equal(picks, Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Pick").Sum(i => i.Value));
+            Assert.Equal(picks, World.Stock("Pick"));
         }
     }
 }

@@ -70,11 +70,11 @@ namespace Game.Tests.Zones
             UnityPlayer.Frames(60);
             Assert.Empty(other.AssignedWorkers);
 
-            var ladders = Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Ladder").Sum(i => i.Value);
+            var ladders = World.Stock("Ladder");
             quarry.SetMiningDepth(2);
             Time.timeScale = 5f;
             Assert.True(World.Until(() => quarry.LaddersConsumed == 1, 3000));
-            Assert.Equal(ladders - 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == "Ladder").Sum(i => i.Value));
+            Assert.Equal(ladders - 1, World.Stock("Ladder"));
 
             quarry.UnAssignKin(kin.gameObject);
             Assert.All(Engine.WorkAllocator.Commands.Where(quarry.IsManaging), c => Assert.Empty(c.RestrictedWorkers));
@@ -83,11 +83,6 @@ namespace Game.Tests.Zones
             Assert.DoesNotContain(Engine.WorkAllocator.Commands, quarry.IsManaging);
         }
     
-        static int Count(string item)
-        {
-            return Engine.GlobalInventory.Inventory.Where(i => i.Key.GetDefinition().Name == item).Sum(i => i.Value);
-        }
-
         [Fact]
         public void I2_KinOfTheAnimalZoneMilksItsCows()
         {
@@ -103,10 +98,10 @@ namespace Game.Tests.Zones
             var zone = Zone("AnimalZone", range).GetComponent<AnimalZoneManager>();
             zone.AssignKin(kin.gameObject);
             zone.ToggleMilking(true);
-            var before = Count("Milk");
+            var before = World.Stock("Milk");
             Time.timeScale = 5f;
 
-            Assert.True(World.Until(() => Count("Milk") > before, 1500));
+            Assert.True(World.Until(() => World.Stock("Milk") > before, 1500));
             Assert.False(Colony.Prop<bool>(milk, "HasMilk"));
             zone.DestroyZone();
             UnityPlayer.Frame();
@@ -122,16 +117,16 @@ namespace Game.Tests.Zones
             HelperMethods.FindTopTerrainBlock(-10, 0, out Coordinate soil);
             var farm = Zone("FarmZone", new CoordinateRange(soil, soil)).GetComponent<FarmZoneManager>();
             Engine.GlobalInventory.AddToInventory("Lettuce Seed", 1);
-            var seeds = Count("Lettuce Seed");
-            var lettuce = Count("Lettuce");
+            var seeds = World.Stock("Lettuce Seed");
+            var lettuce = World.Stock("Lettuce");
             farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
             farm.AssignFarmer(kin.gameObject);
             Time.timeScale = 20f;
 
             Assert.True(World.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));
             Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
-            Assert.Equal(seeds - 1, Count("Lettuce Seed"));
-            Assert.True(World.Until(() => Count("Lettuce") > lettuce, 3000));
+            Assert.Equal(seeds - 1, World.Stock("Lettuce Seed"));
+            Assert.True(World.Until(() => World.Stock("Lettuce") > lettuce, 3000));
             Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
         }
     }
