@@ -85,9 +85,11 @@ namespace Game.Tests.Environment
             Wiring.Set(wind, "elapsed", (float)Wiring.Get<int>(wind, "secondsTillNextUpdate"));
             UnityPlayer.Frame();
             var target = Wiring.Get<float>(wind, "target");
+            var from = Wiring.Get<float>(wind, "last"); // the last target, which 'before' may not have reached
             Assert.InRange(target, 0.05f, 1f);
+            Wiring.Set(wind, "secondsTillNextUpdate", 100); // no further change within the ease
             Folk.Seconds(2.5f);
-            Assert.InRange(wind.WindSpeed, Mathf.Min(before, target) - 0.001f, Mathf.Max(before, target) + 0.001f);
+            Assert.InRange(wind.WindSpeed, Mathf.Min(from, target) - 0.001f, Mathf.Max(from, target) + 0.001f);
             Folk.Seconds(3);
             Assert.Equal(target, wind.WindSpeed, 4);
         }
