@@ -135,7 +135,9 @@ namespace Game.Tests.Paths
             Assert.False(Engine.DetectAndMoveObjectsInTheWay(cell, mask, kin.gameObject));
             Assert.False(Engine.DetectAndMoveObjectsInTheWay(cell + new Coordinate(3, 0, 0), mask));
             Assert.True(Engine.DetectAndMoveObjectsInTheWay(cell, mask));
-            Assert.True(World.Until(() => kin.transform.position.VectorMidPointRound().ToCoordinate() != cell, 600));
+            // Asked each tick, as a mine action asks until its block is clear (a flee may pick the Kin's own block).
+            Assert.True(World.Until(() => !Engine.DetectAndMoveObjectsInTheWay(cell, mask), 600));
+            Assert.NotEqual(cell, kin.transform.position.VectorMidPointRound().ToCoordinate());
         }
 
         [Fact]
