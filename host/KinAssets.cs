@@ -12,9 +12,27 @@ namespace Host
     {
         public static GameObject[] Babies = new GameObject[0];
         public static ScriptableObject Diseases;
+        public static GameObject MineParticles;
 
-        static readonly string[] Categories = { "GrowUp", "Harvesting", "KillAnimal", "StarvationInvalidWork", "StarvationOver", "StarvationSoon",
-            "VeryOld", "FatigueLow", "FatigueLowNoBed", "SleepingInBed", "WakeupInBed", "WakeupNoBed", "Planting", "Tilling" };
+        /// <summary>Each category the game says (SpeechManager.Say callers) with its lines; &lt;ifn&gt; and &lt;worktype&gt; are the tags its callers replace.</summary>
+        static readonly string[][] Speech =
+        {
+            new[] { "GrowUp", "I'm all grown up now!", "No more children's chores for me." },
+            new[] { "Harvesting", "A fine crop of <ifn>.", "More <ifn> for the stores!" },
+            new[] { "KillAnimal", "Meat for the table.", "Sorry, little one." },
+            new[] { "StarvationInvalidWork", "I'm too hungry for <worktype>.", "Food first, then <worktype>." },
+            new[] { "StarvationOver", "Finally, something to eat!", "My belly is full again." },
+            new[] { "StarvationSoon", "I'm so hungry...", "We need food, soon." },
+            new[] { "VeryOld", "These old bones are tired.", "I've seen many winters." },
+            new[] { "FatigueLow", "I need my bed.", "So sleepy..." },
+            new[] { "FatigueLowNoBed", "I need a bed to sleep in.", "Won't somebody build me a bed?" },
+            new[] { "SleepingInBed", "Goodnight!", "Time for bed." },
+            new[] { "WakeupInBed", "What a good sleep!", "Rested and ready." },
+            new[] { "WakeupNoBed", "My back aches from the ground.", "I wish I had a bed." },
+            new[] { "Planting", "Grow well, little seed.", "Into the ground you go." },
+            new[] { "Tilling", "The soil is ready.", "Hard work, this." },
+            new[] { "Crafting", "One <ifn>, done!", "Made a fine <ifn>." },
+        };
 
         /// <summary>Made in Prefabs.MakeAll once the Kin prefab exists, before the prefabs are wired.</summary>
         public static void MakeAll(GameObject kin)
@@ -33,6 +51,10 @@ namespace Host
             Make.Text(Make.Child(bubble, "Bubble", "LookAtController"), "Text");
             Wiring.Set(Make.Get(kin, "SpeechManager"), "speechBubblePrefab", bubble);
 
+            // The dust of a mined block (the ParticleRegister's "Mine"), gone after its burst.
+            MineParticles = Prefabs.Prefab("Particles/Mine", "DestroyAfterTime");
+            MineParticles.AddComponent<ParticleSystem>();
+
             var tombstone = Prefabs.Prefab("Tombstone");
             tombstone.AddComponent<BeardedManStudios.Network.SimpleNetworkedMonoBehavior>();
             Wiring.Set(Make.Get(kin, "Health"), "TombstonePrefabs", new[] { tombstone });
@@ -48,8 +70,9 @@ namespace Host
                 return baby;
             })).ToArray();
 
-            var cold = Illness("CommonCold", "Common Cold", 600f, 0f, 0.5f, 0.25f);
-            var radiation = Illness("Radiation", "Radiation Sickness", 300f, -0.25f, 1f, 0.5f);
+            // A cold passes on its own; radiation sickness kills when it is not cured in time.
+            var cold = Illness("CommonCold", "Common Cold", 600f, 0f, 0.5f, 0.25f, false);
+            var radiation = Illness("Radiation", "Radiation Sickness", 300f, -0.25f, 1f, 0.5f, true);
             Diseases = (ScriptableObject)typeof(ScriptableObject).GetMethod("CreateInstance", Type.EmptyTypes).MakeGenericMethod(Make.T("DiseaseRegister")).Invoke(null, null);
             var defs = Array.CreateInstance(Make.T("DiseaseDefinition"), 2);
             defs.SetValue(cold, 0);
@@ -58,7 +81,7 @@ namespace Host
             Make.Call(Diseases, "OnEnable");
         }
 
-        static Component Illness(string name, string friendly, float lifeTime, float movement, float fatigue, float hunger)
+        static Component Illness(string name, string friendly, float lifeTime, float movement, float fatigue, float hunger, bool kill)
         {
             var def = Make.Get(Prefabs.Prefab("Diseases/" + name, "DiseaseDefinition"), "DiseaseDefinition");
             Wiring.Set(def, "_name", name);
@@ -67,6 +90,7 @@ namespace Host
             Wiring.Set(def, "_movementModifier", movement);
             Wiring.Set(def, "_fatigueModifier", fatigue);
             Wiring.Set(def, "_hungerModifier", hunger);
+            Wiring.Set(def, "_killIfNotCured", kill);
             return def;
         }
 
@@ -86,15 +110,19 @@ namespace Host
         public static void Wire(GameObject engine, Component gameManager)
         {
             var bank = Make.T("SpeechBank");
-            var banks = Array.CreateInstance(bank, Categories.Length);
-            for (int i = 0; i < Categories.Length; i++)
+            var banks = Array.CreateInstance(bank, Speech.Length);
+            for (int i = 0; i < Speech.Length; i++)
             {
                 var b = Activator.CreateInstance(bank);
-                Wiring.Set(b, "category", Categories[i]);
-                Wiring.Set(b, "speech", new[] { Categories[i] + "!" });
+                Wiring.Set(b, "category", Speech[i][0]);
+                Wiring.Set(b, "speech", Speech[i].Skip(1).ToArray());
                 banks.SetValue(b, i);
             }
             Wiring.Set(Make.Get(engine, "SpeechDatabase"), "speechBanks", banks);
+            // The sounds of actions (an animal's "<type>Talk") and their particles (a mined block's "Mine"); blank clips.
+            Wiring.Set(Make.Get(engine, "ActionSoundRegister"), "registeredActions", NatureAssets.Animals.Concat(new[] { NatureAssets.Predator })
+                .Select(a => new Assets.Code.Audio.ActionSoundBank { actionOccuring = a.GetComponent<Assets.Code.Attributes.AnimalInfo>().AnimalType + "Talk", clips = new[] { new AudioClip() } }).ToArray());
+            Wiring.Set(Make.Get(engine, "ParticleRegister"), "registeredParticles", new[] { new Assets.Code.Attributes.ParticleDefinition { actionOccuring = "Mine", prefab = MineParticles } });
             Wiring.Set(Make.Get(engine, "Engine"), "_diseaseRegister", Diseases);
             Wiring.Set(gameManager, "BabyPrefabs", Babies);
         }

@@ -20,7 +20,7 @@ namespace Host
             // Managers.
             var engine = scene.Root("Engine", "Engine", "GameProperties", "ToolRegister", "FoodRegister", "SpeechDatabase", "ActionSoundRegister",
                 "ParticleRegister", "DebugWindow", "LoadGame", "SaveGame", "MeshPool", "UnityThreadManager", "PlantMasterController", "BlockReserve",
-                "RendererManager", "EventManager", "ResearchTree", "ElectricFenceManager", "ConnectedBlocksProcessor", "HighlightManager");
+                "RendererManager", "EventManager", "ElectricFenceManager", "ConnectedBlocksProcessor", "HighlightManager");
             engine.AddComponent<AudioSource>();
             var terrain = scene.Root("Infinite Terrain", "TerrainEntity", "ChunkManager", "BiomeTerrainGenerator", "TerrainOnDemandVoxelMeshExtractor",
                 "Identifier", "PersistenceItems");
@@ -54,8 +54,10 @@ namespace Host
             rain.AddComponent<ParticleSystem>();
             var snow = scene.Root("SnowCubeSystem");
             snow.AddComponent<ParticleSystem>();
-            scene.Root("Weather", "Weather");
-            scene.Root("Wind", "Wind");
+            // The weather, the wind and what was researched are saved with the world.
+            var weather = scene.Root("Weather", "Weather", "Identifier", "PersistenceItems");
+            var wind = scene.Root("Wind", "Wind", "Identifier", "PersistenceItems");
+            var research = scene.Root("ResearchTree", "ResearchTree", "Identifier", "PersistenceItems");
             scene.Root("RuntimeBatching", "RuntimeMeshBatcherController");
 
             // Cameras.
@@ -226,14 +228,16 @@ namespace Host
             Prefabs.FillFoods(engine.GetComponent<Assets.Code.Plants.FoodRegister>().FoodDatabase);
             Wiring.Set(Make.Get(engine, "SaveGame"), "screenshotCamera", screenshot);
             var saveItem = Make.T("SaveItem");
-            var items = System.Array.CreateInstance(saveItem, 5);
-            var roots = new[] { inventory, terrain, tracker, selections, zones };
+            var roots = new[] { inventory, terrain, tracker, selections, zones, weather, wind, research };
+            var items = System.Array.CreateInstance(saveItem, roots.Length);
             for (int i = 0; i < roots.Length; i++) items.SetValue(System.Activator.CreateInstance(saveItem, roots[i], i), i);
             Wiring.Set(Make.Get(engine, "SaveGame"), "saveItems", items);
             foreach (var root in roots) Wiring.Set(Make.Get(root, "Identifier"), "ID", root.name);
             Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity") });
             Wiring.Set(Make.Get(inventory, "PersistenceItems"), "Components", new[] { Make.Get(inventory, "Burden") });
             foreach (var root in new[] { tracker, selections, zones }) Wiring.Set(Make.Get(root, "PersistenceItems"), "Components", new Component[0]);
+            foreach (var pair in new[] { "Weather", "Wind", "ResearchTree" }.Zip(new[] { weather, wind, research }, (c, root) => new { c, root }))
+                Wiring.Set(Make.Get(pair.root, "PersistenceItems"), "Components", new[] { Make.Get(pair.root, pair.c) });
             Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).Concat(KinAssets.Babies).Concat(NatureAssets.Plants).Concat(NatureAssets.Stages).Concat(NatureAssets.Animals).Concat(new[] { NatureAssets.Predator }).ToList());
             Wiring.Set(Make.Get(processors.transform.Find("KinSpawnManager").gameObject, "KinSpawnManager"), "teleporterPrefab", Prefabs.Teleporter);
             Wiring.Set(Make.Get(processors.transform.Find("DecorationRemover").gameObject, "DecorationRemover"), "decorations", decorations.transform);

@@ -164,6 +164,8 @@ namespace Host
                 "CharacterSteering", "Pathfinder", "CommandQueue", "ContextActions" }.Concat(idle).Concat(extras).ToArray());
             go.name = type;
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
+            go.AddComponent<AudioSource>();
+            Make.Add(go, "AnimalSoundController"); // now and then its "<type>Talk" sound
             // A farm animal's context menu: Hunt and Shepherd (milking and shearing come and go with the produce).
             var offered = Array.CreateInstance(Make.T("BaseAction"), idle.Length / 2);
             for (int i = 0; i < offered.Length; i++) offered.SetValue(Make.Get(go, idle[2 + i]), i);

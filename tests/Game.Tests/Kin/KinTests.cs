@@ -353,14 +353,11 @@ namespace Game.Tests.Kin
             kin.Disease.InflictDisease("CommonCold");
             Assert.Equal(1.5f, kin.Disease.ComputeFatigueModifier(), 3);
 
-            // A deadly kind (the register's radiation made deadly for the test) kills when it has run its course.
-            var radiation = Engine.DiseaseRegister["Radiation"];
-            Wiring.Set(radiation, "_killIfNotCured", true);
+            // Radiation sickness kills when it has run its course uncured.
             kin.Disease.InflictDisease("Radiation");
             Time.timeScale = 20;
             var died = World.FastUntil(() => kin.Health.Status == HealthState.Dead, 1000);
             Time.timeScale = 1;
-            Wiring.Set(radiation, "_killIfNotCured", false);
             Assert.True(died);
             Assert.Equal("Died from Radiation Sickness", kin.Health.ReasonForDeath);
         }
@@ -381,7 +378,7 @@ namespace Game.Tests.Kin
             Folk.Seconds(2.1f);
             var bubble = Bubble(kin);
             Assert.NotNull(bubble);
-            Assert.Equal("VeryOld!", bubble.GetComponentInChildren<Text>().text);
+            Assert.Contains(bubble.GetComponentInChildren<Text>().text, Wiring.Get<System.Collections.Generic.Dictionary<string, string[]>>(Engine.SpeechDatabase, "speechData")["VeryOld"]);
             Assert.Same(Controls.Instance.CurrentCamera.gameObject, bubble.target);
 
             Folk.Seconds(5.1f);

@@ -89,6 +89,9 @@ namespace Game.Tests.Saves
                 apple.ForceGrow();
                 apple.ForceGrow();
                 UnityPlayer.Frame();
+                // the weather and the research under way are saved with the world
+                Object.FindObjectOfType<Assets.Code.World.Weather>().DebugSetWeather(Assets.Code.World.WeatherType.Foggy);
+                Assets.Code.Objects.ResearchTree.Instance.SetActiveCategory("Water");
                 Ui.SaveAs(name);
 
                 World.Menu();
@@ -106,6 +109,8 @@ namespace Game.Tests.Saves
                 var tree = Engine.ObjectTracker.transform.Cast<Transform>().Single(o => o.name.StartsWith("Apple Tree"));
                 Assert.NotNull(tree.GetComponentInChildren<Assets.Code.Commands.Actions.ChopAction>());
                 Assert.True(tree.FindChildRecursive("Fruit", true).Find("Apple").gameObject.activeSelf);
+                Assert.Equal(Assets.Code.World.WeatherType.Foggy, Object.FindObjectOfType<Assets.Code.World.Weather>().WeatherType);
+                Assert.Equal("Water", Assets.Code.Objects.ResearchTree.Instance.ActiveCategory.ToString());
                 Assert.Empty(World.Errors);
             }
             finally

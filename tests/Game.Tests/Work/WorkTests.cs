@@ -42,6 +42,7 @@ namespace Game.Tests.Work
             Assert.True(nearCommand.Finished);
             Assert.Equal(before + 1, Engine.GlobalInventory.Inventory.Where(i => i.Key.ID == yield.ID).Sum(i => i.Value));
             Assert.True(mining.RatingPct > experience);
+            Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name.StartsWith("Particles/Mine"));
         }
 
         [Fact]
