@@ -182,8 +182,6 @@ namespace Assets.Code.Game
         /// </summary>
         public static GameMode GameMode;
 
-        public static Assets.Code.Attributes.Burden GlobalInventory => Engine.GlobalInventory;
-
         /// <summary>
         /// Game Difficulty Setting
         /// </summary>
