@@ -15,12 +15,6 @@ namespace Assets.Code.Library
         private ushort port = 25565;
 
         /// <summary>
-        /// When set, a client joins this address instead of the host's (127.0.0.1: a host on this machine)
-        /// </summary>
-        [SerializeField]
-        private string hostAddressOverride = "127.0.0.1";
-
-        /// <summary>
         /// Raised when a client gets no answer from the host
         /// </summary>
         public event Action OnClientConnectTimeout;
@@ -56,7 +50,7 @@ namespace Assets.Code.Library
         /// </summary>
         public void StartClient(string hostIP, string lanIP)
         {
-            var address = !string.IsNullOrEmpty(hostAddressOverride) ? hostAddressOverride : string.IsNullOrEmpty(hostIP) ? lanIP : hostIP;
+            var address = string.IsNullOrEmpty(hostIP) ? lanIP : hostIP;
 
             var socket = Networking.Connect(address, port);
             socket.connectTimeout += () =>
