@@ -5,7 +5,7 @@ using System.Linq;
 using Assets.Code.BlockData;
 using UnityEngine;
 
-namespace Assets
+namespace Assets.Code.Persistence
 {
     /// <summary>
     /// Holds every block definition (terrain, materials, tools, food, seeds, objects), looked up by ID or name.

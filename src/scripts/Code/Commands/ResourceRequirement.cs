@@ -30,7 +30,7 @@ namespace Assets.Code.Commands
         }
 
         public ResourceRequirement(ushort id, int qty)
-             : this(Utility.Engine.BlockManager.GetDefinition(id).Name, false, qty)
+             : this(BlockManager.GetDefinition(id).Name, false, qty)
         {
         }
 
@@ -40,7 +40,7 @@ namespace Assets.Code.Commands
 
         public ushort ID
         {
-            get { return Utility.Engine.BlockManager.GetDefinition(Name).BlockID; }
+            get { return BlockManager.GetDefinition(Name).BlockID; }
         }
 
         public ResourceMode Mode

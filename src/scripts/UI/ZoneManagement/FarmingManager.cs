@@ -150,7 +150,7 @@ namespace Assets.Code.UI.ZoneManagement {
         }
 
         private void PopulateSeeds() {
-            var seeds = Engine.BlockManager.GetBlocksOfCategory("Seed");
+            var seeds = BlockManager.GetBlocksOfCategory("Seed");
             foreach (var seed in seeds) {
                 CreateOrUpdateIcon(seed);
             }
@@ -176,15 +176,15 @@ namespace Assets.Code.UI.ZoneManagement {
         }
 
         private void PopulateSeedInfo(ushort id) {
-            var seedBlock = Engine.BlockManager[id];
+            var seedBlock = BlockManager[id];
             var plant = GetPlant(seedBlock.Name);
             cropNameText.text = plant.PlantName;
             CreateModel(plant);
             yieldText.text = plant.FoodYield.qty.ToString();
             var nv = 0f;
-            if (Engine.BlockManager.IsBlockDefinition(plant.PlantName)) {
+            if (BlockManager.IsBlockDefinition(plant.PlantName)) {
                 FoodDefinition food;
-                var block = Engine.BlockManager.CreateBlock(plant.PlantName);
+                var block = BlockManager.CreateBlock(plant.PlantName);
                 if (Engine.FoodRegister.FoodDatabase.TryGetValue(block, out food)) {
                     nv = food.nV;
                 }
@@ -196,7 +196,7 @@ namespace Assets.Code.UI.ZoneManagement {
         }
 
         private void ToggleWorkerControls(ushort id) {
-            var seedBlock = Engine.BlockManager[id];
+            var seedBlock = BlockManager[id];
             var plant = GetPlant(seedBlock.Name);
             loggerPanel.SetActive(plant.PlantType == PlantType.Tree ||
                 plant.PlantType == PlantType.FruitTree);
@@ -240,7 +240,7 @@ namespace Assets.Code.UI.ZoneManagement {
             if (plant.FoodYield == null || string.IsNullOrEmpty(plant.FoodYield.blockName)) {
                 return;
             }
-            var food = Engine.BlockManager.GetDefinition(plant.FoodYield.blockName);
+            var food = BlockManager.GetDefinition(plant.FoodYield.blockName);
             var odsDisplayed = 0;
             foreach (var objProto in Engine.ObjectManager.ObjectDatabase) {
                 var od = objProto.Value.GetComponent<ObjectDetails>();

@@ -114,7 +114,7 @@ namespace Assets.Code.UI.Crafting2
 
             foreach (Transform tform in this.iconsParent)
             {
-                var definition = Engine.BlockManager.CreateBlock(tform.gameObject.name);
+                var definition = BlockManager.CreateBlock(tform.gameObject.name);
                 var objectDetails = Engine.ObjectManager.GetPrefab(definition).GetComponent<ObjectDetails>();
 
                 var match = objectDetails.FriendlyName.ToLower().Contains(query);
@@ -211,7 +211,7 @@ namespace Assets.Code.UI.Crafting2
                 });
 
                 iconGO.transform.SetParent(this.queueParent, false);
-                iconGO.AddComponent<SmartTooltip>().ToolTipText = Engine.BlockManager.GetDefinition(itemName).FriendlyName;
+                iconGO.AddComponent<SmartTooltip>().ToolTipText = BlockManager.GetDefinition(itemName).FriendlyName;
                 ++count;
 
                 if (count >= QUEUE_ICON_LIMIT)
@@ -246,7 +246,7 @@ namespace Assets.Code.UI.Crafting2
                 return;
             }
 
-            var block = Engine.BlockManager.GetDefinition(details.ObjectName);
+            var block = BlockManager.GetDefinition(details.ObjectName);
 
             this.itemNameText.text = details.FriendlyName;
 
@@ -287,7 +287,7 @@ namespace Assets.Code.UI.Crafting2
 
             objectHolder.gameObject.DestroyChildren();
 
-            var block = Engine.BlockManager.GetDefinition(this.currentItem.ObjectName);
+            var block = BlockManager.GetDefinition(this.currentItem.ObjectName);
 
             if (block.ItemType == ItemType.Block)
             {
@@ -401,7 +401,7 @@ namespace Assets.Code.UI.Crafting2
 
         private GameObject GetPrefab(ObjectDetails od)
         {
-            return Engine.ObjectManager.GetPrefab(Engine.BlockManager.CreateBlock(od.ObjectName));
+            return Engine.ObjectManager.GetPrefab(BlockManager.CreateBlock(od.ObjectName));
         }
 
         private void ToggleCraftButtons()

@@ -125,11 +125,11 @@ namespace Assets.Code.UI.InfoDialog
             if (!string.IsNullOrEmpty(animalInfo.MeatYield.blockName))
             {
                 CreateValueAttribute("Yield", string.Format("{0} (x{1})",
-                        Engine.BlockManager.GetDefinition(animalInfo.MeatYield.blockName).FriendlyName,
+                        BlockManager.GetDefinition(animalInfo.MeatYield.blockName).FriendlyName,
                         animalInfo.MeatYield.qty),
                     panel.transform);
                 CreateValueAttribute("Nutritional Value",
-                    string.Format("{0:0} nV", FoodRegister.GetNV(new Block(Engine.BlockManager.GetDefinition(animalInfo.MeatYield.blockName).BlockID))),
+                    string.Format("{0:0} nV", FoodRegister.GetNV(new Block(BlockManager.GetDefinition(animalInfo.MeatYield.blockName).BlockID))),
                     panel.transform);
             }
 

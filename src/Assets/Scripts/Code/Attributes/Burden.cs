@@ -180,7 +180,7 @@ namespace Assets.Code.Attributes
                     string itemName;
                     if (!string.IsNullOrEmpty(item.category))
                     {
-                        var blocks = Engine.BlockManager.GetBlocksOfCategory(item.category);
+                        var blocks = BlockManager.GetBlocksOfCategory(item.category);
                         if (blocks.Length == 0)
                         {
                             Debug.Log("No blocks matching category: " + item.category);
@@ -192,9 +192,9 @@ namespace Assets.Code.Attributes
                     {
                         itemName = item.blockName;
                     }
-                    if (Engine.BlockManager.IsBlockDefinition(itemName))
+                    if (BlockManager.IsBlockDefinition(itemName))
                     {
-                        AddToInventory(Engine.BlockManager.CreateBlock(itemName), item.qty);
+                        AddToInventory(BlockManager.CreateBlock(itemName), item.qty);
                         added = true;
                     }
                     yield return null;
@@ -369,7 +369,7 @@ namespace Assets.Code.Attributes
         public Item PeekItem(string itemName)
         {
             int amt = 0;
-            var block = Engine.BlockManager.CreateBlock(itemName);
+            var block = BlockManager.CreateBlock(itemName);
             inventory.TryGetValue(block, out amt);
 
             return new Item(block, amt);
@@ -404,7 +404,7 @@ namespace Assets.Code.Attributes
         /// <param name="qty"></param>
         public void TakeItem(string blockName, int qty)
         {
-            var id = Engine.BlockManager.CreateBlock(blockName).ID;
+            var id = BlockManager.CreateBlock(blockName).ID;
             TakeItem(id, qty);
         }
 
@@ -451,13 +451,13 @@ namespace Assets.Code.Attributes
         public int ItemCount(string itenName)
         {
             int qty = 0;
-            inventory.TryGetValue(Engine.BlockManager.CreateBlock(itenName), out qty);
+            inventory.TryGetValue(BlockManager.CreateBlock(itenName), out qty);
             return qty;
         }
 
         public void AddToInventory(string blockName, int qty)
         {
-            var id = Engine.BlockManager.CreateBlock(blockName).ID;
+            var id = BlockManager.CreateBlock(blockName).ID;
             AddToInventory(id, qty);
         }
     }

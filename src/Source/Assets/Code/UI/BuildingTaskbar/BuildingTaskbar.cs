@@ -529,7 +529,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 				{
 					return true;
 				}
-				var blockDef = Engine.BlockManager[i.Block.ID];
+				var blockDef = BlockManager[i.Block.ID];
 				var blockName = blockDef.Name;
 				if (allFilter.Contains(blockName))
 				{
@@ -638,7 +638,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 				}
 				else
 				{
-					kvp.Value.SetActive(Engine.BlockManager[kvp.Key].FriendlyName.ToLower().Contains(search.text.ToLower()));
+					kvp.Value.SetActive(BlockManager[kvp.Key].FriendlyName.ToLower().Contains(search.text.ToLower()));
 				}
 			}
 		}
@@ -763,7 +763,7 @@ namespace Assets.Code.UI.BuildingTaskbar
 			SetOpacity(go, true);
 
 			SpawnObjectEditor();
-			var blockID = Engine.BlockManager.GetDefinition(go.GetComponentInChildren<ObjectDetails>().ObjectName, false).BlockID;
+			var blockID = BlockManager.GetDefinition(go.GetComponentInChildren<ObjectDetails>().ObjectName, false).BlockID;
 			activeBuilder.EditObject(go, blockID, _buildShape);
 
 			ToggleShapeButtons();
