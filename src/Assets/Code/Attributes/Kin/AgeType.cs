@@ -8,8 +8,6 @@ namespace Assets.Code.Attributes.Kin
         Baby,
         Child,
         Adult,
-        Middle,
-        Old,
         Elderly
     }
 }
