@@ -10,8 +10,8 @@ namespace Assets.Code.Library
     {
         public BuildInfo build = new BuildInfo
         {
-            CurrentVersion = new BuildVersion { major = 8, minor = 0, build = 0, dateString = "8.0.0" },
-            releaseNotes = "Version 8.0.0\n\n- Saved games now record the version they were saved with.\n- Saved games from an earlier version ask before they are loaded."
+            CurrentVersion = new BuildVersion { major = 8, minor = 0, build = 0, dateString = "2026-08-01" },
+            releaseNotes = "Version 8.0.0"
         };
     }
 }
