@@ -1,9 +1,9 @@
 namespace Assets.Code.Entities
 {
-    public enum ChunkState
-    {
-        Invalid,
-        Created,
-        HasTerrain
-    }
+	public enum ChunkState
+	{
+		Invalid,
+		Created,
+		HasTerrain
+	}
 }

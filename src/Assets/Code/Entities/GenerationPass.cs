@@ -1,8 +1,8 @@
 namespace Assets.Code.Entities
 {
-    public enum GenerationPass
-    {
-        TerrainOnly,
-        Meshes
-    }
+	public enum GenerationPass
+	{
+		TerrainOnly,
+		Meshes
+	}
 }

@@ -1,12 +1,12 @@
 namespace Assets.Code.Entities
 {
-    public enum WorldSize
-    {
-        Small,
-        Medium,
-        Large,
-        ExtraLarge,
-        Huge,
-        PrefabEditor
-    }
+	public enum WorldSize
+	{
+		Small,
+		Medium,
+		Large,
+		ExtraLarge,
+		Huge,
+		PrefabEditor
+	}
 }

@@ -8,72 +8,72 @@ using UnityEngine;
 
 namespace Assets.Code.World
 {
-    /// <summary>
-    /// Keeps the world stocked with wild animals: every so often a small group of one species
-    /// is spawned on open ground, while the animal count is below GameManager.GetAnimalCap.
-    /// </summary>
-    public class AnimalManager : MonoBehaviour
-    {
-        public GameObject[] animalPrefabs;
+	/// <summary>
+	/// Keeps the world stocked with wild animals: every so often a small group of one species
+	/// is spawned on open ground, while the animal count is below GameManager.GetAnimalCap.
+	/// </summary>
+	public class AnimalManager : MonoBehaviour
+	{
+		public GameObject[] animalPrefabs;
 
-        public float SpawnIntervalSeconds = 30f;
-        public int MaxGroupSize = 3;
-        public int SpawnAttempts = 10;
+		public float SpawnIntervalSeconds = 30f;
+		public int MaxGroupSize = 3;
+		public int SpawnAttempts = 10;
 
-        private float elapsed;
+		private float elapsed;
 
-        private void Update()
-        {
-            if (!GameManager.SceneReady || animalPrefabs == null || animalPrefabs.Length == 0)
-                return;
+		private void Update()
+		{
+			if (!GameManager.SceneReady || animalPrefabs == null || animalPrefabs.Length == 0)
+				return;
 
-            elapsed += Time.deltaTime;
-            if (elapsed < SpawnIntervalSeconds)
-                return;
+			elapsed += Time.deltaTime;
+			if (elapsed < SpawnIntervalSeconds)
+				return;
 
-            elapsed = 0f;
-            var room = Engine.GameManager.GetAnimalCap() - AnimalInfo.AllAnimals.Count;
-            if (room <= 0)
-                return;
+			elapsed = 0f;
+			var room = Engine.GameManager.GetAnimalCap() - AnimalInfo.AllAnimals.Count;
+			if (room <= 0)
+				return;
 
-            Coordinate pos;
-            if (FindSpawnPoint(out pos))
-            {
-                var prefab = animalPrefabs[HelperMethods.Random.Next(animalPrefabs.Length)];
-                var count = Mathf.Min(room, HelperMethods.Random.Next(1, MaxGroupSize + 1));
-                for (var i = 0; i < count; i++)
-                    Spawn(prefab, pos);
-            }
-        }
+			Coordinate pos;
+			if (FindSpawnPoint(out pos))
+			{
+				var prefab = animalPrefabs[HelperMethods.Random.Next(animalPrefabs.Length)];
+				var count = Mathf.Min(room, HelperMethods.Random.Next(1, MaxGroupSize + 1));
+				for (var i = 0; i < count; i++)
+					Spawn(prefab, pos);
+			}
+		}
 
-        private bool FindSpawnPoint(out Coordinate pos)
-        {
-            var radius = GameSettings.WorldSizeToBlockRadius(Engine.ChunkManager.WorldSize) - 2;
-            for (var i = 0; i < SpawnAttempts; i++)
-            {
-                Coordinate top;
-                var x = HelperMethods.Random.Next(-radius, radius);
-                var z = HelperMethods.Random.Next(-radius, radius);
-                if (HelperMethods.FindTopTerrainBlock(x, z, out top))
-                {
-                    pos = top + Coordinate.Up;
-                    if (Engine.TerrainEntity[pos].Empty && BlockReserve.Instance.IsPathable(pos))
-                        return true;
-                }
-            }
+		private bool FindSpawnPoint(out Coordinate pos)
+		{
+			var radius = GameSettings.WorldSizeToBlockRadius(Engine.ChunkManager.WorldSize) - 2;
+			for (var i = 0; i < SpawnAttempts; i++)
+			{
+				Coordinate top;
+				var x = HelperMethods.Random.Next(-radius, radius);
+				var z = HelperMethods.Random.Next(-radius, radius);
+				if (HelperMethods.FindTopTerrainBlock(x, z, out top))
+				{
+					pos = top + Coordinate.Up;
+					if (Engine.TerrainEntity[pos].Empty && BlockReserve.Instance.IsPathable(pos))
+						return true;
+				}
+			}
 
-            pos = Coordinate.Zero;
-            return false;
-        }
+			pos = Coordinate.Zero;
+			return false;
+		}
 
-        private static void Spawn(GameObject prefab, Coordinate pos)
-        {
-            var position = pos.ToVector3();
-            Networking.Instantiate(prefab, NetworkReceivers.AllBuffered, (s) =>
-            {
-                s.gameObject.transform.position = position;
-                Engine.ObjectTracker.TrackObject(s.gameObject);
-            });
-        }
-    }
+		private static void Spawn(GameObject prefab, Coordinate pos)
+		{
+			var position = pos.ToVector3();
+			Networking.Instantiate(prefab, NetworkReceivers.AllBuffered, (s) =>
+			{
+				s.gameObject.transform.position = position;
+				Engine.ObjectTracker.TrackObject(s.gameObject);
+			});
+		}
+	}
 }
