@@ -27,7 +27,12 @@ namespace Game.Tests.WorldGen
             Assert.NotEqual(main, ranOn);
             Assert.Contains(factory.workers["Worker Low"].messages, m => m.StartsWith("broken task"));
 
+            // Shutting down waits for every thread of the parallel worker, also one still in its task.
+            int started = 0, finished = 0;
+            factory.EnqueueWork(WorkPriority.High, () => { started = 1; Thread.Sleep(300); finished = 1; }, "long work");
+            World.Until(() => started == 1);
             factory.AbortAll();
+            Assert.Equal(1, finished);
             Assert.True(factory.workers.Values.All(w => w.Exited));
             Assert.False(factory.Busy);
         }

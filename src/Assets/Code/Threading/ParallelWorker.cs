@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 
 namespace Assets.Code.Threading
@@ -10,6 +11,14 @@ namespace Assets.Code.Threading
         public ParallelWorker(string name, int threadCount)
             : base(name, threadCount)
         {
+        }
+
+        /// <summary>
+        /// Exited once every one of its threads has left (each thread's Update marks the worker exited as it leaves).
+        /// </summary>
+        public override bool Exited
+        {
+            get { return threads.All(t => !t.IsAlive); }
         }
 
         protected override void CreateThreads()

@@ -31,7 +31,7 @@ namespace Assets.Code.Threading
 
 		public Thread[] Threads { get { return threads; } }
 		public bool Exit { get; set; }
-		public bool Exited { get; private set; }
+		public virtual bool Exited { get; private set; }
 		public int Count { get { return taskCount; } }
 		public IEnumerable<Task> Tasks { get { return tasks; } }
 
