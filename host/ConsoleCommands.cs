@@ -41,6 +41,9 @@ namespace Host
                     // The line is typed and ended with Enter.
                     if (field != null) field.onEndEdit.Invoke(field.text);
                     break;
+                case "set":
+                    Set(parts[1], parts.Length > 2 ? parts[2] : "");
+                    break;
                 default:
                     Console.WriteLine("unknown command: " + parts[0]);
                     return true;
@@ -72,6 +75,26 @@ namespace Host
                     return true;
                 }
             Console.WriteLine("nothing to click named " + name);
+            return false;
+        }
+
+        /// <summary>Sets the slider of that name to a number, or the dropdown to the option showing that text (or of that index).</summary>
+        public static bool Set(string name, string value)
+        {
+            foreach (var slider in UnityEngine.Object.FindObjectsOfType<Slider>())
+                if (slider.gameObject.name == name && slider.gameObject.activeInHierarchy)
+                {
+                    slider.value = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                    return true;
+                }
+            foreach (var dropdown in UnityEngine.Object.FindObjectsOfType<Dropdown>())
+                if (dropdown.gameObject.name == name && dropdown.gameObject.activeInHierarchy)
+                {
+                    var index = dropdown.options.FindIndex(o => o.text == value);
+                    dropdown.value = index >= 0 ? index : int.Parse(value);
+                    return true;
+                }
+            Console.WriteLine("no slider or dropdown named " + name);
             return false;
         }
 

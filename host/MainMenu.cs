@@ -38,6 +38,7 @@ namespace Host
             var lobby = Make.Hidden(canvas, "LobbyDialog");
             var heading = Make.Text(lobby, "DialogHeading");
             var lobbyController = lobby.AddComponent(Make.T("SteamLobbyController"));
+            Make.Add(lobby, "MultiplayerClient"); // the browser hands it the lobby it joined
             Wiring.Set(lobbyController, "dialogHeadingText", heading);
             Wiring.Set(lobbyController, "lobbyTextPrefab", Prefabs.Row);
             Wiring.Set(lobbyController, "lobbyContentParent", Make.Child(lobby, "Lobbies").transform);
@@ -63,6 +64,8 @@ namespace Host
             Wiring.Set(steam.AddComponent(Make.T("SteamMainMenu")), "steamPersonaNameText", welcome);
 
             scene.Activate();
+            // The menu has no minimap: the field is left empty in the scene (SettingsController checks for it).
+            Wiring.Set(Make.Get(options.transform.Find("SettingsPanel").gameObject, "SettingsController"), "minimap", null);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace Host
             Make.Child(processors, "GrassPlotter", "GrassPlotter");
             Make.Child(processors, "WispEmitter", "WispEmitter");
             Make.Child(Make.Child(processors, "OwlEmitter", "OwlEmitter"), "SittingPoint");
-            var network = scene.Root("Forge Server", "ForgeServer", "NetworkedGameInfo", "NetworkedInstanceHelper", "NetworkingManager");
+            var network = scene.Root("Forge Server", "ForgeServer", "NetworkedGameInfo", "NetworkedInstanceHelper", "NetworkingManager", "BandwidthMonitor");
             var rain = scene.Root("RainCubeSystem");
             rain.AddComponent<ParticleSystem>();
             var snow = scene.Root("SnowCubeSystem");
@@ -276,6 +276,17 @@ namespace Host
             Wiring.Set(gm, "crashDialog", crashDialog);
             Wiring.Set(gm, "connectionErrorPanel", Make.Hidden(canvas, "ConnectionErrorPanel"));
             Wiring.Set(gm, "autoSaveDialog", Make.Hidden(canvas, "AutoSaveDialog"));
+            Wiring.Set(gm, "versionText", Make.Text(canvas, "VersionText"));
+            // The on-screen game speed buttons.
+            var speed = Make.Child(ui, "GameSpeed");
+            Make.Button(speed, "SpeedNormal", () => Make.Call(gm, "SetGameSpeedNormal"));
+            Make.Button(speed, "SpeedFast", () => Make.Call(gm, "SetGameSpeedFast"));
+            Make.Button(speed, "SpeedPause", () => Make.Call(gm, "SetGameSpeedPaused", 0f));
+            // The options' multiplayer button opens this game to friends through a Steam lobby.
+            var multiplayer = Make.Button(optionsPanel, "MultiplayerButton").gameObject;
+            Make.Add(multiplayer, "MultiplayerInGameMenuForge");
+            multiplayer.GetComponent<Button>().onClick.AddListener(() => Make.Call(Make.Get(multiplayer, "MultiplayerInGameMenuForge"), "CreateLobby"));
+            Wiring.Set(Make.Get(optionsPanel, "InGameOptionsController"), "multiplayerButton", multiplayer);
 
             // Every Awake runs once the whole scene exists; GameManager last, as it may start the game in its Awake.
             UiPrefabs.Wire(canvas, ui, engine);

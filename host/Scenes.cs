@@ -94,6 +94,13 @@ namespace Host
             var sc = Get(settings, "SettingsController");
             foreach (var slider in new[] { "autoSaveSlider", "mouseSensitivity" }) Wiring.Set(sc, slider, Make.Slider(settings, slider));
             Wiring.Set(sc, "minimapDropdown", Dropdown(settings, "Minimap", "Off", "Small", "Medium", "Large"));
+            Wiring.Set(sc, "screenEdgeToggle", Make.Toggle(settings, "ScreenEdge"));
+            Wiring.Set(sc, "kinSpawnToggle", Make.Toggle(settings, "KinSpawn"));
+            // The audio and display tabs' sliders, and the video tab's tick boxes and sliders.
+            var audio = options.transform.Find("AudioPanel").gameObject;
+            foreach (var slider in new[] { "masterVolume", "musicVolume", "sfxVolume", "uiVolume" }) Wiring.Set(Get(audio, "AudioController"), slider, Make.Slider(audio, Capital(slider)));
+            var display = options.transform.Find("DisplayPanel").gameObject;
+            foreach (var slider in new[] { "brightness", "contrast", "gamma" }) Wiring.Set(Get(display, "DisplayController"), slider + "Slider", Make.Slider(display, Capital(slider)));
             // The video tab's lists, as the scene's dropdowns hold them.
             var video = options.transform.Find("VideoPanel").gameObject;
             var vc = Get(video, "VideoController");
@@ -102,12 +109,27 @@ namespace Host
             Wiring.Set(vc, "ssao", Dropdown(video, "SSAO", "Off", "Very Low", "Low", "Medium", "High", "Ultra"));
             Wiring.Set(vc, "quality", Dropdown(video, "Quality", QualitySettings.names));
             Wiring.Set(vc, "particles", Dropdown(video, "Particles", "Off", "Reduced", "Full"));
+            foreach (var toggle in new[] { "fullscreen", "vsync", "vignette", "chromaticAberration" }) Wiring.Set(vc, toggle, Make.Toggle(video, Capital(toggle)));
+            foreach (var slider in new[] { "drawDistance", "objectDistance" }) Wiring.Set(vc, slider, Make.Slider(video, Capital(slider)));
             var resolution = Dropdown(video, "Resolution");
             Make.Text(resolution.gameObject, "Label");
             Wiring.Set(vc, "resolution", resolution);
             Wiring.Set(vc, "populateDropdownWithResolutions", resolution.gameObject.AddComponent(Make.T("PopulateDropdownWithResolutions")));
-            Make.Button(options, "Back", back);
+            // Back applies the video, audio and display tabs (the settings tab saves when it closes). The menu's video tab
+            // also stores the main camera's object distance, which needs the game's world behind the menu (not built here).
+            Make.Button(options, "Back", () =>
+            {
+                foreach (var tab in new[] { "Video", "Audio", "Display" })
+                    if (tab != "Video" || Wiring.Get<bool>(vc, "inGame"))
+                        Make.Call(Get(options.transform.Find(tab + "Panel").gameObject, tab + "Controller"), "SaveSettings");
+                if (back != null) back();
+            });
             return options;
+        }
+
+        static string Capital(string name)
+        {
+            return char.ToUpper(name[0]) + name.Substring(1);
         }
 
         static Dropdown Dropdown(GameObject parent, string name, params string[] options)

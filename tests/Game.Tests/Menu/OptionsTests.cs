@@ -28,6 +28,12 @@ namespace Game.Tests.Menu
             return Wiring.Get<T>(controller, field);
         }
 
+        /// <summary>The console's set command: a slider or dropdown of the panel.</summary>
+        static void Set(string name, string value)
+        {
+            new ConsoleCommands().Run("set " + name + " " + value);
+        }
+
         [Fact]
         public void B5_OptionsPanelHoldsControlsAndSwitchesTabs()
         {
@@ -60,28 +66,28 @@ namespace Game.Tests.Menu
         {
             var gm = World.PrefabEditor();
             var video = Open("Video");
-            Control<Dropdown>(video, "antiAliasing").value = 1;
+            Set("AntiAliasing", "FXAA");
             Assert.True(Wiring.Get<Antialiasing>(gm, "fxaa").enabled);
             Assert.False(Wiring.Get<Smaa.SMAA>(gm, "smaa").enabled);
-            Control<Dropdown>(video, "ssao").value = 3;
+            Set("SSAO", "Medium");
             Assert.True(Wiring.Get<SSAOPro>(gm, "ssaoPro").enabled);
             Assert.Equal(SSAOPro.SampleCount.Medium, Wiring.Get<SSAOPro>(gm, "ssaoPro").Samples);
-            Control<Dropdown>(video, "ssao").value = 0;
+            Set("SSAO", "0");
             Assert.False(Wiring.Get<SSAOPro>(gm, "ssaoPro").enabled);
-            Control<Dropdown>(video, "shadows").value = 0;
+            Set("Shadows", "Off");
             Assert.Equal(LightShadows.None, Wiring.Get<Light>(gm, "sunLight").shadows);
             Assert.Equal(0, GameManager.shadowMode);
-            Control<Toggle>(video, "vignette").isOn = !Control<Toggle>(video, "vignette").isOn;
+            World.Click("Vignette");
             var vignette = Wiring.Get<VignetteAndChromaticAberration>(gm, "vignetteAndChromaticAberration");
             Assert.Equal(Control<Toggle>(video, "vignette").isOn ? 0.117f : 0f, vignette.intensity);
-            Control<Slider>(video, "drawDistance").value = 1f;
+            Set("DrawDistance", "1");
             Assert.Equal(1024f, Engine.MainCamera.farClipPlane);
-            Control<Dropdown>(video, "particles").value = 0;
+            Set("Particles", "Off");
             Assert.Equal(ParticleQuality.Off, GameManager.ParticleQuality);
 
-            Control<Dropdown>(video, "resolution").value = 0;
+            Set("Resolution", "0");
 
-            Make.Call(video, "SaveSettings");
+            World.Click("Back");
             Assert.Equal("FXAA", PlayerPrefs.GetString("AA"));
             Assert.Equal("Off", PlayerPrefs.GetString("SSAO"));
             Assert.Equal(0, PlayerPrefs.GetInt("shadows"));
@@ -101,15 +107,15 @@ namespace Game.Tests.Menu
         {
             World.PrefabEditor();
             var audio = Open("Audio");
-            Control<Slider>(audio, "musicVolume").value = -30f;
-            Control<Slider>(audio, "uiVolume").value = -5f;
+            Set("MusicVolume", "-30");
+            Set("UiVolume", "-5");
             Assert.Equal(-30f, Wiring.Get<AudioMixerGroup>(audio, "musicMixer").audioMixer.GetFloat("musicVolume"));
-            Make.Call(audio, "SaveSettings");
+            World.Click("Back");
             Assert.Equal(-30f, PlayerPrefs.GetFloat("musicVolume"));
             Assert.Equal(-5f, PlayerPrefs.GetFloat("uiVolume"));
 
             // Reopened, the sliders show what the mixer holds.
-            World.Click("Video");
+            Open("Video");
             Control<Slider>(audio, "musicVolume").value = 0f;
             Wiring.Get<AudioMixerGroup>(audio, "musicMixer").audioMixer.SetFloat("musicVolume", -30f);
             World.Click("Audio");
@@ -123,14 +129,14 @@ namespace Game.Tests.Menu
             var display = Open("Display");
             var grading = Wiring.Get<BrightnessContrastGamma>(display, "settings");
             var iso = Wiring.Get<BrightnessContrastGamma>(display, "isoSettings");
-            Control<Slider>(display, "brightnessSlider").value = 0.75f;
-            Control<Slider>(display, "contrastSlider").value = 0.25f;
-            Control<Slider>(display, "gammaSlider").value = 0.5f;
+            Set("Brightness", "0.75");
+            Set("Contrast", "0.25");
+            Set("Gamma", "0.5");
             Assert.Equal(50f, grading.Brightness);
             Assert.Equal(-50f, grading.Contrast);
             Assert.Equal(1.1f, grading.Gamma, 4);
             Assert.Equal(50f, iso.Brightness);
-            Make.Call(display, "SaveSettings");
+            World.Click("Back");
             Assert.Equal(50f, PlayerPrefs.GetFloat("brightness"));
 
             Make.Call(display, "ResetDefeaults");
@@ -144,6 +150,15 @@ namespace Game.Tests.Menu
         [Fact]
         public void B9_GameplaySettingsApplyAndSaveOnClose()
         {
+            // The main menu's options: no minimap and no game there; the tab still loads the stored values.
+            World.Menu();
+            PlayerPrefs.SetInt("autosave", 30);
+            World.Click("Options");
+            World.Click("Settings");
+            Assert.Equal("30 Mins", World.Go("Canvas", "autoSaveSlider").transform.Find("Background").Find("Text").GetComponent<Text>().text);
+            Assert.Empty(World.Errors);
+            GameManager.AutoSaveMins = 15;
+
             var gm = World.PrefabEditor();
             var settings = Open("Settings");
             var minimap = World.Go("Canvas", "Minimap");
@@ -159,9 +174,9 @@ namespace Game.Tests.Menu
             Assert.Equal(10f, GameSettings.MOUSE_SENSITIVITY, 4);
             Control<Dropdown>(settings, "minimapDropdown").value = 0;
             Assert.False(minimap.activeSelf);
-            Control<Toggle>(settings, "kinSpawnToggle").isOn = false;
+            World.Click("KinSpawn");
             Assert.False(gm.AllowPortalSpawn);
-            Control<Toggle>(settings, "screenEdgeToggle").isOn = true;
+            World.Click("ScreenEdge");
             Assert.True(Wiring.Get<RtsVoxelCameraMouse>(settings, "voxelMouse").AllowScreenEdgeMove);
 
             World.Click("Video");

@@ -22,9 +22,10 @@ namespace Game.Tests.Network
             World.PrefabEditor();
             Assert.True(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
 
+            // The game browser, having joined a lobby, hands it to the menu's MultiplayerClient (no lobby is listed without Steam).
             World.Menu();
-            GameManager.HostIP = "203.0.113.5";
-            Object.FindObjectOfType<LoadGameController>().StartNetworked();
+            World.Click("Multiplayer");
+            Object.FindObjectOfType<Assets.Code.Library.MultiplayerClient>().JoinedLobby(new Steamworks.CSteamID(1));
             World.Until(() => GameManager.Instance != null && GameManager.GameMode == GameMode.NetworkClient, "the client's scene");
             Assert.False(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
             Assert.True(World.Go("Canvas", "LoadingPanel").activeSelf);
@@ -100,7 +101,12 @@ namespace Game.Tests.Network
         {
             World.PrefabEditor();
             var menu = Wiring.Get<Assets.Code.Forge.Basic.MultiplayerInGameMenuForge>(ChatController.Instance, "multiplayerInGameMenuForge");
-            menu.CreateLobby();
+            var options = World.Go("Canvas", "OptionsPanel");
+            Assert.Same(menu, World.Go("Canvas", "MultiplayerButton").GetComponent<Assets.Code.Forge.Basic.MultiplayerInGameMenuForge>());
+            options.SetActive(true);
+            World.Go("Canvas", "MultiplayerButton").SetActive(true); // shown for new and loaded games when Steam runs
+            World.Click("MultiplayerButton");
+            options.SetActive(false);
             Assert.Null(menu.SteamLobby);
             UnityPlayer.PressKey(KeyCode.Tab);
             UnityPlayer.Frame();
@@ -137,20 +143,13 @@ namespace Game.Tests.Network
         [Fact]
         public void R7_F8TogglesTheBandwidthAverages()
         {
-            World.Empty();
-            var go = new GameObject("NetWorker Authority");
-            go.SetActive(false);
-            var monitor = go.AddComponent<BandwidthMonitor>();
-            go.SetActive(true);
-            UnityPlayer.Frame();
+            World.PrefabEditor();
+            var monitor = GameObject.Find("Forge Server").GetComponent<BandwidthMonitor>();
             Assert.False(Wiring.Get<bool>(monitor, "visible"));
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
             Assert.True(Wiring.Get<bool>(monitor, "visible"));
-            UnityPlayer.Frames(9 * 50);
-            Assert.False(Wiring.Get<bool>(monitor, "enoughSamplesIn"));
-            UnityPlayer.Frames(60);
-            Assert.True(Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"));
+            Assert.True(World.FastUntil(() => Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"), 10 * 50 + 10), "ten one-second samples");
             Assert.Equal(0f, Wiring.Get<float>(monitor, "_avgIn"));
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();

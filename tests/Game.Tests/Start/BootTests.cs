@@ -19,7 +19,7 @@ namespace Game.Tests.Start
             Boot.Start();
             UnityPlayer.Frames(Mathf.CeilToInt(Boot.SplashSeconds / 0.02f) + 5);
             World.Click("New");
-            return Wiring.Get<Text>(GameManager.Instance, "versionText").text;
+            return World.Go("Canvas", "VersionText").GetComponent<Text>().text;
         }
 
         [Fact]

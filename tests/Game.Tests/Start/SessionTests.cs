@@ -101,6 +101,14 @@ namespace Game.Tests.Start
             UnityPlayer.PressKey(KeyCode.Alpha1);
             UnityPlayer.Frame();
             Assert.Equal(1f, Time.timeScale);
+
+            // The on-screen buttons.
+            World.Click("SpeedFast");
+            Assert.Equal(1.5f, Time.timeScale);
+            World.Click("SpeedPause");
+            Assert.Equal(GameSpeed.Paused, gm.GameSpeed);
+            World.Click("SpeedNormal");
+            Assert.Equal(1f, Time.timeScale);
         }
 
         /// <summary>A key pressed for one frame, then released.</summary>

@@ -147,7 +147,10 @@ namespace Assets.Code.UI.Options
 			this.autoSaveSlider.value =GameManager.AutoSaveMins;
 			this.autoSaveValueChanged(this.autoSaveSlider.value);
 
-			this.kinSpawnToggle.isOn = GameManager.Instance.AllowPortalSpawn;
+			if (GameManager.Instance != null)
+			{
+				this.kinSpawnToggle.isOn = GameManager.Instance.AllowPortalSpawn;
+			}
 		}
 	}
 }
