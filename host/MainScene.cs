@@ -231,7 +231,7 @@ namespace Host
             for (int i = 0; i < roots.Length; i++) items.SetValue(System.Activator.CreateInstance(saveItem, roots[i], i), i);
             Wiring.Set(Make.Get(engine, "SaveGame"), "saveItems", items);
             foreach (var root in roots) Wiring.Set(Make.Get(root, "Identifier"), "ID", root.name);
-            Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity") });
+            Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity"), Make.Get(terrain, "ChunkManager") }); // the world size with the terrain
             Wiring.Set(Make.Get(inventory, "PersistenceItems"), "Components", new[] { Make.Get(inventory, "Burden") });
             foreach (var root in new[] { tracker, selections, zones }) Wiring.Set(Make.Get(root, "PersistenceItems"), "Components", new Component[0]);
             Wiring.Set(Make.Get(tracker, "ObjectTracker"), "AllPrefabs", Prefabs.Objects.Concat(new[] { Prefabs.Kin, Prefabs.CommandTarget, Prefabs.Teleporter, Prefabs.IdentifiedObject, Prefabs.Selection }).Concat(Prefabs.Zones).Concat(KinAssets.Babies).Concat(NatureAssets.Plants).Concat(NatureAssets.Stages).Concat(NatureAssets.Animals).Concat(new[] { NatureAssets.Predator }).ToList());

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Assets.Code.Entities;
 using Assets.Code.Game;
 using Assets.Code.UI;
 using Assets.Code.Utility;
@@ -92,10 +93,13 @@ namespace Game.Tests.Saves
                 Ui.SaveAs(name);
 
                 World.Menu();
+                GameManager.WorldSize = WorldSize.Small; // as a fresh process has it
                 Ui.PickSave(name);
                 World.Click("LoadGameButton");
                 Ui.Until(() => GameManager.SceneReady, 3000);
                 Assert.Equal(GameMode.LoadGame, GameManager.GameMode);
+                Assert.Equal(WorldSize.PrefabEditor, Engine.ChunkManager.WorldSize);
+                Assert.Equal(WorldSize.PrefabEditor, GameManager.WorldSize);
                 Assert.Equal(name, GameManager.SaveGameName);
                 Assert.Equal(count, Engine.GlobalInventory.ItemCount("Dirt1"));
                 var restored = Engine.ObjectTracker.transform.Cast<Transform>().Single(o => o.name.StartsWith(prefab.name));

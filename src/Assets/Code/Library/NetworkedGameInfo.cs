@@ -48,6 +48,8 @@ namespace Assets.Code.Library
         [BRPC]
         private void ReceiveWorldSize(int value)
         {
+            // the session's world size: a loaded game sends the one its save restored
+            GameManager.WorldSize = (WorldSize)value;
             worldSize = value;
             hasWorldSize = true;
             CheckReady();
