@@ -14,7 +14,8 @@ namespace Host
         public static ScriptableObject Diseases;
 
         static readonly string[] Categories = { "GrowUp", "Harvesting", "KillAnimal", "StarvationInvalidWork", "StarvationOver", "StarvationSoon",
-            "VeryOld", "FatigueLow", "FatigueLowNoBed", "SleepingInBed", "WakeupInBed", "WakeupNoBed", "Planting", "Tilling" };
+            "VeryOld", "FatigueLow", "FatigueLowNoBed", "SleepingInBed", "WakeupInBed", "WakeupNoBed", "Planting", "Tilling", "Crafting" };
+        static readonly string[] CraftingLines = { "One more <ifn> done.", "That <ifn> came out well.", "Finished the <ifn>!" };
 
         /// <summary>Made in Prefabs.MakeAll once the Kin prefab exists, before the prefabs are wired.</summary>
         public static void MakeAll(GameObject kin)
@@ -91,7 +92,7 @@ namespace Host
             {
                 var b = Activator.CreateInstance(bank);
                 Wiring.Set(b, "category", Categories[i]);
-                Wiring.Set(b, "speech", new[] { Categories[i] + "!" });
+                Wiring.Set(b, "speech", Categories[i] == "Crafting" ? CraftingLines : new[] { Categories[i] + "!" });
                 banks.SetValue(b, i);
             }
             Wiring.Set(Make.Get(engine, "SpeechDatabase"), "speechBanks", banks);

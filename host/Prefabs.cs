@@ -161,8 +161,6 @@ namespace Host
             Make.Child(ContextMenuButton, "Accent");
             Row = Prefab("Label");
             Make.Text(Row, "Text");
-            Prefab("SectionPanel");
-            Prefab("KinDetailDialog");
 
             SaveEntry = Prefab("SaveEntry");
             Make.Text(SaveEntry, "SaveNameFile");
@@ -207,10 +205,12 @@ namespace Host
             UiPrefabs.MakeAll();
             BuildAssets.MakeAll();
             NatureAssets.MakeAll();
+            ObjectAssets.MakeAll();
             Asset(NatureAssets.Voxels);
             Wiring.Set(Make.Get(Kin, "NotifyIcon"), "_imagePrefab", UiPrefabs.Marker);
             Wiring.FillPrefabs(made.Keys, placeholders, shared);
             KinAssets.Unfill(Kin);
+            ObjectAssets.Unfill();
             foreach (var pair in made) resources[pair.Value] = pair.Key;
             resources["host/PrefabPlaceholders"] = placeholders;
             foreach (var pair in resources) UnityPlayer.RegisterResource(pair.Key, pair.Value);

@@ -52,6 +52,7 @@ namespace Host
             var debug = Host.Make.Get(engine, "DebugWindow");
             Wiring.Set(debug, "textPrefab", Line);
             Wiring.Set(debug, "contentParent", Host.Make.Child(Host.Make.Hidden(canvas, "DebugWindow"), "Content").transform);
+            ObjectAssets.Wire(canvas, ui, engine);
         }
 
         static Component Get(GameObject parent, string child, string type)

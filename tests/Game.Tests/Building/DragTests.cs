@@ -55,24 +55,26 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void E6_ClickOnAResearchDeskOpensItsDialogAndAClickAwayClosesIt()
+        public void E6_ClickOnAResearchDeskOpensItsDialogAndItsCloseButtonClosesIt()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New;
-            var desk = Ladders(C(3, 32, 4)).Single();
-            desk.tag = "ResearchDesk"; // as the research desk's prefab is tagged
+            NetworkedInstanceHelper.Instance.RequestCreateObject(Play.Id("ResearchDesk"), C(3, 32, 4), 0);
+            UnityPlayer.Frame();
+            var desk = Object.FindObjectOfType<Assets.Code.Objects.ResearchDesk>().gameObject;
             var selection = Object.FindObjectsOfType<MonoBehaviour>().First(m => m.GetType().Name == "Selection2D");
             var at = Screen(desk.transform.position + new Vector3(0.5f, 0.5f, 0.5f));
             Drag(at, at);
             var dialog = Wiring.Get<GameObject>(selection, "craftDialog");
-            Assert.NotNull(dialog);
-            Assert.NotNull(Engine.Canvas);
+            Assert.NotNull(dialog.GetComponent<ResearchDialog>());
             Assert.Same(Engine.Canvas.transform, dialog.transform.parent);
             Assert.Empty(GameControls.Instance.selectedGameObjects);
+            Assert.False(GameControls.Instance.ControlsEnabled);
 
-            var away = Screen(new Vector3(6.5f, 32f, 6.5f));
-            Drag(away, away);
+            dialog.transform.Find("ResearchClose").GetComponent<Button>().onClick.Invoke();
+            UnityPlayer.Frame();
             Assert.True(dialog == null);
+            Assert.True(GameControls.Instance.ControlsEnabled);
             Assert.Empty(World.Errors);
         }
 

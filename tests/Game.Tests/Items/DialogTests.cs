@@ -75,43 +75,28 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M4_TheCraftingDialogQueuesAndDequeuesItemsOfItsMachine()
+        public void M4_ClickOnACraftingBenchOpensItsDialogThatQueuesAndDequeuesItems()
         {
-            World.Colony();
-            var bench = Object.Instantiate(Engine.ObjectManager.GetPrefabFromName("CraftingBench"));
-            bench.SetActive(true);
-            var manager = bench.AddComponent(Make.T("CraftingManager"));
-            foreach (var item in new[] { "FenceWhiteRight", "GateLeft" })
-                Engine.ObjectManager.GetDetails(item).craftingMethod = "CraftingBench";
+            Game.Tests.Building.Tool.Editor();
+            Assets.Code.Game.GameManager.GameMode = Assets.Code.Game.GameMode.New; // the editor's world, played: a click opens dialogs
+            Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Game.Tests.Building.Play.Id("CraftingBench"), World.Ground(3, 4), 0);
+            UnityPlayer.Frame();
+            var bench = Engine.ObjectTracker.TrackedObjects.Single(g => g != null && g.name.StartsWith("CraftingBench"));
+            var manager = bench.GetComponent(Make.T("CraftingManager"));
+            Input.mousePosition = Camera.main.WorldToScreenPoint(bench.transform.position + new Vector3(0.5f, 0.5f, 0.5f));
+            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
+            UnityPlayer.Frames(3);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
+            UnityPlayer.Frames(3);
 
-            new GameObject("CameraObjectRT-CraftingDialog").AddComponent<Camera>();
-            new GameObject("ObjectHolder").transform.SetParent(GameObject.Find("CameraObjectRT-CraftingDialog").transform, false);
-            var dialog = new GameObject("CraftingDialog");
-            dialog.SetActive(false);
-            var controller = dialog.AddComponent<CraftingDialogController>();
-            var craftOne = Make.Button(dialog, "CraftSingle");
-            var craftMany = Make.Button(dialog, "CraftMany");
-            var quit = Make.Button(dialog, "Quit");
-            var itemName = Make.Text(dialog, "ItemName");
-            var search = Make.Input(dialog, "Search");
-            var icons = Make.Child(dialog, "Icons").transform;
-            var recipe = Make.Child(dialog, "Recipe").transform;
-            var queue = Make.Child(dialog, "Queue").transform;
-            var fields = new object[] {
-                "machineIcon", Make.Child(dialog, "MachineIcon").AddComponent<Image>(), "headingText", Make.Text(dialog, "Heading"), "quitButton", quit,
-                "categoryIconParent", Make.Child(dialog, "Categories").transform, "categoryIconPrefab", Icon("Category"), "searchInput", search,
-                "iconsParent", icons, "iconPrefab", Icon("Craftable"), "itemNameText", itemName, "itemDescriptionText", Make.Text(dialog, "Description"),
-                "recipeParent", recipe, "recipeIconPrefab", Icon("Ingredient"), "craftSingleButton", craftOne, "craftManyButton", craftMany,
-                "detailsPanel", Make.Child(dialog, "Details"), "resourcesWarningText", Make.Child(dialog, "Warning"), "queueParent", queue,
-                "queueIconPrefab", Icon("Queued", "DequeueButton", "DequeueAllButton"), "okButton", Make.Button(dialog, "OK") };
-            for (int i = 0; i < fields.Length; i += 2) Wiring.Set(controller, (string)fields[i], fields[i + 1]);
-            controller.SetMachine(bench);
-            dialog.transform.SetParent(Engine.Canvas.transform, false);
-            dialog.SetActive(true);
-            UnityPlayer.Frames(2);
-
-            Assert.Equal(new[] { "FenceWhiteRight", "GateLeft" }, Shown(icons).OrderBy(n => n).ToArray());
-            Assert.Equal("FenceWhiteRight", itemName.text);
+            var controller = Object.FindObjectOfType<CraftingDialogController>();
+            var dialog = controller.gameObject;
+            Transform icons = Wiring.Get<Transform>(controller, "iconsParent"), recipe = Wiring.Get<Transform>(controller, "recipeParent"), queue = Wiring.Get<Transform>(controller, "queueParent");
+            Button craftOne = Wiring.Get<Button>(controller, "craftSingleButton"), craftMany = Wiring.Get<Button>(controller, "craftManyButton");
+            var search = Wiring.Get<InputField>(controller, "searchInput");
+            // What the bench crafts, but the cot and table, which research unlocks.
+            Assert.Equal(new[] { "Bed", "CookingPot", "Door", "GateLeft", "GateRight", "MetalworkingBench", "ResearchDesk", "SmeltingFurnace" }, Shown(icons).OrderBy(n => n).ToArray());
+            Assert.Equal(Shown(icons)[0], Wiring.Get<Text>(controller, "itemNameText").text);
             Assert.Equal("<color=white>100</color>/2", recipe.Find("Wood").Find("Quantity").GetComponent<Text>().text);
             Assert.True(craftOne.interactable && craftMany.interactable);
 
@@ -133,13 +118,12 @@ namespace Game.Tests.Items
             Assert.Equal(100, Engine.GlobalInventory.ItemCount("Wood"));
 
             search.text = "gate";
-            Assert.Equal(new[] { "GateLeft" }, Shown(icons));
-            quit.onClick.Invoke();
+            Assert.Equal(new[] { "GateLeft", "GateRight" }, Shown(icons));
+            Wiring.Get<Button>(controller, "quitButton").onClick.Invoke();
             UnityPlayer.Frame();
             Assert.True(dialog == null);
             Assert.True(Controls.Instance.ControlsEnabled);
-            foreach (var item in new[] { "FenceWhiteRight", "GateLeft" })
-                Engine.ObjectManager.GetDetails(item).craftingMethod = "";
+            Assert.Empty(World.Errors);
         }
     }
 }

@@ -115,7 +115,7 @@ namespace Game.Tests.Items
         static Component Machine(string name, Coordinate at)
         {
             var go = Place(name, at);
-            var manager = go.AddComponent(Make.T("CraftingManager"));
+            var manager = go.GetComponent(Make.T("CraftingManager"));
             Wiring.Set(manager, "OperationSeconds", 1f);
             return manager;
         }
@@ -218,22 +218,22 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M5_AResearchDeskSetsAKinToResearch()
+        public void M5_AKinAtAResearchDeskResearchesTheActiveCategoryAndUnlocksItsObjects()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
+            Store.AddToInventory("Roast Chicken", 5);
             kin.SetWorkable(KinInfo.WorkType.Research, true);
-            var turbine = Engine.ObjectManager.GetDetails("WindTurbine");
-            turbine.ResearchCategory = ResearchCategory.Water;
-            ResearchTree.Instance.SetActiveCategory("Water");
-            var desk = Folk.Thing("ResearchDesk", World.Ground(3, 3).ToVector3(), typeof(ResearchDesk));
-            Wiring.Set(desk.GetComponent<ResearchDesk>(), "_sittingPosition", desk.transform);
-            Wiring.Set(desk.GetComponent<ResearchDesk>(), "_firstUseDialogPrefab", new GameObject("ResearchFirstUseDialog"));
+            Place("ResearchDesk", World.Ground(3, 3));
+            Assert.False(ResearchTree.Instance.IsResearched("Cot"));
+            ResearchTree.Instance.SetActiveCategory("Furniture");
 
-            Assert.True(World.FastUntil(() => desk.GetComponent<Assets.Code.Commands.Actions.ResearchAction>() != null, 1600));
-            Assert.True(kin.CommandQueue.HasActionType(Assets.Code.Commands.Actions.ActionType.Research));
+            Time.timeScale = 10;
+            Assert.True(World.Until(() => ResearchTree.Instance.IsResearched("Cot"), 6000));
+            Time.timeScale = 1;
+            Assert.False(ResearchTree.Instance.IsResearched("Table"));
+            Assert.True(Folk.Said("Research completed. Cot can now be crafted!"));
             Assert.Equal(1, PlayerPrefs.GetInt("ResearchFirstTime"));
-            turbine.ResearchCategory = ResearchCategory.None;
         }
 
         [Fact]
@@ -243,12 +243,8 @@ namespace Game.Tests.Items
             var kin = Folk.Spawn(1)[0];
             Folk.Seconds(3);
             var at = World.Ground(8, 8);
-            var door = Folk.Thing("Door", at.ToVector3());
-            var leaf = Folk.Thing("Leaf", at.ToVector3(), typeof(ActionsTaken));
-            leaf.transform.SetParent(door.transform, true);
-            door.AddComponent(Make.T("Door"));
-            Wiring.Set(door.GetComponent(Make.T("Door")), "DoorSecondsToOpen", 1f);
-            var actions = leaf.GetComponent<ActionsTaken>();
+            var door = Place("Door", at);
+            var actions = door.GetComponentInChildren<ActionsTaken>();
             Assert.Equal("Close", actions.CurrentAction);
 
             kin.transform.position = at.ToVector3() + Vector3.right;

@@ -151,10 +151,9 @@ namespace Game.Tests.Kin
 
         static GameObject Bed(Coordinate at)
         {
-            var bed = Folk.Thing("Bed", at.ToVector3(), typeof(Bed), typeof(RemoveObjectAction), typeof(ContextActions));
-            bed.GetComponent<ContextActions>().AddAction(bed.GetComponent<RemoveObjectAction>());
-            new GameObject("KinHolder").transform.SetParent(bed.transform, false);
-            new GameObject("RotationPoint").transform.SetParent(bed.transform, false);
+            var bed = Object.Instantiate(Engine.ObjectManager.GetPrefabFromName("Bed"));
+            bed.transform.position = at.ToVector3();
+            Engine.ObjectTracker.TrackObject(bed);
             return bed;
         }
 
@@ -259,9 +258,9 @@ namespace Game.Tests.Kin
 
         static CotController Cot(Coordinate at)
         {
-            var cot = Folk.Thing("Cot", at.ToVector3(), typeof(CotController), typeof(RemoveObjectAction), typeof(ContextActions));
-            cot.GetComponent<ContextActions>().AddAction(cot.GetComponent<RemoveObjectAction>());
-            new GameObject("BabbyHolder").transform.SetParent(cot.transform, false);
+            var cot = Object.Instantiate(Engine.ObjectManager.GetPrefabFromName("Cot"));
+            cot.transform.position = at.ToVector3();
+            Engine.ObjectTracker.TrackObject(cot);
             return cot.GetComponent<CotController>();
         }
 

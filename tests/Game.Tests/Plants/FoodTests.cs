@@ -15,20 +15,13 @@ namespace Game.Tests.Plants
     [Collection("Player")]
     public class FoodTests
     {
-        /// <summary>A placed table with one chair beside it, as the game's table object has them.</summary>
+        /// <summary>A placed table of the object database (two chairs beside it), as the builder places it.</summary>
         static Table Table(Coordinate at)
         {
-            var go = new GameObject("Table");
-            go.SetActive(false);
-            go.AddComponent<ContextActions>();
-            var chair = new GameObject("Chair") { tag = "Table" };
-            chair.transform.SetParent(go.transform, false);
-            var table = go.AddComponent<Table>();
-            Wiring.Set(table, "chairs", new[] { chair });
+            var go = Object.Instantiate(Engine.ObjectManager.GetPrefabFromName("Table"));
             go.transform.position = at.ToVector3();
-            go.SetActive(true);
-            go.GetComponent<ContextActions>().AddAction(ActionAdder.AddAction(go, ActionType.RemoveObject));
-            return table;
+            Engine.ObjectTracker.TrackObject(go);
+            return go.GetComponent<Table>();
         }
 
         [Fact]
@@ -66,7 +59,9 @@ namespace Game.Tests.Plants
             Assert.Equal(pies - 1, World.Stock("ChickenPotPie"));
             Assert.Equal(carrots, World.Stock("Carrot"));
             Assert.Equal(1f, kin.Health.Hunger);
+            Assert.True(table.ReserveChair(out GameObject other));
             Assert.False(table.ReserveChair(out _));
+            table.ReleaseChair(other);
             Assert.Contains(table.GetComponent<ContextActions>().DisabledActions, d => d.ActionType == ActionType.RemoveObject);
 
             Assert.True(World.Until(() => kin.GetComponent<EatAction>() == null, 1000));

@@ -6,6 +6,8 @@ namespace Assets.Code.Objects
     public enum ResearchCategory
     {
         None,
-        Water
+        Water,
+        Furniture,
+        Energy
     }
 }
