@@ -49,7 +49,7 @@ namespace Host
             return true;
         }
 
-        /// <summary>Clicks the Button of that name, else the tick box, else the clickable entry (EventTrigger) named so or showing that text.</summary>
+        /// <summary>Clicks the Button of that name, else the tick box, else the clickable entry (EventTrigger) named so or showing that text, else the Button showing that text.</summary>
         public static bool Click(string name)
         {
             foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
@@ -69,6 +69,13 @@ namespace Host
                 if (trigger.gameObject.name == name || trigger.GetComponentsInChildren<Text>().Any(t => t.text == name))
                 {
                     trigger.OnPointerClick(new PointerEventData(EventSystem.current));
+                    return true;
+                }
+            // a button whose label shows that text (the context menu's buttons share one name)
+            foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
+                if (button.gameObject.activeInHierarchy && button.interactable && button.GetComponentsInChildren<Text>().Any(t => t.text == name))
+                {
+                    button.onClick.Invoke();
                     return true;
                 }
             Console.WriteLine("nothing to click named " + name);

@@ -32,6 +32,7 @@ namespace Host
             var selections = scene.Root("Selections", "Identifier", "PersistenceItems");
             var zones = scene.Root("Zones", "Identifier", "PersistenceItems");
             scene.Root("StandardObjects");
+            Make.Child(scene.Root("CameraObjectRT-FarmingDialog"), "ObjectHolder"); // where the farm dialog shows the chosen crop
             // The sky before the processors: the night emitters find it when they wake.
             var sky = scene.Root("Sky Dome", "TOD_Sky", "TOD_Time", "TOD_WeatherManager");
             Make.Child(sky, "Light").AddComponent<Light>();
@@ -152,7 +153,11 @@ namespace Host
             Wiring.Set(allocation, "arrow", Make.Hidden(ui, "WorkAllocationArrow"));
             Wiring.Set(allocation, "toolIconPrefab", Prefabs.ToolIcon);
             Wiring.Set(allocation, "kinAllocationPrefab", Prefabs.KinAllocation);
-            Make.Hidden(ui, "WorkManager", "WorkManager");
+            // The work list: a row for each command (its icon, name and the Kin on it), opened and closed by its button.
+            var workList = Make.Hidden(ui, "WorkManager", "WorkManager");
+            Wiring.Set(Make.Get(workList, "WorkManager"), "workItemPrefab", ZoneAssets.WorkItem);
+            Wiring.Set(Make.Get(workList, "WorkManager"), "assigneePrefab", ZoneAssets.Assignee);
+            Make.Button(ui, "WorkList", () => workList.SetActive(!workList.activeSelf));
             Make.Hidden(ui, "GlobalInventoryDialog", "GlobalInventoryDialogController");
             var selectionPanel = Make.Child(ui, "SelectionPanel");
             selectionPanel.AddComponent<Image>();

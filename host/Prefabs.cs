@@ -128,13 +128,13 @@ namespace Host
                 outline.AddComponent<Image>();
                 Make.Add(outline, "ImageColourFader");
                 Identify(go, zone);
+                Wiring.Set(Make.Get(go, "PersistenceItems"), "Components", new[] { Make.Get(go, zone + "Manager") }); // the zone's settings and work
+                if (zone != "QuarryZone") Wiring.Set(Make.Get(go, zone + "Manager"), "errorPanel", Make.Hidden(go, "ErrorPanel")); // shown while its Kin is dead
                 Zones.Add(go);
             }
             Selection = Prefab("Selection", "Identifier", "PersistenceItems", "SelectionManager");
             Identify(Selection, "Selection");
-            Prefab("AnimalZoneManagerUI", "AnimalZoneManagerUI");
-            Prefab("FarmingManagerUI", "FarmingManager");
-            Prefab("QuarryManagerUI", "QuarryManager");
+            ZoneAssets.Dialogs();
             // The night creatures: a wisp pulses its light, an owl flies between its emitter's sitting points.
             foreach (var wisp in new[] { "WispPurple", "WispGreen" })
                 Prefab(wisp, "WispSteering").AddComponent<Light>();
@@ -211,6 +211,7 @@ namespace Host
             Wiring.Set(Make.Get(Kin, "NotifyIcon"), "_imagePrefab", UiPrefabs.Marker);
             Wiring.FillPrefabs(made.Keys, placeholders, shared);
             KinAssets.Unfill(Kin);
+            ZoneAssets.Unfill();
             foreach (var pair in made) resources[pair.Value] = pair.Key;
             resources["host/PrefabPlaceholders"] = placeholders;
             foreach (var pair in resources) UnityPlayer.RegisterResource(pair.Key, pair.Value);

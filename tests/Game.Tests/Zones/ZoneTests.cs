@@ -6,6 +6,7 @@ using Assets.Code.Utility;
 using Assets.Code.Zones;
 using Game.Tests.Work;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests.Zones
@@ -20,6 +21,13 @@ namespace Game.Tests.Zones
             zone.transform.SetParent(GameObject.Find("Zones").transform, false);
             Host.Make.Call(zone.GetComponent(Host.Make.T(prefab + "Manager")), "SetZoneRange", range);
             return zone;
+        }
+
+        /// <summary>Clicks a zone icon of the taskbar.</summary>
+        static void Icon(string name)
+        {
+            GameObject.Find("MasterIconPanel").transform.Find(name).GetComponent<Button>().onClick.Invoke();
+            UnityPlayer.Frame();
         }
 
         /// <summary>The surface blocks of the w×w square whose corner is dx, dz from the Kin.</summary>
@@ -114,13 +122,29 @@ namespace Game.Tests.Zones
             World.Colony();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.FarmingCrops, "Hoe");
-            HelperMethods.FindTopTerrainBlock(-10, 0, out Coordinate soil);
-            var farm = Zone("FarmZone", new CoordinateRange(soil, soil)).GetComponent<FarmZoneManager>();
+            HelperMethods.FindTopTerrainBlock(-8, 2, out Coordinate soil);
             Engine.GlobalInventory.AddToInventory("Lettuce Seed", 1);
             var seeds = World.Stock("Lettuce Seed");
             var lettuce = World.Stock("Lettuce");
-            farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
-            farm.AssignFarmer(kin.gameObject);
+            // the farm icon, a click on the block, and its dialog: the lettuce's seed icon, the farmer, OK
+            Game.Tests.Building.Tool.View(soil.ToVector3(), 0, 89, 14);
+            Icon("FarmingZone");
+            Game.Tests.Building.Tool.AimTop(soil);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
+            UnityPlayer.Frames(3);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
+            UnityPlayer.Frames(3);
+            var farm = Object.FindObjectOfType<FarmZoneManager>();
+            var dialog = Object.FindObjectOfType<Assets.Code.UI.ZoneManagement.FarmingManager>();
+            Assert.Equal(new CoordinateRange(soil, soil), Host.Wiring.Get<CoordinateRange>(farm, "zoneRange"));
+            Host.Wiring.Get<Transform>(dialog, "seedsParent").GetChild(2).GetComponent<Button>().onClick.Invoke();
+            Assert.Equal("Lettuce", Host.Wiring.Get<Text>(dialog, "cropNameText").text);
+            Assert.Equal(kin.FullName, Host.Wiring.Get<Dropdown>(dialog, "farmerDropdown").options[1].text);
+            World.Click("OKButton");
+            Host.ConsoleCommands.Click("ContinueButton"); // the hint of the first farm
+            UnityPlayer.Frame();
+            Assert.True(dialog == null);
+            Assert.Equal(kin.gameObject, farm.Farmer);
             Time.timeScale = 20f;
 
             Assert.True(World.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));

@@ -138,6 +138,20 @@ namespace Assets.Code.Zones
             imageColourFader = GetComponentInChildren<ImageColourFader>(true);
         }
 
+        /// <summary>
+        /// After a load: the zone's outline and collider again, and its work taken up where it stopped (the layer's
+        /// old command targets are dropped: the layer's work is made again for the blocks still there).
+        /// </summary>
+        [OnLateDeserialized]
+        public void OnLateDeserialize(System.Runtime.Serialization.StreamingContext context)
+        {
+            CreateCollider();
+            foreach (var action in GetComponentsInChildren<BaseAction>(true))
+                Destroy(action.gameObject);
+            if (started)
+                StartCoroutine(MonitorZone());
+        }
+
         private void OnMouseEnter()
         {
             if (imageColourFader != null) imageColourFader.FadeIn();

@@ -70,7 +70,7 @@ namespace Assets.Code.UI.WorkManagement
 					removeList.Add(command);
 				}
 			}
-			removeList.ForEach(r => instances.Remove(r));
+			removeList.ForEach(r => { Destroy(instances[r]); instances.Remove(r); });
 		}
 
 		private void Update()
