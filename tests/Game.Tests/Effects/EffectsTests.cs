@@ -27,39 +27,8 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T1_SavedSettingsSwitchPostEffects()
+        public void T1_SettingsOffTurnPostEffectsOff()
         {
-            var game = StartWith(() =>
-            {
-                PlayerPrefs.SetString("AA", "SMAA");
-                PlayerPrefs.SetString("SSAO", "Very Low");
-                PlayerPrefs.SetInt("vignette", 1);
-                PlayerPrefs.SetInt("chromatic", 0);
-                PlayerPrefs.SetFloat("drawdistance", 0.5f);
-            });
-            Assert.False(Wiring.Get<Antialiasing>(game, "fxaa").enabled);
-            Assert.True(Wiring.Get<Smaa.SMAA>(game, "smaa").enabled);
-            var ssao = Wiring.Get<SSAOPro>(game, "ssaoPro");
-            Assert.True(ssao.enabled);
-            Assert.Equal(SSAOPro.SampleCount.VeryLow, ssao.Samples);
-            var vignette = Wiring.Get<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration");
-            Assert.True(vignette.enabled);
-            Assert.Equal(0.117f, vignette.intensity);
-            Assert.Equal(0f, vignette.chromaticAberration);
-            Assert.Equal(584f, Camera.main.farClipPlane);
-        }
-
-        [Fact]
-        public void T1_OldSettingsAreWipedAndOffTurnsEffectsOff()
-        {
-            StartWith(() =>
-            {
-                PlayerPrefs.SetInt("SettingsVersion", 3);
-                PlayerPrefs.SetString("AA", "SMAA");
-            });
-            Assert.False(PlayerPrefs.HasKey("AA"));
-            Assert.Equal(4, PlayerPrefs.GetInt("SettingsVersion"));
-
             var game = StartWith(() =>
             {
                 PlayerPrefs.SetString("AA", "None");
@@ -218,19 +187,23 @@ namespace Game.Tests.Effects
                 Ui.LoadedGame(save);
                 var prefab = Host.Prefabs.Objects.First();
                 var id = Assets.Code.Utility.Engine.BlockManager.GetDefinition(prefab.name).BlockID;
-                Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, new Coordinate(4, 12, 4), 0);
-                var placed = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
-                placed.layer = RuntimeMeshBatcherController.instance.rmbLayer; // as an object made to be batched (the host's prefabs are not)
-                var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
-                placed.GetComponentInChildren<MeshFilter>().sharedMesh = mesh;
-                placed.GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+                var placed = new[] { new Coordinate(4, 12, 4), new Coordinate(-4, 12, 4) }.Select(at =>
+                {
+                    Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, at, 0);
+                    var go = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
+                    go.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+                    go.GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+                    return go;
+                }).ToArray();
+                Assert.NotSame(placed[0], placed[1]);
+                placed[0].layer = RuntimeMeshBatcherController.instance.rmbLayer; // made to be batched (the host's prefabs are not); the other is not
 
-                UnityPlayer.Frames(260); // the batcher looks for changed chunks every 5 s
-                var batches = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "Combined Meshes").ToArray();
-                Assert.Single(batches);
-                Assert.Equal("Default", batches[0].tag);
-                var combined = batches[0].GetComponentsInChildren<MeshFilter>().SelectMany(f => f.sharedMesh.vertices).ToArray();
-                Assert.Contains(placed.GetComponentInChildren<MeshFilter>().transform.localToWorldMatrix.MultiplyPoint3x4(Vector3.up), combined);
+                // the Engine looks for changed chunks every 5 s and batches the chunk (64 x 128 x 64) of the object on the batching layer only
+                var batches = Wiring.Get<System.Collections.Generic.Dictionary<Coordinate, GameObject>>(UnityEngine.Object.FindObjectOfType<Assets.Code.Utility.Engine>(), "combinedParents");
+                World.Until(() => batches.Count > 0, "the batching");
+                UnityPlayer.Frames(260); // one chunk a round: another marked chunk would be batched by now
+                Assert.Equal(new[] { new Coordinate(0, 0, 0) }, batches.Keys);
+                Assert.Equal(LayerMask.LayerToName(placed[0].layer), batches[new Coordinate(0, 0, 0)].tag);
             }
             finally
             {

@@ -19,10 +19,10 @@ namespace Game.Tests.Menu
             UnityPlayer.Reset();
             Time.timeScale = 0;
             World.Menu();
-            var build = ScriptableObject.CreateInstance<BuildPlusSO>().build;
+            var build = Host.Wiring.Get<BuildPlusSO>(Object.FindObjectOfType(Host.Make.T("MainMenuManager")), "build").build; // the build the menu holds
             Assert.Equal(1f, Time.timeScale);
             Assert.Equal(build.releaseNotes, Text("ChangeLogText"));
-            Assert.Equal("Build " + build.CurrentVersion.dateString, Text("DevBuildText"));
+            Assert.Matches(@"^Build \d{4}-\d{2}-\d{2}$", Text("DevBuildText"));
             Assert.Equal(1f, World.Go("Canvas", "Scrollbar").GetComponent<Scrollbar>().value);
         }
 

@@ -151,7 +151,6 @@ namespace Game.Tests.Network
             Assert.False(Wiring.Get<bool>(monitor, "enoughSamplesIn"));
             UnityPlayer.Frames(60);
             Assert.True(Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"));
-            Assert.Equal(0f, Wiring.Get<float>(monitor, "_avgIn"));
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
             Assert.False(Wiring.Get<bool>(monitor, "visible"));

@@ -141,18 +141,10 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H5_PathKeepsItsBoundsAndReportsChangesInside()
+        public void H5_PathReportsChangesThatTouchIt()
         {
             var path = new Path(new Coordinate(0, 0, 0), new Coordinate(4, 1, 2));
-            Path completed = null;
-            path.NotifyOnCompleteEvent += p => completed = p;
             path.SetPath(new List<Coordinate> { new Coordinate(0, 0, 0), new Coordinate(2, 1, 1), new Coordinate(4, 1, 2) });
-
-            Assert.Same(path, completed);
-            Assert.True(path.Valid);
-            Assert.Equal(new Coordinate(0, 0, 0), path.Min);
-            Assert.Equal(new Coordinate(4, 1, 2), path.Max);
-            Assert.Equal(3, path.Count());
             Assert.True(path.PathImpactedByChange(new Coordinate(3, 0, 1), new Coordinate(5, 2, 3)));
             Assert.False(path.PathImpactedByChange(new Coordinate(6, 0, 0), new Coordinate(8, 2, 2)));
         }

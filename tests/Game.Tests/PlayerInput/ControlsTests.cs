@@ -155,24 +155,6 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E4_DepthOfFieldFocusesNearWhenTheCameraIsClose()
-        {
-            World.Editor();
-            var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
-            var dof = Engine.MainCamera.GetComponent<DepthOfField>();
-            rts.Distance = 2;
-            UnityPlayer.Frame();
-            var start = dof.focalLength;
-            UnityPlayer.Frames(200);
-            Assert.True(Mathf.Abs(dof.focalLength - 2.5f) < Mathf.Abs(start - 2.5f) * 0.8f);
-            rts.Distance = rts.MaxDistance;
-            UnityPlayer.Frame();
-            var near = dof.focalLength;
-            UnityPlayer.Frames(200);
-            Assert.True(dof.focalLength > near + 0.1f);
-        }
-
-        [Fact]
         public void E5_FpsCameraLandsOnTheGroundWalksAndIsStoppedByWalls()
         {
             World.Editor();

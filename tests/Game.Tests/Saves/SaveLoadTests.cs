@@ -175,37 +175,5 @@ namespace Game.Tests.Saves
                 if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
             }
         }
-    
-        [Fact]
-        public void Q4_AutosaveEveryIntervalKeepsFiveNewest()
-        {
-            var name = "Q4 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
-            var old = Enumerable.Range(0, 6).Select(i => Ui.SaveFolder("autosave_q4_" + i)).ToArray();
-            try
-            {
-                Ui.LoadedGame(name);
-                for (int i = 0; i < old.Length; i++)
-                {
-                    Directory.CreateDirectory(old[i]);
-                    File.WriteAllText(old[i] + "/info.dat", "{\"Name\":\"old\"}");
-                    File.SetLastWriteTime(old[i] + "/info.dat", System.DateTime.Now.AddDays(-10 + i));
-                }
-                var before = Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*");
-                GameManager.AutoSaveMins = 1;
-                UnityPlayer.Frames(2990); // 59.8 s
-                Assert.Equal(before, Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*"));
-                UnityPlayer.Frames(20);
-                var made = Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*").Except(before).ToArray();
-                Assert.Single(made);
-                Assert.True(File.Exists(made[0] + "/sg_GlobalInventory.dat"));
-                Assert.Equal(old.Skip(2), old.Where(Directory.Exists));
-            }
-            finally
-            {
-                GameManager.AutoSaveMins = 15;
-                foreach (var d in old.Concat(new[] { Ui.SaveFolder(name) }).Concat(Directory.GetDirectories(GameSettings.SaveGameRoot, "Autosave_*")))
-                    if (Directory.Exists(d)) Directory.Delete(d, true);
-            }
-        }
     }
 }

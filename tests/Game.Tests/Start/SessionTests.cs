@@ -17,72 +17,33 @@ namespace Game.Tests.Start
     public class SessionTests
     {
         [Fact]
-        public void A4_PrefabEditorSessionComesUpReady()
+        public void A4_NewWorldLoadsBehindTheLoadingPanelThenShowsTheInterface()
         {
-            var gm = World.PrefabEditor();
+            World.Menu();
+            World.Click("New");
+            World.Until(() => Scenes.LastBuilt == "MainScene" && GameManager.Instance != null && GameManager.GameMode == GameMode.New, "the new game's scene");
+            World.Frames(2);
+            World.Click("Translocate");
+            var gm = GameManager.Instance;
+            var loading = World.Go("Canvas", "LoadingPanel");
+            var progress = 0f;
+            // while the world is made the loading panel shows a progress that only rises, and the player cannot act
+            World.Until(() =>
+            {
+                if (GameManager.SceneReady) return true;
+                Assert.True(loading.activeSelf);
+                Assert.False(World.Go("Canvas", "UserInterface").activeSelf);
+                Assert.False(Assets.Code.UI.Controls.Instance.enabled);
+                Assert.True(GameManager.LoadingProgress >= progress);
+                progress = GameManager.LoadingProgress;
+                return false;
+            }, "the scene to be ready");
+            UnityPlayer.Frame();
             Assert.Equal(1f, GameManager.LoadingProgress);
             Assert.Equal(1f, Wiring.Get<Slider>(gm, "loadingSlider").value);
-            Assert.False(World.Go("Canvas", "LoadingPanel").activeSelf);
+            Assert.False(loading.activeSelf);
             Assert.True(World.Go("Canvas", "UserInterface").activeSelf);
-            Assert.Equal(WorldSize.PrefabEditor, Engine.ChunkManager.WorldSize);
             Assert.True(Assets.Code.UI.Controls.Instance.enabled);
-            // The editor's HUD: New/Load/Save instead of the colony's tools, a sunny frozen noon.
-            Assert.False(World.Go("Canvas", "QuantityPanel").activeSelf);
-            Assert.True(World.Go("Canvas", "Save").activeSelf);
-            Assert.False(World.Go("Canvas", "Mine").activeSelf);
-            Assert.Equal(12f, Object.FindObjectOfType<TOD_Sky>().Cycle.Hour);
-            Assert.False(Object.FindObjectOfType<TOD_Time>().ProgressTime);
-            Assert.Null(GameObject.Find("RainCubeSystem"));
-        }
-
-        [Fact]
-        public void A4_NetworkClientShowsErrorWhenHostDoesNotAnswer()
-        {
-            var timeout = Networking.ConnectTimeoutSeconds;
-            Networking.ConnectTimeoutSeconds = 0.2f;
-            try
-            {
-                World.Menu();
-                Object.FindObjectOfType<LoadGameController>().StartNetworked();
-                UnityPlayer.Frames(2);
-                var gm = GameManager.Instance;
-                Assert.True(World.Go("Canvas", "LoadingPanel").activeSelf);
-                var error = Wiring.Get<GameObject>(gm, "connectionErrorPanel");
-                Assert.False(error.activeSelf);
-                UnityPlayer.Frames(20);
-                Assert.True(error.activeSelf);
-                Assert.False(GameManager.SceneReady);
-            }
-            finally
-            {
-                Networking.ConnectTimeoutSeconds = timeout;
-            }
-        }
-
-        [Fact]
-        public void A5_EngineBatchesTrackedObjectsOfItsChunk()
-        {
-            World.NewGameScene();
-            Assert.True(Engine.Valid);
-            var rock = new GameObject("Rock");
-            rock.layer = RuntimeMeshBatcherController.instance.rmbLayer;
-            rock.transform.position = new Vector3(3, 10, 3);
-            var mesh = new Mesh();
-            mesh.vertices = new[] { Vector3.zero, Vector3.up, Vector3.right };
-            mesh.triangles = new[] { 0, 1, 2 };
-            rock.AddComponent<MeshFilter>().sharedMesh = mesh;
-            rock.AddComponent<MeshRenderer>();
-            rock.AddComponent<BoxCollider>();
-            rock.AddComponent<ObjectDetails>().SetDetails("Rock", "Rock", "Rocks");
-            UnityPlayer.Frame();
-            Assert.Contains(rock, Engine.GetGameObjectsAt(new Coordinate(3, 10, 3)));
-            Assert.Empty(Engine.GetGameObjectsAt(new Coordinate(3, 20, 3)));
-
-            UnityPlayer.Frames(260);
-            var combined = GameObject.Find("Combined Meshes");
-            Assert.NotNull(combined);
-            Assert.Equal(LayerMask.LayerToName(rock.layer), combined.tag);
-            Assert.Equal(3, combined.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount);
         }
 
         [Fact]

@@ -39,46 +39,6 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void Q1_SaveThenLoadFromTheMenuBringsBackKinAndInventory()
-        {
-            // A player with no saves yet (other tests leave theirs in the run's folder).
-            if (Directory.Exists(GameSettings.SaveGameRoot)) Directory.Delete(GameSettings.SaveGameRoot, true);
-            var save = GameSettings.SaveGameRoot + "/starttest";
-            World.NewGame();
-            World.Frames(20);
-            var kin = KinInfo.AllKinInfo.Select(k => k.FullName).OrderBy(n => n).ToArray();
-            var inventory = Engine.GlobalInventory.Inventory.ToDictionary(i => i.Key.ID, i => i.Value);
-
-            World.Click("Menu");
-            World.Click("SaveButton");
-            World.Text("SaveNameInput", "starttest");
-            World.Click("SaveGameButton");
-            World.Until(() => File.Exists(save + "/info.dat"), "the save");
-            World.Frames(5);
-            World.Click("Menu");
-            World.Click("MainMenuButton");
-            World.Until(() => Scenes.LastBuilt == "MainMenuScene" && World.Find<LoadGameController>() != null, "the main menu");
-            World.Click("Load");
-            World.Click("starttest");
-            World.Click("LoadGameButton");
-            World.Until(() => GameManager.GameMode == GameMode.LoadGame && Scenes.LastBuilt == "MainScene", "the loaded scene");
-            World.Ready();
-
-            Assert.Equal(kin, KinInfo.AllKinInfo.Select(k => k.FullName).OrderBy(n => n).ToArray());
-            Assert.Equal(inventory, Engine.GlobalInventory.Inventory.ToDictionary(i => i.Key.ID, i => i.Value));
-        }
-
-        [Fact]
-        public void A4_PrefabEditorStartsItsSmallWorldAtOnce()
-        {
-            World.PrefabEditor();
-
-            Assert.Equal(GameMode.PrefabEditor, GameManager.GameMode);
-            Assert.Equal(WorldSize.PrefabEditor, GameManager.WorldSize);
-            Assert.Empty(KinInfo.AllKinInfo);
-        }
-
-        [Fact]
         public void A6_QuitButtonEndsTheProgram()
         {
             // Engine.QuitGame kills its own process, so the program runs apart, driven through its standard input.

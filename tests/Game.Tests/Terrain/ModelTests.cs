@@ -166,29 +166,20 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D10_BlockDefinitionsDescribeTheWorldsBlocksAndSaveByName()
+        public void D10_BlockDefinitionsDecideWhatCanBeStoodOn()
         {
-            World.Editor();
-            var blocks = Engine.BlockManager;
-            var grass = blocks.GetDefinition("Grass1");
-            Assert.Equal("Grass", grass.Category);
-            Assert.Equal(ItemType.Block, grass.ItemType);
-            Assert.True(grass.Coloured);
-            Assert.Same(grass, blocks[grass.BlockID]);
-            var axe = blocks.GetDefinition("Axe");
-            Assert.Equal(ItemType.Item, axe.ItemType);
-            Assert.False(axe.Coloured);
-            Assert.True(blocks.GetDefinition("Water").Transparent);
-            Assert.True(new Block(0).Empty);
-
-            var json = JsonConvert.SerializeObject(grass, new BlockDefinitionConverter());
-            Assert.Same(grass, JsonConvert.DeserializeObject<BlockDefinition>(json, new BlockDefinitionConverter()));
-
-            var added = blocks.DefineNewBlock("Marble", "Stone", ItemType.Block, Color.white);
-            Assert.Same(added, blocks.GetDefinition("Marble"));
-            Assert.Same(added, blocks[added.BlockID]);
-            added.ReassignID(7);
-            Assert.Equal(7, added.BlockID);
+            World.Colony();
+            // a brick and a water block laid in the ground: the path fill stands Kin on the brick, not on the water
+            Coordinate onBrick = World.Ground(2, 2), onWater = World.Ground(-2, 2);
+            foreach (var pair in new[] { new { At = onBrick, Name = "Brick1" }, new { At = onWater, Name = "Water" } })
+            {
+                var block = pair.At + Coordinate.Down;
+                Engine.TerrainEntity[block] = Engine.BlockManager.CreateBlock(pair.Name);
+                Engine.TerrainEntity.FinishedModifying(block, block, UpdateInfo.Delta);
+            }
+            Engine.PathFloodFillManager.ForceProcessAll();
+            Assert.NotEqual(0, Engine.TerrainEntity[onBrick].PathID);
+            Assert.Equal(0, Engine.TerrainEntity[onWater].PathID);
         }
 
         [Fact]

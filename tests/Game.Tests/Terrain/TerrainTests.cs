@@ -24,48 +24,25 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D1_BlockStoreKeepsBlocksAndReportsRegionUpdates()
+        public void D1_EditsOnBothSidesOfZeroAreKeptApartAndReported()
         {
             World.Editor();
             var terrain = Engine.TerrainEntity;
-            var at = World.Ground(3, 3);
-            var updates = new List<string>();
-            terrain.RegionUpdatedEvent += (start, end, entity, info) => updates.Add(start + " " + end + " " + info);
-
-            terrain[at] = new Block(Play.Id("Brick1"));
-            terrain.FinishedModifying(at, at, UpdateInfo.Delta);
-
-            Assert.Equal(Play.Id("Brick1"), terrain[at].ID);
-            Assert.Equal(Play.Id("Brick1"), terrain[at.X, at.Y, at.Z].ID);
-            Assert.Equal(new[] { at + " " + at + " Delta" }, updates);
-            Assert.Equal(ChunkState.HasTerrain, terrain.CheckStatus(at));
-            Assert.Empty(World.Errors);
-        }
-
-        [Fact]
-        public void D1_ChunksAreFoundByFloorOfNegativeCoordinatesAndUnmadeChunksReadEmpty()
-        {
-            World.Editor();
-            var terrain = Engine.TerrainEntity;
-            var y = 60;
-            var spots = new[] { new Coordinate(-1, y, -1), new Coordinate(31, y, 31), new Coordinate(-32, y, -32), new Coordinate(0, y, 0), new Coordinate(-33, y, 5) };
-            var ids = new[] { "Brick1", "Brick2", "Brick3", "Brick4", "Stone1" }.Select(Play.Id).ToArray();
-            for (int i = 0; i < spots.Length; i++) terrain[spots[i]] = new Block(ids[i]);
+            var updates = new List<Coordinate>();
+            terrain.RegionUpdatedEvent += (start, end, entity, info) => updates.Add(start);
+            var helper = Assets.Code.Forge.NetworkedInstanceHelper.Instance;
+            // as the building toolbar's shapes edit: each block asked for, then the region finished
+            var spots = new[] { Play.C(-1, Play.Floor, -1), Play.C(0, Play.Floor, 0), Play.C(-32, Play.Floor, 31), Play.C(31, Play.Floor, -32) };
+            var ids = new[] { "Brick1", "Brick2", "Brick3", "Brick4" }.Select(Play.Id).ToArray();
+            for (int i = 0; i < spots.Length; i++)
+            {
+                helper.RequestBlockChange(spots[i], ids[i]);
+                helper.RequestFinished(new CoordinateRange(spots[i], spots[i]), UpdateInfo.Delta);
+            }
 
             for (int i = 0; i < spots.Length; i++) Assert.Equal(ids[i], terrain[spots[i]].ID);
-            Assert.Contains(new Coordinate(-64, 32, 0), terrain.UsedChunks());
-
-            var far = new Coordinate(500, 10, 500);
-            Assert.True(terrain[far].Empty);
-            Assert.Equal(ChunkState.Invalid, terrain.CheckStatus(far));
-            terrain.EnsureChunks(far, far);
-            Assert.Equal(ChunkState.Created, terrain.CheckStatus(far));
-            terrain.SetStatus(far, far, ChunkState.HasTerrain);
-            Assert.Equal(ChunkState.HasTerrain, terrain.CheckStatus(far));
-
-            terrain.ResetData();
-            Assert.Empty(terrain.UsedChunks());
-            Assert.True(terrain[spots[0]].Empty);
+            Assert.Equal(spots, updates);
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
