@@ -10,7 +10,6 @@ using Game.Tests.Building;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityStandardAssets.ImageEffects;
 using Xunit;
 using GameControls = Assets.Code.UI.Controls;
 

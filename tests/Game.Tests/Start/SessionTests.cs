@@ -1,12 +1,7 @@
-using System.Linq;
 using Assets.Code.Game;
 using Assets.Code.UI;
-using Assets.Code.Objects;
 using Assets.Code.Utility;
-using BeardedManStudios.Network;
-using Assets.Code.Entities;
 using Host;
-using TOD;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;

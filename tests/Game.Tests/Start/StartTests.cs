@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Assets.Code.Attributes;
-using Assets.Code.Entities;
 using Assets.Code.Game;
 using Assets.Code.Threading;
 using Assets.Code.Utility;

@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
-using Assets.Code.BlockData;
 using Assets.Code.Entities;
-using Assets.Code.Persistence;
 using Assets.Code.Rendering;
 using Assets.Code.Rendering.Trees;
 using Assets.Code.Utility;
@@ -10,7 +8,6 @@ using Code.Entities;
 using Code.Rendering;
 using Game.Tests.Building;
 using Host;
-using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
 
