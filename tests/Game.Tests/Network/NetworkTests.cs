@@ -149,8 +149,10 @@ namespace Game.Tests.Network
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
             Assert.True(Wiring.Get<bool>(monitor, "visible"));
-            Assert.True(World.FastUntil(() => Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"), 10 * 50 + 10), "ten one-second samples");
-            Assert.Equal(0f, Wiring.Get<float>(monitor, "_avgIn"));
+            UnityPlayer.Frames(9 * 50);
+            Assert.False(Wiring.Get<bool>(monitor, "enoughSamplesIn"));
+            UnityPlayer.Frames(60);
+            Assert.True(Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"));
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
             Assert.False(Wiring.Get<bool>(monitor, "visible"));

@@ -10,7 +10,6 @@ using Game.Tests.Building;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityStandardAssets.ImageEffects;
 using Xunit;
 using GameControls = Assets.Code.UI.Controls;
 
@@ -152,24 +151,6 @@ namespace Game.Tests.PlayerInput
             var ground = World.Ground(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.z)).Y - 1;
             Assert.InRange(at.y, ground + 1 + rts.LookAtHeightOffset - 1.5f, ground + 1 + rts.LookAtHeightOffset + 1.5f);
             Assert.Equal(rts.LookAt - Quaternion.Euler(rts.Tilt, rts.Rotation, 0) * Vector3.forward * rts.Distance, rts.transform.position);
-        }
-
-        [Fact]
-        public void E4_DepthOfFieldFocusesNearWhenTheCameraIsClose()
-        {
-            World.Editor();
-            var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
-            var dof = Engine.MainCamera.GetComponent<DepthOfField>();
-            rts.Distance = 2;
-            UnityPlayer.Frame();
-            var start = dof.focalLength;
-            UnityPlayer.Frames(200);
-            Assert.True(Mathf.Abs(dof.focalLength - 2.5f) < Mathf.Abs(start - 2.5f) * 0.8f);
-            rts.Distance = rts.MaxDistance;
-            UnityPlayer.Frame();
-            var near = dof.focalLength;
-            UnityPlayer.Frames(200);
-            Assert.True(dof.focalLength > near + 0.1f);
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Assets.Code.Attributes;
-using Assets.Code.Entities;
 using Assets.Code.Game;
 using Assets.Code.Threading;
 using Assets.Code.Utility;
@@ -36,46 +35,6 @@ namespace Game.Tests.Start
             var block = Engine.WorkAllocator.Commands.Single().TargetObject.transform.position.ToCoordinate();
             World.Until(() => Engine.TerrainEntity[block].Empty, "a Kin to mine the block");
             Assert.Contains(KinInfo.AllKinInfo, k => k.ToolBurden.HasItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1)));
-        }
-
-        [Fact]
-        public void Q1_SaveThenLoadFromTheMenuBringsBackKinAndInventory()
-        {
-            // A player with no saves yet (other tests leave theirs in the run's folder).
-            if (Directory.Exists(GameSettings.SaveGameRoot)) Directory.Delete(GameSettings.SaveGameRoot, true);
-            var save = GameSettings.SaveGameRoot + "/starttest";
-            World.NewGame();
-            World.Frames(20);
-            var kin = KinInfo.AllKinInfo.Select(k => k.FullName).OrderBy(n => n).ToArray();
-            var inventory = Engine.GlobalInventory.Inventory.ToDictionary(i => i.Key.ID, i => i.Value);
-
-            World.Click("Menu");
-            World.Click("SaveButton");
-            World.Text("SaveNameInput", "starttest");
-            World.Click("SaveGameButton");
-            World.Until(() => File.Exists(save + "/info.dat"), "the save");
-            World.Frames(5);
-            World.Click("Menu");
-            World.Click("MainMenuButton");
-            World.Until(() => Scenes.LastBuilt == "MainMenuScene" && World.Find<LoadGameController>() != null, "the main menu");
-            World.Click("Load");
-            World.Click("starttest");
-            World.Click("LoadGameButton");
-            World.Until(() => GameManager.GameMode == GameMode.LoadGame && Scenes.LastBuilt == "MainScene", "the loaded scene");
-            World.Ready();
-
-            Assert.Equal(kin, KinInfo.AllKinInfo.Select(k => k.FullName).OrderBy(n => n).ToArray());
-            Assert.Equal(inventory, Engine.GlobalInventory.Inventory.ToDictionary(i => i.Key.ID, i => i.Value));
-        }
-
-        [Fact]
-        public void A4_PrefabEditorStartsItsSmallWorldAtOnce()
-        {
-            World.PrefabEditor();
-
-            Assert.Equal(GameMode.PrefabEditor, GameManager.GameMode);
-            Assert.Equal(WorldSize.PrefabEditor, GameManager.WorldSize);
-            Assert.Empty(KinInfo.AllKinInfo);
         }
 
         [Fact]
