@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Assets.Code.Attributes;
 using Assets.Code.Entities;
 using Assets.Code.Game;
 using Assets.Code.UI;
@@ -115,6 +116,41 @@ namespace Game.Tests.Saves
             finally
             {
                 if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
+            }
+        }
+
+        [Fact]
+        public void Q2_KinKeepTheirPartnersAndDieAfterALoad()
+        {
+            var name = "Q2k " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.Colony();
+                var kin = Game.Tests.Kin.Folk.Spawn(2);
+                kin[0].AssignPartner(kin[1].gameObject);
+                var names = kin.Select(k => k.FullName).ToArray();
+                Ui.SaveAs(name);
+
+                World.Menu();
+                Ui.PickSave(name);
+                World.Click("LoadGameButton");
+                World.Started(GameMode.LoadGame);
+                var loaded = names.Select(n => Object.FindObjectsOfType<KinInfo>().Single(k => k.FullName == n)).ToArray();
+                Assert.Same(loaded[1].gameObject, loaded[0].Partner);
+                Assert.Same(loaded[0].gameObject, loaded[1].Partner);
+
+                // the tombstones are the prefab's: a Kin dying after the load gets one
+                loaded[0].SetAge(88.995f);
+                Time.timeScale = 10;
+                Assert.True(World.FastUntil(() => loaded[0].Health.Status == HealthState.Dead, 400));
+                Time.timeScale = 1;
+                Assert.NotNull(loaded[0].transform.Find("Tombstone"));
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Time.timeScale = 1;
+                Ui.DeleteSave(name);
             }
         }
 
