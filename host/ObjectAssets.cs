@@ -164,8 +164,8 @@ namespace Host
             details.ResearchTimeToUnlock = 120f;
         }
 
-        /// <summary>A profile card builder with the card, its controls and panels, and the image its model renders to.</summary>
-        static void Info(GameObject go, string builder)
+        /// <summary>A profile card builder (on a prefab made before this MakeAll runs) with the card, its controls and panels, and the image its model renders to.</summary>
+        public static void Info(GameObject go, string builder)
         {
             Make.Add(go, builder);
             var b = Make.Get(go, builder);
