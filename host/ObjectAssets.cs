@@ -20,7 +20,7 @@ namespace Host
         /// <summary>Made in Prefabs.MakeAll once the object prefabs exist, before the prefabs are wired.</summary>
         public static void MakeAll()
         {
-            MakeInfoPrefabs();
+            if (card == null) MakeInfoPrefabs();
             Info(Prefabs.Kin, "KinInfoBuilder");
             var kin = Make.Get(Prefabs.Kin, "KinInfoBuilder");
             Wiring.Set(kin, "toolBeltIconPrefab", Rect(Prefabs.Prefab("ToolBeltIcon"), "Image"));
@@ -164,9 +164,10 @@ namespace Host
             details.ResearchTimeToUnlock = 120f;
         }
 
-        /// <summary>A profile card builder (on a prefab made before this MakeAll runs) with the card, its controls and panels, and the image its model renders to.</summary>
+        /// <summary>A profile card builder on a prefab, with the card, its controls and panels, and the image its model renders to.</summary>
         public static void Info(GameObject go, string builder)
         {
+            if (card == null) MakeInfoPrefabs();
             Make.Add(go, builder);
             var b = Make.Get(go, builder);
             foreach (var pair in new[] { "dialogPrefab", "tabButtonPrefab", "buttonPrefab", "progressAttributePrefab", "valueAttributePrefab",

@@ -55,7 +55,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void E6_ClickOnAResearchDeskOpensItsDialogAndItsCloseButtonClosesIt()
+        public void E6_ClickOnAResearchDeskOpensItsDialogWhereACategoryAndOKSetTheResearch()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New;
@@ -71,9 +71,14 @@ namespace Game.Tests.Building
             Assert.Empty(GameControls.Instance.selectedGameObjects);
             Assert.False(GameControls.Instance.ControlsEnabled);
 
-            dialog.transform.Find("ResearchClose").GetComponent<Button>().onClick.Invoke();
+            var categories = dialog.transform.Find("Categories").Cast<Transform>().Select(t => t.name).ToArray();
+            Assert.Equal(new[] { "Furniture", "Energy" }, categories);
+            dialog.transform.Find("Categories").Find("Furniture").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(new[] { "Cot", "Table" }, dialog.transform.Find("Items").GetComponentsInChildren<Text>().Where(t => t.name == "ItemName").Select(t => t.text));
+            dialog.transform.Find("ResearchOK").GetComponent<Button>().onClick.Invoke();
             UnityPlayer.Frame();
             Assert.True(dialog == null);
+            Assert.Equal(Assets.Code.Objects.ResearchCategory.Furniture, Assets.Code.Objects.ResearchTree.Instance.ActiveCategory);
             Assert.True(GameControls.Instance.ControlsEnabled);
             Assert.Empty(World.Errors);
         }
