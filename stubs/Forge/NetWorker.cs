@@ -10,7 +10,6 @@ namespace BeardedManStudios.Network
         public static float BandwidthOut { get { return 0f; } }
 
         public bool IsServer { get; private set; }
-        public bool Connected { get; internal set; }
         public NetworkingPlayer Me { get; private set; }
 
         /// <summary>Raised when a client socket gets no answer from the host in time.</summary>
@@ -22,14 +21,8 @@ namespace BeardedManStudios.Network
             Me = new NetworkingPlayer(0, isServer ? "Server" : "Client");
         }
 
-        public void Disconnect()
-        {
-            Connected = false;
-        }
-
         internal void TimedOut()
         {
-            Disconnect();
             if (connectTimeout != null)
             {
                 connectTimeout();

@@ -10,7 +10,7 @@ namespace BeardedManStudios.Network
     public static class Networking
     {
         /// <summary>Seconds a client waits for the host before its socket reports connectTimeout.</summary>
-        public static float ConnectTimeoutSeconds = 10f;
+        private const float ConnectTimeoutSeconds = 10f;
 
         public static NetWorker PrimarySocket { get; private set; }
 
@@ -19,7 +19,6 @@ namespace BeardedManStudios.Network
         public static NetWorker Host(ushort port)
         {
             var socket = new NetWorker(true);
-            socket.Connected = true;
             PrimarySocket = socket;
             NetworkingManager.Instance.StartCoroutine(SetupSceneObjects(socket));
             SetupSceneObjectsNow();
@@ -40,11 +39,7 @@ namespace BeardedManStudios.Network
 
         public static void Disconnect()
         {
-            if (PrimarySocket != null)
-            {
-                PrimarySocket.Disconnect();
-                PrimarySocket = null;
-            }
+            PrimarySocket = null;
             SimpleNetworkedMonoBehavior.NetworkedBehaviors.Clear();
         }
 

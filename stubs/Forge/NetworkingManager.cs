@@ -1,4 +1,5 @@
 // Stand-in for BeardedManStudios.Network.NetworkingManager (Forge Networking; not available here).
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -32,9 +33,34 @@ namespace BeardedManStudios.Network
             get { return Networking.PrimarySocket; }
         }
 
+        // The message queue: RPCs received since the last frame, run in order at the next one.
+        private static readonly List<Action> messages = new List<Action>();
+
         private void Awake()
         {
             instance = this;
+        }
+
+        internal void Queue(Action message)
+        {
+            messages.Add(message);
+        }
+
+        private void Update()
+        {
+            var received = messages.ToArray();
+            messages.Clear();
+            foreach (var message in received)
+            {
+                try
+                {
+                    message();
+                }
+                catch (System.Reflection.TargetInvocationException e)
+                {
+                    Debug.LogException(e.InnerException ?? e);
+                }
+            }
         }
     }
 }

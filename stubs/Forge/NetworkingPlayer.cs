@@ -3,12 +3,10 @@ namespace BeardedManStudios.Network
 {
     public class NetworkingPlayer
     {
-        public ulong NetworkId { get; private set; }
         public string Name { get; private set; }
 
         public NetworkingPlayer(ulong networkId, string name)
         {
-            NetworkId = networkId;
             Name = name;
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for BeardedManStudios.Network.SimpleNetworkedMonoBehavior (Forge Networking; not available here).
 // RPCs that reach the server or everyone run the named [BRPC] method on this object; Others reach nobody.
+// As in Forge, an RPC goes through the message queue: it runs on the next frame, not inside the caller.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -71,7 +72,7 @@ namespace BeardedManStudios.Network
             {
                 return;
             }
-            InvokeLocal(methodName, args);
+            Queue(methodName, args);
         }
 
         public void URPC(string methodName, NetworkReceivers receivers, params object[] args)
@@ -83,8 +84,19 @@ namespace BeardedManStudios.Network
         {
             if (runOnServer)
             {
-                InvokeLocal(methodName, args);
+                Queue(methodName, args);
             }
+        }
+
+        private void Queue(string methodName, object[] args)
+        {
+            NetworkingManager.Instance.Queue(() =>
+            {
+                if (this != null)
+                {
+                    InvokeLocal(methodName, args);
+                }
+            });
         }
 
         private void InvokeLocal(string methodName, object[] args)

@@ -196,6 +196,7 @@ namespace Game.Tests.Animals
 
             actions.AddWork(ActionType.KillAnimal);
             actions.AddWork(ActionType.KillAnimal);
+            UnityPlayer.Frame(); // the requests reach the server through its RPC
             Assert.Single(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken);
             Time.timeScale = 5f;
             Assert.True(World.Until(() => chicken == null, 1500));

@@ -219,6 +219,7 @@ namespace Game.Tests.Effects
                 var prefab = Host.Prefabs.Objects.First();
                 var id = Assets.Code.Utility.Engine.BlockManager.GetDefinition(prefab.name).BlockID;
                 Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, new Coordinate(4, 12, 4), 0);
+                UnityPlayer.Frame(); // the request reaches the server through its RPC
                 var placed = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
                 placed.layer = RuntimeMeshBatcherController.instance.rmbLayer; // as an object made to be batched (the host's prefabs are not)
                 var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };

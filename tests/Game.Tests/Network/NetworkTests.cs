@@ -44,12 +44,14 @@ namespace Game.Tests.Network
             var at = new Coordinate(3, 20, 3);
             var stone = Engine.BlockManager.CreateBlock("Dirt1");
             helper.RequestBlockChange(at, stone.ID);
+            UnityPlayer.Frame(); // requests reach the server through their RPC on the next frame
             Assert.Equal(stone.ID, Engine.TerrainEntity[at].ID);
 
             var prefab = Host.Prefabs.Objects.First();
             var id = Engine.BlockManager.GetDefinition(prefab.name).BlockID;
             var before = Engine.ObjectTracker.TrackedObjects.Count();
             helper.RequestCreateObject(id, new Coordinate(2, 12, -4), -90);
+            UnityPlayer.Frame();
             var placed = Engine.ObjectTracker.TrackedObjects.Except(Engine.ObjectTracker.TrackedObjects.Take(before)).Single();
             Assert.Equal(new Vector3(2, 12, -4), placed.transform.position);
             Assert.StartsWith(prefab.name, placed.name);
@@ -69,9 +71,13 @@ namespace Game.Tests.Network
             type.GetEvent("OnQueueUpdated").AddEventHandler(crafting, new System.Action<string>(reported.Add));
             var item = Host.Prefabs.Objects.First().name;
             type.GetMethod("EnqueueItem").Invoke(crafting, new object[] { item });
+            UnityPlayer.Frame(); // the change reaches the server, then every peer, through RPCs on the next frames
+            UnityPlayer.Frame();
             Assert.Equal(new[] { item }, queue());
             Assert.Single(reported);
             type.GetMethod("DequeueItem", new[] { typeof(string) }).Invoke(crafting, new object[] { item });
+            UnityPlayer.Frame();
+            UnityPlayer.Frame();
             Assert.Empty(queue());
             Assert.Equal(2, reported.Count);
         }

@@ -82,6 +82,7 @@ namespace Game.Tests.Saves
                 var count = Engine.GlobalInventory.ItemCount("Dirt1");
                 var prefab = Host.Prefabs.Objects.First();
                 Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition(prefab.name).BlockID, new Coordinate(2, 12, -4), 90);
+                UnityPlayer.Frame(); // the request reaches the server through its RPC
                 var placed = Engine.ObjectTracker.TrackedObjects.Last();
                 var rotation = placed.transform.Find("RotationPoint").localRotation;
                 // a grown fruit tree in fruit: its model (and the fruit on it) comes back with it

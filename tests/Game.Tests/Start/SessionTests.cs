@@ -38,25 +38,15 @@ namespace Game.Tests.Start
         [Fact]
         public void A4_NetworkClientShowsErrorWhenHostDoesNotAnswer()
         {
-            var timeout = Networking.ConnectTimeoutSeconds;
-            Networking.ConnectTimeoutSeconds = 0.2f;
-            try
-            {
-                World.Menu();
-                Object.FindObjectOfType<LoadGameController>().StartNetworked();
-                UnityPlayer.Frames(2);
-                var gm = GameManager.Instance;
-                Assert.True(World.Go("Canvas", "LoadingPanel").activeSelf);
-                var error = Wiring.Get<GameObject>(gm, "connectionErrorPanel");
-                Assert.False(error.activeSelf);
-                UnityPlayer.Frames(20);
-                Assert.True(error.activeSelf);
-                Assert.False(GameManager.SceneReady);
-            }
-            finally
-            {
-                Networking.ConnectTimeoutSeconds = timeout;
-            }
+            World.Menu();
+            Object.FindObjectOfType<LoadGameController>().StartNetworked();
+            UnityPlayer.Frames(2);
+            var gm = GameManager.Instance;
+            Assert.True(World.Go("Canvas", "LoadingPanel").activeSelf);
+            var error = Wiring.Get<GameObject>(gm, "connectionErrorPanel");
+            Assert.False(error.activeSelf);
+            Assert.True(World.FastUntil(() => error.activeSelf, 1000));
+            Assert.False(GameManager.SceneReady);
         }
 
         [Fact]
@@ -82,7 +72,7 @@ namespace Game.Tests.Start
             var combined = GameObject.Find("Combined Meshes");
             Assert.NotNull(combined);
             Assert.Equal(LayerMask.LayerToName(rock.layer), combined.tag);
-            Assert.Equal(3, combined.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount);
+            Assert.Equal(3, combined.GetComponentInChildren<MeshFilter>().sharedMesh.vertices.Length);
         }
 
         [Fact]

@@ -229,9 +229,11 @@ namespace Game.Tests.Work
             var hunt = menu.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.interactable);
             Assert.Equal("Hunt", hunt.GetComponentInChildren<UnityEngine.UI.Text>().text);
             hunt.onClick.Invoke();
+            UnityPlayer.Frame(); // the order reaches the server through its RPC
             Assert.Single(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken && c.Action.ActionType == ActionType.KillAnimal);
 
             actions.RemoveWork(ActionType.KillAnimal);
+            UnityPlayer.Frame();
             Assert.DoesNotContain(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken);
             actions.DisableAction(ActionType.Herd, "Not now");
             actions.EnableAction(ActionType.Herd);

@@ -1,0 +1,34 @@
+using System.Linq;
+using Assets.Code.Commands.Actions;
+using Assets.Code.UI.Selection;
+using Assets.Code.Utility;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static Game.Tests.Building.Play;
+
+namespace Game.Tests.Building
+{
+    /// <summary>The Cancel designation (F2) over another designation's blocks.</summary>
+    [Collection("Player")]
+    public class CancelTests
+    {
+        [Fact]
+        public void F2_CancelOverAMineDesignationRemovesIt()
+        {
+            Tool.Editor();
+            // the editor hides the designation icons: their buttons pressed as a click on them would
+            GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
+            Tool.AimTop(C(3, 31, 3));
+            Tool.Click();
+            World.Until(() => Engine.WorkAllocator.Commands.Any(c => c.Action.ActionType == ActionType.Mine), "the mine work");
+
+            GameObject.Find("MasterIconPanel").transform.Find("Cancel").GetComponent<Button>().onClick.Invoke();
+            Tool.AimTop(C(3, 31, 3));
+            Tool.Click();
+            World.Until(() => !SelectionManager.Selections.Any(s => !s.Destroyed && s.IconBehaviour.actionType == ActionType.Mine), "the mine designation to end");
+            Assert.All(Engine.WorkAllocator.Commands.Where(c => c.Action.ActionType == ActionType.Mine), c => Assert.True(c.Finished));
+            Assert.Empty(World.Errors);
+        }
+    }
+}
