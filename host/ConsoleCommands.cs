@@ -31,13 +31,16 @@ namespace Host
                     // the mouse moves to that screen position (pixels from the bottom left)
                     Input.mousePosition = new Vector3(float.Parse(parts[1]), float.Parse(parts[2]), 0f);
                     break;
+                case "scroll":
+                    // the mouse wheel turns that many notches (forward is positive)
+                    UnityPlayer.Scroll(float.Parse(parts[1]));
+                    break;
                 case "click":
                     Click(line.Trim().Substring(6));
                     break;
                 case "text":
                     var field = Find<InputField>(parts[1]);
                     if (field != null) field.text = parts.Length > 2 ? parts[2] : "";
-                    if (field != null && field.GetComponentInChildren<Text>() != null) field.transform.Find("Text").GetComponent<Text>().text = field.text;
                     // The line is typed and ended with Enter.
                     if (field != null) field.onEndEdit.Invoke(field.text);
                     break;
@@ -55,7 +58,9 @@ namespace Host
             foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
                 if (button.gameObject.name == name && button.gameObject.activeInHierarchy)
                 {
-                    button.onClick.Invoke();
+                    // as in Unity, a click on a button that is not interactable does nothing
+                    if (button.interactable && button.enabled) button.onClick.Invoke();
+                    else Console.WriteLine(name + " is disabled");
                     return true;
                 }
             // a tick box: the Toggle, or the box it sits in, of that name

@@ -55,7 +55,6 @@ namespace Host
             defs.SetValue(cold, 0);
             defs.SetValue(radiation, 1);
             Wiring.Set(Diseases, "_diseases", defs);
-            Make.Call(Diseases, "OnEnable");
         }
 
         static Component Illness(string name, string friendly, float lifeTime, float movement, float fatigue, float hunger)

@@ -82,8 +82,8 @@ namespace Host
             var seedInput = Make.Input(seedPanel, "SeedInput");
             var seedText = seedInput.transform.Find("Text").GetComponent<Text>();
             var options = Make.Get(seedPanel, "OptionSettingsManager");
-            Wiring.Set(options, "sizeToggles", new[] { "Small", "Medium", "Large", "ExtraLarge", "Huge" }.Select((n, i) => Make.Toggle(seedPanel, n, i == 0)).ToArray());
-            Wiring.Set(options, "difficultyToggles", new[] { "Easy", "Normal", "Hard" }.Select((n, i) => Make.Toggle(seedPanel, n, i == 1)).ToArray());
+            Wiring.Set(options, "sizeToggles", Make.Toggles(seedPanel, 0, "Small", "Medium", "Large", "ExtraLarge", "Huge"));
+            Wiring.Set(options, "difficultyToggles", Make.Toggles(seedPanel, 1, "Easy", "Normal", "Hard"));
             var loadingPanel = Make.Hidden(canvas, "LoadingPanel");
             var loadingText = Make.Text(loadingPanel, "LoadingText");
             var loadingSlider = Make.Slider(loadingPanel, "LoadingSlider");

@@ -129,6 +129,15 @@ namespace Host
             return toggle;
         }
 
+        /// <summary>Tick boxes of those names in one ToggleGroup on the parent (one box on at a time), the box at index on ticked.</summary>
+        public static Toggle[] Toggles(GameObject parent, int on, params string[] names)
+        {
+            var group = parent.AddComponent<ToggleGroup>();
+            var toggles = names.Select((n, i) => Toggle(parent, n, i == on)).ToArray();
+            foreach (var toggle in toggles) toggle.group = group;
+            return toggles;
+        }
+
         /// <summary>An input field with its "Text" and "Placeholder" children, as Unity's UI menu makes it.</summary>
         public static InputField Input(GameObject parent, string name)
         {
@@ -136,7 +145,7 @@ namespace Host
             var field = go.AddComponent<InputField>();
             Text(go, "Placeholder");
             var text = Text(go, "Text");
-            field.onValueChanged.AddListener(v => text.text = v);
+            field.textComponent = text;
             return field;
         }
 

@@ -215,7 +215,6 @@ namespace Host
             resources["host/PrefabPlaceholders"] = placeholders;
             foreach (var pair in resources) UnityPlayer.RegisterResource(pair.Key, pair.Value);
             foreach (var go in made.Keys) go.SetActive(true);
-            Make.Call(objectManager, "OnEnable");
         }
 
         /// <summary>The nutrition table of the FoodRegister: every block of category Food, its meal type and value.</summary>

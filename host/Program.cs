@@ -17,7 +17,6 @@ namespace Host
                 if (!commands.Run(line))
                     break;
             }
-            PlayerPrefs.Save();
             // The player's end: the game's background threads end with the process.
             Environment.Exit(0);
             return 0;

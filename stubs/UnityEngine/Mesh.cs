@@ -18,15 +18,10 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
-        public int vertexCount => _vertices.Length;
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
         public void SetTriangles(List<int> inTriangles, int submesh) { triangles = inTriangles.ToArray(); }
-        public void SetTriangles(int[] inTriangles, int submesh) { triangles = (int[])inTriangles.Clone(); }
-        public void SetColors(List<Color> inColors) { colors = inColors.ToArray(); }
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
-        public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
-        public void MarkDynamic() { }
 
         public void Clear()
         {

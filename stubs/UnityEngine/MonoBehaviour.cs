@@ -19,15 +19,5 @@ namespace UnityEngine
         {
             UnityPlayer.StopCoroutines(this, routine);
         }
-
-        public void StopAllCoroutines()
-        {
-            UnityPlayer.StopCoroutines(this, null);
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.PlayerPrefs (Unity engine; not available here): values in memory, written to persistentDataPath/PlayerPrefs.json on Save.
+// Stand-in for UnityEngine.PlayerPrefs (Unity engine; not available here): values in memory, written to persistentDataPath/PlayerPrefs.json as each is set (the game's Quit ends the process at once).
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
@@ -33,11 +33,11 @@ namespace UnityEngine
 
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
 
-        public static void SetInt(string key, int value) { Values[key] = value; }
+        public static void SetInt(string key, int value) { Set(key, value); }
 
-        public static void SetFloat(string key, float value) { Values[key] = value; }
+        public static void SetFloat(string key, float value) { Set(key, value); }
 
-        public static void SetString(string key, string value) { Values[key] = value ?? ""; }
+        public static void SetString(string key, string value) { Set(key, value ?? ""); }
 
         public static int GetInt(string key) { return Get(key, 0); }
 
@@ -53,9 +53,19 @@ namespace UnityEngine
             return Values.TryGetValue(key, out v) && v is T ? (T)v : defaultValue;
         }
 
-        public static void DeleteAll() { Values.Clear(); }
+        public static void DeleteAll()
+        {
+            Values.Clear();
+            Write();
+        }
 
-        public static void Save() { File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values, Formatting.Indented)); }
+        static void Set(string key, object value)
+        {
+            Values[key] = value;
+            Write();
+        }
+
+        static void Write() { File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values, Formatting.Indented)); }
 
         internal static void Clear()
         {

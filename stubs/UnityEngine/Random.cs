@@ -6,8 +6,6 @@ namespace UnityEngine
     {
         private static System.Random _random = new System.Random(0);
 
-        public static void InitState(int seed) { _random = new System.Random(seed); }
-
         public static float value => (float)_random.NextDouble();
 
         public static float Range(float min, float max) => min + (float)_random.NextDouble() * (max - min);

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.ScriptableObject (Unity engine; not available here).
+// Stand-in for UnityEngine.ScriptableObject (Unity engine; not available here). The assets made here stand for saved
+// ones: as Unity loads an asset, its fields are filled first, then Awake and OnEnable run (before the next object wakes).
 using System;
 
 namespace UnityEngine
@@ -8,8 +9,7 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject
         {
             var so = (T)Activator.CreateInstance(typeof(T), true);
-            UnityPlayer.Call(so, "Awake");
-            UnityPlayer.Call(so, "OnEnable");
+            UnityPlayer.AssetCreated(so);
             return so;
         }
     }

@@ -29,7 +29,6 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             this.depth = depth;
-            this.format = format;
         }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
@@ -37,7 +36,6 @@ namespace UnityEngine
         internal RenderTexture() : this(256, 256, 24, RenderTextureFormat.Default) { }
 
         public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
 
         // The texture that ReadPixels reads from.
         public static RenderTexture active { get; set; }

@@ -21,13 +21,10 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
         }
 
         internal Texture2D() : this(2, 2) { }
-
-        public TextureFormat format { get; private set; }
 
         private void Resize(int w, int h)
         {

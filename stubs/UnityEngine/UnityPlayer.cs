@@ -16,6 +16,9 @@ namespace UnityEngine
         internal static readonly Dictionary<string, Object> RegisteredResources = new Dictionary<string, Object>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        static readonly List<Collider> colliders = new List<Collider>();
+        static readonly List<ScriptableObject> loadingAssets = new List<ScriptableObject>();
+        static GameObject mouseOver;
         static readonly List<Object> destroyQueue = new List<Object>();
         static readonly Dictionary<Type, Dictionary<string, MethodInfo>> methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 
@@ -23,15 +26,20 @@ namespace UnityEngine
 
         public static void Frame()
         {
+            LoadAssets();
             Time.BeginFrame();
             Input.BeginFrame();
             SceneManagement.SceneManager.ProcessPending();
             RunStarts();
+            SendMouseEvents();
             foreach (var b in behaviours.ToArray())
                 if (b.started && Runs(b)) Call(b, "Update");
             RunCoroutines(false);
             foreach (var b in behaviours.ToArray())
                 if (b.started && Runs(b)) Call(b, "LateUpdate");
+            // After the frame is drawn: OnGUI once a frame (its GUI calls draw nothing here).
+            foreach (var b in behaviours.ToArray())
+                if (b.started && Runs(b)) Call(b, "OnGUI");
             RunCoroutines(true);
             while (destroyQueue.Count > 0)
             {
@@ -41,6 +49,7 @@ namespace UnityEngine
             }
             SceneObjects.RemoveAll(g => g.destroyed);
             behaviours.RemoveAll(b => b.destroyed);
+            colliders.RemoveAll(c => c.destroyed);
             coroutines.RemoveAll(c => c.finished);
             Input.EndFrame();
             Time.Advance();
@@ -64,6 +73,8 @@ namespace UnityEngine
             SceneObjects.Clear();
             RegisteredResources.Clear();
             behaviours.Clear();
+            colliders.Clear();
+            mouseOver = null;
             coroutines.Clear();
             destroyQueue.Clear();
             SceneManagement.SceneManager.Reset();
@@ -85,6 +96,7 @@ namespace UnityEngine
                     SceneObjects.Remove(g);
                 }
                 behaviours.RemoveAll(b => b.gameObject != null && b.gameObject.isAsset);
+                colliders.RemoveAll(c => c.gameObject != null && c.gameObject.isAsset);
             }
             RegisteredResources[path] = asset;
         }
@@ -92,6 +104,12 @@ namespace UnityEngine
         public static void PressKey(KeyCode key)
         {
             Input.Press(key);
+        }
+
+        /// <summary>Turns the mouse wheel by that many notches in the next frame (forward is positive).</summary>
+        public static void Scroll(float notches)
+        {
+            Input.Scroll(notches);
         }
 
         /// <summary>Holds a key or mouse button down from the next frame on until released (a drag).</summary>
@@ -124,11 +142,30 @@ namespace UnityEngine
             if (go.isAsset) return;
             var mb = c as MonoBehaviour;
             if (mb != null) behaviours.Add(mb);
+            if (c is Collider) colliders.Add((Collider)c);
             if (go.activeInHierarchy) Wake(c);
+        }
+
+        internal static void AssetCreated(ScriptableObject asset)
+        {
+            loadingAssets.Add(asset);
+        }
+
+        // Assets made since the last object woke or frame began, their fields now filled: Awake, then OnEnable.
+        static void LoadAssets()
+        {
+            while (loadingAssets.Count > 0)
+            {
+                var asset = loadingAssets[0];
+                loadingAssets.RemoveAt(0);
+                Call(asset, "Awake");
+                Call(asset, "OnEnable");
+            }
         }
 
         static void Wake(Component c)
         {
+            if (c is MonoBehaviour) LoadAssets();
             if (!c.awoken)
             {
                 c.awoken = true;
@@ -136,6 +173,50 @@ namespace UnityEngine
             }
             var b = c as Behaviour;
             if (!c.destroyed && (b == null || b.isEnabled)) Call(c, "OnEnable");
+        }
+
+        // OnMouseEnter/OnMouseOver/OnMouseExit, before Update: to the object of the nearest collider on the main
+        // camera's ray through the mouse (Ignore Raycast's layer left out), as Unity sends them.
+        static void SendMouseEvents()
+        {
+            GameObject hit = null;
+            // (no object that takes these messages: nothing to send, the ray is spared)
+            var camera = mouseOver != null || colliders.Any(c => !c.destroyed && HasMouseMessages(c.gameObject)) ? Camera.main : null;
+            if (camera != null)
+            {
+                var ray = camera.ScreenPointToRay(Input.mousePosition);
+                float nearest = camera.farClipPlane;
+                foreach (var c in colliders.ToArray())
+                {
+                    float distance;
+                    if (!c.destroyed && c.enabled && c.gameObject.activeInHierarchy && c.gameObject.layer != 2 && c.bounds.IntersectRay(ray, out distance) && distance <= nearest)
+                    {
+                        nearest = distance;
+                        hit = c.gameObject;
+                    }
+                }
+            }
+            if (mouseOver != hit)
+            {
+                if (mouseOver != null) SendMouseMessage(mouseOver, "OnMouseExit");
+                mouseOver = hit;
+                if (hit != null) SendMouseMessage(hit, "OnMouseEnter");
+            }
+            if (hit != null) SendMouseMessage(hit, "OnMouseOver");
+        }
+
+        static bool HasMouseMessages(GameObject go)
+        {
+            foreach (var c in go.components)
+                if (c is MonoBehaviour && (Method(c.GetType(), "OnMouseOver") != null || Method(c.GetType(), "OnMouseEnter") != null || Method(c.GetType(), "OnMouseExit") != null))
+                    return true;
+            return false;
+        }
+
+        static void SendMouseMessage(GameObject go, string message)
+        {
+            foreach (var c in go.components.ToArray())
+                if (c is MonoBehaviour && Runs((MonoBehaviour)c)) Call(c, message);
         }
 
         internal static void ActiveChanged(GameObject go, bool wasActive)
@@ -210,16 +291,7 @@ namespace UnityEngine
         // Magic methods (Awake, Start, Update...) found by reflection, private or public, in the class or its bases.
         internal static object Call(Object c, string name)
         {
-            var type = c.GetType();
-            Dictionary<string, MethodInfo> byName;
-            if (!methods.TryGetValue(type, out byName)) methods[type] = byName = new Dictionary<string, MethodInfo>();
-            MethodInfo m;
-            if (!byName.TryGetValue(name, out m))
-            {
-                for (var t = type; t != null && m == null; t = t.BaseType)
-                    m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                byName[name] = m;
-            }
+            var m = Method(c.GetType(), name);
             if (m == null) return null;
             try
             {
@@ -230,6 +302,20 @@ namespace UnityEngine
                 Debug.LogException(e.InnerException ?? e);
                 return null;
             }
+        }
+
+        static MethodInfo Method(Type type, string name)
+        {
+            Dictionary<string, MethodInfo> byName;
+            if (!methods.TryGetValue(type, out byName)) methods[type] = byName = new Dictionary<string, MethodInfo>();
+            MethodInfo m;
+            if (!byName.TryGetValue(name, out m))
+            {
+                for (var t = type; t != null && m == null; t = t.BaseType)
+                    m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                byName[name] = m;
+            }
+            return m;
         }
 
         // ---- coroutines ----

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems.EventTrigger (Unity UI package; not available here). A pointer event handed to it runs the entries of that type.
+// Stand-in for UnityEngine.EventSystems.EventTrigger (Unity UI package; not available here). A click handed to it runs its PointerClick entries (no pointer hovers the UI here).
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -13,7 +13,7 @@ namespace UnityEngine.EventSystems
         PointerClick = 4
     }
 
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerClickHandler
+    public class EventTrigger : MonoBehaviour
     {
         public class TriggerEvent : UnityEvent<BaseEventData>
         {
@@ -45,21 +45,6 @@ namespace UnityEngine.EventSystems
                 if (entry.eventID == id && entry.callback != null)
                     entry.callback.Invoke(eventData);
             }
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData)
-        {
-            Execute(EventTriggerType.PointerEnter, eventData);
-        }
-
-        public virtual void OnPointerExit(PointerEventData eventData)
-        {
-            Execute(EventTriggerType.PointerExit, eventData);
-        }
-
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            Execute(EventTriggerType.PointerDown, eventData);
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)

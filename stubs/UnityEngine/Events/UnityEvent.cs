@@ -25,8 +25,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) { listeners.Add(call); }
 
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-
         public void Invoke() { Raise(l => ((UnityAction)l)()); }
     }
 
@@ -34,8 +32,6 @@ namespace UnityEngine.Events
     public abstract class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-
-        public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
 
         public void Invoke(T0 arg0) { Raise(l => ((UnityAction<T0>)l)(arg0)); }
     }

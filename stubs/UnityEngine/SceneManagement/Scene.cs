@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.SceneManagement.Scene and LoadSceneMode (Unity engine; not available here).
+// Stand-in for UnityEngine.SceneManagement.Scene (Unity engine; not available here).
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
@@ -9,11 +9,5 @@ namespace UnityEngine.SceneManagement
         public string name { get { return sceneName; } }
 
         public bool isLoaded { get { return handle != 0 && SceneManager.IsLoaded(handle); } }
-    }
-
-    public enum LoadSceneMode
-    {
-        Single,
-        Additive
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.SceneManagement.SceneManager (Unity engine; not available here): the host builds each scene by name.
+// Stand-in for UnityEngine.SceneManagement.SceneManager (Unity engine; not available here): the host builds each scene by name;
+// a load replaces the loaded scenes (Unity's single mode).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -9,7 +10,6 @@ namespace UnityEngine.SceneManagement
         class Pending
         {
             public string name;
-            public LoadSceneMode mode;
             public AsyncOperation operation;
             public Scene unload;
         }
@@ -38,22 +38,12 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName)
         {
-            LoadScene(sceneName, LoadSceneMode.Single);
-        }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            pending.Add(new Pending { name = sceneName, mode = mode, operation = new AsyncOperation() });
+            pending.Add(new Pending { name = sceneName, operation = new AsyncOperation() });
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName)
         {
-            return LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            var p = new Pending { name = sceneName, mode = mode, operation = new AsyncOperation() };
+            var p = new Pending { name = sceneName, operation = new AsyncOperation() };
             pending.Add(p);
             return p.operation;
         }
@@ -65,7 +55,7 @@ namespace UnityEngine.SceneManagement
             return p.operation;
         }
 
-        // At the start of a frame: unload, or destroy the old scenes (single mode) and let the host build the new one.
+        // At the start of a frame: unload, or destroy the old scenes and let the host build the new one.
         internal static void ProcessPending()
         {
             var batch = pending.ToArray();
@@ -79,14 +69,11 @@ namespace UnityEngine.SceneManagement
                     p.operation.done = true;
                     continue;
                 }
-                if (p.mode == LoadSceneMode.Single)
-                {
-                    foreach (var s in loaded) DestroyScene(s.handle);
-                    loaded.Clear();
-                }
+                foreach (var s in loaded) DestroyScene(s.handle);
+                loaded.Clear();
                 var scene = new Scene { handle = nextHandle++, sceneName = p.name };
                 loaded.Add(scene);
-                if (p.mode == LoadSceneMode.Single) active = scene;
+                active = scene;
                 building = scene;
                 try
                 {

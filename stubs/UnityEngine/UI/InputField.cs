@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.InputField (Unity UI package; not available here). Setting text to a new string raises onValueChanged; nothing is typed into it.
+// Stand-in for UnityEngine.UI.InputField (Unity UI package; not available here). Setting text to a new string shows it in its text component and raises onValueChanged; nothing is typed into it.
 using UnityEngine.Events;
 
 namespace UnityEngine.UI
@@ -19,6 +19,9 @@ namespace UnityEngine.UI
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
+        /// <summary>The Text that shows what is typed (Unity's UI menu points it at the field's "Text" child).</summary>
+        public Text textComponent { get; set; }
+
         public string text
         {
             get { return m_Text; }
@@ -28,6 +31,8 @@ namespace UnityEngine.UI
                 if (m_Text == value)
                     return;
                 m_Text = value;
+                if (textComponent != null)
+                    textComponent.text = value;
                 onValueChanged.Invoke(value);
             }
         }

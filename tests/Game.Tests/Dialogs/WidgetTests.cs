@@ -49,6 +49,12 @@ namespace Game.Tests.Dialogs
             Assert.True(marker == null);
         }
 
+        /// <summary>The pointer entering or leaving: the trigger's entries of that kind (the game's own listeners) run.</summary>
+        static void Pointer(EventTrigger trigger, EventTriggerType kind)
+        {
+            foreach (var entry in trigger.triggers.Where(e => e.eventID == kind)) entry.callback.Invoke(new PointerEventData(EventSystem.current));
+        }
+
         [Fact]
         public void P8_TooltipOpensAfterDelayAndClosesOnExit()
         {
@@ -57,7 +63,7 @@ namespace Game.Tests.Dialogs
             var button = Widget("CraftButton", Canvas, go => { go.AddComponent<Button>(); tip = go.AddComponent<TooltipTrigger>(); tip.ToolTipText = "Craft a bed\\nNeeds wood"; });
             UnityPlayer.Frame();
             var trigger = button.GetComponent<EventTrigger>();
-            trigger.OnPointerEnter(new PointerEventData(EventSystem.current));
+            Pointer(trigger, EventTriggerType.PointerEnter);
             UnityPlayer.Frames(20); // 0.4 s
             Assert.False(tip.Activated);
             UnityPlayer.Frames(6);
@@ -65,13 +71,13 @@ namespace Game.Tests.Dialogs
             var shown = Object.FindObjectsOfType<Text>().Where(t => t.text == "Craft a bed\nNeeds wood").ToArray();
             Assert.Single(shown);
 
-            trigger.OnPointerExit(new PointerEventData(EventSystem.current));
+            Pointer(trigger, EventTriggerType.PointerExit);
             UnityPlayer.Frames(2);
             Assert.False(tip.Activated);
             Assert.True(shown[0] == null);
 
             tip.ToolTipText = "";
-            trigger.OnPointerEnter(new PointerEventData(EventSystem.current));
+            Pointer(trigger, EventTriggerType.PointerEnter);
             UnityPlayer.Frames(30);
             Assert.False(tip.Activated);
         }

@@ -14,12 +14,6 @@ namespace Game.Tests.Menu
     [Collection("Player")]
     public class NewWorldTests
     {
-        static void Pick(string on, params string[] off)
-        {
-            foreach (var name in off) World.Go("Canvas", name).GetComponent<Toggle>().isOn = false;
-            if (on != null) World.Go("Canvas", on).GetComponent<Toggle>().isOn = true;
-        }
-
         static void SetUserChoices()
         {
             Make.Call(Object.FindObjectOfType(Make.T("OptionSettingsManager")), "SetUserChoices");
@@ -29,19 +23,20 @@ namespace Game.Tests.Menu
         public void B3_SeedPanelTogglesChooseSizeAndDifficulty()
         {
             var gm = World.NewGameScene();
-            Pick("Large", "Small");
-            Pick("Hard", "Normal");
+            // each set of boxes is one group: ticking one unticks the one ticked before
+            World.Click("Large");
+            World.Click("Hard");
+            Assert.False(World.Go("Canvas", "Small").GetComponent<Toggle>().isOn);
+            Assert.False(World.Go("Canvas", "Normal").GetComponent<Toggle>().isOn);
             SetUserChoices();
             Assert.Equal(WorldSize.Large, GameManager.WorldSize);
             Assert.Equal(WorldSize.Large, Engine.ChunkManager.WorldSize);
             Assert.Equal(GameDifficulty.Hard, GameManager.GameDifficulty);
             Assert.Equal(TerrainGenerationMethod.Terrain, gm.TerrainMethod);
 
-            // Nothing ticked: a small world of normal difficulty.
-            Pick(null, "Large", "Hard");
-            SetUserChoices();
-            Assert.Equal(WorldSize.Small, GameManager.WorldSize);
-            Assert.Equal(GameDifficulty.Normal, GameManager.GameDifficulty);
+            // a click on the ticked box leaves it ticked
+            World.Click("Hard");
+            Assert.True(World.Go("Canvas", "Hard").GetComponent<Toggle>().isOn);
         }
 
         [Fact]
@@ -53,6 +48,7 @@ namespace Game.Tests.Menu
             gm.GenerateSeed("Kin");
             var seed = gm.Seed;
             Assert.Equal("Seed [Kin]", Wiring.Get<Text>(gm, "seedTextComponent").text);
+            UnityPlayer.Frame(); // the seed reaches the game info through its RPC
             Assert.Equal(seed, Wiring.Get<int>(gm.NetworkedGameInfo, "seed"));
             gm.GenerateSeed("Kim");
             Assert.NotEqual(seed, gm.Seed);

@@ -1,0 +1,38 @@
+using Assets.Code.UI.ZoneManagement;
+using Assets.Code.Zones;
+using Game.Tests.Building;
+using Host;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static Game.Tests.Building.Play;
+
+namespace Game.Tests.Zones
+{
+    /// <summary>The mouse over a zone: its right-click panel (I1-I3; the farm's own panel is I1's, the quarry's is shown here).</summary>
+    [Collection("Player")]
+    public class ZoneMouseTests
+    {
+        [Fact]
+        public void I3_RightClickOnAQuarryZoneOpensItsPanel()
+        {
+            Tool.Editor();
+            // the quarry designation (its icon's button pressed, as the editor hides it) on one block opens the panel once
+            GameObject.Find("MasterIconPanel").transform.Find("QuarryZone").GetComponent<Button>().onClick.Invoke();
+            Tool.AimTop(C(3, 31, 3));
+            Tool.Click();
+            World.Until(() => Object.FindObjectOfType<QuarryZoneManager>() != null, "the quarry zone");
+            foreach (var panel in Object.FindObjectsOfType<QuarryManager>()) Object.Destroy(panel.gameObject);
+            World.Frames(2);
+            Assert.Null(Object.FindObjectOfType<QuarryManager>());
+
+            // the mouse on the zone, then the right button
+            var console = new ConsoleCommands();
+            Tool.AimTop(C(3, 31, 3));
+            console.Run("frames 1");
+            console.Run("key Mouse1");
+            Assert.NotNull(Object.FindObjectOfType<QuarryManager>());
+            Assert.Empty(World.Errors);
+        }
+    }
+}
