@@ -190,6 +190,7 @@ namespace Game.Tests.Effects
                 var placed = new[] { new Coordinate(4, 12, 4), new Coordinate(-4, 12, 4) }.Select(at =>
                 {
                     Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, at, 0);
+                    UnityPlayer.Frame(); // the request reaches the server through its RPC
                     var go = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
                     go.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
                     go.GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
