@@ -52,22 +52,40 @@ namespace Host
             var network = scene.Root("Forge Server", "ForgeServer", "NetworkedGameInfo", "NetworkedInstanceHelper", "NetworkingManager");
             var rain = scene.Root("RainCubeSystem");
             rain.AddComponent<ParticleSystem>();
+            Make.Add(rain, "ParticleQualityManager");
             var snow = scene.Root("SnowCubeSystem");
             snow.AddComponent<ParticleSystem>();
-            scene.Root("Weather", "Weather");
+            Make.Add(snow, "ParticleQualityManager");
+            // The weather's own rain and snow are the scene's, and its rain sound plays from the rain.
+            var weather = Make.Get(scene.Root("Weather", "Weather"), "Weather");
+            Wiring.Set(weather, "rainSystem", rain.GetComponent<ParticleSystem>());
+            Wiring.Set(weather, "snowSystem", snow.GetComponent<ParticleSystem>());
+            Wiring.Set(weather, "rainingSound", rain.AddComponent<AudioSource>());
             scene.Root("Wind", "Wind");
-            scene.Root("RuntimeBatching", "RuntimeMeshBatcherController");
+            // The batcher combines what sits on the objects' layer.
+            Wiring.Set(Make.Get(scene.Root("RuntimeBatching", "RuntimeMeshBatcherController"), "RuntimeMeshBatcherController"), "rmbLayer", LayerMask.NameToLayer("Object"));
+            // The water the mesher's water tiles reflect through; its specular follows the sun.
+            var water = scene.Root("Water", "PlanarReflection", "WaterBase", "WaterSpecularController");
+            Wiring.Set(Make.Get(terrain, "TerrainOnDemandVoxelMeshExtractor"), "WaterReflectionGameObject", water);
+            Wiring.Set(Make.Get(water, "WaterSpecularController"), "waterMaterial", Prefabs.Blocks.GetDefinition("Ocean").Material);
+            Wiring.Set(Make.Get(water, "WaterSpecularController"), "castingLight", sky.GetComponentInChildren<Light>(true));
 
             // Cameras.
             var cameraTarget = scene.Root("CameraTarget");
-            var main = scene.Root("Main Camera", "RtsVoxelCamera", "RtsVoxelCameraKeys", "RtsVoxelCameraMouse", "DepthOfField", "DepthOfFieldController");
+            var main = scene.Root("Main Camera", "RtsVoxelCamera", "RtsVoxelCameraKeys", "RtsVoxelCameraMouse", "DepthOfField", "DepthOfFieldController",
+                "Antialiasing", "SMAA", "SSAOPro", "VignetteAndChromaticAberration", "BrightnessContrastGamma", "ApplyRenderPath");
             var mainCamera = main.AddComponent<Camera>();
             main.tag = "MainCamera";
-            var iso = scene.Root("Iso Camera", "RtsVoxelCamera");
+            // The edge highlight reads the depth a camera under the main one renders.
+            Make.Add(main, "EdgeHighlighter");
+            var edges = Make.Get(main, "EdgeHighlighter");
+            Wiring.Set(edges, "DepthCamera", Make.Child(main, "Depth Camera").AddComponent<Camera>());
+            Wiring.Set(edges, "edgeHighlightShader", Shader.Find("Hidden/EdgeHighlight"));
+            var iso = scene.Root("Iso Camera", "RtsVoxelCamera", "BrightnessContrastGamma", "ApplyRenderPath");
             iso.AddComponent<Camera>();
             scene.Inactive.Add(iso);
             var fps = scene.Root("FPSPlayer", "GhostFreeRoamVoxelCamera");
-            var fpsCamera = Make.Child(fps, "FPS Camera").AddComponent<Camera>();
+            var fpsCamera = Make.Child(fps, "FPS Camera", "ApplyRenderPath").AddComponent<Camera>();
             scene.Inactive.Add(fps);
             var screenshot = scene.Root("Screenshot Camera").AddComponent<Camera>();
             scene.Inactive.Add(screenshot.gameObject);
@@ -189,6 +207,13 @@ namespace Host
             var optionsPanel = Scenes.Options(canvas, () => menu.SetActive(true));
             optionsPanel.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => optionsPanel.SetActive(false));
             Wiring.Set(Make.Get(optionsPanel.transform.Find("SettingsPanel").gameObject, "SettingsController"), "minimap", ui.transform.Find("Minimap").gameObject);
+            // The options switch the cameras' own effects: the video tab the main camera's, the display tab both gradings.
+            var video = Make.Get(optionsPanel.transform.Find("VideoPanel").gameObject, "VideoController");
+            foreach (var effect in new[] { "fxaa Antialiasing", "smaa SMAA", "ssaoPro SSAOPro", "vignetteAndChromaticAberration VignetteAndChromaticAberration" }.Select(p => p.Split(' ')))
+                Wiring.Set(video, effect[0], Make.Get(main, effect[1]));
+            var display = Make.Get(optionsPanel.transform.Find("DisplayPanel").gameObject, "DisplayController");
+            Wiring.Set(display, "settings", Make.Get(main, "BrightnessContrastGamma"));
+            Wiring.Set(display, "isoSettings", Make.Get(iso, "BrightnessContrastGamma"));
             var saveDialog = Scenes.SaveDialog(canvas, "SaveDialog", false, loadGameController, menu);
             Make.Button(menu, "OptionsButton", () => optionsPanel.SetActive(true));
             Make.Button(menu, "SaveButton", () => { menu.SetActive(false); saveDialog.SetActive(true); });
@@ -244,13 +269,13 @@ namespace Host
             var entity = Make.Get(terrain, "TerrainEntity");
             Wiring.Set(entity, "data", System.Activator.CreateInstance(Make.T("TerrainBlockData")));
             Wiring.Set(entity, "_biomeTerrainGenerator", Make.Get(terrain, "BiomeTerrainGenerator"));
-            Wiring.Set(entity, "terrainTypes", Make.CallStatic("TerrainPresets", "TerrainTypes"));
+            Wiring.Set(entity, "terrainTypes", TerrainPresets.TerrainTypes());
             // The block kinds a player builds with (the /items cheat gives these).
             Wiring.Set(entity, "includedCategories", new[] { "Grass", "Dirt", "Stone", "Brick", "RoofTile", "ConcreteTile", "Timber", "WoodPlank" });
             var biomeManager = Make.Get(biomes, "BiomeManager");
-            Wiring.Set(biomeManager, "_blockGradientDefinitions", Make.CallStatic("TerrainPresets", "BlockGradientDefinitions"));
-            Wiring.Set(biomeManager, "_distributionCurve", Make.CallStatic("TerrainPresets", "DistributionCurve"));
-            Make.CallStatic("TerrainPresets", "AddBiomes", biomes.transform);
+            Wiring.Set(biomeManager, "_blockGradientDefinitions", TerrainPresets.BlockGradientDefinitions());
+            Wiring.Set(biomeManager, "_distributionCurve", TerrainPresets.DistributionCurve());
+            TerrainPresets.AddBiomes(biomes.transform);
             NatureAssets.Wire(biomes, scene.Roots.First(r => r.name == "AnimalManager"), processors.transform.Find("PredatorSpawner").gameObject);
 
             var game = scene.Root("GameManager", "GameManager");
@@ -260,6 +285,9 @@ namespace Host
             Wiring.Set(gm, "skyDome", sky);
             Wiring.Set(gm, "rainSystem", rain);
             Wiring.Set(gm, "snowSystem", snow);
+            foreach (var effect in new[] { "fxaa Antialiasing", "smaa SMAA", "ssaoPro SSAOPro", "vignetteAndChromaticAberration VignetteAndChromaticAberration", "displaySettings BrightnessContrastGamma" }.Select(p => p.Split(' ')))
+                Wiring.Set(gm, effect[0], Make.Get(main, effect[1]));
+            Wiring.Set(gm, "isoDisplaySettings", Make.Get(iso, "BrightnessContrastGamma"));
             Wiring.Set(gm, "MainCanvas", canvas);
             Wiring.Set(gm, "seedPanel", seedPanel);
             Wiring.Set(gm, "seedTextComponent", seedText);

@@ -125,6 +125,7 @@ namespace Assets
             }
             GetDefinition("Water").Transparent = true;
             GetDefinition("Ocean").Transparent = true;
+            GetDefinition("Water").Material = GetDefinition("Ocean").Material = Resources.Load<Material>("Water4Advanced-Kindred");
             CacheValidIDs();
         }
 

@@ -56,16 +56,16 @@ namespace Game.Tests.Building
 
             Tool.Tap(bar, "floors");
             Tool.Pick(bar, "Brick1");
-            Tool.AimTop(new Coordinate(2, 31, 3));
+            Tool.AimTop(new Coordinate(2, 0, 3));
             Tool.Click();
-            Tool.AimCell(new Coordinate(4, 32, 4));
+            Tool.AimCell(new Coordinate(4, 1, 4));
             Tool.Click();
             Assert.Equal(Color.red, Tool.Ghost());
-            Assert.True(Engine.TerrainEntity[new Coordinate(2, 32, 3)].Empty);
+            Assert.True(Engine.TerrainEntity[new Coordinate(2, 1, 3)].Empty);
 
-            Tool.AimCell(new Coordinate(4, 32, 3));
+            Tool.AimCell(new Coordinate(4, 1, 3));
             Tool.Click();
-            Assert.Equal(Play.Id("Brick1"), Tool.At(new Coordinate(4, 32, 3)));
+            Assert.Equal(Play.Id("Brick1"), Tool.At(new Coordinate(4, 1, 3)));
             Assert.Equal(0, Tool.Count("Brick1"));
             Assert.Null(Object.FindObjectOfType<Builder>());
             Assert.Null(icons.Find("Brick1"));

@@ -10,7 +10,7 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
-    /// <summary>The destroy button of the building taskbar, on the flat ground of the editor world (top at y 31).</summary>
+    /// <summary>The destroy button of the building taskbar, on the flat ground of the editor world (at y 0).</summary>
     [Collection("Player")]
     public class DestroyTests
     {

@@ -12,7 +12,7 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
-    /// <summary>Mouse drags in the game's normal controls: box selection (E6) and designations over a range (F2), on the editor world's flat ground (top at y 31).</summary>
+    /// <summary>Mouse drags in the game's normal controls: box selection (E6) and designations over a range (F2), on the editor world's flat floor (at y 0).</summary>
     [Collection("Player")]
     public class DragTests
     {
@@ -48,8 +48,8 @@ namespace Game.Tests.Building
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New; // box selection is off in the prefab editor: the same world, played
-            var ladders = Ladders(C(2, 32, 3), C(3, 32, 3), C(4, 32, 4), C(6, 32, 6));
-            Drag(Screen(new Vector3(2.2f, 32.5f, 3.2f)) - new Vector3(10, 10, 0), Screen(new Vector3(4.8f, 32.5f, 4.8f)) + new Vector3(10, 10, 0));
+            var ladders = Ladders(C(2, 1, 3), C(3, 1, 3), C(4, 1, 4), C(6, 1, 6));
+            Drag(Screen(new Vector3(2.2f, 1.5f, 3.2f)) - new Vector3(10, 10, 0), Screen(new Vector3(4.8f, 1.5f, 4.8f)) + new Vector3(10, 10, 0));
             Assert.Equal(ladders.Take(3), GameControls.Instance.selectedGameObjects.OrderBy(g => g.transform.position.x));
             Assert.Empty(World.Errors);
         }
@@ -59,7 +59,7 @@ namespace Game.Tests.Building
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New;
-            var desk = Ladders(C(3, 32, 4)).Single();
+            var desk = Ladders(C(3, 1, 4)).Single();
             desk.tag = "ResearchDesk"; // as the research desk's prefab is tagged
             var selection = Object.FindObjectsOfType<MonoBehaviour>().First(m => m.GetType().Name == "Selection2D");
             var at = Screen(desk.transform.position + new Vector3(0.5f, 0.5f, 0.5f));
@@ -70,7 +70,7 @@ namespace Game.Tests.Building
             Assert.Same(Engine.Canvas.transform, dialog.transform.parent);
             Assert.Empty(GameControls.Instance.selectedGameObjects);
 
-            var away = Screen(new Vector3(6.5f, 32f, 6.5f));
+            var away = Screen(new Vector3(6.5f, 1f, 6.5f));
             Drag(away, away);
             Assert.True(dialog == null);
             Assert.Empty(World.Errors);
@@ -83,11 +83,11 @@ namespace Game.Tests.Building
             var before = Engine.WorkAllocator.Commands.Count;
             GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
             UnityPlayer.Frame();
-            Drag(Screen(new Vector3(2.5f, 31.99f, 3.5f)), Screen(new Vector3(4.5f, 31.99f, 4.5f)));
+            Drag(Screen(new Vector3(2.5f, 0.99f, 3.5f)), Screen(new Vector3(4.5f, 0.99f, 4.5f)));
 
             var commands = Engine.WorkAllocator.Commands.Skip(before).ToArray();
             Assert.All(commands, c => Assert.Equal(ActionType.Mine, c.Action.ActionType));
-            Assert.Equal(new CubicIterator(C(2, 31, 3), C(4, 31, 4)).OrderBy(c => c.X).ThenBy(c => c.Z),
+            Assert.Equal(new CubicIterator(C(2, 0, 3), C(4, 0, 4)).OrderBy(c => c.X).ThenBy(c => c.Z),
                 commands.Select(c => c.TargetObject.transform.position.ToCoordinate()).OrderBy(c => c.X).ThenBy(c => c.Z));
             Assert.Empty(World.Errors);
         }

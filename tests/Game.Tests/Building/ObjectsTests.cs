@@ -10,7 +10,7 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
-    /// <summary>Objects placed and moved with the building taskbar, on the flat ground of the editor world (top at y 31).</summary>
+    /// <summary>Objects placed and moved with the building taskbar, on the flat ground of the editor world (at y 0).</summary>
     [Collection("Player")]
     public class ObjectsTests
     {

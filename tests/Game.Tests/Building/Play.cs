@@ -9,8 +9,8 @@ namespace Game.Tests.Building
     /// <summary>Helpers of the terrain, controls and building tests: blocks by name, edits as a player makes them, and the meshes' faces.</summary>
     public static class Play
     {
-        /// <summary>The first empty layer over the editor world's ground (its top at y 31), where the building tests build.</summary>
-        public const int Floor = 32;
+        /// <summary>The first empty layer over the editor world's flat floor (at y 0), where the building tests build.</summary>
+        public const int Floor = 1;
 
         public static Coordinate C(int x, int y, int z)
         {

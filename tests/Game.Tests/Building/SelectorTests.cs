@@ -1,5 +1,6 @@
 using System.Linq;
 using Assets.Code.Commands.Actions;
+using Assets.Code.Entities;
 using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.UI.Taskbar;
 using Assets.Code.Utility;
@@ -9,7 +10,7 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
-    /// <summary>The alternative mine selector (nothing in the game launches it): launched as its user would, on the editor world's flat ground (top at y 31).</summary>
+    /// <summary>The alternative mine selector (nothing in the game launches it): launched as its user would, on the editor world's flat floor (at y 0).</summary>
     [Collection("Player")]
     public class SelectorTests
     {
@@ -27,15 +28,15 @@ namespace Game.Tests.Building
         {
             Launch();
             var before = Engine.WorkAllocator.Commands.Count;
-            Tool.AimTop(C(2, 31, 3));
+            Tool.AimTop(C(2, 0, 3));
             Tool.Click();
-            Tool.AimCell(C(4, 31, 4));
+            Tool.AimCell(C(4, 0, 4));
             Tool.Click();
 
             var commands = Engine.WorkAllocator.Commands.Skip(before).ToArray();
             Assert.Equal(6, commands.Length);
             Assert.All(commands, c => Assert.Equal(ActionType.Mine, c.Action.ActionType));
-            Assert.Equal(new CubicIterator(C(2, 31, 3), C(4, 31, 4)).OrderBy(c => c.X).ThenBy(c => c.Z),
+            Assert.Equal(new CubicIterator(C(2, 0, 3), C(4, 0, 4)).OrderBy(c => c.X).ThenBy(c => c.Z),
                 commands.Select(c => c.TargetObject.transform.position.ToCoordinate()).OrderBy(c => c.X).ThenBy(c => c.Z));
         }
 
@@ -43,17 +44,18 @@ namespace Game.Tests.Building
         public void F9_AreaWithAnEmptyBlockIsRefusedAndEscapeEndsTheSelector()
         {
             Launch();
+            Play.Build(UpdateInfo.Delta, 0, C(1, 0, 3)); // a hole in the floor
             var before = Engine.WorkAllocator.Commands.Count;
-            Tool.AimTop(C(2, 31, 3));
+            Tool.AimTop(C(2, 0, 3));
             Tool.Click();
-            Tool.AimCell(C(1, 31, 3)); // the ground is lower there: the block is air
+            Tool.AimCell(C(1, 0, 3)); // the block is air
             Tool.Click();
             Assert.Equal(before, Engine.WorkAllocator.Commands.Count);
             Assert.Equal(Color.red, Tool.Ghost());
 
             Tool.Press(KeyCode.Escape);
             Assert.Equal(ControllerState.Completed, Object.FindObjectOfType<ShapeController>().State);
-            Tool.AimCell(C(3, 31, 3));
+            Tool.AimCell(C(3, 0, 3));
             Tool.Click();
             Assert.Equal(before, Engine.WorkAllocator.Commands.Count);
         }

@@ -9,7 +9,7 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
-    /// <summary>The block shapes of the building taskbar, on the flat ground of the editor world (x 2..6, z 3..6, top at y 31).</summary>
+    /// <summary>The block shapes of the building taskbar, on the flat ground of the editor world (x 2..6, z 3..6, top at y 0).</summary>
     [Collection("Player")]
     public class ShapesTests
     {

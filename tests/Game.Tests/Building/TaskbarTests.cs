@@ -9,6 +9,7 @@ using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
@@ -78,6 +79,10 @@ namespace Game.Tests.Building
             Assert.Equal(GameMode.PrefabEditor, GameManager.GameMode);
             Assert.Equal(WorldSize.PrefabEditor, Engine.ChunkManager.WorldSize);
             Assert.Equal(4, Engine.ChunkManager.Chunks.Length);
+            // its world is a flat floor at y 0, the height designs are saved and placed from
+            for (int x = -32; x < 32; x += 5)
+                for (int z = -32; z < 32; z += 5)
+                    Assert.Equal(C(x, 0, z), World.Ground(x, z) - Coordinate.Up);
             var icons = GameObject.Find("MasterIconPanel").transform;
             Assert.True(new[] { "New", "Load", "Save" }.All(n => icons.Find(n).gameObject.activeSelf));
             Assert.True(new[] { "Designs", "Idle", "Mine", "Inventory" }.All(n => !icons.Find(n).gameObject.activeSelf));

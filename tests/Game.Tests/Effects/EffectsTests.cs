@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
+using Assets.Code.EdgeDetection;
 using Assets.Code.Game;
 using Assets.Code.Rendering;
 using Assets.Code.UI;
 using Assets.Code.World;
+using Colorful;
 using Host;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -36,17 +38,24 @@ namespace Game.Tests.Effects
                 PlayerPrefs.SetInt("vignette", 1);
                 PlayerPrefs.SetInt("chromatic", 0);
                 PlayerPrefs.SetFloat("drawdistance", 0.5f);
+                PlayerPrefs.SetFloat("brightness", 20f);
             });
-            Assert.False(Wiring.Get<Antialiasing>(game, "fxaa").enabled);
-            Assert.True(Wiring.Get<Smaa.SMAA>(game, "smaa").enabled);
-            var ssao = Wiring.Get<SSAOPro>(game, "ssaoPro");
+            // each setting switches the main camera's own effect, the display settings also the iso camera's grading
+            var main = Camera.main;
+            Assert.False(main.GetComponent<Antialiasing>().enabled);
+            Assert.True(main.GetComponent<Smaa.SMAA>().enabled);
+            var ssao = main.GetComponent<SSAOPro>();
             Assert.True(ssao.enabled);
             Assert.Equal(SSAOPro.SampleCount.VeryLow, ssao.Samples);
-            var vignette = Wiring.Get<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration");
+            var vignette = main.GetComponent<VignetteAndChromaticAberration>();
             Assert.True(vignette.enabled);
             Assert.Equal(0.117f, vignette.intensity);
             Assert.Equal(0f, vignette.chromaticAberration);
-            Assert.Equal(584f, Camera.main.farClipPlane);
+            Assert.Equal(584f, main.farClipPlane);
+            Assert.Equal(20f, main.GetComponent<BrightnessContrastGamma>().Brightness);
+            var iso = Wiring.Get<RtsVoxelCamera>(game, "isoRtsCam").GetComponent<BrightnessContrastGamma>();
+            Assert.NotSame(main.GetComponent<BrightnessContrastGamma>(), iso);
+            Assert.Equal(20f, iso.Brightness);
         }
 
         [Fact]
@@ -74,48 +83,31 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T2_EdgeHighlightersRenderOutlineFromDepth()
+        public void T2_TheMainCameraOutlinesFromItsDepthCamera()
         {
-            World.Empty();
-            foreach (var name in new[] { "EdgeHighlighter", "EdgeHighlighter2", "EdgeHighlighter3", "EdgeHighlighterSimple" })
-            {
-                var type = Host.Make.T(name);
-                var go = new GameObject("Main Camera");
-                go.SetActive(false);
-                var camera = go.AddComponent<Camera>();
-                var depth = new GameObject("Depth Camera").AddComponent<Camera>();
-                var effect = go.AddComponent(type);
-                Host.Wiring.Set(effect, "edgeHighlightShader", Shader.Find("Hidden/EdgeHighlight"));
-                if (type.GetField("DepthCamera", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) != null)
-                    Host.Wiring.Set(effect, "DepthCamera", depth);
-                go.SetActive(true);
-                UnityPlayer.Frame();
-                Assert.Empty(World.Errors);
-                // the depth comes from a depth camera rendering into a screen-sized texture, or from the camera's own depth texture
-                Assert.True(depth.targetTexture != null ? depth.targetTexture.width == Screen.width : camera.depthTextureMode.HasFlag(DepthTextureMode.Depth), name);
+            World.PrefabEditor();
+            var main = Camera.main;
+            var effect = main.GetComponents<MonoBehaviour>().Where(c => c.GetType().Name.StartsWith("EdgeHighlighter")).Single();
+            Assert.IsType<EdgeHighlighter>(effect);
+            var depth = Wiring.Get<Camera>(effect, "DepthCamera");
+            Assert.NotSame(main, depth);
+            Assert.Equal(Screen.width, depth.targetTexture.width);
+            Assert.True(main.depthTextureMode.HasFlag(DepthTextureMode.Depth));
 
-                Make.Call(effect, "OnRenderImage", new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32), new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32));
-                var material = Wiring.Get<Material>(effect, "edgeHighlightMaterial");
-                Assert.True(material != null, name);
-                Assert.True(material.HasProperty("_SampleDistance") && material.HasProperty("_BgColor"), name);
-                if (depth.targetTexture != null)
-                    Assert.Same(depth.targetTexture, material.GetTexture("_CameraDepthTexture"));
-            }
+            Make.Call(effect, "OnRenderImage", new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32), new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32));
+            var material = Wiring.Get<Material>(effect, "edgeHighlightMaterial");
+            Assert.Same(depth.targetTexture, material.GetTexture("_CameraDepthTexture"));
+            Assert.True(material.HasProperty("_SampleDistance") && material.HasProperty("_BgColor"));
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void T3_RenderPathForwardOnlyOnLowQuality()
         {
-            World.Empty();
             foreach (var level in new[] { "Low", "High" })
             {
-                QualitySettings.SetQualityLevel(Array.IndexOf(QualitySettings.names, level));
-                var go = new GameObject("Camera");
-                go.SetActive(false);
-                var camera = go.AddComponent<Camera>();
-                go.AddComponent<ApplyRenderPath>();
-                go.SetActive(true);
-                Assert.Equal(level == "Low" ? RenderingPath.Forward : RenderingPath.DeferredShading, camera.renderingPath);
+                StartWith(() => QualitySettings.SetQualityLevel(Array.IndexOf(QualitySettings.names, level)));
+                Assert.Equal(level == "Low" ? RenderingPath.Forward : RenderingPath.DeferredShading, Camera.main.renderingPath);
             }
             QualitySettings.SetQualityLevel(2);
         }
@@ -123,16 +115,13 @@ namespace Game.Tests.Effects
         [Fact]
         public void T4_WaterGetsTheSunDirection()
         {
-            World.Empty();
-            var sun = new GameObject("Light").AddComponent<Light>();
+            World.PrefabEditor();
+            var controller = GameObject.Find("Water").GetComponent<WaterSpecularController>();
+            var sun = Wiring.Get<Light>(controller, "castingLight");
+            Assert.Same(UnityEngine.Object.FindObjectOfType<TOD_Sky>().GetComponentInChildren<Light>(), sun);
+            var water = Assets.Code.Utility.Engine.BlockManager.GetDefinition("Ocean").Material; // the water blocks' material
+            Assert.Same(water, Wiring.Get<Material>(controller, "waterMaterial"));
             sun.transform.rotation = Quaternion.Euler(50f, 30f, 0f);
-            var water = new Material(Shader.Find("Water"));
-            var go = new GameObject("Water");
-            go.SetActive(false);
-            var controller = go.AddComponent<WaterSpecularController>();
-            Host.Wiring.Set(controller, "waterMaterial", water);
-            Host.Wiring.Set(controller, "castingLight", sun);
-            go.SetActive(true);
             UnityPlayer.Frames(2);
             Assert.Equal((Vector4)sun.transform.forward, water.GetVector("_WorldLightDir"));
         }
@@ -155,6 +144,19 @@ namespace Game.Tests.Effects
             Assert.Equal(25, ps.main.maxParticles);
             Host.Make.CallStatic("VideoController", "SetParticleQuality", ParticleQuality.Full, go);
             Assert.Equal(100, ps.main.maxParticles);
+
+            // the scene's rain and snow follow the setting too
+            var game = GameManager.Instance;
+            var rain = game.RainSystem.GetComponent<ParticleSystem>();
+            var snow = game.SnowSystem.GetComponent<ParticleSystem>();
+            Assert.Equal(0, rain.main.maxParticles);
+            Assert.Equal(0, snow.main.maxParticles);
+            Host.Make.CallStatic("VideoController", "ConfigureParticles", 2);
+            var full = rain.main.maxParticles;
+            Assert.True(full > 0);
+            Host.Make.CallStatic("VideoController", "ConfigureParticles", 1);
+            Assert.Equal(full / 4, rain.main.maxParticles);
+            Assert.Equal(snow.main.maxParticles, rain.main.maxParticles);
             GameManager.ParticleQuality = ParticleQuality.Full;
         }
 
@@ -220,7 +222,7 @@ namespace Game.Tests.Effects
                 var id = Assets.Code.Utility.Engine.BlockManager.GetDefinition(prefab.name).BlockID;
                 Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, new Coordinate(4, 12, 4), 0);
                 var placed = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
-                placed.layer = RuntimeMeshBatcherController.instance.rmbLayer; // as an object made to be batched (the host's prefabs are not)
+                Assert.Equal(RuntimeMeshBatcherController.instance.rmbLayer, placed.layer); // objects sit on the layer the batcher combines
                 var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
                 placed.GetComponentInChildren<MeshFilter>().sharedMesh = mesh;
                 placed.GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
@@ -228,7 +230,7 @@ namespace Game.Tests.Effects
                 UnityPlayer.Frames(260); // the batcher looks for changed chunks every 5 s
                 var batches = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "Combined Meshes").ToArray();
                 Assert.Single(batches);
-                Assert.Equal("Default", batches[0].tag);
+                Assert.Equal("Object", batches[0].tag);
                 var combined = batches[0].GetComponentsInChildren<MeshFilter>().SelectMany(f => f.sharedMesh.vertices).ToArray();
                 Assert.Contains(placed.GetComponentInChildren<MeshFilter>().transform.localToWorldMatrix.MultiplyPoint3x4(Vector3.up), combined);
             }

@@ -1,6 +1,7 @@
 using System.Linq;
 using Assets.Code.Attributes;
 using Assets.Code.Commands;
+using Assets.Code.Game;
 using Assets.Code.Commands.Actions;
 using Assets.Code.Objects;
 using Assets.Code.UI;
@@ -26,6 +27,12 @@ namespace Game.Tests.Environment
             var weather = Object.FindObjectOfType<Weather>();
             var sky = Object.FindObjectOfType<TOD_WeatherManager>();
             var sound = Wiring.Get<AudioSource>(weather, "rainingSound");
+            // the weather's rain and its sound are the scene's rain system, sized to the world
+            var rain = Wiring.Get<ParticleSystem>(weather, "rainSystem");
+            Assert.Same(GameManager.Instance.RainSystem, rain.gameObject);
+            Assert.Same(rain.gameObject, sound.gameObject);
+            Assert.Same(GameManager.Instance.SnowSystem, Wiring.Get<ParticleSystem>(weather, "snowSystem").gameObject);
+            Assert.Equal(new Vector3(16, 1, 16), rain.shape.box);
             Folk.Chat("/idkfa");
 
             Folk.Chat("/weather HeavyRain");

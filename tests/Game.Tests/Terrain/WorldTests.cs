@@ -86,13 +86,14 @@ namespace Game.Tests.Terrain
             var spots = new List<Coordinate>();
             foreach (var chunk in new[] { new Coordinate(-32, 0, -32), new Coordinate(-32, 0, 0), new Coordinate(0, 0, -32), new Coordinate(0, 0, 0) })
             {
-                // A hollow whose floor (y 20) lies within the layers the regrowth scans, with a grass block in its middle.
+                // A hollow whose dirt floor (y 20) lies within the layers the regrowth scans, with a grass block in its middle.
                 var centre = chunk + new Coordinate(3, 20, 3);
                 for (int x = -1; x <= 1; x++)
                     for (int z = -1; z <= 1; z++)
                     {
                         for (int y = 21; y < 64; y++) terrain[centre.X + x, y, centre.Z + z] = new Block(0);
                         if (x != 0 || z != 0) spots.Add(centre + new Coordinate(x, 0, z));
+                        if (x != 0 || z != 0) terrain[centre + new Coordinate(x, 0, z)] = new Block(Play.Id("Dirt1")); // its dirt floor
                     }
                 terrain[centre] = new Block(grass);
             }

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
 using Assets.Code.Attributes;
 using Assets.Code.Entities;
+using Assets.Code.Game;
 using Assets.Code.Plants;
 using Assets.Code.TerrainGeneration;
 using Assets.Code.UI;
@@ -37,38 +39,68 @@ namespace Game.Tests.WorldGen
             Assert.True(chunks.ProcessFinished);
             Assert.Contains(chunks.Chunks, c => c.TerrainRange.Start == new Coordinate(-32, 0, -32) && c.TerrainRange.End == new Coordinate(-1, Engine.GameManager.TerrainHeight - 1, -1));
 
-            // The grid follows the world size: a small world is 9 x 9 columns, a medium one 13 x 13.
+            // The grid follows the world size and ends where the world does (radius 128: x, z from -128 to 127, 8 x 8
+            // columns; radius 192: 12 x 12).
             chunks.ResetChunks();
             Assert.Empty(chunks.Chunks);
             chunks.WorldSize = WorldSize.Small;
             chunks.Configure();
-            Assert.Equal(81, chunks.Chunks.Length);
+            Assert.Equal(64, chunks.Chunks.Length);
+            Assert.Equal(127, chunks.Chunks.Max(c => c.TerrainRange.End.X));
+            Assert.Equal(-128, chunks.Chunks.Min(c => c.TerrainRange.Start.Z));
             chunks.ResetChunks();
             chunks.WorldSize = WorldSize.Medium;
             chunks.Configure();
-            Assert.Equal(169, chunks.Chunks.Length);
+            Assert.Equal(144, chunks.Chunks.Length);
+            Assert.Equal(191, chunks.Chunks.Max(c => c.TerrainRange.End.Z));
         }
 
         [Fact]
-        public void C2_ColumnsAreSubsoilUnderTheClimateSurface()
+        public void C2_ColumnsAreSurfaceDirtAndStoneWithWaterUpToItsLevelInTheTerrainTypesColours()
         {
-            World.Editor();
+            // A new game of a fixed seed, typed at the seed panel.
+            World.Menu();
+            World.Click("New");
+            World.Until(() => Host.Scenes.LastBuilt == "MainScene" && GameManager.Instance != null && GameManager.GameMode == GameMode.New, "the new game's scene");
+            World.Frames(2);
+            World.Text("SeedInput", "Kin");
+            World.Click("Translocate");
+            World.Ready();
             var terrain = Engine.TerrainEntity;
             var biomes = Engine.BiomeManager;
             var surfaces = new HashSet<string>();
-            foreach (var column in Columns(-32, 31, 7))
+            var waterTops = new HashSet<int>();
+            int land = 0;
+            foreach (var column in Columns(-128, 127, 9))
             {
                 Coordinate top;
                 Assert.True(HelperMethods.FindTopTerrainBlock(column.X, column.Z, out top));
-                Assert.InRange(top.Y, terrain.GenerateHeight - 12, terrain.GenerateHeight + 12);
-                var surface = biomes.ComputeSurface(column.X, column.Z).Name;
-                Assert.Equal(surface, terrain[top].GetDefinition().Category);
-                surfaces.Add(surface);
-                Assert.Equal("Dirt", terrain[top - Coordinate.Up].GetDefinition().Category);
-                Assert.Equal("Dirt", terrain[column].GetDefinition().Category);
-                Assert.True(terrain[top + Coordinate.Up].Empty);
+                var ground = top;
+                while (terrain[ground].GetDefinition().Name == "Ocean") ground -= Coordinate.Up;
+                if (ground != top)
+                {
+                    waterTops.Add(top.Y);
+                    Assert.Equal("Dirt", terrain[ground].GetDefinition().Category);
+                }
+                else
+                {
+                    land++;
+                    surfaces.Add(terrain[top].GetDefinition().Category);
+                    Assert.Equal(biomes.ComputeSurface(column.X, column.Z).Name, terrain[top].GetDefinition().Category);
+                }
+                Assert.Equal("Dirt", terrain[ground - new Coordinate(0, 4, 0)].GetDefinition().Category);
+                Assert.Equal("Stone", terrain[ground - new Coordinate(0, 5, 0)].GetDefinition().Category);
+                Assert.Equal("Stone", terrain[column].GetDefinition().Category);
             }
-            Assert.True(surfaces.Count > 1, "one surface everywhere: " + string.Join(",", surfaces));
+            Assert.Single(waterTops); // one water level
+            Assert.True(land > 100 && surfaces.Count > 1, land + " land columns of " + string.Join(",", surfaces));
+
+            // Each terrain type's shades run from its own lightest to its own darkest colour.
+            foreach (var type in terrain.TerrainTypes)
+            {
+                Assert.Equal(type.Lightest, Engine.BlockManager.GetDefinition(type.Name + 1).Colour);
+                Assert.Equal(Color.Lerp(type.Lightest, type.Darkest, (type.Shades - 1f) / type.Shades), Engine.BlockManager.GetDefinition(type.Name + type.Shades).Colour);
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Linq;
 using Assets.Code.Attributes;
 using Assets.Code.Commands;
 using Assets.Code.Commands.Actions;
+using Assets.Code.Entities;
 using Assets.Code.Utility;
 using Assets.Code.Zones;
 using Game.Tests.Work;
@@ -60,6 +61,13 @@ namespace Game.Tests.Zones
         public void I3_QuarryKinLeaveOtherMiningAndDeeperLayersTakeLadders()
         {
             World.Colony();
+            // a second layer of ground on the editor's floor, for the quarry's second layer
+            var terrain = Engine.TerrainEntity;
+            for (int x = -32; x < 32; x++)
+                for (int z = -32; z < 32; z++)
+                    terrain[x, 1, z] = terrain[x, 0, z];
+            terrain.FinishedModifying(new Coordinate(-32, 0, -32), new Coordinate(31, 1, 31), UpdateInfo.Delta);
+            Engine.PathFloodFillManager.ForceProcessAll();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
             var spot = kin.transform.position.ToCoordinate();

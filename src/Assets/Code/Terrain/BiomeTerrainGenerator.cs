@@ -9,7 +9,9 @@ namespace Assets.Code.Terrain
     /// <summary>
     /// Fills columns of the terrain: the ground height comes from octaves of simplex noise around the entity's
     /// GenerateHeight, the top block is the climate's surface (BiomeManager.ComputeSurface) in the shade of its
-    /// gradient, the blocks below it are the subsurface gradient and everything above is air.
+    /// gradient, below it lie subsurfaceDepth blocks of the subsurface gradient and stone under those; where the
+    /// ground is lower than the water level, water (the "Ocean" block) fills the column up to it, and everything
+    /// above is air. The prefab editor's world is a flat floor of the surface at y 0.
     /// </summary>
     public class BiomeTerrainGenerator : MonoBehaviour
     {
@@ -23,6 +25,18 @@ namespace Assets.Code.Terrain
         private string subsurfaceGradient = "Dirt";
 
         [SerializeField]
+        private int subsurfaceDepth = 4;
+
+        [SerializeField]
+        private string stoneGradient = "Stone";
+
+        [SerializeField]
+        private string waterBlock = "Ocean";
+
+        [SerializeField]
+        private int waterLevel = 28;
+
+        [SerializeField]
         private float heightGranularity = 0.01f;
 
         [SerializeField]
@@ -33,24 +47,33 @@ namespace Assets.Code.Terrain
             var entity = terrainEntity != null ? terrainEntity : Engine.TerrainEntity;
             var biomes = biomeManager != null ? biomeManager : Engine.BiomeManager;
             var subsurface = biomes.GetBlockGradientDefinition(subsurfaceGradient);
+            var stone = biomes.GetBlockGradientDefinition(stoneGradient);
+            var water = Engine.BlockManager.CreateBlock(waterBlock);
+            bool flat = GameManager.Instance.TerrainMethod == TerrainGenerationMethod.PrefabEditor;
             int seed = GameManager.Instance.Seed;
 
             for (int x = range.Start.X; x <= range.End.X; x++)
             {
                 for (int z = range.Start.Z; z <= range.End.Z; z++)
                 {
-                    int height = ComputeHeight(entity.GenerateHeight, x + seed, z);
+                    int height = flat ? 0 : ComputeHeight(entity.GenerateHeight, x + seed, z);
                     var climate = biomes.ComputeClimate(x, z);
                     var surface = biomes.GetBlockGradientDefinition(biomes.ComputeSurface(x, z).Name).ComputeBlock(climate);
                     var below = subsurface.ComputeBlock(climate);
+                    var rock = stone.ComputeBlock(climate);
+                    int top = flat ? 0 : waterLevel;
 
                     for (int y = range.Start.Y; y <= range.End.Y; y++)
                     {
                         var pos = new Coordinate(x, y, z);
-                        if (y < height)
+                        if (y < height - subsurfaceDepth)
+                            entity[pos] = rock;
+                        else if (y < height)
                             entity[pos] = below;
                         else if (y == height)
-                            entity[pos] = surface;
+                            entity[pos] = height < top ? below : surface;
+                        else if (y <= top)
+                            entity[pos] = water;
                         else if (!entity[pos].Empty)
                             entity[pos] = default(Block);
                     }

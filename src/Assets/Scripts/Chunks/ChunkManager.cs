@@ -73,7 +73,7 @@ namespace Assets.Code.Entities
 
             terrainEnd.X += radius;
             terrainEnd.Z += radius;
-            terrainEnd = Coordinate.AlignToEnd(terrainEnd, terrainEntity.ChunkSize);
+            terrainEnd = Coordinate.AlignToEnd(terrainEnd - Coordinate.One, terrainEntity.ChunkSize);
             terrainEnd.Y = Engine.GameManager.TerrainHeight - 1;
 
             for (int x = terrainStart.X; x <= terrainEnd.X; x += terrainEntity.ChunkSize)

@@ -1,13 +1,14 @@
 using System.Collections.Generic;
 using Assets.Code.Game;
 using Assets.Code.Terrain;
+using Assets.Code.TerrainGeneration;
 using UnityEngine;
 
-namespace Assets.Code.TerrainGeneration
+namespace Host
 {
     /// <summary>
-    /// The game's terrain data, which the scene holds on the TerrainEntity (terrain types) and the BiomeManager
-    /// (gradients, distribution curve and the biomes as its children).
+    /// MainScene's terrain data, held on the TerrainEntity (terrain types) and the BiomeManager (gradients,
+    /// distribution curve and the biomes as its children).
     /// </summary>
     public static class TerrainPresets
     {
@@ -22,11 +23,12 @@ namespace Assets.Code.TerrainGeneration
                 Terrain("Dirt", "Dirt", 32, new Color(0.58f, 0.42f, 0.27f), new Color(0.36f, 0.25f, 0.15f)),
                 Terrain("Default Sand", "Sand", 32, new Color(0.93f, 0.86f, 0.6f), new Color(0.8f, 0.7f, 0.45f)),
                 Terrain("Snow", "Snow", 32, new Color(1f, 1f, 1f), new Color(0.82f, 0.88f, 0.95f)),
+                Terrain("Stone", "Stone", 32, new Color(0.62f, 0.62f, 0.6f), new Color(0.36f, 0.36f, 0.38f)),
             };
         }
 
         /// <summary>
-        /// One gradient for each terrain type, as the surfaces of the BiomeManager and the generator's subsurface name them.
+        /// One gradient for each terrain type, as the surfaces of the BiomeManager and the generator's subsurface and stone name them.
         /// </summary>
         public static BlockGradientDefinition[] BlockGradientDefinitions()
         {
@@ -36,6 +38,7 @@ namespace Assets.Code.TerrainGeneration
                 new BlockGradientDefinition("Dirt", 32),
                 new BlockGradientDefinition("Default Sand", 32),
                 new BlockGradientDefinition("Snow", 32),
+                new BlockGradientDefinition("Stone", 32),
             };
         }
 
@@ -60,7 +63,9 @@ namespace Assets.Code.TerrainGeneration
 
         private static TerrainDefinition Terrain(string name, string category, int shades, Color lightest, Color darkest)
         {
-            return new TerrainDefinition { Name = name, Category = category, shades = shades, lightest = lightest, darkest = darkest };
+            // Through the properties, as the inspector sets them: a modified type gives its colours to its blocks
+            // (TerrainEntity.RegisterBlockDefinitions).
+            return new TerrainDefinition { Name = name, Category = category, Shades = shades, Lightest = lightest, Darkest = darkest };
         }
 
         private static void AddBiome(Transform parent, Biome biome, FloatRange temperature, FloatRange rainfall, params string[] plantable)
