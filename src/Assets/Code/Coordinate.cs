@@ -35,6 +35,12 @@ public struct Coordinate : IEquatable<Coordinate>
 
     public Coordinate (int all) : this(all, all, all) { }
 
+    // A position in the world as the block holding it (as Vector3.ToCoordinate)
+    public static implicit operator Coordinate (Vector3 v)
+    {
+        return new Coordinate(Mathf.FloorToInt(v.x), Mathf.FloorToInt(v.y), Mathf.FloorToInt(v.z));
+    }
+
     public Vector3 ToVector3 ()
     {
         return new Vector3(X, Y, Z);

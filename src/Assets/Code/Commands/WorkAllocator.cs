@@ -113,7 +113,7 @@ namespace Assets.Code.Commands
         /// <param name="alsoCancelAction">Cancel the action associated with this command. Default true.</param>
         /// <param name="alsoRemoveMaster">If this command is a master command, also turn off the bottom nib for the beginning command and 
         /// let the player create a new command if they chose to. Defaults true.</param>
-        public void RemoveCommand(Command command, bool alsoCancelAction, bool alsoRemoveMaster)
+        public void RemoveCommand(Command command, bool alsoCancelAction = true, bool alsoRemoveMaster = true)
         {
             //use a copy since the remove below alters the wl
             List<GameObject> workers = command.AssignedWorkers.ToList();

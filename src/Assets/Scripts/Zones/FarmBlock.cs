@@ -374,7 +374,7 @@ namespace Assets.Code.Zones
                             {
                                 if (tillCommand.Finished && bd.Name == "Tilled Dirt")
                                 {
-                                    Engine.WorkAllocator.RemoveCommand(tillCommand, true, true);
+                                    Engine.WorkAllocator.RemoveCommand(tillCommand);
                                     tillCommand = null;
                                     state = FarmBlockState.DestroyUnTill;
                                 }
@@ -582,7 +582,7 @@ namespace Assets.Code.Zones
                 else
                 {
                     farmer.GetComponent<CommandQueue>().RemoveWork(plantCommand);
-                    Engine.WorkAllocator.RemoveCommand(plantCommand, true, true);
+                    Engine.WorkAllocator.RemoveCommand(plantCommand);
                 }
 
             }
@@ -613,17 +613,17 @@ namespace Assets.Code.Zones
         {            
             if (harvestCommand != null)
             {                
-                Engine.WorkAllocator.RemoveCommand(harvestCommand, true, true);                
+                Engine.WorkAllocator.RemoveCommand(harvestCommand);                
             }
             harvestCommand = null;
             if (plantCommand != null)
             {
-                Engine.WorkAllocator.RemoveCommand(plantCommand, true, true);
+                Engine.WorkAllocator.RemoveCommand(plantCommand);
             }
             plantCommand = null;
             if (tillCommand != null)
             {
-                Engine.WorkAllocator.RemoveCommand(tillCommand, true, true);
+                Engine.WorkAllocator.RemoveCommand(tillCommand);
             }
             tillCommand = null;
             farmer = null;
@@ -633,7 +633,7 @@ namespace Assets.Code.Zones
         {
             if (chopCommand != null)
             {
-                Engine.WorkAllocator.RemoveCommand(chopCommand, true, true);
+                Engine.WorkAllocator.RemoveCommand(chopCommand);
             }
             chopCommand = null;
             logger = null;

@@ -379,7 +379,7 @@ namespace Assets.Code.UI.DesignsTaskbar
 			blocks.ForEach(p => p.location = p.location + Coordinate.Down);
 			Coordinate min, max;
 			Coordinate.GetMinMax(blocks.Select(b => b.location), out min, out max);
-			Coordinate centre = (min + (max.ToVector3() - min.ToVector3()) / 2).ToCoordinate();
+			Coordinate centre = min + (max.ToVector3() - min.ToVector3()) / 2;
 			centre.Y = 0;
 			blocks.ForEach(p => p.location = p.location - centre);
 			
@@ -412,7 +412,7 @@ namespace Assets.Code.UI.DesignsTaskbar
 			{
 				PrefabObject po = objectToken.ToObject<PrefabObject>(JsonHelpers.jsonSerializer);
 				var prefab = Engine.ObjectManager.GetPrefab(new Block(po.ID));
-				po.Position = (po.Position.ToVector3() - centre.ToVector3() - Vector3.up).ToCoordinate();
+				po.Position = po.Position - centre.ToVector3() - Vector3.up;
 				_prefabObjects.Add(po);
 				GameObject obj = Instantiate(prefab);
 				activeObjects.Add(obj);
