@@ -129,6 +129,7 @@ namespace Assets.Code.Persistence
             }
             GetDefinition("Water").Transparent = true;
             GetDefinition("Ocean").Transparent = true;
+            GetDefinition("Water").Material = GetDefinition("Ocean").Material = Resources.Load<Material>("Water4Advanced-Kindred");
             CacheValidIDs();
         }
 

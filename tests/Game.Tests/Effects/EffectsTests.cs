@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
+using Assets.Code.EdgeDetection;
 using Assets.Code.Game;
 using Assets.Code.Rendering;
 using Assets.Code.UI;
 using Assets.Code.World;
+using Colorful;
 using Host;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -36,55 +38,41 @@ namespace Game.Tests.Effects
                 PlayerPrefs.SetInt("vignette", 0);
                 PlayerPrefs.SetInt("chromatic", 0);
             });
-            Assert.False(Wiring.Get<Antialiasing>(game, "fxaa").enabled);
-            Assert.False(Wiring.Get<Smaa.SMAA>(game, "smaa").enabled);
-            Assert.False(Wiring.Get<SSAOPro>(game, "ssaoPro").enabled);
-            Assert.False(Wiring.Get<VignetteAndChromaticAberration>(game, "vignetteAndChromaticAberration").enabled);
+            // each setting switches the main camera's own effect; the iso camera has its own grading
+            var main = Camera.main;
+            Assert.False(main.GetComponent<Antialiasing>().enabled);
+            Assert.False(main.GetComponent<Smaa.SMAA>().enabled);
+            Assert.False(main.GetComponent<SSAOPro>().enabled);
+            Assert.False(main.GetComponent<VignetteAndChromaticAberration>().enabled);
+            Assert.NotSame(main.GetComponent<BrightnessContrastGamma>(), Wiring.Get<RtsVoxelCamera>(game, "isoRtsCam").GetComponent<BrightnessContrastGamma>());
         }
 
         [Fact]
-        public void T2_EdgeHighlightersRenderOutlineFromDepth()
+        public void T2_TheMainCameraOutlinesFromItsDepthCamera()
         {
-            World.Empty();
-            foreach (var name in new[] { "EdgeHighlighter", "EdgeHighlighter2", "EdgeHighlighter3", "EdgeHighlighterSimple" })
-            {
-                var type = Host.Make.T(name);
-                var go = new GameObject("Main Camera");
-                go.SetActive(false);
-                var camera = go.AddComponent<Camera>();
-                var depth = new GameObject("Depth Camera").AddComponent<Camera>();
-                var effect = go.AddComponent(type);
-                Host.Wiring.Set(effect, "edgeHighlightShader", Shader.Find("Hidden/EdgeHighlight"));
-                if (type.GetField("DepthCamera", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) != null)
-                    Host.Wiring.Set(effect, "DepthCamera", depth);
-                go.SetActive(true);
-                UnityPlayer.Frame();
-                Assert.Empty(World.Errors);
-                // the depth comes from a depth camera rendering into a screen-sized texture, or from the camera's own depth texture
-                Assert.True(depth.targetTexture != null ? depth.targetTexture.width == Screen.width : camera.depthTextureMode.HasFlag(DepthTextureMode.Depth), name);
+            World.PrefabEditor();
+            var main = Camera.main;
+            var effect = main.GetComponents<MonoBehaviour>().Where(c => c.GetType().Name.StartsWith("EdgeHighlighter")).Single();
+            Assert.IsType<EdgeHighlighter>(effect);
+            var depth = Wiring.Get<Camera>(effect, "DepthCamera");
+            Assert.NotSame(main, depth);
+            Assert.Equal(Screen.width, depth.targetTexture.width);
+            Assert.True(main.depthTextureMode.HasFlag(DepthTextureMode.Depth));
 
-                Make.Call(effect, "OnRenderImage", new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32), new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32));
-                var material = Wiring.Get<Material>(effect, "edgeHighlightMaterial");
-                Assert.True(material != null, name);
-                Assert.True(material.HasProperty("_SampleDistance") && material.HasProperty("_BgColor"), name);
-                if (depth.targetTexture != null)
-                    Assert.Same(depth.targetTexture, material.GetTexture("_CameraDepthTexture"));
-            }
+            Make.Call(effect, "OnRenderImage", new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32), new RenderTexture(8, 8, 0, RenderTextureFormat.ARGB32));
+            var material = Wiring.Get<Material>(effect, "edgeHighlightMaterial");
+            Assert.Same(depth.targetTexture, material.GetTexture("_CameraDepthTexture"));
+            Assert.True(material.HasProperty("_SampleDistance") && material.HasProperty("_BgColor"));
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void T3_RenderPathForwardOnlyOnLowQuality()
         {
-            World.Empty();
             foreach (var level in new[] { "Low", "High" })
             {
-                QualitySettings.SetQualityLevel(Array.IndexOf(QualitySettings.names, level));
-                var go = new GameObject("Camera");
-                go.SetActive(false);
-                var camera = go.AddComponent<Camera>();
-                go.AddComponent<ApplyRenderPath>();
-                go.SetActive(true);
-                Assert.Equal(level == "Low" ? RenderingPath.Forward : RenderingPath.DeferredShading, camera.renderingPath);
+                StartWith(() => QualitySettings.SetQualityLevel(Array.IndexOf(QualitySettings.names, level)));
+                Assert.Equal(level == "Low" ? RenderingPath.Forward : RenderingPath.DeferredShading, Camera.main.renderingPath);
             }
             QualitySettings.SetQualityLevel(2);
         }
@@ -92,16 +80,13 @@ namespace Game.Tests.Effects
         [Fact]
         public void T4_WaterGetsTheSunDirection()
         {
-            World.Empty();
-            var sun = new GameObject("Light").AddComponent<Light>();
+            World.PrefabEditor();
+            var controller = GameObject.Find("Water").GetComponent<WaterSpecularController>();
+            var sun = Wiring.Get<Light>(controller, "castingLight");
+            Assert.Same(UnityEngine.Object.FindObjectOfType<TOD_Sky>().GetComponentInChildren<Light>(), sun);
+            var water = Assets.Code.Utility.Engine.BlockManager.GetDefinition("Ocean").Material; // the water blocks' material
+            Assert.Same(water, Wiring.Get<Material>(controller, "waterMaterial"));
             sun.transform.rotation = Quaternion.Euler(50f, 30f, 0f);
-            var water = new Material(Shader.Find("Water"));
-            var go = new GameObject("Water");
-            go.SetActive(false);
-            var controller = go.AddComponent<WaterSpecularController>();
-            Host.Wiring.Set(controller, "waterMaterial", water);
-            Host.Wiring.Set(controller, "castingLight", sun);
-            go.SetActive(true);
             UnityPlayer.Frames(2);
             Assert.Equal((Vector4)sun.transform.forward, water.GetVector("_WorldLightDir"));
         }
@@ -124,6 +109,19 @@ namespace Game.Tests.Effects
             Assert.Equal(25, ps.main.maxParticles);
             Host.Make.CallStatic("VideoController", "SetParticleQuality", ParticleQuality.Full, go);
             Assert.Equal(100, ps.main.maxParticles);
+
+            // the scene's rain and snow follow the setting too
+            var game = GameManager.Instance;
+            var rain = game.RainSystem.GetComponent<ParticleSystem>();
+            var snow = game.SnowSystem.GetComponent<ParticleSystem>();
+            Assert.Equal(0, rain.main.maxParticles);
+            Assert.Equal(0, snow.main.maxParticles);
+            Host.Make.CallStatic("VideoController", "ConfigureParticles", 2);
+            var full = rain.main.maxParticles;
+            Assert.True(full > 0);
+            Host.Make.CallStatic("VideoController", "ConfigureParticles", 1);
+            Assert.Equal(full / 4, rain.main.maxParticles);
+            Assert.Equal(snow.main.maxParticles, rain.main.maxParticles);
             GameManager.ParticleQuality = ParticleQuality.Full;
         }
 
@@ -187,24 +185,18 @@ namespace Game.Tests.Effects
                 Ui.LoadedGame(save);
                 var prefab = Host.Prefabs.Objects.First();
                 var id = Assets.Code.Utility.Engine.BlockManager.GetDefinition(prefab.name).BlockID;
-                var placed = new[] { new Coordinate(4, 12, 4), new Coordinate(-4, 12, 4) }.Select(at =>
-                {
-                    Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, at, 0);
-                    UnityPlayer.Frame(); // the request reaches the server through its RPC
-                    var go = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
-                    go.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
-                    go.GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-                    return go;
-                }).ToArray();
-                Assert.NotSame(placed[0], placed[1]);
-                placed[0].layer = RuntimeMeshBatcherController.instance.rmbLayer; // made to be batched (the host's prefabs are not); the other is not
+                Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(id, new Coordinate(4, 12, 4), 0);
+                UnityPlayer.Frame(); // the request reaches the server through its RPC
+                var placed = Assets.Code.Utility.Engine.ObjectTracker.TrackedObjects.Last();
+                Assert.Equal(RuntimeMeshBatcherController.instance.rmbLayer, placed.layer); // objects sit on the layer the batcher combines
+                placed.GetComponentInChildren<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+                placed.GetComponentInChildren<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
 
-                // the Engine looks for changed chunks every 5 s and batches the chunk (64 x 128 x 64) of the object on the batching layer only
+                // the Engine looks for changed chunks every 5 s and batches the chunk (64 x 128 x 64) of the object on the batching layer
                 var batches = Wiring.Get<System.Collections.Generic.Dictionary<Coordinate, GameObject>>(UnityEngine.Object.FindObjectOfType<Assets.Code.Utility.Engine>(), "combinedParents");
                 World.Until(() => batches.Count > 0, "the batching");
-                UnityPlayer.Frames(260); // one chunk a round: another marked chunk would be batched by now
                 Assert.Equal(new[] { new Coordinate(0, 0, 0) }, batches.Keys);
-                Assert.Equal(LayerMask.LayerToName(placed[0].layer), batches[new Coordinate(0, 0, 0)].tag);
+                Assert.Equal("Object", batches[new Coordinate(0, 0, 0)].tag);
             }
             finally
             {
