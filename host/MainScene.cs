@@ -279,6 +279,7 @@ namespace Host
 
             // Every Awake runs once the whole scene exists; GameManager last, as it may start the game in its Awake.
             UiPrefabs.Wire(canvas, ui, engine);
+            EnergyAssets.Wire(engine, ui, icons);
             BuildAssets.Wire(ui, taskBar, chatPanel);
             DesignDialog.Wire(canvas, icons, taskbar, taskBar);
             scene.Activate(game);

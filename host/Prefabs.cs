@@ -207,6 +207,7 @@ namespace Host
             UiPrefabs.MakeAll();
             BuildAssets.MakeAll();
             NatureAssets.MakeAll();
+            EnergyAssets.MakeAll();
             Asset(NatureAssets.Voxels);
             Wiring.Set(Make.Get(Kin, "NotifyIcon"), "_imagePrefab", UiPrefabs.Marker);
             Wiring.FillPrefabs(made.Keys, placeholders, shared);

@@ -1,8 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Code.Energy;
+using Assets.Code.Forge;
+using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.Utility;
 using Assets.Code.World;
+using Game.Tests.Building;
+using Game.Tests.Dialogs;
 using Game.Tests.Kin;
 using Host;
 using UnityEngine;
@@ -50,6 +54,49 @@ namespace Game.Tests.Energy
             Wiring.Set(battery, "totalStorageEnergy", 1000f);
             Wiring.Set(battery, "inputEPS", 20f);
             return battery;
+        }
+
+        /// <summary>An energy object placed as a player does: the Build button, objects, its icon, a click on the ground at x, z.</summary>
+        static GameObject Place(string name, int x, int z)
+        {
+            var ground = World.Ground(x, z);
+            Tool.View(ground.ToVector3(), 0, 89, 14);
+            var bar = Tool.OpenBuilding();
+            Tool.Tap(bar, "objects");
+            Tool.Pick(bar, name);
+            UnityPlayer.Frames(60); // the camera settles on the ground's height
+            Tool.AimTop(ground + Coordinate.Down);
+            Tool.Click();
+            Tool.Tap(bar, "quitButton");
+            return Engine.ObjectTracker.TrackedObjects.Single(g => g != null && g.name == name + "(Clone)");
+        }
+
+        [Fact]
+        public void N1_AWindTurbineChargesABatteryThatPowersAFenceOutOfItsReach()
+        {
+            var save = "N1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save);
+                var turbine = Place("WindTurbine", -20, 0).GetComponent<EnergyStorage>();
+                var battery = Place("Battery", 0, 0).GetComponent<EnergyStorage>();
+                var fence = Place("ElectricFence", 20, 0).GetComponent<EnergyConsumer>();
+                Assert.True((fence.transform.position - turbine.transform.position).magnitude > 32); // beyond their two ranges of 16
+
+                Assert.True(World.Until(() => fence.IsPowered, 3000));
+                Folk.Seconds(1.1f);
+                Assert.True(battery.EnergyReceivedLastSecond > 0);
+                Assert.True(battery.EnergySentLastSecond > 0);
+                // The HUD: stored of the capacity of the turbine and the battery; made against the fence's need.
+                var texts = Ui.Texts(Object.FindObjectOfType<Assets.Code.UI.QuantityPanel>().transform);
+                Assert.Contains(texts, t => t.EndsWith(" pU/1100 pU") && t != "0 pU/1100 pU");
+                Assert.Contains(texts, t => t.EndsWith(" pU/2 pU") && t != "0 pU/2 pU");
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
         }
 
         [Fact]
