@@ -6,7 +6,6 @@ using Assets.Code.UI.BuildingTaskbar;
 using Assets.Code.Utility;
 using Assets.Code.World;
 using Game.Tests.Building;
-using Game.Tests.Dialogs;
 using Game.Tests.Kin;
 using Host;
 using UnityEngine;

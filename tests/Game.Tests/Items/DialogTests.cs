@@ -31,47 +31,50 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M2_TheInventoryDialogListsItemsByCategoryAndSearch()
+        public void M2_TheInventoryIconOpensTheStockByCategoryAndSearch()
         {
-            World.Colony();
-            var dialog = Make.Hidden(Engine.Canvas, "InventoryDialog");
-            var controller = dialog.AddComponent<GlobalInventoryDialogController>();
-            var categories = Make.Child(dialog, "Categories").transform;
-            var items = Make.Child(dialog, "Items").transform;
-            var heading = Make.Text(dialog, "Heading");
-            var search = Make.Input(dialog, "Search");
-            var tools = new BlockGroup { order = 1, itemType = ItemType.Item, friendlyName = "Items", resourceName = "Axe" };
-            var food = new BlockGroup { order = 2, itemType = ItemType.Food, friendlyName = "Food", resourceName = "Carrot" };
-            var fields = new object[] { "categoryIconPrefab", Icon("Category"), "inventoryIconPrefab", Icon("Item"), "categoryParent", categories,
-                "inventoryParent", items, "headingText", heading, "search", search, "blockGroups", new[] { tools, food } };
-            for (int i = 0; i < fields.Length; i += 2) Wiring.Set(controller, (string)fields[i], fields[i + 1]);
-            Engine.GlobalInventory.AddToInventory("Carrot", 3);
-            UnityPlayer.Frame();
+            var save = "M2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save); // the editor hides the icon
+                Engine.GlobalInventory.AddToInventory("Carrot", 3);
+                UnityPlayer.Frame();
 
-            dialog.SetActive(true);
-            Assert.Equal("Inventory [All]", heading.text);
-            Assert.Equal(2, categories.childCount);
-            Assert.Equal(Engine.GlobalInventory.Inventory.Length, items.childCount);
-            Assert.Equal("3", items.Find("Carrot").Find("Quantity").GetComponent<Text>().text);
-            Assert.False(Controls.Instance.ControlsEnabled);
+                World.Click("Inventory");
+                var dialog = World.Go("Canvas", "GlobalInventoryDialog").transform;
+                Assert.True(dialog.gameObject.activeSelf);
+                var heading = dialog.Find("Heading").GetComponent<Text>();
+                var categories = dialog.Find("Categories");
+                var items = dialog.Find("Items");
+                Assert.Equal("Inventory [All]", heading.text);
+                Assert.Equal(5, categories.childCount);
+                Assert.Equal(Engine.GlobalInventory.Inventory.Length, items.childCount);
+                Assert.Equal("3", items.Find("Carrot").Find("Quantity").GetComponent<Text>().text);
+                Assert.False(Controls.Instance.ControlsEnabled);
 
-            search.text = "axe";
-            Assert.Equal(new[] { "Axe" }, Shown(items));
-            search.text = "";
+                World.Text("InventorySearch", "axe");
+                Assert.Equal(new[] { "Axe" }, Shown(items));
+                dialog.Find("InventorySearch").GetComponent<InputField>().text = "";
 
-            categories.GetChild(1).GetComponent<Button>().onClick.Invoke();
-            Assert.Equal("Inventory [Food]", heading.text);
-            UnityPlayer.Frame();
-            Assert.Equal(new[] { "Carrot" }, Shown(items));
+                categories.GetChild(2).GetComponent<Button>().onClick.Invoke();
+                Assert.Equal("Inventory [Food]", heading.text);
+                UnityPlayer.Frame();
+                Assert.Equal(new[] { "Carrot" }, Shown(items));
 
-            // The list follows the stockpile.
-            Engine.GlobalInventory.AddToInventory("Apple", 2);
-            Engine.GlobalInventory.TakeItem("Carrot", 3);
-            UnityPlayer.Frames(2);
-            Assert.Equal(new[] { "Apple" }, Shown(items));
+                // The list follows the stockpile.
+                Engine.GlobalInventory.AddToInventory("Apple", 2);
+                Engine.GlobalInventory.TakeItem("Carrot", 3);
+                UnityPlayer.Frames(2);
+                Assert.Equal(new[] { "Apple" }, Shown(items));
 
-            dialog.SetActive(false);
-            Assert.True(Controls.Instance.ControlsEnabled);
+                World.Click("CloseInventory");
+                Assert.False(dialog.gameObject.activeSelf);
+                Assert.True(Controls.Instance.ControlsEnabled);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
         }
 
         [Fact]
