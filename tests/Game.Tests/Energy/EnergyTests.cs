@@ -157,18 +157,28 @@ namespace Game.Tests.Energy
             Assert.False(machine.IsPowered);
         }
 
+        /// <summary>An energy object's prefab (the object database's) made at a place, as the game instantiates a placed object.</summary>
+        static GameObject Made(string name, Vector3 at)
+        {
+            var go = Object.Instantiate(Engine.ObjectManager.GetPrefab(Engine.BlockManager.CreateBlock(name)));
+            go.transform.position = at;
+            return go;
+        }
+
         [Fact]
         public void N2_AWindTurbineTurnsWithTheWind()
         {
             World.Colony();
-            var rotor = new GameObject("Rotor").AddComponent<AutoMoveAndRotate>();
-            var turbine = Generator(Vector3.zero, 10, go => rotor.transform.SetParent(go.transform, false), typeof(WindTurbine));
+            var turbine = Made("WindTurbine", Vector3.zero);
+            var producer = turbine.GetComponent<EnergyProducer>();
+            var rotor = turbine.GetComponentInChildren<AutoMoveAndRotate>();
             Folk.Seconds(6);
 
             var wind = Object.FindObjectOfType<Wind>();
             Assert.InRange(wind.WindSpeed, 0.05f, 1f);
-            Assert.Equal(wind.WindSpeed, turbine.GenerationRate);
+            Assert.Equal(wind.WindSpeed, producer.GenerationRate);
             Assert.Equal(150 * wind.WindSpeed, rotor.rotateDegreesPerSecond.value.z, 3);
+            Assert.InRange(turbine.GetComponent<EnergyStorage>().StoredEnergy, 1f, 100f);
         }
 
         [Fact]
@@ -234,59 +244,59 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N3_ThePowerCountersShowStoredAndProducedEnergy()
+        public void N3_ThePowerDialogRangeAndCountersShowAnObjectsEnergy()
         {
             World.Colony();
-            var off = new Material(Shader.Find("Off"));
-            var on = new Material(Shader.Find("On"));
-            var projector = new GameObject("RangeProjector").AddComponent<Projector>();
-            // The range shown around a transmitting generator.
-            Generator(Vector3.zero, 10, go =>
-            {
-                var range = go.AddComponent<Assets.Code.UI.InfoDialog.EnergyProjectorController>();
-                Wiring.Set(range, "energyStorage", go.GetComponent<EnergyStorage>());
-                Wiring.Set(range, "projectorTransmittingOff", off);
-                Wiring.Set(range, "projectorTransmittingOn", on);
-                Wiring.Set(range, "projector", projector);
-                Wiring.Set(go.GetComponent<EnergyStorage>(), "energyRangeProjector", projector.gameObject);
-            });
-            Folk.Seconds(1.1f);
-            Assert.Same(on, projector.material);
-            EnergyStorage.ToggleDisplayEnergyRange(false);
-            Assert.False(projector.gameObject.activeSelf);
-            Machine(new Vector3(5, 0, 0), 4);
+            var panel = Made("SolarPanel", World.Ground(0, 0).ToVector3());
+            var range = panel.transform.Find("EnergyRange");
+            Folk.Seconds(3.1f); // the panel first looks at the sky where it was made, then every 2 s
+            Assert.Equal("TransmittingOn", range.GetComponent<Projector>().material.name);
+            Made("ElectricFence", World.Ground(3, 0).ToVector3());
             Folk.Seconds(2.1f);
-            // The counters the prefab editor hides, as a new game shows them.
-            var panel = Engine.Canvas.transform.Find("UserInterface").Find("QuantityPanel");
-            panel.gameObject.SetActive(true);
+
+            // The dialog a selected energy object opens (Selection2D.LaunchUI), its range shown meanwhile.
+            var builder = panel.GetComponent<Assets.Code.UI.InfoDialog.PowerInfoBuilder>();
+            var ui = Engine.Canvas.transform.Find("UserInterface");
+            builder.SetReferences(ui, new GameObject("ObjectHolder").transform);
+            builder.Build();
+            UnityPlayer.Frame();
+            Assert.True(range.gameObject.activeSelf);
+            var card = ui.Cast<Transform>().Last();
+            var texts = card.GetComponentsInChildren<Text>(true).Select(t => t.text).ToList();
+            Assert.Contains("Energy Generation (pU/Sec)", texts);
+            Assert.Contains("10.0", texts);
+            Assert.Contains("Running", texts);
+            Assert.Equal(new[] { "Info", "Control" }, card.Find("ButtonsPanel").GetComponentsInChildren<Text>().Select(t => t.text));
+            card.Find("ButtonsPanel").GetChild(1).GetComponent<Button>().onClick.Invoke();
+            card.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == "Stop/Start").onClick.Invoke();
+            UnityPlayer.Frame();
+            Assert.False(panel.GetComponent<EnergyProducer>().Operational);
+            Assert.Contains("0.0", card.GetComponentsInChildren<Text>(true).Select(t => t.text));
+            builder.Destroy();
+            Assert.False(range.gameObject.activeSelf);
+
+            // The counters the prefab editor hides, as a new game shows them: stored of capacity, made of needed.
+            panel.GetComponent<EnergyProducer>().Operational = true;
+            var counters = ui.Find("QuantityPanel");
+            counters.gameObject.SetActive(true);
             Folk.Seconds(1.1f);
-            var texts = panel.GetComponentsInChildren<Text>().Select(t => t.text).ToList();
-            Assert.Contains("10 pU/4 pU", texts);
-            Assert.Contains(texts, t => t.EndsWith(" pU/100 pU"));
+            var shown = counters.GetComponentsInChildren<Text>().Select(t => t.text).ToList();
+            Assert.Contains("10 pU/2 pU", shown);
+            Assert.Contains(shown, t => t.EndsWith(" pU/100 pU"));
         }
 
         [Fact]
-        public void N4_AnElectricFenceGlowsOnlyWhilePowered()
+        public void N4_AnElectricFencePulsesOnlyWhilePowered()
         {
             World.Colony();
-            var fenceManager = Object.FindObjectOfType(Make.T("ElectricFenceManager"));
-            Wiring.Set(fenceManager, "_yellowEmissionStart", Color.black);
-            Wiring.Set(fenceManager, "_yellowEmissionEnd", Color.yellow);
-            var wire = new GameObject("Wire").AddComponent<MeshRenderer>();
-            wire.material = new Material(Shader.Find("Standard"));
-            var consumer = Folk.Thing("Fence", new Vector3(5, 0, 0), go =>
-            {
-                Wiring.Set(go.GetComponent<EnergyConsumer>(), "inputEPS", 2f);
-                Wiring.Set(go.GetComponent<EnergyConsumer>(), "energyMachineType", EnergyMachineType.Consumer);
-                Wiring.Set(go.GetComponent(Make.T("ElectricFence")), "_energyConsumer", go.GetComponent<EnergyConsumer>());
-                Wiring.Set(go.GetComponent(Make.T("ElectricFence")), "_yelowMeshRenderer", wire);
-            }, typeof(EnergyConsumer), Make.T("ElectricFence")).GetComponent<EnergyConsumer>();
+            var fence = Made("ElectricFence", World.Ground(3, 0).ToVector3());
+            var wire = fence.transform.Find("RotationPoint").Find("Wire").GetComponent<MeshRenderer>();
             Folk.Seconds(2);
+            Assert.False(fence.GetComponent<EnergyConsumer>().IsPowered);
             Assert.Equal(Color.black, wire.material.GetColor("_EmissionColor"));
 
-            Generator(Vector3.zero, 10);
-            Folk.Seconds(2.5f);
-            Assert.True(consumer.IsPowered);
+            Made("SolarPanel", World.Ground(0, 0).ToVector3());
+            Assert.True(World.Until(() => fence.GetComponent<EnergyConsumer>().IsPowered, 600));
             Assert.Equal(MaterialGlobalIlluminationFlags.RealtimeEmissive, wire.material.globalIlluminationFlags);
             var glow = wire.material.GetColor("_EmissionColor");
             Folk.Seconds(0.1f);
