@@ -206,6 +206,7 @@ namespace Host
             BuildAssets.MakeAll();
             NatureAssets.MakeAll();
             ObjectAssets.MakeAll();
+            EnergyAssets.MakeAll();
             Asset(NatureAssets.Voxels);
             Wiring.Set(Make.Get(Kin, "NotifyIcon"), "_imagePrefab", UiPrefabs.Marker);
             Wiring.FillPrefabs(made.Keys, placeholders, shared);
