@@ -23,11 +23,20 @@ namespace Game.Tests.Zones
             return zone;
         }
 
-        /// <summary>Clicks a zone icon of the taskbar.</summary>
-        static void Icon(string name)
+        /// <summary>A zone as a player makes it: its taskbar icon, then the mouse dragged from one block's top to another's.</summary>
+        static T Drawn<T>(string icon, Coordinate from, Coordinate to) where T : Component
         {
-            GameObject.Find("MasterIconPanel").transform.Find(name).GetComponent<Button>().onClick.Invoke();
+            Game.Tests.Building.Tool.View(from.ToVector3(), 0, 89, 14);
+            GameObject.Find("MasterIconPanel").transform.Find(icon).GetComponent<Button>().onClick.Invoke();
             UnityPlayer.Frame();
+            Game.Tests.Building.Tool.AimTop(from);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
+            UnityPlayer.Frames(3);
+            Game.Tests.Building.Tool.AimTop(to);
+            UnityPlayer.Frames(3);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
+            UnityPlayer.Frames(3);
+            return Object.FindObjectOfType<T>();
         }
 
         /// <summary>The surface blocks of the w×w square whose corner is dx, dz from the Kin.</summary>
@@ -50,10 +59,14 @@ namespace Game.Tests.Zones
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
             var range = Surface(kin, 2, 0, 2);
-            var quarry = Zone("QuarryZone", range).GetComponent<QuarryZoneManager>();
-            quarry.AssignKin(kin.gameObject);
-            quarry.SetMiningDepth(1);
+            var quarry = Drawn<QuarryZoneManager>("QuarryZone", range.Start, range.End);
+            Assert.Equal(range, Host.Wiring.Get<CoordinateRange>(quarry, "zoneRange"));
+            // its dialog: the Kin who mine ticked, the depth typed, OK
+            World.Text("MineLevelInput", "1");
+            World.Click("OKButton");
+            Host.ConsoleCommands.Click("ContinueButton"); // the hint of the first quarry
             UnityPlayer.Frames(2);
+            Assert.True(quarry.IsAssigned(kin.gameObject));
             var work = Engine.WorkAllocator.Commands.Where(quarry.IsManaging).ToArray();
             Assert.NotEmpty(work);
             Assert.All(work, c => Assert.Contains(kin.gameObject, c.RestrictedWorkers));
@@ -103,9 +116,14 @@ namespace Game.Tests.Zones
             var floor = cow.transform.position.ToCoordinate() + Coordinate.Down;
             var range = new CoordinateRange(floor - new Coordinate(1, 0, 1), floor + new Coordinate(1, 0, 1));
             var milk = Host.Make.Get(cow, "Milk");
-            var zone = Zone("AnimalZone", range).GetComponent<AnimalZoneManager>();
-            zone.AssignKin(kin.gameObject);
-            zone.ToggleMilking(true);
+            var zone = Drawn<AnimalZoneManager>("AnimalZone", range.Start, range.End);
+            Assert.Equal(range, zone.ZoneRange);
+            // its dialog: the Kin (the first who tends animals), milking ticked, OK
+            World.Click("Milking");
+            World.Click("OKButton");
+            Host.ConsoleCommands.Click("ContinueButton"); // the hint of the first animal zone
+            Assert.Equal(kin.gameObject, zone.Assignee);
+            Assert.True(zone.Milking);
             var before = World.Stock("Milk");
             Time.timeScale = 5f;
 
@@ -127,14 +145,7 @@ namespace Game.Tests.Zones
             var seeds = World.Stock("Lettuce Seed");
             var lettuce = World.Stock("Lettuce");
             // the farm icon, a click on the block, and its dialog: the lettuce's seed icon, the farmer, OK
-            Game.Tests.Building.Tool.View(soil.ToVector3(), 0, 89, 14);
-            Icon("FarmingZone");
-            Game.Tests.Building.Tool.AimTop(soil);
-            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
-            UnityPlayer.Frames(3);
-            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
-            UnityPlayer.Frames(3);
-            var farm = Object.FindObjectOfType<FarmZoneManager>();
+            var farm = Drawn<FarmZoneManager>("FarmingZone", soil, soil);
             var dialog = Object.FindObjectOfType<Assets.Code.UI.ZoneManagement.FarmingManager>();
             Assert.Equal(new CoordinateRange(soil, soil), Host.Wiring.Get<CoordinateRange>(farm, "zoneRange"));
             Host.Wiring.Get<Transform>(dialog, "seedsParent").GetChild(2).GetComponent<Button>().onClick.Invoke();
