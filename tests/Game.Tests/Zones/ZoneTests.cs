@@ -164,5 +164,52 @@ namespace Game.Tests.Zones
             Assert.True(World.Until(() => World.Stock("Lettuce") > lettuce, 3000));
             Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
         }
+    
+
+        [Fact]
+        public void I1_I2_I3_ZonesComeBackFromASaveAndTheQuarryGoesOn()
+        {
+            var name = "Zones " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.Colony();
+                var kin = Colony.Settle(1)[0];
+                Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+                HelperMethods.FindTopTerrainBlock(-8, 2, out Coordinate soil);
+                var farm = Zone("FarmZone", new CoordinateRange(soil, soil)).GetComponent<FarmZoneManager>();
+                farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
+                farm.AssignFarmer(kin.gameObject);
+                var range = Surface(kin, 2, 0, 2);
+                var quarry = Zone("QuarryZone", range).GetComponent<QuarryZoneManager>();
+                quarry.AssignKin(kin.gameObject);
+                quarry.SetMiningDepth(3);
+                var paddock = Zone("AnimalZone", Surface(kin, -3, 3, 2)).GetComponent<AnimalZoneManager>();
+                paddock.ZoneName = "Paddock";
+                paddock.AssignKin(kin.gameObject);
+                paddock.ToggleShepherding(true);
+                UnityPlayer.Frames(2);
+                Ui.SaveAs(name);
+
+                World.Menu();
+                Ui.PickSave(name);
+                World.Click("LoadGameButton");
+                World.Started(Assets.Code.Game.GameMode.LoadGame);
+                farm = Object.FindObjectOfType<FarmZoneManager>();
+                Assert.Equal("Lettuce Seed", farm.seed.GetDefinition().Name);
+                quarry = Object.FindObjectOfType<QuarryZoneManager>();
+                Assert.Equal(3, quarry.MiningDepth);
+                paddock = AnimalZoneManager.ZoneManagers.Single();
+                Assert.Equal("Paddock", paddock.ZoneName);
+                Assert.True(paddock.Shepherding);
+                // the quarry's work is listed again, once
+                Assert.True(World.Until(() => Engine.WorkAllocator.Commands.Any(quarry.IsManaging), 200));
+                Assert.Equal(Engine.WorkAllocator.Commands.Count(quarry.IsManaging), Engine.WorkAllocator.Commands.Count(c => c.Action != null && c.Action.ActionType == ActionType.Mine));
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
     }
 }

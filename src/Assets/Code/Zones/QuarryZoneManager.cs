@@ -146,6 +146,7 @@ namespace Assets.Code.Zones
         public void OnLateDeserialize(System.Runtime.Serialization.StreamingContext context)
         {
             CreateCollider();
+            assignees.RemoveAll(kin => kin == null); // a Kin the load did not find
             foreach (var action in GetComponentsInChildren<BaseAction>(true))
                 Destroy(action.gameObject);
             if (started)
