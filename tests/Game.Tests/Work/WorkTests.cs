@@ -193,20 +193,29 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G8_WorkListShowsEachCommandOnce()
+        public void G8_WorkListShowsEachCommandWithItsKinUntilItIsGone()
         {
             World.Colony();
-            var panel = Object.FindObjectOfType<Assets.Code.UI.Taskbar.TaskbarManager>().transform.parent.Find("WorkManager").gameObject;
-            panel.SetActive(true);
-            UnityPlayer.Frame();
-            var before = panel.transform.childCount;
-            var mine = Colony.Designate(ActionType.Mine, World.Ground(1, 1) + Coordinate.Down);
-            Colony.Designate(ActionType.Mine, World.Ground(2, 1) + Coordinate.Down);
-            Assert.Equal(before + 2, panel.transform.childCount);
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+            World.Click("WorkList");
+            var panel = World.Go("Canvas", "WorkManager");
+            Assert.True(panel.activeSelf);
+            var spot = kin.transform.position.ToCoordinate();
+            var mine = Colony.Designate(ActionType.Mine, World.Ground(spot.X + 2, spot.Z) + Coordinate.Down);
+            var other = Colony.Designate(ActionType.Mine, World.Ground(spot.X - 2, spot.Z + 2) + Coordinate.Down);
+            Assert.Equal(2, panel.transform.childCount);
+            Assert.All(panel.transform.Cast<Transform>(), row => Assert.Equal(mine.Action.FriendlyName, row.Find("Name").GetComponent<UnityEngine.UI.Text>().text));
 
-            Engine.WorkAllocator.RemoveCommand(mine, true, true);
-            Colony.Designate(ActionType.Mine, World.Ground(3, 1) + Coordinate.Down);
-            Assert.Equal(before + 3, panel.transform.childCount);
+            // the list follows the work: the Kin on a command once it changes, a removed command's row gone
+            Assert.True(World.Until(() => mine.AssignedWorkers.Count + other.AssignedWorkers.Count > 0, 200));
+            Engine.WorkAllocator.RemoveCommand(mine.AssignedWorkers.Count > 0 ? other : mine, true, true);
+            UnityPlayer.Frame();
+            var row = panel.transform.Cast<Transform>().Single();
+            Assert.Equal(kin.FullName, row.Find("Assignees").GetComponentInChildren<UnityEngine.UI.Text>().text);
+
+            World.Click("WorkList");
+            Assert.False(panel.activeSelf);
         }
     
         [Fact]
