@@ -69,6 +69,16 @@ namespace Host
             Wiring.Set(eggs, "LayEggsSeconds", 300f);
             Wiring.Set(eggs, "CoopMaxDistance", 32f);
 
+            // The poultry coop: the chickens' eggs go into its store, and a Kin collects them (tagged as the zones look coops up).
+            var coop = Prefabs.Objects.First(o => o.name == "PoultryCoop2");
+            coop.tag = "Coop";
+            Make.Add(coop, "Burden", "ContextActions", "InventoryController");
+            var store = Make.Get(coop, "InventoryController");
+            Wiring.Set(store, "burden", Make.Get(coop, "Burden"));
+            Wiring.Set(store, "contextActions", Make.Get(coop, "ContextActions"));
+            Wiring.Set(store, "collectionType", Enum.Parse(Make.T("CollectionType"), "Egg"));
+            Wiring.Set(Make.Get(coop, "PersistenceItems"), "Components", new[] { Make.Get(coop, "ObjectDetails"), Make.Get(coop, "Burden") });
+
             Predator = Animal("Wolf", "Predator");
             Animals.Remove(Predator);
             Wiring.Set(Make.Get(Predator, "Predator"), "_prey", Animals.ToArray());

@@ -86,7 +86,7 @@ namespace Assets
             { "FenceWhiteRight", "Fence", "Placeable" },
             { "GateLeft", "Fence", "Placeable" },
             { "GateRight", "Fence", "Placeable" },
-            { "PoultryCoop2", "Animal", "Placeable" },
+            { "PoultryCoop2", "Coop", "Placeable" },
             { "Bed", "Bed", "Placeable" },
             { "Ocean", "Water", "Block" },
         };

@@ -114,6 +114,34 @@ namespace Game.Tests.Animals
         }
     
         [Fact]
+        public void K3_ChickensLayInTheCoopAndTheZonesKinCollectsTheEggs()
+        {
+            World.Colony();
+            var kin = Colony.Settle(1)[0];
+            kin.SetWorkable(KinInfo.WorkType.FarmingCollecting, true);
+            var home = kin.transform.position.ToCoordinate();
+            var at = World.Ground(home.X + 3, home.Z);
+            GameManager.GameMode = GameMode.New; // placed as in a played game (the prefab editor places bare models)
+            Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition("PoultryCoop2").BlockID, at, 0);
+            UnityPlayer.Frame();
+            var coop = Engine.ObjectTracker.TrackedObjects.Last(g => g != null && g.name.StartsWith("PoultryCoop2"));
+            var chicken = Herd.Spawn("Chicken", World.Ground(home.X + 5, home.Z + 1));
+            Wiring.Set(Make.Get(chicken, "EggLayer"), "LayEggsSeconds", 2f);
+            Wiring.Set(Make.Get(chicken, "EggLayer"), "timeDelay", 0f);
+            Assert.True(World.FastUntil(() => coop.GetComponent<Burden>().Items > 0, 300));
+
+            var zone = Object.Instantiate(Resources.Load<GameObject>("AnimalZone")).GetComponent<Assets.Code.Zones.AnimalZoneManager>();
+            zone.SetZoneRange(new CoordinateRange(at + Coordinate.Down - new Coordinate(1, 0, 1), at + Coordinate.Down + new Coordinate(1, 0, 1)));
+            zone.AssignKin(kin.gameObject);
+            zone.ToggleCollecting(true);
+            Wiring.Set(Make.Get(chicken, "EggLayer"), "LayEggsSeconds", 3000f);
+            var eggs = World.Stock("Chicken Egg");
+            Time.timeScale = 5f;
+            Assert.True(World.Until(() => World.Stock("Chicken Egg") > eggs, 1500));
+            Assert.True(World.Until(() => coop.GetComponent<Burden>().Items == 0, 100));
+        }
+
+        [Fact]
         public void K6_PredatorFromTheMapEdgeHuntsNearbyPrey()
         {
             World.Colony();
