@@ -69,6 +69,22 @@ namespace Host
             Wiring.Set(eggs, "LayEggsSeconds", 300f);
             Wiring.Set(eggs, "CoopMaxDistance", 32f);
 
+            // Each farm animal's kind: the female (above, with her produce) breeds with a male of her kind; their
+            // young grows into an adult of its gender.
+            foreach (var kind in new[] { "Cow Calf", "Sheep Lamb", "Chicken Chick" }.Select(k => k.Split(' ')))
+            {
+                var female = Animals.First(a => a.name == kind[0]);
+                Wiring.Set(Make.Get(female, "AnimalInfo"), "gender", Assets.Code.Attributes.Gender.Female);
+                var male = Variant(kind[0], "Male");
+                Wiring.Set(Make.Get(male, "AnimalInfo"), "gender", Assets.Code.Attributes.Gender.Male);
+                var young = Variant(kind[0], kind[1]);
+                Wiring.Set(Make.Get(young, "AnimalInfo"), "adult", false);
+                Wiring.Set(Make.Get(young, "AnimalInfo"), "femaleAdultPrefab", female);
+                Wiring.Set(Make.Get(young, "AnimalInfo"), "maleAdultPrefab", male);
+                foreach (var parent in new[] { female, male })
+                    Wiring.Set(Make.Get(parent, "AnimalBreedingController"), "youngPrefab", young);
+            }
+
             // The poultry coop: the chickens' eggs go into its store, and a Kin collects them (tagged as the zones look coops up).
             var coop = Prefabs.Objects.First(o => o.name == "PoultryCoop2");
             coop.tag = "Coop";
@@ -90,7 +106,7 @@ namespace Host
         {
             foreach (var biome in biomes.GetComponentsInChildren<BiomeTerrain>(true))
                 biome.Plants = biomePlants[biome.Biome].Select(n => Plants.First(p => p.name == n)).ToArray();
-            Wiring.Set(Make.Get(animalManager, "AnimalManager"), "animalPrefabs", Animals.ToArray());
+            Wiring.Set(Make.Get(animalManager, "AnimalManager"), "animalPrefabs", Animals.Where(a => Wiring.Get<bool>(Make.Get(a, "AnimalInfo"), "adult")).ToArray());
             Wiring.Set(Make.Get(predatorSpawner, "PredatorSpawner"), "_prefabs", new[] { Predator });
         }
 
@@ -168,11 +184,23 @@ namespace Host
         /// <summary>An animal: what its users look up on it (info, walking, grazing, work queue, context actions, a mouth).</summary>
         static GameObject Animal(string type, params string[] extras)
         {
+            return Animal(type, type, extras);
+        }
+
+        /// <summary>A variant of a kind of animal (its male, its young) under its own name.</summary>
+        static GameObject Variant(string type, string variant)
+        {
+            return Animal(type, type + " " + variant, new string[0]);
+        }
+
+        static GameObject Animal(string type, string name, string[] extras)
+        {
             // A predator roams and hunts on its own; the farm animals wander and graze.
             var idle = extras.Contains("Predator") ? new string[0] : new[] { "RandomMovement", "RandomEat", "KillAnimalAction", "HerdAction" };
-            var go = Prefabs.Prefab("Animals/" + type, new[] { "Identifier", "PersistenceItems", "AnimalInfo", "ActionsTaken", "WaypointManager", "PathValidator",
+            var go = Prefabs.Prefab("Animals/" + name, new[] { "Identifier", "PersistenceItems", "AnimalInfo", "ActionsTaken", "WaypointManager", "PathValidator",
                 "CharacterSteering", "Pathfinder", "CommandQueue", "ContextActions" }.Concat(idle).Concat(extras).ToArray());
-            go.name = type;
+            go.name = name;
+            if (idle.Length > 0) Make.Add(go, "AnimalBreedingController");
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
             // A farm animal's context menu: Hunt and Shepherd (milking and shearing come and go with the produce).
             var offered = Array.CreateInstance(Make.T("BaseAction"), idle.Length / 2);
@@ -186,7 +214,7 @@ namespace Host
             Wiring.Set(info, "friendlyName", type);
             Wiring.Set(info, "adult", true);
             Wiring.Set(info, "meatYield", new Yield { blockName = type + " Meat", qty = 2 });
-            Identify(go, type, new[] { info }.Concat(extras.Take(1).Select(e => Make.Get(go, e))).ToArray());
+            Identify(go, name, new[] { info }.Concat(extras.Take(1).Select(e => Make.Get(go, e))).ToArray());
             Animals.Add(go);
             return go;
         }

@@ -188,24 +188,30 @@ namespace Game.Tests.Animals
             Assert.Equal(new[] { 64, 128, 256, 512, 1024 }, caps);
 
             GameManager.WorldSize = WorldSize.Small;
-            var calf = Herd.Prefab("Cow", false, Gender.None);
-            var cowPrefab = Herd.Prefab("Cow", true, Gender.Female, typeof(AnimalBreedingController));
-            var breeding = cowPrefab.GetComponent<AnimalBreedingController>();
-            Wiring.Set(breeding, "youngPrefab", calf);
-            Wiring.Set(breeding, "breedingSeconds", 20f);
-            var bull = Herd.Spawn(Herd.Prefab("Cow", true, Gender.Male), World.Ground(3, 2));
-            var cow = Herd.Spawn(cowPrefab, World.Ground(2, 2));
+            // the wild animals AnimalManager brings are males and females
+            var wild = Object.FindObjectOfType<Assets.Code.World.AnimalManager>();
+            wild.SpawnIntervalSeconds = 0.1f;
+            Assert.True(World.FastUntil(() => AnimalInfo.AllAnimals.Count > 0, 100));
+            wild.enabled = false;
+            Assert.All(AnimalInfo.AllAnimals, a => Assert.NotEqual(Gender.None, a.Value.Gender));
+            // a cow and a bull of the same zone: a calf of the zone, of a gender, is born
+            var bull = Herd.Spawn("Cow Male", World.Ground(3, 2));
+            var cow = Herd.Spawn("Cow", World.Ground(2, 2));
+            foreach (var animal in new[] { bull, cow }) animal.GetComponent<AnimalInfo>().AssignZone("Paddock");
+            Wiring.Set(cow.GetComponent<AnimalBreedingController>(), "breedingSeconds", 20f);
             Time.timeScale = 5f;
-            UnityPlayer.Frames(320);
-            Assert.Single(AnimalInfo.AllAnimals, a => a.Key == "Cow" && !a.Value.Adult);
+            Assert.True(World.FastUntil(() => AnimalInfo.AllAnimals.Any(a => a.Key == "Cow" && !a.Value.Adult), 400));
+            var calf = AnimalInfo.AllAnimals.Single(a => a.Key == "Cow" && !a.Value.Adult).Value;
+            Assert.Equal("Paddock", calf.AssignedZone);
+            Assert.NotEqual(Gender.None, calf.Gender);
             Assert.Equal("Recently gave birth", cow.GetComponent<AnimalBreedingController>().Status);
 
             var room = Engine.GameManager.GetAnimalCap() - AnimalInfo.AllAnimals.Count;
             var chicken = Herd.Prefab("Chicken");
             for (int i = 0; i < room; i++) Object.Instantiate(chicken).transform.position = World.Ground(i % 8, -i / 8).ToVector3();
             UnityPlayer.Frame();
-            Wiring.Set(breeding, "restSeconds", 0f);
-            var second = Herd.Spawn(cowPrefab, World.Ground(4, 2));
+            var second = Herd.Spawn("Cow", World.Ground(4, 2));
+            second.GetComponent<AnimalInfo>().AssignZone("Paddock");
             var full = AnimalInfo.AllAnimals.Count;
             UnityPlayer.Frames(400);
             Assert.Equal("Too many animals in the world", second.GetComponent<AnimalBreedingController>().Status);

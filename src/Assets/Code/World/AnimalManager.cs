@@ -9,8 +9,8 @@ using UnityEngine;
 namespace Assets.Code.World
 {
     /// <summary>
-    /// Keeps the world stocked with wild animals: every so often a small group of one species
-    /// is spawned on open ground, while the animal count is below GameManager.GetAnimalCap.
+    /// Keeps the world stocked with wild animals: every so often a small group of one species (its males and
+    /// females) is spawned on open ground, while the animal count is below GameManager.GetAnimalCap.
     /// </summary>
     public class AnimalManager : MonoBehaviour
     {
@@ -39,10 +39,12 @@ namespace Assets.Code.World
             Coordinate pos;
             if (FindSpawnPoint(out pos))
             {
-                var prefab = animalPrefabs[HelperMethods.Random.Next(animalPrefabs.Length)];
+                // a group of one kind, each of them a male or a female of it (the kind's prefabs)
+                var type = animalPrefabs[HelperMethods.Random.Next(animalPrefabs.Length)].GetComponent<AnimalInfo>().AnimalType;
+                var kind = animalPrefabs.Where(p => p.GetComponent<AnimalInfo>().AnimalType == type).ToArray();
                 var count = Mathf.Min(room, HelperMethods.Random.Next(1, MaxGroupSize + 1));
                 for (var i = 0; i < count; i++)
-                    Spawn(prefab, pos);
+                    Spawn(kind[HelperMethods.Random.Next(kind.Length)], pos);
             }
         }
 
