@@ -48,8 +48,12 @@ namespace Host
             Make.Child(processors, "DecorationRemover", "DecorationRemover");
             var decorations = Make.Child(processors, "Decorations");
             Make.Child(processors, "GrassPlotter", "GrassPlotter");
-            Make.Child(processors, "WispEmitter", "WispEmitter");
-            Make.Child(Make.Child(processors, "OwlEmitter", "OwlEmitter"), "SittingPoint");
+            // The night creatures come out over the settlement, above the highest ground and trees (the ground is 32 ± 12 high).
+            Make.Child(processors, "WispEmitter", "WispEmitter").transform.position = new Vector3(0f, 52f, 0f);
+            var owls = Make.Child(processors, "OwlEmitter", "OwlEmitter");
+            owls.transform.position = new Vector3(0f, 52f, 0f);
+            foreach (var perch in new[] { new Vector3(12f, 0f, 12f), new Vector3(-12f, 0f, 12f), new Vector3(12f, 0f, -12f), new Vector3(-12f, 0f, -12f) })
+                Make.Child(owls, "SittingPoint").transform.localPosition = perch;
             var network = scene.Root("Forge Server", "ForgeServer", "NetworkedGameInfo", "NetworkedInstanceHelper", "NetworkingManager");
             var rain = scene.Root("RainCubeSystem");
             rain.AddComponent<ParticleSystem>();

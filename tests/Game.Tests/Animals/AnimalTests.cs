@@ -169,6 +169,8 @@ namespace Game.Tests.Animals
             var owls = Object.FindObjectsOfType(Make.T("OwlSteering")).Length;
             Assert.InRange(wisps, 1, 10);
             Assert.InRange(owls, 1, 10);
+            // out in the air over the ground
+            Assert.All(Object.FindObjectsOfType<WispSteering>(), w => Assert.True(w.transform.position.y > World.Ground((int)w.transform.position.x, (int)w.transform.position.z).Y));
 
             sky.Cycle.Hour = 6f;
             UnityPlayer.Frames(2);
