@@ -86,14 +86,17 @@ namespace Host
             }
 
             // The poultry coop: the chickens' eggs go into its store, and a Kin collects them (tagged as the zones look coops up).
-            var coop = Prefabs.Objects.First(o => o.name == "PoultryCoop2");
-            coop.tag = "Coop";
-            Make.Add(coop, "Burden", "ContextActions", "InventoryController");
-            var store = Make.Get(coop, "InventoryController");
-            Wiring.Set(store, "burden", Make.Get(coop, "Burden"));
-            Wiring.Set(store, "contextActions", Make.Get(coop, "ContextActions"));
-            Wiring.Set(store, "collectionType", Enum.Parse(Make.T("CollectionType"), "Egg"));
-            Wiring.Set(Make.Get(coop, "PersistenceItems"), "Components", new[] { Make.Get(coop, "ObjectDetails"), Make.Get(coop, "Burden") });
+            Coop(Prefabs.Objects.First(o => o.name == "PoultryCoop2"), "Egg");
+
+            // The apiary: a hive whose bees' honey goes into its store (a coop of honey), collected as the eggs are.
+            var apiary = Prefabs.Objects.First(o => o.name == "Apiary");
+            Coop(apiary, "Honey");
+            var kept = Make.Get(Hive(apiary, true), "Beehive");
+            Wiring.Set(kept, "_inApiary", true);
+            Wiring.Set(kept, "_beehiveExists", true);
+            // The bees a hive sends out by day.
+            foreach (var bee in new[] { "Bee1", "Bee2" })
+                Prefabs.Prefab(bee, "BeeSteering");
 
             Predator = Animal("Wolf", "Predator");
             Animals.Remove(Predator);
@@ -110,10 +113,35 @@ namespace Host
             Wiring.Set(Make.Get(predatorSpawner, "PredatorSpawner"), "_prefabs", new[] { Predator });
         }
 
+        /// <summary>An object whose store fills with eggs or honey, collected by a zone's Kin (tagged as the zones look coops up).</summary>
+        static void Coop(GameObject coop, string collects)
+        {
+            coop.tag = "Coop";
+            Make.Add(coop, "Burden", "ContextActions", "InventoryController");
+            var store = Make.Get(coop, "InventoryController");
+            Wiring.Set(store, "burden", Make.Get(coop, "Burden"));
+            Wiring.Set(store, "contextActions", Make.Get(coop, "ContextActions"));
+            Wiring.Set(store, "collectionType", Enum.Parse(Make.T("CollectionType"), collects));
+            Wiring.Set(Make.Get(coop, "PersistenceItems"), "Components", new[] { Make.Get(coop, "ObjectDetails"), Make.Get(coop, "Burden") });
+        }
+
+        /// <summary>A beehive: it sends out bees by day, makes honey for the nearest apiary, and a shepherd may carry it.</summary>
+        static GameObject Hive(GameObject holder, bool inApiary)
+        {
+            var hive = Make.Child(holder, "Beehive", inApiary ? new[] { "Beehive", "AnimalInfo", "HoneyProducer" } : new[] { "Beehive", "AnimalInfo", "HoneyProducer", "CarryAction" });
+            var info = Make.Get(hive, "AnimalInfo");
+            foreach (var field in new[] { "animalType", "animalName", "friendlyName" }) Wiring.Set(info, field, "Beehive");
+            Wiring.Set(info, "adult", true);
+            Wiring.Set(Make.Get(hive, "HoneyProducer"), "_productionSeconds", 60f);
+            Wiring.Set(Make.Get(hive, "HoneyProducer"), "_apiaryMaxDistance", 32f);
+            return hive;
+        }
+
         static Plant Tree(string name, string wood, PlantType type = PlantType.Tree)
         {
             var stages = Enumerable.Range(0, 3).Select(i => Stage(name, i, "ChopAction", "Remesher")).ToArray();
             foreach (var stage in stages) Wiring.Set(Make.Get(stage, "Remesher"), "qubicleAsset", "Tree");
+            Hive(stages.Last(), false); // now and then a wild beehive hangs in a grown tree
             var plant = Plant(name, type, 600f, null, null, stages);
             Wiring.Set(plant, "woodTypePrefix", wood);
             return plant;

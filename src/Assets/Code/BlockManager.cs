@@ -87,6 +87,7 @@ namespace Assets
             { "GateLeft", "Fence", "Placeable" },
             { "GateRight", "Fence", "Placeable" },
             { "PoultryCoop2", "Coop", "Placeable" },
+            { "Apiary", "Coop", "Placeable" },
             { "Bed", "Bed", "Placeable" },
             { "Ocean", "Water", "Block" },
         };

@@ -179,6 +179,26 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
+        public void K7_BeesLeaveTheApiarysHiveByDayAndItsStoreFillsWithHoney()
+        {
+            World.Colony();
+            GameManager.GameMode = GameMode.New; // placed as in a played game (the prefab editor places bare models)
+            var sky = Object.FindObjectOfType<TOD_Sky>();
+            sky.Cycle.Hour = 10f;
+            Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition("Apiary").BlockID, World.Ground(3, 3), 0);
+            UnityPlayer.Frame();
+            var apiary = Engine.ObjectTracker.TrackedObjects.Last(g => g != null && g.name.StartsWith("Apiary"));
+            Time.timeScale = 20f;
+            Assert.True(World.FastUntil(() => Object.FindObjectsOfType(Make.T("BeeSteering")).Length > 0, 400));
+            Assert.True(World.FastUntil(() => apiary.GetComponent<Burden>().Items > 0, 600));
+            Assert.Contains(apiary.GetComponent<Burden>().Inventory, i => i.Key.GetDefinition().Name == "Honey");
+
+            sky.Cycle.Hour = 20f;
+            UnityPlayer.Frames(2);
+            Assert.Empty(Object.FindObjectsOfType(Make.T("BeeSteering")));
+        }
+
+        [Fact]
         public void K8_AnimalCapGrowsWithTheWorldAndStopsBreeding()
         {
             World.Colony();
