@@ -69,6 +69,35 @@ namespace Host
             Wiring.Set(eggs, "LayEggsSeconds", 300f);
             Wiring.Set(eggs, "CoopMaxDistance", 32f);
 
+            // Each farm animal's kind: the female (above, with her produce) breeds with a male of her kind; their
+            // young grows into an adult of its gender.
+            foreach (var kind in new[] { "Cow Calf", "Sheep Lamb", "Chicken Chick" }.Select(k => k.Split(' ')))
+            {
+                var female = Animals.First(a => a.name == kind[0]);
+                Wiring.Set(Make.Get(female, "AnimalInfo"), "gender", Assets.Code.Attributes.Gender.Female);
+                var male = Variant(kind[0], "Male");
+                Wiring.Set(Make.Get(male, "AnimalInfo"), "gender", Assets.Code.Attributes.Gender.Male);
+                var young = Variant(kind[0], kind[1]);
+                Wiring.Set(Make.Get(young, "AnimalInfo"), "adult", false);
+                Wiring.Set(Make.Get(young, "AnimalInfo"), "femaleAdultPrefab", female);
+                Wiring.Set(Make.Get(young, "AnimalInfo"), "maleAdultPrefab", male);
+                foreach (var parent in new[] { female, male })
+                    Wiring.Set(Make.Get(parent, "AnimalBreedingController"), "youngPrefab", young);
+            }
+
+            // The poultry coop: the chickens' eggs go into its store, and a Kin collects them (tagged as the zones look coops up).
+            Coop(Prefabs.Objects.First(o => o.name == "PoultryCoop2"), "Egg");
+
+            // The apiary: a hive whose bees' honey goes into its store (a coop of honey), collected as the eggs are.
+            var apiary = Prefabs.Objects.First(o => o.name == "Apiary");
+            Coop(apiary, "Honey");
+            var kept = Make.Get(Hive(apiary, true), "Beehive");
+            Wiring.Set(kept, "_inApiary", true);
+            Wiring.Set(kept, "_beehiveExists", true);
+            // The bees a hive sends out by day.
+            foreach (var bee in new[] { "Bee1", "Bee2" })
+                Prefabs.Prefab(bee, "BeeSteering");
+
             Predator = Animal("Wolf", "Predator");
             Animals.Remove(Predator);
             Wiring.Set(Make.Get(Predator, "Predator"), "_prey", Animals.ToArray());
@@ -80,14 +109,39 @@ namespace Host
         {
             foreach (var biome in biomes.GetComponentsInChildren<BiomeTerrain>(true))
                 biome.Plants = biomePlants[biome.Biome].Select(n => Plants.First(p => p.name == n)).ToArray();
-            Wiring.Set(Make.Get(animalManager, "AnimalManager"), "animalPrefabs", Animals.ToArray());
+            Wiring.Set(Make.Get(animalManager, "AnimalManager"), "animalPrefabs", Animals.Where(a => Wiring.Get<bool>(Make.Get(a, "AnimalInfo"), "adult")).ToArray());
             Wiring.Set(Make.Get(predatorSpawner, "PredatorSpawner"), "_prefabs", new[] { Predator });
+        }
+
+        /// <summary>An object whose store fills with eggs or honey, collected by a zone's Kin (tagged as the zones look coops up).</summary>
+        static void Coop(GameObject coop, string collects)
+        {
+            coop.tag = "Coop";
+            Make.Add(coop, "Burden", "ContextActions", "InventoryController");
+            var store = Make.Get(coop, "InventoryController");
+            Wiring.Set(store, "burden", Make.Get(coop, "Burden"));
+            Wiring.Set(store, "contextActions", Make.Get(coop, "ContextActions"));
+            Wiring.Set(store, "collectionType", Enum.Parse(Make.T("CollectionType"), collects));
+            Wiring.Set(Make.Get(coop, "PersistenceItems"), "Components", new[] { Make.Get(coop, "ObjectDetails"), Make.Get(coop, "Burden") });
+        }
+
+        /// <summary>A beehive: it sends out bees by day, makes honey for the nearest apiary, and a shepherd may carry it.</summary>
+        static GameObject Hive(GameObject holder, bool inApiary)
+        {
+            var hive = Make.Child(holder, "Beehive", inApiary ? new[] { "Beehive", "AnimalInfo", "HoneyProducer" } : new[] { "Beehive", "AnimalInfo", "HoneyProducer", "CarryAction" });
+            var info = Make.Get(hive, "AnimalInfo");
+            foreach (var field in new[] { "animalType", "animalName", "friendlyName" }) Wiring.Set(info, field, "Beehive");
+            Wiring.Set(info, "adult", true);
+            Wiring.Set(Make.Get(hive, "HoneyProducer"), "_productionSeconds", 60f);
+            Wiring.Set(Make.Get(hive, "HoneyProducer"), "_apiaryMaxDistance", 32f);
+            return hive;
         }
 
         static Plant Tree(string name, string wood, PlantType type = PlantType.Tree)
         {
             var stages = Enumerable.Range(0, 3).Select(i => Stage(name, i, "ChopAction", "Remesher")).ToArray();
             foreach (var stage in stages) Wiring.Set(Make.Get(stage, "Remesher"), "qubicleAsset", "Tree");
+            Hive(stages.Last(), false); // now and then a wild beehive hangs in a grown tree
             var plant = Plant(name, type, 600f, null, null, stages);
             Wiring.Set(plant, "woodTypePrefix", wood);
             return plant;
@@ -158,11 +212,23 @@ namespace Host
         /// <summary>An animal: what its users look up on it (info, walking, grazing, work queue, context actions, a mouth).</summary>
         static GameObject Animal(string type, params string[] extras)
         {
+            return Animal(type, type, extras);
+        }
+
+        /// <summary>A variant of a kind of animal (its male, its young) under its own name.</summary>
+        static GameObject Variant(string type, string variant)
+        {
+            return Animal(type, type + " " + variant, new string[0]);
+        }
+
+        static GameObject Animal(string type, string name, string[] extras)
+        {
             // A predator roams and hunts on its own; the farm animals wander and graze.
             var idle = extras.Contains("Predator") ? new string[0] : new[] { "RandomMovement", "RandomEat", "KillAnimalAction", "HerdAction" };
-            var go = Prefabs.Prefab("Animals/" + type, new[] { "Identifier", "PersistenceItems", "AnimalInfo", "ActionsTaken", "WaypointManager", "PathValidator",
+            var go = Prefabs.Prefab("Animals/" + name, new[] { "Identifier", "PersistenceItems", "AnimalInfo", "ActionsTaken", "WaypointManager", "PathValidator",
                 "CharacterSteering", "Pathfinder", "CommandQueue", "ContextActions" }.Concat(idle).Concat(extras).ToArray());
-            go.name = type;
+            go.name = name;
+            if (idle.Length > 0) Make.Add(go, "AnimalBreedingController");
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
             go.AddComponent<AudioSource>();
             Make.Add(go, "AnimalSoundController"); // now and then its "<type>Talk" sound
@@ -178,7 +244,7 @@ namespace Host
             Wiring.Set(info, "friendlyName", type);
             Wiring.Set(info, "adult", true);
             Wiring.Set(info, "meatYield", new Yield { blockName = type + " Meat", qty = 2 });
-            Identify(go, type, new[] { info }.Concat(extras.Take(1).Select(e => Make.Get(go, e))).ToArray());
+            Identify(go, name, new[] { info }.Concat(extras.Take(1).Select(e => Make.Get(go, e))).ToArray());
             Animals.Add(go);
             return go;
         }

@@ -114,6 +114,34 @@ namespace Game.Tests.Animals
         }
     
         [Fact]
+        public void K3_ChickensLayInTheCoopAndTheZonesKinCollectsTheEggs()
+        {
+            World.Colony();
+            var kin = Colony.Settle(1)[0];
+            kin.SetWorkable(KinInfo.WorkType.FarmingCollecting, true);
+            var home = kin.transform.position.ToCoordinate();
+            var at = World.Ground(home.X + 3, home.Z);
+            GameManager.GameMode = GameMode.New; // placed as in a played game (the prefab editor places bare models)
+            Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition("PoultryCoop2").BlockID, at, 0);
+            UnityPlayer.Frame();
+            var coop = Engine.ObjectTracker.TrackedObjects.Last(g => g != null && g.name.StartsWith("PoultryCoop2"));
+            var chicken = Herd.Spawn("Chicken", World.Ground(home.X + 5, home.Z + 1));
+            Wiring.Set(Make.Get(chicken, "EggLayer"), "LayEggsSeconds", 2f);
+            Wiring.Set(Make.Get(chicken, "EggLayer"), "timeDelay", 0f);
+            Assert.True(World.FastUntil(() => coop.GetComponent<Burden>().Items > 0, 300));
+
+            var zone = Object.Instantiate(Resources.Load<GameObject>("AnimalZone")).GetComponent<Assets.Code.Zones.AnimalZoneManager>();
+            zone.SetZoneRange(new CoordinateRange(at + Coordinate.Down - new Coordinate(1, 0, 1), at + Coordinate.Down + new Coordinate(1, 0, 1)));
+            zone.AssignKin(kin.gameObject);
+            zone.ToggleCollecting(true);
+            Wiring.Set(Make.Get(chicken, "EggLayer"), "LayEggsSeconds", 3000f);
+            var eggs = World.Stock("Chicken Egg");
+            Time.timeScale = 5f;
+            Assert.True(World.Until(() => World.Stock("Chicken Egg") > eggs, 1500));
+            Assert.True(World.Until(() => coop.GetComponent<Burden>().Items == 0, 100));
+        }
+
+        [Fact]
         public void K6_PredatorFromTheMapEdgeHuntsNearbyPrey()
         {
             World.Colony();
@@ -141,11 +169,33 @@ namespace Game.Tests.Animals
             var owls = Object.FindObjectsOfType(Make.T("OwlSteering")).Length;
             Assert.InRange(wisps, 1, 10);
             Assert.InRange(owls, 1, 10);
+            // out in the air over the ground
+            Assert.All(Object.FindObjectsOfType<WispSteering>(), w => Assert.True(w.transform.position.y > World.Ground((int)w.transform.position.x, (int)w.transform.position.z).Y));
 
             sky.Cycle.Hour = 6f;
             UnityPlayer.Frames(2);
             Assert.Empty(Object.FindObjectsOfType<WispSteering>());
             Assert.Empty(Object.FindObjectsOfType(Make.T("OwlSteering")));
+        }
+
+        [Fact]
+        public void K7_BeesLeaveTheApiarysHiveByDayAndItsStoreFillsWithHoney()
+        {
+            World.Colony();
+            GameManager.GameMode = GameMode.New; // placed as in a played game (the prefab editor places bare models)
+            var sky = Object.FindObjectOfType<TOD_Sky>();
+            sky.Cycle.Hour = 10f;
+            Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition("Apiary").BlockID, World.Ground(3, 3), 0);
+            UnityPlayer.Frame();
+            var apiary = Engine.ObjectTracker.TrackedObjects.Last(g => g != null && g.name.StartsWith("Apiary"));
+            Time.timeScale = 20f;
+            Assert.True(World.FastUntil(() => Object.FindObjectsOfType(Make.T("BeeSteering")).Length > 0, 400));
+            Assert.True(World.FastUntil(() => apiary.GetComponent<Burden>().Items > 0, 600));
+            Assert.Contains(apiary.GetComponent<Burden>().Inventory, i => i.Key.GetDefinition().Name == "Honey");
+
+            sky.Cycle.Hour = 20f;
+            UnityPlayer.Frames(2);
+            Assert.Empty(Object.FindObjectsOfType(Make.T("BeeSteering")));
         }
 
         [Fact]
@@ -160,24 +210,30 @@ namespace Game.Tests.Animals
             Assert.Equal(new[] { 64, 128, 256, 512, 1024 }, caps);
 
             GameManager.WorldSize = WorldSize.Small;
-            var calf = Herd.Prefab("Cow", false, Gender.None);
-            var cowPrefab = Herd.Prefab("Cow", true, Gender.Female, typeof(AnimalBreedingController));
-            var breeding = cowPrefab.GetComponent<AnimalBreedingController>();
-            Wiring.Set(breeding, "youngPrefab", calf);
-            Wiring.Set(breeding, "breedingSeconds", 20f);
-            var bull = Herd.Spawn(Herd.Prefab("Cow", true, Gender.Male), World.Ground(3, 2));
-            var cow = Herd.Spawn(cowPrefab, World.Ground(2, 2));
+            // the wild animals AnimalManager brings are males and females
+            var wild = Object.FindObjectOfType<Assets.Code.World.AnimalManager>();
+            wild.SpawnIntervalSeconds = 0.1f;
+            Assert.True(World.FastUntil(() => AnimalInfo.AllAnimals.Count > 0, 100));
+            wild.enabled = false;
+            Assert.All(AnimalInfo.AllAnimals, a => Assert.NotEqual(Gender.None, a.Value.Gender));
+            // a cow and a bull of the same zone: a calf of the zone, of a gender, is born
+            var bull = Herd.Spawn("Cow Male", World.Ground(3, 2));
+            var cow = Herd.Spawn("Cow", World.Ground(2, 2));
+            foreach (var animal in new[] { bull, cow }) animal.GetComponent<AnimalInfo>().AssignZone("Paddock");
+            Wiring.Set(cow.GetComponent<AnimalBreedingController>(), "breedingSeconds", 20f);
             Time.timeScale = 5f;
-            UnityPlayer.Frames(320);
-            Assert.Single(AnimalInfo.AllAnimals, a => a.Key == "Cow" && !a.Value.Adult);
+            Assert.True(World.FastUntil(() => AnimalInfo.AllAnimals.Any(a => a.Key == "Cow" && !a.Value.Adult), 400));
+            var calf = AnimalInfo.AllAnimals.Single(a => a.Key == "Cow" && !a.Value.Adult).Value;
+            Assert.Equal("Paddock", calf.AssignedZone);
+            Assert.NotEqual(Gender.None, calf.Gender);
             Assert.Equal("Recently gave birth", cow.GetComponent<AnimalBreedingController>().Status);
 
             var room = Engine.GameManager.GetAnimalCap() - AnimalInfo.AllAnimals.Count;
             var chicken = Herd.Prefab("Chicken");
             for (int i = 0; i < room; i++) Object.Instantiate(chicken).transform.position = World.Ground(i % 8, -i / 8).ToVector3();
             UnityPlayer.Frame();
-            Wiring.Set(breeding, "restSeconds", 0f);
-            var second = Herd.Spawn(cowPrefab, World.Ground(4, 2));
+            var second = Herd.Spawn("Cow", World.Ground(4, 2));
+            second.GetComponent<AnimalInfo>().AssignZone("Paddock");
             var full = AnimalInfo.AllAnimals.Count;
             UnityPlayer.Frames(400);
             Assert.Equal("Too many animals in the world", second.GetComponent<AnimalBreedingController>().Status);
