@@ -156,8 +156,8 @@ namespace Host
         }
 
         /// <summary>
-        /// The scene's parts (MainScene.Build): the fence pulse's colours, where a selected object's info dialog and
-        /// its model go, and the inventory dialog with the Inventory icon that opens it.
+        /// The scene's parts (MainScene.Build): the fence pulse's colours, and the inventory dialog with the Inventory
+        /// icon that opens it.
         /// </summary>
         public static void Wire(GameObject engine, GameObject ui, GameObject icons)
         {
@@ -166,9 +166,6 @@ namespace Host
             Wiring.Set(fences, "_yellowEmissionEnd", new Color(1f, 0.9f, 0f));
             Wiring.Set(fences, "_metalEmissionStart", Color.black);
             Wiring.Set(fences, "_metalEmissionEnd", new Color(0.4f, 0.6f, 1f));
-            var selection = Make.Get(ui.transform.Find("Selection2D").gameObject, "Selection2D");
-            Wiring.Set(selection, "taskBarParent", ui.transform);
-            Wiring.Set(selection, "objectHolder", Make.Child(ui, "InfoObjectHolder").transform);
 
             var dialog = ui.transform.Find("GlobalInventoryDialog").gameObject;
             var controller = Make.Get(dialog, "GlobalInventoryDialogController");

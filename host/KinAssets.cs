@@ -120,7 +120,8 @@ namespace Host
             Wiring.Set(Make.Get(engine, "SpeechDatabase"), "speechBanks", banks);
             // The sounds of actions (an animal's "<type>Talk") and their particles (a mined block's "Mine"); blank clips.
             Wiring.Set(Make.Get(engine, "ActionSoundRegister"), "registeredActions", NatureAssets.Animals.Concat(new[] { NatureAssets.Predator })
-                .Select(a => new Assets.Code.Audio.ActionSoundBank { actionOccuring = a.GetComponent<Assets.Code.Attributes.AnimalInfo>().AnimalType + "Talk", clips = new[] { new AudioClip() } }).ToArray());
+                .Select(a => a.GetComponent<Assets.Code.Attributes.AnimalInfo>().AnimalType).Distinct()
+                .Select(type => new Assets.Code.Audio.ActionSoundBank { actionOccuring = type + "Talk", clips = new[] { new AudioClip() } }).ToArray());
             Wiring.Set(Make.Get(engine, "ParticleRegister"), "registeredParticles", new[] { new Assets.Code.Attributes.ParticleDefinition { actionOccuring = "Mine", prefab = MineParticles } });
             Wiring.Set(Make.Get(engine, "Engine"), "_diseaseRegister", Diseases);
             Wiring.Set(gameManager, "BabyPrefabs", Babies);

@@ -59,7 +59,7 @@ namespace Game.Tests.Building
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New;
-            NetworkedInstanceHelper.Instance.RequestCreateObject(Play.Id("ResearchDesk"), C(3, 32, 4), 0);
+            NetworkedInstanceHelper.Instance.RequestCreateObject(Play.Id("ResearchDesk"), C(3, Floor, 4), 0);
             UnityPlayer.Frame();
             var desk = Object.FindObjectOfType<Assets.Code.Objects.ResearchDesk>().gameObject;
             var selection = Object.FindObjectsOfType<MonoBehaviour>().First(m => m.GetType().Name == "Selection2D");
