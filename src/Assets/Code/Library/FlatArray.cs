@@ -5,7 +5,7 @@ namespace Assets.Code.Library
 {
     /// <summary>
     /// A box of blocks kept in one array, indexed by a coordinate local to the box.
-    /// The array is made on the first write of a non-empty block, so boxes of air take no room.
+    /// The array is made on the first write of a block that is not plain air (a path fill marks air too), so boxes of air take no room.
     /// </summary>
     [Serializable]
     [JsonObject(MemberSerialization.OptIn)]
@@ -44,7 +44,7 @@ namespace Assets.Code.Library
             {
                 if (data == null)
                 {
-                    if (value.Empty)
+                    if (value.Empty && value.PathID == 0)
                         return;
                     data = new Block[Length];
                 }
