@@ -19,14 +19,15 @@ namespace Game.Tests.Building
             Tool.Editor();
             // the editor hides the designation icons: their buttons pressed as a click on them would
             GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
-            Tool.AimTop(C(3, 31, 3));
+            // a block no other test designates (SelectionManager's static list keeps the designations of earlier worlds)
+            Tool.AimTop(C(7, 31, 2));
             Tool.Click();
             World.Until(() => Engine.WorkAllocator.Commands.Any(c => c.Action.ActionType == ActionType.Mine), "the mine work");
 
             GameObject.Find("MasterIconPanel").transform.Find("Cancel").GetComponent<Button>().onClick.Invoke();
-            Tool.AimTop(C(3, 31, 3));
+            Tool.AimTop(C(7, 31, 2));
             Tool.Click();
-            World.Until(() => !SelectionManager.Selections.Any(s => !s.Destroyed && s.IconBehaviour.actionType == ActionType.Mine), "the mine designation to end");
+            World.Until(() => !SelectionManager.Selections.Any(s => s != null && !s.Destroyed && s.IconBehaviour.actionType == ActionType.Mine), "the mine designation to end");
             Assert.All(Engine.WorkAllocator.Commands.Where(c => c.Action.ActionType == ActionType.Mine), c => Assert.True(c.Finished));
             Assert.Empty(World.Errors);
         }

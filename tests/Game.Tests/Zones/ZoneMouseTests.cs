@@ -19,7 +19,7 @@ namespace Game.Tests.Zones
             Tool.Editor();
             // the quarry designation (its icon's button pressed, as the editor hides it) on one block opens the panel once
             GameObject.Find("MasterIconPanel").transform.Find("QuarryZone").GetComponent<Button>().onClick.Invoke();
-            Tool.AimTop(C(3, 31, 3));
+            Tool.AimTop(C(2, 31, 7));
             Tool.Click();
             World.Until(() => Object.FindObjectOfType<QuarryZoneManager>() != null, "the quarry zone");
             foreach (var panel in Object.FindObjectsOfType<QuarryManager>()) Object.Destroy(panel.gameObject);
@@ -28,7 +28,7 @@ namespace Game.Tests.Zones
 
             // the mouse on the zone, then the right button
             var console = new ConsoleCommands();
-            Tool.AimTop(C(3, 31, 3));
+            Tool.AimTop(C(2, 31, 7));
             console.Run("frames 1");
             console.Run("key Mouse1");
             Assert.NotNull(Object.FindObjectOfType<QuarryManager>());
