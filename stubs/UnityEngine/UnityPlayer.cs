@@ -17,6 +17,7 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<Collider> colliders = new List<Collider>();
+        static readonly List<MonoBehaviour> mouseReceivers = new List<MonoBehaviour>();
         static readonly List<ScriptableObject> loadingAssets = new List<ScriptableObject>();
         static GameObject mouseOver;
         static readonly List<Object> destroyQueue = new List<Object>();
@@ -50,6 +51,7 @@ namespace UnityEngine
             SceneObjects.RemoveAll(g => g.destroyed);
             behaviours.RemoveAll(b => b.destroyed);
             colliders.RemoveAll(c => c.destroyed);
+            mouseReceivers.RemoveAll(b => b.destroyed);
             coroutines.RemoveAll(c => c.finished);
             Input.EndFrame();
             Time.Advance();
@@ -74,6 +76,7 @@ namespace UnityEngine
             RegisteredResources.Clear();
             behaviours.Clear();
             colliders.Clear();
+            mouseReceivers.Clear();
             mouseOver = null;
             coroutines.Clear();
             destroyQueue.Clear();
@@ -97,6 +100,7 @@ namespace UnityEngine
                 }
                 behaviours.RemoveAll(b => b.gameObject != null && b.gameObject.isAsset);
                 colliders.RemoveAll(c => c.gameObject != null && c.gameObject.isAsset);
+                mouseReceivers.RemoveAll(b => b.gameObject != null && b.gameObject.isAsset);
             }
             RegisteredResources[path] = asset;
         }
@@ -142,6 +146,7 @@ namespace UnityEngine
             if (go.isAsset) return;
             var mb = c as MonoBehaviour;
             if (mb != null) behaviours.Add(mb);
+            if (mb != null && TakesMouseMessages(mb.GetType())) mouseReceivers.Add(mb);
             if (c is Collider) colliders.Add((Collider)c);
             if (go.activeInHierarchy) Wake(c);
         }
@@ -181,7 +186,7 @@ namespace UnityEngine
         {
             GameObject hit = null;
             // (no object that takes these messages: nothing to send, the ray is spared)
-            var camera = mouseOver != null || colliders.Any(c => !c.destroyed && HasMouseMessages(c.gameObject)) ? Camera.main : null;
+            var camera = mouseOver != null || mouseReceivers.Any(Runs) ? Camera.main : null;
             if (camera != null)
             {
                 var ray = camera.ScreenPointToRay(Input.mousePosition);
@@ -205,12 +210,9 @@ namespace UnityEngine
             if (hit != null) SendMouseMessage(hit, "OnMouseOver");
         }
 
-        static bool HasMouseMessages(GameObject go)
+        static bool TakesMouseMessages(Type type)
         {
-            foreach (var c in go.components)
-                if (c is MonoBehaviour && (Method(c.GetType(), "OnMouseOver") != null || Method(c.GetType(), "OnMouseEnter") != null || Method(c.GetType(), "OnMouseExit") != null))
-                    return true;
-            return false;
+            return Method(type, "OnMouseOver") != null || Method(type, "OnMouseEnter") != null || Method(type, "OnMouseExit") != null;
         }
 
         static void SendMouseMessage(GameObject go, string message)
