@@ -1,6 +1,8 @@
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using Assets.Code.Processors;
+using Assets.Code.Utility;
 
 namespace Host
 {
@@ -101,6 +103,31 @@ namespace Host
 
             foreach (var open in new[] { building, designs })
                 Make.Button(taskBar, open.name == "BuildingTaskbar" ? "Build" : "Blueprints", () => { taskBar.SetActive(false); open.SetActive(true); });
+            // The main icons' Designs opens the designs taskbar too.
+            taskBar.transform.Find("MasterIconPanel").Find("Designs").GetComponent<Button>().onClick.AddListener(() => { taskBar.SetActive(false); designs.SetActive(true); });
+            Wiring.Set(bt, "firstUseDialog", UiPrefabs.FirstUse(ui, "BuildFirstUse", "Build: pick walls, floors, roofs or objects, then a shape; click to place from the inventory. Esc ends."));
+            Wiring.Set(dt, "firstUseDialog", UiPrefabs.FirstUse(ui, "DesignsFirstUse", "Designs: pick a saved design to see its recipe, and place it in the world for the Kin to build."));
+        }
+
+        /// <summary>
+        /// The objects' networking and joining (MainScene.Build): the object prefabs that carry networked parts are made through
+        /// the network (so a placed one has the networked id that moving it uses), and the fence group joins its neighbours.
+        /// </summary>
+        public static void WireObjects(GameObject engine, GameObject network)
+        {
+            Wiring.Set(Make.Get(network, "NetworkingManager"), "NetworkInstantiates",
+                Prefabs.Objects.Where(o => o.GetComponentsInChildren<BeardedManStudios.Network.SimpleNetworkedMonoBehavior>(true).Length > 0).ToList());
+            var fences = Prefabs.Objects.Where(o => o.name == "FenceWhiteRight").ToArray();
+            var processor = Make.Get(engine, "ConnectedBlocksProcessor");
+            var directions = new[] { Direction.Left, Direction.Right, Direction.Front, Direction.Back };
+            Wiring.Set(processor, "ObjectGroup", "Fence");
+            Wiring.Set(processor, "validDirections", directions);
+            Wiring.Set(processor, "ConnectableObjects", fences);
+            // Every way a fence meets its neighbours shows the one fence model there is.
+            var lookup = new ConnectionDefinitions();
+            for (int mask = 1; mask < 16; mask++)
+                lookup[new BlockConnections(directions.Where((d, i) => (mask & (1 << i)) != 0).ToArray())] = fences[0];
+            Wiring.Set(processor, "connectionLookup", lookup);
         }
     }
 }

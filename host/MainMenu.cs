@@ -57,6 +57,12 @@ namespace Host
             Make.Button(buttons, "Multiplayer", () => lobby.SetActive(true));
             Make.Button(buttons, "Options", () => options.SetActive(true));
             Make.Button(buttons, "Quit", () => Make.Call(manager, "Quit"));
+            // The tutorial entry: what it teaches, and its start button (a new game that runs the tutorial, GameManager.TutorialToActivate).
+            var tutorial = Make.Hidden(canvas, "TutorialEntry");
+            Make.Text(tutorial, "TutorialText", "Learn to lead your Kin: select one, move it, open its profile and place a bed.");
+            Make.Button(tutorial, "StartTutorial", () => { Assets.Code.Game.GameManager.TutorialToActivate = "Tutorial"; Make.Call(controller, "StartNew"); });
+            Make.Button(tutorial, "TutorialBack", () => tutorial.SetActive(false));
+            Make.Button(buttons, "Tutorial", () => tutorial.SetActive(true));
 
             var steam = scene.Root("SteamMainMenu");
             var welcome = Make.Text(steam, "WelcomeText");

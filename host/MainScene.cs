@@ -63,6 +63,7 @@ namespace Host
             var main = scene.Root("Main Camera", "RtsVoxelCamera", "RtsVoxelCameraKeys", "RtsVoxelCameraMouse", "DepthOfField", "DepthOfFieldController");
             var mainCamera = main.AddComponent<Camera>();
             main.tag = "MainCamera";
+            main.AddComponent<Assets.Code.UI.GhostFreeRoamCamera>().enabled = false; // /debug switches it on (ChatController.ExecuteDebug)
             var iso = scene.Root("Iso Camera", "RtsVoxelCamera");
             iso.AddComponent<Camera>();
             scene.Inactive.Add(iso);
@@ -211,6 +212,13 @@ namespace Host
             Wiring.Set(control, "welcomeDialog", welcome);
             Wiring.Set(control, "userInterface", ui);
             Wiring.Set(control, "selectionPrefab", Prefabs.Selection);
+            icons.transform.Find("Idle").GetComponent<Button>().onClick.AddListener(() => Make.Call(control, "GotoNextIdleWorker"));
+            Wiring.Set(taskbar, "chatPanel", chatPanel); // Esc closes the chat (TaskbarManager.Update)
+            var chatController = Make.Get(chat, "ChatController");
+            Wiring.Set(chatController, "rtsVoxelCamera", Make.Get(main, "RtsVoxelCamera"));
+            Wiring.Set(chatController, "rtsVoxelCameraKeys", Make.Get(main, "RtsVoxelCameraKeys"));
+            Wiring.Set(chatController, "rtsVoxelCameraMouse", Make.Get(main, "RtsVoxelCameraMouse"));
+            Wiring.Set(chatController, "ghostFreeRoamCamera", main.GetComponent<Assets.Code.UI.GhostFreeRoamCamera>());
 
             // The wiring the generic pass cannot guess: which object of a common type each field means.
             var e = Make.Get(engine, "Engine");
@@ -281,6 +289,9 @@ namespace Host
             UiPrefabs.Wire(canvas, ui, engine);
             BuildAssets.Wire(ui, taskBar, chatPanel);
             DesignDialog.Wire(canvas, icons, taskbar, taskBar);
+            UiPrefabs.WireControls(scene, ui, icons, taskbar, terrain, engine);
+            BuildAssets.WireObjects(engine, network);
+            UiPrefabs.WireTutorial(scene, canvas, ui, (Assets.Code.Game.GameManager)gm, loadGameController);
             scene.Activate(game);
             Wiring.Set(control, "activeSelection", null); // state shown in the inspector, empty in the scene
         }

@@ -122,6 +122,7 @@ namespace Host
         {
             var go = Prefabs.Prefab("Plants/" + plant + " Stage " + stage, new[] { "Identifier", "PersistenceItems" }.Concat(components).ToArray());
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
+            go.tag = components.Contains("ChopAction") ? "Tree" : "Vegetable"; // a box drag picks by tag; the video options find vegetables by it
             Identify(go, plant + " Stage " + stage);
             Stages.Add(go);
             Make.Child(go, "Meshes");
@@ -163,6 +164,7 @@ namespace Host
             var go = Prefabs.Prefab("Animals/" + type, new[] { "Identifier", "PersistenceItems", "AnimalInfo", "ActionsTaken", "WaypointManager", "PathValidator",
                 "CharacterSteering", "Pathfinder", "CommandQueue", "ContextActions" }.Concat(idle).Concat(extras).ToArray());
             go.name = type;
+            go.tag = "Animal";
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
             // A farm animal's context menu: Hunt and Shepherd (milking and shearing come and go with the produce).
             var offered = Array.CreateInstance(Make.T("BaseAction"), idle.Length / 2);

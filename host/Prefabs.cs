@@ -251,6 +251,8 @@ namespace Host
             // An object stands on its block (its position is the block's corner), on the layer the game picks objects on.
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
             go.layer = LayerMask.NameToLayer("Object");
+            // Its tag, as the game reads it: a gate stops animals as a door does, a coop is where eggs are collected, the rest by kind.
+            go.tag = name.StartsWith("Gate") ? "Door" : name == "PoultryCoop2" ? "Coop" : name == "ResearchDesk" ? "ResearchDesk" : type;
             var rotation = new GameObject("RotationPoint");
             rotation.transform.SetParent(go.transform, false);
             rotation.AddComponent<MeshFilter>();

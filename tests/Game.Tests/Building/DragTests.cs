@@ -55,6 +55,22 @@ namespace Game.Tests.Building
         }
 
         [Fact]
+        public void E6_ABoxTakesOnlyTheObjectsOfOneKind()
+        {
+            Tool.Editor();
+            GameManager.GameMode = GameMode.New;
+            var ladders = Ladders(C(2, 32, 3), C(4, 32, 4));
+            NetworkedInstanceHelper.Instance.RequestCreateObject(Play.Id("FenceWhiteRight"), C(3, 32, 3), 0);
+            UnityPlayer.Frame();
+            var fence = Engine.ObjectTracker.TrackedObjects.Single(g => g != null && g.name.StartsWith("FenceWhiteRight"));
+            Drag(Screen(new Vector3(2.2f, 32.5f, 3.2f)) - new Vector3(10, 10, 0), Screen(new Vector3(4.8f, 32.5f, 4.8f)) + new Vector3(10, 10, 0));
+            var picked = GameControls.Instance.selectedGameObjects;
+            Assert.NotEmpty(picked);
+            Assert.True(picked.SequenceEqual(new[] { fence }) || picked.OrderBy(g => g.transform.position.x).SequenceEqual(ladders), string.Join(", ", picked.Select(g => g.name)));
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
         public void E6_ClickOnAResearchDeskOpensItsDialogAndAClickAwayClosesIt()
         {
             Tool.Editor();

@@ -45,6 +45,24 @@ namespace Game.Tests.Building
         }
 
         [Fact]
+        public void F1_DesignsIconOpensTheDesignsTaskbar()
+        {
+            var save = "F1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save);
+                World.Click("Designs");
+                Assert.True(World.Go("Canvas", "DesignTaskbar").activeSelf);
+                Assert.False(World.Go("Canvas", "TaskBar").activeSelf);
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
+        }
+
+        [Fact]
         public void F2_MineDesignationOnAGroundBlockCreatesWorkThere()
         {
             World.Editor();

@@ -5,6 +5,7 @@ using Assets.Code.Forge;
 using Assets.Code.Game;
 using Assets.Code.Utility;
 using Assets.Code.World;
+using Assets.Code.UI;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
@@ -117,7 +118,29 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S4_PathDebuggerColoursEachPathRegion()
+        public void S1_DebugSwitchesToTheFreeCameraAndBack()
+        {
+            World.Editor();
+            var main = Engine.MainCamera.gameObject;
+            var free = main.GetComponent<Assets.Code.UI.GhostFreeRoamCamera>();
+            Assert.False(free.enabled);
+            Command("/idkfa");
+            Command("/debug");
+            Assert.Equal("Debug mode Enabled", LastLine());
+            Assert.True(free.enabled);
+            Assert.False(main.GetComponent<RtsVoxelCamera>().enabled);
+            var start = main.transform.position;
+            for (int i = 0; i < 10; i++) { UnityPlayer.PressKey(KeyCode.W); UnityPlayer.Frame(); }
+            Assert.True(Vector3.Dot(main.transform.position - start, main.transform.forward) > 1f);
+
+            Command("/debug");
+            Assert.False(free.enabled);
+            Assert.True(main.GetComponent<RtsVoxelCamera>().enabled);
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
+        public void S4_PathDebuggersShowPathRegionsOnceTurnedOn()
         {
             var save = "S4 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
@@ -133,17 +156,14 @@ namespace Game.Tests.DevConsole
         static void S4(string save)
         {
             Ui.LoadedGame(save);
-            var marker = Host.Prefabs.Prefab("PathMarker");
-            Host.Make.Child(marker, "Cube").AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            UnityPlayer.RegisterResource("test/PathMarker", marker);
-            marker.SetActive(true);
-            var go = new GameObject("PathfindingDebugger");
-            go.SetActive(false);
-            go.AddComponent<Assets.Code.Pathfinding.PathfindingDebugger>().debugPrefab = marker;
-            go.SetActive(true);
-            UnityPlayer.Frame();
-
+            var go = GameObject.Find("PathDebug");
+            var debugger = go.GetComponent<Assets.Code.Pathfinding.PathfindingDebugger>();
             var range = new CoordinateRange(new Coordinate(0, 0, 0), new Coordinate(3, 15, 3));
+            NetworkedInstanceHelper.Instance.RequestFinished(range, Assets.Code.Entities.UpdateInfo.Floor);
+            UnityPlayer.Frames(60);
+            Assert.Equal(0, go.transform.childCount); // off until a developer turns it on
+            debugger.enabled = true;
+            UnityPlayer.Frame();
             NetworkedInstanceHelper.Instance.RequestFinished(range, Assets.Code.Entities.UpdateInfo.Floor);
             World.Until(() => go.transform.childCount > 0, "the path markers");
             UnityPlayer.Frame();
@@ -153,6 +173,22 @@ namespace Game.Tests.DevConsole
             var colours = markers.GroupBy(m => Engine.TerrainEntity[m.position.ToCoordinate()].PathID)
                 .Select(g => g.Select(m => m.GetChild(0).GetComponent<MeshRenderer>().material.color).Distinct().Single()).ToArray();
             Assert.Equal(colours.Length, colours.Distinct().Count());
+
+            // VisualisePaths: with its flag on, a click shows the path groups around the block under the mouse.
+            debugger.enabled = false;
+            foreach (Transform m in markers) Object.Destroy(m.gameObject);
+            UnityPlayer.Frame();
+            go.GetComponent<VisualisePaths>().Visualise = true;
+            var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
+            rts.LookAt = World.Ground(2, 2).ToVector3();
+            rts.Tilt = 89;
+            rts.Distance = 10;
+            UnityPlayer.Frames(3);
+            Input.mousePosition = Engine.MainCamera.WorldToScreenPoint(World.Ground(2, 2).ToVector3() + new Vector3(0.5f, -0.05f, 0.5f));
+            UnityPlayer.PressKey(KeyCode.Mouse0);
+            UnityPlayer.Frames(2);
+            Assert.Contains(go.transform.Cast<Transform>(), t => t.position == World.Ground(2, 2).ToVector3()
+                && t.GetChild(0).GetChild(0).GetComponent<TextMesh>().text == Engine.TerrainEntity[World.Ground(2, 2)].PathID.ToString());
         }
 
         [Fact]

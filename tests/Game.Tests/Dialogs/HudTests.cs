@@ -19,16 +19,10 @@ namespace Game.Tests.Dialogs
             {
                 Ui.LoadedGame(save);
                 var tips = Object.FindObjectOfType<NotificationManager>();
-                var now = Wiring.Get<float>(tips, "totalElapsedTime");
-                var soon = new NotificationManager.TimedNotification(now + 2f, "Right-click a Kin to give orders", "Orders");
-                var later = new NotificationManager.TimedNotification(now + 60f, "Build beds before night", "Beds");
-                var again = new NotificationManager.TimedNotification(now + 4f, "Right-click a Kin to give orders", "Orders again");
-                Host.Wiring.Set(tips, "timedNotifications", new[] { soon, later, again });
-
-                UnityPlayer.Frames(260); // two checks, 5 s apart
-                Assert.True(soon.Triggered && again.Triggered);
-                Assert.False(later.Triggered);
-                Assert.Equal(new[] { "Orders", "Right-click a Kin to give orders" }, Ui.Texts(tips.transform).OrderBy(t => t.Length));
+                var list = Wiring.Get<NotificationManager.TimedNotification[]>(tips, "timedNotifications");
+                Assert.True(World.FastUntil(() => list[0].Triggered, 2000)); // the first tip's 30 s, checked every 5 s
+                Assert.False(list[1].Triggered);
+                Assert.Equal(new[] { list[0].Heading, list[0].Message }, Ui.Texts(tips.transform).OrderBy(t => t.Length));
             }
             finally
             {

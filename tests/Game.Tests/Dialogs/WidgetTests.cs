@@ -100,98 +100,89 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P9_TutorialChecksOffObjectivesThenShowsExit()
+        public void P9_TutorialFromTheMainMenuChecksOffObjectivesStepByStep()
         {
-            World.PrefabEditor();
-            foreach (var name in new[] { "ExitPanel", "ModeText", "SpeedControls" })
-                Widget(name, Canvas, go => { }).SetActive(name != "ExitPanel");
-            var check = Host.Prefabs.Prefab("ObjectiveCheck");
-            check.AddComponent<RectTransform>();
-            Host.Make.Text(check, "Label");
-            Host.Make.Child(check, "Toggle").AddComponent<Toggle>();
-            UnityPlayer.RegisterResource("ObjectiveCheck", check);
-            check.SetActive(true);
-            var panel = Widget("Objectives", Canvas, go => Host.Make.Child(go, "Main"));
-            var first = Widget("Step1", Canvas, go => { });
-            var second = Widget("Step2", Canvas, go => { });
-            var sequence = Widget("TutorialSequence", Canvas, go =>
-            {
-                var steps = new[] { new TutorialSequence.Step { panel = first, objective = TutorialObjective.MoveKin },
-                    new TutorialSequence.Step { panel = second, objective = TutorialObjective.LaunchProfile } };
-                Host.Wiring.Set(go.AddComponent<TutorialSequence>(), "steps", steps);
-            });
-            sequence.SetActive(false);
-            ObjectiveDefinitions.ResetObjectives();
-            var tutorial = Widget("Tutorial", null, go =>
-            {
-                new GameObject("Bed").transform.SetParent(go.transform);
-                var t = go.AddComponent<TutorialDescriptor>();
-                Host.Wiring.Set(t, "tutorialSequence", sequence);
-                Host.Wiring.Set(t, "objectives", new[] { TutorialObjective.MoveKin, TutorialObjective.LaunchProfile });
-                Host.Wiring.Set(t, "objectiveCheckPrefab", check);
-                Host.Wiring.Set(t, "objectivesPanel", panel);
-            });
-            UnityPlayer.Frames(2);
-            Assert.Equal(new[] { "Order a Kin to Move", "Open a Kin Profile" }, Ui.Texts(panel.transform));
-            Assert.True(first.activeSelf && !second.activeSelf);
-            Assert.True(tutorial.transform.GetChild(0).position.y > 0);
+            World.Menu();
+            World.Click("Tutorial");
+            World.Click("StartTutorial");
+            World.Until(() => Scenes.LastBuilt == "MainScene" && Assets.Code.Game.GameManager.Instance != null, "the new game's scene");
+            World.Frames(2);
+            World.Click("Translocate");
+            World.Ready();
+            World.Until(() => World.Go("Canvas", "TutorialSequence").activeSelf, "the tutorial");
+            var panel = World.Go("Canvas", "Objectives").transform;
+            Assert.Equal(new[] { "Select a Kin", "Order a Kin to Move", "Open a Kin Profile", "Place the Bed" },
+                panel.GetComponentsInChildren<Text>().Where(t => t.name == "Label").Select(t => t.text));
+            Assert.True(World.Go("Canvas", "StepSelectKin").activeSelf);
 
-            ObjectiveDefinitions.KinMoved = true;
-            UnityPlayer.Frames(30);
-            Assert.Equal(new[] { true, false }, panel.GetComponentsInChildren<Toggle>().Select(t => t.isOn));
-            Assert.True(second.activeSelf && !first.activeSelf);
-
-            Widget("KinInfoCard(Clone)", Canvas, go => { });
-            UnityPlayer.Frames(30);
-            Assert.True(World.Go("Canvas", "ExitPanel").activeSelf);
-            Assert.False(World.Go("Canvas", "TaskBar").activeSelf);
-            Assert.Equal(0f, Time.timeScale);
+            World.Until(() => Assets.Code.Attributes.KinInfo.AllKin.Any(k => k != null), "the first Kin");
+            World.Click("Idle");
+            World.Until(() => World.Go("Canvas", "StepMoveKin").activeSelf, "the next step");
+            Assert.False(World.Go("Canvas", "StepSelectKin").activeSelf);
+            Assert.Equal(new[] { true, false, false, false }, panel.GetComponentsInChildren<Toggle>().Select(t => t.isOn));
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
         public void P10_FirstUseDialogsShowOnlyTheFirstTime()
         {
-            World.PrefabEditor();
-            foreach (var name in new[] { "BuildingTaskbar", "DesignTaskbar" })
+            var save = "P10 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
             {
-                var taskbar = World.Go("Canvas", name);
-                var dialog = Wiring.Get<GameObject>(taskbar.GetComponent(Host.Make.T(name)), "firstUseDialog");
-                dialog.SetActive(false);
-                taskbar.SetActive(true);
-                Assert.True(dialog.activeSelf, name);
-                Assert.Equal(1, PlayerPrefs.GetInt(name == "BuildingTaskbar" ? "BuildFirstTime" : "DesignFirstTime"));
-                dialog.SetActive(false);
-                taskbar.SetActive(false);
-                taskbar.SetActive(true);
-                Assert.False(dialog.activeSelf, name);
-                taskbar.SetActive(false);
+                Ui.LoadedGame(save);
+                foreach (var pair in new[] { "Mine MineFirstUse", "Build BuildFirstUse", "Designs DesignsFirstUse" }.Select(p => p.Split(' ')))
+                {
+                    World.Click(pair[0]);
+                    var dialog = World.Go("Canvas", pair[1]);
+                    Assert.True(dialog.activeSelf, pair[1]);
+                    Assert.NotEmpty(dialog.GetComponentInChildren<Text>().text);
+                    World.Click(pair[1] + "OK");
+                    Assert.False(dialog.activeSelf, pair[1]);
+                    var close = pair[0] == "Mine" ? "Mine" : "quitButton"; // back to the main taskbar
+                    World.Click(close);
+                    World.Click(pair[0]);
+                    Assert.False(dialog.activeSelf, pair[1] + " again");
+                    World.Click(close);
+                }
+                Assert.Equal(1, PlayerPrefs.GetInt("MineFirstTime"));
+                Assert.Empty(World.Errors);
             }
-            Assert.Empty(World.Errors);
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
         }
 
         [Fact]
-        public void P11_TextAndImageGreyOutWhenTheirControlIsDisabled()
+        public void P11_TaskbarIconsStayPressedWhileInUseAndGreyOutWhenDisabled()
         {
-            World.Empty();
-            Text label = null;
-            Image icon = null;
-            var button = Widget("Button", null, go =>
+            var save = "P11 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
             {
-                go.AddComponent<Button>();
-                label = Widget("Text", go.transform, t => { t.AddComponent<Text>().color = Color.white; t.AddComponent(Host.Make.T("TextInteractable")); }).GetComponent<Text>();
-                icon = Widget("Icon", go.transform, i => { i.AddComponent<Image>().color = Color.red; i.AddComponent<ImageInteractableToggler>(); }).GetComponent<Image>();
-            }).GetComponent<Button>();
-            UnityPlayer.Frame();
-            Assert.Equal(Color.white, label.color);
-            Assert.Equal(Color.red, icon.color);
-            button.interactable = false;
-            UnityPlayer.Frame();
-            Assert.Equal(Color.gray, label.color);
-            Assert.Equal(Color.gray, icon.color);
-            button.interactable = true;
-            UnityPlayer.Frame();
-            Assert.Equal(Color.white, label.color);
-            Assert.Equal(Color.red, icon.color);
+                Ui.LoadedGame(save);
+                var mine = World.Go("Canvas", "MasterIconPanel").transform.Find("Mine");
+                World.Click("Mine");
+                Assert.True(mine.GetComponent<ButtonManager>().Clicked);
+                Assert.Equal(mine.GetComponent<ButtonManager>().ClickedColour, mine.GetComponent<Button>().colors.normalColor);
+                UnityPlayer.PressKey(KeyCode.Escape); // a pressed icon: Esc goes back rather than opening the menu
+                World.Frames(2);
+                Assert.False(mine.GetComponent<ButtonManager>().Clicked);
+                Assert.False(World.Go("Canvas", "GameMenu").activeSelf);
+
+                var label = mine.Find("Text").GetComponent<Text>();
+                var colour = label.color;
+                mine.GetComponent<Button>().interactable = false;
+                World.Frames(1);
+                Assert.Equal(Color.gray, label.color);
+                Assert.Equal(Color.gray, mine.Find("Image").GetComponent<Image>().color);
+                mine.GetComponent<Button>().interactable = true;
+                World.Frames(1);
+                Assert.Equal(colour, label.color);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
         }
 
         [Fact]

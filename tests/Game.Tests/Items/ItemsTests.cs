@@ -228,11 +228,14 @@ namespace Game.Tests.Items
             ResearchTree.Instance.SetActiveCategory("Water");
             var desk = Folk.Thing("ResearchDesk", World.Ground(3, 3).ToVector3(), typeof(ResearchDesk));
             Wiring.Set(desk.GetComponent<ResearchDesk>(), "_sittingPosition", desk.transform);
-            Wiring.Set(desk.GetComponent<ResearchDesk>(), "_firstUseDialogPrefab", new GameObject("ResearchFirstUseDialog"));
+            Wiring.Set(desk.GetComponent<ResearchDesk>(), "_firstUseDialogPrefab", Host.UiPrefabs.ResearchFirstUse);
 
             Assert.True(World.FastUntil(() => desk.GetComponent<Assets.Code.Commands.Actions.ResearchAction>() != null, 1600));
             Assert.True(kin.CommandQueue.HasActionType(Assets.Code.Commands.Actions.ActionType.Research));
             Assert.Equal(1, PlayerPrefs.GetInt("ResearchFirstTime"));
+            var popup = Engine.Canvas.transform.Find("UserInterface").Find("ResearchFirstUseDialog(Clone)");
+            Assert.NotEmpty(popup.GetComponentInChildren<UnityEngine.UI.Text>().text);
+            Assert.Equal("UIDestroyOnClose", popup.tag); // closed with the other popups by a click in the world
             turbine.ResearchCategory = ResearchCategory.None;
         }
 

@@ -57,6 +57,23 @@ namespace Game.Tests.PlayerInput
             return KinInfo.AllKin.Where(k => k != null).ToArray();
         }
 
+        /// <summary>
+        /// A played game (the taskbar's every icon shown) with the starting Kin: the editor's world with its Kin saved, then
+        /// loaded from the main menu. The caller deletes the save.
+        /// </summary>
+        static void LoadedGameWithKin(string save)
+        {
+            World.Editor();
+            SpawnKin();
+            Ui.SaveAs(save);
+            World.Menu();
+            Ui.PickSave(save);
+            World.Click("LoadGameButton");
+            World.Started(Assets.Code.Game.GameMode.LoadGame);
+            World.Until(() => KinInfo.AllKin.Count(k => k != null) > 0, "the loaded Kin");
+            UnityPlayer.Frame();
+        }
+
         [Fact]
         public void E1_ControlsFollowTheInputModeAndCanBeSwitchedOff()
         {
@@ -220,17 +237,24 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E7_NextKinButtonCyclesThroughAllKinAndCentresTheCamera()
         {
-            World.Editor();
-            var kin = SpawnKin();
-            var all = KinInfo.AllKin.ToArray();
-            var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
-            for (int i = 0; i < all.Length + 1; i++)
+            var save = "E7 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
             {
-                C.GotoNextIdleWorker();
-                var expected = all[i % all.Length];
-                Assert.Equal(new[] { expected }, C.selectedGameObjects);
-                Assert.Equal(expected.transform.position.x, rts.LookAt.x, 3);
-                Assert.Equal(expected.transform.position.z, rts.LookAt.z, 3);
+                LoadedGameWithKin(save);
+                var all = KinInfo.AllKin.Select(k => k.gameObject).ToArray();
+                var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
+                for (int i = 0; i < all.Length + 1; i++)
+                {
+                    World.Click("Idle");
+                    var expected = all[i % all.Length];
+                    Assert.Equal(new[] { expected }, C.selectedGameObjects);
+                    Assert.Equal(expected.transform.position.x, rts.LookAt.x, 3);
+                    Assert.Equal(expected.transform.position.z, rts.LookAt.z, 3);
+                }
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
             }
         }
 
@@ -244,6 +268,10 @@ namespace Game.Tests.PlayerInput
             Assert.True(chat.activeSelf);
             Press(KeyCode.Tab);
             Assert.False(chat.activeSelf);
+            Press(KeyCode.Tab);
+            Press(KeyCode.Escape);
+            Assert.False(chat.activeSelf);
+            Assert.False(World.Go("Canvas", "GameMenu").activeSelf); // Esc closed the chat, not opened the menu
             Press(KeyCode.F3);
             Assert.False(ui.activeSelf);
             Press(KeyCode.F3);
@@ -277,46 +305,51 @@ namespace Game.Tests.PlayerInput
         [Fact]
         public void E10_MinimapZoomStepsWithinItsLimits()
         {
-            World.Editor();
-            var minimap = new GameObject("MinimapCamera").AddComponent<Camera>();
-            minimap.orthographicSize = 64;
-            var zoom = new GameObject("MinimapZoom");
-            zoom.SetActive(false);
-            var controls = zoom.AddComponent<MinimapZoomControls>();
-            Wiring.Set(controls, "miniMapCamera", minimap);
-            zoom.SetActive(true);
+            var save = "E10 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save); // the prefab editor hides the minimap
+                var minimap = GameObject.Find("Minimap Camera").GetComponent<Camera>();
+                Assert.Equal(64, minimap.orthographicSize);
 
-            controls.ZoomIn();
-            Assert.Equal(48, minimap.orthographicSize);
-            for (int i = 0; i < 10; i++) controls.ZoomIn();
-            Assert.Equal(16, minimap.orthographicSize);
-            for (int i = 0; i < 10; i++) controls.ZoomOut();
-            Assert.Equal(128, minimap.orthographicSize);
+                World.Click("ZoomIn");
+                Assert.Equal(48, minimap.orthographicSize);
+                for (int i = 0; i < 10; i++) World.Click("ZoomIn");
+                Assert.Equal(16, minimap.orthographicSize);
+                for (int i = 0; i < 10; i++) World.Click("ZoomOut");
+                Assert.Equal(128, minimap.orthographicSize);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
         }
 
         [Fact]
         public void E11_KeyShortcutClicksItsButtonUnlessChatIsOpen()
         {
-            World.Editor();
-            var go = new GameObject("Shortcut");
-            go.SetActive(false);
-            var button = go.AddComponent<Button>();
-            var shortcut = go.AddComponent<KeyShortcut>();
-            Wiring.Set(shortcut, "key", KeyCode.PageDown);
-            go.transform.SetParent(Engine.Canvas.transform, false);
-            go.SetActive(true);
-            var clicks = 0;
-            button.onClick.AddListener(() => clicks++);
-            UnityPlayer.Frame();
+            var save = "E11 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Ui.LoadedGame(save);
+                Press(KeyCode.M);
+                UnityPlayer.Frame();
+                Assert.Equal(Assets.Code.Commands.Actions.ActionType.Mine, C.ActiveSelection.IconBehaviour.actionType);
+                Press(KeyCode.M);
+                UnityPlayer.Frame();
+                Assert.Equal(InputMode.Normal, C.InputMode);
 
-            Press(KeyCode.PageDown);
-            Assert.Equal(1, clicks);
-            Press(KeyCode.Tab);
-            Press(KeyCode.PageDown);
-            Assert.Equal(1, clicks);
-            Wiring.Set(shortcut, "alwaysActive", true);
-            Press(KeyCode.PageDown);
-            Assert.Equal(2, clicks);
+                Press(KeyCode.Tab);
+                Press(KeyCode.M);
+                Assert.Equal(InputMode.Normal, C.InputMode);
+                Press(KeyCode.Tab);
+                Press(KeyCode.B);
+                Assert.True(World.Go("Canvas", "BuildingTaskbar").activeSelf);
+            }
+            finally
+            {
+                Ui.DeleteSave(save);
+            }
         }
 
         [Fact]

@@ -158,12 +158,12 @@ namespace Game.Tests.Terrain
             Assert.True(World.FastUntil(() => Play.HasFace(Extractor.WallMeshes, at, Vector3.up)));
             var walls = Extractor.WallMeshes.Where(m => m != null && m.activeSelf).Select(m => m.GetComponent<MeshRenderer>()).ToList();
 
-            Extractor.ToggleWallsVisiblity();
+            World.Click("ToggleWalls");
             Assert.False(Engine.TerrainEntity.Walls);
             Assert.All(walls, r => Assert.False(r.enabled));
             Assert.All(TerrainMeshes.Where(m => m.activeSelf), m => Assert.True(m.GetComponent<MeshRenderer>().enabled));
 
-            Extractor.ToggleWallsVisiblity();
+            World.Click("ToggleWalls");
             Assert.True(Engine.TerrainEntity.Walls);
             Assert.All(walls, r => Assert.True(r.enabled));
         }
@@ -172,8 +172,8 @@ namespace Game.Tests.Terrain
         public void D4_StructuresBuiltWhileHiddenStayHiddenUntilAllMeshesAreShown()
         {
             World.Editor();
-            Extractor.ToggleFloorsVisiblity();
-            Extractor.ToggleRoofsVisiblity();
+            World.Click("ToggleFloors");
+            World.Click("ToggleRoofs");
             var floor = World.Ground(3, 8);
             var roof = World.Ground(6, 8) + Coordinate.Up * 3;
             Play.Build(UpdateInfo.Floor, Play.Id("Brick1"), floor);
