@@ -176,6 +176,7 @@ namespace Host
         {
             var go = Prefabs.Prefab("Plants/" + plant + " Stage " + stage, new[] { "Identifier", "PersistenceItems" }.Concat(components).ToArray());
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
+            go.tag = components.Contains("ChopAction") ? "Tree" : "Vegetable"; // a box drag picks by tag; the video options find vegetables by it
             Identify(go, plant + " Stage " + stage);
             Stages.Add(go);
             Make.Child(go, "Meshes");
@@ -229,6 +230,7 @@ namespace Host
                 "CharacterSteering", "Pathfinder", "CommandQueue", "ContextActions" }.Concat(idle).Concat(extras).ToArray());
             go.name = name;
             if (idle.Length > 0) Make.Add(go, "AnimalBreedingController");
+            go.tag = "Animal";
             go.AddComponent<BoxCollider>().center = Vector3.one * 0.5f;
             go.AddComponent<AudioSource>();
             Make.Add(go, "AnimalSoundController"); // now and then its "<type>Talk" sound

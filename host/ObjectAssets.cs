@@ -77,6 +77,7 @@ namespace Host
             seat.transform.localPosition = new Vector3(0.5f, 0f, -0.5f);
             Make.Add(desk, "ResearchDesk");
             Wiring.Set(Make.Get(desk, "ResearchDesk"), "_sittingPosition", seat.transform);
+            Wiring.Set(Make.Get(desk, "ResearchDesk"), "_firstUseDialogPrefab", UiPrefabs.ResearchFirstUse);
 
             // Doors and gates: the leaf's ActionsTaken plays Open and Close (OpenLeft and CloseLeft for a left gate).
             foreach (var name in new[] { "Door", "GateLeft", "GateRight" })

@@ -234,6 +234,9 @@ namespace Game.Tests.Items
             Assert.False(ResearchTree.Instance.IsResearched("Table"));
             Assert.True(Folk.Said("Research completed. Cot can now be crafted!"));
             Assert.Equal(1, PlayerPrefs.GetInt("ResearchFirstTime"));
+            var popup = Engine.Canvas.transform.Find("UserInterface").Find("ResearchFirstUseDialog(Clone)");
+            Assert.NotEmpty(popup.GetComponentInChildren<UnityEngine.UI.Text>().text);
+            Assert.Equal("UIDestroyOnClose", popup.tag); // closed with the other popups by a click in the world
         }
 
         [Fact]
