@@ -5,8 +5,9 @@ using UnityEngine.UI;
 namespace Host
 {
     /// <summary>
-    /// The energy objects (generators, battery, electric fence) with the components their code uses, the power info
-    /// dialog their PowerInfoBuilder opens, the fence's pulse colours, and the inventory dialog the Inventory icon opens.
+    /// The energy objects (generators, battery, electric fence) with the components their code uses and the power
+    /// profile card (PowerInfoBuilder, ObjectAssets.Info), the fence's pulse colours, and the inventory dialog the
+    /// Inventory icon opens.
     /// </summary>
     public static class EnergyAssets
     {
@@ -18,18 +19,17 @@ namespace Host
         /// </summary>
         public static void MakeAll()
         {
-            var info = InfoPrefabs();
             // name, energy per second made, fuel (block, quantity, seconds a unit burns)
-            Generator("WindTurbine", 10, info).AddComponent(Make.T("WindTurbine"));
+            Generator("WindTurbine", 10).AddComponent(Make.T("WindTurbine"));
             Make.Child(Find("WindTurbine").transform.Find("RotationPoint").gameObject, "Rotor").AddComponent<UnityStandardAssets.Utility.AutoMoveAndRotate>();
-            Generator("SolarPanel", 10, info).AddComponent(Make.T("SolarPanel"));
-            var hydro = Generator("HydroPowerPlant", 20, info);
+            Generator("SolarPanel", 10).AddComponent(Make.T("SolarPanel"));
+            var hydro = Generator("HydroPowerPlant", 20);
             Wiring.Set(hydro.AddComponent(Make.T("HydroPowerPlant")), "waterWarning", Make.Hidden(hydro, "WaterWarning"));
-            var coal = Generator("CoalPowerPlant", 40, info);
+            var coal = Generator("CoalPowerPlant", 40);
             Wiring.Set(Make.Get(coal, "EnergyProducer"), "fuel", new Assets.Code.Commands.ResourceRequirement("Coal", false, 1));
             Wiring.Set(Make.Get(coal, "EnergyProducer"), "fuelBurnTime", 10f);
             Wiring.Set(coal.AddComponent(Make.T("CoalPowerPlant")), "_smokeParticleSystems", new[] { Make.Child(coal, "Smoke").AddComponent<ParticleSystem>() });
-            var nuclear = Generator("NuclearPowerPlant", 100, info);
+            var nuclear = Generator("NuclearPowerPlant", 100);
             Wiring.Set(nuclear.AddComponent(Make.T("NuclearPowerPlant")), "_smokeParticleSystems", new[] { Make.Child(nuclear, "Steam").AddComponent<ParticleSystem>() });
             foreach (var smoke in new[] { coal, nuclear }.Select(g => g.GetComponentInChildren<ParticleSystem>(true)))
             {
@@ -38,7 +38,7 @@ namespace Host
             }
 
             // The battery: stores what producers in range make, gives it to consumers in range.
-            var battery = Storage(Find("Battery"), "EnergyStorage", "Storage", 1000, info);
+            var battery = Storage(Find("Battery"), "EnergyStorage", "Storage", 1000);
             Wiring.Set(battery, "flow", Assets.Code.Energy.FlowMethod.Both);
             Wiring.Set(battery, "inputEPS", 20f);
 
@@ -46,7 +46,7 @@ namespace Host
             // warning marker over it while not.
             var fence = Find("ElectricFence");
             Wiring.Set(Make.Get(fence, "ObjectDetails"), "ObjectGroup", "FenceElec");
-            var consumer = Storage(fence, "EnergyConsumer", "Consumer", 0, info);
+            var consumer = Storage(fence, "EnergyConsumer", "Consumer", 0);
             Wiring.Set(consumer, "inputEPS", 2f);
             var indicator = Make.Hidden(fence, "PowerIndicator", "PowerIndicator");
             Wiring.Set(Make.Get(indicator, "PowerIndicator"), "imagePrefab", UiPrefabs.Marker);
@@ -80,10 +80,10 @@ namespace Host
         }
 
         /// <summary>A generator: a sending store of type Producer, the producer, the range it reaches.</summary>
-        static GameObject Generator(string name, float eps, GameObject[] info)
+        static GameObject Generator(string name, float eps)
         {
             var go = Find(name);
-            var storage = Storage(go, "EnergyStorage", "Producer", 100, info);
+            var storage = Storage(go, "EnergyStorage", "Producer", 100);
             Wiring.Set(storage, "flow", Assets.Code.Energy.FlowMethod.Send);
             Make.Add(go, "EnergyProducer");
             Wiring.Set(Make.Get(go, "EnergyProducer"), "generateEPS", eps);
@@ -93,9 +93,9 @@ namespace Host
 
         /// <summary>
         /// The store (or consumer) of an energy object, its range shown by a projector (EnergyProjectorController:
-        /// lit while it holds or sends energy), and the power info dialog its selection opens.
+        /// lit while it holds or sends energy), the power card its selection opens, where it is made and researched.
         /// </summary>
-        static Component Storage(GameObject go, string type, string machine, float capacity, GameObject[] info)
+        static Component Storage(GameObject go, string type, string machine, float capacity)
         {
             Make.Add(go, type);
             var storage = Make.Get(go, type);
@@ -110,49 +110,14 @@ namespace Host
             Wiring.Set(shown, "projector", projector);
             Wiring.Set(shown, "projectorTransmittingOff", new Material(Shader.Find("Standard")) { name = "TransmittingOff" });
             Wiring.Set(shown, "projectorTransmittingOn", new Material(Shader.Find("Standard")) { name = "TransmittingOn" });
-            Make.Add(go, "PowerInfoBuilder");
-            var builder = Make.Get(go, "PowerInfoBuilder");
-            var fields = new[] { "dialogPrefab", "statsPanelPrefab", "tabButtonPrefab", "buttonPrefab", "valueAttributePrefab", "descriptionPrefab" };
-            for (int i = 0; i < fields.Length; i++) Wiring.Set(builder, fields[i], info[i]);
-            Wiring.Set(builder, "renderTexture", renderTexture);
+            ObjectAssets.Info(go, "PowerInfoBuilder");
+            // made at the metalworking bench once the Energy research unlocks it
+            var details = go.GetComponent<Assets.Code.Objects.ObjectDetails>();
+            details.craftingMethod = "MetalworkingBench";
+            details.ResearchCategory = Assets.Code.Objects.ResearchCategory.Energy;
+            details.ResearchPriority = Prefabs.Objects.IndexOf(go);
+            details.ResearchTimeToUnlock = 120f;
             return storage;
-        }
-
-        static RenderTexture renderTexture;
-
-        /// <summary>
-        /// The power info dialog's prefabs, in PowerInfoBuilder's field order: the card (the object's picture and the tab
-        /// buttons), a tab panel, a tab button, a button, a name/value row, the name and description.
-        /// </summary>
-        static GameObject[] InfoPrefabs()
-        {
-            renderTexture = new RenderTexture(256, 256, 16, RenderTextureFormat.ARGB32);
-            var dialog = Ui("PowerInfo/Dialog");
-            Make.Child(dialog, "RawImage").AddComponent<RawImage>();
-            Make.Child(dialog, "ButtonsPanel");
-            var panel = Ui("PowerInfo/StatsPanel");
-            var tab = Ui("PowerInfo/TabButton");
-            tab.AddComponent<Image>();
-            tab.AddComponent<Button>();
-            Make.Text(tab, "Text");
-            var button = Ui("PowerInfo/Button");
-            button.AddComponent<Image>();
-            button.AddComponent<Button>();
-            Make.Text(button, "Text");
-            var value = Ui("PowerInfo/ValueAttribute");
-            Make.Text(value, "Name");
-            Make.Text(value, "Value");
-            var description = Ui("PowerInfo/Description");
-            Make.Text(description, "NameText");
-            Make.Text(description, "DescriptionText");
-            return new[] { dialog, panel, tab, button, value, description };
-        }
-
-        static GameObject Ui(string path)
-        {
-            var go = Prefabs.Prefab(path);
-            go.AddComponent<RectTransform>();
-            return go;
         }
 
         /// <summary>

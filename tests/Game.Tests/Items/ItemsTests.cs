@@ -196,6 +196,7 @@ namespace Game.Tests.Items
             var coop = Engine.ObjectManager.GetDetails("PoultryCoop2");
             turbine.ResearchCategory = coop.ResearchCategory = ResearchCategory.Water;
             turbine.ResearchTimeToUnlock = coop.ResearchTimeToUnlock = 60;
+            turbine.ResearchPriority = 0;
             coop.ResearchPriority = 1;
             Assert.False(tree.IsResearched("WindTurbine"));
             Assert.True(tree.IsResearched("CraftingBench"));

@@ -39,6 +39,7 @@ namespace Game.Tests.Terrain
                 helper.RequestBlockChange(spots[i], ids[i]);
                 helper.RequestFinished(new CoordinateRange(spots[i], spots[i]), UpdateInfo.Delta);
             }
+            UnityPlayer.Frame(); // the requests reach the server through its RPCs
 
             for (int i = 0; i < spots.Length; i++) Assert.Equal(ids[i], terrain[spots[i]].ID);
             Assert.Equal(spots, updates);
