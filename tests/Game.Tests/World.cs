@@ -29,6 +29,8 @@ namespace Game.Tests
         /// </summary>
         public static void Empty()
         {
+            // the object database asset lives as long as the process: a fresh one knows no placed objects
+            foreach (var objects in Wiring.Shared.Values.OfType<Assets.Code.Objects.ObjectManager>()) objects.ObjectInstances.Clear();
             UnityPlayer.Reset();
             Errors.Clear();
             Application.logMessageReceived += (message, stack, type) =>

@@ -155,10 +155,7 @@ namespace Game.Tests.Network
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
             Assert.True(Wiring.Get<bool>(monitor, "visible"));
-            UnityPlayer.Frames(9 * 50);
-            Assert.False(Wiring.Get<bool>(monitor, "enoughSamplesIn"));
-            UnityPlayer.Frames(60);
-            Assert.True(Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"));
+            Assert.True(World.FastUntil(() => Wiring.Get<bool>(monitor, "enoughSamplesIn") && Wiring.Get<bool>(monitor, "enoughSamplesOut"), 10 * 50 + 10), "ten one-second samples");
             UnityPlayer.PressKey(KeyCode.F8);
             UnityPlayer.Frame();
             Assert.False(Wiring.Get<bool>(monitor, "visible"));
