@@ -56,6 +56,8 @@ namespace Host
             Make.Button(buttons, "Load", () => load.SetActive(true));
             Make.Button(buttons, "PrefabEditor", () => Make.Call(controller, "StartPrefabEditor"));
             Make.Button(buttons, "Multiplayer", () => lobby.SetActive(true));
+            // joining the host the session names (GameManager.HostIP), as a lobby joined in the browser does
+            Make.Button(lobby, "JoinHost", () => Make.Call(controller, "StartNetworked"));
             Make.Button(buttons, "Options", () => options.SetActive(true));
             Make.Button(buttons, "Quit", () => Make.Call(manager, "Quit"));
             // The tutorial entry: what it teaches, and its start button (a new game that runs the tutorial, GameManager.TutorialToActivate).

@@ -22,10 +22,10 @@ namespace Game.Tests.Network
             World.PrefabEditor();
             Assert.True(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
 
-            // The game browser, having joined a lobby, hands it to the menu's MultiplayerClient (no lobby is listed without Steam).
+            // No lobby is listed without Steam: the lobby dialog joins the session's host directly.
             World.Menu();
             World.Click("Multiplayer");
-            Object.FindObjectOfType<Assets.Code.Library.MultiplayerClient>().JoinedLobby(new Steamworks.CSteamID(1));
+            World.Click("JoinHost");
             World.Until(() => GameManager.Instance != null && GameManager.GameMode == GameMode.NetworkClient, "the client's scene");
             Assert.False(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
             Assert.True(World.Go("Canvas", "LoadingPanel").activeSelf);
