@@ -14,24 +14,24 @@ namespace Game.Tests.Zones
     public class ZoneMouseTests
     {
         [Fact]
-        public void I3_RightClickOnAQuarryZoneOpensItsPanel()
+        public void I1_RightClickOnAFarmZoneOpensItsPanel()
         {
             Tool.Editor();
-            // the quarry designation (its icon's button pressed, as the editor hides it) on one block opens the panel once
-            GameObject.Find("MasterIconPanel").transform.Find("QuarryZone").GetComponent<Button>().onClick.Invoke();
+            // the farm designation (its icon's button pressed, as the editor hides it) on one block opens the panel once
+            GameObject.Find("MasterIconPanel").transform.Find("FarmingZone").GetComponent<Button>().onClick.Invoke();
             Tool.AimTop(C(2, Floor - 1, 7));
             Tool.Click();
-            World.Until(() => Object.FindObjectOfType<QuarryZoneManager>() != null, "the quarry zone");
-            foreach (var panel in Object.FindObjectsOfType<QuarryManager>()) Object.Destroy(panel.gameObject);
+            World.Until(() => Object.FindObjectOfType<FarmZoneManager>() != null, "the farm zone");
+            foreach (var panel in Object.FindObjectsOfType<FarmingManager>()) Object.Destroy(panel.gameObject);
             World.Frames(2);
-            Assert.Null(Object.FindObjectOfType<QuarryManager>());
+            Assert.Null(Object.FindObjectOfType<FarmingManager>());
 
             // the mouse on the zone, then the right button
             var console = new ConsoleCommands();
             Tool.AimTop(C(2, Floor - 1, 7));
             console.Run("frames 1");
             console.Run("key Mouse1");
-            Assert.NotNull(Object.FindObjectOfType<QuarryManager>());
+            Assert.NotNull(Object.FindObjectOfType<FarmingManager>());
             Assert.Empty(World.Errors);
         }
     }
