@@ -21,7 +21,7 @@ namespace Host
         public static List<GameObject> Objects = new List<GameObject>();
         public static List<GameObject> Tools = new List<GameObject>();
         public static List<GameObject> BodyParts = new List<GameObject>();
-        public static Assets.Code.Persistence.BlockManager Blocks;
+        public static Assets.Code.Blocks.BlockManager Blocks;
 
         /// <summary>
         /// Makes the assets once a process, as a player's assets live as long as it does (the game's statics keep
@@ -71,7 +71,7 @@ namespace Host
             placeholders.SetActive(false);
             // The block definitions: one asset, shared by the scenes and the object database.
             var blockManager = Prefab("BlockManager", "BlockManager");
-            var blocks = Blocks = blockManager.GetComponent<Assets.Code.Persistence.BlockManager>();
+            var blocks = Blocks = blockManager.GetComponent<Assets.Code.Blocks.BlockManager>();
             Asset(blocks);
 
             // The Kin: every component its users look up on a Kin, and the body parts KinMaker builds it from.

@@ -5,7 +5,7 @@ using System.Linq;
 using Assets.Code.BlockData;
 using UnityEngine;
 
-namespace Assets.Code.Persistence
+namespace Assets.Code.Blocks
 {
     /// <summary>
     /// Holds every block definition (terrain, materials, tools, food, seeds, objects), looked up by ID or name.

@@ -4,6 +4,7 @@ namespace Assets.Code.Utility
     using Assets.Code.Audio;
     using Assets.Code.Behaviour;
     using Assets.Code.BlockData;
+    using Assets.Code.Blocks;
     using Assets.Code.Commands;
     using Assets.Code.Entities;
     using Assets.Code.Debugging;

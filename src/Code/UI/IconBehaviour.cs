@@ -45,7 +45,7 @@ namespace Assets.Code.UI
         {
             if (!string.IsNullOrEmpty(blockName))
             {
-                block = Engine.BlockManager.CreateBlock(blockName);
+                block = BlockManager.CreateBlock(blockName);
             }
 
             if (CreateOnStart)
@@ -75,7 +75,7 @@ namespace Assets.Code.UI
             var button = icon.GetComponent<Button>();
             if (button)
             {
-                var bd = Engine.BlockManager[block.ID];
+                var bd = BlockManager[block.ID];
 
                 button.onClick.AddListener(() =>
                                 {
@@ -162,7 +162,7 @@ namespace Assets.Code.UI
         /// <param name="b"></param>
         private void CreateFromBlock(Block b)
         {
-            CreateFromBlockDefinition(Engine.BlockManager[b.ID]);
+            CreateFromBlockDefinition(BlockManager[b.ID]);
         }
 
         /// <summary>

@@ -479,7 +479,7 @@ namespace Assets.Code.Commands
 			{
 				foreach (ResourceRequirement resource in currentCommandSet.MainCommand.Action.ToolRequirements)
 				{
-					var toolId = Engine.BlockManager.GetDefinition(resource.Name).BlockID;
+					var toolId = BlockManager.GetDefinition(resource.Name).BlockID;
 					if (toolId == item.Key.ID)
 					{
 						bid = toolId;

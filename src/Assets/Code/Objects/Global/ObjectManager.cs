@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Assets.Code.Commands;
 using Assets.Code.BlockData;
+using Assets.Code.Blocks;
 using Assets.Code.Utility;
 using Assets.Code.Persistence;
 using Assets.Code.Persistence.Versioning;
