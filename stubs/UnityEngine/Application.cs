@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.Application (Unity engine; not available here): its folders are under ./.run/ of the working folder.
+using System;
 using System.IO;
 
 namespace UnityEngine
@@ -32,8 +33,13 @@ namespace UnityEngine
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            var handler = logMessageReceived;
-            if (handler != null) handler(condition, stackTrace, type);
+            // as in Unity, a handler that throws is reported and does not reach the code that logged
+            if (logMessageReceived == null) return;
+            foreach (LogCallback handler in logMessageReceived.GetInvocationList())
+            {
+                try { handler(condition, stackTrace, type); }
+                catch (Exception e) { Console.Error.WriteLine("Exception in a log handler: " + e); }
+            }
         }
     }
 }

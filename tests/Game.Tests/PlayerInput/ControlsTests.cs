@@ -174,9 +174,11 @@ namespace Game.Tests.PlayerInput
         public void E5_FpsCameraLandsOnTheGroundWalksAndIsStoppedByWalls()
         {
             World.Editor();
+            Engine.MainCamera.GetComponent<RtsVoxelCamera>().LookAt = new Vector3(6, 1, -5);
             UnityPlayer.Frames(100); // the RTS camera eases down onto the ground (HeightSmoothing): the FPS camera starts where it is
             Press(KeyCode.F);
             var player = C.FPSPlayerCam.transform;
+            Assert.Equal(new Vector2(6, -5), new Vector2(player.position.x, player.position.z)); // where the RTS camera looked
             var feet = player.position.VectorMidPointRound().ToCoordinate();
             Assert.False(Engine.TerrainEntity[feet].Empty && Engine.TerrainEntity[feet + Coordinate.Down].Empty);
             var start = player.position;

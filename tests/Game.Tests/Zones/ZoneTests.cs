@@ -206,6 +206,7 @@ namespace Game.Tests.Zones
                 Assert.Equal("Lettuce Seed", farm.seed.GetDefinition().Name);
                 quarry = Object.FindObjectOfType<QuarryZoneManager>();
                 Assert.Equal(3, quarry.MiningDepth);
+                Assert.Equal(range, Host.Wiring.Get<CoordinateRange>(quarry, "zoneRange"));
                 paddock = AnimalZoneManager.ZoneManagers.Single();
                 Assert.Equal("Paddock", paddock.ZoneName);
                 Assert.True(paddock.Shepherding);

@@ -10,6 +10,7 @@ namespace Assets.Code.Utility
     /// A box of coordinates between two corners, both included. Start and End may be in any order.
     /// </summary>
     [Serializable]
+    [Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.Fields)] // saved as its corners, not as the cells it lists
     public struct CoordinateRange : IEnumerable<Coordinate>
     {
         public static readonly CoordinateRange Zero = new CoordinateRange(Coordinate.Zero, Coordinate.Zero);

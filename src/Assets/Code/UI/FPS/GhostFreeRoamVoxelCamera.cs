@@ -43,13 +43,16 @@ namespace Assets.Code.UI.FPS
         private GameObject reticle;
         #endregion
 
-        // set in Start.
+        // set in Awake: Unity runs Start after the first OnEnable, which clamps to them.
         private Coordinate minBounds;
         private Coordinate maxBounds;
 
         private void Awake()
         {
             camTrans = transform.GetChild(0);
+            int rad = GameSettings.WorldSizeToBlockRadius(Engine.ChunkManager.WorldSize);
+            minBounds = new Coordinate(-rad, 0, -rad);
+            maxBounds = new Coordinate(rad, GameManager.TerrainHeight, rad);
         }
 
         [SerializeField]
@@ -57,13 +60,6 @@ namespace Assets.Code.UI.FPS
 
         [SerializeField]
         private float jumpTime = 0.2f;
-
-        void Start()
-        {
-            int rad = GameSettings.WorldSizeToBlockRadius(Engine.ChunkManager.WorldSize);
-            minBounds = new Coordinate(-rad, 0, -rad);
-            maxBounds = new Coordinate(rad, GameManager.TerrainHeight, rad);
-        }
 
         void OnEnable()
         {
