@@ -117,16 +117,20 @@ namespace Host
         {
             Wiring.Set(Make.Get(network, "NetworkingManager"), "NetworkInstantiates",
                 Prefabs.Objects.Where(o => o.GetComponentsInChildren<BeardedManStudios.Network.SimpleNetworkedMonoBehavior>(true).Length > 0).ToList());
-            var fences = Prefabs.Objects.Where(o => o.name == "FenceWhiteRight").ToArray();
+            var fences = new[] { "FenceWhiteRight", "FenceWhiteFront", "FenceWhitePost" }.Select(n => Prefabs.Objects.First(o => o.name == n)).ToArray();
             var processor = Make.Get(engine, "ConnectedBlocksProcessor");
             var directions = new[] { Direction.Left, Direction.Right, Direction.Front, Direction.Back };
-            Wiring.Set(processor, "ObjectGroup", "Fence");
+            Wiring.Set(processor, "ObjectGroup", "FenceWhite");
             Wiring.Set(processor, "validDirections", directions);
             Wiring.Set(processor, "ConnectableObjects", fences);
-            // Every way a fence meets its neighbours shows the one fence model there is.
+            // A fence runs along x (the placed model) or along z; where fences meet at a corner or crossing stands a post.
             var lookup = new ConnectionDefinitions();
             for (int mask = 1; mask < 16; mask++)
-                lookup[new BlockConnections(directions.Where((d, i) => (mask & (1 << i)) != 0).ToArray())] = fences[0];
+            {
+                var connections = new BlockConnections(directions.Where((d, i) => (mask & (1 << i)) != 0).ToArray());
+                lookup[connections] = connections == new BlockConnections(Direction.Left, Direction.Right) ? fences[0]
+                    : connections == new BlockConnections(Direction.Front, Direction.Back) ? fences[1] : fences[2];
+            }
             Wiring.Set(processor, "connectionLookup", lookup);
         }
     }

@@ -177,8 +177,12 @@ namespace Host
             foreach (var def in ((IEnumerable<object>)blocks).ToList())
             {
                 var itemType = Prop(def, "ItemType").ToString();
-                if (itemType != "Placeable" && itemType != "Constructable") continue;
-                ObjectPrefab((string)Prop(def, "Name"), (string)Prop(def, "Category"), (string)Prop(def, "Category"), "Wood");
+                var name = (string)Prop(def, "Name");
+                // the white fence's models share its group: where fences meet, ConnectedBlocksProcessor swaps in the unplaceable ones
+                var fence = name.StartsWith("FenceWhite");
+                if (itemType != "Placeable" && itemType != "Constructable" && !fence) continue;
+                var go = ObjectPrefab(name, (string)Prop(def, "Category"), fence ? "FenceWhite" : (string)Prop(def, "Category"), "Wood");
+                if (itemType == "Item") Wiring.Set(Make.Get(go, "ObjectDetails"), "PlacementStyles", new[] { Assets.Code.Objects.PlacementStyle.NotPlaceable });
             }
             // each tool with the skill it is used for (the work-allocation matrix hands tools out by it)
             foreach (var pair in new[] { "Axe Logging", "Hammer Crafting", "Hoe Farming", "Shears Farming", "Bucket Farming", "Pick Mining" }.Select(p => p.Split(' ')))

@@ -140,12 +140,13 @@ namespace Game.Tests.Items
             World.Colony();
             Crafter();
             var bench = Machine("CraftingBench", World.Ground(3, 3));
+            var had = Store.ItemCount("FenceWhiteRight");
 
             Folk.Call(bench, "EnqueueItem", "FenceWhiteRight");
             Assert.Equal(98, Store.ItemCount("Wood"));
             Assert.Equal(new[] { "FenceWhiteRight" }, Queue(bench));
 
-            Assert.True(World.Until(() => Store.ItemCount("FenceWhiteRight") == 1, 3000));
+            Assert.True(World.Until(() => Store.ItemCount("FenceWhiteRight") == had + 1, 3000));
             Folk.Seconds(2);
             Assert.Empty(Queue(bench));
             Assert.True(Folk.Said("CraftingBench work is now completed"));
@@ -180,10 +181,11 @@ namespace Game.Tests.Items
             consumer.ActiveByEnergyObjects = new System.Collections.Generic.List<GameObject>();
             Wiring.Set(consumer, "inputEPS", 10f);
             Wiring.Set(bench, "energyConsumer", consumer);
+            var had = Store.ItemCount("FenceWhiteRight");
             Folk.Call(bench, "EnqueueItem", "FenceWhiteRight");
 
             Folk.Seconds(20);
-            Assert.Equal(0, Store.ItemCount("FenceWhiteRight"));
+            Assert.Equal(had, Store.ItemCount("FenceWhiteRight"));
             Assert.Equal(new[] { "FenceWhiteRight" }, Queue(bench));
         }
 

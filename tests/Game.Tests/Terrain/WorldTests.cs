@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Code.Objects;
-using Assets.Code.Processors;
 using Assets.Code.Utility;
 using Game.Tests.Building;
 using UnityEngine;
@@ -13,24 +12,6 @@ namespace Game.Tests.Terrain
     [Collection("Player")]
     public class WorldTests
     {
-        static GameObject FencePrefab(string name)
-        {
-            var prefab = new GameObject(name) { tag = "Fence" };
-            prefab.SetActive(false);
-            prefab.AddComponent<ObjectDetails>().SetDetails(name, name, "Fence");
-            UnityPlayer.RegisterResource("Test/" + name, prefab);
-            prefab.SetActive(true);
-            return prefab;
-        }
-
-        static GameObject Place(GameObject prefab, Coordinate at)
-        {
-            var go = Object.Instantiate(prefab);
-            Engine.ObjectTracker.TrackObject(go);
-            go.transform.position = at.ToVector3();
-            return go;
-        }
-
         static string FenceAt(Coordinate at)
         {
             return Engine.ObjectManager.ObjectInstances.Values.SelectMany(s => s)
@@ -39,42 +20,25 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D8_FencesSwapModelsToJoinTheirNeighbours()
+        public void D8_FencesPlacedFromTheBuildTaskbarSwapModelsToJoinTheirNeighbours()
         {
-            World.Editor();
-            var line = FencePrefab("FenceLine");
-            var lineZ = FencePrefab("FenceLineZ");
-            var corner = FencePrefab("FenceCorner");
-            var holder = new GameObject("FenceConnections");
-            holder.SetActive(false);
-            var processor = holder.AddComponent<ConnectedBlocksProcessor>();
-            processor.validDirections = new[] { Direction.Left, Direction.Right, Direction.Front, Direction.Back };
-            processor.ConnectableObjects = new[] { line, lineZ, corner };
-            processor.ObjectGroup = "Fence";
-            processor.connectionLookup = new ConnectionDefinitions
-            {
-                { new BlockConnections(Direction.Left, Direction.Right), line },
-                { new BlockConnections(Direction.Front, Direction.Back), lineZ },
-                { new BlockConnections(Direction.Front, Direction.Right), corner },
-            };
-            holder.SetActive(true);
-            var a = World.Ground(2, 2);
+            Tool.Editor();
+            Assets.Code.Game.GameManager.GameMode = Assets.Code.Game.GameMode.New;
+            var bar = Tool.OpenBuilding();
+            Tool.Tap(bar, "objects");
+            var a = new Coordinate(3, Play.Floor, 3);
             var front = a + new Coordinate(0, 0, 1);
             var right = a + new Coordinate(1, 0, 0);
-
-            Place(line, a);
-            UnityPlayer.Frames(3);
-            Assert.Equal("FenceLine", FenceAt(a));
-
-            Place(line, front);
-            UnityPlayer.Frames(5);
-            Assert.Equal("FenceLineZ", FenceAt(a));
-            Assert.Equal("FenceLineZ", FenceAt(front));
-
-            Place(line, right);
-            UnityPlayer.Frames(5);
-            Assert.Equal("FenceCorner", FenceAt(a));
-            Assert.Equal("FenceLine", FenceAt(right));
+            foreach (var at in new[] { a, front, right })
+            {
+                Tool.Pick(bar, "FenceWhiteRight");
+                Tool.AimTop(at + Coordinate.Down);
+                Tool.Click(5);
+                if (at == a) Assert.Equal("FenceWhiteRight", FenceAt(a)); // alone: the placed model
+                if (at == front) Assert.Equal(new[] { "FenceWhiteFront", "FenceWhiteFront" }, new[] { FenceAt(a), FenceAt(front) });
+            }
+            Assert.Equal(new[] { "FenceWhitePost", "FenceWhiteFront", "FenceWhiteRight" }, new[] { FenceAt(a), FenceAt(front), FenceAt(right) });
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
