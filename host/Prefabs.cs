@@ -178,10 +178,11 @@ namespace Host
             {
                 var itemType = Prop(def, "ItemType").ToString();
                 var name = (string)Prop(def, "Name");
+                var category = (string)Prop(def, "Category");
                 // the white fence's models share its group: where fences meet, ConnectedBlocksProcessor swaps in the unplaceable ones
                 var fence = name.StartsWith("FenceWhite");
                 if (itemType != "Placeable" && itemType != "Constructable" && !fence) continue;
-                var go = ObjectPrefab(name, (string)Prop(def, "Category"), fence ? "FenceWhite" : (string)Prop(def, "Category"), "Wood");
+                var go = ObjectPrefab(name, category, fence ? "FenceWhite" : category, "Wood");
                 if (itemType == "Item") Wiring.Set(Make.Get(go, "ObjectDetails"), "PlacementStyles", new[] { Assets.Code.Objects.PlacementStyle.NotPlaceable });
             }
             // each tool with the skill it is used for (the work-allocation matrix hands tools out by it)
