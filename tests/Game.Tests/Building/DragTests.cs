@@ -5,6 +5,7 @@ using Assets.Code.Game;
 using Assets.Code.Utility;
 using Host;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 using GameControls = Assets.Code.UI.Controls;
@@ -113,6 +114,28 @@ namespace Game.Tests.Building
             Assert.Equal(new CubicIterator(C(2, 0, 3), C(4, 0, 4)).OrderBy(c => c.X).ThenBy(c => c.Z),
                 commands.Select(c => c.TargetObject.transform.position.ToCoordinate()).OrderBy(c => c.X).ThenBy(c => c.Z));
             Assert.Empty(World.Errors);
+        }
+
+        [Fact]
+        public void F2_TheNextWorldFromTheMenuTakesDesignationsWhereTheLastHadThem()
+        {
+            Tool.Editor();
+            GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
+            UnityPlayer.Frame();
+            Drag(Screen(new Vector3(2.5f, 0.99f, 3.5f)), Screen(new Vector3(4.5f, 0.99f, 4.5f)));
+            World.Click("Menu");
+            World.Click("MainMenuButton");
+            World.Until(() => SceneManager.GetSceneByName("MainMenuScene").isLoaded, "the main menu");
+            UnityPlayer.Frames(2);
+            World.Click("PrefabEditor");
+            World.Started(GameMode.PrefabEditor);
+            World.Until(() => Engine.ChunkManager.Chunks.All(c => c.Ready), "the chunks");
+            Tool.View(World.Ground(4, 4).ToVector3(), 0, 89, 14);
+
+            GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
+            UnityPlayer.Frame();
+            Drag(Screen(new Vector3(2.5f, 0.99f, 3.5f)), Screen(new Vector3(4.5f, 0.99f, 4.5f)));
+            Assert.Equal(6, Engine.WorkAllocator.Commands.Count(c => c.Action.ActionType == ActionType.Mine));
         }
     }
 }

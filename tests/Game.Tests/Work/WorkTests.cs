@@ -140,7 +140,11 @@ namespace Game.Tests.Work
             UnityPlayer.Frames(501);
             wp.ResetLocations();
             Assert.True(wp.IsPlaceAvailable);
-            Assert.True(wp.AssignWorker(a, out _));
+            Assert.True(wp.AssignWorker(a, out Coordinate held));
+            // a place disabled once handed out (a mine's spot above its block) is not handed out again
+            wp.DisableLocation(held);
+            Assert.True(wp.AssignWorker(a, out Coordinate moved));
+            Assert.NotEqual(held, moved);
         }
 
         [Fact]

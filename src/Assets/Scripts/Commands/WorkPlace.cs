@@ -138,7 +138,12 @@ namespace Assets.Code.Commands
             disabledLocations.ForEach(d => locations.Remove(d));
 
             if (allocatedWorkers.TryGetValue(workerGO, out location))
-                return true;
+            {
+                if (locations.ContainsKey(location))
+                    return true;
+                allocatedWorkers.Remove(workerGO); // its place was disabled since
+                _allocated--;
+            }
 
             if (_allocated >= locations.Count) return false;
 

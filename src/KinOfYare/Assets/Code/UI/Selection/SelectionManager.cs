@@ -185,6 +185,12 @@ namespace Assets.Code.UI.Selection
             selections.Add(this);
         }
 
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            selections.Remove(this); // as the scene goes, so do its selections
+        }
+
         protected override void NetworkInitialized()
         {
             base.NetworkInitialized();
