@@ -8,7 +8,7 @@ namespace Host
 {
     /// <summary>
     /// Keyboard and mouse of the console player: each line is one command, then one frame runs.
-    /// click NAME | key KEYCODE | point X Y | text NAME TEXT | frames N | quit
+    /// click NAME | key KEYCODE | hold KEYCODE | release KEYCODE | point X Y | text NAME TEXT | frames N | quit
     /// </summary>
     public class ConsoleCommands
     {
@@ -26,6 +26,11 @@ namespace Host
                     return true;
                 case "key":
                     UnityPlayer.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true));
+                    break;
+                case "hold":
+                case "release":
+                    // the key or button stays down from the next frame until released (a drag: hold, point, release)
+                    UnityPlayer.HoldKey((KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true), parts[0] == "hold");
                     break;
                 case "point":
                     // the mouse moves to that screen position (pixels from the bottom left)

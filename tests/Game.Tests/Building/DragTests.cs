@@ -17,19 +17,18 @@ namespace Game.Tests.Building
     [Collection("Player")]
     public class DragTests
     {
-        /// <summary>Presses the left button where the mouse is, moves it to the end while held, and lets go.</summary>
+        /// <summary>From the console: presses the left button at the start, moves the mouse to the end while held, and lets go.</summary>
         static void Drag(Vector3 from, Vector3 to)
         {
-            Input.mousePosition = from;
-            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
-            UnityPlayer.Frames(3);
-            for (int i = 1; i <= 10; i++)
+            var console = new ConsoleCommands();
+            for (int i = 0; i <= 10; i++)
             {
-                Input.mousePosition = Vector3.Lerp(from, to, i / 10f);
-                UnityPlayer.Frame();
+                var at = Vector3.Lerp(from, to, i / 10f);
+                console.Run("point " + at.x + " " + at.y);
+                if (i == 0) console.Run("hold Mouse0");
             }
-            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
-            UnityPlayer.Frames(3);
+            console.Run("release Mouse0");
+            UnityPlayer.Frames(2);
         }
 
         static Vector3 Screen(Vector3 world)
