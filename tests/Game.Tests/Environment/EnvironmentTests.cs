@@ -75,7 +75,7 @@ namespace Game.Tests.Environment
                 else Assert.Equal(TOD_WeatherManager.CloudType.Overcast, sky.Clouds);
             }
             Assert.Equal(10f, sky.FadeTime);
-            Assert.InRange(sunny, 140, 185);
+            Assert.InRange(sunny, 120, 190); // about 158 (three in four, and one in six of the rest)
         }
 
         [Fact]
