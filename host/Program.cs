@@ -12,7 +12,7 @@ namespace Host
             Boot.Frames(2);
             var commands = new ConsoleCommands();
             string line;
-            while (!UnityPlayer.QuitRequested && (line = Console.ReadLine()) != null)
+            while ((line = Console.ReadLine()) != null)
             {
                 if (!commands.Run(line))
                     break;

@@ -20,8 +20,6 @@ namespace UnityEngine
 
         public static string streamingAssetsPath { get { return Folder("Data/StreamingAssets"); } }
 
-        public static void Quit() { UnityPlayer.QuitRequested = true; }
-
         static string Folder(string name)
         {
             var path = Path.GetFullPath(Path.Combine(".run", name)).Replace('\\', '/');

@@ -16,10 +16,5 @@ namespace UnityEngine
                     UnityPlayer.Call(this, value ? "OnEnable" : "OnDisable");
             }
         }
-
-        public bool isActiveAndEnabled
-        {
-            get { return isEnabled && owner != null && owner.activeInHierarchy; }
-        }
     }
 }

@@ -19,12 +19,6 @@ namespace UnityEngine
             center = min + extents;
         }
 
-        public bool Contains(Vector3 p)
-        {
-            Vector3 a = min, b = max;
-            return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z;
-        }
-
         public bool Intersects(Bounds o)
         {
             Vector3 a = min, b = max, c = o.min, d = o.max;
@@ -32,7 +26,6 @@ namespace UnityEngine
         }
 
         public void Encapsulate(Vector3 p) { SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p)); }
-        public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
 
         // Ray–box slab test; distance along the ray to the entry point (0 when the origin is inside).
         public bool IntersectRay(Ray ray, out float distance)
@@ -56,8 +49,6 @@ namespace UnityEngine
             distance = tMin;
             return true;
         }
-
-        public bool IntersectRay(Ray ray) { float d; return IntersectRay(ray, out d); }
 
         public override string ToString() => string.Format("Center: {0}, Extents: {1}", center, extents);
     }

@@ -22,6 +22,5 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public LightShadows shadows { get; set; }
         public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = Color.white;
     }
 }

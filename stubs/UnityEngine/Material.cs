@@ -16,8 +16,6 @@ namespace UnityEngine
     {
         // No shaders are compiled here: Find gives a shader that only carries its name.
         public static Shader Find(string name) => new Shader { name = name };
-
-        public bool isSupported => true;
     }
 
     public class Material : Object

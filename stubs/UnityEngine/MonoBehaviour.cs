@@ -10,11 +10,6 @@ namespace UnityEngine
             return UnityPlayer.StartCoroutine(this, routine);
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.finished = true;
-        }
-
         public void StopCoroutine(IEnumerator routine)
         {
             UnityPlayer.StopCoroutines(this, routine);

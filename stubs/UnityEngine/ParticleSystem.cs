@@ -75,11 +75,9 @@ namespace UnityEngine
         {
             public MinMaxCurve(float constant)
             {
-                constantMin = constant;
                 constantMax = constant;
             }
 
-            public float constantMin { get; set; }
             public float constantMax { get; set; }
         }
     }

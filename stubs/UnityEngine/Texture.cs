@@ -40,7 +40,6 @@ namespace UnityEngine
         // The texture that ReadPixels reads from.
         public static RenderTexture active { get; set; }
 
-        public bool Create() => true;
         public void Release() { }
     }
 }

@@ -5,15 +5,10 @@ namespace UnityEngine
 {
     public class UnityException : Exception
     {
-        public UnityException() { }
-
         public UnityException(string message) : base(message) { }
     }
 
     public class UnassignedReferenceException : Exception
     {
-        public UnassignedReferenceException() { }
-
-        public UnassignedReferenceException(string message) : base(message) { }
     }
 }

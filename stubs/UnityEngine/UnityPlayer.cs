@@ -10,7 +10,6 @@ namespace UnityEngine
     public static class UnityPlayer
     {
         public static Action<string> SceneBuilder;
-        public static bool QuitRequested;
 
         internal static readonly List<GameObject> SceneObjects = new List<GameObject>();
         internal static readonly Dictionary<string, Object> RegisteredResources = new Dictionary<string, Object>();
@@ -85,7 +84,6 @@ namespace UnityEngine
             Input.Reset();
             PlayerPrefs.Clear();
             Application.ClearLogHandlers();
-            QuitRequested = false;
         }
 
         public static void RegisterResource(string path, Object asset)

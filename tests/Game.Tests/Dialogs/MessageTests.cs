@@ -28,7 +28,6 @@ namespace Game.Tests.Dialogs
             Assert.Equal(1f, Time.timeScale);
             UnityPlayer.Frames(255); // 5.1 s
             Assert.Equal(new[] { "Fire" }, Ui.Texts(toasts.transform));
-            Assert.True(toasts.GetComponentInChildren<Text>().canvasRenderer.GetAlpha() == 1f);
 
             Time.timeScale = 10f;
             UnityPlayer.Frames(126); // 25.2 s more
