@@ -88,13 +88,6 @@ namespace Host
             throw new MissingMethodException(target.GetType().Name, method);
         }
 
-        public static object CallStatic(string type, string method, params object[] args)
-        {
-            var m = T(type) != null ? T(type).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length) : null;
-            if (m == null) throw new MissingMethodException(type, method);
-            return m.Invoke(null, args);
-        }
-
         // ---- UI ----
 
         public static Text Text(GameObject parent, string name, string text = "")

@@ -94,7 +94,7 @@ namespace Game.Tests.Effects
         [Fact]
         public void T5_ParticleQualityOffReducedFull()
         {
-            StartWith(() => PlayerPrefs.SetInt("particles", 0));
+            var game = StartWith(() => PlayerPrefs.SetInt("particles", 0));
             var go = new GameObject("Campfire");
             go.SetActive(false);
             var ps = new GameObject("Particles").AddComponent<ParticleSystem>();
@@ -105,21 +105,24 @@ namespace Game.Tests.Effects
             go.SetActive(true);
             Assert.Equal(0, ps.main.maxParticles); // placed after the game started with particles off
 
-            Host.Make.CallStatic("VideoController", "SetParticleQuality", ParticleQuality.Reduced, go);
+            GameManager.ParticleQuality = ParticleQuality.Reduced;
+            game.ConfigureParticles(go);
             Assert.Equal(25, ps.main.maxParticles);
-            Host.Make.CallStatic("VideoController", "SetParticleQuality", ParticleQuality.Full, go);
+            GameManager.ParticleQuality = ParticleQuality.Full;
+            game.ConfigureParticles(go);
             Assert.Equal(100, ps.main.maxParticles);
 
-            // the scene's rain and snow follow the setting too
-            var game = GameManager.Instance;
+            // the scene's rain and snow follow the video tab's setting too
             var rain = game.RainSystem.GetComponent<ParticleSystem>();
             var snow = game.SnowSystem.GetComponent<ParticleSystem>();
             Assert.Equal(0, rain.main.maxParticles);
             Assert.Equal(0, snow.main.maxParticles);
-            Host.Make.CallStatic("VideoController", "ConfigureParticles", 2);
+            World.Go("Canvas", "OptionsPanel").SetActive(true);
+            World.Click("Video");
+            new ConsoleCommands().Run("set Particles Full");
             var full = rain.main.maxParticles;
             Assert.True(full > 0);
-            Host.Make.CallStatic("VideoController", "ConfigureParticles", 1);
+            new ConsoleCommands().Run("set Particles Reduced");
             Assert.Equal(full / 4, rain.main.maxParticles);
             Assert.Equal(snow.main.maxParticles, rain.main.maxParticles);
             GameManager.ParticleQuality = ParticleQuality.Full;

@@ -28,11 +28,6 @@ namespace Assets.Code.Library
             get { return items.Keys; }
         }
 
-        public Dictionary<TKey, TValue>.ValueCollection Values
-        {
-            get { return items.Values; }
-        }
-
         public virtual void Add(TKey key, TValue value)
         {
             items.Add(key, value);

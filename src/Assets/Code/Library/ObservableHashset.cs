@@ -14,11 +14,6 @@ namespace Assets.Code.Library
         public event Action<T> OnItemAdded;
         public event Action<T> OnItemRemoved;
 
-        public int Count
-        {
-            get { return items.Count; }
-        }
-
         public bool Add(T item)
         {
             if (!items.Add(item)) return false;
@@ -31,11 +26,6 @@ namespace Assets.Code.Library
             if (!items.Remove(item)) return false;
             if (OnItemRemoved != null) OnItemRemoved(item);
             return true;
-        }
-
-        public bool Contains(T item)
-        {
-            return items.Contains(item);
         }
 
         public IEnumerator<T> GetEnumerator()

@@ -26,10 +26,5 @@ namespace Assets.Code.Utility
         {
             lock (random) return random.Next(minValue, maxValue);
         }
-
-        public double NextDouble()
-        {
-            lock (random) return random.NextDouble();
-        }
     }
 }
