@@ -36,14 +36,33 @@ namespace Assets.Code.Objects
 
         public void GetActions(string id)
         {
-            var actions = Find(id);
-            if (actions != null)
-                actions.ReceiveActions(actions.Actions.Select(a => a.ActionType).ToArray(), actions.DisabledActions.Select(a => a.ActionType).ToArray());
+            GetActions(Find(id));
         }
 
         public void GetActionsQueued(string id)
         {
-            var actions = Find(id);
+            GetActionsQueued(Find(id));
+        }
+
+        public void AddWork(int actionType, string id)
+        {
+            AddWork(actionType, Find(id));
+        }
+
+        public void RemoveWork(int actionType, string id)
+        {
+            RemoveWork(actionType, Find(id));
+        }
+
+        // The server's answers to the context actions of an object found by ID here, or of a plant found by position
+        public static void GetActions(ContextActions actions)
+        {
+            if (actions != null)
+                actions.ReceiveActions(actions.Actions.Select(a => a.ActionType).ToArray(), actions.DisabledActions.Select(a => a.ActionType).ToArray());
+        }
+
+        public static void GetActionsQueued(ContextActions actions)
+        {
             if (actions != null)
             {
                 var queued = Engine.WorkAllocator.Commands.Where(c => actions.Actions.Contains(c.Action)).Select(c => c.Action.ActionType).Distinct().ToArray();
@@ -51,16 +70,14 @@ namespace Assets.Code.Objects
             }
         }
 
-        public void AddWork(int actionType, string id)
+        public static void AddWork(int actionType, ContextActions actions)
         {
-            var actions = Find(id);
             if (actions != null)
                 actions.RPC("RequestServerAddWork", NetworkReceivers.Server, actionType);
         }
 
-        public void RemoveWork(int actionType, string id)
+        public static void RemoveWork(int actionType, ContextActions actions)
         {
-            var actions = Find(id);
             if (actions != null)
                 actions.RPC("RequestServerRemoveWork", NetworkReceivers.Server, actionType);
         }

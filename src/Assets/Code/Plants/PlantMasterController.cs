@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Code.Objects;
 using Assets.Code.Rendering.Trees;
-using Assets.Code.Utility;
-using BeardedManStudios.Network;
 using UnityEngine;
 
 namespace Assets.Code.Plants
@@ -108,33 +106,22 @@ namespace Assets.Code.Plants
 
         public void GetActions(Vector3 position)
         {
-            var actions = FindActions(position);
-            if (actions != null)
-                actions.ReceiveActions(actions.Actions.Select(a => a.ActionType).ToArray(), actions.DisabledActions.Select(a => a.ActionType).ToArray());
+            StaticObjectManager.GetActions(FindActions(position));
         }
 
         public void GetActionsQueued(Vector3 position)
         {
-            var actions = FindActions(position);
-            if (actions != null)
-            {
-                var queued = Engine.WorkAllocator.Commands.Where(c => actions.Actions.Contains(c.Action)).Select(c => c.Action.ActionType).Distinct().ToArray();
-                actions.RecieveQueued(queued.ConvertToByteArray());
-            }
+            StaticObjectManager.GetActionsQueued(FindActions(position));
         }
 
         public void AddWork(int actionType, Vector3 position)
         {
-            var actions = FindActions(position);
-            if (actions != null)
-                actions.RPC("RequestServerAddWork", NetworkReceivers.Server, actionType);
+            StaticObjectManager.AddWork(actionType, FindActions(position));
         }
 
         public void RemoveWork(int actionType, Vector3 position)
         {
-            var actions = FindActions(position);
-            if (actions != null)
-                actions.RPC("RequestServerRemoveWork", NetworkReceivers.Server, actionType);
+            StaticObjectManager.RemoveWork(actionType, FindActions(position));
         }
 
         private ContextActions FindActions(Vector3 position)
