@@ -122,7 +122,7 @@ namespace Assets.Code.UI.BuildingTaskbar
             if (!Engine.TerrainEntity[pos].Empty)
             {
                 var playerBlock = Engine.TerrainEntity.BlockTracker.GetPlayerChangedType(pos);
-                if ((playerBlock & PlayerChangedType.PlayerChanged) != 0) return false;
+                if (playerBlock == PlayerChangedType.PlayerChanged) return false;
             }
             var gos = BlockReserve.Instance.GetReservers(pos);
             foreach (var go in gos)
