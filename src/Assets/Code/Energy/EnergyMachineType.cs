@@ -1,10 +1,8 @@
-namespace Assets.Code.Energy
-{
+namespace Assets.Code.Energy {
 	/// <summary>
 	/// Role of a machine in an energy network.
 	/// </summary>
-	public enum EnergyMachineType
-	{
+	public enum EnergyMachineType {
 		Producer,
 		Consumer,
 		Storage,

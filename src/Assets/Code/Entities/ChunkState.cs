@@ -1,7 +1,5 @@
-namespace Assets.Code.Entities
-{
-	public enum ChunkState
-	{
+namespace Assets.Code.Entities {
+	public enum ChunkState {
 		Invalid,
 		Created,
 		HasTerrain

@@ -1,44 +1,37 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace Assets.Code.Entities
-{
+namespace Assets.Code.Entities {
 	/// <summary>
 	/// The blocks an object takes up (the blocks its colliders cover). While enabled it reserves them in the BlockReserve;
 	/// previews of objects being placed are disabled so that they reserve nothing.
 	/// </summary>
-	public class EntityVolume : MonoBehaviour
-	{
+	public class EntityVolume : MonoBehaviour {
 		[SerializeField]
 		private bool impathable = true;
 
 		private Vector3 reservedAt;
 
-		private void OnEnable()
-		{
+		private void OnEnable() {
 			EntityVolumeManager.Instance.Register(this);
 			RefreshReserved();
 		}
 
-		private void OnDisable()
-		{
+		private void OnDisable() {
 			EntityVolumeManager.Instance.DeRegister(this);
 			if (BlockReserve.Instance != null)
 				BlockReserve.Instance.ReleaseAll(gameObject, impathable);
 		}
 
 		// An object placed or moved after it woke reserves the blocks it covers there.
-		private void LateUpdate()
-		{
+		private void LateUpdate() {
 			if (transform.position != reservedAt)
 				RefreshReserved();
 		}
 
-		public IEnumerable<Coordinate> ComputeColliderCoords()
-		{
+		public IEnumerable<Coordinate> ComputeColliderCoords() {
 			var coords = new HashSet<Coordinate>();
-			foreach (var collider in GetComponentsInChildren<Collider>())
-			{
+			foreach (var collider in GetComponentsInChildren<Collider>()) {
 				var min = collider.bounds.min;
 				var max = collider.bounds.max;
 				for (int x = Mathf.FloorToInt(min.x + 0.01f); x < Mathf.CeilToInt(max.x - 0.01f); x++)
@@ -52,8 +45,7 @@ namespace Assets.Code.Entities
 		/// <summary>
 		/// Reserves the blocks the object covers now (after it has moved or grown).
 		/// </summary>
-		public void RefreshReserved()
-		{
+		public void RefreshReserved() {
 			if (!enabled || BlockReserve.Instance == null)
 				return;
 

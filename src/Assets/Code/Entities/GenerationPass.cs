@@ -1,7 +1,5 @@
-namespace Assets.Code.Entities
-{
-	public enum GenerationPass
-	{
+namespace Assets.Code.Entities {
+	public enum GenerationPass {
 		TerrainOnly,
 		Meshes
 	}

@@ -1,13 +1,11 @@
 using System;
 
-namespace Assets.Code.Entities
-{
+namespace Assets.Code.Entities {
 	/// <summary>
 	/// What a terrain change was: the kind of structure a player built (tracked by BlockTracker) and how it came about.
 	/// </summary>
 	[Flags]
-	public enum UpdateInfo
-	{
+	public enum UpdateInfo {
 		None = 0,
 		Floor = 1,
 		Wall = 2,

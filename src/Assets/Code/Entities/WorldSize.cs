@@ -1,7 +1,5 @@
-namespace Assets.Code.Entities
-{
-	public enum WorldSize
-	{
+namespace Assets.Code.Entities {
+	public enum WorldSize {
 		Small,
 		Medium,
 		Large,
