@@ -75,6 +75,7 @@ namespace Game.Tests.WorldGen
             {
                 Coordinate top;
                 Assert.True(HelperMethods.FindTopTerrainBlock(column.X, column.Z, out top));
+                Assert.True(top.Y < terrain.GenerateHeight, top.ToString()); // a selection takes no block at or above it
                 var ground = top;
                 while (terrain[ground].GetDefinition().Name == "Ocean") ground -= Coordinate.Up;
                 if (ground != top)

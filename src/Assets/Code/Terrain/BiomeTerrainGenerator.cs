@@ -7,10 +7,11 @@ using UnityEngine;
 namespace Assets.Code.Terrain
 {
     /// <summary>
-    /// Fills columns of the terrain: the ground height comes from octaves of simplex noise around the entity's
-    /// GenerateHeight, the top block is the climate's surface (BiomeManager.ComputeSurface) in the shade of its
-    /// gradient, below it lie subsurfaceDepth blocks of the subsurface gradient and stone under those; where the
-    /// ground is lower than the water level, water (the "Ocean" block) fills the column up to it, and everything
+    /// Fills columns of the terrain: the ground height comes from octaves of simplex noise, from just below the
+    /// entity's GenerateHeight (a selection takes no block at or above it) down by up to twice heightVariation; the
+    /// top block is the climate's surface (BiomeManager.ComputeSurface) in the shade of its gradient, below it lie
+    /// subsurfaceDepth blocks of the subsurface gradient and stone under those; where the ground is lower than the
+    /// water level, water (the "Ocean" block) fills the column up to it, and everything
     /// above is air. The prefab editor's world is a flat floor of the surface at y 0.
     /// </summary>
     public class BiomeTerrainGenerator : MonoBehaviour
@@ -34,7 +35,7 @@ namespace Assets.Code.Terrain
         private string waterBlock = "Ocean";
 
         [SerializeField]
-        private int waterLevel = 28;
+        private int waterLevel = 15;
 
         [SerializeField]
         private float heightGranularity = 0.01f;
@@ -88,7 +89,7 @@ namespace Assets.Code.Terrain
                     + PerlinSimplexNoise.Noise((x + 512) * g * 3f, (z - 512) * g * 3f) * 0.3f
                     + PerlinSimplexNoise.Noise((x - 1024) * g * 9f, (z + 1024) * g * 9f) * 0.1f;
 
-            int height = baseHeight + (int)((n - 0.5f) * 2f * heightVariation);
+            int height = baseHeight - 1 - (int)((1f - n) * 2f * heightVariation);
             return height < 1 ? 1 : height;
         }
     }
