@@ -69,6 +69,12 @@ namespace Host
             }
             foreach (var name in new[] { "Bed", "ResearchDesk", "Door", "GateLeft", "GateRight", "MetalworkingBench", "SmeltingFurnace", "CookingPot" })
                 Details(Find(name), "CraftingBench", null, 0);
+            // What the cooking pot cooks and the furnace smelts, from the stock into the stock (ItemRequest).
+            Crafted("CookingPot", "Roast Chicken", "Chicken Meat");
+            Crafted("CookingPot", "Pancake", "Chicken Egg", "Milk");
+            Crafted("CookingPot", "ChickenPotPie", "Chicken Meat", "Potato", "Carrot");
+            Crafted("CookingPot", "ShepherdsPie", "Sheep Meat", "Potato", "Carrot");
+            Crafted("SmeltingFurnace", "Steel", "Iron", "Coal");
 
             // The research desk: a Kin sits at it to research the active category.
             var desk = Furniture("ResearchDesk", null);
@@ -163,6 +169,19 @@ namespace Host
             details.ResearchCategory = (Assets.Code.Objects.ResearchCategory)System.Enum.Parse(typeof(Assets.Code.Objects.ResearchCategory), research);
             details.ResearchPriority = priority;
             details.ResearchTimeToUnlock = 120f;
+        }
+
+        /// <summary>An item a machine makes (not placeable): its object prefab, made of one of each ingredient.</summary>
+        static void Crafted(string machine, string item, params string[] ingredients)
+        {
+            var details = Prefabs.Prefab(item, "ObjectDetails").GetComponent<Assets.Code.Objects.ObjectDetails>();
+            details.SetDetails(item, item, null);
+            Wiring.Set(details, "description", item);
+            Wiring.Set(details, "objectType", Prefabs.Blocks.GetDefinition(item).Category);
+            details.PlacementStyles = new[] { Assets.Code.Objects.PlacementStyle.NotPlaceable };
+            details.recipe = ingredients.Select(i => new Assets.Code.Commands.ResourceRequirement(i, false, 1)).ToArray();
+            details.craftingMethod = machine;
+            Prefabs.Objects.Add(details.gameObject);
         }
 
         /// <summary>A profile card builder on a prefab, with the card, its controls and panels, and the image its model renders to.</summary>

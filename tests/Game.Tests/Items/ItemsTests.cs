@@ -190,6 +190,31 @@ namespace Game.Tests.Items
         }
 
         [Fact]
+        public void M3_ACookingPotCooksAMealAndAFurnaceSmeltsSteelFromTheStock()
+        {
+            World.Colony();
+            Crafter().SetWorkable(KinInfo.WorkType.Cooking, true);
+            Store.AddToInventory("Chicken Meat", 1);
+            int meals = Store.ItemCount("Roast Chicken"), steel = Store.ItemCount("Steel");
+            var listed = new System.Collections.Generic.List<string>();
+            foreach (var machine in new[] { Machine("CookingPot", World.Ground(3, 3)), Machine("SmeltingFurnace", World.Ground(-3, 3)) })
+            {
+                // The crafting dialog a click on the machine opens (Selection2D): its first item, crafted once.
+                var dialog = Object.Instantiate(ObjectAssets.CraftingDialog).GetComponent<Assets.Code.UI.Crafting2.CraftingDialogController>();
+                dialog.SetMachine(machine.gameObject);
+                dialog.transform.SetParent(Engine.Canvas.transform, false);
+                UnityPlayer.Frames(2);
+                listed.AddRange(Wiring.Get<Transform>(dialog, "iconsParent").Cast<Transform>().Select(t => t.name));
+                Wiring.Get<UnityEngine.UI.Button>(dialog, "craftSingleButton").onClick.Invoke();
+                Wiring.Get<UnityEngine.UI.Button>(dialog, "quitButton").onClick.Invoke();
+            }
+            Assert.Equal(new[] { "Roast Chicken", "Pancake", "ChickenPotPie", "ShepherdsPie", "Steel" }, listed);
+            Assert.Equal(new[] { 0, 99, 99 }, new[] { "Chicken Meat", "Iron", "Coal" }.Select(Store.ItemCount));
+
+            Assert.True(World.Until(() => Store.ItemCount("Roast Chicken") > meals && Store.ItemCount("Steel") > steel, 3000));
+        }
+
+        [Fact]
         public void M5_ResearchUnlocksTheNextObjectsOfTheActiveCategory()
         {
             World.Colony();
