@@ -171,10 +171,14 @@ namespace Host
             details.ResearchTimeToUnlock = 120f;
         }
 
-        /// <summary>An item a machine makes (not placeable): its object prefab, made of one of each ingredient.</summary>
+        /// <summary>
+        /// An item a machine makes (not placeable): its object prefab, made of one of each ingredient (not under the
+        /// item's own Resources path, where the game looks for a food's model).
+        /// </summary>
         static void Crafted(string machine, string item, params string[] ingredients)
         {
-            var details = Prefabs.Prefab(item, "ObjectDetails").GetComponent<Assets.Code.Objects.ObjectDetails>();
+            var details = Prefabs.Prefab("Crafted/" + item, "ObjectDetails").GetComponent<Assets.Code.Objects.ObjectDetails>();
+            details.name = item;
             details.SetDetails(item, item, null);
             Wiring.Set(details, "description", item);
             Wiring.Set(details, "objectType", Prefabs.Blocks.GetDefinition(item).Category);

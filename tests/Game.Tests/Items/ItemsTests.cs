@@ -212,6 +212,7 @@ namespace Game.Tests.Items
             Assert.Equal(new[] { 0, 99, 99 }, new[] { "Chicken Meat", "Iron", "Coal" }.Select(Store.ItemCount));
 
             Assert.True(World.Until(() => Store.ItemCount("Roast Chicken") > meals && Store.ItemCount("Steel") > steel, 3000));
+            Assert.Empty(World.Errors);
         }
 
         [Fact]
