@@ -47,7 +47,11 @@ namespace Host
             foreach (var button in new[] { "joinLobbyButton", "refreshLobbiesButton", "backButton", "inviteButton" })
                 Wiring.Set(lobbyController, button, Make.Button(lobby, char.ToUpper(button[0]) + button.Substring(1)));
 
-            var options = Scenes.Options(canvas, null);
+            // The menu's main camera with the effects the video and display tabs set, and the Engine that names it (no world).
+            var camera = scene.Root("Main Camera", "Antialiasing", "SMAA", "SSAOPro", "VignetteAndChromaticAberration", "BrightnessContrastGamma");
+            camera.tag = "MainCamera";
+            Wiring.Set(Make.Get(scene.Root("Engine", "Engine"), "Engine"), "mainCamera", camera.AddComponent<Camera>());
+            var options = Scenes.Options(canvas, null, camera);
             Wiring.Set(Make.Get(options.transform.Find("VideoPanel").gameObject, "VideoController"), "inGame", false);
             options.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => options.SetActive(false));
 

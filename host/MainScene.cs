@@ -216,16 +216,11 @@ namespace Host
                 Make.Call(loadGameController, "GenerateDestination", seedText);
             });
             var menu = Make.Hidden(canvas, "GameMenu");
-            var optionsPanel = Scenes.Options(canvas, () => menu.SetActive(true));
+            var optionsPanel = Scenes.Options(canvas, () => menu.SetActive(true), main);
             optionsPanel.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => optionsPanel.SetActive(false));
             Wiring.Set(Make.Get(optionsPanel.transform.Find("SettingsPanel").gameObject, "SettingsController"), "minimap", ui.transform.Find("Minimap").gameObject);
-            // The options switch the cameras' own effects: the video tab the main camera's, the display tab both gradings.
-            var video = Make.Get(optionsPanel.transform.Find("VideoPanel").gameObject, "VideoController");
-            foreach (var effect in new[] { "fxaa Antialiasing", "smaa SMAA", "ssaoPro SSAOPro", "vignetteAndChromaticAberration VignetteAndChromaticAberration" }.Select(p => p.Split(' ')))
-                Wiring.Set(video, effect[0], Make.Get(main, effect[1]));
-            var display = Make.Get(optionsPanel.transform.Find("DisplayPanel").gameObject, "DisplayController");
-            Wiring.Set(display, "settings", Make.Get(main, "BrightnessContrastGamma"));
-            Wiring.Set(display, "isoSettings", Make.Get(iso, "BrightnessContrastGamma"));
+            // The display tab grades the iso camera with the main one.
+            Wiring.Set(Make.Get(optionsPanel.transform.Find("DisplayPanel").gameObject, "DisplayController"), "isoSettings", Make.Get(iso, "BrightnessContrastGamma"));
             var saveDialog = Scenes.SaveDialog(canvas, "SaveDialog", false, loadGameController, menu);
             Make.Button(menu, "OptionsButton", () => optionsPanel.SetActive(true));
             Make.Button(menu, "SaveButton", () => { menu.SetActive(false); saveDialog.SetActive(true); });

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using Assets.Code.Game;
 using UnityEngine;
 using UnityEngine.UI;
@@ -79,8 +80,11 @@ namespace Host
             return dialog;
         }
 
-        /// <summary>The options panel of both scenes: the tab controllers for video, audio, display and game settings.</summary>
-        public static GameObject Options(GameObject parent, Action back)
+        /// <summary>
+        /// The options panel of both scenes: the tab controllers for video, audio, display and game settings; the video
+        /// tab switches the main camera's effects, the display tab grades it.
+        /// </summary>
+        public static GameObject Options(GameObject parent, Action back, GameObject mainCamera)
         {
             var options = Make.Hidden(parent, "OptionsPanel", "InGameOptionsController");
             var tabs = new[] { "Video", "Audio", "Display", "Settings" };
@@ -101,6 +105,8 @@ namespace Host
             foreach (var slider in new[] { "masterVolume", "musicVolume", "sfxVolume", "uiVolume" }) Wiring.Set(Get(audio, "AudioController"), slider, Make.Slider(audio, Capital(slider)));
             var display = options.transform.Find("DisplayPanel").gameObject;
             foreach (var slider in new[] { "brightness", "contrast", "gamma" }) Wiring.Set(Get(display, "DisplayController"), slider + "Slider", Make.Slider(display, Capital(slider)));
+            Wiring.Set(Get(display, "DisplayController"), "settings", Make.Get(mainCamera, "BrightnessContrastGamma"));
+            Make.Button(display, "ResetDefaults", () => Make.Call(Get(display, "DisplayController"), "ResetDefeaults"));
             // The video tab's lists, as the scene's dropdowns hold them.
             var video = options.transform.Find("VideoPanel").gameObject;
             var vc = Get(video, "VideoController");
@@ -115,13 +121,13 @@ namespace Host
             Make.Text(resolution.gameObject, "Label");
             Wiring.Set(vc, "resolution", resolution);
             Wiring.Set(vc, "populateDropdownWithResolutions", resolution.gameObject.AddComponent(Make.T("PopulateDropdownWithResolutions")));
-            // Back applies the video, audio and display tabs (the settings tab saves when it closes). The menu's video tab
-            // also stores the main camera's object distance, which needs the game's world behind the menu (not built here).
+            foreach (var effect in new[] { "fxaa Antialiasing", "smaa SMAA", "ssaoPro SSAOPro", "vignetteAndChromaticAberration VignetteAndChromaticAberration" }.Select(p => p.Split(' ')))
+                Wiring.Set(vc, effect[0], Make.Get(mainCamera, effect[1]));
+            // Back applies the video, audio and display tabs (the settings tab saves when it closes).
             Make.Button(options, "Back", () =>
             {
                 foreach (var tab in new[] { "Video", "Audio", "Display" })
-                    if (tab != "Video" || Wiring.Get<bool>(vc, "inGame"))
-                        Make.Call(Get(options.transform.Find(tab + "Panel").gameObject, tab + "Controller"), "SaveSettings");
+                    Make.Call(Get(options.transform.Find(tab + "Panel").gameObject, tab + "Controller"), "SaveSettings");
                 if (back != null) back();
             });
             return options;

@@ -103,6 +103,29 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
+        public void B6_MenuVideoTabShowsStoredChoicesAndStoresItsOwn()
+        {
+            // The main menu's options, with choices stored by an earlier run: the video tab shows them, Back stores a change.
+            World.Menu();
+            PlayerPrefs.SetString("AA", "SMAA");
+            PlayerPrefs.SetInt("objectdistance", 250);
+            World.Click("Options");
+            World.Click("Video");
+            var video = Make.Get(World.Go("Canvas", "VideoPanel"), "VideoController");
+            Assert.Equal(0.25f, Control<Slider>(video, "objectDistance").value, 4);
+            Set("AntiAliasing", "FXAA");
+            Assert.True(Engine.MainCamera.GetComponent<Antialiasing>().enabled);
+            World.Click("Display");
+            Set("Brightness", "0.75");
+            Assert.Equal(50f, Engine.MainCamera.GetComponent<BrightnessContrastGamma>().Brightness);
+            World.Click("Back");
+            Assert.Equal("FXAA", PlayerPrefs.GetString("AA"));
+            Assert.Equal(250, PlayerPrefs.GetInt("objectdistance"));
+            Assert.Equal(50f, PlayerPrefs.GetFloat("brightness"));
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
         public void B7_AudioSlidersSetMixerAndSave()
         {
             World.PrefabEditor();
@@ -139,7 +162,8 @@ namespace Game.Tests.Menu
             World.Click("Back");
             Assert.Equal(50f, PlayerPrefs.GetFloat("brightness"));
 
-            Make.Call(display, "ResetDefeaults");
+            Open("Display");
+            World.Click("ResetDefaults");
             Assert.Equal(0f, grading.Brightness);
             Assert.Equal(0f, grading.Contrast);
             Assert.Equal(1f, grading.Gamma);
