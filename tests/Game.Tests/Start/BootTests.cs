@@ -49,12 +49,13 @@ namespace Game.Tests.Start
             Assert.True(SceneManager.GetSceneByName("MainScene").isLoaded);
             Assert.False(SceneManager.GetSceneByName("MainMenuScene").isLoaded);
             Assert.True(World.Go("Canvas", "SeedPanel").activeSelf);
+            var engine = UnityEngine.Object.FindObjectOfType<Engine>();
 
             UnityEngine.Object.FindObjectOfType<LoadGameController>().LoadMainMenu();
             UnityPlayer.Frames(2);
             Assert.True(SceneManager.GetSceneByName("MainMenuScene").isLoaded);
             Assert.False(SceneManager.GetSceneByName("MainScene").isLoaded);
-            Assert.Null(UnityEngine.Object.FindObjectOfType<Engine>());
+            Assert.True(engine == null);
             Assert.Equal("Default", GameManager.SaveGameName);
 
             UnityEngine.Object.FindObjectOfType<LoadGameController>().Load("Colony");
