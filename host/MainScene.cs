@@ -92,8 +92,11 @@ namespace Host
             var iso = scene.Root("Iso Camera", "RtsVoxelCamera", "BrightnessContrastGamma", "ApplyRenderPath");
             iso.AddComponent<Camera>();
             scene.Inactive.Add(iso);
+            // Each view's camera is tagged as the main camera: the one in use (the others are inactive) is Camera.main.
+            iso.tag = "MainCamera";
             var fps = scene.Root("FPSPlayer", "GhostFreeRoamVoxelCamera");
             var fpsCamera = Make.Child(fps, "FPS Camera", "ApplyRenderPath").AddComponent<Camera>();
+            fpsCamera.tag = "MainCamera";
             scene.Inactive.Add(fps);
             var screenshot = scene.Root("Screenshot Camera").AddComponent<Camera>();
             scene.Inactive.Add(screenshot.gameObject);

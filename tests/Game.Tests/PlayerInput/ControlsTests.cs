@@ -7,6 +7,7 @@ using Assets.Code.UI;
 using Assets.Code.UI.FPS;
 using Assets.Code.Utility;
 using Game.Tests.Building;
+using Game.Tests.Kin;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
@@ -151,6 +152,27 @@ namespace Game.Tests.PlayerInput
             Assert.True(C.MainCamera.gameObject.activeSelf);
             Assert.False(iso.gameObject.activeSelf);
             Assert.Equal(quality, QualitySettings.GetQualityLevel());
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
+        public void E3_AClickInTheFpsAndIsometricViewsSelectsAKin()
+        {
+            World.Editor();
+            var kin = SpawnKin()[0];
+            Folk.Chat("/freezekin");
+            Input.mousePosition = new Vector3(960f, 540f, 0f); // the FPS view's cross-hair: the player turns to aim
+            Press(KeyCode.F);
+            var eye = C.CurrentCamera.transform;
+            eye.rotation = Quaternion.LookRotation(kin.GetComponent<Collider>().bounds.center - eye.position);
+            Press(KeyCode.Mouse1);
+            Assert.Equal(new[] { kin }, C.selectedGameObjects);
+
+            C.DeselectHighlights();
+            Press(KeyCode.F);
+            Aim(kin.GetComponent<Collider>().bounds.center);
+            Press(KeyCode.Mouse1);
+            Assert.Equal(new[] { kin }, C.selectedGameObjects);
             Assert.Empty(World.Errors);
         }
 
