@@ -23,6 +23,7 @@ namespace Host
             if (card == null) MakeInfoPrefabs();
             Info(Prefabs.Kin, "KinInfoBuilder");
             var kin = Make.Get(Prefabs.Kin, "KinInfoBuilder");
+            Wiring.Set(kin, "dialogPrefab", Card("KinInfoCard")); // the Kin's own card, by the name the tutorial looks for
             Wiring.Set(kin, "toolBeltIconPrefab", Rect(Prefabs.Prefab("ToolBeltIcon"), "Image"));
             Wiring.Set(kin, "skillsPanelPrefab", Rect(Prefabs.Prefab("SkillsPanel")));
             Wiring.Set(kin, "thoughtsPanelPrefab", Rect(Prefabs.Prefab("ThoughtsPanel")));
@@ -111,7 +112,7 @@ namespace Host
 
         /// <summary>
         /// Wires Selection2D (MainScene.Build, through UiPrefabs.Wire): the dialogs that stop a click from selecting,
-        /// where a profile card goes (the taskbar, whose icons it hides) and the model it shows, the crafting and research
+        /// where a profile card goes (the Canvas, the taskbar hiding its icons) and the model it shows, the crafting and research
         /// dialogs; and the render objects that hold the models of the profile card and of the crafting dialog.
         /// </summary>
         public static void Wire(GameObject canvas, GameObject ui, GameObject engine)
@@ -120,7 +121,7 @@ namespace Host
             var dialogs = ui.transform.Find("Dialogs") != null ? ui.transform.Find("Dialogs").gameObject : Make.Child(ui, "Dialogs");
             Wiring.Set(selection, "dialogs", dialogs);
             var taskBar = ui.transform.Find("TaskBar");
-            Wiring.Set(selection, "taskBarParent", taskBar);
+            Wiring.Set(selection, "taskBarParent", canvas.transform); // the taskbar's parent: a card shows beside it
             Wiring.Set(selection, "taskbarIcons", taskBar.Find("MasterIconPanel").gameObject);
             Wiring.Set(selection, "objectHolder", RenderObject(engine, "CameraObjectRT-InfoDialog"));
             Wiring.Set(selection, "craftingDialogPrefab", CraftingDialog);
@@ -178,11 +179,18 @@ namespace Host
             Wiring.Set(b, "renderTexture", render);
         }
 
+        /// <summary>A profile card: the image its model renders to and the panel of its tab buttons.</summary>
+        static GameObject Card(string name)
+        {
+            var go = Rect(Prefabs.Prefab(name));
+            Make.Child(go, "RawImage").AddComponent<RawImage>();
+            Make.Child(go, "ButtonsPanel");
+            return go;
+        }
+
         static void MakeInfoPrefabs()
         {
-            card = Rect(Prefabs.Prefab("InfoCard"));
-            Make.Child(card, "RawImage").AddComponent<RawImage>();
-            Make.Child(card, "ButtonsPanel");
+            card = Card("InfoCard");
             tabButton = Rect(Prefabs.Prefab("TabButton"));
             tabButton.AddComponent<Image>();
             tabButton.AddComponent<Button>();

@@ -168,7 +168,8 @@ namespace Host
             var steps = new[]
             {
                 "SelectKin Click a Kin (or Idle) to select it.", "MoveKin Right-click the ground to move the selected Kin there.",
-                "LaunchProfile Click a Kin once to open its profile.", "PlaceBed Place the bed you brought with Build, Objects.",
+                "LaunchProfile Click a Kin once to open its profile.", "CraftBed Craft a bed at the crafting bench (you brought one).",
+                "PlaceBed Place the bed you brought with Build, Objects.",
             }.Select(t => t.Split(new[] { ' ' }, 2)).ToArray();
             var sequenceGo = Host.Make.Hidden(ui, "TutorialSequence");
             var sequence = sequenceGo.AddComponent<TutorialSequence>();

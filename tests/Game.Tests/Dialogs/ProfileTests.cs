@@ -33,10 +33,10 @@ namespace Game.Tests.Dialogs
             UnityPlayer.HoldKey(KeyCode.Mouse0, false);
             UnityPlayer.Frames(3);
 
-            // The card on the taskbar (its icons hidden) shows the name; its Details tab opens the Kin's dialog at its thoughts.
+            // The card beside the taskbar (its icons hidden) shows the name; its Details tab opens the Kin's dialog at its thoughts.
             var taskBar = World.Go("Canvas", "TaskBar").transform;
             Assert.False(taskBar.Find("MasterIconPanel").gameObject.activeSelf);
-            var card = taskBar.Cast<Transform>().Single(t => t.name.StartsWith("InfoCard"));
+            var card = GameObject.Find("Canvas").transform.Cast<Transform>().Single(t => t.name.StartsWith("KinInfoCard"));
             Assert.Contains(card.GetComponentsInChildren<InputField>(true), f => f.text == kin.FullName);
             Labelled(card.Find("ButtonsPanel"), "Details").onClick.Invoke();
             var details = World.Go("Canvas", "Dialogs").transform.Cast<Transform>().Single(t => t.name.StartsWith("KinDetailDialog"));

@@ -106,7 +106,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P9_TutorialFromTheMainMenuChecksOffObjectivesStepByStep()
+        public void P9_TutorialFromTheMainMenuRunsStepByStepToItsEnd()
         {
             World.Menu();
             World.Click("Tutorial");
@@ -117,7 +117,7 @@ namespace Game.Tests.Dialogs
             World.Ready();
             World.Until(() => World.Go("Canvas", "TutorialSequence").activeSelf, "the tutorial");
             var panel = World.Go("Canvas", "Objectives").transform;
-            Assert.Equal(new[] { "Select a Kin", "Order a Kin to Move", "Open a Kin Profile", "Place the Bed" },
+            Assert.Equal(new[] { "Select a Kin", "Order a Kin to Move", "Open a Kin Profile", "Craft a Bed", "Place the Bed" },
                 panel.GetComponentsInChildren<Text>().Where(t => t.name == "Label").Select(t => t.text));
             Assert.True(World.Go("Canvas", "StepSelectKin").activeSelf);
 
@@ -125,7 +125,27 @@ namespace Game.Tests.Dialogs
             World.Click("Idle");
             World.Until(() => World.Go("Canvas", "StepMoveKin").activeSelf, "the next step");
             Assert.False(World.Go("Canvas", "StepSelectKin").activeSelf);
-            Assert.Equal(new[] { true, false, false, false }, panel.GetComponentsInChildren<Toggle>().Select(t => t.isOn));
+            Assert.Equal(new[] { true, false, false, true, false }, panel.GetComponentsInChildren<Toggle>().Select(t => t.isOn));
+
+            // Right-click the ground, click the Kin (its card opens), the bed brought along counts as crafted, place it.
+            var kin = Controls.Instance.selectedGameObjects[0];
+            Input.mousePosition = new Vector3(700f, 400f, 0f);
+            Building.Tool.Press(KeyCode.Mouse1);
+            World.Until(() => World.Go("Canvas", "StepLaunchProfile").activeSelf, "the profile step");
+            Building.Tool.Aim(kin.transform.position + new Vector3(0f, 0.4f, 0f));
+            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
+            UnityPlayer.Frames(3);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
+            World.Until(() => World.Go("Canvas", "StepPlaceBed").activeSelf, "the bed step");
+            World.Click("Build");
+            World.Click("objects");
+            World.Click("Bed");
+            var at = kin.transform.position.ToCoordinate();
+            Building.Tool.AimTop(World.Ground(at.X + 3, at.Z + 3) + Coordinate.Down);
+            Building.Tool.Click();
+            World.Until(() => World.Go("Canvas", "ExitPanel").activeSelf, "the end of the tutorial");
+            World.Click("ExitTutorial");
+            World.Until(() => Scenes.LastBuilt == "MainMenuScene", "the main menu");
             Assert.Empty(World.Errors);
         }
 
