@@ -44,7 +44,7 @@ namespace Host
             ResearchFirstUse = Rect(Prefabs.Prefab("ResearchFirstUseDialog", "DestroyGameObject"));
             ResearchFirstUse.tag = "UIDestroyOnClose";
             Host.Make.Text(ResearchFirstUse, "Message", "A Kin who may research sits at the desk and researches the category chosen in the research dialog.");
-            Host.Make.Button(ResearchFirstUse, "ResearchFirstUseOK");
+            Host.Make.Button(ResearchFirstUse, "ResearchFirstUseOK").gameObject.AddComponent<ClosesPopup>().popup = ResearchFirstUse;
             // A line of the tutorial's objectives list: its text and its tick.
             ObjectiveCheck = Rect(Prefabs.Prefab("ObjectiveCheck"));
             Host.Make.Text(ObjectiveCheck, "Label");
@@ -207,6 +207,20 @@ namespace Host
         {
             go.AddComponent<RectTransform>();
             return go;
+        }
+    }
+
+    /// <summary>
+    /// A prefab's OK button that closes its popup: the click listener the editor saves with the prefab, which each
+    /// instance keeps (its popup is the instance's own).
+    /// </summary>
+    public class ClosesPopup : MonoBehaviour
+    {
+        public GameObject popup;
+
+        private void Awake()
+        {
+            GetComponent<Button>().onClick.AddListener(() => popup.SetActive(false));
         }
     }
 }

@@ -240,6 +240,8 @@ namespace Game.Tests.Items
             var popup = Engine.Canvas.transform.Find("UserInterface").Find("ResearchFirstUseDialog(Clone)");
             Assert.NotEmpty(popup.GetComponentInChildren<UnityEngine.UI.Text>().text);
             Assert.Equal("UIDestroyOnClose", popup.tag); // closed with the other popups by a click in the world
+            World.Click("ResearchFirstUseOK");
+            Assert.False(popup.gameObject.activeSelf);
         }
 
         [Fact]
