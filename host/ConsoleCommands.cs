@@ -14,6 +14,21 @@ namespace Host
     {
         public bool Run(string line)
         {
+            try
+            {
+                return Handle(line);
+            }
+            catch (Exception e)
+            {
+                // as Unity's event system does, an exception thrown by what the command runs is logged and the game goes on
+                Debug.LogException(e);
+                Boot.Frame();
+                return true;
+            }
+        }
+
+        private bool Handle(string line)
+        {
             var parts = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0)
                 return true;
@@ -108,7 +123,12 @@ namespace Host
                 if (dropdown.gameObject.name == name && dropdown.gameObject.activeInHierarchy)
                 {
                     var index = dropdown.options.FindIndex(o => o.text == value);
-                    dropdown.value = index >= 0 ? index : int.Parse(value);
+                    if (index < 0 && !int.TryParse(value, out index))
+                    {
+                        Console.WriteLine("no option " + value + " in " + name);
+                        return false;
+                    }
+                    dropdown.value = index;
                     return true;
                 }
             Console.WriteLine("no slider or dropdown named " + name);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Assets.Code.Game;
 using Assets.Code.UI;
 using Assets.Code.Utility;
@@ -102,6 +103,25 @@ namespace Game.Tests.Menu
             Assert.True(Engine.MainCamera.enabled);
         }
 
+        /// <summary>
+        /// The program run apart in this folder, driven through its standard input as A6_QuitButtonEndsTheProgram does
+        /// (a new start: this player is the next one); it ends by quit. Returns what it wrote to standard error.
+        /// </summary>
+        static string RunApart(string commands)
+        {
+            var start = new ProcessStartInfo("dotnet", "\"" + typeof(Boot).Assembly.Location + "\" --skipsplash") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(start))
+            {
+                process.StandardInput.Write(commands + "quit\n");
+                process.StandardInput.Close();
+                process.StandardOutput.ReadToEndAsync();
+                var errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                return errors;
+            }
+        }
+
         [Fact]
         public void B7_AudioSlidersSetMixerAndSave()
         {
@@ -184,6 +204,13 @@ namespace Game.Tests.Menu
             Assert.Equal(0, PlayerPrefs.GetInt("autosave"));
             Assert.Equal(1, PlayerPrefs.GetInt("screenEdge"));
             Assert.Equal(10f, PlayerPrefs.GetFloat("mouseSens"), 4);
+        }
+
+        [Fact]
+        public void B9_AnExceptionOfTheKinSpawnBoxIsLoggedAndTheProgramGoesOn()
+        {
+            // In the menu of a new start no game is behind the box: its handler throws, and is logged as Unity's event system logs it.
+            Assert.Contains("NullReferenceException", RunApart("frames 5\nclick Options\nclick Settings\nclick KinSpawn\nclick Back\n"));
         }
     }
 }
