@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using UnityEngine.EventSystems;
@@ -75,39 +76,86 @@ namespace Host
             return true;
         }
 
-        /// <summary>Clicks the Button of that name, else the tick box, else the clickable entry (EventTrigger) named so or showing that text, else the Button showing that text.</summary>
+        /// <summary>
+        /// Clicks the Button of that name, else the tick box, else the object named so or showing that text that takes the
+        /// pointer itself (a clickable entry, an alert), else the Button showing that text. Where several share the name,
+        /// "Row/Control" clicks the one in the row named so or showing that text.
+        /// </summary>
         public static bool Click(string name)
+        {
+            var slash = name.LastIndexOf('/');
+            var targets = Targets(name.Substring(slash + 1)).ToList();
+            var target = targets.FirstOrDefault(t => slash < 0 || InRow(t, name.Substring(0, slash), targets));
+            if (target == null)
+            {
+                Console.WriteLine("nothing to click named " + name);
+                return false;
+            }
+            Press(target, name);
+            return true;
+        }
+
+        // What a click of that name reaches, in the order it tries them.
+        private static IEnumerable<GameObject> Targets(string name)
         {
             foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
                 if (button.gameObject.name == name && button.gameObject.activeInHierarchy)
-                {
-                    // as in Unity, a click on a button that is not interactable does nothing
-                    if (button.interactable && button.enabled) button.onClick.Invoke();
-                    else Console.WriteLine(name + " is disabled");
-                    return true;
-                }
+                    yield return button.gameObject;
             // a tick box: the Toggle, or the box it sits in, of that name
             foreach (var toggle in UnityEngine.Object.FindObjectsOfType<Toggle>())
                 if ((toggle.gameObject.name == name || toggle.transform.parent?.name == name) && toggle.gameObject.activeInHierarchy && toggle.interactable)
-                {
-                    toggle.isOn = !toggle.isOn;
-                    return true;
-                }
-            foreach (var trigger in UnityEngine.Object.FindObjectsOfType<EventTrigger>())
-                if (trigger.gameObject.name == name || trigger.GetComponentsInChildren<Text>().Any(t => t.text == name))
-                {
-                    trigger.OnPointerClick(new PointerEventData(EventSystem.current));
-                    return true;
-                }
+                    yield return toggle.gameObject;
+            // a clickable entry (EventTrigger) or an object with its own pointer handler (an alert)
+            foreach (var taker in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+                if ((taker is EventTrigger || taker is IPointerDownHandler) && (taker.gameObject.name == name || taker.GetComponentsInChildren<Text>().Any(t => t.text == name)))
+                    yield return taker.gameObject;
             // a button whose label shows that text (the context menu's buttons share one name)
             foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
                 if (button.gameObject.activeInHierarchy && button.interactable && button.GetComponentsInChildren<Text>().Any(t => t.text == name))
-                {
-                    button.onClick.Invoke();
+                    yield return button.gameObject;
+        }
+
+        // Whether the control is in that row: it or a parent below the first that holds another such control (not one
+        // holding it, as a tick box's box) is named so or shows that text.
+        private static bool InRow(GameObject control, string row, List<GameObject> controls)
+        {
+            var others = controls.Where(c => !Holds(c, control)).ToList();
+            for (var t = control.transform; t != null; t = t.parent)
+            {
+                if (others.Any(c => Holds(t.gameObject, c)))
+                    return false;
+                if (t.name == row || t.GetComponentsInChildren<Text>().Any(text => text.text == row))
                     return true;
-                }
-            Console.WriteLine("nothing to click named " + name);
+            }
             return false;
+        }
+
+        private static bool Holds(GameObject outer, GameObject inner)
+        {
+            return outer.GetComponentsInChildren<Transform>().Contains(inner.transform);
+        }
+
+        // A click runs a Button's onClick, whatever else sits on it, or turns a tick box; else the pointer goes down on what takes it, then clicks.
+        private static void Press(GameObject target, string name)
+        {
+            var button = target.GetComponent<Button>();
+            var toggle = target.GetComponent<Toggle>();
+            if (button != null)
+            {
+                // as in Unity, a click on a button that is not interactable does nothing
+                if (button.interactable && button.enabled) button.onClick.Invoke();
+                else Console.WriteLine(name + " is disabled");
+            }
+            else if (toggle != null)
+            {
+                toggle.isOn = !toggle.isOn;
+            }
+            else
+            {
+                var pointer = new PointerEventData(EventSystem.current);
+                foreach (var handler in target.GetComponents<IPointerDownHandler>()) handler.OnPointerDown(pointer);
+                foreach (var trigger in target.GetComponents<EventTrigger>()) trigger.OnPointerClick(pointer);
+            }
         }
 
         /// <summary>Sets the slider of that name to a number, or the dropdown to the option showing that text (or of that index).</summary>

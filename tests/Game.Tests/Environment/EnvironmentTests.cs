@@ -11,7 +11,6 @@ using Code.World;
 using Game.Tests.Kin;
 using Host;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -132,8 +131,7 @@ namespace Game.Tests.Environment
             var alert = Engine.Canvas.transform.Find("Alert(Clone)");
             Assert.StartsWith("Portal Activation!", alert.GetComponent<Text>().text);
             var portal = GameObject.Find("Teleporter(Clone)").transform.position;
-            foreach (var handler in alert.GetComponents<MouseHandler>())
-                handler.OnPointerDown(new PointerEventData(EventSystem.current) { button = handler.Button });
+            ConsoleCommands.Click("Alert(Clone)");
             var camera = Controls.Instance.CurrentCamera.GetComponent<RtsVoxelCamera>();
             Assert.Equal((Vector3)Folk.Call(camera, "ClampToExtents", portal), camera.LookAt); // within the camera's bounds
         }

@@ -8,7 +8,6 @@ using Assets.Code.Utility;
 using Host;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -202,23 +201,25 @@ namespace Game.Tests.Saves
             {
                 World.PrefabEditor();
                 Ui.SaveAs(name);
+                Ui.SaveAs(name + "b"); // listed first, as the newer
                 World.Menu();
                 World.Click("Load");
-                var entry = World.Go("Canvas", "ExistingSaves").GetComponentsInChildren<EventTrigger>().First(t => t.GetComponentInChildren<Text>().text == name);
-                entry.transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
+                World.Click(name + "/DeleteButton");
                 World.Click("CancelButton");
                 Assert.True(Directory.Exists(Ui.SaveFolder(name)));
 
-                entry.transform.Find("DeleteButton").GetComponent<Button>().onClick.Invoke();
+                World.Click(name + "/DeleteButton");
                 Assert.True(World.Go("Canvas", "DeleteConfirmDialog").activeSelf);
                 World.Click("OKButton");
                 Assert.False(Directory.Exists(Ui.SaveFolder(name)));
+                Assert.True(Directory.Exists(Ui.SaveFolder(name + "b")));
                 Assert.False(World.Go("Canvas", "DeleteConfirmDialog").activeSelf);
                 Assert.DoesNotContain(name, Ui.Texts(World.Go("Canvas", "ExistingSaves").transform));
             }
             finally
             {
-                if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
+                Ui.DeleteSave(name);
+                Ui.DeleteSave(name + "b");
             }
         }
     }

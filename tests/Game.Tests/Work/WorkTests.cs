@@ -240,10 +240,10 @@ namespace Game.Tests.Work
 
             Colony.Allocate(kin, KinInfo.WorkType.FarmingHunting, "Axe");
             menu.Build();
+            UnityPlayer.Frame(); // shown a frame: its entries' tooltips start
             var hunt = menu.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single(b => b.interactable);
             Assert.Equal("Hunt", hunt.GetComponentInChildren<UnityEngine.UI.Text>().text);
-            hunt.onClick.Invoke();
-            UnityPlayer.Frame(); // the order reaches the server through its RPC
+            World.Click("Hunt"); // the entry of that text; the order reaches the server through its RPC in the frame after
             Assert.Single(Engine.WorkAllocator.Commands, c => c.TargetObject == chicken && c.Action.ActionType == ActionType.KillAnimal);
 
             actions.RemoveWork(ActionType.KillAnimal);
@@ -286,6 +286,19 @@ namespace Game.Tests.Work
             mining.isOn = false;
             Assert.False(kin.ToolBurden.HasItem(new Item(Engine.BlockManager.CreateBlock("Pick"), 1)));
             Assert.Equal(picks, World.Stock("Pick"));
+        }
+
+        [Fact]
+        public void G7_EachKinsRowTicksThatKinsWork()
+        {
+            World.Colony();
+            var kin = Colony.Settle(2);
+            kin[1].SetFirstName("Second");
+            Object.FindObjectOfType<Assets.Code.UI.Taskbar.TaskbarManager>().transform.parent.Find("WorkAllocationMatrix").gameObject.SetActive(true);
+            UnityPlayer.Frame();
+            World.Click(kin[1].FullName + "/TickboxMining");
+            Assert.True(kin[1].IsAllocatedTo(ActionType.Mine));
+            Assert.False(kin[0].IsAllocatedTo(ActionType.Mine));
         }
     }
 }
