@@ -93,12 +93,19 @@ namespace Host
             var settings = options.transform.Find("SettingsPanel").gameObject;
             var sc = Get(settings, "SettingsController");
             foreach (var slider in new[] { "autoSaveSlider", "mouseSensitivity" }) Wiring.Set(sc, slider, Make.Slider(settings, slider));
+            Wiring.Get<Slider>(sc, "autoSaveSlider").maxValue = 60; // minutes
             Wiring.Set(sc, "minimapDropdown", Dropdown(settings, "Minimap", "Off", "Small", "Medium", "Large"));
             Wiring.Set(sc, "screenEdgeToggle", Make.Toggle(settings, "ScreenEdge"));
             Wiring.Set(sc, "kinSpawnToggle", Make.Toggle(settings, "KinSpawn"));
             // The audio and display tabs' sliders, and the video tab's tick boxes and sliders.
             var audio = options.transform.Find("AudioPanel").gameObject;
             foreach (var slider in new[] { "masterVolume", "musicVolume", "sfxVolume", "uiVolume" }) Wiring.Set(Get(audio, "AudioController"), slider, Make.Slider(audio, Capital(slider)));
+            foreach (var slider in audio.GetComponentsInChildren<Slider>(true))
+            {
+                // the mixer's decibels
+                slider.minValue = -80;
+                slider.maxValue = 0;
+            }
             var display = options.transform.Find("DisplayPanel").gameObject;
             foreach (var slider in new[] { "brightness", "contrast", "gamma" }) Wiring.Set(Get(display, "DisplayController"), slider + "Slider", Make.Slider(display, Capital(slider)));
             // The video tab's lists, as the scene's dropdowns hold them.

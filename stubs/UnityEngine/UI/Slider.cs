@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Slider (Unity UI package; not available here). Setting value to a new number raises onValueChanged.
+// Stand-in for UnityEngine.UI.Slider (Unity UI package; not available here). Its value stays between minValue and maxValue, as Unity clamps it; setting it to a new number raises onValueChanged.
 using UnityEngine.Events;
 
 namespace UnityEngine.UI
@@ -13,11 +13,16 @@ namespace UnityEngine.UI
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
+        public float minValue { get; set; } = 0f;
+
+        public float maxValue { get; set; } = 1f;
+
         public float value
         {
             get { return m_Value; }
             set
             {
+                value = Mathf.Clamp(value, minValue, maxValue);
                 if (m_Value == value)
                     return;
                 m_Value = value;

@@ -149,15 +149,15 @@ namespace Game.Tests.Menu
             var display = Open("Display");
             var grading = Wiring.Get<BrightnessContrastGamma>(display, "settings");
             var iso = Wiring.Get<BrightnessContrastGamma>(display, "isoSettings");
-            Set("Brightness", "0.75");
+            Set("Brightness", "1.3"); // past the slider's end: its most
             Set("Contrast", "0.25");
             Set("Gamma", "0.5");
-            Assert.Equal(50f, grading.Brightness);
+            Assert.Equal(100f, grading.Brightness);
             Assert.Equal(-50f, grading.Contrast);
             Assert.Equal(1.1f, grading.Gamma, 4);
-            Assert.Equal(50f, iso.Brightness);
+            Assert.Equal(100f, iso.Brightness);
             World.Click("Back");
-            Assert.Equal(50f, PlayerPrefs.GetFloat("brightness"));
+            Assert.Equal(100f, PlayerPrefs.GetFloat("brightness"));
 
             Make.Call(display, "ResetDefeaults");
             Assert.Equal(0f, grading.Brightness);
