@@ -1,4 +1,7 @@
-// Stand-in for UnityEngine.Screen and Resolution (Unity engine; not available here): a 1920x1080 screen at 60 Hz that keeps the resolution set.
+// Stand-in for UnityEngine.Screen and Resolution (Unity engine; not available here): a 1920x1080 screen at 60 Hz that keeps the resolution set;
+// the screen mode is kept between runs, as Unity keeps it, in persistentDataPath/FullScreen.txt beside the player's prefs.
+using System.IO;
+
 namespace UnityEngine
 {
     public struct Resolution
@@ -20,7 +23,13 @@ namespace UnityEngine
 
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
+        static string FilePath { get { return Path.Combine(Application.persistentDataPath, "FullScreen.txt"); } }
+
+        public static bool fullScreen
+        {
+            get { return !File.Exists(FilePath) || bool.Parse(File.ReadAllText(FilePath)); }
+            set { File.WriteAllText(FilePath, value.ToString()); }
+        }
 
         public static Resolution[] resolutions { get { return (Resolution[])all.Clone(); } }
 

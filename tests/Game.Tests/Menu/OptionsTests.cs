@@ -123,6 +123,27 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
+        public void B6_QualityAndScreenModeStayForTheNextStart()
+        {
+            var quality = QualitySettings.GetQualityLevel();
+            Screen.fullScreen = true;
+            try
+            {
+                RunApart("frames 5\nclick PrefabEditor\nframes 100\nclick Menu\nclick OptionsButton\nclick Video\nset Quality Low\nclick Fullscreen\nclick Back\n");
+                World.Menu();
+                World.Click("Options");
+                World.Click("Video");
+                Assert.Equal("Low", QualitySettings.names[World.Go("Canvas", "Quality").GetComponent<Dropdown>().value]);
+                Assert.False(World.Go("Canvas", "Fullscreen").GetComponent<Toggle>().isOn);
+            }
+            finally
+            {
+                QualitySettings.SetQualityLevel(quality);
+                Screen.fullScreen = true;
+            }
+        }
+
+        [Fact]
         public void B7_AudioSlidersSetMixerAndSave()
         {
             World.PrefabEditor();
