@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Assets.Code.Game;
 using Assets.Code.UI;
 using Assets.Code.Utility;
@@ -102,6 +103,46 @@ namespace Game.Tests.Menu
             Assert.True(Engine.MainCamera.enabled);
         }
 
+        /// <summary>
+        /// The program run apart in this folder, driven through its standard input as A6_QuitButtonEndsTheProgram does
+        /// (a new start: this player is the next one); it ends by quit. Returns what it wrote to standard error.
+        /// </summary>
+        static string RunApart(string commands)
+        {
+            var start = new ProcessStartInfo("dotnet", "\"" + typeof(Boot).Assembly.Location + "\" --skipsplash") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(start))
+            {
+                process.StandardInput.Write(commands + "quit\n");
+                process.StandardInput.Close();
+                process.StandardOutput.ReadToEndAsync();
+                var errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                return errors;
+            }
+        }
+
+        [Fact]
+        public void B6_QualityAndScreenModeStayForTheNextStart()
+        {
+            var quality = QualitySettings.GetQualityLevel();
+            Screen.fullScreen = true;
+            try
+            {
+                RunApart("frames 5\nclick PrefabEditor\nframes 100\nclick Menu\nclick OptionsButton\nclick Video\nset Quality Low\nclick Fullscreen\nclick Back\n");
+                World.Menu();
+                World.Click("Options");
+                World.Click("Video");
+                Assert.Equal("Low", QualitySettings.names[World.Go("Canvas", "Quality").GetComponent<Dropdown>().value]);
+                Assert.False(World.Go("Canvas", "Fullscreen").GetComponent<Toggle>().isOn);
+            }
+            finally
+            {
+                QualitySettings.SetQualityLevel(quality);
+                Screen.fullScreen = true;
+            }
+        }
+
         [Fact]
         public void B6_MenuVideoTabShowsStoredChoicesAndStoresItsOwn()
         {
@@ -152,15 +193,15 @@ namespace Game.Tests.Menu
             var display = Open("Display");
             var grading = Wiring.Get<BrightnessContrastGamma>(display, "settings");
             var iso = Wiring.Get<BrightnessContrastGamma>(display, "isoSettings");
-            Set("Brightness", "0.75");
+            Set("Brightness", "1.3"); // past the slider's end: its most
             Set("Contrast", "0.25");
             Set("Gamma", "0.5");
-            Assert.Equal(50f, grading.Brightness);
+            Assert.Equal(100f, grading.Brightness);
             Assert.Equal(-50f, grading.Contrast);
             Assert.Equal(1.1f, grading.Gamma, 4);
-            Assert.Equal(50f, iso.Brightness);
+            Assert.Equal(100f, iso.Brightness);
             World.Click("Back");
-            Assert.Equal(50f, PlayerPrefs.GetFloat("brightness"));
+            Assert.Equal(100f, PlayerPrefs.GetFloat("brightness"));
 
             Open("Display");
             World.Click("ResetDefaults");
@@ -208,6 +249,13 @@ namespace Game.Tests.Menu
             Assert.Equal(0, PlayerPrefs.GetInt("autosave"));
             Assert.Equal(1, PlayerPrefs.GetInt("screenEdge"));
             Assert.Equal(10f, PlayerPrefs.GetFloat("mouseSens"), 4);
+        }
+
+        [Fact]
+        public void B9_AnExceptionOfTheKinSpawnBoxIsLoggedAndTheProgramGoesOn()
+        {
+            // In the menu of a new start no game is behind the box: its handler throws, and is logged as Unity's event system logs it.
+            Assert.Contains("NullReferenceException", RunApart("frames 5\nclick Options\nclick Settings\nclick KinSpawn\nclick Back\n"));
         }
     }
 }
