@@ -321,7 +321,11 @@ namespace Host
             Wiring.Set(gm, "minimap", ui.transform.Find("Minimap").gameObject);
             KinAssets.Wire(engine, gm);
             Wiring.Set(gm, "crashDialog", crashDialog);
-            Wiring.Set(gm, "connectionErrorPanel", Make.Hidden(canvas, "ConnectionErrorPanel"));
+            var connectionError = Make.Hidden(canvas, "ConnectionErrorPanel");
+            Wiring.Set(gm, "connectionErrorPanel", connectionError);
+            // The way out of the crash dialog and the connection error: back to the main menu.
+            foreach (var dialog in new[] { crashDialog, connectionError })
+                Make.Button(dialog, "MainMenuButton", () => Make.Call(loadGameController, "LoadMainMenu"));
             Wiring.Set(gm, "autoSaveDialog", Make.Hidden(canvas, "AutoSaveDialog"));
             Wiring.Set(gm, "versionText", Make.Text(canvas, "VersionText"));
             // The on-screen game speed buttons.

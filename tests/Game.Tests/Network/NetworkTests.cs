@@ -35,6 +35,8 @@ namespace Game.Tests.Network
             UnityPlayer.Frames(20);
             Assert.True(error.activeSelf);
             Assert.False(GameManager.SceneReady);
+            World.Click("MainMenuButton");
+            World.Until(() => Scenes.LastBuilt == "MainMenuScene", "the main menu");
         }
 
         [Fact]

@@ -106,6 +106,8 @@ namespace Game.Tests.Start
             Assert.False(Engine.ObjectTracker.gameObject.activeSelf);
             gm.SetGameSpeedFast();
             Assert.Equal(1f, Time.timeScale);
+            World.Click("MainMenuButton");
+            World.Until(() => Scenes.LastBuilt == "MainMenuScene", "the main menu");
         }
     }
 }
