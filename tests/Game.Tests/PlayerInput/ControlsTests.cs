@@ -159,7 +159,9 @@ namespace Game.Tests.PlayerInput
         public void E3_AClickInTheFpsAndIsometricViewsSelectsAKin()
         {
             World.Editor();
-            var kin = SpawnKin()[0];
+            var spawned = SpawnKin();
+            var kin = spawned[0];
+            foreach (var other in spawned.Skip(1)) other.SetActive(false); // none stands in the line of sight
             Folk.Chat("/freezekin");
             Input.mousePosition = new Vector3(960f, 540f, 0f); // the FPS view's cross-hair: the player turns to aim
             Press(KeyCode.F);
