@@ -226,7 +226,7 @@ namespace Host
             Wiring.Set(Make.Get(optionsPanel.transform.Find("DisplayPanel").gameObject, "DisplayController"), "isoSettings", Make.Get(iso, "BrightnessContrastGamma"));
             var saveDialog = Scenes.SaveDialog(canvas, "SaveDialog", false, loadGameController, menu);
             Make.Button(menu, "OptionsButton", () => optionsPanel.SetActive(true));
-            Make.Button(menu, "SaveButton", () => { menu.SetActive(false); saveDialog.SetActive(true); });
+            var saveButton = Make.Button(menu, "SaveButton", () => { menu.SetActive(false); saveDialog.SetActive(true); });
             Make.Button(menu, "MainMenuButton", () => Make.Call(loadGameController, "LoadMainMenu"));
             Make.Button(menu, "QuitButton", () => Make.Call(Make.Get(scene.Roots.First(r => r.name == "GameManager"), "GameManager"), "QuitGame"));
             Make.Button(menu, "CloseMenu", () => menu.SetActive(false));
@@ -309,7 +309,8 @@ namespace Host
             Wiring.Set(gm, "isoDisplaySettings", Make.Get(iso, "BrightnessContrastGamma"));
             Wiring.Set(gm, "MainCanvas", canvas);
             Wiring.Set(gm, "seedPanel", seedPanel);
-            Wiring.Set(gm, "seedTextComponent", seedText);
+            var seedLabel = Make.Text(menu, "SeedText"); // the game's seed, "Seed [x]"
+            Wiring.Set(gm, "seedTextComponent", seedLabel);
             Wiring.Set(gm, "loadingPanel", loadingPanel);
             Wiring.Set(gm, "loadingText", loadingText);
             Wiring.Set(gm, "loadingSlider", loadingSlider);
@@ -338,6 +339,9 @@ namespace Host
             Make.Add(multiplayer, "MultiplayerInGameMenuForge");
             multiplayer.GetComponent<Button>().onClick.AddListener(() => Make.Call(Make.Get(multiplayer, "MultiplayerInGameMenuForge"), "CreateLobby"));
             Wiring.Set(Make.Get(optionsPanel, "InGameOptionsController"), "multiplayerButton", multiplayer);
+            // Saving and the seed are the game menu's, for new and loaded games (the seed not in the prefab editor).
+            Wiring.Set(Make.Get(optionsPanel, "InGameOptionsController"), "saveButton", saveButton.gameObject);
+            Wiring.Set(Make.Get(optionsPanel, "InGameOptionsController"), "seedText", seedLabel.gameObject);
 
             // Every Awake runs once the whole scene exists; GameManager last, as it may start the game in its Awake.
             UiPrefabs.Wire(canvas, ui, engine);

@@ -42,8 +42,8 @@ namespace Game.Tests.Menu
             var shell = Make.Get(World.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
             Open("Video");
             Assert.False(Assets.Code.UI.Controls.Instance.ControlsEnabled);
-            Assert.False(Wiring.Get<GameObject>(shell, "saveButton").activeSelf);
-            Assert.False(Wiring.Get<GameObject>(shell, "seedText").activeSelf);
+            Assert.False(World.Go("Canvas", "SaveButton").activeSelf); // the game menu's
+            Assert.False(World.Go("Canvas", "SeedText").activeSelf);
             Assert.True(World.Go("Canvas", "VideoPanel").activeSelf);
             World.Click("Audio");
             Assert.False(World.Go("Canvas", "VideoPanel").activeSelf);
@@ -52,13 +52,16 @@ namespace Game.Tests.Menu
             Assert.False(World.Go("Canvas", "OptionsPanel").activeSelf);
             Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
 
-            // A colony game offers saving; multiplayer needs Steam.
+            // A colony game offers saving and shows its seed; multiplayer needs Steam.
             World.NewGameScene();
             shell = Make.Get(World.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
             World.Go("Canvas", "OptionsPanel").SetActive(true);
-            Assert.True(Wiring.Get<GameObject>(shell, "saveButton").activeSelf);
-            Assert.True(Wiring.Get<GameObject>(shell, "seedText").activeSelf);
+            Assert.True(World.Go("Canvas", "SaveButton").activeSelf);
+            Assert.True(World.Go("Canvas", "SeedText").activeSelf);
             Assert.False(Wiring.Get<GameObject>(shell, "multiplayerButton").activeSelf);
+            World.Text("SeedInput", "kin");
+            World.Click("Translocate");
+            Assert.Equal("Seed [kin]", World.Go("Canvas", "SeedText").GetComponent<Text>().text);
         }
 
         [Fact]
