@@ -31,6 +31,28 @@ namespace Game.Tests.Start
         }
 
         [Fact]
+        public void A8_TheFirstAutosaveIsMadeWhenNoSaveFolderExistsYet()
+        {
+            var aside = GameSettings.SaveGameRoot + ".aside";
+            if (Directory.Exists(GameSettings.SaveGameRoot)) Directory.Move(GameSettings.SaveGameRoot, aside);
+            try
+            {
+                var gm = World.PrefabEditor();
+                GameManager.GameMode = GameMode.New; // the editor's world, played (autosave runs in new and loaded games)
+                GameManager.AutoSaveMins = 1;
+                Wiring.Set(gm, "autoSaveTimer", 59.9f); // the first minute almost over
+                Assert.True(World.Until(() => Directory.Exists(GameSettings.SaveGameRoot) && Autosaves().Any(d => File.Exists(d + "/info.dat")), 100));
+                Assert.False(Wiring.Get<GameObject>(gm, "autoSaveDialog").activeSelf);
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                if (Directory.Exists(GameSettings.SaveGameRoot)) Directory.Delete(GameSettings.SaveGameRoot, true);
+                if (Directory.Exists(aside)) Directory.Move(aside, GameSettings.SaveGameRoot);
+            }
+        }
+
+        [Fact]
         public void A8_AutosaveWarnsThenSavesAndKeepsFewAutosaves()
         {
             Directory.CreateDirectory(GameSettings.SaveGameRoot);

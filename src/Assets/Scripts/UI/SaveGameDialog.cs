@@ -129,7 +129,7 @@ namespace Assets.Code.UI
             int count = 0;
             Dictionary<string, DateTime> autosaves = new Dictionary<string, DateTime>(); 
 
-            string[] directories = System.IO.Directory.GetDirectories(GameSettings.SaveGameRoot);
+            string[] directories = System.IO.Directory.Exists(GameSettings.SaveGameRoot) ? System.IO.Directory.GetDirectories(GameSettings.SaveGameRoot) : new string[0];
             foreach (var d in directories)
             {
                 if (d.ToLower().Contains("autosave"))
