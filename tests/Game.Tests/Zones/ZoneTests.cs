@@ -16,7 +16,7 @@ namespace Game.Tests.Zones
     public class ZoneTests
     {
         /// <summary>A zone as SelectionManager.Create*Zone makes it: its prefab under "Zones", over the selected range.</summary>
-        static GameObject Zone(string prefab, CoordinateRange range)
+        internal static GameObject Zone(string prefab, CoordinateRange range)
         {
             var zone = Object.Instantiate(Resources.Load<GameObject>(prefab));
             zone.transform.SetParent(GameObject.Find("Zones").transform, false);
@@ -78,19 +78,26 @@ namespace Game.Tests.Zones
             Assert.True(World.Until(() => !Engine.WorkAllocator.Commands.Any(work.Contains), 200));
         }
 
-        [Fact]
-        public void I3_QuarryKinLeaveOtherMiningAndDeeperLayersTakeLadders()
+        /// <summary>The editor's floor with that many more layers of ground on it (for a quarry's deeper layers), and a Kin who mines.</summary>
+        static KinInfo Miner(int layers)
         {
             World.Colony();
-            // a second layer of ground on the editor's floor, for the quarry's second layer
             var terrain = Engine.TerrainEntity;
-            for (int x = -32; x < 32; x++)
-                for (int z = -32; z < 32; z++)
-                    terrain[x, 1, z] = terrain[x, 0, z];
-            terrain.FinishedModifying(new Coordinate(-32, 0, -32), new Coordinate(31, 1, 31), UpdateInfo.Delta);
+            for (int y = 1; y <= layers; y++)
+                for (int x = -32; x < 32; x++)
+                    for (int z = -32; z < 32; z++)
+                        terrain[x, y, z] = terrain[x, 0, z];
+            terrain.FinishedModifying(new Coordinate(-32, 0, -32), new Coordinate(31, layers, 31), UpdateInfo.Delta);
             Engine.PathFloodFillManager.ForceProcessAll();
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+            return kin;
+        }
+
+        [Fact]
+        public void I3_QuarryKinLeaveOtherMiningAndDeeperLayersTakeLadders()
+        {
+            var kin = Miner(1);
             var spot = kin.transform.position.ToCoordinate();
             HelperMethods.FindTopTerrainBlock(spot.X - 2, spot.Z, out Coordinate elsewhere);
             var other = Colony.Designate(ActionType.Mine, elsewhere);
@@ -112,6 +119,19 @@ namespace Game.Tests.Zones
             Assert.DoesNotContain(Engine.WorkAllocator.Commands, quarry.IsManaging);
         }
     
+        [Fact]
+        public void I3_AOneCellQuarryIsMinedToItsDepth()
+        {
+            var kin = Miner(3);
+            var top = Surface(kin, 3, 3, 1);
+            var quarry = Zone("QuarryZone", top).GetComponent<QuarryZoneManager>();
+            quarry.AssignKin(kin.gameObject);
+            quarry.SetMiningDepth(3);
+            Time.timeScale = 5f;
+            Assert.True(World.Until(() => quarry == null, 3000));
+            Assert.All(new CubicIterator(top.Start + Coordinate.Down * 2, top.End), c => Assert.True(Engine.TerrainEntity[c].Empty));
+        }
+
         [Fact]
         public void I2_KinOfTheAnimalZoneMilksItsCows()
         {

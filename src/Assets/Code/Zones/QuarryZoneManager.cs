@@ -250,7 +250,10 @@ namespace Assets.Code.Zones
 					commandTarget.transform.SetParent(transform);
 					commandTarget.transform.position = c.ToVector3();
 					var wp = commandTarget.AddComponent<WorkPlace>();
-					foreach (var offset in new CubicIterator(-Coordinate.One, Coordinate.One))
+					// A block is never mined from the cell above it, so a layer below the ground beside the zone is reached
+					// from as high as that ground (a one-cell quarry's only open cells are above its layer).
+					var reach = Mathf.Max(1, zoneRange.Max.Y + 1 - y);
+					foreach (var offset in new CubicIterator(-Coordinate.One, new Coordinate(1, reach, 1)))
 					{
 						if (offset != Coordinate.Zero && offset != Coordinate.Up)
 							wp.AddLocation(offset);
