@@ -39,8 +39,8 @@ namespace Assets.Code.Persistence
             var o = JObject.Load(reader);
             var id = o.Value<string>("id");
             var type = Type.GetType(o.Value<string>("type")) ?? objectType;
-            var identifier = UnityEngine.Object.FindObjectsOfType<Identifier>().FirstOrDefault(i => i.ID == id);
-            return identifier != null ? identifier.GetComponentInChildren(type) : null;
+            var go = UnityObjectConverter.Find(id);
+            return go != null ? go.GetComponentInChildren(type) : null;
         }
     }
 }

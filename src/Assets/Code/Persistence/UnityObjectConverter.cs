@@ -10,7 +10,8 @@ namespace Assets.Code.Persistence
 {
     /// <summary>
     /// A reference to a scene object (a GameObject with an Identifier) is written as that Identifier's ID and read back,
-    /// in the loader's data pass, as the object recreated with that ID. Any other reference (an asset, a prefab) is not
+    /// in the loader's data pass, as the object recreated with that ID; one to a component of it, as ComponentConverter
+    /// writes and reads it (the CommandQueue of a Kin's command set). Any other reference (an asset, a prefab) is not
     /// save data: it is written as null, and so is an array or list holding no scene object, and the loader leaves null
     /// fields as the scene or prefab set them.
     /// </summary>
@@ -23,6 +24,11 @@ namespace Assets.Code.Persistence
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
+            if (value is Component)
+            {
+                new ComponentConverter().WriteJson(writer, value, serializer);
+                return;
+            }
             var list = value as IList;
             if (list == null)
             {
@@ -45,6 +51,7 @@ namespace Assets.Code.Persistence
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             if (reader.TokenType == JsonToken.Null) return existingValue;
+            if (typeof(Component).IsAssignableFrom(objectType)) return new ComponentConverter().ReadJson(reader, objectType, existingValue, serializer);
             var token = JToken.Load(reader);
             var elementType = ElementType(objectType);
             if (elementType == null)
@@ -91,7 +98,7 @@ namespace Assets.Code.Persistence
         }
 
         /// <summary>The object of that ID: among those the loader recreated, else in the scene.</summary>
-        private static GameObject Find(string id)
+        internal static GameObject Find(string id)
         {
             var loader = UnityEngine.Object.FindObjectOfType<LoadGame>();
             Identifier identifier;

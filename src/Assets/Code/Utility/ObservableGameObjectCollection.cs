@@ -15,6 +15,16 @@ namespace Assets.Code.Utility
 
         public event Action CollectionChanged;
 
+        public ObservableGameObjectCollection()
+        {
+        }
+
+        /// <summary>A collection of these objects: how Json.NET reads a saved one back.</summary>
+        public ObservableGameObjectCollection(IEnumerable<GameObject> gameObjects)
+        {
+            items.AddRange(gameObjects);
+        }
+
         public int Count
         {
             get { return items.Count; }
