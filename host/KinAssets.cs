@@ -61,7 +61,7 @@ namespace Host
 
             Babies = new[] { "Male", "Female" }.SelectMany(g => new[] { "White", "Other" }.Select(e =>
             {
-                var baby = Prefabs.Prefab("Baby" + g + e, "Identifier", "BabyDefinition");
+                var baby = Prefabs.Prefab("Baby" + g + e, "Identifier", "BabyDefinition", "DontSerialize"); // a loaded cot makes its baby again
                 var def = Make.Get(baby, "BabyDefinition");
                 Wiring.Set(def, "gender", Enum.Parse(Make.T("Gender"), g));
                 Wiring.Set(def, "ethnicity", Enum.Parse(Make.T("Ethnicity"), e));

@@ -102,7 +102,11 @@ namespace Host
             Kin.AddComponent<Animator>();
             Kin.AddComponent<BoxCollider>();
             Make.Child(Kin, "RotationPoint");
-            Wiring.Set(Make.Get(Kin, "KinInfo"), "_toolBurden", Make.Get(Make.Child(Kin, "Tool", "Burden"), "Burden")); // the tool belt
+            // the tool belt, saved with its Kin (a child's own ID and its Burden)
+            var toolBelt = Make.Child(Kin, "Tool", "Identifier", "PersistenceItems", "Burden");
+            Wiring.Set(Make.Get(toolBelt, "Identifier"), "IsChildID", true);
+            Wiring.Set(Make.Get(toolBelt, "PersistenceItems"), "Components", new[] { Make.Get(toolBelt, "Burden") });
+            Wiring.Set(Make.Get(Kin, "KinInfo"), "_toolBurden", Make.Get(toolBelt, "Burden"));
             Identify(Kin, "Kin");
             KinAssets.MakeAll(Kin);
             Wiring.Set(Make.Get(Kin, "KinMaker"), "bodyPartPrefabs", BodyParts.ToArray());
@@ -212,6 +216,15 @@ namespace Host
             NatureAssets.MakeAll();
             ObjectAssets.MakeAll();
             EnergyAssets.MakeAll();
+            // An object saves its details, the components written to be saved (the baby in a cot, a battery's charge, a
+            // queue...) and, as a Kin, its actions (the research under way at a desk).
+            foreach (var go in Objects)
+            {
+                var persistence = Make.Get(go, "PersistenceItems");
+                Wiring.Set(persistence, "IncludeActions", true);
+                Wiring.Set(persistence, "Components", new[] { "ObjectDetails", "Burden", "Bed", "CotController", "CraftingManager", "ResearchDesk", "EnergyStorage", "EnergyProducer" }
+                    .Select(c => Make.Get(go, c)).Where(c => c != null).ToArray());
+            }
             Asset(NatureAssets.Voxels);
             Wiring.Set(Make.Get(Kin, "NotifyIcon"), "_imagePrefab", UiPrefabs.Marker);
             Wiring.FillPrefabs(made.Keys, placeholders, shared);

@@ -1,10 +1,14 @@
 using System.IO;
 using System.Linq;
 using Assets.Code.Attributes;
+using Assets.Code.Commands;
+using Assets.Code.Commands.Actions;
 using Assets.Code.Entities;
 using Assets.Code.Game;
+using Assets.Code.Objects;
 using Assets.Code.UI;
 using Assets.Code.Utility;
+using Assets.Code.Zones;
 using Host;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -17,6 +21,46 @@ namespace Game.Tests.Saves
     [Collection("Player")]
     public class SaveLoadTests
     {
+        /// <summary>The game saved under that name from the in-game menu, then loaded from the main menu.</summary>
+        static void Reload(string name)
+        {
+            Ui.SaveAs(name);
+            World.Menu();
+            Ui.PickSave(name);
+            World.Click("LoadGameButton");
+            World.Started(GameMode.LoadGame);
+        }
+
+        /// <summary>An object placed as the game places one (NetworkedInstanceHelper): an instance of its prefab, tracked.</summary>
+        static GameObject Place(string name)
+        {
+            var go = Object.Instantiate(Engine.ObjectManager.GetPrefabFromName(name));
+            go.transform.position = World.Ground(3, 3).ToVector3();
+            Engine.ObjectTracker.TrackObject(go);
+            UnityPlayer.Frame();
+            return go;
+        }
+
+        /// <summary>
+        /// A settled Kin given that work and its tool, on that many layers of dirt above the ground a loaded game generates
+        /// (a load makes the world again, not the editor's flat floor, and puts back the blocks changed in it).
+        /// </summary>
+        static KinInfo Raised(int layers, KinInfo.WorkType work, string tool)
+        {
+            World.Colony();
+            var terrain = Engine.TerrainEntity;
+            for (int y = 48 - layers; y < 48; y++)
+                for (int x = -8; x <= 8; x++)
+                    for (int z = -8; z <= 8; z++)
+                        terrain[x, y, z] = Engine.BlockManager.CreateBlock("Dirt1");
+            terrain.FinishedModifying(new Coordinate(-8, 48 - layers, -8), new Coordinate(8, 47, 8), UpdateInfo.Delta);
+            Engine.PathFloodFillManager.ForceProcessAll();
+            var kin = Game.Tests.Work.Colony.Settle(1)[0];
+            kin.transform.position = new Vector3(0, 48, 0);
+            Game.Tests.Work.Colony.Allocate(kin, work, tool);
+            return kin;
+        }
+
         [Fact]
         public void Q1_SaveWritesHeaderRootsAndThumbnail()
         {
@@ -135,12 +179,7 @@ namespace Game.Tests.Saves
                 var kin = Game.Tests.Kin.Folk.Spawn(2);
                 kin[0].AssignPartner(kin[1].gameObject);
                 var names = kin.Select(k => k.FullName).ToArray();
-                Ui.SaveAs(name);
-
-                World.Menu();
-                Ui.PickSave(name);
-                World.Click("LoadGameButton");
-                World.Started(GameMode.LoadGame);
+                Reload(name);
                 var loaded = names.Select(n => Object.FindObjectsOfType<KinInfo>().Single(k => k.FullName == n)).ToArray();
                 Assert.Same(loaded[1].gameObject, loaded[0].Partner);
                 Assert.Same(loaded[0].gameObject, loaded[1].Partner);
@@ -156,6 +195,151 @@ namespace Game.Tests.Saves
             finally
             {
                 Time.timeScale = 1;
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_AFarmBeingTilledIsTilledAndPlantedAfterALoad()
+        {
+            var name = "Q2f " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                var kin = Raised(1, KinInfo.WorkType.FarmingCrops, "Hoe");
+                HelperMethods.FindTopTerrainBlock(3, 2, out Coordinate soil);
+                var farm = Game.Tests.Zones.ZoneTests.Zone("FarmZone", new CoordinateRange(soil, soil)).GetComponent<FarmZoneManager>();
+                farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
+                farm.AssignFarmer(kin.gameObject);
+                Assert.True(World.Until(() => kin.GetComponent<CommandQueue>().CurrentCommand != null, 1500)); // the farmer sets off to till
+                Reload(name);
+
+                kin = Object.FindObjectOfType<KinInfo>(); // still at its work
+                Assert.Equal(ActionType.Till, kin.GetComponent<CommandQueue>().CurrentCommand.Action.ActionType);
+                Time.timeScale = 20f;
+                Assert.True(World.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));
+                Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_AQuarryUnderWayIsMinedToItsDepthAfterALoad()
+        {
+            var name = "Q2q " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                var kin = Raised(4, KinInfo.WorkType.LabouringMining, "Pick");
+                HelperMethods.FindTopTerrainBlock(3, 3, out Coordinate top);
+                var quarry = Game.Tests.Zones.ZoneTests.Zone("QuarryZone", new CoordinateRange(top, top)).GetComponent<QuarryZoneManager>();
+                quarry.AssignKin(kin.gameObject);
+                quarry.SetMiningDepth(3);
+                Time.timeScale = 5f;
+                Assert.True(World.Until(() => quarry.LaddersConsumed == 1, 3000)); // its top layer mined
+                Reload(name);
+
+                Time.timeScale = 5f;
+                Assert.True(World.Until(() => Object.FindObjectOfType<QuarryZoneManager>() == null, 3000));
+                Assert.All(new CubicIterator(top + Coordinate.Down * 2, top), c => Assert.True(Engine.TerrainEntity[c].Empty));
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_AResearchUnderWayGoesOnAtTheDeskAfterALoad()
+        {
+            var name = "Q2r " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.Colony();
+                var kin = Game.Tests.Kin.Folk.Spawn(1)[0];
+                Engine.GlobalInventory.AddToInventory("Roast Chicken", 5);
+                kin.SetWorkable(KinInfo.WorkType.Research, true);
+                Place("ResearchDesk");
+                ResearchTree.Instance.SetActiveCategory("Furniture");
+                Time.timeScale = 10;
+                Assert.True(World.Until(() => Object.FindObjectOfType<ResearchAction>() != null && Wiring.Get<float>(Object.FindObjectOfType<ResearchAction>(), "_elapsed") >= 20, 3000));
+                Reload(name);
+
+                // the same research, 20 s in, by the same Kin at the desk, and it goes on
+                var research = Object.FindObjectOfType<ResearchAction>();
+                Assert.True(research.Started);
+                Assert.Equal(20f, Wiring.Get<float>(research, "_elapsed"));
+                Assert.True(Object.FindObjectOfType<KinInfo>().GetComponent<CommandQueue>().HasAction(research));
+                Game.Tests.Kin.Folk.Seconds(5.1f);
+                Assert.Equal(25f, Wiring.Get<float>(research, "_elapsed"));
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_ABabyInACotIsStillThereAfterALoad()
+        {
+            var name = "Q2c " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.Colony();
+                var kin = Game.Tests.Kin.Folk.Spawn(2);
+                var cot = Place("Cot").GetComponent<Code.Relationships.CotController>();
+                cot.DepositBabby(kin[0].gameObject, kin[1].gameObject);
+                Wiring.Set(cot, "elapsed", 1000f);
+                var baby = cot.BabbyName;
+                Reload(name);
+
+                cot = Object.FindObjectOfType<Code.Relationships.CotController>();
+                Assert.True(cot.HasBabby);
+                Assert.Equal(baby, cot.BabbyName);
+                Assert.Equal(6, cot.BabbyAgeMonths);
+                Assert.Equal(1, cot.transform.Find("BabbyHolder").childCount);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_ABatteryKeepsItsChargeThroughALoad()
+        {
+            var name = "Q2b " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.Colony();
+                Wiring.Set(Place("Battery").GetComponent<Assets.Code.Energy.EnergyStorage>(), "currentStorageEnergy", 445f);
+                Reload(name);
+
+                Assert.Equal(445f, Object.FindObjectOfType<Assets.Code.Energy.EnergyStorage>().StoredEnergy);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_AQueuedCraftIsStillQueuedAfterALoad()
+        {
+            var name = "Q2m " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.Colony();
+                Game.Tests.Kin.Folk.Call(Make.Get(Place("CraftingBench"), "CraftingManager"), "EnqueueItem", "FenceWhiteRight");
+                Reload(name);
+
+                Assert.Equal(new[] { "FenceWhiteRight" }, Wiring.Get<string[]>(Object.FindObjectOfType(Make.T("CraftingManager")), "queuedItems"));
+            }
+            finally
+            {
                 Ui.DeleteSave(name);
             }
         }
