@@ -221,6 +221,7 @@ namespace Host
             foreach (var go in Objects)
             {
                 var persistence = Make.Get(go, "PersistenceItems");
+                if (persistence == null) continue; // a crafted item (a meal, steel) is never placed
                 Wiring.Set(persistence, "IncludeActions", true);
                 Wiring.Set(persistence, "Components", new[] { "ObjectDetails", "Burden", "Bed", "CotController", "CraftingManager", "ResearchDesk", "EnergyStorage", "EnergyProducer" }
                     .Select(c => Make.Get(go, c)).Where(c => c != null).ToArray());
