@@ -16,6 +16,7 @@ namespace Host
     public static class UiPrefabs
     {
         public static GameObject Line, Alert, Tip, Counter, Marker, WorkIcon, ResearchFirstUse, PathMarker, PathGroup, ObjectiveCheck;
+        public static GameObject IconPanel, IconPanelScrollable, TaskBarIcon, TaskBarIconQuantity, EmptySpace;
 
         /// <summary>Made in Prefabs.MakeAll, before the prefabs are wired and registered.</summary>
         public static void MakeAll()
@@ -45,6 +46,16 @@ namespace Host
             ResearchFirstUse.tag = "UIDestroyOnClose";
             Host.Make.Text(ResearchFirstUse, "Message", "A Kin who may research sits at the desk and researches the category chosen in the research dialog.");
             Host.Make.Button(ResearchFirstUse, "ResearchFirstUseOK").gameObject.AddComponent<ClosesPopup>().popup = ResearchFirstUse;
+            // The taskbar's nested icon panels (TaskbarManager.CreateIconPanel): a panel, its scrolling list of the inventory's
+            // icons, an icon (its image and name; with the quantity held for an item) and the gap between icons.
+            IconPanel = Rect(Prefabs.Prefab("IconPanel"));
+            IconPanelScrollable = Rect(Prefabs.Prefab("IconPanelScrollable"));
+            Host.Make.Child(IconPanelScrollable, "Content");
+            TaskBarIcon = TaskBarIconPrefab("TaskBarIcon");
+            TaskBarIconQuantity = TaskBarIconPrefab("TaskBarIconQuantity");
+            Host.Make.Text(TaskBarIconQuantity, "Quantity");
+            TaskBarIconQuantity.AddComponent<IconBehaviour>().actionType = Assets.Code.Commands.Actions.ActionType.Plant; // the Seed icon's items
+            EmptySpace = Rect(Prefabs.Prefab("EmptySpace"));
             // A line of the tutorial's objectives list: its text and its tick.
             ObjectiveCheck = Rect(Prefabs.Prefab("ObjectiveCheck"));
             Host.Make.Text(ObjectiveCheck, "Label");
@@ -131,6 +142,19 @@ namespace Host
                 Wiring.Set(icons.transform.Find(pair[0]).gameObject.AddComponent<KeyShortcut>(), "key", System.Enum.Parse(typeof(KeyCode), pair[1]));
             foreach (var pair in new[] { "Build B", "Blueprints N" }.Select(p => p.Split(' ')))
                 Wiring.Set(taskBar.Find(pair[0]).gameObject.AddComponent<KeyShortcut>(), "key", System.Enum.Parse(typeof(KeyCode), pair[1]));
+            // The icon panels the taskbar opens (the Seed icon's inventory panel, an item's panel) and what fills them; the item
+            // panel's edit buttons (wall or slab, rotate), hidden until it moves them into its panel.
+            foreach (var pair in new[] { "iconPanelPrefab", "iconPanelScrollablePrefab", "taskBarIconPrefab", "taskBarIconPrefabScrollable",
+                "taskBarIconQuantityPrefab", "taskBarIconQuantityScrollablePrefab", "emptySpacePrefab" }
+                .Zip(new[] { IconPanel, IconPanelScrollable, TaskBarIcon, TaskBarIcon, TaskBarIconQuantity, TaskBarIconQuantity, EmptySpace }, (f, p) => new { f, p }))
+                Wiring.Set(taskbar, pair.f, pair.p);
+            foreach (var name in new[] { "Wall", "Slab", "RotateLeft", "RotateRight" })
+            {
+                var edit = Host.Make.Hidden(taskBar.gameObject, name);
+                edit.AddComponent<Button>();
+                if (name.StartsWith("Rotate")) edit.AddComponent<LayoutElement>();
+                Wiring.Set(taskbar, "edit_" + name, edit);
+            }
             // The menu plays its panel sounds; text fields keep their caret in line; the option lists close when the game is paused.
             var menu = ui.transform.parent.Find("GameMenu").gameObject;
             var audio = menu.AddComponent<AudioPlayer>();
@@ -196,6 +220,16 @@ namespace Host
             Host.Make.Text(dialog, "Message", text);
             Host.Make.Button(dialog, name + "OK", () => dialog.SetActive(false));
             return dialog;
+        }
+
+        static GameObject TaskBarIconPrefab(string name)
+        {
+            var icon = Rect(Prefabs.Prefab(name));
+            icon.AddComponent<Image>();
+            icon.AddComponent<Button>();
+            Host.Make.Child(icon, "Image").AddComponent<Image>();
+            Host.Make.Text(icon, "Text");
+            return icon;
         }
 
         static Component Get(GameObject parent, string child, string type)

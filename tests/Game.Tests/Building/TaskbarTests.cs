@@ -46,6 +46,22 @@ namespace Game.Tests.Building
         }
 
         [Fact]
+        public void F1_SeedIconListsTheSeedsHeldAndASeedOpensItsPanel()
+        {
+            World.Editor();
+            World.Click("Seed");
+            var panel = GameObject.Find("TaskBar").transform.Find("IconPanel(Clone)");
+            Assert.Contains(panel.Find("IconPanelScrollable(Clone)").Find("Content").Cast<Transform>(), t => t.name == "Carrot Seed");
+            Assert.False(GameObject.Find("MasterIconPanel") != null);
+
+            World.Click("Carrot Seed");
+            var seedPanel = GameObject.Find("TaskBar").transform.Cast<Transform>().Last();
+            Assert.True(seedPanel.Find("Slab").gameObject.activeSelf);
+            Assert.False(seedPanel.Find("Wall").gameObject.activeSelf);
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
         public void F1_DesignsIconOpensTheDesignsTaskbar()
         {
             var save = "F1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
