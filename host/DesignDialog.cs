@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -15,11 +16,23 @@ namespace Host
             var dialog = Make.Hidden(canvas, "PrefabDialog", "PrefabDialog");
             var prefabDialog = Make.Get(dialog, "PrefabDialog");
             Wiring.Set(prefabDialog, "nameInput", Make.Input(dialog, "DesignNameInput"));
-            Make.Button(dialog, "SaveDesignButton", () => { Make.Call(prefabDialog, "Save"); dialog.SetActive(false); });
+            Make.Button(dialog, "SaveDesignButton", () =>
+            {
+                Make.Call(prefabDialog, "Save");
+                ((MonoBehaviour)prefabDialog).StartCoroutine(CloseAfterSave(dialog));
+            });
             Make.Button(dialog, "CloseDesignButton", () => dialog.SetActive(false));
             Icon(icons, "New").onClick.AddListener(() => Make.Call(taskbar, "NewDesign"));
             Icon(icons, "Save").onClick.AddListener(() => dialog.SetActive(true));
             Icon(icons, "Load").onClick.AddListener(() => Icon(taskBar, "Blueprints").onClick.Invoke());
+        }
+
+        /// <summary>Closes the dialog once its save has written the thumbnail (rendered at the end of the frame of the save).</summary>
+        static IEnumerator CloseAfterSave(GameObject dialog)
+        {
+            yield return new WaitForEndOfFrame();
+            yield return null;
+            dialog.SetActive(false);
         }
 
         static Button Icon(GameObject parent, string name)

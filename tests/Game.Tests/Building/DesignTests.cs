@@ -102,6 +102,21 @@ namespace Game.Tests.Building
         }
 
         [Fact]
+        public void F8_ADesignSavedInTheEditorIsListedInTheDesignsTaskbar()
+        {
+            Tool.Editor();
+            Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), C(2, Floor, 2));
+            World.Click("Save");
+            World.Text("DesignNameInput", Name);
+            World.Click("SaveDesignButton");
+            World.Frames(2);
+            Assert.False(World.Go("Canvas", "PrefabDialog").activeSelf);
+            World.Click("Blueprints");
+            var bar = Object.FindObjectOfType<DesignTaskbar>();
+            Assert.Contains(Wiring.Get<Transform>(bar, "inventoryParent").Cast<Transform>(), t => t.GetComponent<SmartTooltip>().ToolTipText == Name);
+        }
+
+        [Fact]
         public void F7_DesignIsRefusedWhereItMeetsABlockAndTurnsWithE()
         {
             var bar = Open();
