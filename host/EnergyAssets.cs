@@ -30,6 +30,7 @@ namespace Host
             Wiring.Set(Make.Get(coal, "EnergyProducer"), "fuelBurnTime", 10f);
             Wiring.Set(coal.AddComponent(Make.T("CoalPowerPlant")), "_smokeParticleSystems", new[] { Make.Child(coal, "Smoke").AddComponent<ParticleSystem>() });
             var nuclear = Generator("NuclearPowerPlant", 100);
+            Wiring.Set(Make.Get(nuclear, "EnergyProducer"), "GenerationRate", 1f); // set in its inspector: it burns no fuel that would set it
             Wiring.Set(nuclear.AddComponent(Make.T("NuclearPowerPlant")), "_smokeParticleSystems", new[] { Make.Child(nuclear, "Steam").AddComponent<ParticleSystem>() });
             foreach (var smoke in new[] { coal, nuclear }.Select(g => g.GetComponentInChildren<ParticleSystem>(true)))
             {

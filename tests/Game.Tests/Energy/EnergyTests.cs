@@ -225,6 +225,16 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
+        public void N2_ANuclearPlantChargesABattery()
+        {
+            World.Colony();
+            Made("NuclearPowerPlant", World.Ground(0, 0).ToVector3());
+            var battery = Battery(World.Ground(3, 0).ToVector3());
+            Folk.Seconds(3);
+            Assert.True(battery.StoredEnergy > 0);
+        }
+
+        [Fact]
         public void N2_ANuclearPlantMakesKinSickAndCoalSmokes()
         {
             World.Colony();
