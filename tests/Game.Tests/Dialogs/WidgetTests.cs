@@ -132,10 +132,15 @@ namespace Game.Tests.Dialogs
             Input.mousePosition = new Vector3(700f, 400f, 0f);
             Building.Tool.Press(KeyCode.Mouse1);
             World.Until(() => World.Go("Canvas", "StepLaunchProfile").activeSelf, "the profile step");
-            Building.Tool.Aim(kin.transform.position + new Vector3(0f, 0.4f, 0f));
-            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
-            UnityPlayer.Frames(3);
-            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
+            // the Kin walks to the spot: it is clicked where it stands until its card opens
+            for (int i = 0; i < 10 && !World.Go("Canvas", "StepPlaceBed").activeSelf; i++)
+            {
+                Building.Tool.Aim(kin.transform.position + new Vector3(0f, 0.4f, 0f));
+                UnityPlayer.HoldKey(KeyCode.Mouse0, true);
+                UnityPlayer.Frames(3);
+                UnityPlayer.HoldKey(KeyCode.Mouse0, false);
+                World.Until(() => World.Go("Canvas", "StepPlaceBed").activeSelf, 100);
+            }
             World.Until(() => World.Go("Canvas", "StepPlaceBed").activeSelf, "the bed step");
             World.Click("Build");
             World.Click("objects");
