@@ -27,7 +27,7 @@ namespace Host
             Wiring.Set(kin, "toolBeltIconPrefab", Rect(Prefabs.Prefab("ToolBeltIcon"), "Image"));
             Wiring.Set(kin, "skillsPanelPrefab", Rect(Prefabs.Prefab("SkillsPanel")));
             Wiring.Set(kin, "thoughtsPanelPrefab", Rect(Prefabs.Prefab("ThoughtsPanel")));
-            foreach (var animal in NatureAssets.Animals)
+            foreach (var animal in NatureAssets.Animals.Concat(new[] { NatureAssets.Predator })) // the wolf too, kept out of the others' list
             {
                 Info(animal, "AnimalInfoBuilder");
                 Wiring.Set(Make.Get(animal, "AnimalInfoBuilder"), "dropdownAttribute", dropdown);

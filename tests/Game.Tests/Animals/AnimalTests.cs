@@ -158,6 +158,25 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
+        public void K6_TheWolfOfSpawnpredatorShowsItsProfileCardWhenClicked()
+        {
+            Building.Tool.Editor();
+            GameManager.GameMode = GameMode.New; // the editor's world, played: a click opens profiles
+            Kin.Folk.Chat("/idkfa");
+            Kin.Folk.Chat("/spawnpredator");
+            Kin.Folk.Chat("/freezeanimals");
+            var wolf = Engine.ObjectTracker.transform.Cast<Transform>().Single(t => t.name.StartsWith("Wolf"));
+            wolf.position = World.Ground(4, 4).ToVector3() + new Vector3(0.5f, 0, 0.5f);
+            UnityPlayer.Frame();
+            Building.Tool.Aim(wolf.GetComponent<Collider>().bounds.center);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, true);
+            UnityPlayer.Frames(3);
+            UnityPlayer.HoldKey(KeyCode.Mouse0, false);
+            UnityPlayer.Frames(3);
+            Assert.Contains(GameObject.Find("Canvas").transform.Cast<Transform>(), t => t.name.StartsWith("InfoCard"));
+        }
+
+        [Fact]
         public void K7_WispsAndOwlsComeOutAtNightAndGoAtDawn()
         {
             World.Colony();
