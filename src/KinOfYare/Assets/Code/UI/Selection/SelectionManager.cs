@@ -1180,7 +1180,7 @@ namespace Assets.Code.UI.Selection
                 {
                     od.UnTrack();
                 }
-                Destroy(go);
+                UnityEngine.Object.Destroy(go);
 
                 childObjects.Remove(c);
                 RemoveIfFinished(false);
@@ -1478,7 +1478,7 @@ namespace Assets.Code.UI.Selection
                     
                     var coordinate = c;
                     RemoveChild(coordinate);
-                    Destroy(actions[coordinate].gameObject);
+                    UnityEngine.Object.Destroy(actions[coordinate].gameObject);
                     actions.Remove(coordinate);
                     RemoveIfFinished(false);
                 };
