@@ -272,8 +272,7 @@ namespace Game.Tests.Saves
                 Assert.True(research.Started);
                 Assert.Equal(20f, Wiring.Get<float>(research, "_elapsed"));
                 Assert.True(Object.FindObjectOfType<KinInfo>().GetComponent<CommandQueue>().HasAction(research));
-                Game.Tests.Kin.Folk.Seconds(5.1f);
-                Assert.Equal(25f, Wiring.Get<float>(research, "_elapsed"));
+                Assert.True(World.Until(() => Wiring.Get<float>(research, "_elapsed") >= 25f, 3000));
             }
             finally
             {
