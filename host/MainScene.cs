@@ -218,7 +218,7 @@ namespace Host
                 Make.Call(options, "SetUserChoices");
                 Make.Call(loadGameController, "GenerateDestination", seedText);
             });
-            var menu = Make.Hidden(canvas, "GameMenu");
+            var menu = Make.Hidden(canvas, "GameMenu", "InGameOptionsController");
             var optionsPanel = Scenes.Options(canvas, () => menu.SetActive(true), main);
             optionsPanel.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => optionsPanel.SetActive(false));
             Wiring.Set(Make.Get(optionsPanel.transform.Find("SettingsPanel").gameObject, "SettingsController"), "minimap", ui.transform.Find("Minimap").gameObject);
@@ -338,10 +338,10 @@ namespace Host
             var multiplayer = Make.Button(optionsPanel, "MultiplayerButton").gameObject;
             Make.Add(multiplayer, "MultiplayerInGameMenuForge");
             multiplayer.GetComponent<Button>().onClick.AddListener(() => Make.Call(Make.Get(multiplayer, "MultiplayerInGameMenuForge"), "CreateLobby"));
-            Wiring.Set(Make.Get(optionsPanel, "InGameOptionsController"), "multiplayerButton", multiplayer);
+            Wiring.Set(Make.Get(menu, "InGameOptionsController"), "multiplayerButton", multiplayer);
             // Saving and the seed are the game menu's, for new and loaded games (the seed not in the prefab editor).
-            Wiring.Set(Make.Get(optionsPanel, "InGameOptionsController"), "saveButton", saveButton.gameObject);
-            Wiring.Set(Make.Get(optionsPanel, "InGameOptionsController"), "seedText", seedLabel.gameObject);
+            Wiring.Set(Make.Get(menu, "InGameOptionsController"), "saveButton", saveButton.gameObject);
+            Wiring.Set(Make.Get(menu, "InGameOptionsController"), "seedText", seedLabel.gameObject);
 
             // Every Awake runs once the whole scene exists; GameManager last, as it may start the game in its Awake.
             UiPrefabs.Wire(canvas, ui, engine);

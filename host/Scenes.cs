@@ -86,7 +86,7 @@ namespace Host
         /// </summary>
         public static GameObject Options(GameObject parent, Action back, GameObject mainCamera)
         {
-            var options = Make.Hidden(parent, "OptionsPanel", "InGameOptionsController");
+            var options = Make.Hidden(parent, "OptionsPanel");
             var tabs = new[] { "Video", "Audio", "Display", "Settings" };
             var launcher = Make.Child(options, "Tabs", "OptionsController");
             foreach (var tab in tabs)

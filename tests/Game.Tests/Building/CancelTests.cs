@@ -2,6 +2,7 @@ using System.Linq;
 using Assets.Code.Commands.Actions;
 using Assets.Code.UI.Selection;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -29,6 +30,24 @@ namespace Game.Tests.Building
             Tool.Click();
             World.Until(() => !SelectionManager.Selections.Any(s => s != null && !s.Destroyed && s.IconBehaviour.actionType == ActionType.Mine), "the mine designation to end");
             Assert.All(Engine.WorkAllocator.Commands.Where(c => c.Action.ActionType == ActionType.Mine), c => Assert.True(c.Finished));
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
+        public void F2_CancelOverPartOfAMineDesignationKeepsTheRest()
+        {
+            Tool.Editor();
+            GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
+            UnityPlayer.Frame();
+            DragTests.Drag(Camera.main.WorldToScreenPoint(new Vector3(2.5f, 0.99f, 3.5f)), Camera.main.WorldToScreenPoint(new Vector3(4.5f, 0.99f, 3.5f)));
+            var mine = SelectionManager.Selections.Last(s => s != null && s.ChildObjects.Count > 0);
+            Assert.Equal(3, mine.ChildObjects.Count);
+
+            GameObject.Find("MasterIconPanel").transform.Find("Cancel").GetComponent<Button>().onClick.Invoke();
+            Tool.AimTop(C(2, Floor - 1, 3));
+            Tool.Click();
+            Assert.False(mine.Destroyed);
+            Assert.Equal(new[] { C(3, Floor - 1, 3), C(4, Floor - 1, 3) }, mine.ChildObjects.OrderBy(c => c.X));
             Assert.Empty(World.Errors);
         }
     }

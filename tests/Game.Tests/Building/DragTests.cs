@@ -18,7 +18,7 @@ namespace Game.Tests.Building
     public class DragTests
     {
         /// <summary>From the console: presses the left button at the start, moves the mouse to the end while held, and lets go.</summary>
-        static void Drag(Vector3 from, Vector3 to)
+        internal static void Drag(Vector3 from, Vector3 to)
         {
             var console = new ConsoleCommands();
             for (int i = 0; i <= 10; i++)

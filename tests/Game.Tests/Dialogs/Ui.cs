@@ -26,11 +26,19 @@ namespace Game.Tests
             UnityPlayer.Frame();
         }
 
-        /// <summary>The in-game menu's Save, a name typed, the dialog's Save button.</summary>
+        /// <summary>
+        /// The in-game menu's Save, a name typed, the dialog's Save button. The editor's menu offers no Save: there the
+        /// dialog is opened as the button opens it (the tests' small worlds are editor worlds).
+        /// </summary>
         public static void SaveAs(string name)
         {
             World.Click("Menu");
-            World.Click("SaveButton");
+            if (World.Go("Canvas", "SaveButton").activeSelf) World.Click("SaveButton");
+            else
+            {
+                World.Go("Canvas", "GameMenu").SetActive(false);
+                World.Go("Canvas", "SaveDialog").SetActive(true);
+            }
             World.Go("Canvas", "SaveNameInput").GetComponent<InputField>().text = name;
             World.Click("SaveGameButton");
             UnityPlayer.Frame();

@@ -40,23 +40,25 @@ namespace Game.Tests.Menu
         {
             World.PrefabEditor();
             Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
-            var shell = Make.Get(World.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
-            Open("Video");
+            World.Click("Menu"); // the game menu offers no saving nor a seed in the editor
             Assert.False(Assets.Code.UI.Controls.Instance.ControlsEnabled);
-            Assert.False(World.Go("Canvas", "SaveButton").activeSelf); // the game menu's
+            Assert.False(World.Go("Canvas", "SaveButton").activeSelf);
             Assert.False(World.Go("Canvas", "SeedText").activeSelf);
+            World.Click("OptionsButton");
+            World.Click("Video");
             Assert.True(World.Go("Canvas", "VideoPanel").activeSelf);
             World.Click("Audio");
             Assert.False(World.Go("Canvas", "VideoPanel").activeSelf);
             Assert.True(World.Go("Canvas", "AudioPanel").activeSelf);
             World.Click("Back");
             Assert.False(World.Go("Canvas", "OptionsPanel").activeSelf);
+            World.Click("CloseMenu");
             Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
 
             // A colony game offers saving and shows its seed; multiplayer needs Steam.
             World.NewGameScene();
-            shell = Make.Get(World.Go("Canvas", "OptionsPanel"), "InGameOptionsController");
-            World.Go("Canvas", "OptionsPanel").SetActive(true);
+            var shell = Make.Get(World.Go("Canvas", "GameMenu"), "InGameOptionsController");
+            World.Go("Canvas", "GameMenu").SetActive(true);
             Assert.True(World.Go("Canvas", "SaveButton").activeSelf);
             Assert.True(World.Go("Canvas", "SeedText").activeSelf);
             Assert.False(Wiring.Get<GameObject>(shell, "multiplayerButton").activeSelf);

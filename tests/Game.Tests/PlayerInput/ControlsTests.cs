@@ -79,7 +79,7 @@ namespace Game.Tests.PlayerInput
         {
             World.Editor();
             var mine = GameObject.Find("MasterIconPanel").transform.Find("Mine").gameObject;
-            C.ChangeSelection(mine);
+            mine.GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); // as the taskbar's Mine (the editor hides it)
             UnityPlayer.Frames(2);
             Assert.Equal(InputMode.Add, C.InputMode);
             Assert.NotNull(C.ActiveSelection);

@@ -19,10 +19,7 @@ namespace Game.Tests.Start
         static GameManager LoadedGame()
         {
             var editor = World.PrefabEditor();
-            World.Click("Menu");
-            World.Click("SaveButton");
-            World.Text("SaveNameInput", "colony");
-            World.Click("SaveGameButton");
+            Ui.SaveAs("colony");
             World.Until(() => File.Exists(GameSettings.SaveGameRoot + "/colony/info.dat"), "the save");
             World.Frames(5);
             Object.FindObjectOfType<LoadGameController>().Load("colony");

@@ -6,6 +6,7 @@ using Assets.Code.Commands.Skills;
 using Assets.Code.Objects;
 using Assets.Code.Pathfinding;
 using Assets.Code.Utility;
+using Host;
 using UnityEngine;
 using Xunit;
 
@@ -46,6 +47,25 @@ namespace Game.Tests.Work
         }
 
         [Fact]
+        public void G1_KinMineEveryBlockOfAMineDragOverTheGround()
+        {
+            World.Colony();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+            Game.Tests.Building.Tool.View(World.Ground(4, 4).ToVector3(), 0, 89, 14);
+            GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            UnityPlayer.Frame();
+            // 5 x 2 blocks of the floor (y 0, one block thick: each keeps a neighbour to stand on), a drag from the first to the last
+            Game.Tests.Building.DragTests.Drag(Camera.main.WorldToScreenPoint(new Vector3(2.5f, 0.99f, 3.5f)), Camera.main.WorldToScreenPoint(new Vector3(6.5f, 0.99f, 4.5f)));
+            var blocks = new CubicIterator(new Coordinate(2, 0, 3), new Coordinate(6, 0, 4)).ToArray();
+            Assert.Equal(10, Engine.WorkAllocator.Commands.Count(c => c.Action.ActionType == ActionType.Mine && !c.Finished));
+
+            Time.timeScale = 10f;
+            Assert.True(World.Until(() => blocks.All(c => Engine.TerrainEntity[c].Empty), 6000));
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
         public void G1_WorkGoesOnlyToAllowedEquippedUnrestrictedKinThatCanReachIt()
         {
             World.Colony();
@@ -70,6 +90,20 @@ namespace Game.Tests.Work
             command.RestrictedWorkers.ToList().ForEach(w => command.RemoveRestrictedWorker(w));
             Assert.True(World.Until(() => command.AssignedWorkers.Contains(kin.gameObject), 60));
             Assert.Empty(buried.AssignedWorkers);
+        }
+
+        [Fact]
+        public void G1_WorkIsHandedOutAmongManyCommandsWhileTargetsAreGone()
+        {
+            World.Colony();
+            var kin = Colony.Settle(1)[0];
+            var commands = Enumerable.Range(-8, 17).Select(x => Colony.Designate(ActionType.Mine, World.Ground(x, 6))).ToArray();
+            foreach (var i in new[] { 0, 8, 16 }) Object.Destroy(commands[i].TargetObject); // gone before the allocator's maintenance drops their commands
+            UnityPlayer.Frame();
+            Colony.Allocate(kin, KinInfo.WorkType.LabouringMining, "Pick");
+
+            Assert.True(World.Until(() => commands.Any(c => c.AssignedWorkers.Contains(kin.gameObject)), 300));
+            Assert.Empty(World.Errors);
         }
 
         [Fact]

@@ -530,7 +530,7 @@ namespace Assets.Code.Commands
             {
                 if (x.TargetObject == null)
                 {
-                    return -1;
+                    return y.TargetObject == null ? 0 : -1;
                 }
 
                 if (y.TargetObject == null)

@@ -554,7 +554,7 @@ namespace Assets.Code.UI.Selection
             if (childObjects.ContainsKey(loc))
             {
                 childLocations.Remove(loc);
-                Destroy(childObjects[loc]);
+                UnityEngine.Object.Destroy(childObjects[loc]);
                 erasedChildren.Add(loc);
                 childObjects.Remove(loc);
                 if (Networking.PrimarySocket.IsServer)
@@ -563,7 +563,7 @@ namespace Assets.Code.UI.Selection
                     if (actions.TryGetValue(loc, out var ba))
                     {
                         ba.CancelAction();
-                        Destroy(ba.gameObject);
+                        UnityEngine.Object.Destroy(ba.gameObject);
                         RemoveIfFinished(false);
                     }
                 }
