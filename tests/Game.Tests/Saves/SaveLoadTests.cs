@@ -343,6 +343,35 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
+        public void Q2_ASickKinIsStillSickAfterALoad()
+        {
+            var name = "Q2s " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.Colony();
+                Game.Tests.Kin.Folk.Spawn(1);
+                Game.Tests.Kin.Folk.Chat("/idkfa");
+                Game.Tests.Kin.Folk.Chat("/inflict");
+                Game.Tests.Kin.Folk.Seconds(6.1f); // the cold 6 s in (the controller updates it every 3 s)
+                Reload(name);
+
+                // the same cold, as far in, and it goes on
+                var kin = Object.FindObjectOfType<KinInfo>();
+                var cold = Wiring.Get<System.Collections.IList>(kin.Disease, "_diseases")[0];
+                Assert.Equal("Sick", kin.Health.GetOverallStatus());
+                Assert.Equal(1.5f, kin.Disease.ComputeFatigueModifier(), 3);
+                Assert.InRange(Wiring.Get<float>(cold, "_elapsedTime"), 6f, 7f);
+                Game.Tests.Kin.Folk.Seconds(3.1f);
+                Assert.InRange(Wiring.Get<float>(cold, "_elapsedTime"), 9f, 10f);
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
         public void Q2_OlderSaveVersionAsksBeforeLoading()
         {
             var name = "Q2v " + System.Guid.NewGuid().ToString("N").Substring(0, 6);

@@ -348,6 +348,7 @@ namespace Assets.Code.Attributes
                 GetComponent<Health>(),
                 GetComponent<WaypointManager>(),
                 GetComponent<Pathfinder>(),
+                GetComponent<DiseaseController>(),
                 GetComponent<global::Code.Attributes.Kin.KinMaker>()
             };
             pItems.IncludeActions = true;

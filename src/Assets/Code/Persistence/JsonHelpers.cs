@@ -16,6 +16,7 @@ namespace Assets.Code.Persistence
                 new BlockTrackerConverter(),
                 new InventoryConverter(),
                 new Vector3Converter(),
+                new DiseaseDefinitionConverter(),
                 new UnityObjectConverter()
             }
         };

@@ -1,9 +1,11 @@
 using System;
+using Newtonsoft.Json;
 using UnityEngine;
 
 namespace Assets.Code.Disease
 {
     [Serializable]
+    [JsonObject(MemberSerialization.Fields)]
     class Disease
     {
         [SerializeField]
