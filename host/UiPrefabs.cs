@@ -54,7 +54,13 @@ namespace Host
             TaskBarIcon = TaskBarIconPrefab("TaskBarIcon");
             TaskBarIconQuantity = TaskBarIconPrefab("TaskBarIconQuantity");
             Host.Make.Text(TaskBarIconQuantity, "Quantity");
-            TaskBarIconQuantity.AddComponent<IconBehaviour>().actionType = Assets.Code.Commands.Actions.ActionType.Plant; // the Seed icon's items
+            // The Seed icon's items: a seed is planted in the free cell over tilled dirt (category Tilled), marked by the child prefab.
+            var plant = TaskBarIconQuantity.AddComponent<IconBehaviour>();
+            plant.actionType = Assets.Code.Commands.Actions.ActionType.Plant;
+            plant.blockMode = Assets.Code.UI.Selection.BlockMode.AtCursor;
+            plant.filterCategories = new[] { "Tilled" };
+            plant.childPrefab = Prefabs.Prefab("PlantChildPrefab");
+            plant.childPrefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             EmptySpace = Rect(Prefabs.Prefab("EmptySpace"));
             // A line of the tutorial's objectives list: its text and its tick.
             ObjectiveCheck = Rect(Prefabs.Prefab("ObjectiveCheck"));

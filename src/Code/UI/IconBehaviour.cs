@@ -176,6 +176,9 @@ namespace Assets.Code.UI
                 case ItemType.Block:
                     ConfigureBlock(bd);
                     break;
+                case ItemType.Seed:
+                    block = new Block(bd.BlockID);
+                    break;
                 default:
                     {
                         if(bd.BlockID == 0)

@@ -1,10 +1,13 @@
 using System.Linq;
+using Assets.Code.Attributes;
 using Assets.Code.Commands.Actions;
 using Assets.Code.Entities;
 using Assets.Code.Game;
+using Assets.Code.Plants;
 using Assets.Code.UI;
 using Assets.Code.UI.Taskbar;
 using Assets.Code.Utility;
+using Game.Tests.Work;
 using Host;
 using UnityEngine;
 using UnityEngine.UI;
@@ -58,6 +61,28 @@ namespace Game.Tests.Building
             var seedPanel = GameObject.Find("TaskBar").transform.Cast<Transform>().Last();
             Assert.True(seedPanel.Find("Slab").gameObject.activeSelf);
             Assert.False(seedPanel.Find("Wall").gameObject.activeSelf);
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
+        public void F2_ASeedsIconPlantsOnTilledDirtAndAKinPlantsIt()
+        {
+            World.Colony();
+            var kin = Colony.Settle(1)[0];
+            Colony.Allocate(kin, KinInfo.WorkType.FarmingCrops, null);
+            var soil = World.Ground(-8, 2) + Coordinate.Down;
+            Build(UpdateInfo.None, Id("Tilled Dirt"), soil); // as a hoe tills it
+            var seeds = World.Stock("Carrot Seed");
+            Tool.View(soil.ToVector3(), 0, 89, 14);
+
+            // the seed's icon and a click on the tilled block: a seed taken for the cell above it, where the farmer plants it
+            World.Click("Seed");
+            World.Click("Carrot Seed");
+            Tool.AimTop(soil);
+            Tool.Click();
+            Assert.Equal(seeds - 1, World.Stock("Carrot Seed"));
+            Time.timeScale = 20f;
+            Assert.True(World.Until(() => PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
             Assert.Empty(World.Errors);
         }
 
