@@ -51,6 +51,9 @@ namespace Host
             var camera = scene.Root("Main Camera", "Antialiasing", "SMAA", "SSAOPro", "VignetteAndChromaticAberration", "BrightnessContrastGamma");
             camera.tag = "MainCamera";
             Wiring.Set(Make.Get(scene.Root("Engine", "Engine"), "Engine"), "mainCamera", camera.AddComponent<Camera>());
+            // graded as stored, as GameManager.ApplyDisplaySettings grades a game's camera (the menu has no GameManager)
+            foreach (var setting in new[] { "Brightness", "Contrast", "Gamma" })
+                if (PlayerPrefs.HasKey(setting.ToLower())) Wiring.Set(Make.Get(camera, "BrightnessContrastGamma"), setting, PlayerPrefs.GetFloat(setting.ToLower()));
             var options = Scenes.Options(canvas, null, camera);
             Wiring.Set(Make.Get(options.transform.Find("VideoPanel").gameObject, "VideoController"), "inGame", false);
             options.transform.Find("Back").GetComponent<Button>().onClick.AddListener(() => options.SetActive(false));

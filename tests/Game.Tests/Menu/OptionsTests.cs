@@ -215,6 +215,14 @@ namespace Game.Tests.Menu
             Assert.Equal(1f, grading.Gamma);
             Assert.Equal(0.5f, Control<Slider>(display, "brightnessSlider").value);
             Assert.Equal(0.45f, Control<Slider>(display, "gammaSlider").value, 4);
+
+            // the main menu's display tab shows the stored grading (the reset is not stored: no Back)
+            World.Click("MainMenuButton");
+            World.Until(() => UnityEngine.SceneManagement.SceneManager.GetSceneByName("MainMenuScene").isLoaded, "the main menu");
+            UnityPlayer.Frames(2);
+            World.Click("Options");
+            World.Click("Display");
+            Assert.Equal(1f, Control<Slider>(Make.Get(World.Go("Canvas", "DisplayPanel"), "DisplayController"), "brightnessSlider").value);
         }
 
         [Fact]
