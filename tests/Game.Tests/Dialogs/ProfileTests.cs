@@ -24,6 +24,7 @@ namespace Game.Tests.Dialogs
             Building.Tool.Editor();
             GameManager.GameMode = GameMode.New; // the editor's world, played: a click opens profiles
             var kin = Folk.Spawn(1)[0];
+            Folk.Chat("/idkfa");
             Folk.Chat("/freezekin");
             kin.transform.position = World.Ground(4, 4).ToVector3() + new Vector3(0.5f, 0, 0.5f);
             UnityPlayer.Frame();
