@@ -169,13 +169,16 @@ namespace Game.Tests.Zones
             var kin = Colony.Settle(1)[0];
             Colony.Allocate(kin, KinInfo.WorkType.FarmingCrops, "Hoe");
             HelperMethods.FindTopTerrainBlock(-8, 2, out Coordinate soil);
-            Engine.GlobalInventory.AddToInventory("Lettuce Seed", 1);
+            var cells = new CubicIterator(soil, soil + new Coordinate(2, 0, 1)).ToArray(); // 3 x 2 of dirt (the floor there is partly snow)
+            foreach (var c in cells) Engine.TerrainEntity[c] = Engine.BlockManager.CreateBlock("Dirt1");
+            Engine.TerrainEntity.FinishedModifying(cells.First(), cells.Last(), Assets.Code.Entities.UpdateInfo.Delta);
+            Engine.GlobalInventory.AddToInventory("Lettuce Seed", cells.Length);
             var seeds = World.Stock("Lettuce Seed");
             var lettuce = World.Stock("Lettuce");
             // the farm icon, a click on the block, and its dialog: the lettuce's seed icon, the farmer, OK
-            var farm = Drawn<FarmZoneManager>("FarmingZone", soil, soil);
+            var farm = Drawn<FarmZoneManager>("FarmingZone", soil, cells.Last());
             var dialog = Object.FindObjectOfType<Assets.Code.UI.ZoneManagement.FarmingManager>();
-            Assert.Equal(new CoordinateRange(soil, soil), Host.Wiring.Get<CoordinateRange>(farm, "zoneRange"));
+            Assert.Equal(new CoordinateRange(soil, cells.Last()), Host.Wiring.Get<CoordinateRange>(farm, "zoneRange"));
             Host.Wiring.Get<Transform>(dialog, "seedsParent").GetChild(2).GetComponent<Button>().onClick.Invoke();
             Assert.Equal("Lettuce", Host.Wiring.Get<Text>(dialog, "cropNameText").text);
             Assert.Equal(kin.FullName, Host.Wiring.Get<Dropdown>(dialog, "farmerDropdown").options[1].text);
@@ -186,9 +189,9 @@ namespace Game.Tests.Zones
             Assert.Equal(kin.gameObject, farm.Farmer);
             Time.timeScale = 20f;
 
-            Assert.True(World.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));
-            Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
-            Assert.Equal(seeds - 1, World.Stock("Lettuce Seed"));
+            Assert.True(World.Until(() => cells.All(c => Engine.TerrainEntity[c].GetDefinition().Name == "Tilled Dirt"), 3000));
+            Assert.True(World.Until(() => cells.All(c => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(c + Coordinate.Up) != null), 3000));
+            Assert.Equal(seeds - cells.Length, World.Stock("Lettuce Seed"));
             Assert.True(World.Until(() => World.Stock("Lettuce") > lettuce, 3000));
             Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
         }
