@@ -132,10 +132,12 @@ namespace Game.Tests.Dialogs
             Input.mousePosition = new Vector3(700f, 400f, 0f);
             Building.Tool.Press(KeyCode.Mouse1);
             World.Until(() => World.Go("Canvas", "StepLaunchProfile").activeSelf, "the profile step");
-            // the Kin walks to the spot: it is clicked where it stands until its card opens
+            // the Kin walks to the spot: with the others put aside (a click over two selects both, and no card opens),
+            // it is clicked where it stands until its card opens
+            foreach (var other in Assets.Code.Attributes.KinInfo.AllKin.Where(k => k != null && k != kin).ToList()) other.SetActive(false);
             for (int i = 0; i < 10 && !World.Go("Canvas", "StepPlaceBed").activeSelf; i++)
             {
-                Building.Tool.Aim(kin.transform.position + new Vector3(0f, 0.4f, 0f));
+                Building.Tool.Aim(kin.GetComponent<Collider>().bounds.center);
                 UnityPlayer.HoldKey(KeyCode.Mouse0, true);
                 UnityPlayer.Frames(3);
                 UnityPlayer.HoldKey(KeyCode.Mouse0, false);
