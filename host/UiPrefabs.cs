@@ -216,7 +216,20 @@ namespace Host
             Wiring.Set(descriptor, "objectives", steps.Select(t => (TutorialObjective)System.Enum.Parse(typeof(TutorialObjective), t[0])).ToArray());
             Wiring.Set(descriptor, "objectiveCheckPrefab", ObjectiveCheck);
             Wiring.Set(descriptor, "objectivesPanel", objectives);
-            if (run) gm.OnSceneReady += () => tutorial.SetActive(true);
+            if (!run) return;
+            gm.OnSceneReady += () => tutorial.SetActive(true);
+            // The tutorial's world is its descriptor's (ApplySettings: its size and seed), whatever the seed panel held: Translocate
+            // reads the panel's choices, then the descriptor's settings are applied before the world is begun.
+            var seedPanel = canvas.transform.Find("SeedPanel");
+            var translocate = seedPanel.Find("Translocate").GetComponent<Button>().onClick;
+            translocate.RemoveAllListeners();
+            translocate.AddListener(() =>
+            {
+                Host.Make.Call(Host.Make.Get(seedPanel.gameObject, "OptionSettingsManager"), "SetUserChoices");
+                descriptor.ApplySettings();
+                gm.SetWorldSize(Assets.Code.Game.GameManager.WorldSize);
+                gm.Begin();
+            });
         }
 
         /// <summary>A first-use dialog: its text and an OK button that closes it.</summary>

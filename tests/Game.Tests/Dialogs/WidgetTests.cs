@@ -113,7 +113,11 @@ namespace Game.Tests.Dialogs
             World.Click("StartTutorial");
             World.Until(() => Scenes.LastBuilt == "MainScene" && Assets.Code.Game.GameManager.Instance != null, "the new game's scene");
             World.Frames(2);
+            World.Text("SeedInput", "kin"); // the tutorial's world is its descriptor's, whatever the seed panel held
+            World.Click("Large");
             World.Click("Translocate");
+            Assert.Equal(-932308, Assets.Code.Game.GameManager.Instance.Seed);
+            Assert.Equal(Assets.Code.Entities.WorldSize.Small, Engine.ChunkManager.WorldSize);
             World.Ready();
             World.Until(() => World.Go("Canvas", "TutorialSequence").activeSelf, "the tutorial");
             var panel = World.Go("Canvas", "Objectives").transform;
