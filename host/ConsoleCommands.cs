@@ -57,7 +57,7 @@ namespace Host
                     UnityPlayer.Scroll(float.Parse(parts[1]));
                     break;
                 case "click":
-                    Click(line.Trim().Substring(6));
+                    Click(parts.Length > 1 ? line.Trim().Substring(6) : "");
                     break;
                 case "text":
                     var field = Find<InputField>(parts[1]);
@@ -86,7 +86,7 @@ namespace Host
             var slash = name.LastIndexOf('/');
             var targets = Targets(name.Substring(slash + 1)).ToList();
             var target = targets.FirstOrDefault(t => slash < 0 || InRow(t, name.Substring(0, slash), targets));
-            if (target == null)
+            if (target == null || name.Length == 0) // a bare click names nothing (an unlabelled button shows "")
             {
                 Console.WriteLine("nothing to click named " + name);
                 return false;
@@ -171,7 +171,7 @@ namespace Host
                 if (dropdown.gameObject.name == name && dropdown.gameObject.activeInHierarchy)
                 {
                     var index = dropdown.options.FindIndex(o => o.text == value);
-                    if (index < 0 && !int.TryParse(value, out index))
+                    if (index < 0 && (!int.TryParse(value, out index) || index < 0 || index >= dropdown.options.Count))
                     {
                         Console.WriteLine("no option " + value + " in " + name);
                         return false;

@@ -66,6 +66,32 @@ namespace Game.Tests.Start
         }
 
         [Fact]
+        public void A11_ConsoleMistakesAreAnsweredWithoutAnException()
+        {
+            World.Menu();
+            World.Click("Options");
+            World.Click("Video");
+            var quality = World.Go("Canvas", "Quality").GetComponent<Dropdown>();
+            var before = quality.value;
+            var said = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(said);
+            try
+            {
+                new ConsoleCommands().Run("click ");
+                new ConsoleCommands().Run("set Quality 42");
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+            Assert.Contains("nothing to click named", said.ToString());
+            Assert.Contains("no option 42 in Quality", said.ToString());
+            Assert.Equal(before, quality.value);
+            Assert.Empty(World.Errors);
+        }
+
+        [Fact]
         public void A10_BuiltInDesignsAreCopiedWithoutMetaFiles()
         {
             var source = Path.Combine(Application.streamingAssetsPath, "TestDesigns");
