@@ -79,6 +79,11 @@ namespace Host
             Wiring.Set(steam.AddComponent(Make.T("SteamMainMenu")), "steamPersonaNameText", welcome);
 
             scene.Activate();
+            // the mixers hold the stored volumes, as GameManager.ApplyAudioPrefs sets a game's (the menu has no GameManager)
+            var audio = Make.Get(options.transform.Find("AudioPanel").gameObject, "AudioController");
+            foreach (var volume in new[] { "master", "music", "sfx", "ui" })
+                if (PlayerPrefs.HasKey(volume + "Volume"))
+                    Wiring.Get<UnityEngine.Audio.AudioMixerGroup>(audio, volume + "Mixer").audioMixer.SetFloat(volume + "Volume", PlayerPrefs.GetFloat(volume + "Volume"));
             // The menu has no minimap: the field is left empty in the scene (SettingsController checks for it).
             Wiring.Set(Make.Get(options.transform.Find("SettingsPanel").gameObject, "SettingsController"), "minimap", null);
         }

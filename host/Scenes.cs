@@ -94,6 +94,8 @@ namespace Host
                 var panel = Make.Hidden(options, tab + "Panel", tab + "Controller");
                 Make.Button(options, tab, () => Make.Call(Get(launcher, "OptionsController"), "Launch", panel));
             }
+            // the tab shown first (the options panel opens on it, so Back stores what it shows)
+            Wiring.Set(Get(launcher, "OptionsController"), "currentActive", options.transform.Find("VideoPanel").gameObject);
             var settings = options.transform.Find("SettingsPanel").gameObject;
             var sc = Get(settings, "SettingsController");
             foreach (var slider in new[] { "autoSaveSlider", "mouseSensitivity" }) Wiring.Set(sc, slider, Make.Slider(settings, slider));
@@ -124,6 +126,13 @@ namespace Host
             Wiring.Set(vc, "particles", Dropdown(video, "Particles", "Off", "Reduced", "Full"));
             foreach (var toggle in new[] { "fullscreen", "vsync", "vignette", "chromaticAberration" }) Wiring.Set(vc, toggle, Make.Toggle(video, Capital(toggle)));
             foreach (var slider in new[] { "drawDistance", "objectDistance" }) Wiring.Set(vc, slider, Make.Slider(video, Capital(slider)));
+            // The scene's starting values, shown where nothing is stored: the game's defaults (VideoController.GetShadows, GetParticles;
+            // GameManager's object distance) and the camera's draw distance.
+            Wiring.Get<Dropdown>(vc, "shadows").value = 3;
+            Wiring.Get<Dropdown>(vc, "particles").value = 2;
+            var far = mainCamera.GetComponent<Camera>().farClipPlane;
+            Wiring.Get<Slider>(vc, "drawDistance").value = (far - 144) / 880f;
+            Wiring.Get<Slider>(vc, "objectDistance").value = 256 / far;
             var resolution = Dropdown(video, "Resolution");
             Make.Text(resolution.gameObject, "Label");
             Wiring.Set(vc, "resolution", resolution);

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Screen and Resolution (Unity engine; not available here): a 1920x1080 screen at 60 Hz that keeps the resolution set;
-// the screen mode is kept between runs, as Unity keeps it, in persistentDataPath/FullScreen.txt beside the player's prefs.
+// the screen mode and resolution are kept between runs, as Unity keeps them, in persistentDataPath/FullScreen.txt and Resolution.txt beside the
+// player's prefs.
 using System.IO;
 
 namespace UnityEngine
@@ -21,9 +22,22 @@ namespace UnityEngine
             new Resolution { width = 1920, height = 1080, refreshRate = 60 }
         };
 
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
+        public static int width { get { return Size()[0]; } }
+        public static int height { get { return Size()[1]; } }
         static string FilePath { get { return Path.Combine(Application.persistentDataPath, "FullScreen.txt"); } }
+        static string ResolutionPath { get { return Path.Combine(Application.persistentDataPath, "Resolution.txt"); } }
+
+        static int[] size;
+
+        // read once a start (UnityPlayer.Reset forgets it)
+        static int[] Size()
+        {
+            if (size == null)
+                size = File.Exists(ResolutionPath) ? System.Array.ConvertAll(File.ReadAllText(ResolutionPath).Split('x'), int.Parse) : new[] { 1920, 1080 };
+            return size;
+        }
+
+        internal static void Reset() { size = null; }
 
         public static bool fullScreen
         {
@@ -42,8 +56,8 @@ namespace UnityEngine
 
         public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
         {
-            Screen.width = width;
-            Screen.height = height;
+            size = new[] { width, height };
+            File.WriteAllText(ResolutionPath, width + "x" + height);
             fullScreen = fullscreen;
         }
     }

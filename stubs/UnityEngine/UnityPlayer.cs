@@ -83,6 +83,7 @@ namespace UnityEngine
             Time.Reset();
             Input.Reset();
             PlayerPrefs.Clear();
+            Screen.Reset();
             Application.ClearLogHandlers();
         }
 

@@ -149,6 +149,34 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
+        public void B6_MenuOptionsBackKeepsWhatTheLastRunStored()
+        {
+            // Stored by an earlier run: volumes and a resolution; no video choices.
+            World.Menu();
+            PlayerPrefs.SetInt("SettingsVersion", 4);
+            PlayerPrefs.SetFloat("masterVolume", -7f);
+            PlayerPrefs.SetFloat("uiVolume", -40f);
+            Screen.SetResolution(1280, 720, true);
+            try
+            {
+                RunApart("frames 5\nclick Options\nclick Back\n"); // the options open on the video tab
+                var stored = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(Application.persistentDataPath + "/PlayerPrefs.json"));
+                Assert.Equal(-7f, (float)stored["masterVolume"]);
+                Assert.Equal(-40f, (float)stored["uiVolume"]);
+                Assert.Equal(1280, (int)stored["res_width"]);
+                // the game's defaults where nothing was stored: shadows 3, particles 2, the camera's distances
+                Assert.Equal(3, (int)stored["shadows"]);
+                Assert.Equal(2, (int)stored["particles"]);
+                Assert.Equal(1000f, 144 + 880 * (float)stored["drawdistance"], 2);
+                Assert.Equal(256, (int)stored["objectdistance"]);
+            }
+            finally
+            {
+                Screen.SetResolution(1920, 1080, true);
+            }
+        }
+
+        [Fact]
         public void B6_MenuVideoTabShowsStoredChoicesAndStoresItsOwn()
         {
             // The main menu's options, with choices stored by an earlier run: the video tab shows them, Back stores a change.
