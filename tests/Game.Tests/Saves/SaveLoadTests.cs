@@ -243,6 +243,9 @@ namespace Game.Tests.Saves
                 Time.timeScale = 5f;
                 Assert.True(World.Until(() => Object.FindObjectOfType<QuarryZoneManager>() == null, 3000));
                 Assert.All(new CubicIterator(top + Coordinate.Down * 2, top), c => Assert.True(Engine.TerrainEntity[c].Empty));
+                // a ladder for each layer below the first at the quarry's corner, the one placed before the save kept by the load
+                var ladders = Engine.ObjectTracker.transform.Cast<Transform>().Where(o => o.name.StartsWith("Ladder"));
+                Assert.Equal(new[] { top.ToVector3(), (top + Coordinate.Down).ToVector3() }, ladders.Select(l => l.position).OrderByDescending(p => p.y));
                 Assert.Empty(World.Errors);
             }
             finally

@@ -279,11 +279,20 @@ namespace Assets.Code.Zones
 			if (prefab == null)
 				return;
 
-			Networking.Instantiate(prefab, NetworkReceivers.AllBuffered, (s) =>
+			if (NetworkingManager.Instance.NetworkInstantiates.Contains(prefab))
 			{
-				s.gameObject.transform.position = pos.ToVector3();
-				Engine.ObjectTracker.TrackObject(s.gameObject);
-			});
+				Networking.Instantiate(prefab, NetworkReceivers.AllBuffered, (s) => ConfigLadder(s.gameObject, pos));
+			}
+			else
+			{
+				ConfigLadder(Instantiate(prefab), pos);
+			}
+		}
+
+		private static void ConfigLadder(GameObject go, Coordinate pos)
+		{
+			go.transform.position = pos.ToVector3();
+			Engine.ObjectTracker.TrackObject(go);
 		}
 
 		private void ClearCommands()
