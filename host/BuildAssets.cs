@@ -111,12 +111,13 @@ namespace Host
 
         /// <summary>
         /// The objects' networking and joining (MainScene.Build): the object prefabs that carry networked parts are made through
-        /// the network (so a placed one has the networked id that moving it uses), and the fence group joins its neighbours.
+        /// the network (so a placed one has the networked id that moving it uses), as is a designation (Controls makes the
+        /// Selection so, and a load makes a saved one again so), and the fence group joins its neighbours.
         /// </summary>
         public static void WireObjects(GameObject engine, GameObject network)
         {
             Wiring.Set(Make.Get(network, "NetworkingManager"), "NetworkInstantiates",
-                Prefabs.Objects.Where(o => o.GetComponentsInChildren<BeardedManStudios.Network.SimpleNetworkedMonoBehavior>(true).Length > 0).ToList());
+                Prefabs.Objects.Where(o => o.GetComponentsInChildren<BeardedManStudios.Network.SimpleNetworkedMonoBehavior>(true).Length > 0).Concat(new[] { Prefabs.Selection }).ToList());
             var fences = new[] { "FenceWhiteRight", "FenceWhiteFront", "FenceWhitePost" }.Select(n => Prefabs.Objects.First(o => o.name == n)).ToArray();
             var processor = Make.Get(engine, "ConnectedBlocksProcessor");
             var directions = new[] { Direction.Left, Direction.Right, Direction.Front, Direction.Back };

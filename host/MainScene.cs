@@ -22,6 +22,7 @@ namespace Host
                 "ParticleRegister", "DebugWindow", "LoadGame", "SaveGame", "MeshPool", "UnityThreadManager", "PlantMasterController", "BlockReserve",
                 "RendererManager", "EventManager", "ElectricFenceManager", "ConnectedBlocksProcessor", "HighlightManager");
             engine.AddComponent<AudioSource>();
+            Make.Child(engine, "VisualizeWork", "VisualizeWork"); // active from the start: it hears of the work a load puts back
             var terrain = scene.Root("Infinite Terrain", "TerrainEntity", "ChunkManager", "BiomeTerrainGenerator", "TerrainOnDemandVoxelMeshExtractor",
                 "Identifier", "PersistenceItems");
             var biomes = scene.Root("BiomeManager", "BiomeManager");
@@ -199,7 +200,6 @@ namespace Host
             Make.Text(hover, "HoverText");
             var crashDialog = Make.Hidden(canvas, "CrashDialog");
             Make.Text(crashDialog, "BugID");
-            Make.Child(ui, "VisualizeWork", "VisualizeWork");
             var welcome = Make.Hidden(ui, "WelcomeDialog");
             Make.Button(welcome, "WelcomeOK", () => welcome.SetActive(false));
 

@@ -138,6 +138,8 @@ namespace Host
             }
             Selection = Prefab("Selection", "Identifier", "PersistenceItems", "SelectionManager");
             Identify(Selection, "Selection");
+            Wiring.Set(Make.Get(Selection, "PersistenceItems"), "Components", new[] { Make.Get(Selection, "SelectionManager") }); // a designation's blocks and work
+            Wiring.Set(Make.Get(Selection, "SelectionManager"), "childPrefab", made.Keys.First(p => p.name == "BlockChildPrefab")); // the marker a loaded designation shows (a prefab is saved as null)
             ZoneAssets.Dialogs();
             // The night creatures: a wisp pulses its light, an owl flies between its emitter's sitting points.
             foreach (var wisp in new[] { "WispPurple", "WispGreen" })

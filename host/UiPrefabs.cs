@@ -92,7 +92,7 @@ namespace Host
                 new NotificationManager.TimedNotification(300f, "Build beds before night falls: tired Kin work slowly.", "Beds"),
             });
             Wiring.Set(Get(ui, "QuantityPanel", "QuantityPanel"), "qtyItemPrefab", Counter);
-            Wiring.Set(Get(ui, "VisualizeWork", "VisualizeWork"), "iconPrefab", WorkIcon);
+            Wiring.Set(Get(engine, "VisualizeWork", "VisualizeWork"), "iconPrefab", WorkIcon);
             Host.Make.Child(canvas, "DebugItems");
             var debug = Host.Make.Get(engine, "DebugWindow");
             Wiring.Set(debug, "textPrefab", Line);

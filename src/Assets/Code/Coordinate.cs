@@ -5,7 +5,7 @@ using UnityEngine;
 /// <summary>
 /// Integer position of a block in the world.
 /// </summary>
-[Serializable]
+[Serializable, Newtonsoft.Json.JsonObject, System.ComponentModel.TypeConverter(typeof(Assets.Code.Persistence.CoordinateKeyConverter))]
 public struct Coordinate : IEquatable<Coordinate>
 {
     public int X;

@@ -42,20 +42,21 @@ namespace Game.Tests.Saves
 
         /// <summary>
         /// A settled Kin given that work and its tool, on that many layers of dirt above the ground a loaded game generates
-        /// (a load makes the world again, not the editor's flat floor, and puts back the blocks changed in it).
+        /// (a load makes the world again, not the editor's flat floor, and puts back the blocks changed in it); the top lower
+        /// than 48 where a drag must reach it (a selection is not dragged from y 32 up).
         /// </summary>
-        static KinInfo Raised(int layers, KinInfo.WorkType work, string tool)
+        static KinInfo Raised(int layers, KinInfo.WorkType work, string tool, int top = 48)
         {
             World.Colony();
             var terrain = Engine.TerrainEntity;
-            for (int y = 48 - layers; y < 48; y++)
+            for (int y = top - layers; y < top; y++)
                 for (int x = -8; x <= 8; x++)
                     for (int z = -8; z <= 8; z++)
                         terrain[x, y, z] = Engine.BlockManager.CreateBlock("Dirt1");
-            terrain.FinishedModifying(new Coordinate(-8, 48 - layers, -8), new Coordinate(8, 47, 8), UpdateInfo.Delta);
+            terrain.FinishedModifying(new Coordinate(-8, top - layers, -8), new Coordinate(8, top - 1, 8), UpdateInfo.Delta);
             Engine.PathFloodFillManager.ForceProcessAll();
             var kin = Game.Tests.Work.Colony.Settle(1)[0];
-            kin.transform.position = new Vector3(0, 48, 0);
+            kin.transform.position = new Vector3(0, top, 0);
             Game.Tests.Work.Colony.Allocate(kin, work, tool);
             return kin;
         }
@@ -246,6 +247,33 @@ namespace Game.Tests.Saves
                 // a ladder for each layer below the first at the quarry's corner, the one placed before the save kept by the load
                 var ladders = Engine.ObjectTracker.transform.Cast<Transform>().Where(o => o.name.StartsWith("Ladder"));
                 Assert.Equal(new[] { top.ToVector3(), (top + Coordinate.Down).ToVector3() }, ladders.Select(l => l.position).OrderByDescending(p => p.y));
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_AMineDragSavedBeforeItIsDoneIsShownAndMinedToTheEndAfterALoad()
+        {
+            var name = "Q2m " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                Raised(1, KinInfo.WorkType.LabouringMining, "Pick", 30);
+                Game.Tests.Building.Tool.View(new Vector3(3, 29, 3), 0, 89, 14);
+                GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
+                UnityPlayer.Frame();
+                Game.Tests.Building.DragTests.Drag(Camera.main.WorldToScreenPoint(new Vector3(2.5f, 29.99f, 2.5f)), Camera.main.WorldToScreenPoint(new Vector3(4.5f, 29.99f, 3.5f)));
+                var blocks = new CubicIterator(new Coordinate(2, 29, 2), new Coordinate(4, 29, 3)).ToArray();
+                Reload(name);
+
+                var selection = Object.FindObjectOfType<Assets.Code.UI.Selection.SelectionManager>(); // its markers shown again
+                Assert.Equal(blocks.Where(c => !Engine.TerrainEntity[c].Empty).OrderBy(c => c.X).ThenBy(c => c.Z), selection.ChildObjects.OrderBy(c => c.X).ThenBy(c => c.Z));
+                Time.timeScale = 10f;
+                Assert.True(World.Until(() => blocks.All(c => Engine.TerrainEntity[c].Empty), 6000));
+                Assert.True(World.Until(() => selection == null, 200)); // the designation goes once done
                 Assert.Empty(World.Errors);
             }
             finally
