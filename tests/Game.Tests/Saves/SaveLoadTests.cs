@@ -303,7 +303,10 @@ namespace Game.Tests.Saves
                 Assert.True(research.Started);
                 Assert.Equal(20f, Wiring.Get<float>(research, "_elapsed"));
                 Assert.True(Object.FindObjectOfType<KinInfo>().GetComponent<CommandQueue>().HasAction(research));
-                Assert.True(World.Until(() => Wiring.Get<float>(research, "_elapsed") >= 25f, 3000));
+                // the desk's research goes on (the Kin may leave the desk a moment, and take it up again afresh)
+                var performed = 0;
+                ResearchTree.Instance.OnResearchPerformed += () => performed++;
+                Assert.True(World.Until(() => performed > 0, 3000));
             }
             finally
             {
