@@ -38,7 +38,7 @@ namespace Host
             var sky = scene.Root("Sky Dome", "TOD_Sky", "TOD_Time", "TOD_WeatherManager");
             Make.Child(sky, "Light").AddComponent<Light>();
             var processors = scene.Root("Processors");
-            Make.Child(processors, "WorkAllocator", "WorkAllocator");
+            var workAllocator = Make.Child(processors, "WorkAllocator", "WorkAllocator", "Identifier", "PersistenceItems"); // its work is saved
             // Not under Processors: a loaded or joined game switches them off after switching Processors off (GameManager.StartGame).
             scene.Root("BiomePlanter", "BiomePlanter");
             scene.Root("AnimalManager", "AnimalManager");
@@ -268,13 +268,15 @@ namespace Host
             Prefabs.FillFoods(engine.GetComponent<Assets.Code.Plants.FoodRegister>().FoodDatabase);
             Wiring.Set(Make.Get(engine, "SaveGame"), "screenshotCamera", screenshot);
             var saveItem = Make.T("SaveItem");
-            var roots = new[] { inventory, terrain, tracker, selections, zones, weather, wind, research };
+            // The work allocator first: the commands it held are read before those that share them (a farm cell's, a Kin's).
+            var roots = new[] { workAllocator, inventory, terrain, tracker, selections, zones, weather, wind, research };
             var items = System.Array.CreateInstance(saveItem, roots.Length);
             for (int i = 0; i < roots.Length; i++) items.SetValue(System.Activator.CreateInstance(saveItem, roots[i], i), i);
             Wiring.Set(Make.Get(engine, "SaveGame"), "saveItems", items);
             foreach (var root in roots) Wiring.Set(Make.Get(root, "Identifier"), "ID", root.name);
             Wiring.Set(Make.Get(terrain, "PersistenceItems"), "Components", new[] { Make.Get(terrain, "TerrainEntity"), Make.Get(terrain, "ChunkManager") }); // the world size with the terrain
             Wiring.Set(Make.Get(inventory, "PersistenceItems"), "Components", new[] { Make.Get(inventory, "Burden") });
+            Wiring.Set(Make.Get(workAllocator, "PersistenceItems"), "Components", new[] { Make.Get(workAllocator, "WorkAllocator") });
             foreach (var root in new[] { tracker, selections, zones }) Wiring.Set(Make.Get(root, "PersistenceItems"), "Components", new Component[0]);
             foreach (var pair in new[] { "Weather", "Wind", "ResearchTree" }.Zip(new[] { weather, wind, research }, (c, root) => new { c, root }))
                 Wiring.Set(Make.Get(pair.root, "PersistenceItems"), "Components", new[] { Make.Get(pair.root, pair.c) });

@@ -178,9 +178,9 @@ namespace Game.Tests.Saves
                 World.Colony();
                 var kin = Game.Tests.Kin.Folk.Spawn(2);
                 kin[0].AssignPartner(kin[1].gameObject);
-                var names = kin.Select(k => k.FullName).ToArray();
+                var ids = kin.Select(k => k.GetComponent<Assets.Code.Persistence.Identifier>().ID).ToArray(); // two may draw the same name
                 Reload(name);
-                var loaded = names.Select(n => Object.FindObjectsOfType<KinInfo>().Single(k => k.FullName == n)).ToArray();
+                var loaded = ids.Select(id => Object.FindObjectsOfType<KinInfo>().Single(k => k.GetComponent<Assets.Code.Persistence.Identifier>().ID == id)).ToArray();
                 Assert.Same(loaded[1].gameObject, loaded[0].Partner);
                 Assert.Same(loaded[0].gameObject, loaded[1].Partner);
 
@@ -218,6 +218,36 @@ namespace Game.Tests.Saves
                 Time.timeScale = 20f;
                 Assert.True(World.Until(() => Engine.TerrainEntity[soil].GetDefinition().Name == "Tilled Dirt", 1500));
                 Assert.True(World.Until(() => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(soil + Coordinate.Up) != null, 1500));
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_AFarmsPlantingsTheFarmerHoldsAndThoseWaitingArePlantedWithItsCropAfterALoad()
+        {
+            var name = "Q2p " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                var kin = Raised(1, KinInfo.WorkType.FarmingCrops, "Hoe");
+                HelperMethods.FindTopTerrainBlock(3, 2, out Coordinate soil);
+                var cells = new[] { soil, soil + new Coordinate(1, 0, 0) };
+                foreach (var c in cells) Engine.TerrainEntity[c] = Engine.BlockManager.CreateBlock("Tilled Dirt");
+                Engine.TerrainEntity.FinishedModifying(cells[0], cells[1], UpdateInfo.Delta);
+                Engine.GlobalInventory.AddToInventory("Lettuce Seed", 2);
+                var farm = Game.Tests.Zones.ZoneTests.Zone("FarmZone", new CoordinateRange(cells[0], cells[1])).GetComponent<FarmZoneManager>();
+                farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
+                farm.AssignFarmer(kin.gameObject);
+                // the farmer sets off to plant one cell, the other's planting waits for it
+                Assert.True(World.Until(() => kin.GetComponent<CommandQueue>().CurrentCommand?.Action is PlantAction
+                    && Engine.WorkAllocator.Commands.Count(c => c.Action is PlantAction) == 2, 1500));
+                Reload(name);
+
+                Time.timeScale = 20f;
+                Assert.True(World.Until(() => cells.All(c => Assets.Code.Plants.PlantMasterController.Instance.GetPlantAt(c + Coordinate.Up)?.PlantName == "Lettuce"), 1500));
                 Assert.Empty(World.Errors);
             }
             finally
@@ -274,6 +304,38 @@ namespace Game.Tests.Saves
                 Time.timeScale = 10f;
                 Assert.True(World.Until(() => blocks.All(c => Engine.TerrainEntity[c].Empty), 6000));
                 Assert.True(World.Until(() => selection == null, 200)); // the designation goes once done
+                Assert.Empty(World.Errors);
+            }
+            finally
+            {
+                Ui.DeleteSave(name);
+            }
+        }
+
+        [Fact]
+        public void Q2_AKinsShareOfAMineDragThatItCannotReachAfterALoadIsDroppedAndTheRestIsMined()
+        {
+            var name = "Q2w " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                var kin = Raised(1, KinInfo.WorkType.LabouringMining, "Pick", 30);
+                kin.transform.position = new Vector3(-4, 30, -4); // away from the places to work the drag's blocks from
+                Game.Tests.Building.Tool.View(new Vector3(3, 29, 3), 0, 89, 14);
+                GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();
+                UnityPlayer.Frame();
+                Game.Tests.Building.DragTests.Drag(Camera.main.WorldToScreenPoint(new Vector3(2.5f, 29.99f, 2.5f)), Camera.main.WorldToScreenPoint(new Vector3(4.5f, 29.99f, 3.5f)));
+                var queue = kin.GetComponent<CommandQueue>();
+                Assert.True(World.Until(() => queue.CurrentCommand?.Action.ActionType == ActionType.Mine, 500));
+                // the Kin's block walled in as it sets off: no place to work it from is left
+                var held = queue.CurrentCommand.TargetObject.transform.position.ToCoordinate();
+                foreach (var c in new CubicIterator(held - Coordinate.One, held + Coordinate.One).Where(c => Engine.TerrainEntity[c].Empty))
+                    Engine.TerrainEntity[c] = Engine.BlockManager.CreateBlock("Stone1");
+                Engine.TerrainEntity.FinishedModifying(held - Coordinate.One, held + Coordinate.One, UpdateInfo.Delta);
+                Reload(name);
+
+                Time.timeScale = 10f;
+                var rest = new CubicIterator(new Coordinate(2, 29, 2), new Coordinate(4, 29, 3)).Where(c => c != held).ToArray();
+                Assert.True(World.Until(() => rest.All(c => Engine.TerrainEntity[c].Empty), 6000));
                 Assert.Empty(World.Errors);
             }
             finally

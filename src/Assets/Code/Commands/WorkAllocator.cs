@@ -12,6 +12,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using UnityEngine;
 
 namespace Assets.Code.Commands
@@ -23,6 +24,7 @@ namespace Assets.Code.Commands
         [SerializeField]
         private ObservableCommandCollection commands = new ObservableCommandCollection();
         private PropertyNotification propNotify = new PropertyNotification();
+        private ObservableCommandCollection liveCommands;     //the collection the game listens to; a load sets the saved commands in one of their own
 
         private bool _workLoopActive = false;      //is the work loop running?
         private float _time = 0f;
@@ -47,10 +49,27 @@ namespace Assets.Code.Commands
 
         private void Awake()
         {
+            liveCommands = commands;
             commands.CollectionChanged += () =>
             {
                 propNotify.NotifyPropertyChanged(ENTIRE_LIST_PROPERTY_NAME);
             };
+        }
+
+        //a load sets the saved commands in a collection of their own: offer those whose work is still there again through
+        //the one the game listens to
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            ObservableCommandCollection saved = commands;
+            commands = liveCommands;
+            foreach (Command command in saved)
+            {
+                if (command.Action != null && command.TargetObject != null)
+                {
+                    AddCommand(command);
+                }
+            }
         }
 
         private void Start()

@@ -16,6 +16,16 @@ namespace Assets.Code.Library
         public event Action<Command> OnItemAdded;
         public event Action<Command> OnItemRemoved;
 
+        public ObservableCommandCollection()
+        {
+        }
+
+        /// <summary>A collection of these commands: how Json.NET reads a saved one back.</summary>
+        public ObservableCommandCollection(IEnumerable<Command> commands)
+        {
+            items.AddRange(commands);
+        }
+
         public Command this[int index]
         {
             get { return items[index]; }

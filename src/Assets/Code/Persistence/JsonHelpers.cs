@@ -17,6 +17,7 @@ namespace Assets.Code.Persistence
                 new InventoryConverter(),
                 new Vector3Converter(),
                 new DiseaseDefinitionConverter(),
+                new CommandConverter(),
                 new UnityObjectConverter()
             }
         };

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Assets.Code.Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -11,9 +12,10 @@ namespace Assets.Code.Persistence
     /// <summary>
     /// A reference to a scene object (a GameObject with an Identifier) is written as that Identifier's ID and read back,
     /// in the loader's data pass, as the object recreated with that ID; one to a component of it, as ComponentConverter
-    /// writes and reads it (the CommandQueue of a Kin's command set). Any other reference (an asset, a prefab) is not
-    /// save data: it is written as null, and so is an array or list holding no scene object, and the loader leaves null
-    /// fields as the scene or prefab set them.
+    /// writes and reads it (the CommandQueue of a Kin's command set). A prefab the object tracker knows (a plant to plant)
+    /// is written as its prefab ID and read back as that prefab. Any other reference (an asset) is not save data: it is
+    /// written as null, and so is an array or list holding no scene object, and the loader leaves null fields as the scene
+    /// or prefab set them.
     /// </summary>
     public class UnityObjectConverter : JsonConverter
     {
@@ -56,10 +58,10 @@ namespace Assets.Code.Persistence
             var elementType = ElementType(objectType);
             if (elementType == null)
             {
-                return token.Type == JTokenType.Object && objectType.IsAssignableFrom(typeof(GameObject)) ? Find(token.Value<string>("id")) : existingValue;
+                return token.Type == JTokenType.Object && objectType.IsAssignableFrom(typeof(GameObject)) ? Read(token) : existingValue;
             }
             if (token.Type != JTokenType.Array) return existingValue;
-            var items = token.Select(t => t.Type == JTokenType.Object ? Find(t.Value<string>("id")) : null).ToArray();
+            var items = token.Select(t => t.Type == JTokenType.Object ? Read(t) : null).ToArray();
             if (objectType.IsArray)
             {
                 var array = Array.CreateInstance(elementType, items.Length);
@@ -86,15 +88,37 @@ namespace Assets.Code.Persistence
             return identifier != null && !identifier.IsPrefab && !string.IsNullOrEmpty(identifier.ID) ? identifier.ID : null;
         }
 
+        /// <summary>The prefab ID of a prefab the object tracker knows by it; null for anything else.</summary>
+        private static string PrefabID(GameObject go)
+        {
+            var identifier = go != null ? go.GetComponent<Identifier>() : null;
+            return identifier != null && identifier.IsPrefab && !string.IsNullOrEmpty(identifier.PrefabID)
+                && Engine.ObjectTracker.GetPrefabFromIdentifier(identifier.PrefabID) == go ? identifier.PrefabID : null;
+        }
+
         private static void WriteReference(JsonWriter writer, GameObject go)
         {
             var id = SceneID(go);
-            if (id == null)
+            var prefabID = PrefabID(go);
+            if (id != null)
+            {
+                new JObject { { "id", id } }.WriteTo(writer);
+            }
+            else if (prefabID != null)
+            {
+                new JObject { { "prefab", prefabID } }.WriteTo(writer);
+            }
+            else
             {
                 writer.WriteNull();
-                return;
             }
-            new JObject { { "id", id } }.WriteTo(writer);
+        }
+
+        /// <summary>The object a written reference names: a prefab by its prefab ID, else a scene object by its ID.</summary>
+        private static GameObject Read(JToken token)
+        {
+            var prefabID = token.Value<string>("prefab");
+            return prefabID != null ? Engine.ObjectTracker.GetPrefabFromIdentifier(prefabID) : Find(token.Value<string>("id"));
         }
 
         /// <summary>The object of that ID: among those the loader recreated, else in the scene.</summary>

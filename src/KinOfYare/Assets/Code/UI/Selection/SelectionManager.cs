@@ -323,7 +323,6 @@ namespace Assets.Code.UI.Selection
             {
                 foreach(var kvp in actions)
                 {
-                    Engine.WorkAllocator.AddCommand(new Command(kvp.Value, kvp.Value.gameObject));
                     OnWorkFinished(kvp.Key, kvp.Value);
                 }
                 syncDeserialize = true;
