@@ -61,6 +61,14 @@ namespace Game.Tests.Saves
             return kin;
         }
 
+        /// <summary>A farm zone over that range, sown with lettuce and farmed by that Kin.</summary>
+        static void LettuceFarm(KinInfo kin, CoordinateRange range)
+        {
+            var farm = Game.Tests.Zones.ZoneTests.Zone("FarmZone", range).GetComponent<FarmZoneManager>();
+            farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
+            farm.AssignFarmer(kin.gameObject);
+        }
+
         [Fact]
         public void Q1_SaveWritesHeaderRootsAndThumbnail()
         {
@@ -207,9 +215,7 @@ namespace Game.Tests.Saves
             {
                 var kin = Raised(1, KinInfo.WorkType.FarmingCrops, "Hoe");
                 HelperMethods.FindTopTerrainBlock(3, 2, out Coordinate soil);
-                var farm = Game.Tests.Zones.ZoneTests.Zone("FarmZone", new CoordinateRange(soil, soil)).GetComponent<FarmZoneManager>();
-                farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
-                farm.AssignFarmer(kin.gameObject);
+                LettuceFarm(kin, new CoordinateRange(soil, soil));
                 Assert.True(World.Until(() => kin.GetComponent<CommandQueue>().CurrentCommand != null, 1500)); // the farmer sets off to till
                 Reload(name);
 
@@ -238,9 +244,7 @@ namespace Game.Tests.Saves
                 foreach (var c in cells) Engine.TerrainEntity[c] = Engine.BlockManager.CreateBlock("Tilled Dirt");
                 Engine.TerrainEntity.FinishedModifying(cells[0], cells[1], UpdateInfo.Delta);
                 Engine.GlobalInventory.AddToInventory("Lettuce Seed", 2);
-                var farm = Game.Tests.Zones.ZoneTests.Zone("FarmZone", new CoordinateRange(cells[0], cells[1])).GetComponent<FarmZoneManager>();
-                farm.SetSeed(Engine.BlockManager.CreateBlock("Lettuce Seed"));
-                farm.AssignFarmer(kin.gameObject);
+                LettuceFarm(kin, new CoordinateRange(cells[0], cells[1]));
                 // the farmer sets off to plant one cell, the other's planting waits for it
                 Assert.True(World.Until(() => kin.GetComponent<CommandQueue>().CurrentCommand?.Action is PlantAction
                     && Engine.WorkAllocator.Commands.Count(c => c.Action is PlantAction) == 2, 1500));
