@@ -354,10 +354,8 @@ namespace Game.Tests.Saves
             var name = "Q2r " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
-                World.Colony();
-                var kin = Game.Tests.Kin.Folk.Spawn(1)[0];
+                Raised(1, KinInfo.WorkType.Research, null); // the Kin and its desk on ground a load makes again
                 Engine.GlobalInventory.AddToInventory("Roast Chicken", 5);
-                kin.SetWorkable(KinInfo.WorkType.Research, true);
                 Place("ResearchDesk");
                 ResearchTree.Instance.SetActiveCategory("Furniture");
                 Time.timeScale = 10;
