@@ -656,7 +656,7 @@ namespace Assets.Code.Attributes
                     || ! HelperMethods.IsEmptyAround(c, 2) )
                 && trys < 1000)
             {                
-                c = loc + new Coordinate(-10 + HelperMethods.Random.Next(10), -10 + HelperMethods.Random.Next(10), -10 + HelperMethods.Random.Next(10));
+                c = loc + new Coordinate(-10 + HelperMethods.Random.Next(21), -10 + HelperMethods.Random.Next(21), -10 + HelperMethods.Random.Next(21));
                 b = Engine.TerrainEntity[c];
                 inStructure = Engine.BlockManager.OnCube(b, Engine.TerrainEntity[c + Directions.Down]);
                 trys++;
