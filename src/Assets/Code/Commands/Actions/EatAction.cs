@@ -180,6 +180,10 @@ namespace Assets.Code.Commands.Actions
 
         public override void CancelAction()
         {
+            if (Started && target.CompareTag("Table"))
+            {
+                FinishedEating();
+            }
             if (foodModel != null)
             {
                 Object.Destroy(foodModel);
