@@ -58,6 +58,12 @@ namespace Assets.Code.Commands.Actions
 
             var wm = gameObject.GetComponent<WaypointManager>();
             if (wm != null) { wm.Clear(); wm.enabled = true; }
+
+            var abc = gameObject.GetComponent<AnimalBreedingController>();
+            if (abc != null) abc.enabled = true;
+
+            var predator = gameObject.GetComponent<Predator>();
+            if (predator) predator.enabled = true;
             Finished = Started = false; // reset
         }
 
