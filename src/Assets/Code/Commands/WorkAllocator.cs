@@ -352,9 +352,9 @@ namespace Assets.Code.Commands
 
             foreach (GameObject worker in command.AssignedWorkers)
             {
-                CommandQueue queue = worker.GetComponent<CommandQueue>();
+                CommandQueue queue = worker != null ? worker.GetComponent<CommandQueue>() : null;
 
-                if (!queue.HasCommand(command))
+                if (queue == null || !queue.HasCommand(command))
                 {
                     removeWorkers.Add(worker);
                 }
