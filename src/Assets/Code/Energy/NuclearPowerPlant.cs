@@ -74,7 +74,9 @@ namespace Assets.Code.Energy {
 			_affectKinElapsed += Time.deltaTime;
 			if (_affectKinElapsed >= _updateKinRate) {
 				_affectKinElapsed = 0;
-				FatigueKin();
+				if (producer.GenerationRate > 0) {
+					FatigueKin();
+				}
 			}
 		}
 
