@@ -66,6 +66,12 @@ namespace BeardedManStudios.Network
             }
         }
 
+        /// <summary>Destroys a networked object on every peer; this machine is the only one.</summary>
+        public static void Destroy(SimpleNetworkedMonoBehavior behavior)
+        {
+            UnityEngine.Object.Destroy(behavior.gameObject);
+        }
+
         private static void SetupSceneObjectsNow()
         {
             foreach (var behavior in UnityEngine.Object.FindObjectsOfType<SimpleNetworkedMonoBehavior>())

@@ -11,12 +11,16 @@ namespace Assets
     /// </summary>
     public static class ForgeHelper
     {
-        // Destroys a networked object on every peer; this peer is the only one, so destroy it here
+        // Destroys a networked object on every peer; without a network session it is destroyed here only
         public static void NetworkDestroy(GameObject go)
         {
             if (go != null)
             {
-                Object.Destroy(go);
+                var behaviour = go.GetComponent<SimpleNetworkedMonoBehavior>();
+                if (behaviour != null && Networking.PrimarySocket != null)
+                    Networking.Destroy(behaviour);
+                else
+                    Object.Destroy(go);
             }
         }
 
