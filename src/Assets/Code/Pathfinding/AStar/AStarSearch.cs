@@ -94,6 +94,7 @@ namespace Assets.Code.Pathfinding.AStar
 
             Checker(this._openCheck, _current, -1);
             Checker(this._closedCheck, _current, 1);
+            _cheapestClosed = ComputeCheapestNode(_cheapestClosed, _current);
 
             if (_current.Position == _goal)
             {
@@ -208,13 +209,13 @@ namespace Assets.Code.Pathfinding.AStar
             if (_openCheck.ContainsKey(neighbourCoord))
                 openNode = _openCheck[neighbourCoord][0];
 
-            if (closedNode != null && currentNode.MoveCost < closedNode.MoveCost)
+            if (closedNode != null && neighbourNode.MoveCost < closedNode.MoveCost)
             {
                 Checker(_closedCheck, closedNode, -1);
                 _cheapestClosed = ComputeCheapestNode(_cheapestClosed, neighbourNode);
                 Checker(_closedCheck, neighbourNode, 1);
             }
-            else if (openNode != null && currentNode.MoveCost < openNode.MoveCost)
+            else if (openNode != null && neighbourNode.MoveCost < openNode.MoveCost)
             {
                 Checker(_openCheck, openNode, -1);
                 Checker(_openCheck, neighbourNode, 1);
