@@ -227,7 +227,7 @@ namespace Assets.Code.Persistence
                     }
                 }
 
-                identifiers = idents.ToDictionary(k => k.ID, v => v);
+                identifiers = idents.GroupBy(i => i.ID).ToDictionary(g => g.Key, g => g.First());
             }
         }
 
