@@ -164,7 +164,7 @@ namespace Assets.Code.Persistence
 
         private string StripIllegalChars(string saveName)
         {
-            Array.ForEach(Path.GetInvalidPathChars(), c => saveName = saveName.Replace(c.ToString(), string.Empty));
+            Array.ForEach(Path.GetInvalidFileNameChars(), c => saveName = saveName.Replace(c.ToString(), string.Empty));
             return saveName;
         }
 

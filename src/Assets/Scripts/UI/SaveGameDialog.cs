@@ -33,6 +33,7 @@ namespace Assets.Code.UI
         private SaveGame saveGame;
 
         private Button confirmOverwrite;
+        private string saveFolderName;
         public SaveDialogMode DialogMode;
 
         private void Awake()
@@ -58,7 +59,7 @@ namespace Assets.Code.UI
         private void LoadGameFromDisk()
         {
 
-            JObject info = JObject.Parse(System.IO.File.ReadAllText(GameSettings.SaveGameRoot + "/" + saveInfoText.text +
+            JObject info = JObject.Parse(System.IO.File.ReadAllText(GameSettings.SaveGameRoot + "/" + saveFolderName +
                                                                     "/info.dat"));
             int major = (int)info.Value<int>("MajorVersion");
             int minor = (int)info.Value<int>("MinorVersion");
@@ -75,7 +76,7 @@ namespace Assets.Code.UI
                 okbtn.onClick.AddListener(() =>
                 {
                     progressBar.gameObject.SetActive(true);
-                    loadGame.Load(saveInfoText.text);
+                    loadGame.Load(saveFolderName);
                     Destroy(dialog);
                 });
 
@@ -89,7 +90,7 @@ namespace Assets.Code.UI
             else
             {
                 progressBar.gameObject.SetActive(true);
-                loadGame.Load(saveInfoText.text);
+                loadGame.Load(saveFolderName);
             }
 
         }
@@ -197,6 +198,7 @@ namespace Assets.Code.UI
                     thumbnail.texture = tx;
                     thumbnail.enabled = true;
                     saveInfoText.text = saveEntry.FindChild("SaveNameFile", true).GetComponent<Text>().text;
+                    saveFolderName = System.IO.Path.GetFileName(saveFolder);
                     inputText.transform.parent.GetComponent<InputField>().text = saveInfoText.text;
                     if (DialogMode == SaveDialogMode.Load)
                     {
@@ -211,16 +213,14 @@ namespace Assets.Code.UI
             );
             trigger.triggers.Add(entry);
 
-            string saveName = saveEntry.FindChild("SaveNameFile", true).GetComponent<Text>().text;
             saveEntry.FindChild("DeleteButton", true).GetComponent<Button>().onClick.AddListener(() =>
             {
-                string _saveName = saveName;
                 deleteConfirmDialog.SetActive(true);
                 Button deleteOK = deleteConfirmDialog.FindChild("OKButton", true).GetComponent<Button>();
                 deleteOK.onClick.RemoveAllListeners();
                 deleteOK.onClick.AddListener(()=>
                 {
-                    DeleteSaveFolder(GameSettings.SaveGameRoot + "/" + _saveName);
+                    DeleteSaveFolder(saveFolder);
                     deleteConfirmDialog.SetActive(false);
                     PopulateExistingSaves();
                 });
@@ -266,7 +266,7 @@ namespace Assets.Code.UI
         {
             string fileName = !String.IsNullOrEmpty(saveName) ? saveName : placeholderText.text; 
 
-            if (!silent && System.IO.Directory.Exists(GameSettings.SaveGameRoot + "/" + fileName))
+            if (!silent && System.IO.Directory.Exists(GameSettings.SaveGameRoot + "/" + string.Concat(fileName.Split(System.IO.Path.GetInvalidFileNameChars()))))
             {
                 overwriteDialog.SetActive(true);
                 confirmOverwrite.onClick.RemoveAllListeners();
