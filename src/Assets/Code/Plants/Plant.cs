@@ -108,7 +108,7 @@ namespace Assets.Code.Plants
                 return;
             }
 
-            elapsed = e * (growthRate == GrowthRate.Reduced ? 0.25f : 1f) - startTime;
+            elapsed = (e - startTime) * (growthRate == GrowthRate.Reduced ? 0.25f : 1f);
 
             if (updateModel)
             {
@@ -117,7 +117,7 @@ namespace Assets.Code.Plants
 
             if (elapsed >= SecondsToGrow + randomUpdateSeconds)
             {
-                startTime += elapsed;
+                startTime = e;
                 elapsed = 0f;
                 currentStage++;
                 UpdateModel();
