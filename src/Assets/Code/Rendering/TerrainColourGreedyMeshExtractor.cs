@@ -153,14 +153,14 @@ namespace Assets.Code.Rendering
                             {
                                 if (mask[n] != 0)
                                 {
-                                    for (w = 1; x + w < chunkSize && mask[n + w] != 0 && mask[n + w] == mask[n]; ++w) { }
+                                    for (w = 1; x + w < chunkSize && mask[n + w] != 0 && mask[n + w] == mask[n] && object.Equals(maskMeshType[n + w], maskMeshType[n]); ++w) { }
 
                                     bool breakout = false;
                                     for (h = 1; y + h < chunkSize; ++h)
                                     {
                                         for (int _x = 0; _x < w; ++_x)
                                         {
-                                            if (mask[n + _x + h * chunkSize] == 0 || mask[n + _x + h * chunkSize] != mask[n])
+                                            if (mask[n + _x + h * chunkSize] == 0 || mask[n + _x + h * chunkSize] != mask[n] || !object.Equals(maskMeshType[n + _x + h * chunkSize], maskMeshType[n]))
                                             {
                                                 breakout = true;
                                                 break;
