@@ -452,6 +452,7 @@ namespace Assets.Code.UI.Crafting2
                 this.recipeIcons.Add(r, quantityText);
             }
 
+            GlobalInventory.PropertyNotification.OnPropertyChanged -= OnGlobalInventoryUpdated;
             GlobalInventory.PropertyNotification.OnPropertyChanged += OnGlobalInventoryUpdated;
         }
 
