@@ -25,6 +25,7 @@ namespace Assets.Code.UI
 
 		private TooltipTrigger _tooltipTrigger;
 		private GameObject _instance;
+		private bool _visible;
 
 		private void LateUpdate()
 		{
@@ -34,7 +35,7 @@ namespace Assets.Code.UI
 					Controls.Instance.CurrentCamera.WorldToScreenPoint(
 						transform.position + HelperMethods.HalfVector3 + _imageOffset);
 
-				_instance.SetActive(_instance.transform.position.z >= 0);
+				_instance.SetActive(_visible && _instance.transform.position.z >= 0);
 			}
 		}
 
@@ -50,6 +51,7 @@ namespace Assets.Code.UI
 
 		public void ToggleNotification(bool visible)
 		{
+			_visible = visible;
 			if (visible == true)
 			{
 				if (_instance == null)
