@@ -256,6 +256,7 @@ namespace Assets.Code.UI.Taskbar
             switch(pt)
             {
                 case PanelType.Inventory:
+                case PanelType.Category:
                     PopulateIconPanelInventory(g, button);
                     break;
                 case PanelType.Item:
