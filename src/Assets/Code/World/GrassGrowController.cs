@@ -26,7 +26,7 @@ namespace Assets.Code.World
         {
             while (true)
             {
-                while (!GameManager.SceneReady && !Engine.Valid)
+                while (!GameManager.SceneReady || !Engine.Valid)
                 {
                     yield return null;
                 }
