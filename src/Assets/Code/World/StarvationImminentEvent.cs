@@ -111,7 +111,7 @@ namespace Assets.Code.World
 						if ((kin.transform.position.ToCoordinate() - pos).LengthSquared() > _maxCongregationRange * _maxCongregationRange)
 						{
 							var wpManager = kin.GetComponent<WaypointManager>();
-							if ((wpManager.FinalDestination - kin.transform.position).sqrMagnitude > _maxCongregationRange * _maxCongregationRange)
+							if (wpManager.Complete || (wpManager.FinalDestination.ToCoordinate() - pos).LengthSquared() > _maxCongregationRange * _maxCongregationRange)
 							{
 								var pathing = kin.GetComponent<Pathfinder>();
 								if (!pathing.IsPathing)
