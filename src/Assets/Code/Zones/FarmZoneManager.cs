@@ -106,6 +106,11 @@ namespace Assets.Code.Zones
 			CreateCollider();
 		}
 
+		void OnDisable()
+		{
+			monitoring = false;
+		}
+
 		public void LaunchUI()
 		{
 			var canvas = Engine.Canvas.FindChild("UserInterface", true);

@@ -54,6 +54,8 @@ namespace Assets.Code.Zones
 		private void OnEnable()
 		{
 			AllQuarries.Add(this);
+			if (started && GameManager.SceneReady)
+				StartCoroutine(MonitorZone());
 		}
 
 		private void OnDisable()
