@@ -133,6 +133,11 @@ namespace Assets.Code.Zones
             ZoneManagers.Remove(this);
         }
 
+        private void OnDisable()
+        {
+            monitoring = false;
+        }
+
         private void OnEnable()
         {
             CreateCollider();
