@@ -242,7 +242,10 @@ namespace Assets.Code.Commands
         {
             if (!Performable())
             {
-                UnassignWorkPlace();
+                if (!(MoveToTarget && wpmc != null && !wpmc.Complete && wpmc.TotalTargets > 0))
+                {
+                    UnassignWorkPlace();
+                }
                 return;
             }
 
@@ -403,7 +406,7 @@ namespace Assets.Code.Commands
                 {
                     if (restrictedWorkers.Count == 0)
                     {
-                        if (isMaster || MasterCommand.restrictedWorkers.Count == 0)
+                        if (isMaster || MasterCommand == null || MasterCommand.restrictedWorkers.Count == 0)
                         {
                             var wq = Performer.GetComponent<CommandQueue>();
                             wq.RemoveWork(this, true); //cant get to target so remove
