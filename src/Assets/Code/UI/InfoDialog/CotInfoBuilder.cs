@@ -38,8 +38,8 @@ namespace Assets.Code.UI.InfoDialog
 
             string parentsText = cotController.Parent1 == null
                 ? "None"
-                : cotController.Parent1.GetComponent<KinInfo>().FullName + " & " +
-                  cotController.Parent2.GetComponent<KinInfo>().FullName;
+                : cotController.Parent1.GetComponent<KinInfo>().FullName +
+                  (cotController.Parent2 == null ? string.Empty : " & " + cotController.Parent2.GetComponent<KinInfo>().FullName);
             this.CreateValueAttribute("Parents", parentsText, statsPanel.transform);
 
             base.BuildDialog(go);

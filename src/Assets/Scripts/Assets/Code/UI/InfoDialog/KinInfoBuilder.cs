@@ -200,7 +200,7 @@ namespace Assets.Code.UI.InfoDialog
 			var otherChildList = new string[0];
 			if (kinInfo.Parent1 != null)
 				otherChildList = FindBabbies(kinInfo.Parent1.GetComponent<KinInfo>())
-							.Concat(FindBabbies(kinInfo.Parent2.GetComponent<KinInfo>())).ToArray();
+							.Concat(kinInfo.Parent2 != null ? FindBabbies(kinInfo.Parent2.GetComponent<KinInfo>()) : Enumerable.Empty<string>()).ToArray();
 
 			CreateSection(right, "Partner", kinInfo.Partner == null ? "None" : kinInfo.Partner.GetComponent<KinInfo>().FullName);
 			CreateSection(right, "Parents", 
