@@ -148,7 +148,7 @@ namespace Assets.Code.Attributes
         /// </summary>
         void Start()
         {
-            StartCoroutine(InitIventory());
+            RunInit();
         }
 
         bool init;
