@@ -217,7 +217,10 @@ namespace Assets.Code.Commands
         {
             if (KinInfo.DeadKin.Contains(go))
             {
-                allocatedWorkers.Remove(go);
+                if (allocatedWorkers.Remove(go))
+                {
+                    _allocated--;
+                }
                 return true;
             }
             return false;
