@@ -16,6 +16,7 @@ namespace Assets.Code.Objects
         bool manageMeshes;
         LayerMask highlightLayer;
         MeshRenderer[] renderers;
+        System.Collections.Generic.List<MeshRenderer> hiddenRenderers = new System.Collections.Generic.List<MeshRenderer>();
 
         void Awake()
         {
@@ -33,12 +34,14 @@ namespace Assets.Code.Objects
             gameObject.SetLayerRecursively((int)highlightLayer);
 
             renderers = gameObject.GetComponentsInChildren<MeshRenderer>();
+            hiddenRenderers.Clear();
 
             foreach (var r in renderers)
             {
                 if (!r.enabled)
                 {
                     manageMeshes = true;
+                    hiddenRenderers.Add(r);
                     r.enabled = true;
                 }
             }
@@ -52,7 +55,8 @@ namespace Assets.Code.Objects
 
             if (manageMeshes)
             {
-                gameObject.GetComponentsInChildren<MeshRenderer>().ForEach(mr => mr.enabled = true);
+                hiddenRenderers.ForEach(mr => { if (mr != null) mr.enabled = false; });
+                hiddenRenderers.Clear();
             }
         }
 
@@ -67,6 +71,7 @@ namespace Assets.Code.Objects
                         if (!r.enabled)
                         {
                             manageMeshes = true;
+                            hiddenRenderers.Add(r);
                             r.enabled = true;
                         }
                     }
