@@ -62,8 +62,8 @@ namespace Assets.Code.Objects
             if (Valid)
             {
                 CreateSpecificRecipe();
+                ConsumeResources();
             }
-            ConsumeResources();
         }
 
         public ItemStatus Status { get { return status; } }
@@ -222,6 +222,12 @@ namespace Assets.Code.Objects
                 if (craftAction != null)
                     craftAction.CancelAction();
                 craftAction = null;
+                if (operateAction != null)
+                {
+                    operateAction.ActionFinishedEvent -= OnOperateFinished;
+                    operateAction.CancelAction();
+                }
+                operateAction = null;
                 craftSubmitted = false;
             }
             if (submitted)
