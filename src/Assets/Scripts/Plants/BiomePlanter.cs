@@ -550,7 +550,7 @@ namespace Assets.Code.Plants
 
             var plantCollection = plantLookup[biome][plantType];
 
-            var val = (plantType == PlantType.FruitTree) ? HelperMethods.Random.Next(2) : (int)((plantCollection.Count - 1) * value).MidpointRounding();
+            var val = (plantType == PlantType.FruitTree) ? HelperMethods.Random.Next(Math.Min(2, plantCollection.Count)) : (int)((plantCollection.Count - 1) * value).MidpointRounding();
 
             lock (processLock)
             {
