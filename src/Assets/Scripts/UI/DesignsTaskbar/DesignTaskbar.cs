@@ -506,9 +506,24 @@ namespace Assets.Code.UI.DesignsTaskbar
 			}
 			foreach (var p in _prefabObjects)
 			{
-				Engine.GlobalInventory.TakeItem(p.ID, 1);
+				Engine.GlobalInventory.TakeItem(GetPlaceableID(p.ID), 1);
 				this.CreateObject(p);
 			}
+		}
+
+		private static ushort GetPlaceableID(ushort objectID)
+		{
+			var obj = Engine.ObjectManager.GetDetails(objectID);
+			if (!obj.IsPlaceable)
+			{
+				var platformVariants = Engine.ObjectManager.GetGroupPrefabs(obj.ObjectGroup);
+				var placeable = platformVariants.FirstOrDefault(g => g.GetComponent<ObjectDetails>().IsPlaceable);
+				if (placeable != null)
+				{
+					objectID = Engine.BlockManager.GetDefinition(placeable.GetComponent<ObjectDetails>().ObjectName).BlockID;
+				}
+			}
+			return objectID;
 		}
 
 		private void CreateObject(PrefabObject pb)
@@ -622,7 +637,7 @@ namespace Assets.Code.UI.DesignsTaskbar
 			{
 				deg += 360;
 			}
-			while (!Mathf.Approximately(deg, _rotation))
+			while (_activeBuilder != null && !Mathf.Approximately(deg, _rotation))
 			{
 				float distance = (_rotation - _rotationPoint.rotation.eulerAngles.y);
 				int dir = (distance >= 0) ? 1 : -1;
