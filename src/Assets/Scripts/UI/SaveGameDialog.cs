@@ -133,7 +133,7 @@ namespace Assets.Code.UI
             string[] directories = System.IO.Directory.Exists(GameSettings.SaveGameRoot) ? System.IO.Directory.GetDirectories(GameSettings.SaveGameRoot) : new string[0];
             foreach (var d in directories)
             {
-                if (d.ToLower().Contains("autosave"))
+                if (System.IO.Path.GetFileName(d).StartsWith("Autosave_", StringComparison.Ordinal))
                 {
                     count++;
                     DateTime time = System.IO.File.GetLastWriteTime(d + "/info.dat");
