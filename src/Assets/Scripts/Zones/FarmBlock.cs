@@ -75,15 +75,15 @@ namespace Assets.Code.Zones
         [OnLateDeserialized]
         public void OnDeserialize(StreamingContext context)
         {
-            if (harvestCommand != null)
+            if (harvestCommand != null && harvestCommand.Action != null)
             {
                 harvestCommand.Action.ActionFinishedEvent += OnHarvestActionFinished;
             }
-            if (chopCommand != null)
+            if (chopCommand != null && chopCommand.Action != null)
             {
                 chopCommand.Action.ActionFinishedEvent += OnChopActionFinished;
             }
-            if (tillCommand != null)
+            if (tillCommand != null && tillCommand.Action != null)
             {
                 tillCommand.Action.ActionFinishedEvent += OnTillActionFinished;
             }
@@ -583,6 +583,9 @@ namespace Assets.Code.Zones
                 {
                     farmer.GetComponent<CommandQueue>().RemoveWork(plantCommand);
                     Engine.WorkAllocator.RemoveCommand(plantCommand);
+                    OnPlantActionFinished(plantCommand.Action);
+                    plantCommand = null;
+                    plantTarget = null;
                 }
 
             }
