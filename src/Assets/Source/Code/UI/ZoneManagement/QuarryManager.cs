@@ -270,7 +270,7 @@ namespace Assets.Code.UI.ZoneManagement
                 if (ladderShortage < 0)
                 {
                     // Check if another quarry has been created and destroyed.
-                    this.ladderErrorLabel.SetActive(!Engine.GlobalInventory.HasItem(new Item(Engine.BlockManager.CreateBlock("Ladder"), ladderShortage)));
+                    this.ladderErrorLabel.SetActive(!Engine.GlobalInventory.HasItem(new Item(Engine.BlockManager.CreateBlock("Ladder"), -ladderShortage)));
                 }
                 else
                 {
