@@ -33,6 +33,7 @@ namespace Assets.Code.Energy
         [SerializeField] private float elapsed = 0;
         [SerializeField] private float fuelBurnTime = 1;
         [SerializeField] private bool obtainedFuel;
+        private bool burnedThisSecond;
 
         public static readonly ObservableHashset<EnergyProducer> AllProducers = new ObservableHashset<EnergyProducer>();
         [SerializeField] private bool operational = true;
@@ -88,10 +89,14 @@ namespace Assets.Code.Energy
             {
                 fuelConsumed = false;
             }
+            burnedThisSecond |= fuelConsumed;
 
             if (timer >= 1)
             {
                 timer = 0;
+                if (!burnedThisSecond && fuel != null && fuel.Quantity != 0)
+                    GenerationRate = 0;
+                burnedThisSecond = false;
                 if (producingPower != null)
                 {
                     producingPower.SetActive(generateEPS*GenerationRate > 0);
