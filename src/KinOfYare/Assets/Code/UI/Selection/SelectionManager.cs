@@ -1254,7 +1254,7 @@ namespace Assets.Code.UI.Selection
                 cancel = new Coordinate[0];
                 if (previousSnapshot != null)
                 {
-                    var toErase = previousSnapshot.ActiveChildren.Remove(previousSnapshot.ActiveChildren).ToArray();
+                    var toErase = previousSnapshot.ActiveChildren.ToArray();
                     cancel = toErase.Remove(active).ToArray();
                     active = active.Remove(toErase).ToArray();
                 }
