@@ -247,6 +247,7 @@ namespace Assets.Code.SteamIntegration
 					currentLobby =
 						lobbies.First(l => l.Key == lobbyID).Value;
 					currentLobby.JoinLobby();
+					FindObjectOfType<MultiplayerClient>().JoinedLobby(currentLobby.LobbyID);
 					lobbyState = LobbyState.InLobby;
 					TransitionTo(lobbyState);
 				}
