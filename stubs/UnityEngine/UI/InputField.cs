@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.InputField (Unity UI package; not available here). Setting text to a new string shows it in its text component and raises onValueChanged; nothing is typed into it.
+// Stand-in for UnityEngine.UI.InputField (Unity UI package; not available here). Setting text to a new string shows it in its text component and raises onValueChanged; nothing is typed into it. It is focused between ActivateInputField and DeactivateInputField (the host's typing).
 using UnityEngine.Events;
 
 namespace UnityEngine.UI
@@ -21,6 +21,18 @@ namespace UnityEngine.UI
 
         /// <summary>The Text that shows what is typed (Unity's UI menu points it at the field's "Text" child).</summary>
         public Text textComponent { get; set; }
+
+        public bool isFocused { get; private set; }
+
+        public void ActivateInputField()
+        {
+            isFocused = true;
+        }
+
+        public void DeactivateInputField()
+        {
+            isFocused = false;
+        }
 
         public string text
         {

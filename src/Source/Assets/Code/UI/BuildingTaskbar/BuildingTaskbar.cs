@@ -243,7 +243,10 @@ namespace Assets.Code.UI.BuildingTaskbar
 			objectsRect = objects.GetComponent<RectTransform>();
 			search.onValueChanged.AddListener(searchText =>
 			{
-				Controls.Instance.DisableMovement();
+				if (search.isFocused)
+				{
+					Controls.Instance.DisableMovement();
+				}
 				RefreshFilter();
 			});
 			search.onEndEdit.AddListener(s => { Controls.Instance.EnableMovement(); });
@@ -393,7 +396,9 @@ namespace Assets.Code.UI.BuildingTaskbar
 			if (activeBuilder != null)
 			{
 				Destroy(activeBuilder.gameObject);
+				activeBuilder = null;
 			}
+			lastBlockID = 0;
 
 			if (mode == BuildMode.Object)
 			{
