@@ -44,9 +44,11 @@ namespace Assets.Code.Animals {
 
             if ( this.milkAction != null ) {
                 Destroy( this.milkAction );
+                this.milkAction                =  gameObject.AddComponent< MilkAction >();
             }
-
-            this.milkAction                    =  gameObject.GetOrAddComponent< MilkAction >();
+            else {
+                this.milkAction                =  gameObject.GetOrAddComponent< MilkAction >();
+            }
             this.milkAction.ActionFinishedEvent += a => {
                                                        contextActions.RemoveAction( a, "Not ready for milking" );
                                                        Destroy( this.milkAction );

@@ -119,8 +119,12 @@ namespace Assets.Code.Animals
                 return;
 
             if (shearAction)
+            {
                 Destroy(shearAction);
-            shearAction = gameObject.GetOrAddComponent<ShearAction>();
+                shearAction = gameObject.AddComponent<ShearAction>();
+            }
+            else
+                shearAction = gameObject.GetOrAddComponent<ShearAction>();
             shearAction.ActionFinishedEvent += action =>
             {
                 // remove shear action and add again later when wool is regrown
