@@ -125,6 +125,7 @@ namespace Assets.Code.Commands.Skills
         private void SendData(byte[] data)
         {
             Skills = ForgeHelper.ConvertFromByteArray<Skill[]>(data);
+            skillCache = Skills.ToDictionary(s => s.SkillName, s => s);
         }
 
         /// <summary>
