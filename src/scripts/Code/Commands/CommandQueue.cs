@@ -413,7 +413,7 @@ namespace Assets.Code.Commands
 
 		private void RemoveWork(CommandSet commandSet, bool alsoRemoveWorkerRestriction = true)
 		{
-			if (currentCommandSet != null)
+			if (currentCommandSet != null && commandSet == currentCommandSet)
 			{
 				currentCommandSet.Cleanup();
 			}
