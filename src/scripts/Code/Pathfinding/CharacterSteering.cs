@@ -966,6 +966,8 @@ namespace Assets.Code.Pathfinding
                 if (dif > .05f) //weird logic, but the peak of a jump doesnt always start falling
                 {
                     isFalling = true;
+                    fallingRate = 0;
+                    fallingFromY = transform.position.y;
                     fallTarget = CoordPos;
                     fallTarget.Y = (int)transform.position.y;
                 }
