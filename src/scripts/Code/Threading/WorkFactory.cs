@@ -41,8 +41,11 @@ namespace Assets.Code.Threading
 
 		void OnEnable()
 		{
-			if (priorityWorkers.Count != 0)
+			if (priorityWorkers.Count != 0 && !priorityWorkers.Values.All(w => w.Exited))
 				return;
+
+			workers.Clear();
+			priorityWorkers.Clear();
 
 			int threadCount = Environment.ProcessorCount * 2;
 
