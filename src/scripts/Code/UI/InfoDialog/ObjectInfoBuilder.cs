@@ -22,7 +22,8 @@ namespace Assets.Code.UI.InfoDialog
             CreateObjectModel(go);
             CreateInfoTab(go);
 
-            ShowTabPanel(tabPanels[0]);
+            if (tabPanels.Count > 0)
+                ShowTabPanel(tabPanels[0]);
 
             base.BuildDialog(go);
         }
