@@ -221,6 +221,8 @@ namespace Assets.Code.UI.ZoneManagement {
             boxCollider = model.GetComponentInChildren<BoxCollider>(true);
             if (boxCollider == null) {
                 Debug.Log("Missing BoxCollider on " + plant.PlantName + " " + go.name);
+                Destroy(model);
+                model = null;
                 return;
             }
             model.transform.SetParent(objectHolder, false);
