@@ -130,7 +130,7 @@ namespace Assets.Code.Utility
             bool retVal = true;
             // Loop through resource requiements
 
-            foreach (var resourceRequirement in requiredResources)
+            foreach (var resourceRequirement in CollateResources(requiredResources.ToArray()))
             {
                 var qty = resourceRequirement.Quantity;
                 // Loop through all inventory resources

@@ -48,7 +48,7 @@ namespace Assets.Code.UI.InfoDialog
 
         public static bool IsCraftable(ResourceRequirement[] rrs)
         {
-            return rrs.All(r => GetResourceCount(r) >= r.Quantity);
+            return Engine.GlobalInventory.HasResources(rrs);
         }
 
         public static int GetQtyCraftable(ResourceRequirement[] recipe)
