@@ -28,13 +28,13 @@ namespace Game.Tests.Building
         }
 
         /// <summary>Saves the design as the prefab editor does: its blocks and objects from the editor's flat ground (y 0) up.</summary>
-        static void Save()
+        static void Save(string obj)
         {
             var folder = GameSettings.PrefabSaveRoot + "/" + Name;
             Directory.CreateDirectory(folder);
             var blocks = new[] { C(0, 1, 0), C(1, 1, 0), C(0, 2, 0), C(1, 2, 0) }
                 .Select(c => new BlockChange { location = c, id = Play.Id("Brick1"), trackedType = UpdateInfo.Wall });
-            var objects = new[] { new PrefabObject { ID = Play.Id("Ladder"), Position = C(0, 1, 1), Rotation = 0 } };
+            var objects = new[] { new PrefabObject { ID = Play.Id(obj), Position = C(0, 1, 1), Rotation = 0 } };
             var design = new JObject
             {
                 ["Name"] = Name,
@@ -46,11 +46,11 @@ namespace Game.Tests.Building
         }
 
         /// <summary>The editor world with the design saved, the designs taskbar opened and the design's icon clicked.</summary>
-        static DesignTaskbar Open(int bricks = 100)
+        static DesignTaskbar Open(int bricks = 100, string obj = "Ladder")
         {
             Tool.Editor();
             Engine.GlobalInventory.TakeItem("Brick1", 100 - bricks);
-            Save();
+            Save(obj);
             GameObject.Find("Blueprints").GetComponent<Button>().onClick.Invoke();
             UnityPlayer.Frames(2);
             var bar = Object.FindObjectOfType<DesignTaskbar>();
@@ -84,6 +84,17 @@ namespace Game.Tests.Building
             Assert.Equal(96, Tool.Count("Brick1"));
             Assert.Equal(99, Tool.Count("Ladder"));
             Assert.Empty(World.Errors);
+        }
+
+        [Fact]
+        public void F7_AJoinedFenceInTheDesignTakesAPlaceableFenceFromTheStock()
+        {
+            // a fence saved joined (FenceWhiteFront, not placeable) is paid with its group's placeable FenceWhiteRight
+            Open(obj: "FenceWhiteFront");
+            Tool.AimTop(C(3, Floor - 1, 4));
+            Tool.Click();
+            Assert.Single(Ladders());
+            Assert.Equal(99, Tool.Count("FenceWhiteRight"));
         }
 
         [Fact]

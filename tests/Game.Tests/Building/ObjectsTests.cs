@@ -52,6 +52,18 @@ namespace Game.Tests.Building
             Assert.Empty(World.Errors);
         }
 
+        [Fact]
+        public void F5_ABlockPickedBeforeSwitchingTabsIsNotBuiltInObjectMode()
+        {
+            Tool.Editor();
+            var bar = Tool.OpenBuilding();
+            Tool.Pick(bar, "Brick1");
+            // a change of tab forgets the picked block: the objects tab starts no builder for it
+            World.Click("floors");
+            World.Click("objects");
+            Assert.Null(Object.FindObjectOfType<Builder>());
+        }
+
         /// <summary>The building taskbar in object mode with a ladder picked, the ladder placed as the given styles allow.</summary>
         static BuildingTaskbar Ladder(params PlacementStyle[] styles)
         {

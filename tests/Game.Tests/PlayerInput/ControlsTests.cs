@@ -118,6 +118,17 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
+        public void E1_MovementStaysAfterTheBuildSearchIsClearedByATab()
+        {
+            World.Editor();
+            Tool.OpenBuilding();
+            World.Text("Search", "brick");
+            // the tab clears the search (no typing): the camera can still move
+            World.Click("floors");
+            Assert.True(Engine.MainCamera.GetComponent<RtsVoxelCameraKeys>().enabled);
+        }
+
+        [Fact]
         public void E2_RightClickOnAKinSelectsItAndOpensItsActionMenu()
         {
             World.Editor();
