@@ -114,6 +114,19 @@ namespace Game.Tests.Animals
         }
     
         [Fact]
+        public void K3_ACowAndASheepListMilkingAndShearingOnceAndAlive()
+        {
+            World.Colony();
+            foreach (var (type, action) in new[] { ("Cow", ActionType.Milk), ("Sheep", ActionType.Shear) })
+            {
+                var actions = Herd.Spawn(type, World.Ground(2, 2)).GetComponent<ContextActions>();
+                UnityPlayer.Frames(5);
+                Assert.All(actions.Actions, a => Assert.True(a != null));
+                Assert.Single(actions.Actions, a => a.ActionType == action);
+            }
+        }
+
+        [Fact]
         public void K3_ChickensLayInTheCoopAndTheZonesKinCollectsTheEggs()
         {
             World.Colony();

@@ -157,6 +157,19 @@ namespace Game.Tests.Energy
             Assert.False(machine.IsPowered);
         }
 
+        [Fact]
+        public void N1_ACoalPlantWithNothingToPowerIdles()
+        {
+            World.Colony();
+            var idle = Made("CoalPowerPlant", new Vector3(-40, 0, 0)).GetComponent<EnergyProducer>();
+            var loaded = Made("CoalPowerPlant", new Vector3(40, 0, 0)).GetComponent<EnergyProducer>();
+            var machine = Machine(new Vector3(45, 0, 0), 5);
+            Folk.Seconds(6);
+            Assert.Equal(0f, idle.GenerationRate);
+            Assert.True(machine.IsPowered);
+            Assert.True(loaded.GenerationRate > 0);
+        }
+
         /// <summary>An energy object's prefab (the object database's) made at a place, as the game instantiates a placed object.</summary>
         static GameObject Made(string name, Vector3 at)
         {

@@ -338,6 +338,8 @@ namespace Game.Tests.Kin
             Assert.False(disease.IsSick);
             Assert.Equal(1f, disease.ComputeFatigueModifier());
             Assert.Equal(HealthState.Good, kin.Health.Status);
+            Folk.Seconds(1); // the sickness icon stays hidden once well
+            Assert.False(icon.gameObject.activeSelf);
         }
 
         [Fact]
