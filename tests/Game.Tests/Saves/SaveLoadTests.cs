@@ -532,5 +532,40 @@ namespace Game.Tests.Saves
                 Ui.DeleteSave(name + "b");
             }
         }
+
+        [Fact]
+        public void Q3_ASaveNamedWithASlashIsListedLoadedAndDeleted()
+        {
+            var id = "Q3s " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = id + "/farm"; // saved in a folder without the slash: listed, asked before overwriting, loaded, deleted
+            try
+            {
+                World.PrefabEditor();
+                Engine.GlobalInventory.AddToInventory(Engine.BlockManager.CreateBlock("Dirt1"), 23);
+                var count = Engine.GlobalInventory.ItemCount("Dirt1");
+                Ui.SaveAs(name);
+                Ui.SaveAs(name);
+                Assert.True(World.Go("Canvas", "OverwriteDialog").activeSelf);
+                World.Click("NoButton");
+                World.Click("CloseButton");
+                World.Menu();
+                Ui.PickSave(name);
+                World.Click("LoadGameButton");
+                World.Started(GameMode.LoadGame);
+                Assert.Equal(count, Engine.GlobalInventory.ItemCount("Dirt1"));
+
+                World.Menu();
+                World.Click("Load");
+                World.Click(name + "/DeleteButton");
+                World.Click("OKButton");
+                Assert.False(Directory.Exists(Ui.SaveFolder(id + "farm")));
+                Assert.DoesNotContain(name, Ui.Texts(World.Go("Canvas", "ExistingSaves").transform));
+            }
+            finally
+            {
+                Ui.DeleteSave(id);
+                Ui.DeleteSave(id + "farm");
+            }
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace Game.Tests.Start
     {
         static string[] Autosaves()
         {
-            return Directory.GetDirectories(GameSettings.SaveGameRoot).Where(d => d.ToLower().Contains("autosave")).ToArray();
+            return Directory.GetDirectories(GameSettings.SaveGameRoot).Where(d => Path.GetFileName(d).StartsWith("Autosave_")).ToArray();
         }
 
         /// <summary>A loaded colony (autosave runs for new and loaded games): the prefab editor's world saved, then loaded from the menu.</summary>
@@ -55,6 +55,7 @@ namespace Game.Tests.Start
             Directory.CreateDirectory(GameSettings.SaveGameRoot);
             foreach (var old in Autosaves()) Directory.Delete(old, true);
             var gm = LoadedGame();
+            var mine = GameSettings.SaveGameRoot + "/My autosave";
             try
             {
                 // Six older autosaves: copies of the save's description.
@@ -63,6 +64,9 @@ namespace Game.Tests.Start
                     Directory.CreateDirectory(GameSettings.SaveGameRoot + "/Autosave_old" + i);
                     File.Copy(GameSettings.SaveGameRoot + "/colony/info.dat", GameSettings.SaveGameRoot + "/Autosave_old" + i + "/info.dat");
                 }
+                Directory.CreateDirectory(mine); // a player's save so named, older than the autosaves, is kept
+                File.Copy(GameSettings.SaveGameRoot + "/colony/info.dat", mine + "/info.dat");
+                File.SetLastWriteTime(mine + "/info.dat", System.DateTime.Now.AddDays(-1));
                 GameManager.AutoSaveMins = 1;
                 var dialog = Wiring.Get<GameObject>(gm, "autoSaveDialog");
 
@@ -74,11 +78,13 @@ namespace Game.Tests.Start
                 World.Until(() => !dialog.activeSelf, "the autosave");
                 World.Until(() => Autosaves().Any(d => File.Exists(d + "/info.dat") && !d.Contains("_old")), "the autosave's files");
                 Assert.Equal(5, Autosaves().Length);
+                Assert.True(File.Exists(mine + "/info.dat"));
             }
             finally
             {
                 foreach (var save in Autosaves()) Directory.Delete(save, true);
                 Directory.Delete(GameSettings.SaveGameRoot + "/colony", true);
+                if (Directory.Exists(mine)) Directory.Delete(mine, true);
             }
         }
     }
