@@ -182,6 +182,19 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
+        public void O5_DuringStarvationAnIdleKinFarFromTheCookingIsSentThere()
+        {
+            World.Colony();
+            var kin = Folk.Spawn(1)[0];
+            var pot = Object.Instantiate(Engine.ObjectManager.GetPrefabFromName("CookingPot"));
+            Wiring.Set(pot.GetComponent<ObjectDetails>(), "objectType", "Cooking");
+            pot.transform.position = World.Ground(16, 16).ToVector3();
+            Engine.ObjectTracker.TrackObject(pot);
+            // no meals: the idle Kin by the origin is sent near the congregation point (within 4 of the far cooking pot)
+            Assert.True(World.FastUntil(() => (kin.WaypointManager.FinalDestination - pot.transform.position).magnitude < 12, 700));
+        }
+
+        [Fact]
         public void O5_DuringStarvationOnlyCookingMachinesAreWorked()
         {
             World.Colony();

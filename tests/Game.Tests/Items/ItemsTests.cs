@@ -153,6 +153,21 @@ namespace Game.Tests.Items
         }
 
         [Fact]
+        public void M3_AnItemReorderedWhileOperatedIsMadeOnce()
+        {
+            World.Colony();
+            var kin = Crafter();
+            var bench = Machine("CraftingBench", World.Ground(3, 3));
+            int fences = Store.ItemCount("FenceWhiteRight"), gates = Store.ItemCount("GateLeft");
+            Folk.Call(bench, "EnqueueItem", "FenceWhiteRight");
+            Folk.Call(bench, "EnqueueItem", "GateLeft");
+            Assert.True(World.Until(() => kin.CommandQueue.HasActionType(Assets.Code.Commands.Actions.ActionType.Operate), 3000));
+            Folk.Call(bench, "ReorderItem", 0, 1); // put behind the gate while the Kin operates the bench for it: made once
+            Assert.True(World.Until(() => Queue(bench).Length == 0 && !Engine.WorkAllocator.Commands.Any(), 6000));
+            Assert.Equal(new[] { fences + 1, gates + 1 }, new[] { Store.ItemCount("FenceWhiteRight"), Store.ItemCount("GateLeft") });
+        }
+
+        [Fact]
         public void M3_DequeuedItemsGiveBackTheirResources()
         {
             World.Colony();
@@ -169,6 +184,10 @@ namespace Game.Tests.Items
             Folk.Call(bench, "DequeueItem", 5);
             Assert.Equal(new[] { "FenceWhiteRight" }, Queue(bench));
             Assert.Equal(98, Store.ItemCount("Wood"));
+
+            Store.TakeItem("Wood", 98);
+            Folk.Call(bench, "EnqueueItem", "GateLeft"); // without its resources an item is not queued
+            Assert.Equal(new[] { "FenceWhiteRight" }, Queue(bench));
         }
 
         [Fact]

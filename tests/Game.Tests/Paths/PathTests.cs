@@ -96,6 +96,8 @@ namespace Game.Tests.Paths
             Assert.True(search.Completed);
             Assert.False(search.FoundPath);
             Assert.DoesNotContain(top, search.Path);
+            Assert.Equal(start, search.Path.Last()); // the fallback path leads from the start to a cell beside the pillar
+            Assert.InRange((search.Path[0] - top).LengthSquared(), 17, 18);
 
             var walker = Walker(start);
             walker.GetComponent<Pathfinder>().PathTo(top);

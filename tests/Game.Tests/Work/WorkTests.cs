@@ -104,6 +104,9 @@ namespace Game.Tests.Work
 
             Assert.True(World.Until(() => commands.Any(c => c.AssignedWorkers.Contains(kin.gameObject)), 300));
             Assert.Empty(World.Errors);
+
+            commands[1].AssignWorker(null); // a worker gone from a command: the maintenance still drops the commands of gone targets
+            Assert.True(World.FastUntil(() => !Engine.WorkAllocator.Commands.Contains(commands[0]), 700));
         }
 
         [Fact]
