@@ -13,7 +13,7 @@ namespace Assets.Code.Animals {
         private static          TOD_Sky               timeOfDay;
         private static          GameObject            _owlPrefab;
         private                 GameObject[]          _sittingPoints;
-        private const           int                   GLOBAL_BAT_LIMIT     = 10;
+        private const           int                   GLOBAL_OWL_LIMIT     = 10;
         private const           float                 MIN_SPEED            = 2f;
         private const           float                 MAX_SPEED            = 7f;
         private const           float                 ACCELERATION_RATE    = 2.5f;
@@ -47,21 +47,21 @@ namespace Assets.Code.Animals {
         private void Update() {
             if ( timeOfDay != null ) {
                 if ( timeOfDay.Cycle.Hour >= END_HOUR && timeOfDay.Cycle.Hour <= START_HOUR ) {
-                    DespawnBats();
+                    DespawnOwls();
                 }
-                else if ( s_owlCount < GLOBAL_BAT_LIMIT ) {
+                else if ( s_owlCount < GLOBAL_OWL_LIMIT ) {
                     this._elapsed += Time.deltaTime;
 
                     if ( this._elapsed >= _releaseTarget ) {
                         this._elapsed = 0f;
 
-                        SpawnBat();
+                        SpawnOwl();
                     }
                 }
             }
         }
 
-        private void SpawnBat() {
+        private void SpawnOwl() {
             var owl = Instantiate( _owlPrefab );
             owl.transform.position = transform.position;
 
@@ -78,7 +78,7 @@ namespace Assets.Code.Animals {
             RendererManager.Instance.Track( owl );
         }
 
-        private void DespawnBats() {
+        private void DespawnOwls() {
             if ( this._owls.Count > 0 ) {
                 s_owlCount -= this._owls.Count;
                 this._owls.ForEach( RendererManager.Instance.UnTrack );
@@ -88,7 +88,7 @@ namespace Assets.Code.Animals {
         }
 
         private void OnDestroy() {
-            DespawnBats();
+            DespawnOwls();
 
             AllEmitters.Remove( this );
         }
