@@ -65,7 +65,7 @@ namespace Host
             Wiring.Set(wool, "shavedTorsoPrefab", Prefabs.Prefab("Animals/ShavedTorso"));
             Wiring.Set(wool, "shavedScale", Vector3.one);
             var chicken = Animal("Chicken", "EggLayer");
-            var eggs = (MonoBehaviour)Make.Get(chicken, "EggLayer");
+            var eggs = Make.Get(chicken, "EggLayer");
             Wiring.Set(eggs, "LayEggsSeconds", 300f);
             Wiring.Set(eggs, "CoopMaxDistance", 32f);
 

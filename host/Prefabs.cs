@@ -180,11 +180,11 @@ namespace Host
             Teleporter = ObjectPrefab("Teleporter", "Teleporter", "Teleporter", null);
             Objects.Remove(Teleporter);
             Wiring.Set(Make.Get(Teleporter, "EntityVolume"), "impathable", false); // the new Kin stand in it: it must not wall them in
-            foreach (var def in ((IEnumerable<object>)blocks).ToList())
+            foreach (var def in blocks.ToList())
             {
-                var itemType = Prop(def, "ItemType").ToString();
-                var name = (string)Prop(def, "Name");
-                var category = (string)Prop(def, "Category");
+                var itemType = def.ItemType.ToString();
+                var name = def.Name;
+                var category = def.Category;
                 // the white fence's models share its group: where fences meet, ConnectedBlocksProcessor swaps in the unplaceable ones
                 var fence = name.StartsWith("FenceWhite");
                 if (itemType != "Placeable" && itemType != "Constructable" && !fence) continue;
@@ -309,11 +309,6 @@ namespace Host
         {
             var f = c.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
             return System.Enum.Parse(f.FieldType, value);
-        }
-
-        static object Prop(object o, string name)
-        {
-            return o.GetType().GetProperty(name).GetValue(o);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using UnityEngine;
 
 namespace Assets.Code.Library
@@ -32,7 +31,7 @@ namespace Assets.Code.Library
                 for (int m = 0; m < matrixCount; m++)
                 {
                     int nameLength = reader.ReadByte();
-                    Encoding.ASCII.GetString(reader.ReadBytes(nameLength));
+                    reader.ReadBytes(nameLength); // the matrix's name
 
                     int sx = (int)reader.ReadUInt32();
                     int sy = (int)reader.ReadUInt32();

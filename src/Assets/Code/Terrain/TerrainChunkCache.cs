@@ -12,7 +12,7 @@ namespace Assets.Code.Terrain
     [Serializable]
     public class TerrainChunkCache
     {
-        public int ChunkSize = 32;
+        public int ChunkSize = Entity.CHUNK_SIZE;
 
         [NonSerialized]
         private ConcurrentDictionary<Coordinate, Chunk> chunks = new ConcurrentDictionary<Coordinate, Chunk>();

@@ -40,10 +40,9 @@ namespace Assets.Code.Utility
         {
             hit = Coordinate.Zero;
             normal = Coordinate.Up;
-            var camera = Camera.main;
-            if (camera == null || Engine.TerrainEntity == null) return false;
+            if (Camera.main == null || Engine.TerrainEntity == null) return false;
 
-            var previous = (Coordinate?)null;
+            Coordinate? previous = null;
             foreach (var cell in Picking.GetCellsOnRay(CursorRay(), PickDistance))
             {
                 if (!Engine.TerrainEntity[cell].Empty)
