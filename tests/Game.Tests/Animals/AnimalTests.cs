@@ -19,7 +19,7 @@ namespace Game.Tests.Animals
     public class AnimalTests
     {
         [Fact]
-        public void K1_FarmAnimalsAreRegisteredUntilTheyAreGone()
+        public void FarmAnimalsAreRegisteredUntilTheyAreGone()
         {
             World.Colony();
             var cow = Herd.Spawn(Herd.Prefab("Cow"), World.Ground(2, 2));
@@ -36,7 +36,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K1_YoungAnimalGrowsIntoTheAdultOfItsGender()
+        public void YoungAnimalGrowsIntoTheAdultOfItsGender()
         {
             World.Colony();
             var adult = Herd.Prefab("Sheep", true, Gender.Male);
@@ -60,7 +60,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K2_IdleAnimalWandersAndGrazesTheGrass()
+        public void IdleAnimalWandersAndGrazesTheGrass()
         {
             World.Colony();
             var start = World.Ground(-10, 0);
@@ -78,7 +78,7 @@ namespace Game.Tests.Animals
         }
     
         [Fact]
-        public void K3_CowFillsWithMilkOffersMilkingAndStartsAgainWhenMilked()
+        public void CowFillsWithMilkOffersMilkingAndStartsAgainWhenMilked()
         {
             World.Colony();
             var cow = Herd.Spawn("Cow", World.Ground(2, 2));
@@ -96,7 +96,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K3_ShornSheepRegrowsItsWool()
+        public void ShornSheepRegrowsItsWool()
         {
             World.Colony();
             var sheep = Make.Get(Herd.Spawn("Sheep", World.Ground(2, 2)), "Wool");
@@ -114,7 +114,7 @@ namespace Game.Tests.Animals
         }
     
         [Fact]
-        public void K3_ACowAndASheepListMilkingAndShearingOnceAndAlive()
+        public void ACowAndASheepListMilkingAndShearingOnceAndAlive()
         {
             World.Colony();
             foreach (var (type, action) in new[] { ("Cow", ActionType.Milk), ("Sheep", ActionType.Shear) })
@@ -127,7 +127,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K3_ChickensLayInTheCoopAndTheZonesKinCollectsTheEggs()
+        public void ChickensLayInTheCoopAndTheZonesKinCollectsTheEggs()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -155,7 +155,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K6_PredatorFromTheMapEdgeHuntsNearbyPrey()
+        public void PredatorFromTheMapEdgeHuntsNearbyPrey()
         {
             World.Colony();
             var spawner = Object.FindObjectOfType<PredatorSpawner>();
@@ -171,7 +171,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K6_TheWolfOfSpawnpredatorShowsItsProfileCardWhenClicked()
+        public void TheWolfOfSpawnpredatorShowsItsProfileCardWhenClicked()
         {
             Building.Tool.Editor();
             GameManager.GameMode = GameMode.New; // the editor's world, played: a click opens profiles
@@ -190,7 +190,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K7_WispsAndOwlsComeOutAtNightAndGoAtDawn()
+        public void WispsAndOwlsComeOutAtNightAndGoAtDawn()
         {
             World.Colony();
             var sky = Object.FindObjectOfType<TOD_Sky>();
@@ -211,7 +211,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K7_BeesLeaveTheApiarysHiveByDayAndItsStoreFillsWithHoney()
+        public void BeesLeaveTheApiarysHiveByDayAndItsStoreFillsWithHoney()
         {
             World.Colony();
             GameManager.GameMode = GameMode.New; // placed as in a played game (the prefab editor places bare models)
@@ -231,7 +231,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K8_AnimalCapGrowsWithTheWorldAndStopsBreeding()
+        public void AnimalCapGrowsWithTheWorldAndStopsBreeding()
         {
             World.Colony();
             var caps = new[] { WorldSize.Small, WorldSize.Medium, WorldSize.Large, WorldSize.ExtraLarge, WorldSize.Huge }.Select(w =>
@@ -273,7 +273,7 @@ namespace Game.Tests.Animals
         }
     
         [Fact]
-        public void K4_HuntedAnimalDiesAndLeavesItsMeat()
+        public void HuntedAnimalDiesAndLeavesItsMeat()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -292,7 +292,7 @@ namespace Game.Tests.Animals
         }
 
         [Fact]
-        public void K5_ShepherdBringsTheZonesAnimalsHome()
+        public void ShepherdBringsTheZonesAnimalsHome()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];

@@ -15,7 +15,7 @@ namespace Game.Tests.Building
     public class BuildTests
     {
         [Fact]
-        public void F3_BuildTaskbarPlacesABlockFromTheInventoryUntilEscape()
+        public void BuildTaskbarPlacesABlockFromTheInventoryUntilEscape()
         {
             Tool.Editor();
             var bar = Tool.OpenBuilding();
@@ -44,7 +44,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F3_InAPlayedWorldBlocksComeFromTheInventoryAndTheBuilderStopsWhenTheyRunOut()
+        public void InAPlayedWorldBlocksComeFromTheInventoryAndTheBuilderStopsWhenTheyRunOut()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New; // the same world played: the taskbar counts what it uses

@@ -10,12 +10,12 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
-    /// <summary>The Cancel designation (F2) over another designation's blocks.</summary>
+    /// <summary>The Cancel designation over another designation's blocks.</summary>
     [Collection("Player")]
     public class CancelTests
     {
         [Fact]
-        public void F2_CancelOverAMineDesignationRemovesIt()
+        public void CancelOverAMineDesignationRemovesIt()
         {
             Tool.Editor();
             // the editor hides the designation icons: their buttons pressed as a click on them would
@@ -34,7 +34,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F2_CancelOverPartOfAMineDesignationKeepsTheRest()
+        public void CancelOverPartOfAMineDesignationKeepsTheRest()
         {
             Tool.Editor();
             GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();

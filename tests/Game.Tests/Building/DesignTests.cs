@@ -66,7 +66,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F7_DesignIsListedShowsWhatItNeedsAndIsPlacedWhereClicked()
+        public void DesignIsListedShowsWhatItNeedsAndIsPlacedWhereClicked()
         {
             var bar = Open();
             Assert.Equal(Name, Wiring.Get<Text>(bar, "_detailHeadingText").text);
@@ -87,7 +87,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F7_AJoinedFenceInTheDesignTakesAPlaceableFenceFromTheStock()
+        public void AJoinedFenceInTheDesignTakesAPlaceableFenceFromTheStock()
         {
             // a fence saved joined (FenceWhiteFront, not placeable) is paid with its group's placeable FenceWhiteRight
             Open(obj: "FenceWhiteFront");
@@ -98,7 +98,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F7_WithoutTheResourcesTheDesignCannotBePlacedUntilTheyCome()
+        public void WithoutTheResourcesTheDesignCannotBePlacedUntilTheyCome()
         {
             var bar = Open(3);
             Assert.Contains("Need Resources", Wiring.Get<Text>(bar, "_detailInfoText").text);
@@ -113,7 +113,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F8_ADesignSavedInTheEditorIsListedInTheDesignsTaskbar()
+        public void ADesignSavedInTheEditorIsListedInTheDesignsTaskbar()
         {
             Tool.Editor();
             Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), C(2, Floor, 2));
@@ -128,7 +128,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F7_DesignIsRefusedWhereItMeetsABlockAndTurnsWithE()
+        public void DesignIsRefusedWhereItMeetsABlockAndTurnsWithE()
         {
             var bar = Open();
             Play.Build(UpdateInfo.Wall, Play.Id("Brick2"), C(4, Floor + 1, 4));

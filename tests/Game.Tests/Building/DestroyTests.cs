@@ -20,7 +20,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F6_DestroySlabRemovesTheBlocksAndObjectsOfTheAreaAndGivesThemBack()
+        public void DestroySlabRemovesTheBlocksAndObjectsOfTheAreaAndGivesThemBack()
         {
             Tool.Editor();
             Play.Build(UpdateInfo.Floor, Play.Id("WoodPlank1"), C(2, Floor, 3), C(3, Floor, 3), C(2, Floor, 4), C(3, Floor, 4), C(5, Floor, 4));
@@ -45,7 +45,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F6_InAPlayedWorldOnlyWhatPlayersBuiltIsDestroyed()
+        public void InAPlayedWorldOnlyWhatPlayersBuiltIsDestroyed()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New;
@@ -67,7 +67,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F6_DestroyWallTakesAThreeHighLineAlongTheLongerAxis()
+        public void DestroyWallTakesAThreeHighLineAlongTheLongerAxis()
         {
             Tool.Editor();
             var bricks = new CubicIterator(C(2, Floor, 3), C(5, Floor + 3, 5)).ToArray();

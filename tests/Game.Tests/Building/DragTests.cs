@@ -13,7 +13,7 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Building
 {
-    /// <summary>Mouse drags in the game's normal controls: box selection (E6) and designations over a range (F2), on the editor world's flat floor (at y 0).</summary>
+    /// <summary>Mouse drags in the game's normal controls: box selection and designations over a range, on the editor world's flat floor (at y 0).</summary>
     [Collection("Player")]
     public class DragTests
     {
@@ -44,7 +44,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void E6_DraggingABoxSelectsTheObjectsInside()
+        public void DraggingABoxSelectsTheObjectsInside()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New; // box selection is off in the prefab editor: the same world, played
@@ -55,7 +55,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void E6_ABoxTakesOnlyTheObjectsOfOneKind()
+        public void ABoxTakesOnlyTheObjectsOfOneKind()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New;
@@ -71,7 +71,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void E6_ClickOnAResearchDeskOpensItsDialogWhereACategoryAndOKSetTheResearch()
+        public void ClickOnAResearchDeskOpensItsDialogWhereACategoryAndOKSetTheResearch()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New;
@@ -100,7 +100,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F2_MineDesignationDraggedOverAnAreaMarksEveryBlock()
+        public void MineDesignationDraggedOverAnAreaMarksEveryBlock()
         {
             Tool.Editor();
             var before = Engine.WorkAllocator.Commands.Count;
@@ -116,7 +116,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F2_TheNextWorldFromTheMenuTakesDesignationsWhereTheLastHadThem()
+        public void TheNextWorldFromTheMenuTakesDesignationsWhereTheLastHadThem()
         {
             Tool.Editor();
             GameObject.Find("MasterIconPanel").transform.Find("Mine").GetComponent<Button>().onClick.Invoke();

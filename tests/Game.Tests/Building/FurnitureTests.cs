@@ -15,7 +15,7 @@ namespace Game.Tests.Building
     public class FurnitureTests
     {
         [Fact]
-        public void F5_FurnitureMachinesDeskAndDoorArePlacedFromTheObjectPanelReadyToUse()
+        public void FurnitureMachinesDeskAndDoorArePlacedFromTheObjectPanelReadyToUse()
         {
             Tool.Editor();
             GameManager.GameMode = GameMode.New; // in the prefab editor a placed object is a dummy: the same world, played

@@ -25,12 +25,10 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F5_ObjectIsPlacedTurnedWithEAndMovedByClickingIt()
+        public void ObjectIsPlacedTurnedWithEAndMovedByClickingIt()
         {
             Tool.Editor();
-            var bar = Tool.OpenBuilding();
-            Tool.Tap(bar, "objects");
-            Tool.Pick(bar, "Ladder");
+            var bar = Ladder(PlacementStyle.Single);
             Tool.AimTop(C(3, Floor - 1, 4));
             Tool.Press(KeyCode.E);
             Tool.Click();
@@ -53,7 +51,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F5_ABlockPickedBeforeSwitchingTabsIsNotBuiltInObjectMode()
+        public void ABlockPickedBeforeSwitchingTabsIsNotBuiltInObjectMode()
         {
             Tool.Editor();
             var bar = Tool.OpenBuilding();
@@ -75,7 +73,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F5_AnObjectIsRefusedWhereAnotherObjectStands()
+        public void AnObjectIsRefusedWhereAnotherObjectStands()
         {
             Tool.Editor();
             NetworkedInstanceHelper.Instance.RequestCreateObject(Play.Id("Ladder"), C(3, Floor, 4), 0);
@@ -92,7 +90,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F5_AutoColumnRunsFromTheWallFaceDownToTheGroundFacingOut()
+        public void AutoColumnRunsFromTheWallFaceDownToTheGroundFacingOut()
         {
             Tool.Editor();
             Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), C(5, Floor, 4), C(5, Floor + 1, 4), C(5, Floor + 2, 4));
@@ -107,7 +105,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F5_PerimeterPlacesObjectsAroundTheRectangleOnly()
+        public void PerimeterPlacesObjectsAroundTheRectangleOnly()
         {
             Tool.Editor();
             Ladder(PlacementStyle.Perimeter);
@@ -122,7 +120,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F5_InsetObjectTakesTheGroundBlocksPlaceAndGivesItBackButNotAPlayersBlock()
+        public void InsetObjectTakesTheGroundBlocksPlaceAndGivesItBackButNotAPlayersBlock()
         {
             Tool.Editor();
             Play.Build(UpdateInfo.Wall, Play.Id("Brick1"), C(5, Floor, 5));

@@ -24,7 +24,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F9_MineSelectorMarksEveryBlockOfTheDraggedAreaForMining()
+        public void MineSelectorMarksEveryBlockOfTheDraggedAreaForMining()
         {
             Launch();
             var before = Engine.WorkAllocator.Commands.Count;
@@ -41,7 +41,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F9_AreaWithAnEmptyBlockIsRefusedAndEscapeEndsTheSelector()
+        public void AreaWithAnEmptyBlockIsRefusedAndEscapeEndsTheSelector()
         {
             Launch();
             Play.Build(UpdateInfo.Delta, 0, C(1, 0, 3)); // a hole in the floor

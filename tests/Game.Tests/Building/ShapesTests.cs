@@ -19,7 +19,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F4_SlabFillsTheAreaBetweenTwoClicksAsFloor()
+        public void SlabFillsTheAreaBetweenTwoClicksAsFloor()
         {
             Tool.Editor();
             var bar = Tool.OpenBuilding();
@@ -37,7 +37,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F4_WallRunsAlongTheLongerAxisThreeHighAndAltTakesItDown()
+        public void WallRunsAlongTheLongerAxisThreeHighAndAltTakesItDown()
         {
             Tool.Editor();
             var bar = Tool.OpenBuilding();
@@ -64,7 +64,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F4_ColumnIsRefusedWhereAnObjectStandsAndCtrlRemovesFromTheBlockUp()
+        public void ColumnIsRefusedWhereAnObjectStandsAndCtrlRemovesFromTheBlockUp()
         {
             Tool.Editor();
             var bar = Tool.OpenBuilding();
@@ -91,7 +91,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F4_WallLoopBuildsTheFourSidesOfTheRectangle()
+        public void WallLoopBuildsTheFourSidesOfTheRectangle()
         {
             Tool.Editor();
             var bar = Tool.OpenBuilding();

@@ -25,7 +25,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F1_TaskbarIconsStartAndStopTheirDesignation()
+        public void TaskbarIconsStartAndStopTheirDesignation()
         {
             World.Editor();
             var controls = Assets.Code.UI.Controls.Instance;
@@ -49,7 +49,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F1_SeedIconListsTheSeedsHeldAndASeedOpensItsPanel()
+        public void SeedIconListsTheSeedsHeldAndASeedOpensItsPanel()
         {
             World.Editor();
             World.Click("Seed");
@@ -65,7 +65,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F2_ASeedsIconPlantsOnTilledDirtAndAKinPlantsIt()
+        public void ASeedsIconPlantsOnTilledDirtAndAKinPlantsIt()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -87,9 +87,9 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F1_DesignsIconOpensTheDesignsTaskbar()
+        public void DesignsIconOpensTheDesignsTaskbar()
         {
-            var save = "F1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);
@@ -105,7 +105,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F2_MineDesignationOnAGroundBlockCreatesWorkThere()
+        public void MineDesignationOnAGroundBlockCreatesWorkThere()
         {
             World.Editor();
             var controls = Assets.Code.UI.Controls.Instance;
@@ -132,7 +132,7 @@ namespace Game.Tests.Building
         }
 
         [Fact]
-        public void F8_PrefabEditorIsASmallSunlitWorldWithDesignButtons()
+        public void PrefabEditorIsASmallSunlitWorldWithDesignButtons()
         {
             World.Editor();
             Assert.Equal(GameMode.PrefabEditor, GameManager.GameMode);

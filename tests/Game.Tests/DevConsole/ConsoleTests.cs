@@ -31,7 +31,7 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S1_CheatsOnlyAfterIdkfaThenGiveAndTake()
+        public void CheatsOnlyAfterIdkfaThenGiveAndTake()
         {
             World.PrefabEditor();
             var dirt = Engine.GlobalInventory.ItemCount("Dirt1");
@@ -56,7 +56,7 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S1_TimeWeatherFreezeAndBadArguments()
+        public void TimeWeatherFreezeAndBadArguments()
         {
             World.PrefabEditor();
             Command("/idkfa");
@@ -81,9 +81,9 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S2_DebugWindowLogsTheSaveResult()
+        public void DebugWindowLogsTheSaveResult()
         {
-            var save = "S2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.PrefabEditor();
@@ -97,7 +97,7 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S3_F6ShowsAnIconForEachCommand()
+        public void F6ShowsAnIconForEachCommand()
         {
             World.PrefabEditor();
             var target = new GameObject("Tree");
@@ -118,7 +118,7 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S1_DebugSwitchesToTheFreeCameraAndBack()
+        public void DebugSwitchesToTheFreeCameraAndBack()
         {
             World.Editor();
             var main = Engine.MainCamera.gameObject;
@@ -140,12 +140,12 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S4_PathDebuggersShowPathRegionsOnceTurnedOn()
+        public void PathDebuggersShowPathRegionsOnceTurnedOn()
         {
-            var save = "S4 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
-                S4(save);
+                ShowPathRegions(save);
             }
             finally
             {
@@ -153,7 +153,7 @@ namespace Game.Tests.DevConsole
             }
         }
 
-        static void S4(string save)
+        static void ShowPathRegions(string save)
         {
             Ui.LoadedGame(save);
             var go = GameObject.Find("PathDebug");
@@ -192,7 +192,7 @@ namespace Game.Tests.DevConsole
         }
 
         [Fact]
-        public void S5_LoadingStagesShownInTheDebugText()
+        public void LoadingStagesShownInTheDebugText()
         {
             World.Menu();
             World.Click("New");

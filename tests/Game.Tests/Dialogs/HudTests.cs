@@ -12,9 +12,9 @@ namespace Game.Tests.Dialogs
     public class HudTests
     {
         [Fact]
-        public void P5_TimedTipShowsOnceWhenItsTimeComes()
+        public void TimedTipShowsOnceWhenItsTimeComes()
         {
-            var save = "P5 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);
@@ -31,9 +31,9 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P6_HudCountsKinEnergyAndMealsFromInventory()
+        public void HudCountsKinEnergyAndMealsFromInventory()
         {
-            var save = "P6 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);

@@ -20,7 +20,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P1_ObjectProfileBuildsDialogModelAndTabThenCloses()
+        public void ObjectProfileBuildsDialogModelAndTabThenCloses()
         {
             World.PrefabEditor();
             var thing = Object.Instantiate(Host.Prefabs.Objects.First());

@@ -14,7 +14,7 @@ namespace Game.Tests.Dialogs
     public class MessageTests
     {
         [Fact]
-        public void P2_StatusToastsFadeAfterFiveSecondsCriticalAfterThirty()
+        public void StatusToastsFadeAfterFiveSecondsCriticalAfterThirty()
         {
             World.PrefabEditor();
             Assert.Empty(World.Errors);
@@ -35,7 +35,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P3_ChatMessageAddsColouredLineAndToast()
+        public void ChatMessageAddsColouredLineAndToast()
         {
             World.PrefabEditor();
             StatusMessageManager.Instance.gameObject.SetActive(true);
@@ -48,7 +48,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P4_AlertsShowOneAtATimeAndLeftClickRunsCallback()
+        public void AlertsShowOneAtATimeAndLeftClickRunsCallback()
         {
             World.PrefabEditor();
             Assert.Empty(World.Errors);

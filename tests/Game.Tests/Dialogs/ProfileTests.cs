@@ -19,7 +19,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P1_AClickOnAKinShowsItsNameThoughtsAndSkills()
+        public void AClickOnAKinShowsItsNameThoughtsAndSkills()
         {
             Building.Tool.Editor();
             GameManager.GameMode = GameMode.New; // the editor's world, played: a click opens profiles

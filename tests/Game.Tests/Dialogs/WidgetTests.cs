@@ -33,7 +33,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P7_PowerIndicatorShowsWarningMarkerWhileUnpowered()
+        public void PowerIndicatorShowsWarningMarkerWhileUnpowered()
         {
             World.PrefabEditor();
             var lamp = new GameObject("Lamp");
@@ -56,7 +56,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P8_TooltipOpensAfterDelayAndClosesOnExit()
+        public void TooltipOpensAfterDelayAndClosesOnExit()
         {
             World.PrefabEditor();
             TooltipTrigger tip = null;
@@ -83,7 +83,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P8_DisabledButtonExplainsItselfOnHover()
+        public void DisabledButtonExplainsItselfOnHover()
         {
             World.PrefabEditor();
             var tip = Widget("Tip", Canvas, go => go.AddComponent<TooltipTrigger>().ToolTipText = "Research this first").GetComponent<TooltipTrigger>();
@@ -106,7 +106,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P9_TutorialFromTheMainMenuRunsStepByStepToItsEnd()
+        public void TutorialFromTheMainMenuRunsStepByStepToItsEnd()
         {
             World.Menu();
             World.Click("Tutorial");
@@ -161,9 +161,9 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P10_FirstUseDialogsShowOnlyTheFirstTime()
+        public void FirstUseDialogsShowOnlyTheFirstTime()
         {
-            var save = "P10 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);
@@ -191,9 +191,9 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P11_TaskbarIconsStayPressedWhileInUseAndGreyOutWhenDisabled()
+        public void TaskbarIconsStayPressedWhileInUseAndGreyOutWhenDisabled()
         {
-            var save = "P11 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);
@@ -223,7 +223,7 @@ namespace Game.Tests.Dialogs
         }
 
         [Fact]
-        public void P11_ToggleButtonsPulseRectsAndRightClickClose()
+        public void ToggleButtonsPulseRectsAndRightClickClose()
         {
             World.PrefabEditor();
             var toggle = Widget("Toggle", Canvas, go =>

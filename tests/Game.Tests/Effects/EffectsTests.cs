@@ -29,7 +29,7 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T1_SettingsOffTurnPostEffectsOff()
+        public void SettingsOffTurnPostEffectsOff()
         {
             var game = StartWith(() =>
             {
@@ -48,7 +48,7 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T2_TheMainCameraOutlinesFromItsDepthCamera()
+        public void TheMainCameraOutlinesFromItsDepthCamera()
         {
             World.PrefabEditor();
             var main = Camera.main;
@@ -67,7 +67,7 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T3_RenderPathForwardOnlyOnLowQuality()
+        public void RenderPathForwardOnlyOnLowQuality()
         {
             foreach (var level in new[] { "Low", "High" })
             {
@@ -78,7 +78,7 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T4_WaterGetsTheSunDirection()
+        public void WaterGetsTheSunDirection()
         {
             World.PrefabEditor();
             var controller = GameObject.Find("Water").GetComponent<WaterSpecularController>();
@@ -92,7 +92,7 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T5_ParticleQualityOffReducedFull()
+        public void ParticleQualityOffReducedFull()
         {
             var game = StartWith(() => PlayerPrefs.SetInt("particles", 0));
             var go = new GameObject("Campfire");
@@ -129,7 +129,7 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T6_ShadowsFollowTheShadowSetting()
+        public void ShadowsFollowTheShadowSetting()
         {
             var game = StartWith(() => PlayerPrefs.SetInt("shadows", 1));
             Assert.Equal(LightShadows.Soft, Wiring.Get<Light>(game, "sunLight").shadows);
@@ -156,7 +156,7 @@ namespace Game.Tests.Effects
         }
 
         [Fact]
-        public void T7_FocusFollowsCameraDistance()
+        public void FocusFollowsCameraDistance()
         {
             World.PrefabEditor();
             var main = Camera.main.gameObject;
@@ -180,9 +180,9 @@ namespace Game.Tests.Effects
         }
     
         [Fact]
-        public void T8_PlacedObjectsAreBatchedPerChunk()
+        public void PlacedObjectsAreBatchedPerChunk()
         {
-            var save = "T8 " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);

@@ -71,9 +71,9 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N1_AWindTurbineChargesABatteryThatPowersAFenceOutOfItsReach()
+        public void AWindTurbineChargesABatteryThatPowersAFenceOutOfItsReach()
         {
-            var save = "N1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);
@@ -99,7 +99,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N1_MachinesInRangeOfAGeneratorArePowered()
+        public void MachinesInRangeOfAGeneratorArePowered()
         {
             World.Colony();
             var generator = Generator(Vector3.zero, 10);
@@ -119,7 +119,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N1_BatteriesChargeFromGeneratorsOnlyAndPowerMachines()
+        public void BatteriesChargeFromGeneratorsOnlyAndPowerMachines()
         {
             World.Colony();
             var battery = Battery(Vector3.zero);
@@ -141,7 +141,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N1_AGeneratorBurnsFuelAndStopsWithoutIt()
+        public void AGeneratorBurnsFuelAndStopsWithoutIt()
         {
             World.Colony();
             var generator = Generator(Vector3.zero, 10);
@@ -158,7 +158,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N1_ACoalPlantWithNothingToPowerIdles()
+        public void ACoalPlantWithNothingToPowerIdles()
         {
             World.Colony();
             var idle = Made("CoalPowerPlant", new Vector3(-40, 0, 0)).GetComponent<EnergyProducer>();
@@ -179,7 +179,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N2_AWindTurbineTurnsWithTheWind()
+        public void AWindTurbineTurnsWithTheWind()
         {
             World.Colony();
             var turbine = Made("WindTurbine", Vector3.zero);
@@ -195,7 +195,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N2_SolarPanelsNeedDaylightAClearSkyAndNoRoof()
+        public void SolarPanelsNeedDaylightAClearSkyAndNoRoof()
         {
             World.Colony();
             var at = World.Ground(0, 0);
@@ -221,7 +221,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N2_AHydroPlantRunsOnlyBesideTheOcean()
+        public void AHydroPlantRunsOnlyBesideTheOcean()
         {
             World.Colony();
             var at = World.Ground(0, 0);
@@ -238,7 +238,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N2_ANuclearPlantChargesABattery()
+        public void ANuclearPlantChargesABattery()
         {
             World.Colony();
             Made("NuclearPowerPlant", World.Ground(0, 0).ToVector3());
@@ -248,7 +248,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N2_ANuclearPlantMakesKinSickAndCoalSmokes()
+        public void ANuclearPlantMakesKinSickAndCoalSmokes()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -267,7 +267,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N3_ThePowerDialogRangeAndCountersShowAnObjectsEnergy()
+        public void ThePowerDialogRangeAndCountersShowAnObjectsEnergy()
         {
             World.Colony();
             var panel = Made("SolarPanel", World.Ground(0, 0).ToVector3());
@@ -309,7 +309,7 @@ namespace Game.Tests.Energy
         }
 
         [Fact]
-        public void N4_AnElectricFencePulsesOnlyWhilePowered()
+        public void AnElectricFencePulsesOnlyWhilePowered()
         {
             World.Colony();
             var fence = Made("ElectricFence", World.Ground(3, 0).ToVector3());

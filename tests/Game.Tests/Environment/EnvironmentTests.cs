@@ -20,7 +20,7 @@ namespace Game.Tests.Environment
     public class EnvironmentTests
     {
         [Fact]
-        public void O1_TheWeatherCommandSetsSkyAndRain()
+        public void TheWeatherCommandSetsSkyAndRain()
         {
             World.Colony();
             var weather = Object.FindObjectOfType<Weather>();
@@ -53,7 +53,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O1_TheWeatherChangesAfterItsTimeMostlyToSun()
+        public void TheWeatherChangesAfterItsTimeMostlyToSun()
         {
             World.Colony();
             var weather = Object.FindObjectOfType<Weather>();
@@ -78,7 +78,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O2_TheWindEasesToANewSpeedAtItsTime()
+        public void TheWindEasesToANewSpeedAtItsTime()
         {
             World.Colony();
             var wind = Object.FindObjectOfType<Wind>();
@@ -101,7 +101,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O3_ThePrefabEditorHoldsNoonAndADayRunsItsLength()
+        public void ThePrefabEditorHoldsNoonAndADayRunsItsLength()
         {
             World.Colony();
             var sky = Object.FindObjectOfType<TOD_Sky>();
@@ -118,7 +118,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O4_APortalBringsKinAndItsAlertFocusesTheCamera()
+        public void APortalBringsKinAndItsAlertFocusesTheCamera()
         {
             World.Colony();
             var spawner = Object.FindObjectOfType<KinSpawnManager>();
@@ -137,7 +137,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O4_PortalsWaitWhenClosedOrFullAndOpenForSpareFood()
+        public void PortalsWaitWhenClosedOrFullAndOpenForSpareFood()
         {
             World.Colony();
             var spawner = Object.FindObjectOfType<KinSpawnManager>();
@@ -158,7 +158,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O5_TooFewMealsCancelFieldWorkUntilFoodComes()
+        public void TooFewMealsCancelFieldWorkUntilFoodComes()
         {
             World.Colony();
             var kin = Folk.Spawn(2);
@@ -182,7 +182,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O5_DuringStarvationAnIdleKinFarFromTheCookingIsSentThere()
+        public void DuringStarvationAnIdleKinFarFromTheCookingIsSentThere()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -195,7 +195,7 @@ namespace Game.Tests.Environment
         }
 
         [Fact]
-        public void O5_DuringStarvationOnlyCookingMachinesAreWorked()
+        public void DuringStarvationOnlyCookingMachinesAreWorked()
         {
             World.Colony();
             var pot = new GameObject("Pot").AddComponent<ObjectDetails>();

@@ -31,9 +31,9 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M2_TheInventoryIconOpensTheStockByCategoryAndSearch()
+        public void TheInventoryIconOpensTheStockByCategoryAndSearch()
         {
-            var save = "M2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save); // the editor hides the icon
@@ -78,7 +78,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M4_ClickOnACraftingBenchOpensItsDialogThatQueuesAndDequeuesItems()
+        public void ClickOnACraftingBenchOpensItsDialogThatQueuesAndDequeuesItems()
         {
             Game.Tests.Building.Tool.Editor();
             Assets.Code.Game.GameManager.GameMode = Assets.Code.Game.GameMode.New; // the editor's world, played: a click opens dialogs

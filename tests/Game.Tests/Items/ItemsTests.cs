@@ -21,7 +21,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M1_TheStockpileAddsTakesAndCountsItems()
+        public void TheStockpileAddsTakesAndCountsItems()
         {
             World.Colony();
             // The prefab editor fills the stockpile with a hundred of every material (ChatController.DoCheatItems).
@@ -47,7 +47,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M1_CategoryRequirementsCountEveryStackOfTheCategory()
+        public void CategoryRequirementsCountEveryStackOfTheCategory()
         {
             World.Colony();
             var materials = Store.PeekItems("Material").Sum(i => i.Quantity);
@@ -74,7 +74,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M6_PlacedObjectsAreListedUntilTheyAreRemoved()
+        public void PlacedObjectsAreListedUntilTheyAreRemoved()
         {
             World.Colony();
             var changes = 0;
@@ -96,7 +96,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M8_RenderersOfFarObjectsAreSwitchedOff()
+        public void RenderersOfFarObjectsAreSwitchedOff()
         {
             World.Colony();
             var near = Place("CraftingBench", World.Ground(3, 3));
@@ -135,7 +135,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M3_AQueuedItemIsMadeFromItsRecipeByAKin()
+        public void AQueuedItemIsMadeFromItsRecipeByAKin()
         {
             World.Colony();
             Crafter();
@@ -153,7 +153,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M3_AnItemReorderedWhileOperatedIsMadeOnce()
+        public void AnItemReorderedWhileOperatedIsMadeOnce()
         {
             World.Colony();
             var kin = Crafter();
@@ -168,7 +168,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M3_DequeuedItemsGiveBackTheirResources()
+        public void DequeuedItemsGiveBackTheirResources()
         {
             World.Colony();
             var bench = Machine("CraftingBench", World.Ground(3, 3));
@@ -191,7 +191,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M3_AnUnpoweredMachineStopsCrafting()
+        public void AnUnpoweredMachineStopsCrafting()
         {
             World.Colony();
             Crafter();
@@ -209,7 +209,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M3_ACookingPotCooksAMealAndAFurnaceSmeltsSteelFromTheStock()
+        public void ACookingPotCooksAMealAndAFurnaceSmeltsSteelFromTheStock()
         {
             World.Colony();
             Crafter().SetWorkable(KinInfo.WorkType.Cooking, true);
@@ -235,7 +235,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M5_ResearchUnlocksTheNextObjectsOfTheActiveCategory()
+        public void ResearchUnlocksTheNextObjectsOfTheActiveCategory()
         {
             World.Colony();
             var tree = ResearchTree.Instance;
@@ -266,7 +266,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M5_AKinAtAResearchDeskResearchesTheActiveCategoryAndUnlocksItsObjects()
+        public void AKinAtAResearchDeskResearchesTheActiveCategoryAndUnlocksItsObjects()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -290,7 +290,7 @@ namespace Game.Tests.Items
         }
 
         [Fact]
-        public void M7_ADoorOpensForKinAndHoldsThemUntilOpen()
+        public void ADoorOpensForKinAndHoldsThemUntilOpen()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];

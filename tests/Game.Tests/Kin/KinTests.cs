@@ -28,7 +28,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L1_SpawnedKinAreBuiltFromBodyPartsOfTheirAgeAndGender()
+        public void SpawnedKinAreBuiltFromBodyPartsOfTheirAgeAndGender()
         {
             World.Colony();
             var kin = Folk.Spawn(3);
@@ -61,7 +61,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L2_KinAreNamedAgeAndThinkWhatTheyLack()
+        public void KinAreNamedAgeAndThinkWhatTheyLack()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -84,7 +84,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L2_KinDieOfOldAgeAfterTurning89()
+        public void KinDieOfOldAgeAfterTurning89()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -101,7 +101,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L3_TiredKinSleepOnTheGroundAndWakeHalfRested()
+        public void TiredKinSleepOnTheGroundAndWakeHalfRested()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -119,7 +119,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L3_HungryKinEatTheBestFoodThenStarveAndDie()
+        public void HungryKinEatTheBestFoodThenStarveAndDie()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -158,7 +158,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L4_AssigningABedMovesItToTheNewOwner()
+        public void AssigningABedMovesItToTheNewOwner()
         {
             World.Colony();
             var kin = Folk.Spawn(2);
@@ -180,7 +180,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L4_TiredKinTakeAFreeBedAndWakeRested()
+        public void TiredKinTakeAFreeBedAndWakeRested()
         {
             World.Colony();
             var kin = Folk.Spawn(2);
@@ -212,7 +212,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L5_TwoAdultsOfAnAgeFallInLove()
+        public void TwoAdultsOfAnAgeFallInLove()
         {
             World.Colony();
             var kin = Adults(2);
@@ -232,7 +232,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L5_NoPartnerForChildrenFarApartAgesOrSiblings()
+        public void NoPartnerForChildrenFarApartAgesOrSiblings()
         {
             World.Colony();
             var kin = Adults(2);
@@ -265,7 +265,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L6_TheStorkBringsACoupleABabyThatGrowsIntoAChild()
+        public void TheStorkBringsACoupleABabyThatGrowsIntoAChild()
         {
             World.Colony();
             var kin = Adults(2);
@@ -294,7 +294,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L6_TheStorkNeedsACoupleAndAFreeCot()
+        public void TheStorkNeedsACoupleAndAFreeCot()
         {
             World.Colony();
             var kin = Adults(2);
@@ -315,7 +315,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L7_ACommonColdMakesAKinSickThenPasses()
+        public void ACommonColdMakesAKinSickThenPasses()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -343,7 +343,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L7_DiseasesAreCaughtOnceAndDeadlyOnesKill()
+        public void DiseasesAreCaughtOnceAndDeadlyOnesKill()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -370,7 +370,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L8_ASpokenLineShowsInABubbleForFiveSeconds()
+        public void ASpokenLineShowsInABubbleForFiveSeconds()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -388,7 +388,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L8_TaggedLinesNeedTheirTagAndTheDeadSayNothing()
+        public void TaggedLinesNeedTheirTagAndTheDeadSayNothing()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];
@@ -414,7 +414,7 @@ namespace Game.Tests.Kin
         }
 
         [Fact]
-        public void L9_AnActionPlaysItsAnimationOnTheKinAndItsMirror()
+        public void AnActionPlaysItsAnimationOnTheKinAndItsMirror()
         {
             World.Colony();
             var kin = Folk.Spawn(1)[0];

@@ -14,7 +14,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B1_MenuShowsReleaseNotesAndBuildDate()
+        public void MenuShowsReleaseNotesAndBuildDate()
         {
             UnityPlayer.Reset();
             Time.timeScale = 0;
@@ -27,7 +27,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B2_WelcomeIsBlankWithoutSteamAndItsHelperOutlivesTheMenu()
+        public void WelcomeIsBlankWithoutSteamAndItsHelperOutlivesTheMenu()
         {
             World.Menu();
             Assert.Equal("", World.Go("SteamMainMenu", "WelcomeText").GetComponent<Text>().text);

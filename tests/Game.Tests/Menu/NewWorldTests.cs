@@ -20,7 +20,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B3_SeedPanelTogglesChooseSizeAndDifficulty()
+        public void SeedPanelTogglesChooseSizeAndDifficulty()
         {
             var gm = World.NewGameScene();
             // each set of boxes is one group: ticking one unticks the one ticked before
@@ -40,7 +40,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B4_SeedTextHashesToTheSameSeedInRange()
+        public void SeedTextHashesToTheSameSeedInRange()
         {
             var gm = World.NewGameScene();
             Assert.Matches(new Regex("^[0-9A-F]{6,12}$"), World.Go("Canvas", "SeedInput").GetComponent<InputField>().text);

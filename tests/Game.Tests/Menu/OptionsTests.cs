@@ -36,7 +36,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B5_OptionsPanelHoldsControlsAndSwitchesTabs()
+        public void OptionsPanelHoldsControlsAndSwitchesTabs()
         {
             World.PrefabEditor();
             Assert.True(Assets.Code.UI.Controls.Instance.ControlsEnabled);
@@ -68,7 +68,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B6_VideoChoicesApplyAndPersist()
+        public void VideoChoicesApplyAndPersist()
         {
             var gm = World.PrefabEditor();
             var video = Open("Video");
@@ -128,7 +128,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B6_QualityAndScreenModeStayForTheNextStart()
+        public void QualityAndScreenModeStayForTheNextStart()
         {
             var quality = QualitySettings.GetQualityLevel();
             Screen.fullScreen = true;
@@ -149,7 +149,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B6_MenuOptionsBackKeepsWhatTheLastRunStored()
+        public void MenuOptionsBackKeepsWhatTheLastRunStored()
         {
             // Stored by an earlier run: volumes and a resolution; no video choices.
             World.Menu();
@@ -177,7 +177,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B6_MenuVideoTabShowsStoredChoicesAndStoresItsOwn()
+        public void MenuVideoTabShowsStoredChoicesAndStoresItsOwn()
         {
             // The main menu's options, with choices stored by an earlier run: the video tab shows them, Back stores a change.
             World.Menu();
@@ -200,7 +200,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B7_AudioSlidersSetMixerAndSave()
+        public void AudioSlidersSetMixerAndSave()
         {
             World.PrefabEditor();
             var audio = Open("Audio");
@@ -220,7 +220,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B8_DisplaySlidersGradeTheCamerasAndReset()
+        public void DisplaySlidersGradeTheCamerasAndReset()
         {
             World.PrefabEditor();
             var display = Open("Display");
@@ -254,7 +254,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B9_GameplaySettingsApplyAndSaveOnClose()
+        public void GameplaySettingsApplyAndSaveOnClose()
         {
             // The main menu's options: no minimap and no game there; the tab still loads the stored values.
             World.Menu();
@@ -293,7 +293,7 @@ namespace Game.Tests.Menu
         }
 
         [Fact]
-        public void B9_AnExceptionOfTheKinSpawnBoxIsLoggedAndTheProgramGoesOn()
+        public void AnExceptionOfTheKinSpawnBoxIsLoggedAndTheProgramGoesOn()
         {
             // In the menu of a new start no game is behind the box: its handler throws, and is logged as Unity's event system logs it.
             Assert.Contains("NullReferenceException", RunApart("frames 5\nclick Options\nclick Settings\nclick KinSpawn\nclick Back\n"));

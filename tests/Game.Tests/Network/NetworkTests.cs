@@ -17,7 +17,7 @@ namespace Game.Tests.Network
     public class NetworkTests
     {
         [Fact]
-        public void R1_GamesHostTheSessionAndAClientWithoutHostGetsTheErrorPanel()
+        public void GamesHostTheSessionAndAClientWithoutHostGetsTheErrorPanel()
         {
             World.PrefabEditor();
             Assert.True(BeardedManStudios.Network.Networking.PrimarySocket.IsServer);
@@ -40,7 +40,7 @@ namespace Game.Tests.Network
         }
 
         [Fact]
-        public void R2_EditRequestsChangeBlocksAndPlaceObjectsOnTheServer()
+        public void EditRequestsChangeBlocksAndPlaceObjectsOnTheServer()
         {
             World.PrefabEditor();
             var helper = NetworkedInstanceHelper.Instance;
@@ -61,7 +61,7 @@ namespace Game.Tests.Network
         }
 
         [Fact]
-        public void R3_QueueChangesReachEveryPeerThroughTheRpc()
+        public void QueueChangesReachEveryPeerThroughTheRpc()
         {
             World.PrefabEditor();
             var bench = new GameObject("Workbench");
@@ -86,7 +86,7 @@ namespace Game.Tests.Network
         }
 
         [Fact]
-        public void R4_GameBrowserWithoutSteamListsNothingAndJoinsNothing()
+        public void GameBrowserWithoutSteamListsNothingAndJoinsNothing()
         {
             World.Menu();
             World.Click("Multiplayer");
@@ -105,7 +105,7 @@ namespace Game.Tests.Network
         }
 
         [Fact]
-        public void R5_LobbyChatNeedsALobbyCommandsStillRun()
+        public void LobbyChatNeedsALobbyCommandsStillRun()
         {
             World.PrefabEditor();
             var menu = Wiring.Get<Assets.Code.Forge.Basic.MultiplayerInGameMenuForge>(ChatController.Instance, "multiplayerInGameMenuForge");
@@ -127,7 +127,7 @@ namespace Game.Tests.Network
         }
 
         [Fact]
-        public void R6_ReadingTheGuideToTheEndUnlocksTheTutorialAchievementOnce()
+        public void ReadingTheGuideToTheEndUnlocksTheTutorialAchievementOnce()
         {
             World.Empty();
             var go = new GameObject("Guide");
@@ -149,7 +149,7 @@ namespace Game.Tests.Network
         }
 
         [Fact]
-        public void R7_F8TogglesTheBandwidthAverages()
+        public void F8TogglesTheBandwidthAverages()
         {
             World.PrefabEditor();
             var monitor = GameObject.Find("Forge Server").GetComponent<BandwidthMonitor>();

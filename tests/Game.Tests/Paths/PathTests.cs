@@ -40,7 +40,7 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H1_FloodFillJoinsWalkableCellsAcrossChunks()
+        public void FloodFillJoinsWalkableCellsAcrossChunks()
         {
             World.Colony();
             Coordinate west = World.Ground(-3, 4), east = World.Ground(3, 4);
@@ -51,7 +51,7 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H1_ChangedTerrainIsFilledAgain()
+        public void ChangedTerrainIsFilledAgain()
         {
             World.Colony();
             var above = World.Ground(1, -2);
@@ -67,7 +67,7 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H2_AStarFindsAStepByStepWalkablePath()
+        public void AStarFindsAStepByStepWalkablePath()
         {
             World.Colony();
             Coordinate start = World.Ground(-4, -4), goal = World.Ground(5, 3);
@@ -84,7 +84,7 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H2_UnreachableGoalEndsWithoutPath()
+        public void UnreachableGoalEndsWithoutPath()
         {
             World.Colony();
             var top = Pillar(2, -6);
@@ -106,7 +106,7 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H2H3_NonKinPathsOverFramesThenWalksThere()
+        public void NonKinPathsOverFramesThenWalksThere()
         {
             World.Colony();
             Coordinate start = World.Ground(-2, 2), goal = World.Ground(4, 2);
@@ -124,7 +124,7 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H4_IdleKinInTheWayIsShovedAside()
+        public void IdleKinInTheWayIsShovedAside()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -143,7 +143,7 @@ namespace Game.Tests.Paths
         }
 
         [Fact]
-        public void H5_PathReportsChangesThatTouchIt()
+        public void PathReportsChangesThatTouchIt()
         {
             var path = new Path(new Coordinate(0, 0, 0), new Coordinate(4, 1, 2));
             path.SetPath(new List<Coordinate> { new Coordinate(0, 0, 0), new Coordinate(2, 1, 1), new Coordinate(4, 1, 2) });

@@ -25,7 +25,7 @@ namespace Game.Tests.Plants
         }
 
         [Fact]
-        public void J2_StoredFoodAddsUpToItsNutrition()
+        public void StoredFoodAddsUpToItsNutrition()
         {
             World.Colony();
             var register = Engine.FoodRegister;
@@ -44,7 +44,7 @@ namespace Game.Tests.Plants
         }
 
         [Fact]
-        public void J3_HungryKinEatsTheBestMealAtAFreeTable()
+        public void HungryKinEatsTheBestMealAtAFreeTable()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];

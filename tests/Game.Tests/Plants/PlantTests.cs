@@ -11,7 +11,7 @@ namespace Game.Tests.Plants
     public class PlantTests
     {
         [Fact]
-        public void J1_PlantGrowsThroughItsStagesToAHarvestableCrop()
+        public void PlantGrowsThroughItsStagesToAHarvestableCrop()
         {
             World.Colony();
             var at = World.Ground(3, 3);
@@ -28,7 +28,7 @@ namespace Game.Tests.Plants
         }
 
         [Fact]
-        public void J1_StagesFollowForcedGrowthDamageAndHaltedGrowth()
+        public void StagesFollowForcedGrowthDamageAndHaltedGrowth()
         {
             World.Colony();
             var plant = Garden.Sow(Garden.Crop("Carrot"), World.Ground(4, 3));
@@ -65,7 +65,7 @@ namespace Game.Tests.Plants
         }
 
         [Fact]
-        public void J1_SeedsOfAPlantBecomeABlock()
+        public void SeedsOfAPlantBecomeABlock()
         {
             World.Colony();
             var plant = Garden.Sow(Garden.Crop("Carrot"), World.Ground(4, 3));

@@ -75,7 +75,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E1_ControlsFollowTheInputModeAndCanBeSwitchedOff()
+        public void ControlsFollowTheInputModeAndCanBeSwitchedOff()
         {
             World.Editor();
             var mine = GameObject.Find("MasterIconPanel").transform.Find("Mine").gameObject;
@@ -97,7 +97,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E1_DialogsAreClosedAndMovementCanBeHeld()
+        public void DialogsAreClosedAndMovementCanBeHeld()
         {
             World.Editor();
             var dialog = new GameObject("SomeDialog") { tag = "Dialog" };
@@ -118,7 +118,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E1_MovementStaysAfterTheBuildSearchIsClearedByATab()
+        public void MovementStaysAfterTheBuildSearchIsClearedByATab()
         {
             World.Editor();
             Tool.OpenBuilding();
@@ -129,7 +129,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E2_RightClickOnAKinSelectsItAndOpensItsActionMenu()
+        public void RightClickOnAKinSelectsItAndOpensItsActionMenu()
         {
             World.Editor();
             var kin = SpawnKin()[0];
@@ -144,7 +144,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E3_CameraKeyCyclesRtsFpsAndIsometricViews()
+        public void CameraKeyCyclesRtsFpsAndIsometricViews()
         {
             World.Editor();
             var quality = QualitySettings.GetQualityLevel();
@@ -167,7 +167,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E3_AClickInTheFpsAndIsometricViewsSelectsAKin()
+        public void AClickInTheFpsAndIsometricViewsSelectsAKin()
         {
             World.Editor();
             var spawned = SpawnKin();
@@ -190,7 +190,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E4_RtsCameraPansWithKeysAndFollowsTheGroundHeight()
+        public void RtsCameraPansWithKeysAndFollowsTheGroundHeight()
         {
             World.Editor();
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();
@@ -206,7 +206,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E5_FpsCameraLandsOnTheGroundWalksAndIsStoppedByWalls()
+        public void FpsCameraLandsOnTheGroundWalksAndIsStoppedByWalls()
         {
             World.Editor();
             Engine.MainCamera.GetComponent<RtsVoxelCamera>().LookAt = new Vector3(6, 1, -5);
@@ -237,7 +237,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E6_SelectedKinAreHighlightedUntilDeselected()
+        public void SelectedKinAreHighlightedUntilDeselected()
         {
             World.Editor();
             var kin = SpawnKin().Take(2).ToArray();
@@ -253,9 +253,9 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E7_NextKinButtonCyclesThroughAllKinAndCentresTheCamera()
+        public void NextKinButtonCyclesThroughAllKinAndCentresTheCamera()
         {
-            var save = "E7 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 LoadedGameWithKin(save);
@@ -277,7 +277,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E8_TabTogglesChatAndF3TogglesTheWholeInterface()
+        public void TabTogglesChatAndF3TogglesTheWholeInterface()
         {
             World.Editor();
             var chat = Wiring.Get<GameObject>(C, "chatPanel");
@@ -297,7 +297,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E9_HoverReadoutNamesTheBlockUnderTheCursor()
+        public void HoverReadoutNamesTheBlockUnderTheCursor()
         {
             World.Editor();
             var display = Object.FindObjectOfType<CurrentObjectDisplay>();
@@ -321,9 +321,9 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E10_MinimapZoomStepsWithinItsLimits()
+        public void MinimapZoomStepsWithinItsLimits()
         {
-            var save = "E10 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save); // the prefab editor hides the minimap
@@ -344,9 +344,9 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E11_KeyShortcutClicksItsButtonUnlessChatIsOpen()
+        public void KeyShortcutClicksItsButtonUnlessChatIsOpen()
         {
-            var save = "E11 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var save = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Ui.LoadedGame(save);
@@ -371,7 +371,7 @@ namespace Game.Tests.PlayerInput
         }
 
         [Fact]
-        public void E12_FrozenSelectedAnimalTurnsWithQAndE()
+        public void FrozenSelectedAnimalTurnsWithQAndE()
         {
             World.Editor();
             Wiring.Set(Engine.DevConsole, "frozenAnimals", true); // the /freezeanimals cheat

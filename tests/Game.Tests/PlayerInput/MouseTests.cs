@@ -5,12 +5,12 @@ using Xunit;
 
 namespace Game.Tests.PlayerInput
 {
-    /// <summary>The mouse's axes (E4): the wheel zooms the RTS camera.</summary>
+    /// <summary>The mouse's axes: the wheel zooms the RTS camera.</summary>
     [Collection("Player")]
     public class MouseTests
     {
         [Fact]
-        public void E4_TheMouseWheelZoomsTheCamera()
+        public void TheMouseWheelZoomsTheCamera()
         {
             World.Editor();
             var rts = Engine.MainCamera.GetComponent<RtsVoxelCamera>();

@@ -70,9 +70,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q1_SaveWritesHeaderRootsAndThumbnail()
+        public void SaveWritesHeaderRootsAndThumbnail()
         {
-            var name = "Q1 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.PrefabEditor();
@@ -97,9 +97,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q1_SavingOverAnExistingSaveAsksFirstAndEmptyNameTakesDefault()
+        public void SavingOverAnExistingSaveAsksFirstAndEmptyNameTakesDefault()
         {
-            var name = "Q1o " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             string fallback = null;
             try
             {
@@ -125,9 +125,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_LoadRestoresInventoryAndStartsLoadedGame()
+        public void LoadRestoresInventoryAndStartsLoadedGame()
         {
-            var name = "Q2 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.PrefabEditor();
@@ -178,9 +178,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_KinKeepTheirPartnersAndDieAfterALoad()
+        public void KinKeepTheirPartnersAndDieAfterALoad()
         {
-            var name = "Q2k " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.Colony();
@@ -208,9 +208,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_AFarmBeingTilledIsTilledAndPlantedAfterALoad()
+        public void AFarmBeingTilledIsTilledAndPlantedAfterALoad()
         {
-            var name = "Q2f " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 var kin = Raised(1, KinInfo.WorkType.FarmingCrops, "Hoe");
@@ -233,9 +233,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_AFarmsPlantingsTheFarmerHoldsAndThoseWaitingArePlantedWithItsCropAfterALoad()
+        public void AFarmsPlantingsTheFarmerHoldsAndThoseWaitingArePlantedWithItsCropAfterALoad()
         {
-            var name = "Q2p " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 var kin = Raised(1, KinInfo.WorkType.FarmingCrops, "Hoe");
@@ -261,9 +261,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_AQuarryUnderWayIsMinedToItsDepthAfterALoad()
+        public void AQuarryUnderWayIsMinedToItsDepthAfterALoad()
         {
-            var name = "Q2q " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 var kin = Raised(4, KinInfo.WorkType.LabouringMining, "Pick");
@@ -290,9 +290,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_AMineDragSavedBeforeItIsDoneIsShownAndMinedToTheEndAfterALoad()
+        public void AMineDragSavedBeforeItIsDoneIsShownAndMinedToTheEndAfterALoad()
         {
-            var name = "Q2m " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Raised(1, KinInfo.WorkType.LabouringMining, "Pick", 30);
@@ -317,9 +317,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_AKinsShareOfAMineDragThatItCannotReachAfterALoadIsDroppedAndTheRestIsMined()
+        public void AKinsShareOfAMineDragThatItCannotReachAfterALoadIsDroppedAndTheRestIsMined()
         {
-            var name = "Q2w " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 var kin = Raised(1, KinInfo.WorkType.LabouringMining, "Pick", 30);
@@ -349,9 +349,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_AResearchUnderWayGoesOnAtTheDeskAfterALoad()
+        public void AResearchUnderWayGoesOnAtTheDeskAfterALoad()
         {
-            var name = "Q2r " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 Raised(1, KinInfo.WorkType.Research, null); // the Kin and its desk on ground a load makes again
@@ -379,9 +379,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_ABabyInACotIsStillThereAfterALoad()
+        public void ABabyInACotIsStillThereAfterALoad()
         {
-            var name = "Q2c " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.Colony();
@@ -405,9 +405,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_ABatteryKeepsItsChargeThroughALoad()
+        public void ABatteryKeepsItsChargeThroughALoad()
         {
-            var name = "Q2b " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.Colony();
@@ -423,9 +423,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_AQueuedCraftIsStillQueuedAfterALoad()
+        public void AQueuedCraftIsStillQueuedAfterALoad()
         {
-            var name = "Q2m " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.Colony();
@@ -441,9 +441,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_ASickKinIsStillSickAfterALoad()
+        public void ASickKinIsStillSickAfterALoad()
         {
-            var name = "Q2s " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.Colony();
@@ -470,9 +470,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q2_OlderSaveVersionAsksBeforeLoading()
+        public void OlderSaveVersionAsksBeforeLoading()
         {
-            var name = "Q2v " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.PrefabEditor();
@@ -504,9 +504,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q3_DeleteSaveAsksThenRemovesFolderAndEntry()
+        public void DeleteSaveAsksThenRemovesFolderAndEntry()
         {
-            var name = "Q3 " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
             {
                 World.PrefabEditor();
@@ -534,9 +534,9 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
-        public void Q3_ASaveNamedWithASlashIsListedLoadedAndDeleted()
+        public void ASaveNamedWithASlashIsListedLoadedAndDeleted()
         {
-            var id = "Q3s " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var id = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             var name = id + "/farm"; // saved in a folder without the slash: listed, asked before overwriting, loaded, deleted
             try
             {

@@ -28,7 +28,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A8_TheFirstAutosaveIsMadeWhenNoSaveFolderExistsYet()
+        public void TheFirstAutosaveIsMadeWhenNoSaveFolderExistsYet()
         {
             var aside = GameSettings.SaveGameRoot + ".aside";
             if (Directory.Exists(GameSettings.SaveGameRoot)) Directory.Move(GameSettings.SaveGameRoot, aside);
@@ -50,7 +50,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A8_AutosaveWarnsThenSavesAndKeepsFewAutosaves()
+        public void AutosaveWarnsThenSavesAndKeepsFewAutosaves()
         {
             Directory.CreateDirectory(GameSettings.SaveGameRoot);
             foreach (var old in Autosaves()) Directory.Delete(old, true);

@@ -23,7 +23,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A1_LicenceFlagMarksTheVersionLabel()
+        public void LicenceFlagMarksTheVersionLabel()
         {
             var flag = Application.dataPath + "/../steam_appid.txt";
             File.Delete(flag);
@@ -40,7 +40,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A3_MenuButtonsSwitchScenesAndBack()
+        public void MenuButtonsSwitchScenesAndBack()
         {
             World.Menu();
             World.Click("New");
@@ -66,7 +66,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A11_ConsoleMistakesAreAnsweredWithoutAnException()
+        public void ConsoleMistakesAreAnsweredWithoutAnException()
         {
             World.Menu();
             World.Click("Options");
@@ -92,7 +92,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A10_BuiltInDesignsAreCopiedWithoutMetaFiles()
+        public void BuiltInDesignsAreCopiedWithoutMetaFiles()
         {
             var source = Path.Combine(Application.streamingAssetsPath, "TestDesigns");
             var target = Path.Combine(GameSettings.PrefabSaveRoot, "TestDesigns");

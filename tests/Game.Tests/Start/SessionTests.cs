@@ -12,7 +12,7 @@ namespace Game.Tests.Start
     public class SessionTests
     {
         [Fact]
-        public void A4_NewWorldLoadsBehindTheLoadingPanelThenShowsTheInterface()
+        public void NewWorldLoadsBehindTheLoadingPanelThenShowsTheInterface()
         {
             World.Menu();
             World.Click("New");
@@ -42,7 +42,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A7_GameSpeedKeysSetTimeScale()
+        public void GameSpeedKeysSetTimeScale()
         {
             var gm = World.PrefabEditor();
             Press(KeyCode.Alpha2);
@@ -75,7 +75,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A7_DelayedPauseAndOpenOptionsHoldTheSpeed()
+        public void DelayedPauseAndOpenOptionsHoldTheSpeed()
         {
             var gm = World.PrefabEditor();
             gm.SetGameSpeedPaused(0.5f);
@@ -91,7 +91,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A11_LoggedErrorShowsCrashDialogAndLocksSpeed()
+        public void LoggedErrorShowsCrashDialogAndLocksSpeed()
         {
             var gm = World.NewGameScene();
             var crash = Wiring.Get<GameObject>(gm, "crashDialog");

@@ -9,7 +9,7 @@ namespace Game.Tests.Start
     public class SplashTests
     {
         [Fact]
-        public void A2_SplashSceneEndsInMainMenuRequest()
+        public void SplashSceneEndsInMainMenuRequest()
         {
             UnityPlayer.Reset();
             Boot.Start();

@@ -16,7 +16,7 @@ namespace Game.Tests.Start
     public class StartTests
     {
         [Fact]
-        public void A1_NewGameReachesSceneReadyWithKinAndStartingItemsAndKinTakeTheWorkGiven()
+        public void NewGameReachesSceneReadyWithKinAndStartingItemsAndKinTakeTheWorkGiven()
         {
             World.NewGame();
 
@@ -38,7 +38,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A6_QuitButtonEndsTheProgram()
+        public void QuitButtonEndsTheProgram()
         {
             // Engine.QuitGame kills its own process, so the program runs apart, driven through its standard input.
             var host = typeof(Boot).Assembly.Location;

@@ -19,7 +19,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A9_StoredSettingsAreAppliedWhenTheWorldOpens()
+        public void StoredSettingsAreAppliedWhenTheWorldOpens()
         {
             World.Menu();
             PlayerPrefs.SetInt("SettingsVersion", 4);
@@ -56,7 +56,7 @@ namespace Game.Tests.Start
         }
 
         [Fact]
-        public void A9_OldSettingsAreWipedOrMigrated()
+        public void OldSettingsAreWipedOrMigrated()
         {
             // Settings of another version: the first run wipes them all.
             World.Menu();

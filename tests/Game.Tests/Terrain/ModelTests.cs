@@ -21,7 +21,7 @@ namespace Game.Tests.Terrain
         static readonly Color Leaf = new Color(0f, 0.6f, 0f, 1f);
 
         [Fact]
-        public void D5_DesignEntityIsMeshedWithoutHiddenFaces()
+        public void DesignEntityIsMeshedWithoutHiddenFaces()
         {
             World.Editor();
             var design = new GameObject("Design").AddComponent<Entity>();
@@ -37,7 +37,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D5_FacesShowAgainstTransparentBlocksAndGreedyMeshMergesOneColourOnly()
+        public void FacesShowAgainstTransparentBlocksAndGreedyMeshMergesOneColourOnly()
         {
             World.Editor();
             var design = new GameObject("Design").AddComponent<Entity>();
@@ -84,7 +84,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D6_ChoppedWoodIsCutOutOfTheTreeMesh()
+        public void ChoppedWoodIsCutOutOfTheTreeMesh()
         {
             World.Editor();
             var model = new Color[1, 4, 1];
@@ -117,7 +117,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D7_ReservedBlocksAreOccupiedUntilReleased()
+        public void ReservedBlocksAreOccupiedUntilReleased()
         {
             World.Editor();
             var reserve = BlockReserve.Instance;
@@ -137,7 +137,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D7_ABlockStaysReservedAndImpathableWhileAnyReserverHoldsIt()
+        public void ABlockStaysReservedAndImpathableWhileAnyReserverHoldsIt()
         {
             World.Editor();
             var reserve = BlockReserve.Instance;
@@ -163,7 +163,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D10_BlockDefinitionsDecideWhatCanBeStoodOn()
+        public void BlockDefinitionsDecideWhatCanBeStoodOn()
         {
             World.Colony();
             // a brick and a water block laid in the ground: the path fill stands Kin on the brick, not on the water
@@ -180,7 +180,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D11_GreedyTerrainMesherMergesFacesOfOneBlockKind()
+        public void GreedyTerrainMesherMergesFacesOfOneBlockKind()
         {
             World.Editor();
             var terrain = Engine.TerrainEntity;

@@ -24,7 +24,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D1_EditsOnBothSidesOfZeroAreKeptApartAndReported()
+        public void EditsOnBothSidesOfZeroAreKeptApartAndReported()
         {
             World.Editor();
             var terrain = Engine.TerrainEntity;
@@ -47,7 +47,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D2_PlayerWallIsTrackedAndSurvivesRegeneration()
+        public void PlayerWallIsTrackedAndSurvivesRegeneration()
         {
             World.Editor();
             var terrain = Engine.TerrainEntity;
@@ -64,7 +64,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D2_TrackedKindFollowsRoofWallFloorOrderAndIgnoresSoilAndGeneratedBlocks()
+        public void TrackedKindFollowsRoofWallFloorOrderAndIgnoresSoilAndGeneratedBlocks()
         {
             World.Editor();
             var terrain = Engine.TerrainEntity;
@@ -98,7 +98,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D3_WallEditIsMeshedIntoAWallMeshAndGroundStaysCovered()
+        public void WallEditIsMeshedIntoAWallMeshAndGroundStaysCovered()
         {
             World.Editor();
             var at = World.Ground(5, 5);
@@ -112,7 +112,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D3_RemovedBlocksLeaveTheirMeshAndUntaggedEditsGoToTheTerrainMesh()
+        public void RemovedBlocksLeaveTheirMeshAndUntaggedEditsGoToTheTerrainMesh()
         {
             World.Editor();
             var wall = World.Ground(6, 6);
@@ -128,7 +128,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D4_WallsCanBeHiddenAndShownAgain()
+        public void WallsCanBeHiddenAndShownAgain()
         {
             World.Editor();
             var at = World.Ground(5, 5);
@@ -147,7 +147,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D4_StructuresBuiltWhileHiddenStayHiddenUntilAllMeshesAreShown()
+        public void StructuresBuiltWhileHiddenStayHiddenUntilAllMeshesAreShown()
         {
             World.Editor();
             World.Click("ToggleFloors");

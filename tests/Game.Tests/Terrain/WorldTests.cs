@@ -20,7 +20,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D8_FencesPlacedFromTheBuildTaskbarSwapModelsToJoinTheirNeighbours()
+        public void FencesPlacedFromTheBuildTaskbarSwapModelsToJoinTheirNeighbours()
         {
             Tool.Editor();
             Assets.Code.Game.GameManager.GameMode = Assets.Code.Game.GameMode.New;
@@ -42,7 +42,7 @@ namespace Game.Tests.Terrain
         }
 
         [Fact]
-        public void D9_ExposedDirtNextToGrassRegrowsGrass()
+        public void ExposedDirtNextToGrassRegrowsGrass()
         {
             World.Editor();
             var terrain = Engine.TerrainEntity;

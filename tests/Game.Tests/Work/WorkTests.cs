@@ -16,7 +16,7 @@ namespace Game.Tests.Work
     public class WorkTests
     {
         [Fact]
-        public void G1G2_IdleKinTakesTheNearestWorkAndMinesTheBlock()
+        public void IdleKinTakesTheNearestWorkAndMinesTheBlock()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -47,7 +47,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G1_KinMineEveryBlockOfAMineDragOverTheGround()
+        public void KinMineEveryBlockOfAMineDragOverTheGround()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -66,7 +66,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G1_WorkGoesOnlyToAllowedEquippedUnrestrictedKinThatCanReachIt()
+        public void WorkGoesOnlyToAllowedEquippedUnrestrictedKinThatCanReachIt()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -93,7 +93,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G1_WorkIsHandedOutAmongManyCommandsWhileTargetsAreGone()
+        public void WorkIsHandedOutAmongManyCommandsWhileTargetsAreGone()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -110,7 +110,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G2_CommandQueueRunsTheMostUrgentWorkAndDropsWhatItCannotDo()
+        public void CommandQueueRunsTheMostUrgentWorkAndDropsWhatItCannotDo()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -145,7 +145,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G3_WorkPlaceHandsOutTheNearestFreeSpotsAndTakesRejectedOnesBack()
+        public void WorkPlaceHandsOutTheNearestFreeSpotsAndTakesRejectedOnesBack()
         {
             World.Colony();
             var target = Object.Instantiate(Resources.Load<GameObject>("Command Target"));
@@ -185,7 +185,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G4_ActionAdderGivesEachActionTypeItsAction()
+        public void ActionAdderGivesEachActionTypeItsAction()
         {
             World.Colony();
             var types = new[] { ActionType.AnimalDie, ActionType.AnimalEat, ActionType.Chop, ActionType.Die, ActionType.Eat, ActionType.Herd,
@@ -204,7 +204,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G6_SkillsGrowWithUseAndGateWork()
+        public void SkillsGrowWithUseAndGateWork()
         {
             var skill = new Skill(SkillName.Mining, 9);
             int raised = 0;
@@ -235,7 +235,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G8_WorkListShowsEachCommandWithItsKinUntilItIsGone()
+        public void WorkListShowsEachCommandWithItsKinUntilItIsGone()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -261,7 +261,7 @@ namespace Game.Tests.Work
         }
     
         [Fact]
-        public void G5_ContextMenuOffersTheObjectsActionsAndItsButtonOrdersThem()
+        public void ContextMenuOffersTheObjectsActionsAndItsButtonOrdersThem()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -293,7 +293,7 @@ namespace Game.Tests.Work
         }
     
         [Fact]
-        public void G7_TickingWorkInTheMatrixHandsTheKinItsToolAndOkNagsAboutUnassignedWork()
+        public void TickingWorkInTheMatrixHandsTheKinItsToolAndOkNagsAboutUnassignedWork()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -326,7 +326,7 @@ namespace Game.Tests.Work
         }
 
         [Fact]
-        public void G7_EachKinsRowTicksThatKinsWork()
+        public void EachKinsRowTicksThatKinsWork()
         {
             World.Colony();
             var kin = Colony.Settle(2);

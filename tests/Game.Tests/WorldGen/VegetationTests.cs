@@ -9,12 +9,12 @@ using Object = UnityEngine.Object;
 
 namespace Game.Tests.WorldGen
 {
-    /// <summary>Vegetation (C3) in the prefab editor's world, with the biomes' plants the host ships.</summary>
+    /// <summary>Vegetation in the prefab editor's world, with the biomes' plants the host ships.</summary>
     [Collection("Player")]
     public class VegetationTests
     {
         [Fact]
-        public void C3_PlanterFillsTheRangeButNotTheSpawnArea()
+        public void PlanterFillsTheRangeButNotTheSpawnArea()
         {
             var gm = World.Editor();
             var before = Engine.ObjectTracker.transform.childCount;

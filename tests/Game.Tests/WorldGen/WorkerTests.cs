@@ -13,7 +13,7 @@ namespace Game.Tests.WorldGen
     public class WorkerTests
     {
         [Fact]
-        public void C6_WorkRunsOnWorkerThreadsAndSurvivesFaults()
+        public void WorkRunsOnWorkerThreadsAndSurvivesFaults()
         {
             World.NewGameScene();
             var factory = Engine.WorkFactory;
@@ -38,7 +38,7 @@ namespace Game.Tests.WorldGen
         }
 
         [Fact]
-        public void C7_NoisePreviewCombinesOctavesInOrder()
+        public void NoisePreviewCombinesOctavesInOrder()
         {
             World.Menu();
             var generator = new GameObject("Noise").AddComponent<NoiseGenerator>();

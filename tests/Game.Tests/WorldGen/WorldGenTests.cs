@@ -29,7 +29,7 @@ namespace Game.Tests.WorldGen
         }
 
         [Fact]
-        public void C1_ChunkColumnsCoverTheWorldAndGetTerrainThenMeshes()
+        public void ChunkColumnsCoverTheWorldAndGetTerrainThenMeshes()
         {
             World.Editor();
             var chunks = Engine.ChunkManager;
@@ -56,7 +56,7 @@ namespace Game.Tests.WorldGen
         }
 
         [Fact]
-        public void C2_ColumnsAreSurfaceDirtAndStoneWithWaterUpToItsLevelInTheTerrainTypesColours()
+        public void ColumnsAreSurfaceDirtAndStoneWithWaterUpToItsLevelInTheTerrainTypesColours()
         {
             // A new game of a fixed seed, typed at the seed panel.
             World.Menu();
@@ -105,7 +105,7 @@ namespace Game.Tests.WorldGen
         }
 
         [Fact]
-        public void C4_GrassTuftsGrowOnFreshGrassOnly()
+        public void GrassTuftsGrowOnFreshGrassOnly()
         {
             World.Editor();
             var decorations = GameObject.Find("Decorations").transform;
@@ -130,7 +130,7 @@ namespace Game.Tests.WorldGen
         }
 
         [Fact]
-        public void C5_InitialColonyArrivesWithItsStores()
+        public void InitialColonyArrivesWithItsStores()
         {
             var gm = World.Editor();
             var axes = Engine.GlobalInventory.ItemCount("Axe");

@@ -9,12 +9,12 @@ using static Game.Tests.Building.Play;
 
 namespace Game.Tests.Zones
 {
-    /// <summary>The mouse over a zone: its right-click panel (I1-I3; the farm's own panel is I1's, the quarry's is shown here).</summary>
+    /// <summary>The mouse over a zone: its right-click panel (the farm's own panel is shown with the farm, the quarry's here).</summary>
     [Collection("Player")]
     public class ZoneMouseTests
     {
         [Fact]
-        public void I1_RightClickOnAFarmZoneOpensItsPanel()
+        public void RightClickOnAFarmZoneOpensItsPanel()
         {
             Tool.Editor();
             // the farm designation (its icon's button pressed, as the editor hides it) on one block opens the panel once

@@ -54,7 +54,7 @@ namespace Game.Tests.Zones
         }
 
         [Fact]
-        public void I3_QuarryKinMineTheZoneDownThenItCloses()
+        public void QuarryKinMineTheZoneDownThenItCloses()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -95,7 +95,7 @@ namespace Game.Tests.Zones
         }
 
         [Fact]
-        public void I3_QuarryKinLeaveOtherMiningAndDeeperLayersTakeLadders()
+        public void QuarryKinLeaveOtherMiningAndDeeperLayersTakeLadders()
         {
             var kin = Miner(1);
             var spot = kin.transform.position.ToCoordinate();
@@ -120,7 +120,7 @@ namespace Game.Tests.Zones
         }
     
         [Fact]
-        public void I3_AOneCellQuarryIsMinedToItsDepth()
+        public void AOneCellQuarryIsMinedToItsDepth()
         {
             var kin = Miner(3);
             var top = Surface(kin, 3, 3, 1);
@@ -133,7 +133,7 @@ namespace Game.Tests.Zones
         }
 
         [Fact]
-        public void I2_KinOfTheAnimalZoneMilksItsCows()
+        public void KinOfTheAnimalZoneMilksItsCows()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -163,7 +163,7 @@ namespace Game.Tests.Zones
         }
     
         [Fact]
-        public void I1_FarmerTillsPlantsAndHarvestsTheFarm()
+        public void FarmerTillsPlantsAndHarvestsTheFarm()
         {
             World.Colony();
             var kin = Colony.Settle(1)[0];
@@ -198,7 +198,7 @@ namespace Game.Tests.Zones
     
 
         [Fact]
-        public void I1_I2_I3_ZonesComeBackFromASaveAndTheQuarryGoesOn()
+        public void ZonesComeBackFromASaveAndTheQuarryGoesOn()
         {
             var name = "Zones " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             try
