@@ -253,17 +253,7 @@ namespace Assets.Code.UI.DesignsTaskbar
 			foreach (var objToken in designContents["Objects"])
 			{
 				PrefabObject po = objToken.ToObject<PrefabObject>(JsonHelpers.jsonSerializer);
-				var objectID = po.ID;
-				var obj = Engine.ObjectManager.GetDetails(po.ID);
-				if (!obj.IsPlaceable)
-				{
-					var platformVariants = Engine.ObjectManager.GetGroupPrefabs(obj.ObjectGroup);
-					var placeable = platformVariants.FirstOrDefault(g => g.GetComponent<ObjectDetails>().IsPlaceable);
-					if (placeable != null)
-					{
-						objectID = Engine.BlockManager.GetDefinition(placeable.GetComponent<ObjectDetails>().ObjectName).BlockID;
-					}
-				}
+				var objectID = GetPlaceableID(po.ID);
 				int qty = 0;
 				if (!resourceRequirements.TryGetValue(objectID, out qty))
 				{
