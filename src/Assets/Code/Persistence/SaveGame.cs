@@ -162,7 +162,7 @@ namespace Assets.Code.Persistence
             }
         }
 
-        private string StripIllegalChars(string saveName)
+        internal static string StripIllegalChars(string saveName)
         {
             Array.ForEach(Path.GetInvalidFileNameChars(), c => saveName = saveName.Replace(c.ToString(), string.Empty));
             return saveName;

@@ -266,7 +266,7 @@ namespace Assets.Code.UI
         {
             string fileName = !String.IsNullOrEmpty(saveName) ? saveName : placeholderText.text; 
 
-            if (!silent && System.IO.Directory.Exists(GameSettings.SaveGameRoot + "/" + string.Concat(fileName.Split(System.IO.Path.GetInvalidFileNameChars()))))
+            if (!silent && System.IO.Directory.Exists(GameSettings.SaveGameRoot + "/" + SaveGame.StripIllegalChars(fileName)))
             {
                 overwriteDialog.SetActive(true);
                 confirmOverwrite.onClick.RemoveAllListeners();
