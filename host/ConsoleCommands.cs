@@ -61,11 +61,14 @@ namespace Host
                     break;
                 case "text":
                     var field = Find<InputField>(parts[1]);
-                    if (field != null) field.ActivateInputField();
-                    if (field != null) field.text = parts.Length > 2 ? parts[2] : "";
-                    // The line is typed and ended with Enter.
-                    if (field != null) field.DeactivateInputField();
-                    if (field != null) field.onEndEdit.Invoke(field.text);
+                    if (field != null)
+                    {
+                        field.ActivateInputField();
+                        field.text = parts.Length > 2 ? parts[2] : "";
+                        // The line is typed and ended with Enter.
+                        field.DeactivateInputField();
+                        field.onEndEdit.Invoke(field.text);
+                    }
                     break;
                 case "set":
                     Set(parts[1], parts.Length > 2 ? parts[2] : "");
