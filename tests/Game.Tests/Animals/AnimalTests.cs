@@ -75,6 +75,11 @@ namespace Game.Tests.Animals
                 grazed = sheep.GetComponentInChildren<AnimalEatAction>() != null;
             }
             Assert.True(grazed);
+            // one eat in ten leaves dirt where the grass was
+            var eat = sheep.GetComponentInChildren<AnimalEatAction>();
+            Assert.Equal("Grass", Engine.TerrainEntity[eat.GrassBlockCoordinate].GetDefinition().Category);
+            for (int i = 0; i < 200; i++) eat.Perform(null);
+            Assert.Equal("Dirt", Engine.TerrainEntity[eat.GrassBlockCoordinate].GetDefinition().Category);
         }
     
         [Fact]

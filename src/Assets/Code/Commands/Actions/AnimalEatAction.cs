@@ -37,7 +37,7 @@ namespace Assets.Code.Commands.Actions
                 {
                     Block currentBlock = Engine.TerrainEntity[GrassBlockCoordinate];
                     BlockDefinition currentBlockDef = Engine.BlockManager[currentBlock.ID];
-                    Engine.TerrainEntity[GrassBlockCoordinate] = this.ComputeGrass(GrassBlockCoordinate.X, GrassBlockCoordinate.Z);
+                    Engine.TerrainEntity[GrassBlockCoordinate] = this.ComputeDirt(GrassBlockCoordinate.X, GrassBlockCoordinate.Z);
                     Engine.TerrainEntity.FinishedModifying(GrassBlockCoordinate, GrassBlockCoordinate, UpdateInfo.Delta);
                 }
 
@@ -47,9 +47,9 @@ namespace Assets.Code.Commands.Actions
             return false;
         }
 
-        private Block ComputeGrass(int x, int z)
+        private Block ComputeDirt(int x, int z)
         {
-            return Engine.BiomeManager.GetBlockGradientDefinition("Grass").ComputeBlock(Engine.BiomeManager.ComputeClimate(x,z));
+            return Engine.BiomeManager.GetBlockGradientDefinition("Dirt").ComputeBlock(Engine.BiomeManager.ComputeClimate(x,z));
         }
 
         public override void UpdatePerformDelay(GameObject perfomer)
