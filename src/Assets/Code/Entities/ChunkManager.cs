@@ -208,13 +208,13 @@ namespace Assets.Code.Entities
         {
             while (!exit)
             {
+                processFinished = false;
+                if (!Application.isEditor)
+                    while (!Utility.Engine.Valid)
+                        yield return null;
+
                 lock (chunkLock)
                 {
-                    processFinished = false;
-                    if (!Application.isEditor)
-                        while (!Utility.Engine.Valid)
-                            yield return null;
-
                     _toBeRemoved.Clear();
 
                     foreach (var kvp in _chunks)
