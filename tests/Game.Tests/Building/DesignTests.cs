@@ -74,6 +74,10 @@ namespace Game.Tests.Building
             var needs = Wiring.Get<Transform>(bar, "_recipeIconParent");
             Assert.StartsWith("100/4", needs.Find("Brick1").Find("Quantity").GetComponent<Text>().text);
             Assert.StartsWith("100/1", needs.Find("Ladder").Find("Quantity").GetComponent<Text>().text);
+            // a ladder needs no machine (it is made from its recipe where it is built): there is none to queue it at
+            var queue = needs.Find("Ladder").GetComponentInChildren<Button>();
+            Assert.True(queue.interactable);
+            queue.onClick.Invoke();
 
             Tool.AimTop(C(3, Floor - 1, 4));
             Tool.Click();

@@ -336,7 +336,11 @@ namespace Assets.Code.UI.DesignsTaskbar
 		{
 			var obj = Engine.ObjectManager.GetDetails(item);
 			var methods = Engine.ObjectManager.GetInstancesByName(obj.craftingMethod);
-			var nearest = methods.OrderBy(m => (Controls.Instance.CurrentCamera.gameObject.transform.position - m.transform.position).sqrMagnitude).First();
+			var nearest = methods.OrderBy(m => (Controls.Instance.CurrentCamera.gameObject.transform.position - m.transform.position).sqrMagnitude).FirstOrDefault();
+			if (nearest == null)
+			{
+				return;
+			}
 			var method = nearest.GetComponent<CraftingManager>();
 			method.EnqueueItem(item);
 			ChatController.Instance.DisplayMessage(MessageImportance.Informational, string.Format("Queued a {0} to nearest {1}", obj.FriendlyName, Engine.BlockManager.GetDefinition(obj.craftingMethod).FriendlyName));
