@@ -12,6 +12,7 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         internal IEnumerator routine;
         internal bool finished;
+        internal bool failed; // ended by an exception: as in Unity, a coroutine waiting on it never resumes
         internal int frame;
         internal float resumeAt;
         internal object waitFor;

@@ -355,7 +355,7 @@ namespace UnityEngine
             catch (Exception e)
             {
                 Debug.LogException(e);
-                co.finished = true;
+                co.finished = co.failed = true;
                 return;
             }
             co.frame = Time.frameCount;
@@ -379,7 +379,7 @@ namespace UnityEngine
             if (w is WaitForEndOfFrame) return endOfFrame;
             if (endOfFrame || co.frame == Time.frameCount) return false;
             if (w is WaitForSeconds) return Time.time >= co.resumeAt;
-            if (w is Coroutine) return ((Coroutine)w).finished;
+            if (w is Coroutine) return ((Coroutine)w).finished && !((Coroutine)w).failed;
             if (w is AsyncOperation) return ((AsyncOperation)w).isDone;
             return true;
         }

@@ -470,6 +470,39 @@ namespace Game.Tests.Saves
         }
 
         [Fact]
+        public void AnObjectWhosePrefabIsGoneIsLeftOutAndTheRestLoads()
+        {
+            var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                World.PrefabEditor();
+                var prefab = Host.Prefabs.Objects.First();
+                Assets.Code.Forge.NetworkedInstanceHelper.Instance.RequestCreateObject(Engine.BlockManager.GetDefinition(prefab.name).BlockID, new Coordinate(2, 12, -4), 0);
+                UnityPlayer.Frame();
+                Engine.GlobalInventory.AddToInventory(Engine.BlockManager.CreateBlock("Dirt1"), 23);
+                var count = Engine.GlobalInventory.ItemCount("Dirt1");
+                Ui.SaveAs(name);
+                var file = Ui.SaveFolder(name) + "/sg_ObjectTracker.dat";
+                var json = JObject.Parse(File.ReadAllText(file));
+                var ids = json.SelectTokens("$..PrefabID").OfType<JValue>().Where(v => (string)v == prefab.name).ToList();
+                Assert.NotEmpty(ids);
+                ids.ForEach(v => v.Value = "Gone");
+                File.WriteAllText(file, json.ToString());
+
+                World.Menu();
+                Ui.PickSave(name);
+                World.Click("LoadGameButton");
+                Ui.Until(() => GameManager.SceneReady, 3000);
+                Assert.DoesNotContain(Engine.ObjectTracker.transform.Cast<Transform>(), o => o.name.StartsWith(prefab.name));
+                Assert.Equal(count, Engine.GlobalInventory.ItemCount("Dirt1"));
+            }
+            finally
+            {
+                if (Directory.Exists(Ui.SaveFolder(name))) Directory.Delete(Ui.SaveFolder(name), true);
+            }
+        }
+
+        [Fact]
         public void OlderSaveVersionAsksBeforeLoading()
         {
             var name = "test " + System.Guid.NewGuid().ToString("N").Substring(0, 6);

@@ -593,7 +593,9 @@ namespace Assets.Code.Persistence
                 var t = parent.FindChild(name, true);
 
                 if (t == null) {
-                    throw new InvalidOperationException($"Could not find child for subPrefab identifier -> ID: {prefabID} name: {name}");
+                    Debug.Log($"Could not find child for subPrefab identifier -> ID: {prefabID} name: {name}");
+                    result?.Invoke(null);
+                    yield break;
                 }
 
                 go = t.gameObject;
@@ -616,7 +618,7 @@ namespace Assets.Code.Persistence
                     go = ident.gameObject;
                 }
                 else {
-                    throw new InvalidOperationException($"Could not find identifier -> ID: {ID}");
+                    Debug.Log($"Could not find identifier -> ID: {ID}");
                 }
             }
 
