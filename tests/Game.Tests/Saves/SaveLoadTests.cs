@@ -495,6 +495,8 @@ namespace Game.Tests.Saves
                 Ui.Until(() => GameManager.SceneReady, 3000);
                 Assert.DoesNotContain(Engine.ObjectTracker.transform.Cast<Transform>(), o => o.name.StartsWith(prefab.name));
                 Assert.Equal(count, Engine.GlobalInventory.ItemCount("Dirt1"));
+                var log = Wiring.Get<Transform>(Engine.DebugWindow, "contentParent").GetComponentsInChildren<Text>(true).Last().text;
+                Assert.EndsWith("Errors occured during loading game", log);
             }
             finally
             {

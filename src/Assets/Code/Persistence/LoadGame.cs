@@ -594,6 +594,7 @@ namespace Assets.Code.Persistence
 
                 if (t == null) {
                     Debug.Log($"Could not find child for subPrefab identifier -> ID: {prefabID} name: {name}");
+                    errorsOccured = true;
                     result?.Invoke(null);
                     yield break;
                 }
@@ -619,6 +620,7 @@ namespace Assets.Code.Persistence
                 }
                 else {
                     Debug.Log($"Could not find identifier -> ID: {ID}");
+                    errorsOccured = true;
                 }
             }
 
